@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Specialized;
+using System.Data;
+using System.Web;
+using System.Web.Configuration;
+using System.Web.Security;
+using System.Web.Profile;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using System.Text;
+using System.IO;
+using System.Data.SqlClient;
+using EldaDex.Net.Web;
+using EldaDex.Net.Lib;
+
+public partial class eldaDex : System.Web.UI.Page
+{
+    string actionName = string.Empty;
+    string activatedMenu = "0";
+    new protected DefaultProfile Profile//屏蔽FORM中的profile属性，避免与根据profile动态生成的同名属性发生冲突
+    {
+        get { return (DefaultProfile)this.Context.Profile; }
+    }
+    new protected HttpApplication ApplicationInstance      //屏蔽FORM中的ApplicationInstance属性，避免收到上级PAGE中处理过的前端请求
+    {
+        get { return this.Context.ApplicationInstance; }
+    }
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        XS.SFT();
+        XS.ccProtection_page();
+        string fUss = XS.getUCS("uss", 1);
+        string contentHtml = string.Empty;
+        bool adminOn = false;
+        string action = Request.QueryString["c"] == null ? "" : Request.QueryString["c"].ToLower();
+        if (action == "ajax")
+        {
+            Ajax.Action("");
+            return;
+        }
+        else if (action == "inlinesave")
+        {
+            Ajax.inlineSave();
+            return;
+        }
+        else
+        {
+            if (",admin,mticket,mnews,mviewtk,mnotice,msupport,ctc,mproducts,mcoupon,mreferral,mgiftcard,mservice,muser,mut,mplog,mreports,mmodules,mmenu,mftheme,mbtheme,mconfig,acode,mlog,mtask,mclear,market,update,mbackup,".IndexOf("," + action + ",") > -1 || action.StartsWith("admin_"))
+            {
+                adminOn = true;
+            }
+        }
+        if (adminOn)
+        {
+            if (action == "admin")
+            {
+                action = "adminHomepage";
+            }
+            contentHtml = xAdmin.Action(action);
+        }
+        else
+        {
+            if (action == "")
+            {
+                action = "userHomepage";
+            }
+            contentHtml = xUser.Action(action);
+        }
+        bindPage(action, fUss, adminOn, contentHtml);
+    }
+    void bindPage(string executeAction, string fUss, bool adminOn, string actionResult)
+    {
+        StringBuilder outputHtml = new StringBuilder(XS.readTP("eldadex", "main"));
+        string tp_path = XS.readConfig("tp_path").Replace("\\", "");
+        string currentUserName = XS.UName();
+        string homeName = XS.readConfig("idcname");
+        string homeMail = XS.readConfig("idcmail");
+        string homePage = XS.readConfig("homepage");
+        string homeLogo = JSON.GetValue(tp_path, "backend") + "images/eldadex_logo.png";
+        if (!File.Exists(Server.MapPath(homeLogo)))
+        {
+            homeLogo = XS.defaultTpPath + "/images/eldadex_logo.png";
+        }
+        string resellerDomain = XS.getRCID();
+        bool resellerMode = false;
+        bool isAdmin = XS.isAdmin();
+        bool isreseller = XS.isReseller();
+        MsSQL msconn = new MsSQL(XS.mCode());
+        msconn.OpenConnection(XS.connString());
+        if (Common.IsNum(resellerDomain) && int.Parse(resellerDomain) > 0)
+        {
+            SqlDataReader drr = msconn.ExecuteSqlRs("select uid,rcvalue from [reseller_config] where rcid=" + resellerDomain);
+            if (drr.Read())
+            {
+                string rValue = drr.GetString(1).Replace("\\", "");
+                homePage = JSON.GetValue(rValue, "homepage");
+                homeMail = JSON.GetValue(rValue, "email");
+                homeName = JSON.GetValue(rValue, "name");
+                homeLogo = JSON.GetValue(rValue, "logo");
+            }
+            drr.Close();
+            resellerMode = true;
+        }
+        string tTypeKey = XS.getUCS("uss", 3);
+        string cacheKey = "is_menu_xs_left_" + tTypeKey + "_" + adminOn.ToString() + "_" + isreseller.ToString() + "_" + resellerMode.ToString();
+        string leftMenu = string.Empty;
+        if (adminOn)
+        {
+            leftMenu = XS.cache[cacheKey] == null ? "" : XS.cache[cacheKey].ToString();
+            if (leftMenu == "")
+            {
+                leftMenu = XS.readTP("eldadex", "AdminLeftMenu");
+                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("8", "0", tTypeKey, adminOn, isreseller, resellerMode));
+                XS.cache[cacheKey] = leftMenu;
+            }
+            string utconfig = Session["autconfig"] == null ? "" : Session["autconfig"].ToString();
+            leftMenu = leftMenu.Replace("{$eldadex_utconfig}", utconfig);
+        }//管理菜单
+        else
+        {
+            leftMenu = XS.cache[cacheKey] == null ? "" : XS.cache[cacheKey].ToString();
+            if (leftMenu == "")
+            {
+                leftMenu = XS.readTP("eldadex", "UserLeftMenu");
+                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("7", "0", tTypeKey, adminOn, isreseller, resellerMode));
+                XS.cache[cacheKey] = leftMenu;
+            }
+            string lus = Request.Cookies["lus"] == null ? "" : Request.Cookies["lus"].Value;
+            if (lus != "") { lus = "true"; } else { lus = "false"; }
+            string uTconfig = msconn.SingleColValue("select utconfig from [utype_list] where utype=(select utype from [user_list] where uid=" + (Common.IsNum(fUss) ? fUss : "0") + ")");
+            NameValueCollection allow = new NameValueCollection();
+            allow["allow_trial"] = JSON.GetValue(uTconfig, "allow_trial") == "1" ? "1" : "0";
+            allow["allow_referral"] = JSON.GetValue(uTconfig, "allow_referral") == "1" ? "1" : "0";
+            allow["tk_checkcode"] = JSON.GetValue(uTconfig, "tk_checkcode") == "1" ? "1" : "0";
+            leftMenu = leftMenu.Replace("{$eldadex_lus}", lus).Replace("{$eldadex_utconfig}", JSON.Serialize(allow));
+        }//用户菜单
+        string ptData = Ajax.getAjax("ptlist", "0", isAdmin, isAdmin, false, "0", "", "", msconn);
+        msconn.CloseConnection();
+        cacheKey = "is_menu_xs_top_" + tTypeKey + "_" + adminOn.ToString() + "_" + isreseller.ToString() + "_" + resellerMode.ToString();
+        string topMenu = XS.cache[cacheKey] == null ? "" : XS.cache[cacheKey].ToString();
+        if (topMenu == "")
+        {
+            topMenu = getleftMenu("6", "0", tTypeKey, adminOn, isreseller, resellerMode);
+            XS.cache[cacheKey] = topMenu;
+        }
+        string newMsg = XS.cache["is_msg_" + fUss] == null ? "0" : XS.cache["is_msg_" + fUss].ToString();
+        outputHtml.Replace("{$eldadex_newMsg}", newMsg).Replace("{$eldadex_topMenu}", topMenu).Replace("{$eldadex_leftMenu}", leftMenu).Replace("{$eldadex_resellerMode}", resellerMode.ToString().ToLower()).Replace("{$eldadex_uttype}", tTypeKey).Replace("{$eldadex_isAdmin}", isAdmin.ToString().ToLower()).Replace("{$eldadex_adminOn}", adminOn.ToString().ToLower()).Replace("{$eldadex_activatedMenu}", activatedMenu).Replace("{$eldadex_content}", actionResult).Replace("{$eldadex_username}", currentUserName).Replace("{$eldadex_ptData}", ptData);
+        outputHtml.Replace("{$eldadex_idcname}", homeName).Replace("{$eldadex_logo}", homeLogo).Replace("{$eldadex_idcmail}", homeMail).Replace("{$eldadex_idchomepage}", homePage).Replace("{$eldadex_version}", XS.isVersion).Replace("{$eldadex_year}", DateTime.Now.Year.ToString());
+        Common.responseMsg(outputHtml.ToString());
+    }
+    string getleftMenu(string mip, string parentID, string tType, bool adminOn, bool isreseller, bool resellerMode)
+    {
+        MsSQL msc = new MsSQL(XS.mCode());
+        msc.OpenConnection(XS.connString());
+        SqlDataReader drr = msc.ExecuteSqlRs("select cid,sname,cname,cvalue,cstatus,extfield2 from [sys_config] where ctype=" + mip + " and extfield1=" + parentID + " order by corder asc");
+        string sname = string.Empty;
+        string cvalue = string.Empty;
+        string outPut = "\r\n<ul>\r\n";
+        while (drr.Read())
+        {
+            string cid = drr.GetInt32(0).ToString();
+            sname = drr.GetString(2);
+            if (sname == "none") { sname = ""; }
+            cvalue = drr.GetString(3);
+            switch (JSON.GetValue(cvalue, "area"))
+            {
+                case "1":
+                    if (adminOn) { continue; }
+                    break;
+                case "2":
+                    if (!adminOn) { continue; }
+                    break;
+            }
+            switch (drr.GetInt32(4))
+            {
+                case 1:
+                    if (tType != "10" && isreseller == false) { continue; }
+                    break;
+                case 2:
+                    if (tType != "10") { continue; }
+                    break;
+                case 3:
+                    if (resellerMode) { continue; }
+                    break;
+                default:
+            break;
+            }
+            if (JSON.GetValue(cvalue, "active") == "1")
+            {
+                if (sname != "") { sname += " "; }
+                sname += "menu_active";
+            }
+            if (sname != "") { sname = " class=\"" + sname + "\""; }
+            outPut += String.Format("<li" + sname + "><a href=\"" + Common.UnConvertString(JSON.GetValue(cvalue, "url")).Replace("\\", "") + "\" target=\"" + JSON.GetValue(cvalue, "target") + "\">{1}</a>", cid, drr.GetString(1), sname);
+            if (drr.GetInt32(5) > 0)
+            {
+                outPut += getleftMenu(mip, cid, tType, adminOn, isreseller, resellerMode);
+            }
+            outPut += "</li>\r\n";
+        }
+        drr.Close();
+        outPut += "</ul>\r\n";
+        msc.CloseConnection();
+        return outPut;
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Data;
+using System.Web;
+using System.Web.Security;
+using System.Web.Profile;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using EldaDex.Net.Web;
+using EldaDex.Net.Lib;
+
+/// <summary>
+/// 动态页面
+/// </summary>
+public partial class index : System.Web.UI.Page
+{
+    new protected DefaultProfile Profile//屏蔽FORM中的profile属性，避免与根据profile动态生成的同名属性发生冲突
+    {
+        get { return (DefaultProfile)this.Context.Profile; }
+    }
+    new protected HttpApplication ApplicationInstance      //屏蔽FORM中的ApplicationInstance属性，避免收到上级PAGE中处理过的前端请求
+    {
+        get { return this.Context.ApplicationInstance; }
+    }
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        XS.SFT();
+        string homePageUrl = XS.readConfig("homepage_url");
+        string homeUrl = JSON.GetValue(homePageUrl, "url");
+        string homeMode = JSON.GetValue(homePageUrl, "mode");
+        checkResellerDomain();
+        if (homeMode == "0") { showFrontend(); return; }
+        else if (homeMode == "1" || homeUrl == "") { homeUrl = XS.getFilePath(0); }
+        homeUrl = homeUrl.Replace("\\", "");
+        Response.Redirect(homeUrl);
+    }
+    void checkResellerDomain()
+    {
+        string resellerDomain = XS.getRCID();
+        if (Common.IsNum(resellerDomain) && int.Parse(resellerDomain) > 0)
+        {
+            string tUrl = XS.getFilePath(1);
+            if (tUrl == "") { tUrl = "reseller.aspx"; }
+            Response.Redirect(tUrl);
+        }
+    }
+    void showFrontend()
+    {
+        string tTypeKey = XS.getUCS("uss", -1); ;
+        if (tTypeKey.IndexOf(".") > -1) { tTypeKey = tTypeKey.Substring(0, tTypeKey.IndexOf(".")); }
+        else { tTypeKey = "0"; }
+        string page = Request.QueryString["eldadex_tp"] == null ? "" : Request.QueryString["eldadex_tp"].ToLower();
+        string tp_path = XS.readConfig("tp_path");
+        string id = Common.CheckChar(Request.QueryString["id"]) ? Request.QueryString["id"] : "0";
+        string cacheKey = "is_tp_frontend_" + tTypeKey + "_" + page + "_" + id;
+        string outputHtml = XS.cache[cacheKey] == null ? "" : XS.cache[cacheKey].ToString();
+        string cache = JSON.GetValue(tp_path, "frontend_cache");
+        if (cache != "1") { outputHtml = ""; }
+        if (outputHtml == "")
+        {
+            page = page.Replace("..", "").Replace("/", "");
+            string file = page;
+            if (file == "") { file = "index.html"; }
+            string frontendPages = JSON.GetValue(tp_path, "frontend_pages");
+            file = JSON.GetValue(tp_path, "frontend") + frontendPages + file;
+            string templateKey = JSON.GetValue(tp_path, "frontend_theme_key");
+            if (templateKey != "") { Encryption ec = new Encryption(XS.mCode()); templateKey = ec.MD5(XS.readConfig("hostkey") + "z_T", templateKey); }
+            outputHtml = EldaDex.Net.Web.tpEngine.templateParser(file, templateKey);
+            if (cache == "1" && outputHtml.IndexOf("<!--no-cache-->") < 0)
+            {
+                XS.cache[cacheKey] = outputHtml;
+            }
+        }
+        Common.responseMsg(outputHtml);
+    }
+}

@@ -1,0 +1,639 @@
+#region Allow Libs
+
+using System;
+using System.Web;
+using System.Data;
+using System.Data.SqlClient;
+using System.Drawing;
+using System.Collections.Specialized;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Security.Cryptography;
+using System.IO;
+using System.Text;
+using EldaDex.Net.Lib;
+using ICSharpCode.SharpZipLib.Zip;
+
+#endregion
+
+namespace EldaDex.Net.Web
+{
+    public partial class xUser
+    {
+        private static void Register(NameValueCollection f)
+        {
+            //param check andget device info
+            string action = Common.ConvertString(f["from"]);
+            string uname = Common.ConvertString(f["uname"]);
+            string name = Common.ConvertString(f["name"]);
+            string ps1 = Common.ConvertString(f["ps"]).ToLower();
+            string ps2 = Common.ConvertString(f["ps1"]).ToLower();
+            string email = Common.ConvertString(f["email"]);
+            string referral = Common.ConvertString(f["referral"]);
+            string reseller = (Common.IsNum(f["reseller"]))?int.Parse(f["reseller"]).ToString():"0";
+            string tel = f["tel"];
+            if (tel == null || tel == "") { tel = "0"; }
+            if (!Common.IsNum(tel)) { ShowResponse(action, "-1|Invalid tel number", f); }
+            string qq = f["qq"];
+            if (qq == null || qq == "") { qq = "0"; }
+            if (!Common.IsNum(qq)) { ShowResponse(action, "-1|Invalid QQ number", f); }
+            string rurl = (f["rurl"] == null) ? "" : HttpContext.Current.Server.UrlDecode(f["rurl"]);
+            if (rurl.ToLower().IndexOf("javascript:") > -1) { rurl = ""; }
+            if (rurl.ToLower().StartsWith("http"))
+            {
+                rurl = rurl.Substring(rurl.IndexOf("/", rurl.IndexOf("://") + 4));
+            }
+            else if(rurl == "")
+            {
+                rurl = (reseller != "0") ? SiteHelper.getFilePath(1) + "?" + Common.RandomString(1) : SiteHelper.getFilePath(0) + "?" + Common.RandomString(1);
+            }
+            string reg_ip = (HttpContext.Current.Request.UserHostAddress == null)?"":HttpContext.Current.Request.UserHostAddress;
+            //check vCode
+            string accessControl = SiteHelper.readConfig("access_control");
+            string vedKeyTp = "is_vcode_$vtype_reg_exKey";
+            string vKey = string.Empty;
+            string vCode = string.Empty;
+            string vCodeSession = string.Empty;
+            string tsKey = vedKeyTp.Replace("$vtype", "graph");
+            if (JSON.GetValue(accessControl, "vcode_reg_graph") == "1")
+            {
+                vCode = Common.ConvertString(f["vcode_graph"]).ToUpper();
+                vCodeSession = (HttpContext.Current.Session[tsKey] == null) ? "" : HttpContext.Current.Session[tsKey].ToString();
+                if (vCode == "" || vCodeSession == "" || vCode != vCodeSession)
+                {
+                    ShowResponse(action, "Invalid_graph_vCode", f);
+                }
+            }
+
+            string mail_verified = "0";
+            if (JSON.GetValue(accessControl, "vcode_reg_email") == "1")
+            {
+                vCode = Common.ConvertString(f["vcode_email"]).ToUpper();
+                vKey = vedKeyTp.Replace("$vtype", "email").Replace("exKey", encryptor.MD5(email, SiteHelper.enkey).Substring(8, 16));
+                vCodeSession = (HttpContext.Current.Session[vKey] == null) ? "" : HttpContext.Current.Session[vKey].ToString();
+                if (vCode == "" || vCodeSession == "" || vCode != vCodeSession)
+                {
+                    ShowResponse(action, "Invalid_email_vCode", f);
+                }
+                mail_verified = "1";
+            }
+
+            string mobile_verified = "0";
+            if (JSON.GetValue(accessControl, "vcode_reg_sms") == "1")
+            {
+                vCode = Common.ConvertString(f["vcode_sms"]).ToUpper();
+                vKey = vedKeyTp.Replace("$vtype", "sms").Replace("exKey", encryptor.MD5(tel, SiteHelper.enkey).Substring(8, 16));
+                vCodeSession = (HttpContext.Current.Session[vKey] == null) ? "" : HttpContext.Current.Session[vKey].ToString();
+                if (vCode == "" || vCodeSession == "" || vCode != vCodeSession)
+                {
+                    ShowResponse(action, "Invalid_sms_vCode", f);
+                }
+                mobile_verified = "1";
+            }
+
+            //call add user function
+            NameValueCollection nValue = new NameValueCollection();
+            nValue["username"] = uname;
+            nValue["name"] = name;
+            nValue["ps1"] = ps1;
+            nValue["ps2"] = ps2;
+            nValue["email"] = email;
+            nValue["mail_verified"] = mail_verified;
+            nValue["tel"] = tel;
+            nValue["mobile_verified"] = mobile_verified;
+            nValue["qq"] = qq;
+            nValue["referral"] = referral;
+            nValue["reseller"] = reseller;
+            nValue["reg_ip"] = reg_ip;
+            for (int i = 1; i < SiteHelper.userExtFieldsCount; i++)
+            {
+                string extkey = "extfield" + i.ToString();
+                nValue[extkey] = f[extkey];
+            }
+            string returnValue = CreateAccount(nValue);
+
+            //return add user
+            string[] returnAry = returnValue.Split(new char[] { '|' });
+            if (returnAry[0] == "-1") { ShowResponse(action, returnAry[1], f); }
+            string username = uname; 
+
+            //login: skipped only when both verifications are required
+            if (returnAry[2] != "1" || returnAry[3] != "1")
+            {
+                //login：set cookie
+                HttpContext.Current.Response.Cookies["uname"].Value = uname;
+                nValue = new NameValueCollection();
+                nValue["cookieType"] = "user";
+                nValue["userid"] = returnAry[1];
+                nValue["username"] = uname;
+                nValue["usertype"] = "0";
+                nValue["userip"] = reg_ip;
+                HttpContext.Current.Response.Cookies["uss"].Value = BuildAuthToken(nValue);
+            }
+            nValue.Clear();
+            HttpContext.Current.Session.Remove(tsKey);
+
+            //show response
+            ShowResponse(action, "0|"+ username + "|" + ps2 + "|" + email + "|" + rurl, f);
+        }
+
+        private static string CreateAccount(NameValueCollection nameValueCollection_0)
+        {
+            string returnValue;
+            string siteStatus = SiteHelper.readConfig("site_status");
+            if (JSON.GetValue(siteStatus, "status") == "1")
+            {
+                returnValue = "-1|"+ JSON.GetValue(siteStatus, "msg");
+            }
+            else
+            {
+                string username = nameValueCollection_0["username"].ToLower();
+                string name = (nameValueCollection_0["name"] == null) ? "" : nameValueCollection_0["name"];
+                string ps1 = nameValueCollection_0["ps1"];
+                string ps2 = nameValueCollection_0["ps2"];
+                string email = nameValueCollection_0["email"];
+                string tel = (!Common.IsNum(nameValueCollection_0["tel"])) ? "0" : nameValueCollection_0["tel"];
+                string mail_verified = (!Common.IsNum(nameValueCollection_0["mail_verified"])) ? "0" : nameValueCollection_0["mail_verified"];
+                string mobile_verified = (!Common.IsNum(nameValueCollection_0["mobile_verified"])) ? "0" : nameValueCollection_0["mobile_verified"];
+                string qq = (!Common.IsNum(nameValueCollection_0["qq"])) ? "0" : nameValueCollection_0["qq"];
+                string referral = Common.ConvertString(nameValueCollection_0["referral"]);
+                string reseller = (!Common.IsNum(nameValueCollection_0["reseller"])) ? "0" : nameValueCollection_0["reseller"];
+                string reg_ip = (nameValueCollection_0["reg_ip"] == null) ? HttpContext.Current.Request.UserHostAddress : nameValueCollection_0["reg_ip"];
+                reg_ip = Common.ConvertString(reg_ip);
+                //check param format
+                if (username.Length < 5 || username.Length > 30 || !Common.CheckChar(username))
+                { returnValue = "-1|Invalid_username"; }
+                else
+                {
+                    if (name.Length > 50)
+                    { name = name.Substring(0, 50); }
+                    if (ps1.Length < 6 || ps2.Length < 6)
+                    { returnValue = "-1|Invalid_password_length"; }
+                    else if (ps1 != ps2)
+                    { returnValue = "-1|Password_does_not_match"; }
+                    else
+                    {
+                        ps1 = encryptor.MD5(ps1, passwordSalt);
+                        if (!Common.IsEmail(email)) { returnValue = "-1|Invalid_email"; }
+                        else
+                        {
+                            if (email.Length > 255)
+                            { email = email.Substring(0, 255); }
+                            MsSQL doConn = new MsSQL(SiteHelper.mCode());
+                            doConn.OpenConnection(SiteHelper.connString());
+                            string userRules = doConn.SingleColValue("select cconfig from [sys_config] where cname='access_control'");
+                            //check ip_blacklist
+                            if (!SiteHelper.checkIpBlocked(reg_ip, JSON.GetValue(userRules, "ip_blacklist")))
+                            {
+                                doConn.CloseConnection();
+                                returnValue = "-1|IP_blocked";
+                                return returnValue;
+                            }
+                            //check username_blacklist
+                            string str3 = doConn.SingleColValue("select cconfig from [sys_config] where cname='username_blacklist'");
+                            string[] userFilters = str3.Split(new char[] { ',' });
+                            for (int i = 0; i < userFilters.Length; i++)
+                            {
+                                if (!(userFilters[i] == "") && username.IndexOf(userFilters[i]) > -1)
+                                {
+                                    doConn.CloseConnection();
+                                    returnValue = "-1|Username_containing_banned_words";
+                                    return returnValue;
+                                }
+                            }
+
+                            string extField = SiteHelper.readConfig("user_extfield_setting");
+                            //check extFields
+                            for (int i = 1; i < SiteHelper.userExtFieldsCount; i++)
+                            {
+                                string str16 = "extfield" + i.ToString();
+                                nameValueCollection_0[str16] = Common.ConvertString(nameValueCollection_0[str16]);
+                                if (JSON.GetValue(extField, "required_" + i.ToString()) == "1" && nameValueCollection_0[str16] == "")
+                                {
+                                    doConn.CloseConnection();
+                                    returnValue = "-1|" + i.ToString() + ".Can not be empty";
+                                    return returnValue;
+                                }
+                                if (nameValueCollection_0[str16].Length > 255)
+                                { nameValueCollection_0[str16] = nameValueCollection_0[str16].Substring(0, 255); }
+                            }
+
+                            //check uname or umail
+                            if (doConn.SingleColValue("select uid from [user_list] where uname='" + username + "'") != null)
+                            {
+                                doConn.CloseConnection();
+                                returnValue = "-1|Username_exists";
+                            }
+                            else if (doConn.SingleColValue("select uid from [user_list] where umail='" + email + "'") != null)
+                            {
+                                doConn.CloseConnection();
+                                returnValue = "-1|Email_exists";
+                            }
+                            else if (tel != "0" && doConn.SingleColValue("select uid from [user_list] where tel=" + tel) != null)
+                            {
+                                doConn.CloseConnection();
+                                returnValue = "-1|Phone_number_exists";
+                            }
+                            else
+                            {
+                                //follow the upper user
+                                if (referral == "") { referral = "0"; }
+                                referral = (!Common.IsNum(referral)) ? doConn.SingleColValue("select uid from [user_list] where uname='" + referral + "'") : doConn.SingleColValue("select uid from [user_list] where uid=" + referral);
+                                if (referral == null) { referral = "0"; }
+                                if (referral != "0")
+                                {
+                                    string utConfig = doConn.SingleColValue("select utconfig from [utype_list] where utype=(select utype from [user_list] where uid=" + referral + ")");
+                                    if (JSON.GetValue(utConfig, "allow_referral") != "1")
+                                    { referral = "0"; }
+                                }
+
+                                //"受邀请用户身份ID"不使用用户输入的值
+                                string subUtype = "0";
+                                if (reseller != "0")
+                                {
+                                    subUtype = doConn.SingleColValue("select uttype from [utype_list] where utype=(select utype from [user_list] where uid=" + reseller + ")");
+                                    if (subUtype == null) { subUtype = "0"; reseller = "0"; }
+                                    else
+                                    {
+                                        subUtype = doConn.SingleColValue("select top 1 rcid from [reseller_config] where uid=" + reseller + " and rctype=4 order by rcid asc");
+                                        if (subUtype == null) { subUtype = "0"; }
+                                    }
+                                    referral = "0";
+                                }
+         
+                                // get registration mail settings
+                                string default_sendername = string.Empty;
+                                string default_subject = string.Empty;
+                                string default_msgtpid = string.Empty;
+                                SqlDataReader rs = doConn.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_reg' and ctype=9");
+                                if (rs.Read())
+                                {
+                                    default_sendername = rs.GetString(0);
+                                    default_msgtpid = rs.GetString(1);
+                                    default_subject = rs.GetString(2);
+                                }
+                                rs.Close();
+
+                                //get user status
+                                string acConfig = SiteHelper.readConfig("access_control");
+                                string rManual = JSON.GetValue(acConfig, "verification_manual");
+                                if (rManual != "1") { rManual = "0"; }
+                                string rLogin = JSON.GetValue(acConfig, "verification_login");
+                                if (rLogin != "1") { rLogin = "0"; }
+
+                                //insert the new user
+                                NameValueCollection uValue = new NameValueCollection();
+                                uValue["mail_verified"] = mail_verified;
+                                uValue["mobile_verified"] = mobile_verified;
+                                doConn.ExecuteSql("insert into [user_list] (uname,name,upass,umail,currency,tel,qq,referral,reseller,uconfig,sutype,reg_ip,login_ip,ustatus,extfield1,extfield2,extfield3,extfield4,extfield5,extfield6,extfield7,extfield8,extfield9,extfield10) values ('"
+                                    + username + "','" + name + "','" + ps1 + "','" + email + "','RMB'," + tel + "," + qq + "," + referral + "," + reseller + ",'" + JSON.Serialize(uValue) + "',"+ subUtype + ",'" + reg_ip + "','" + reg_ip + "'," + rManual + ",'" + 
+                                    nameValueCollection_0["extfield1"] + "','" + nameValueCollection_0["extfield2"] + "','" + nameValueCollection_0["extfield3"] + "','" + nameValueCollection_0["extfield4"] + "','"
+                                    + nameValueCollection_0["extfield5"] + "','" + nameValueCollection_0["extfield6"] + "','" + nameValueCollection_0["extfield7"] + "','" + nameValueCollection_0["extfield8"] + "','"
+                                    + nameValueCollection_0["extfield9"] + "','" + nameValueCollection_0["extfield10"] + "');");
+                                string newUserID = doConn.SingleColValue("select uid from [user_list] where uname='" + username + "'");
+                                //send a greeting Email 
+                                SiteHelper.sendMessages(false, newUserID, "0", default_sendername, default_subject, email, "6", JSON.GetValue(default_msgtpid, "sendername"), JSON.GetValue(default_msgtpid, "ishtml") == "1", doConn, null);
+                                doConn.CloseConnection();
+                                returnValue = "0|" + newUserID + "|" + rManual + "|" + rLogin;
+                            }
+                        }
+                    }
+                }
+            }
+            return returnValue;
+        }
+
+        private static void ShowResponse(string jumpType, string str2, NameValueCollection nameValueCollection_0)
+        {
+            if (jumpType != null && jumpType == "post")
+            {
+                
+                if (str2.IndexOf("|") > 0)
+                {
+                    str2 = str2.Substring(0, str2.IndexOf("|"));
+                }
+                //get language Text
+                string[] languageMsg;
+                if (nameValueCollection_0["msg_" + str2] != null)
+                {
+                    string str3 = Common.ConvertString(nameValueCollection_0["msg_" + str2]);
+                    languageMsg = str3.Split(new char[] { '|' });
+                }
+                else
+                {
+                    string str3 = "";
+                    languageMsg = str3.Split(new char[] { '|' });
+                }
+
+                if (languageMsg[0] == "")
+                {
+                    languageMsg[0] = str2;
+                }
+                if (languageMsg[0] == "0") { languageMsg[0] = ""; }
+                //set jump link
+                string jumpUrl_post = "back";
+                if (languageMsg.Length > 1)
+                {
+                    jumpUrl_post = languageMsg[1];
+                    if (jumpUrl_post.StartsWith("http"))
+                    {
+                        jumpUrl_post = jumpUrl_post.Substring(jumpUrl_post.IndexOf("/", jumpUrl_post.IndexOf("://") + 4));
+                    }
+                    else if(jumpUrl_post.StartsWith("?"))
+                    {
+                        jumpUrl_post = SiteHelper.getFilePath(0) + jumpUrl_post;
+                    }
+                    else if (jumpUrl_post == "")
+                    {
+                        jumpUrl_post = SiteHelper.getFilePath(0) + "?" + Common.RandomString(1);
+                    }
+                }
+                //show response
+                Common.ShowMessage(languageMsg[0], jumpUrl_post, "_top", true);
+            }
+            else
+            {
+                Common.responseMsg(str2);
+            }
+        }
+
+        /// <summary>
+        /// 进入注册页的入口
+        /// </summary>
+        private static void ReferralRedirect(NameValueCollection f)
+        {
+            string referral = Common.ConvertString(f["u"]);
+            string reseller = (!Common.IsNum(f["r"])) ? "0" : f["r"];
+            string rurl = (f["url"] == null) ? "" : f["url"];
+            if( referral != "")
+            {
+                HttpContext.Current.Response.Cookies["referral"].Value = referral;
+                HttpContext.Current.Response.Cookies["reseller"].Value = reseller;
+                if (rurl == "")
+                {
+                    MsSQL conn = new MsSQL(SiteHelper.mCode());
+                    conn.OpenConnection(SiteHelper.connString());
+                    rurl = conn.SingleColValue("select cconfig from [sys_config] where cname='referral'");
+                    if (rurl == null) { rurl = ""; }
+                    if (rurl != "")
+                    {
+                        rurl = JSON.GetValue(rurl, "url").Replace("\\", "");
+                    }
+                    conn.CloseConnection();
+                }
+
+            }
+            if (rurl == "") { rurl = "/"; }
+            HttpContext.Current.Response.Redirect(rurl);
+        }
+
+
+        /// <summary>
+        /// 图片验证码
+        /// </summary>
+        private static void WriteCaptchaImage(NameValueCollection f)
+        {
+            string s = f["length"] == null ? "" : f["length"].ToString();
+            string s1 = f["fontsize"] == null ? "" : f["fontsize"].ToString();
+            string s2 = f["font"] == null ? "" : f["font"].ToString();
+            string s11 = f["color0"] == null ? "" : f["color0"].ToString();
+            string s22 = f["color1"] == null ? "" : f["color1"].ToString();
+            string s33 = f["color2"] == null ? "" : f["color2"].ToString();
+            string s44 = f["color3"] == null ? "" : f["color3"].ToString();
+            if (!Common.IsNum(s))
+            {
+                s = "5";
+            }
+            if (!Common.IsNum(s1))
+            {
+                s1 = "12";
+            }
+            if (s2 == "")
+            {
+                s2 = "Verdana";
+            }
+            if (!s11.StartsWith("#"))
+            {
+                s11 = "#ffffff";
+            }
+            if (!s22.StartsWith("#"))
+            {
+                s22 = "#b3d7ff";
+            }
+            if (!s33.StartsWith("#"))
+            {
+                s33 = "#0060ca";
+            }
+            if (!s44.StartsWith("#"))
+            {
+                s44 = "#d22000";
+            }
+            string s4 = GenerateRandomCode(int.Parse(s)).ToUpper();
+            HttpContext.Current.Session[f["sessionName"].ToString()] = s4;
+            Bitmap cBitmap = new Bitmap(Convert.ToInt32(Math.Ceiling((double)((double)s4.Length * 13))), 30);
+            Graphics cGraphics = Graphics.FromImage(cBitmap);
+            try
+            {
+                Random random = new Random();
+                cGraphics.Clear(ColorTranslator.FromHtml(s11));
+                for (int index = 0; index < 25; ++index)
+                {
+                    int num1 = random.Next(cBitmap.Width);
+                    int num2 = random.Next(cBitmap.Width);
+                    int num3 = random.Next(cBitmap.Height);
+                    int num4 = random.Next(cBitmap.Height);
+                    cGraphics.DrawLine(new Pen(ColorTranslator.FromHtml(s22)), num1, num3, num2, num4);
+                }
+                Font font = new Font(s2, float.Parse(s1), FontStyle.Bold | FontStyle.Italic);
+                LinearGradientBrush linearGradientBrush = new LinearGradientBrush(new Rectangle(0, 0, cBitmap.Width, cBitmap.Height), ColorTranslator.FromHtml(s33), ColorTranslator.FromHtml(s44), 1.2f, true);
+                cGraphics.DrawString(s4, font, linearGradientBrush, 2f, 5f);
+                for (int index = 0; index < 80; ++index)
+                {
+                    int x = random.Next(cBitmap.Width);
+                    int y = random.Next(cBitmap.Height);
+                    cBitmap.SetPixel(x, y, Color.FromArgb(random.Next()));
+                }
+                MemoryStream stream = new MemoryStream();
+                cBitmap.Save(stream, ImageFormat.Gif);
+                HttpContext.Current.Response.ClearContent();
+                HttpContext.Current.Response.ContentType = "image/Gif";
+                HttpContext.Current.Response.BinaryWrite(stream.ToArray());
+            }
+            finally
+            {
+                cGraphics.Dispose();
+                cBitmap.Dispose();
+            }
+            HttpContext.Current.Response.End();
+        }
+        private static string GenerateRandomCode(int length)
+        {
+            string num = String.Empty;
+            byte[] buffer = new byte[4];
+            using (RandomNumberGenerator cRandom = RandomNumberGenerator.Create())
+            {
+                for (int index = 0; index < length; index++)
+                {
+                    cRandom.GetBytes(buffer);
+                    int rnd = BitConverter.ToInt32(buffer, 0) & int.MaxValue;
+                    char chVal;
+                    if (rnd % 2 == 0)
+                    {
+                        chVal = (char)(48 + (ushort)(rnd % 10));
+                    }
+                    else
+                    {
+                        chVal = (char)(65 + (ushort)(rnd % 26));
+                    }
+                    num += chVal.ToString();
+                }
+            }
+            return num;
+        }
+        private static string HandleRequest(string rawurl, NameValueCollection nameValueCollection_0)
+        {
+            //get public value
+            string siteReferer = rawurl;
+            string userID = SiteHelper.getUCS("uss", 1);
+            
+            string getType = nameValueCollection_0["at"];
+            string productID = (Common.IsNum(nameValueCollection_0["pid"]))? int.Parse(nameValueCollection_0["pid"]).ToString() : "0";
+            string productType = (Common.IsNum(nameValueCollection_0["ptype"]))? int.Parse(nameValueCollection_0["ptype"]).ToString():"1";
+            string utype = "0";
+            string reseller = "0";
+            string sutype = "0";
+            StringBuilder cStringBuild = null;
+
+            MsSQL doConn = new MsSQL(SiteHelper.mCode());
+            if (getType == "product_data")
+            {
+                doConn.OpenConnection(SiteHelper.connString());
+                //取产品信息
+                string Pinfo = Ajax.getAjax("product", userID, false, false, false, productID, "", "", doConn);
+                string pgid = JSON.GetValue(Pinfo, "pgid");
+                if (pgid != "")
+                {
+                    int endIndex = Pinfo.LastIndexOf("]");
+                    productType = doConn.SingleColValue("select pgtype from [product_group] where pgid=" + pgid);
+                    string pConfig = doConn.SingleColValue("select psconfig from [product_list] where pid=" + productID);
+                    SqlDataReader rs = doConn.ExecuteSqlRs("select utype,reseller,sutype from [user_list] where uid="+userID);
+                    if (rs.Read())
+                    {
+                        utype = rs.GetInt32(0).ToString();
+                        reseller = rs.GetInt32(1).ToString();
+                        sutype = rs.GetInt32(2).ToString();
+                    }
+                    rs.Close();
+                    //取用户级价格折扣
+                    string paymentDis;
+                    if (reseller != "0" && sutype != "0")
+                    {
+                        paymentDis = doConn.SingleColValue("select rcvalue from [reseller_config] where rcid=" + sutype + " and uid=" + reseller + " and rctype=4");
+                        paymentDis = JSON.GetValue(paymentDis, "gp_" + productType);
+                    }
+                    else
+                    {
+                        paymentDis = doConn.SingleColValue("select utconfig from [utype_list] where utype=" + utype);
+                        paymentDis = JSON.GetValue(paymentDis, "utprice_" + productType);
+                    }
+                    if (!Common.IsNum(paymentDis)) { paymentDis = "1"; }
+                    //可设置产品不享受折扣优惠
+                    if (JSON.GetValue(pConfig,"nodiscount") == "1")
+                    {
+                        paymentDis = "1";
+                    }
+                    Pinfo = Pinfo.Insert(endIndex - 1, ",\"discount\":\"" + paymentDis + "\",\"productType\":\"" + productType + "\"");
+                }
+                doConn.CloseConnection();
+                Common.responseMsg(Pinfo);
+            }
+            else if (getType == "order_config")
+            {
+                NameValueCollection f = new NameValueCollection();
+                f["action"] = getType;
+                f["productID"] = productID;
+                f["userID"] = userID;
+                string Pinfo = xModules.Action("getModuleResponse", f);
+                if (Pinfo.StartsWith("-1|"))
+                {
+                    Pinfo = "$('#OrderConfig').html('<p style=\"color:#ff0000;padding-top:20px;\">" + Pinfo.Substring(3).Replace("'", "`") + "</p>');";
+                }
+                Common.responseMsg(Pinfo);
+            }
+            else if (getType == "checkout")
+            {
+                NameValueCollection f = new NameValueCollection();
+                int cycle = (!Common.IsNum(nameValueCollection_0["cycle"]))?1:int.Parse(nameValueCollection_0["cycle"]);
+                string uid = (!Common.IsNum(nameValueCollection_0["userid"])) ? "0" : int.Parse(nameValueCollection_0["userid"]).ToString();
+                if (uid == "0") { uid = userID; }
+                if (cycle < 0)
+                {
+                    cycle = 1;
+                }
+                string couponcode = Common.ConvertString(nameValueCollection_0["couponcode"]);
+                doConn.OpenConnection(SiteHelper.connString());
+                if (SiteHelper.isAdmin() && uid != userID)
+                {
+                    if (doConn.SingleColValue("select uid from [user_list] where uid=" + uid) == null)
+                    {
+                        doConn.CloseConnection();
+                        Common.responseMsg("-1|The specified user ID does not exist");
+                    }
+                }
+                else if (SiteHelper.isReseller() && uid != userID)
+                {
+                    if (doConn.SingleColValue("select reseller from [user_list] where uid=" + uid) != userID)
+                    {
+                        doConn.CloseConnection();
+                        Common.responseMsg("-1|The specified user ID does not exist");
+                    }
+                }
+                else
+                {
+                    uid = userID;
+                }
+                doConn.CloseConnection();
+                f["uid"] = uid;
+                f["pid"] = productID;
+                f["cycle"] = cycle.ToString();
+                f["couponcode"] = couponcode;
+                f["operatorID"] = userID;
+                f["trial"] = ((nameValueCollection_0["trial"] == "yes") ? "true" : "false");
+                Common.responseMsg(xService.Action("add", f));
+            }
+            else
+            {
+                //模板语言化
+                cStringBuild = new StringBuilder(SiteHelper.readTP("services", siteReferer));
+                doConn.OpenConnection(SiteHelper.connString());
+                //取用户信息
+                string userData = Ajax.getAjax("user", userID, false, false, false, "", "", "module", doConn);
+                reseller = JSON.GetValue(userData, "reseller");
+                utype = JSON.GetValue(userData, "utype");
+                sutype = JSON.GetValue(userData, "sutype");
+                //取用户级价格折扣
+                string paymentDis;
+                if (reseller != "0" && sutype != "0")
+                {
+                    paymentDis = doConn.SingleColValue("select rcvalue from [reseller_config] where rcid=" + sutype + " and uid=" + reseller + " and rctype=4");
+                    paymentDis = JSON.GetValue(paymentDis, "gp_" + productType);
+                }
+                else
+                {
+                    paymentDis = doConn.SingleColValue("select utconfig from [utype_list] where utype=" + utype);
+                    paymentDis = JSON.GetValue(paymentDis, "utprice_" + productType);
+                }
+                if (!Common.IsNum(paymentDis)) { paymentDis = "1"; }
+                //取产品类型信息
+                string typeAry = Ajax.getAjax("ptlist", "", true, true, false, productType, "", "", doConn);
+                NameValueCollection temParam = new NameValueCollection();
+                temParam["ptname"] = JSON.GetValue(typeAry, "ptname");
+                temParam["ptshow"] = JSON.GetValue(typeAry, "ptshow");
+                doConn.CloseConnection();
+
+                cStringBuild.Replace("{$eldadex_userData}", userData).Replace("{$eldadex_discount}", paymentDis).Replace("{$eldadex_cPTData}", JSON.Serialize(temParam));
+            }
+            return cStringBuild.ToString();
+        }
+    }
+}
