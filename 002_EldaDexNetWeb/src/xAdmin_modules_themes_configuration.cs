@@ -14,11 +14,6 @@ namespace EldaDex.Net.Web
         /// Doubles single quotes so the text can sit inside a single-quoted SQL literal. Null is
         /// returned as null.
         /// </summary>
-        private static string EscapeSqlText(string value)
-        {
-            return (value == null) ? null : value.Replace("'", "''");
-        }
-
         private static string RenderModulesPage(string moduleTag, string userId, NameValueCollection pForm, NameValueCollection pQuery)
         {
             string text5 = ((pForm["mt"] == null) ? "" : pForm["mt"]);

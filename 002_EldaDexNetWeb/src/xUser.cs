@@ -13,11 +13,6 @@ namespace EldaDex.Net.Web
 {
     public partial class xUser
     {
-        private static string EscapeSql(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
         private static void SendVerificationCode()
         {
             NameValueCollection nv = HttpContext.Current.Request.QueryString;

@@ -4,7 +4,7 @@ using System.Text;
 using System.IO;
 using System.Web;
 using System.Collections.Specialized;
-using EldaDex.Net.Utility;
+using EldaDex.Net.Lib;
 using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
@@ -148,7 +148,7 @@ namespace EldaDex.Net.Modules.Product
             if (String.IsNullOrEmpty(TicketPlugin_Pop3Helper.Pop3UserName))
             {
                 string res = getTicketConfig(path);
-                Hashtable hs = (Hashtable)EldaDex.Net.Utility.JSON.Deserialize(res);
+                Hashtable hs = (Hashtable)EldaDex.Net.Lib.JSON.Deserialize(res);
                 TicketPlugin_Pop3Helper.Pop3UserName = hs["pop3username"].ToString();
                 TicketPlugin_Pop3Helper.Pop3UserPwd = hs["pop3pwd"].ToString();
                 TicketPlugin_Pop3Helper.Pop3Port = Convert.ToInt32(hs["pop3port"].ToString());
