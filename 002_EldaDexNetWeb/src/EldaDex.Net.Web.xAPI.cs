@@ -194,6 +194,26 @@ namespace EldaDex.Net.Web {
 			} else {
 				if ("|add_service|upgrade_service|renew_service|del_service|service_list|get_service|".IndexOf("|" + Func + "|") > -1) {
 					//开通服务--升级服务--续费服务--退款服务--服务列表--获取服务信息
+					switch (Func) {
+						case "add_service":
+							action = createService(identity, userID, post);
+							break;
+						case "upgrade_service":
+							action = upgrade(identity, userID, post);
+							break;
+						case "renew_service":
+							action = renew(identity, userID, post);
+							break;
+						case "del_service":
+							action = cancelService(identity, userID, post);
+							break;
+						case "service_list":
+							action = getService(identity, userID, post);
+							break;
+						case "get_service":
+							action = getAServiceInfo(identity, userID, post);
+							break;
+					}
 				} else if ("|user_add|get_user_info|set_user_info|del_user|user_login|user_field|deposit|upgrade_user_group|get_pay_log|".IndexOf("|" + Func + "|") > -1) {
 					//添加会员-获取会员信息-修改会员信息-删除会员-会员登陆-会员扩展信息-充值-会员升级-充值记录
 					switch (Func) {

@@ -1,0 +1,22 @@
+using System;
+using System.Text;
+using System.Web;
+using EldaDex.Net.Web;
+using EldaDex.Net.Lib;
+
+/// <summary>
+/// 匿名页面：登录、注册
+/// </summary>
+public partial class page : System.Web.UI.Page
+{
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        XS.SFT();
+        string c = Request.QueryString["c"] == "reg" ? "reg" : "login";
+        StringBuilder outputHtml = new StringBuilder(XS.readTP("page", "main"));
+        outputHtml.Replace("{$eldadex_content}", XS.readTP("page", c));
+        outputHtml.Replace("{$page_footer}", "Copyright © " + XS.readConfig("idcname") + " " + DateTime.Now.Year.ToString() + ". Powered by EldaDex Ver " + XS.isVersion);
+        outputHtml.Replace("{$eldadex_page_logo}", XS.defaultTpPath + "/images/page_logo.png").Replace("{$eldadex_idcname}", XS.readConfig("idcname"));
+        Common.responseMsg(outputHtml.ToString());
+    }
+}

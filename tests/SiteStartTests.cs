@@ -1,0 +1,79 @@
+using Xunit;
+
+// J1, J2, J5, J6, J15: install, front end, log in and out, member home, admin home.
+[Collection("site")]
+public class SiteStartTests
+{
+    readonly Site site;
+    public SiteStartTests(Site site) { this.site = site; }
+
+    [Fact]
+    public void J1_InstallChecksThenCreatesSchemaAndAdministrator()
+    {
+        Assert.Contains("{\"sqlconnect\":\"o\",\"sqlpermissions\":\"o\",\"path\":\"o\",\"installed\":\"o\"}", site.CheckBefore);
+        Assert.Equal("-1|Invalid host key", site.ShortKeyReply);
+        Assert.Equal("0", site.InstallReply);
+        Assert.Contains("\"installed\":\"x\"", site.CheckAfter);
+        Assert.NotEqual("0", new Browser().Get("/install.aspx?c=install&clientid=1&hostkey=" + Site.HostKey));
+    }
+
+    [Fact]
+    public void J2_FrontEndRendersThroughTpEngineOrRedirectsToPortal()
+    {
+        Browser visitor = new Browser();
+        string home = visitor.Get("/");
+        Assert.Contains("<title>Example Hosting</title>", home);
+        Assert.DoesNotContain("eldadex_template", home);
+        Browser admin = site.Admin();
+        try
+        {
+            Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mftheme&at=setting&homepage_url_mode=1"));
+            visitor.Get("/");
+            Assert.Equal(302, visitor.Status);
+            Assert.Equal("/eldaDex.aspx", visitor.Location);
+        }
+        finally
+        {
+            admin.Get("/eldaDex.aspx?c=mftheme&at=setting&homepage_url_mode=0");
+        }
+    }
+
+    [Fact]
+    public void J5_LoginAdminLoginAndLogout()
+    {
+        Assert.Equal("Invalid_password", new Browser().Post("/eldaDex.aspx?c=login", "uname=xsadmin&ps=wrongpass"));
+        Browser admin = site.Login("xsadmin", "xsadmin");
+        Assert.Contains("top.location.href='/eldaDex.aspx?adminurl=", admin.Get("/eldaDex.aspx?c=admin"));
+        Assert.Equal("-1|Invalid password", admin.Post("/eldaDex.aspx?c=adminlogin", "aps=wrongpass"));
+        Assert.StartsWith("0|?c=admin&", admin.Post("/eldaDex.aspx?c=adminlogin", "aps=xsadmin&adminurl="));
+        Assert.Contains("Administrator", admin.Get("/eldaDex.aspx?c=admin"));
+        admin.Get("/eldaDex.aspx?c=logout");
+        Assert.Equal("/page.aspx?c=login", admin.Location);
+        Assert.True(string.IsNullOrEmpty(admin.Cookie("uss")));
+        Assert.Contains("top.location.href='/eldaDex.aspx?adminurl=", admin.Get("/eldaDex.aspx?c=admin"));
+    }
+
+    [Fact]
+    public void J6_MemberHomeShowsMenusFromConfig()
+    {
+        string name;
+        Browser member = site.Member(out name);
+        string home = member.Get("/eldaDex.aspx");
+        Assert.Contains("<b>" + name + "</b>", home);
+        Assert.Contains("href=\"?c=finance\"", home);
+        Assert.DoesNotContain("Template file not found!", home);
+        Assert.DoesNotContain("?c=admin\" target", home);
+    }
+
+    [Fact]
+    public void J15_AdminHomeAndCacheClear()
+    {
+        string name;
+        Assert.Contains("top.location.href='/eldaDex.aspx?adminurl=", site.Member(out name).Get("/eldaDex.aspx?c=admin"));
+        Browser admin = site.Admin();
+        string home = admin.Get("/eldaDex.aspx?c=admin");
+        Assert.Contains("xsadmin", home);
+        Assert.DoesNotContain("Template file not found!", home);
+        Assert.Contains("Cache refresh success!", admin.Get("/eldaDex.aspx?c=ctc"));
+    }
+}
