@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Specialized;
+using System.Data.SqlClient;
 using EldaDex.Net.Lib;
 using Xunit;
 
@@ -96,5 +97,40 @@ public class LibRulesTests
         Assert.Equal("", ec.Decode(cookie, "other"));
         Assert.Equal("", ec.Decode("not base64!", "011salt"));
         Assert.Equal("900150983cd24fb0d6963f7d28e17f72", ec.MD5("abc", "").ToLower());
+    }
+
+}
+
+// Paging of MsSQL against the installed test database.
+[Collection("site")]
+public class MsSQLPagingTests
+{
+    [Fact]
+    public void PagedQueryReturnsTheRequestedPageInOrder()
+    {
+        MsSQL db = new MsSQL("t");
+        db.OpenConnection(Environment.GetEnvironmentVariable("EDX_SQL"));
+        try
+        {
+            System.Collections.Generic.List<int> all = new System.Collections.Generic.List<int>();
+            using (SqlDataReader r = db.ExecuteSqlRs("select cid from [sys_config] where ctype=7 order by cid desc"))
+            {
+                while (r.Read()) { all.Add(r.GetInt32(0)); }
+            }
+            Assert.True(all.Count > 5);
+            using (SqlDataReader r = db.ExecuteSqlRs(3, 2, "cid,sname", "sys_config", "ctype=7", "cid", "desc"))
+            {
+                for (int i = 3; i < 6; i++)
+                {
+                    Assert.True(r.Read());
+                    Assert.Equal(all[i], r.GetInt32(0));
+                }
+                Assert.False(r.Read());
+            }
+        }
+        finally
+        {
+            db.CloseConnection();
+        }
     }
 }
