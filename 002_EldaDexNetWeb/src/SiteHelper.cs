@@ -192,13 +192,13 @@ namespace EldaDex.Net.Web
         }
 
         /// <summary>
-        /// 解析登录 Cookie：0 原值，1 用户ID，2 用户名，3 用户组类型，-1 "uid.name.uttype"
+        /// 解析登录 Cookie：1 用户ID，2 用户名，3 用户组类型，0 与 -1 "uid.name.uttype"（0 供 ugs 绑定，"登录为用户"返回后重发的 uss 仍相同）
         /// </summary>
         public static string getUCS(string cookie, int part)
         {
             HttpCookie hc = HttpContext.Current.Request.Cookies[cookie];
             string raw = hc == null ? "" : (hc.Value ?? "");
-            if (part == 0) { return raw; }
+            if (part == 0) { part = -1; }
             string decoded = raw == "" ? "" : new Encryption(mCode()).Decode(raw, clientKey() + serverKey() + enkey);
             string[] parts = decoded.Split('.');
             if (parts.Length != 3 || !Common.IsNum(parts[0]))
