@@ -162,7 +162,7 @@ public class AdminMembersTests
         return "cid=0&discount=10&cdes=ten&limit_order=1&code=" + code + "&cgid=" + gid + "&ctype=" + ctype + "&climit=" + climit + "&edate=" + edate + "&pids=" + pids + "&utypes=" + utypes;
     }
 
-    // The order page checks the code through this Ajax call before the order (which needs the product module) is sent.
+    // Ajax dt=couponcode is the check that an order makes (xService.add, which also needs the product module).
     [Fact]
     public void J24_CouponGroupAndCodeAddedCheckedAndDeleted()
     {
