@@ -150,6 +150,7 @@ sealed class Session
             db.Open();
             db.CreateFunction("tsql_getdate", () => DateTime.Now.ToString(Tsql.DateFormat, CultureInfo.InvariantCulture), false);
             db.CreateFunction("tsql_newid", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
+            db.CreateFunction("db_name", () => database, false);
             using var c = db.CreateCommand(); c.CommandText = "PRAGMA busy_timeout=10000"; c.ExecuteNonQuery();
             // an Attention packet arriving while SQLite works interrupts the statement
             raw.sqlite3_progress_handler(db.Handle, 10000, _ => (attn = attn || AttentionWaiting()) ? 1 : 0, null);

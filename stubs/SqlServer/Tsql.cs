@@ -101,6 +101,8 @@ static class Tsql
         if (head.Is("set") || head.Is("use")) return null;
         if (head.Is("begin") && At(t, Next(t, first)).Is("tran")) return "BEGIN";
         if ((head.Is("commit") || head.Is("rollback")) ) return head.T.ToUpperInvariant();
+        // backup database ... to disk='<path>' with ...: a copy of the database file at that path
+        if (head.Is("backup")) return "VACUUM INTO " + Render(t.Where(x => x.K == TK.Str).Take(1).Select(x => new Tok(TK.Str, x.T.Replace('\\', '/'))));
 
         for (int i = 0; i < t.Count; i++)
         {
@@ -204,7 +206,7 @@ static class Tsql
     }
 
     static readonly Regex DtIso = new(@"^(\d{4})[-/](\d{1,2})[-/](\d{1,2})(?:[ T](\d{1,2}):(\d{2})(?::(\d{2}))?(?:\.\d+)?)?$");
-    static readonly Regex DtUs = new(@"^(\d{1,2})/(\d{1,2})/(\d{4}) (\d{1,2}):(\d{2})(?::(\d{2}))?(?: ?([AaPp])[Mm])?$");
+    static readonly Regex DtUs = new(@"^(\d{1,2})/(\d{1,2})/(\d{4})(?: (\d{1,2}):(\d{2})(?::(\d{2}))?(?: ?([AaPp])[Mm])?)?$");
 
     /// <summary>Returns the canonical stored text of a date/time literal, or null if the text is not one.</summary>
     public static string NormDate(string s)
@@ -223,6 +225,10 @@ static class Tsql
         else if ((m = DtUs.Match(s)).Success)
         {
             mo = int.Parse(m.Groups[1].Value); dd = int.Parse(m.Groups[2].Value); y = int.Parse(m.Groups[3].Value);
+            if (!m.Groups[4].Success)
+            {
+                try { return new DateTime(y, mo, dd).ToString("yyyy/MM/dd", CultureInfo.InvariantCulture); } catch { return null; }
+            }
             h = int.Parse(m.Groups[4].Value); mi = int.Parse(m.Groups[5].Value); se = m.Groups[6].Success ? int.Parse(m.Groups[6].Value) : 0;
             if (m.Groups[7].Success) { h %= 12; if (char.ToUpperInvariant(m.Groups[7].Value[0]) == 'P') h += 12; }
         }
@@ -235,6 +241,7 @@ static class Tsql
     {
         if (v is string s)
         {
+            if (s.Length == 0) return new DateTime(1900, 1, 1); // SQL Server stores '' in a datetime column as 1900-01-01
             if (DateTime.TryParseExact(s, ReadFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) return d;
             var n = NormDate(s);
             if (n != null) return DateTime.ParseExact(n, new[] { DateFormat, "yyyy/MM/dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None);
