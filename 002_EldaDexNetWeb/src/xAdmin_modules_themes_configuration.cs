@@ -256,18 +256,18 @@ namespace EldaDex.Net.Web
             {
                 // The default key and name are the last folder segment, and the default version is
                 // "1.0".
-                text = directory.Substring(directory.LastIndexOf("\\") + 1);
+                text = directory.Substring(directory.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 Hashtable hashtable2 = new Hashtable();
                 hashtable2["name"] = text;
                 hashtable2["version"] = "1.0";
                 // The path starts at the last "\files\" and uses forward slashes with a trailing
                 // slash. For example, "D:\site\files\modules\payment\abc" becomes
                 // "/files/modules/payment/abc/".
-                hashtable2["path"] = directory.Substring(directory.LastIndexOf("\\files\\")).Replace("\\", "/") + "/";
+                hashtable2["path"] = directory.Substring(directory.LastIndexOf(Path.DirectorySeparatorChar + "files" + Path.DirectorySeparatorChar)).Replace("\\", "/") + "/";
                 // When details.cs exists, its content is read as JSON. Its tag, name and version
                 // replace the defaults, and two folders with the same tag leave only the later one
                 // in the result.
-                text2 = directory + "\\details.cs";
+                text2 = Path.Combine(directory, "details.cs");
                 if (File.Exists(text2))
                 {
                     text2 = File.ReadAllText(text2, Encoding.UTF8);
