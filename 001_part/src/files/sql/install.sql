@@ -295,6 +295,9 @@ GO
 INSERT INTO [sys_config] ([sname],[cname],[cvalue],[cdes],[ctype],[cconfig],[cstatus],[corder],[extfield1],[extfield2]) VALUES (N'Default backend theme',N'default',N'{"path":"/files/btheme/default/","lkey":"","files":"","version":"1.0","mtag":"default"}',N'Built-in backend theme',4,N'',1,1,0,0);
 INSERT INTO [sys_config] ([sname],[cname],[cvalue],[cdes],[ctype],[cconfig],[cstatus],[corder],[extfield1],[extfield2]) VALUES (N'Default frontend theme',N'default',N'{"path":"/files/ftheme/default/","pages":"html/","lkey":"","files":"","version":"1.0","mtag":"default"}',N'Built-in frontend theme',10,N'{}',1,1,0,0);
 GO
+INSERT INTO [sys_config] ([sname],[cname],[cvalue],[cdes],[ctype],[cconfig],[cstatus],[corder],[extfield1],[extfield2]) VALUES (N'SSL',N'sslPlugin',N'{"jspath":"/files/js_plugin/sslPlugin/","encryption_key":"","files":"sslPlugin","version":"1.0","mtag":"sslPlugin"}',N'Sends visitors of the listed domains to https',2,N'',0,1,0,0);
+INSERT INTO [sys_config] ([sname],[cname],[cvalue],[cdes],[ctype],[cconfig],[cstatus],[corder],[extfield1],[extfield2]) VALUES (N'Ticket mail',N'ticketplugin',N'{"jspath":"/files/js_plugin/ticketplugin/","encryption_key":"","files":"EldaDex.Net.Modules.Product|LumiSoft.Net","version":"1.0","mtag":"ticketplugin"}',N'Turns mailed replies (POP3) into ticket replies',2,N'',0,2,0,0);
+GO
 INSERT INTO [sys_config] ([sname],[cname],[cvalue],[cdes],[ctype],[cconfig],[cstatus],[corder],[extfield1],[extfield2]) VALUES (N'Client ID',N'clientid',N'0',N'',0,N'',0,0,0,0);
 INSERT INTO [sys_config] ([sname],[cname],[cvalue],[cdes],[ctype],[cconfig],[cstatus],[corder],[extfield1],[extfield2]) VALUES (N'Host key',N'hostkey',N'',N'',0,N'',0,0,0,0);
 INSERT INTO [sys_config] ([sname],[cname],[cvalue],[cdes],[ctype],[cconfig],[cstatus],[corder],[extfield1],[extfield2]) VALUES (N'Site name',N'idcname',N'Example Hosting',N'',0,N'',0,0,0,0);

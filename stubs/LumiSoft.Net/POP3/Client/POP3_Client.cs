@@ -1,6 +1,9 @@
 // Stand-in for LumiSoft.Net (not on NuGet): only what EldaDex calls; the work is handed to MailKit/MimeKit.
 using System;
+using System.Text;
+using MailKit;
 using MailKit.Net.Pop3;
+using MailKit.Security;
 
 namespace LumiSoft.Net.POP3.Client
 {
@@ -8,9 +11,15 @@ namespace LumiSoft.Net.POP3.Client
     public class POP3_Client : MailServiceClient
     {
         private POP3_ClientMessageCollection _messages;
+        private readonly ReplyLog _log;
 
-        public POP3_Client() : base(new Pop3Client())
+        public POP3_Client() : this(new ReplyLog())
         {
+        }
+
+        private POP3_Client(ReplyLog log) : base(new Pop3Client(log))
+        {
+            _log = log;
         }
 
         internal Pop3Client Pop3 => (Pop3Client)Service;
@@ -24,7 +33,15 @@ namespace LumiSoft.Net.POP3.Client
             Pop3Client pop3 = Pop3;
             if (!tryApop && (pop3.Capabilities & Pop3Capabilities.Apop) != 0)
                 pop3.Capabilities &= ~Pop3Capabilities.Apop;
-            pop3.Authenticate(userName, password);
+            try
+            {
+                pop3.Authenticate(userName, password);
+            }
+            catch (AuthenticationException) when (_log.Reply.StartsWith("-ERR"))
+            {
+                // MailKit's message leaves out the server's words; LumiSoft reports its reply line.
+                throw new POP3_ClientException(_log.Reply);
+            }
             _messages = null;
         }
 
@@ -41,5 +58,31 @@ namespace LumiSoft.Net.POP3.Client
                 return _messages;
             }
         }
+    }
+
+    /// <summary>Keeps the first line of the server's reply to the last command.</summary>
+    internal sealed class ReplyLog : IProtocolLogger
+    {
+        private readonly StringBuilder _reply = new StringBuilder();
+
+        public IAuthenticationSecretDetector AuthenticationSecretDetector { get; set; }
+
+        public string Reply
+        {
+            get
+            {
+                string s = _reply.ToString();
+                int end = s.IndexOf("\r\n", StringComparison.Ordinal);
+                return end < 0 ? s : s.Substring(0, end);
+            }
+        }
+
+        public void LogConnect(Uri uri) { }
+
+        public void LogClient(byte[] buffer, int offset, int count) { _reply.Clear(); }
+
+        public void LogServer(byte[] buffer, int offset, int count) { _reply.Append(Encoding.UTF8.GetString(buffer, offset, count)); }
+
+        public void Dispose() { }
     }
 }
