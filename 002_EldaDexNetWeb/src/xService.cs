@@ -102,7 +102,7 @@ namespace EldaDex.Net.Web
 				{
 					subject="Re:["+"#"+ttid+"]"+msSQL1.SingleColValue("select ttitle from [ticket_list] where tid="+ttid);
 				}
-				url="http://{$domain}/process.aspx?c=go&url="+HttpContext.Current.Server.UrlEncode("?c=viewtk&id=")+ttid;
+				url="http://{＄domain}/process.aspx?c=go&url="+HttpContext.Current.Server.UrlEncode("?c=viewtk&id=")+ttid;
 				subject=subjectTpl.Replace("{＄ticket_id}",ttid).Replace("{＄ticket_title}",subject);
 				message=bodyTpl.Replace("{＄ticket_id}",ttid).Replace("{＄ticket_content}",message).Replace("{＄ticket_url}",url);
 				execSQL+="update [ticket_list] set email=1 where tid="+tid+";";//更新为已发送
@@ -2083,7 +2083,7 @@ namespace EldaDex.Net.Web
                     ntp_time = networks.GetNTP("pool.ntp.org").ToLocalTime();
                 }
             }
-            if (ntp_time > new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc))
+            if (ntp_enabled != "0" && ntp_time > new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc))
             {
                 Hashtable cTxt = new Hashtable();
                 cTxt["server"] = ntpServer;
