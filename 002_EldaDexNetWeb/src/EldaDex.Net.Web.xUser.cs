@@ -677,7 +677,7 @@ namespace EldaDex.Net.Web
                             callbackUrl = "/" + callbackUrl;
                         }
                         Uri url = HttpContext.Current.Request.Url;
-                        callbackUrl = url.Scheme + "://" + url.Host + callbackUrl;
+                        callbackUrl = url.Scheme + "://" + url.Authority + callbackUrl;
                     }
                     if (!callbackUrl.EndsWith("/"))
                     {

@@ -163,7 +163,8 @@ namespace EldaDex.Net.Web
                 case "btheme":
                 case "ftheme":
                     prefix = "/files/" + kind + "/";
-                    exts = "zip";
+                    // 上传的压缩包 + 解压时保留的文件类型
+                    exts = "zip,html,htm,css,js,jpg,jpeg,png,gif,txt" + (kind == "js_plugin" ? ",ashx" : "");
                     break;
                 case "get_temp_dir":
                     prefix = "/files/temp/";

@@ -443,6 +443,7 @@ namespace EldaDex.Net.Web
                     fStream.Dispose();
                 }
             }
+            HttpContext.Current.Response.End();
         }
 
         private static bool IsInsideFolder(string path, string folder)

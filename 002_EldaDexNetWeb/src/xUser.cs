@@ -489,7 +489,7 @@ namespace EldaDex.Net.Web
                             byte[] keyBytes = new byte[16];
                             using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider()) { rng.GetBytes(keyBytes); }
                             apikey = BitConverter.ToString(keyBytes).Replace("-", "").ToLower();
-                            sql = "update [user_list] set apikey='" + apikey + "' where uid=" + uid;
+                            sql = "update [user_list] set apikey='" + apikey + "' where uid=" + uid + ";";
                             break;
                         case "disable":
                             apikey = "";
