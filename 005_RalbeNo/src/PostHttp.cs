@@ -80,6 +80,7 @@ namespace RalbeNo
 					// "\r\n".
 					temp.Append(ReadStream.ReadLine() + "\r\n");
 				} // end while
+				response.Close();
 				this.m_sXmlReturn = temp.ToString();
 				this.showDebug("PostHttp::成功从远程URL接收数据:", this.m_sXmlReturn);
 				
