@@ -79,6 +79,7 @@ static class Tsql
     }
 
     static int Next(List<Tok> t, int i) { i++; while (i < t.Count && t[i].K == TK.Ws) i++; return i; }
+    static int Prev(List<Tok> t, int i) { i--; while (i >= 0 && t[i].K == TK.Ws) i--; return i; }
     static int Close(List<Tok> t, int open) // index of the ')' matching t[open]
     {
         int d = 0;
@@ -115,6 +116,7 @@ static class Tsql
             { t.RemoveRange(i, Next(t, i) - i + 1); i--; continue; }
             if (k.Is("with") && At(t, Next(t, i)).IsSym("(")) { t.RemoveRange(i, Close(t, Next(t, i)) - i + 1); i--; continue; }
             if (k.K == TK.Str) { var d = NormDate(k.T); if (d != null) k.T = d; continue; }
+            if (k.IsSym("+") && (At(t, Next(t, i)).K == TK.Str || Prev(t, i) >= 0 && t[Prev(t, i)].K == TK.Str)) { k.T = "||"; continue; } // text + 'literal' joins strings
             if (k.K != TK.Word) continue;
             bool call = At(t, Next(t, i)).IsSym("(");
             if (call && k.Is("getdate")) k.T = "tsql_getdate";
