@@ -29,7 +29,7 @@ wait_for "$RUN_DIR/registrar.log" listening
 # serves every site on this machine, so it is started only when that port does not answer yet
 if ! curl -s -o /dev/null -m 2 http://127.0.0.1:8091/; then
   dotnet stubs/Modules/bin/Debug/net10.0/Modules.dll 8091 > "$RUN_DIR/modules.log" 2>&1 & pids+=($!)
-  for _ in $(seq 1 150); do curl -s -o /dev/null -m 1 http://127.0.0.1:8091/ && break; sleep 0.2; done
+  for _ in $(seq 1 300); do curl -s -o /dev/null -m 1 http://127.0.0.1:8091/ && break; sleep 0.2; done
 fi
 fastcgi-mono-server4 --applications=/:"$RUN_DIR/site" --socket=tcp:127.0.0.1:$FCGI_PORT > "$RUN_DIR/fastcgi.log" 2>&1 & pids+=($!)
 cat > "$RUN_DIR/nginx/nginx.conf" <<CONF

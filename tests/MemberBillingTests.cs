@@ -12,6 +12,7 @@ using Xunit;
 [Collection("site")]
 public class MemberBillingTests
 {
+    static readonly Random random = new Random();
     readonly Site site;
     public MemberBillingTests(Site site) { this.site = site; }
 
@@ -63,7 +64,7 @@ public class MemberBillingTests
 
     string[] GiftCards(int count, string times)
     {
-        string prefix = new Random().Next(10000, 99999).ToString();
+        string prefix = random.Next(10000, 99999).ToString();
         Browser admin = site.Admin();
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=generate", "gcount=" + count + "&prefix=" + prefix + "&gamount=1&guid=0&" + times));
         return admin.Get("/eldaDex.aspx?c=mgiftcard&at=export&gnumber=" + prefix).Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith(prefix)).ToArray();
