@@ -58,8 +58,8 @@ public class TaskTests
                 Assert.Equal("-1|The system time does not match NTP", member.Get(order));
                 ntp.Offset = TimeSpan.Zero;
                 Run("checkStatus");
-                // past the time check, the order goes on to the product module
-                Assert.NotEqual("-1|The system time does not match NTP", member.Get(order));
+                Db.Value("update user_list set balance=100 where uname=@p0", name);
+                Assert.StartsWith("0|", member.Get(order));
             }
             finally
             {

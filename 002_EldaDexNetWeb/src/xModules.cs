@@ -150,7 +150,7 @@ namespace EldaDex.Net.Web
                             modules = modules + "/";
                         }
                         Uri requestUrl = HttpContext.Current.Request.Url;
-                        modules = requestUrl.Scheme + "://" + requestUrl.Host + modules;
+                        modules = requestUrl.Scheme + "://" + requestUrl.Authority + modules;
                     }
                     string requestCacheVal = "is_module_" + curMid + "_" + modAction + "_" + curPageType;
                     resultStr = ((SiteHelper.WebCache[requestCacheVal] == null) ? "" : SiteHelper.WebCache[requestCacheVal].ToString());
