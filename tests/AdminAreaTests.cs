@@ -38,18 +38,6 @@ public class AdminAreaTests
         return s.Substring(1);
     }
 
-    // Rows the site offers no way to make or show (old log and mail rows), through EDX_SQL.
-    static object Sql(string sql, params object[] args)
-    {
-        using (SqlConnection c = new SqlConnection(Environment.GetEnvironmentVariable("EDX_SQL")))
-        {
-            c.Open();
-            SqlCommand cmd = new SqlCommand(sql, c);
-            for (int i = 0; i < args.Length; i++) { cmd.Parameters.AddWithValue("@p" + i, args[i]); }
-            return cmd.ExecuteScalar();
-        }
-    }
-
     static string Uid(Browser member) { return JSON.GetValue(member.Get(P + "ajax&dt=user"), "uid"); }
 
     // A member group made through ?c=mut, found again through the group list the admin pages load.
@@ -128,7 +116,7 @@ public class AdminAreaTests
         Browser member = MemberInGroup(admin, utype, "", out uid);
         Assert.Equal("0", admin.Post(P + "mnotice", "uids=&pids=&utypes=" + utype + "&uservice=0&ntype=0&ntype=1&ntitle=Outage+" + s + "&ncontent=Tonight"));
         Assert.Contains("Outage " + s, member.Get(P + "tklist"));
-        Assert.Equal(1, Sql("select count(*) from [mail_list] where uid=@p0 and subject=@p1", int.Parse(uid), "Outage " + s));
+        Assert.Equal(1, Db.Value("select count(*) from [mail_list] where uid=@p0 and subject=@p1", int.Parse(uid), "Outage " + s));
     }
 
     [Fact]
@@ -271,9 +259,9 @@ public class AdminAreaTests
         string name;
         Browser admin = site.Admin();
         string uid = Uid(site.Member(out name));
-        Sql("insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus,ltime) values (@p0,0,0,0,@p1,1,@p2)", int.Parse(uid), "old " + name, DateTime.Now.AddDays(-400));
-        Sql("insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus,ltime) values (@p0,0,0,0,@p1,2,@p2)", int.Parse(uid), "new " + name, DateTime.Now);
-        Sql("insert into [mail_list] (uid,subject,mtime) values (@p0,@p1,@p2)", int.Parse(uid), "old " + name, 1000);
+        Db.Value("insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus,ltime) values (@p0,0,0,0,@p1,1,@p2)", int.Parse(uid), "old " + name, DateTime.Now.AddDays(-400));
+        Db.Value("insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus,ltime) values (@p0,0,0,0,@p1,2,@p2)", int.Parse(uid), "new " + name, DateTime.Now);
+        Db.Value("insert into [mail_list] (uid,subject,mtime) values (@p0,@p1,@p2)", int.Parse(uid), "old " + name, 1000);
         string list = admin.Get(P + "mlog&uid=" + uid + "&kw=" + name);
         Assert.NotEqual("", Row(list, "old " + name));
         Assert.Equal("", Row(admin.Get(P + "mlog&uid=" + uid + "&lstatus=2"), "old " + name));
@@ -283,7 +271,7 @@ public class AdminAreaTests
         Assert.Equal("", Row(list, "old " + name));
         string recent = Row(list, "new " + name);
         Assert.NotEqual("", recent);
-        Assert.Equal(1, Sql("select count(*) from [mail_list] where uid=@p0 and subject=@p1", int.Parse(uid), "old " + name));
+        Assert.Equal(1, Db.Value("select count(*) from [mail_list] where uid=@p0 and subject=@p1", int.Parse(uid), "old " + name));
         Assert.Equal("0", admin.Get(P + "mlog&at=del&id=" + recent));
         Assert.Equal("", Row(admin.Get(P + "mlog&uid=" + uid), "new " + name));
     }

@@ -12,19 +12,7 @@ public class AdminMembersTests
     readonly Site site;
     public AdminMembersTests(Site site) { this.site = site; }
 
-    static string Sql(string query, params object[] args)
-    {
-        using (SqlConnection c = new SqlConnection(Environment.GetEnvironmentVariable("EDX_SQL")))
-        {
-            c.Open();
-            SqlCommand cmd = new SqlCommand(query, c);
-            for (int i = 0; i < args.Length; i++) { cmd.Parameters.AddWithValue("@p" + i, args[i]); }
-            object o = cmd.ExecuteScalar();
-            return o == null || o is DBNull ? null : Convert.ToString(o, CultureInfo.InvariantCulture);
-        }
-    }
-
-    static int Uid(string name) { return int.Parse(Sql("select uid from [user_list] where uname=@p0", name)); }
+    static int Uid(string name) { return int.Parse(Db.Text("select uid from [user_list] where uname=@p0", name)); }
 
     static string[] Rows(string page)
     {
@@ -54,7 +42,7 @@ public class AdminMembersTests
         Assert.Equal("-1|Can not delete administrator", admin.Get("/eldaDex.aspx?c=muser&at=del&uid=1"));
         Assert.Equal("0", admin.Get("/eldaDex.aspx?c=muser&at=del&uid=" + uid));
         Assert.Empty(Rows(admin.Get("/eldaDex.aspx?c=muser&uid=" + uid)));
-        Assert.Null(Sql("select pid from [pay_list] where uid=@p0", uid));
+        Assert.Null(Db.Text("select pid from [pay_list] where uid=@p0", uid));
     }
 
     // The admin keeps the ugs cookie while logged in as the member; the uss that at=lus issues must still match it.
@@ -88,7 +76,7 @@ public class AdminMembersTests
             string form = "uname=" + name + "&name=T&ps=secret1&ps1=secret1&email=" + name + "@example.com";
             Assert.Equal("1.Can not be empty", new Browser().Post("/eldaDex.aspx?c=reg", form));
             Assert.StartsWith("0|", new Browser().Post("/eldaDex.aspx?c=reg", form + "&extfield1=ACME"));
-            Assert.Equal("ACME", Sql("select extfield1 from [user_list] where uname=@p0", name));
+            Assert.Equal("ACME", Db.Text("select extfield1 from [user_list] where uname=@p0", name));
         }
         finally
         {
@@ -102,7 +90,7 @@ public class AdminMembersTests
         Browser admin = site.Admin();
         string tname = "G" + DateTime.Now.Ticks;
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mut&at=save", "utype=-2&tname=" + tname + "&uttype=0&config_allow_trial=1&config_utprice_1=0.9"));
-        int utype = int.Parse(Sql("select utype from [utype_list] where tname=@p0", tname));
+        int utype = int.Parse(Db.Text("select utype from [utype_list] where tname=@p0", tname));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mut&at=sorder", "ids=" + utype + "&order" + utype + "=42"));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mut&at=save", "utype=" + utype + "&tname=" + tname + "&uttype=0&config_allow_trial=0"));
         string json = admin.Get("/eldaDex.aspx?c=ajax&dt=utype&a=true&id=" + utype);
@@ -114,8 +102,8 @@ public class AdminMembersTests
         Assert.Equal(new[] { uid.ToString() }, Rows(admin.Get("/eldaDex.aspx?c=muser&utype=" + utype)));
         Assert.Equal("-1|Can not remove the default user group", admin.Post("/eldaDex.aspx?c=mut&at=del&utype=0", ""));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mut&at=del&utype=" + utype, ""));
-        Assert.Null(Sql("select tname from [utype_list] where utype=@p0", utype));
-        Assert.Equal("0", Sql("select utype from [user_list] where uid=@p0", uid));
+        Assert.Null(Db.Text("select tname from [utype_list] where utype=@p0", utype));
+        Assert.Equal("0", Db.Text("select utype from [user_list] where uid=@p0", uid));
     }
 
     static double JsonNumber(string json, string key)
@@ -134,13 +122,13 @@ public class AdminMembersTests
         Assert.Equal(prepaid + 12.5, JsonNumber(admin.Get("/eldaDex.aspx?c=mreports&r=finance&update=0"), "prepaid_today"), 2);
         Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mreports&r=user&update=0"));
         string users = admin.Get("/eldaDex.aspx?c=ajax&dt=report&a=true&p1=1").Replace("\\\"", "\"");
-        Assert.Equal(double.Parse(Sql("select count(uid) from [user_list]")), JsonNumber(users, "count"));
-        Assert.Equal(double.Parse(Sql("select sum(total) from [user_list]"), CultureInfo.InvariantCulture), JsonNumber(users, "amount"), 2);
+        Assert.Equal(double.Parse(Db.Text("select count(uid) from [user_list]")), JsonNumber(users, "count"));
+        Assert.Equal(double.Parse(Db.Text("select sum(total) from [user_list]"), CultureInfo.InvariantCulture), JsonNumber(users, "amount"), 2);
         Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mreports&r=finance&update=1"));
         Assert.Contains("\\\"month\\\":\\\"" + DateTime.Now.ToString("yyyy-MM") + "\\\"", admin.Get("/eldaDex.aspx?c=ajax&dt=report&a=true&p1=2"));
         Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mreports&r=service&update=3"));
-        Assert.Equal(double.Parse(Sql("select count(sid) from [service_list]")), JsonNumber(admin.Get("/eldaDex.aspx?c=ajax&dt=report&a=true&p1=3").Replace("\\\"", "\""), "count"));
-        Assert.Contains("\"pname\":\"", admin.Get("/eldaDex.aspx?c=mreports&r=product&id=" + Sql("select min(pid) from [product_list]")));
+        Assert.Equal(double.Parse(Db.Text("select count(sid) from [service_list]")), JsonNumber(admin.Get("/eldaDex.aspx?c=ajax&dt=report&a=true&p1=3").Replace("\\\"", "\""), "count"));
+        Assert.Contains("\"pname\":\"", admin.Get("/eldaDex.aspx?c=mreports&r=product&id=" + Db.Text("select min(pid) from [product_list]")));
     }
 
     [Fact]
@@ -169,7 +157,7 @@ public class AdminMembersTests
         Browser admin = site.Admin();
         string group = "cg" + DateTime.Now.Ticks, code = "C" + DateTime.Now.Ticks;
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mcoupon&at=sg", "gid=0&gname=" + group));
-        string gid = Sql("select gid from [coupon_group] where gname=@p0", group);
+        string gid = Db.Text("select gid from [coupon_group] where gname=@p0", group);
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mcoupon&at=save", Coupon(code, gid)));
         Assert.Equal("-1|Coupon code already exists", admin.Post("/eldaDex.aspx?c=mcoupon&at=save", Coupon(code, gid)));
         string cid = Rows(admin.Get("/eldaDex.aspx?c=mcoupon&cgid=" + gid + "&kw=" + code)).Single();
@@ -181,7 +169,7 @@ public class AdminMembersTests
         Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mcoupon&at=del&cid=" + cid));
         Assert.Equal("-1|Invalid coupon code", member.Get(check + "order_1_1_1_0_10"));
         Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mcoupon&at=delg&cgid=" + gid));
-        Assert.Null(Sql("select gname from [coupon_group] where gname=@p0", group));
+        Assert.Null(Db.Text("select gname from [coupon_group] where gname=@p0", group));
     }
 
     [Fact]
@@ -217,7 +205,7 @@ public class AdminMembersTests
         int bossUid = Uid(boss);
         string kid = "kid" + DateTime.Now.ToString("HHmmssfff");
         Assert.StartsWith("0|", new Browser().Post("/eldaDex.aspx?c=reg", "uname=" + kid + "&name=K&ps=secret1&ps1=secret1&email=" + kid + "@example.com&referral=" + boss));
-        Sql("insert into [consumer_list] (serviceid,amount,stime,etime,ctime,cdes,cconfig,pid,uid,stype) values (0,200,1000,2000,1000,'','',1,@p0,1)", Uid(kid));
+        Db.Text("insert into [consumer_list] (serviceid,amount,stime,etime,ctime,cdes,cconfig,pid,uid,stype) values (0,200,1000,2000,1000,'','',1,@p0,1)", Uid(kid));
         try
         {
             Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mreferral&at=config", "min_pay=10&min_trans=10&freeze=0&url=/&commission_1=12.5"));
@@ -229,7 +217,7 @@ public class AdminMembersTests
             Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mreferral&at=paid&rid=" + rid));
             Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mreferral&at=paid&rid=" + rid));
             Assert.Equal(new[] { rid }, Rows(admin.Get("/eldaDex.aspx?c=mreferral&rstatus=1&uid=" + bossUid)));
-            Assert.Equal("1", Sql("select count(pid) from [pay_list] where uid=@p0 and amount=-40 and ptype=-3", bossUid));
+            Assert.Equal("1", Db.Text("select count(pid) from [pay_list] where uid=@p0 and amount=-40 and ptype=-3", bossUid));
         }
         finally
         {
@@ -250,8 +238,8 @@ public class AdminMembersTests
         string export = admin.Get("/eldaDex.aspx?c=mgiftcard&at=export&guid=" + uid);
         Assert.Equal(2, Regex.Matches(export, "^54321\\d{4}\\|[0-9a-f]{12}\r$", RegexOptions.Multiline).Count);
         string save = "gid=" + ids[0] + "&gcode=newcode&gamount=40&guid=" + uid + "&gstatus=0&stime=2026-01-01&etime=2030-01-01&gnumber=";
-        Assert.Equal("-1|Number already exists", admin.Post("/eldaDex.aspx?c=mgiftcard&at=save", save + Sql("select gnumber from [gift_card] where gid=@p0", int.Parse(ids[1]))));
-        Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=save", save + Sql("select gnumber from [gift_card] where gid=@p0", int.Parse(ids[0]))));
+        Assert.Equal("-1|Number already exists", admin.Post("/eldaDex.aspx?c=mgiftcard&at=save", save + Db.Text("select gnumber from [gift_card] where gid=@p0", int.Parse(ids[1]))));
+        Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=save", save + Db.Text("select gnumber from [gift_card] where gid=@p0", int.Parse(ids[0]))));
         Assert.Contains("\"gcode\":\"newcode\",\"gamount\":\"40\"", admin.Get("/eldaDex.aspx?c=ajax&dt=gift_card&a=true&id=" + ids[0]));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=status_1", "ids=" + string.Join(",", ids)));
         Assert.Equal(2, Rows(admin.Get("/eldaDex.aspx?c=mgiftcard&gstatus=1&guid=" + uid)).Length);

@@ -11,38 +11,6 @@ using System.Web.Hosting;
 using EldaDex.Net.Web;
 using Xunit;
 
-// A request of the administrator made in this process: the admin's cookies from a real login, the loopback
-// addresses the site saw when it made them (they key the cookies), and the run copy of the site for templates.
-class AdminWorkerRequest : SimpleWorkerRequest
-{
-    readonly string method, cookies;
-    readonly byte[] body;
-
-    public AdminWorkerRequest(string query, string form, string cookies, TextWriter output)
-        : base("/", Environment.GetEnvironmentVariable("EDX_SITE"), "eldaDex.aspx", query, output)
-    {
-        method = form == null ? "GET" : "POST";
-        body = Encoding.UTF8.GetBytes(form ?? "");
-        this.cookies = cookies;
-    }
-
-    public override string GetHttpVerbName() { return method; }
-    public override string GetRemoteAddress() { return "127.0.0.1"; }
-    public override string GetLocalAddress() { return "127.0.0.1"; }
-    public override byte[] GetPreloadedEntityBody() { return body; }
-    public override bool IsEntireEntityBodyIsPreloaded() { return true; }
-    public override string MapPath(string path) { return Path.Combine(Environment.GetEnvironmentVariable("EDX_SITE"), path.TrimStart('/')); }
-
-    public override string GetKnownRequestHeader(int index)
-    {
-        if (index == HeaderCookie) { return cookies; }
-        if (index == HeaderHost) { return "127.0.0.1"; }
-        if (index == HeaderContentLength) { return body.Length.ToString(); }
-        if (index == HeaderContentType && method == "POST") { return "application/x-www-form-urlencoded"; }
-        return base.GetKnownRequestHeader(index);
-    }
-}
-
 // J21 (admin services) and J25 (admin products): the sections answer with the licence error, which stays in
 // force; their work is run here behind the check (xAdmin's private section methods under an admin HttpContext).
 [Collection("site")]
@@ -54,20 +22,8 @@ public class LicenceGatedTests
     public LicenceGatedTests(Site site)
     {
         this.site = site;
-        AppDomain.CurrentDomain.SetData(".appVPath", "/");
-        AppDomain.CurrentDomain.SetData(".appPath", Environment.GetEnvironmentVariable("EDX_SITE") + "/");
         Browser admin = site.Admin();
         cookies = "uss=" + admin.Cookie("uss") + "; ugs=" + admin.Cookie("ugs");
-    }
-
-    static string Sql(string query)
-    {
-        using (SqlConnection c = new SqlConnection(Environment.GetEnvironmentVariable("EDX_SQL")))
-        {
-            c.Open();
-            object o = new SqlCommand(query, c).ExecuteScalar();
-            return o == null ? null : o.ToString();
-        }
     }
 
     // Calls a private xAdmin section method as the administrator; returns what it wrote, then what it returned.
@@ -75,12 +31,8 @@ public class LicenceGatedTests
     // caught and reset here.
     string Call(string method, string query, string form)
     {
-        StringWriter output = new StringWriter();
-        HttpContext.Current = new HttpContext(new AdminWorkerRequest(query, form, cookies, output));
-        typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(HttpContext.Current, null);
-        NameValueCollection settings = ConfigurationManager.AppSettings;
-        typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-        settings["connectionStrings"] = Environment.GetEnvironmentVariable("EDX_SQL");
+        LocalRequest request = new LocalRequest("/eldaDex.aspx", query, form, null, cookies);
+        typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(request.Context, null);
         HttpRequest req = HttpContext.Current.Request;
         string result = "";
         try
@@ -96,8 +48,7 @@ public class LicenceGatedTests
         {
             Thread.ResetAbort();
         }
-        HttpContext.Current.Response.Flush();
-        return output + result;
+        return request.Body() + result;
     }
 
     [Fact]
@@ -106,7 +57,7 @@ public class LicenceGatedTests
         Browser admin = site.Admin();
         Assert.Contains("-1|Invalid License Domain", admin.Get("/eldaDex.aspx?c=mservice"));
         Assert.Contains("-1|Invalid License Domain", admin.Get("/eldaDex.aspx?c=mproducts"));
-        Assert.Null(Sql("select cid from [sys_config] where cname='license'"));
+        Assert.Null(Db.Text("select cid from [sys_config] where cname='license'"));
     }
 
     [Fact]
@@ -114,7 +65,7 @@ public class LicenceGatedTests
     {
         string name;
         Browser member = site.Member(out name);
-        string uid = Sql("select uid from [user_list] where uname='" + name + "'");
+        string uid = Db.Text("select uid from [user_list] where uname='" + name + "'");
         Assert.StartsWith("0|", site.Admin().Post("/eldaDex.aspx?c=muser&at=cb", "uid=" + uid + "&balance=10&total=0&pdes=test"));
         string sid = member.Get("/eldaDex.aspx?c=order&at=checkout&pid=1&cycle=1").Substring(2);
 
@@ -122,46 +73,46 @@ public class LicenceGatedTests
 
         Assert.Equal("0|0", Call("RenderServiceAdmin", "c=mservice", "sid=" + sid + "&uid=" + uid + "&pid=1&newssid=0&sfprice=10&sprice=10&spmothod=1&spcycle=1"
             + "&sstatus=0&autorenew=1&ctime=2024-01-01&stime=2024-01-01&etime=2030-01-01&sname=edited&updatess=1"));
-        Assert.Equal("edited", Sql("select sname from [service_list] where sid=" + sid));
+        Assert.Equal("edited", Db.Text("select sname from [service_list] where sid=" + sid));
         Assert.Contains(": active,", member.Get("/eldaDex.aspx?c=module&show=text&serviceid=" + sid + "&action=custom_action&subaction=status"));
 
         // remove_service is one of the module actions that the licence check in xModules refuses, so only a forced
         // delete goes through, and the module's refusal is logged
         Assert.Matches("^0\\|[0-9.]+$", Call("RenderServiceAdmin", "c=mservice&at=del&forcedelete=true&sid=" + sid, null));
-        Assert.Null(Sql("select sid from [service_list] where sid=" + sid));
-        Assert.Contains("error:Invalid License Domain", Sql("select top 1 ldes from [log_list] where vid=" + sid + " order by lid desc"));
+        Assert.Null(Db.Text("select sid from [service_list] where sid=" + sid));
+        Assert.Contains("error:Invalid License Domain", Db.Text("select top 1 ldes from [log_list] where vid=" + sid + " order by lid desc"));
     }
 
     [Fact]
     public void J25_ProductTypesGroupsProductsAndModuleParameters()
     {
-        string t = new Random().Next(100, 30000).ToString(), module = Sql("select cid from [sys_config] where cname='example' and ctype=3");
+        string t = new Random().Next(100, 30000).ToString(), module = Db.Text("select cid from [sys_config] where cname='example' and ctype=3");
         string type = "id=0&ptid=" + t + "&ptname=Type" + t + "&ptename=T" + t + "&ptorder=9&pthidden=0";
         Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts", type));
         Assert.Equal("-1|Product type exists", Call("HandleProductMarketing", "c=mproducts", type));
 
         Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=spgs", "pgtype=" + t + "&pgid=0&pgname=Group" + t + "&pgorder=1&pgpublic=1"));
-        string pgid = Sql("select pgid from [product_group] where pgtype=" + t);
+        string pgid = Db.Text("select pgid from [product_group] where pgtype=" + t);
         string product = "pid=0&pgid=" + pgid + "&pname=Prod" + t + "&phidden=0&pdes=d&pstock=-1&porder=1&price_pmothod=1&price_cycle=1&price_cprice=5&price_onetime=0&sconfig_time_cycle=0&module=";
         Assert.Equal("-1|Please select a product module", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=sp", product + "0"));
         Assert.Equal("-1|Please add and select a product group", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=sp", product.Replace("pgid=" + pgid, "pgid=0") + module));
         Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=sp", product + module));
-        string pid = Sql("select pid from [product_list] where pgid=" + pgid);
+        string pid = Db.Text("select pid from [product_list] where pgid=" + pgid);
 
         Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=moduleparam", "pid=" + pid + "&config_plan=tiny&config_disk=512&upgrade_disk_price=3"));
-        Assert.Equal("{\"disk_price\":\"3\"}", Sql("select pupgrade from [product_list] where pid=" + pid));
+        Assert.Equal("{\"disk_price\":\"3\"}", Db.Text("select pupgrade from [product_list] where pid=" + pid));
         string copy = Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=copy&pid=" + pid, null);
         Assert.Matches("^0\\|[0-9]+$", copy);
         string copyId = copy.Substring(2);
-        Assert.Equal("Prod" + t + " [Copy]", Sql("select pname from [product_list] where pid=" + copyId));
-        Assert.Contains("\"plan\":\"tiny\"", Sql("select pconfig from [product_list] where pid=" + copyId));
+        Assert.Equal("Prod" + t + " [Copy]", Db.Text("select pname from [product_list] where pid=" + copyId));
+        Assert.Contains("\"plan\":\"tiny\"", Db.Text("select pconfig from [product_list] where pid=" + copyId));
 
         Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=del&pid=" + copyId, null));
         Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=del&pid=" + pid, null));
-        Assert.Equal("0", Sql("select count(pid) from [product_list] where pgid=" + pgid));
+        Assert.Equal("0", Db.Text("select count(pid) from [product_list] where pgid=" + pgid));
         Assert.Equal("-1|Product exists", Call("HandleProductMarketing", "c=mproducts&at=del&id=" + t, ""));
         Assert.Equal("ok", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=delpg&pgid=" + pgid, null));
         Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&at=del&id=" + t, ""));
-        Assert.Null(Sql("select id from [product_type] where ptid=" + t));
+        Assert.Null(Db.Text("select id from [product_type] where ptid=" + t));
     }
 }

@@ -16,23 +16,10 @@ public class MemberAreaTests
     static int seq;
     static string Unique(string prefix) { return prefix + DateTime.Now.ToString("HHmmss") + (++seq); }
 
-    // first column of the first row, or null
-    static string Sql(string query, params object[] args)
-    {
-        using (SqlConnection c = new SqlConnection(Environment.GetEnvironmentVariable("EDX_SQL")))
-        {
-            c.Open();
-            SqlCommand cmd = new SqlCommand(query, c);
-            for (int i = 0; i < args.Length; i++) { cmd.Parameters.AddWithValue("@p" + i, args[i]); }
-            object o = cmd.ExecuteScalar();
-            return o == null || o is DBNull ? null : o.ToString();
-        }
-    }
-
     // the verification code in the newest queued mail to an address (SiteHelper.sendMessages queues it in mail_list)
     static string MailedCode(string to)
     {
-        string body = Sql("select top 1 body from [mail_list] where [to]=@p0 order by mailid desc", to) ?? "";
+        string body = Db.Text("select top 1 body from [mail_list] where [to]=@p0 order by mailid desc", to) ?? "";
         return Regex.Match(body, @"(?:<b>|&lt;b&gt;)(\w+)").Groups[1].Value;
     }
 
@@ -80,7 +67,7 @@ public class MemberAreaTests
         Assert.Equal("Invalid_username", visitor.Post("/eldaDex.aspx?c=reg", "uname=abcd&ps=secret1&ps1=secret1&email=" + name + "@example.com"));
         Assert.Equal("Password_does_not_match", visitor.Post("/eldaDex.aspx?c=reg", "uname=" + name + "&ps=secret1&ps1=secret2&email=" + name + "@example.com"));
         Assert.Equal("Username_exists", visitor.Post("/eldaDex.aspx?c=reg", "uname=" + taken + "&ps=secret1&ps1=secret1&email=" + name + "@example.com"));
-        Assert.Null(Sql("select uid from [user_list] where uname=@p0", name));
+        Assert.Null(Db.Text("select uid from [user_list] where uname=@p0", name));
     }
 
     [Fact]
@@ -99,7 +86,7 @@ public class MemberAreaTests
             Assert.Equal("Invalid_email_vCode", visitor.Post("/eldaDex.aspx?c=reg", form + mail));
             Assert.Equal("Invalid_email_vCode", visitor.Post("/eldaDex.aspx?c=reg", form + "x" + mail + "&vcode_email=" + code));
             Assert.StartsWith("0|" + name + "|", visitor.Post("/eldaDex.aspx?c=reg", form + mail + "&vcode_email=" + code.ToLower()));
-            Assert.Contains("\"mail_verified\":\"1\"", Sql("select uconfig from [user_list] where uname=@p0", name));
+            Assert.Contains("\"mail_verified\":\"1\"", Db.Text("select uconfig from [user_list] where uname=@p0", name));
         }
         finally
         {
@@ -132,17 +119,17 @@ public class MemberAreaTests
         Assert.Equal("0", member.Get("/eldaDex.aspx?c=sendvcode&vt=email&va=verifycontact&email=" + mail));
         Assert.Equal("-1|Invalid new email vCode", member.Get("/eldaDex.aspx?c=userinfo&at=mailverify&email=" + mail + "&nvcode=WRONG"));
         Assert.Equal("0", member.Get("/eldaDex.aspx?c=userinfo&at=mailverify&email=" + mail + "&nvcode=" + MailedCode(mail)));
-        Assert.Equal(mail, Sql("select umail from [user_list] where uname=@p0", name));
+        Assert.Equal(mail, Db.Text("select umail from [user_list] where uname=@p0", name));
 
         Assert.Equal("0|1", member.Get("/eldaDex.aspx?c=userinfo&at=mapi&ac=enable"));
-        string key = Sql("select apikey from [user_list] where uname=@p0", name);
+        string key = Db.Text("select apikey from [user_list] where uname=@p0", name);
         Assert.Matches("^[0-9a-f]{32}$", key);
-        Assert.NotNull(Sql("select mailid from [mail_list] where uid=(select uid from [user_list] where uname=@p0) and body like @p1", name, "%" + key + "%"));
+        Assert.NotNull(Db.Text("select mailid from [mail_list] where uid=(select uid from [user_list] where uname=@p0) and body like @p1", name, "%" + key + "%"));
         Assert.Contains("API enabled: <b>1</b>", member.Get("/eldaDex.aspx?c=userinfo"));
         Assert.Equal("0|1", member.Get("/eldaDex.aspx?c=userinfo&at=mapi&ac=generate"));
-        Assert.NotEqual(key, Sql("select apikey from [user_list] where uname=@p0", name));
+        Assert.NotEqual(key, Db.Text("select apikey from [user_list] where uname=@p0", name));
         Assert.Equal("0|0", member.Get("/eldaDex.aspx?c=userinfo&at=mapi&ac=disable"));
-        Assert.Equal("", Sql("select apikey from [user_list] where uname=@p0", name));
+        Assert.Equal("", Db.Text("select apikey from [user_list] where uname=@p0", name));
     }
 
     [Fact]
@@ -171,7 +158,7 @@ public class MemberAreaTests
         Assert.Contains("alert('Ticket not found!')", stranger.Get("/eldaDex.aspx?c=viewtk&id=" + tid));
         Assert.Equal("-1|Invalid ticket id", stranger.Post("/eldaDex.aspx?c=tklist&at=save", "ttid=" + tid + "&content=Mine+now"));
         stranger.Get("/eldaDex.aspx?c=viewtk&at=setstatus&tstatus=4&id=" + tid);
-        Assert.Equal("0", Sql("select tstatus from [ticket_list] where tid=@p0", int.Parse(tid)));
+        Assert.Equal("0", Db.Text("select tstatus from [ticket_list] where tid=@p0", int.Parse(tid)));
         Assert.Equal("-1|The title or content can not be empty", stranger.Post("/eldaDex.aspx?c=tklist&at=save", "ttid=0&title=&content=x"));
     }
 
@@ -230,7 +217,7 @@ public class MemberAreaTests
         string name;
         Browser member = site.Member(out name);
         Assert.Contains("alert('Invalid plugin name!')", member.Get("/eldaDex.aspx?c=plugin&name=nosuchplugin"));
-        string cid = Sql("select cid from [sys_config] where cname='sslPlugin' and ctype=2");
+        string cid = Db.Text("select cid from [sys_config] where cname='sslPlugin' and ctype=2");
         Assert.NotNull(cid);
         Assert.Contains("alert('Plugin is disabled!')", member.Get("/eldaDex.aspx?c=plugin&name=sslPlugin&show=text"));
         Browser admin = site.Admin();
@@ -250,8 +237,8 @@ public class MemberAreaTests
     // a service of the member; ordering one needs the product module stand-in, so the row is set up directly
     static string AddService(string uname, string sname)
     {
-        Sql("insert into [service_list] (uid,pid,stype,sname) values ((select uid from [user_list] where uname=@p0),1,1,@p1)", uname, sname);
-        return Sql("select sid from [service_list] where sname=@p0", sname);
+        Db.Text("insert into [service_list] (uid,pid,stype,sname) values ((select uid from [user_list] where uname=@p0),1,1,@p1)", uname, sname);
+        return Db.Text("select sid from [service_list] where sname=@p0", sname);
     }
 
     [Fact]
@@ -268,7 +255,7 @@ public class MemberAreaTests
         Assert.Contains("\"pname\":\"Hosting Basic\"", member.Get("/eldaDex.aspx?c=ajax&dt=product&id=-1&p1=1"));
         Assert.Equal("[{\"isEmpty\":\"true\"}]", member.Get("/eldaDex.aspx?c=ajax&dt=gift_card&rt=json"));
         Assert.Equal("0", member.Post("/eldaDex.aspx?c=inlinesave", "id=" + sid + "&name=sulabel&value=My+box"));
-        Assert.Equal("My box", Sql("select sulabel from [service_list] where sid=@p0", int.Parse(sid)));
+        Assert.Equal("My box", Db.Text("select sulabel from [service_list] where sid=@p0", int.Parse(sid)));
     }
 
     [Fact]
@@ -281,9 +268,9 @@ public class MemberAreaTests
         Assert.Equal("[{\"isEmpty\":\"true\"}]", stranger.Get("/eldaDex.aspx?c=ajax&dt=service&id=" + sid + "&rt=json"));
         Assert.Equal("Ajax Failed[001]", stranger.Get("/eldaDex.aspx?c=ajax&dt=service&id=" + sid + "&a=true"));
         Assert.Equal("0", stranger.Post("/eldaDex.aspx?c=inlinesave", "id=" + sid + "&name=sulabel&value=Taken"));
-        Assert.Equal("", Sql("select sulabel from [service_list] where sid=@p0", int.Parse(sid)));
+        Assert.Equal("", Db.Text("select sulabel from [service_list] where sid=@p0", int.Parse(sid)));
         Assert.Equal("-1|No administrative privileges", stranger.Post("/eldaDex.aspx?c=inlinesave", "id=" + sid + "&name=slabel&value=VIP"));
         Assert.Equal("0", site.Admin().Post("/eldaDex.aspx?c=inlinesave", "id=" + sid + "&name=slabel&value=VIP"));
-        Assert.Equal("VIP", Sql("select slabel from [service_list] where sid=@p0", int.Parse(sid)));
+        Assert.Equal("VIP", Db.Text("select slabel from [service_list] where sid=@p0", int.Parse(sid)));
     }
 }

@@ -16,19 +16,7 @@ public class MemberBillingTests
     readonly Site site;
     public MemberBillingTests(Site site) { this.site = site; }
 
-    static string Sql(string query, string value)
-    {
-        using (SqlConnection c = new SqlConnection(Environment.GetEnvironmentVariable("EDX_SQL")))
-        {
-            c.Open();
-            SqlCommand cmd = new SqlCommand(query, c);
-            cmd.Parameters.AddWithValue("@v", value);
-            object o = cmd.ExecuteScalar();
-            return o == null ? null : o.ToString();
-        }
-    }
-
-    static string Uid(string name) { return Sql("select uid from [user_list] where uname=@v", name); }
+    static string Uid(string name) { return Db.Text("select uid from [user_list] where uname=@p0", name); }
 
     static string Balance(Browser b) { return Regex.Match(b.Get("/eldaDex.aspx?c=finance"), "Balance: <b>([0-9.]+)</b>").Groups[1].Value; }
 
@@ -119,7 +107,7 @@ public class MemberBillingTests
 
         Assert.Equal("-1|Invalid amount", member.Get("/eldaDex.aspx?c=payment&at=url&pmid=1&amount=0"));
         Assert.Equal("-1|Invalid payment method", member.Get("/eldaDex.aspx?c=payment&at=url&pmid=99999&amount=5"));
-        Assert.Equal("-1|Invalid sign|S1", member.Post("/process.aspx?c=payment", "type=payment&action=complete&pmid=" + Sql("select cid from [sys_config] where cname=@v and ctype=1", "example_payment") + "&pid=1&sign=bad"));
+        Assert.Equal("-1|Invalid sign|S1", member.Post("/process.aspx?c=payment", "type=payment&action=complete&pmid=" + Db.Text("select cid from [sys_config] where cname=@p0 and ctype=1", "example_payment") + "&pid=1&sign=bad"));
     }
 
     [Fact]
@@ -131,7 +119,7 @@ public class MemberBillingTests
         Assert.Matches("^0\\|[0-9]+$", order);
         string sid = order.Substring(2);
         Assert.Equal("41.00", Balance(member));
-        Assert.Contains("\"account\":", Sql("select sconfig from [service_list] where sid=@v", sid));
+        Assert.Contains("\"account\":", Db.Text("select sconfig from [service_list] where sid=@p0", sid));
         Assert.Contains("<tr id=\"tr" + sid + "\">", member.Get("/eldaDex.aspx?c=myservice"));
         Assert.Contains("Remaining time", member.Get("/eldaDex.aspx?c=myservice&id=" + sid));
         Assert.Contains("<th>Plan</th><td>basic</td>", member.Get("/eldaDex.aspx?c=myservice&at=view_service&productid=1&id=" + sid));
@@ -139,13 +127,13 @@ public class MemberBillingTests
         Assert.Equal("0", member.Get("/eldaDex.aspx?c=renew&serviceid=" + sid + "&cycle=1"));
         Assert.Equal("32.00", Balance(member));
         Assert.Equal("0", member.Get("/eldaDex.aspx?c=editservice&id=" + sid + "&autorenew=1"));
-        Assert.Equal("1", Sql("select autorenew from [service_list] where sid=@v", sid));
+        Assert.Equal("1", Db.Text("select autorenew from [service_list] where sid=@p0", sid));
         Assert.StartsWith("0|Account u", member.Get("/eldaDex.aspx?c=module&show=text&serviceid=" + sid + "&action=custom_action&subaction=status"));
 
         Assert.Equal("0", member.Get("/eldaDex.aspx?c=module&show=text&action=upgrade_service&disk=2048&serviceid=" + sid));
         Assert.True(double.Parse(Balance(member)) < 32);
-        Assert.Equal("11", Sql("select sprice from [service_list] where sid=@v", sid));
-        Assert.Contains("\"disk\":\"2048\"", Sql("select sconfig from [service_list] where sid=@v", sid));
+        Assert.Equal("11", Db.Text("select sprice from [service_list] where sid=@p0", sid));
+        Assert.Contains("\"disk\":\"2048\"", Db.Text("select sconfig from [service_list] where sid=@p0", sid));
     }
 
     [Fact]
@@ -163,7 +151,7 @@ public class MemberBillingTests
         Assert.Equal("-1|The coupon code can not be used to renew services", member.Get("/eldaDex.aspx?c=renew&serviceid=" + sid + "&cycle=1&couponcode=WELCOME10"));
         Assert.Equal("-1|Service not found", poor.Get("/eldaDex.aspx?c=renew&serviceid=" + sid + "&cycle=1"));
         poor.Get("/eldaDex.aspx?c=editservice&id=" + sid + "&autorenew=1");
-        Assert.Equal("0", Sql("select autorenew from [service_list] where sid=@v", sid));
+        Assert.Equal("0", Db.Text("select autorenew from [service_list] where sid=@p0", sid));
         Assert.Equal("-1|Lack of balance", member.Get("/eldaDex.aspx?c=renew&serviceid=" + sid + "&cycle=12"));
     }
 
@@ -178,7 +166,7 @@ public class MemberBillingTests
         Assert.StartsWith("0|", admin.Post("/eldaDex.aspx?c=muser&at=cb", "uid=" + Uid(referred) + "&balance=100&total=0&pdes=test"));
         Assert.StartsWith("0|", site.Login(referred, "secret1").Get("/eldaDex.aspx?c=order&at=checkout&pid=1&cycle=12"));
 
-        string config = Sql("select cconfig from [sys_config] where cname=@v and ctype=5", "referral");
+        string config = Db.Text("select cconfig from [sys_config] where cname=@p0 and ctype=5", "referral");
         try
         {
             Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mreferral&at=config", "min_pay=100&min_trans=10&freeze=0&url=/&commission_1=20&commission_2=5"));
@@ -208,7 +196,7 @@ public class MemberBillingTests
         Browser member = site.Member(out name), admin = site.Admin();
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mut", "utype=-2&uttype=0&tname=Open" + name + "&config_utupgrade_1=0&config_utupgrade_2=0&config_allow_referral=1"));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mut", "utype=-2&uttype=0&tname=Dear" + name + "&config_utupgrade_1=500&config_utupgrade_2=0"));
-        string open = Sql("select utype from [utype_list] where tname=@v", "Open" + name), dear = Sql("select utype from [utype_list] where tname=@v", "Dear" + name);
+        string open = Db.Text("select utype from [utype_list] where tname=@p0", "Open" + name), dear = Db.Text("select utype from [utype_list] where tname=@p0", "Dear" + name);
         try
         {
             Assert.Contains("<tr id=\"tr" + open + "\">", member.Get("/eldaDex.aspx?c=ut"));
@@ -237,7 +225,7 @@ public class MemberBillingTests
         Assert.Equal("0", reseller.Post("/eldaDex.aspx?c=rconfig", "rctype=0&domain=" + domain + "&name=Brand+" + name + "&email=a@" + domain + "&homepage=http://" + domain + "&logo=&payment=1"));
         Assert.Equal("-1|Invalid discount rate|Web Hosting", reseller.Post("/eldaDex.aspx?c=rmuser&at=sug", "gid=0&gname=Cheap&gp_1=0.5&gu_1=-1&gp_2=1&gu_2=-1"));
         Assert.Equal("0", reseller.Post("/eldaDex.aspx?c=rmuser&at=sug", "gid=0&gname=Gold&gp_1=1&gu_1=-1&gd_1=&gp_2=1&gu_2=-1&gd_2="));
-        string gid = Sql("select rcid from [reseller_config] where rctype=4 and uid=@v", uid);
+        string gid = Db.Text("select rcid from [reseller_config] where rctype=4 and uid=@p0", uid);
         Assert.StartsWith("0|", new Browser().Post("/eldaDex.aspx?c=reg", "uname=" + sub + "&name=Sub&ps=secret1&ps1=secret1&email=" + sub + "@example.com&reseller=" + uid));
         string suid = Uid(sub);
 

@@ -10,67 +10,6 @@ using System.Web;
 using System.Web.SessionState;
 using Xunit;
 
-// A request served inside the test process, for what HTTP can't show: the picture code kept in the session.
-class LocalRequest : HttpWorkerRequest
-{
-    static readonly string SiteDir = Environment.GetEnvironmentVariable("EDX_SITE");
-    readonly string path, query;
-    readonly byte[] body;
-    readonly MemoryStream output = new MemoryStream();
-    public readonly HttpContext Context;
-
-    static LocalRequest()
-    {
-        AppDomain.CurrentDomain.SetData(".appVPath", "/");
-        AppDomain.CurrentDomain.SetData(".appPath", SiteDir + "/");
-    }
-
-    public LocalRequest(string path, string query, string form, HttpSessionStateContainer session)
-    {
-        this.path = path;
-        this.query = query;
-        body = form == null ? null : Encoding.UTF8.GetBytes(form);
-        Context = new HttpContext(this);
-        SessionStateUtility.AddHttpSessionStateToContext(Context, session);
-        HttpContext.Current = Context;
-        // Outside a web host Mono does not read the site's web.config, so its connection string is put in by hand.
-        NameValueCollection app = ConfigurationManager.AppSettings;
-        typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, false);
-        app["connectionStrings"] = Environment.GetEnvironmentVariable("EDX_SQL");
-    }
-
-    public string Body() { Context.Response.Flush(); return Encoding.UTF8.GetString(output.ToArray()); }
-
-    public override string GetUriPath() { return path; }
-    public override string GetFilePath() { return path; }
-    public override string MapPath(string v) { return Path.Combine(SiteDir, v.TrimStart('/')); }
-    public override string GetAppPath() { return "/"; }
-    public override string GetAppPathTranslated() { return SiteDir + "/"; }
-    public override string GetFilePathTranslated() { return MapPath(path); }
-    public override string GetQueryString() { return query; }
-    public override string GetRawUrl() { return path + "?" + query; }
-    public override string GetHttpVerbName() { return body == null ? "GET" : "POST"; }
-    public override string GetHttpVersion() { return "HTTP/1.0"; }
-    public override string GetRemoteAddress() { return "127.0.0.1"; }
-    public override int GetRemotePort() { return 1; }
-    public override string GetLocalAddress() { return "127.0.0.1"; }
-    public override int GetLocalPort() { return 80; }
-    public override string GetKnownRequestHeader(int i)
-    {
-        return body == null ? null : i == HeaderContentType ? "application/x-www-form-urlencoded" : i == HeaderContentLength ? body.Length.ToString() : null;
-    }
-    public override byte[] GetPreloadedEntityBody() { return body; }
-    public override bool IsEntireEntityBodyIsPreloaded() { return true; }
-    public override void SendStatus(int status, string description) { }
-    public override void SendKnownResponseHeader(int index, string value) { }
-    public override void SendUnknownResponseHeader(string name, string value) { }
-    public override void SendResponseFromMemory(byte[] data, int length) { output.Write(data, 0, length); }
-    public override void SendResponseFromFile(string filename, long offset, long length) { }
-    public override void SendResponseFromFile(IntPtr handle, long offset, long length) { }
-    public override void FlushResponse(bool finalFlush) { }
-    public override void EndOfRequest() { }
-}
-
 // J3, J29, J30, J31, picture code and referral link: page.aspx, process.aspx, jsapi.aspx, api.aspx, reseller.aspx.
 [Collection("site")]
 public class PagesTests
@@ -82,17 +21,6 @@ public class PagesTests
     static string Unique(string prefix) { return prefix + DateTime.Now.ToString("HHmmssfff"); }
 
     static string Json(string json, string key) { return Regex.Match(json, "\"" + key + "\":\"([^\"]*)\"").Groups[1].Value; }
-
-    static string Sql(string sql, params SqlParameter[] args)
-    {
-        using (SqlConnection c = new SqlConnection(Environment.GetEnvironmentVariable("EDX_SQL")))
-        {
-            c.Open();
-            SqlCommand cmd = new SqlCommand(sql, c);
-            cmd.Parameters.AddRange(args);
-            return Convert.ToString(cmd.ExecuteScalar());
-        }
-    }
 
     static string Api(string form, string key = ApiKey)
     {
@@ -146,7 +74,7 @@ public class PagesTests
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "plugin.js"), "var pagesPlugin={id:'$pluginid$',path:'{$eldadex_pluginpath}'};");
         string cid = admin.Post("/eldaDex.aspx?c=mconfig&at=other", "ct=2&cid=0&sname=Pages&cname=" + dir + "&cstatus=1&configvalue_jspath=/files/js_plugin/" + dir + "/").Substring(2);
-        string theme = "ct=4&cid=" + Sql("select cid from [sys_config] where ctype=4 and cname='default'") + "&sname=Default+backend+theme&cname=default&cstatus=1&corder=1"
+        string theme = "ct=4&cid=" + Db.Text("select cid from [sys_config] where ctype=4 and cname='default'") + "&sname=Default+backend+theme&cname=default&cstatus=1&corder=1"
             + "&configvalue_path=%2Ffiles%2Fbtheme%2Fdefault%2F&configvalue_lkey=&configvalue_files=&configvalue_version=1.0&configvalue_mtag=default&cdes=Built-in+backend+theme&cconfig=";
         try
         {
@@ -238,7 +166,7 @@ public class PagesTests
         }
         Assert.Equal("-1|Not allowed to upgrade", Api("action=upgrade_user_group&suid=" + uid + "&groupid=1"));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mut&at=save", "utype=-2&tname=" + group + "&uttype=0" + config));
-        string gid = Sql("select utype from [utype_list] where tname=@n", new SqlParameter("@n", group));
+        string gid = Db.Text("select utype from [utype_list] where tname=@p0", group);
         try
         {
             Assert.Equal("0", Api("action=upgrade_user_group&suid=" + uid + "&groupid=" + gid));
@@ -250,8 +178,8 @@ public class PagesTests
         }
 
         string sname = Unique("pages-svc");
-        Sql("insert into [service_list] (uid,pid,stype,ssid,sname) values (@u,1,1,0,@n)", new SqlParameter("@u", int.Parse(uid)), new SqlParameter("@n", sname));
-        string sid = Sql("select sid from [service_list] where sname=@n", new SqlParameter("@n", sname));
+        Db.Text("insert into [service_list] (uid,pid,stype,ssid,sname) values (@p0,1,1,0,@p1)", int.Parse(uid), sname);
+        string sid = Db.Text("select sid from [service_list] where sname=@p0", sname);
         Assert.Contains("\"sname\":\"" + sname + "\"", Api("action=service_list&suid=" + uid));
         Assert.Contains("\"sid\":\"" + sid + "\"", Api("action=get_service&serviceid=" + sid));
         Assert.Equal("-1|Service does not exist", Api("action=get_service&serviceid=0"));
@@ -297,7 +225,7 @@ public class PagesTests
         string name;
         Browser member = site.Member(out name);
         string link = Regex.Match(member.Get("/eldaDex.aspx?c=referral"), "href=\"(/process.aspx\\?c=goReferralUrl[^\"]*)\"").Groups[1].Value.Replace("&amp;", "&");
-        string uid = Sql("select uid from [user_list] where uname=@n", new SqlParameter("@n", name));
+        string uid = Db.Text("select uid from [user_list] where uname=@p0", name);
         Assert.Equal("/process.aspx?c=goReferralUrl&u=" + uid + "&r=0", link);
         Browser v = new Browser();
         v.Get(link);
@@ -308,6 +236,6 @@ public class PagesTests
         string referred = Unique("referred");
         Assert.StartsWith("0|", v.Post("/eldaDex.aspx?c=reg", "uname=" + referred + "&name=R&ps=secret1&ps1=secret1&email=" + referred + "%40example.com&referral="
             + v.Cookie("referral") + "&reseller=" + v.Cookie("reseller")));
-        Assert.Equal(uid, Sql("select referral from [user_list] where uname=@n", new SqlParameter("@n", referred)));
+        Assert.Equal(uid, Db.Text("select referral from [user_list] where uname=@p0", referred));
     }
 }

@@ -1,4 +1,11 @@
 using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Reflection;
+using System.Web;
+using System.Web.SessionState;
+using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -91,3 +98,89 @@ public class Site
 
 [CollectionDefinition("site")]
 public class SiteCollection : ICollectionFixture<Site> { }
+
+// Rows of the test database (EDX_SQL), for what the site offers no way to make or show.
+public static class Db
+{
+    public static object Value(string sql, params object[] args)
+    {
+        using (SqlConnection c = new SqlConnection(Environment.GetEnvironmentVariable("EDX_SQL")))
+        using (SqlCommand cmd = new SqlCommand(sql, c))
+        {
+            for (int i = 0; i < args.Length; i++) { cmd.Parameters.AddWithValue("@p" + i, args[i]); }
+            c.Open();
+            object v = cmd.ExecuteScalar();
+            return v == DBNull.Value ? null : v;
+        }
+    }
+
+    public static string Text(string sql, params object[] args)
+    {
+        object v = Value(sql, args);
+        return v == null ? null : Convert.ToString(v, CultureInfo.InvariantCulture);
+    }
+}
+
+// A request served inside the test process, for what HTTP can't show (the picture code kept in the session) and
+// for code behind the licence check; with cookies, it is the request of the browser that made them.
+class LocalRequest : HttpWorkerRequest
+{
+    static readonly string SiteDir = Environment.GetEnvironmentVariable("EDX_SITE");
+    readonly string path, query, cookies;
+    readonly byte[] body;
+    readonly MemoryStream output = new MemoryStream();
+    public readonly HttpContext Context;
+
+    static LocalRequest()
+    {
+        AppDomain.CurrentDomain.SetData(".appVPath", "/");
+        AppDomain.CurrentDomain.SetData(".appPath", SiteDir + "/");
+    }
+
+    public LocalRequest(string path, string query, string form, HttpSessionStateContainer session, string cookies = null)
+    {
+        this.path = path;
+        this.query = query;
+        this.cookies = cookies;
+        body = form == null ? null : Encoding.UTF8.GetBytes(form);
+        Context = new HttpContext(this);
+        if (session != null) { SessionStateUtility.AddHttpSessionStateToContext(Context, session); }
+        HttpContext.Current = Context;
+        // Outside a web host Mono does not read the site's web.config, so its connection string is put in by hand.
+        NameValueCollection app = ConfigurationManager.AppSettings;
+        typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, false);
+        app["connectionStrings"] = Environment.GetEnvironmentVariable("EDX_SQL");
+    }
+
+    public string Body() { Context.Response.Flush(); return Encoding.UTF8.GetString(output.ToArray()); }
+
+    public override string GetUriPath() { return path; }
+    public override string GetFilePath() { return path; }
+    public override string MapPath(string v) { return Path.Combine(SiteDir, v.TrimStart('/')); }
+    public override string GetAppPath() { return "/"; }
+    public override string GetAppPathTranslated() { return SiteDir + "/"; }
+    public override string GetFilePathTranslated() { return MapPath(path); }
+    public override string GetQueryString() { return query; }
+    public override string GetRawUrl() { return path + "?" + query; }
+    public override string GetHttpVerbName() { return body == null ? "GET" : "POST"; }
+    public override string GetHttpVersion() { return "HTTP/1.0"; }
+    public override string GetRemoteAddress() { return "127.0.0.1"; }
+    public override int GetRemotePort() { return 1; }
+    public override string GetLocalAddress() { return "127.0.0.1"; }
+    public override int GetLocalPort() { return 80; }
+    public override string GetKnownRequestHeader(int i)
+    {
+        if (i == HeaderCookie) { return cookies; }
+        return body == null ? null : i == HeaderContentType ? "application/x-www-form-urlencoded" : i == HeaderContentLength ? body.Length.ToString() : null;
+    }
+    public override byte[] GetPreloadedEntityBody() { return body; }
+    public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+    public override void SendStatus(int status, string description) { }
+    public override void SendKnownResponseHeader(int index, string value) { }
+    public override void SendUnknownResponseHeader(string name, string value) { }
+    public override void SendResponseFromMemory(byte[] data, int length) { output.Write(data, 0, length); }
+    public override void SendResponseFromFile(string filename, long offset, long length) { }
+    public override void SendResponseFromFile(IntPtr handle, long offset, long length) { }
+    public override void FlushResponse(bool finalFlush) { }
+    public override void EndOfRequest() { }
+}

@@ -216,17 +216,3 @@ public class TaskTests
 }
 
 // Reads (and, where the site has no way to make them, sets up) rows of the test database.
-static class Db
-{
-    public static object Value(string sql, params object[] args)
-    {
-        using (SqlConnection c = new SqlConnection(Environment.GetEnvironmentVariable("EDX_SQL")))
-        using (SqlCommand cmd = new SqlCommand(sql, c))
-        {
-            for (int i = 0; i < args.Length; i++) { cmd.Parameters.AddWithValue("@p" + i, args[i]); }
-            c.Open();
-            object v = cmd.ExecuteScalar();
-            return v == DBNull.Value ? null : v;
-        }
-    }
-}
