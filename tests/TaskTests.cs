@@ -23,6 +23,12 @@ public class TaskTests
         int waiting = Service(name, -1, DateTime.Now.AddMonths(1));
         int expiring = Service(name, 0, DateTime.Now.AddDays(2));
         int unpaid = Service(name, 3, DateTime.Now.AddHours(-1));
+        string rich;
+        Browser buyer = site.Member(out rich);
+        Db.Value("update user_list set balance=100 where uname=@p0", rich);
+        // ordered through the product module, then past its due date
+        int renewed = int.Parse(buyer.Get("/eldaDex.aspx?c=order&at=checkout&pid=1&cycle=1").Substring(2));
+        Db.Value("update service_list set sstatus=3, etime=@p0 where sid=@p1", Common.convertTime2Int(DateTime.Now.AddHours(-1)), renewed);
         string log = "";
         // each run takes three waiting services, other tests' included
         for (int i = 0; i < 10 && Status(waiting) == -1; i++) { log += Run("checkStatus"); }
@@ -34,6 +40,8 @@ public class TaskTests
         Assert.StartsWith("Service #" + expiring + " expires on ", (string)Db.Value("select ttitle from ticket_list where vid=@p0 and ttype=2", expiring));
         Assert.Equal(4, Status(unpaid));
         Assert.StartsWith("Renewal of service #" + unpaid + " failed", (string)Db.Value("select ttitle from ticket_list where vid=@p0 and ttype=1", unpaid));
+        Assert.True(Convert.ToInt32(Db.Value("select etime from service_list where sid=@p0", renewed)) > Common.convertTime2Int(DateTime.Now.AddDays(20)));
+        Assert.Equal("80", Db.Text("select balance from user_list where uname=@p0", rich));
         Assert.Equal("Service[" + unpaid + "] auto Renewal fails. lack of balance!", Db.Value("select pdes from pay_list where uid=(select uid from user_list where uname=@p0)", name));
     }
 
