@@ -10,10 +10,6 @@ namespace EldaDex.Net.Web
 {
     public partial class xAdmin
     {
-        /// <summary>
-        /// Doubles single quotes so the text can sit inside a single-quoted SQL literal. Null is
-        /// returned as null.
-        /// </summary>
         private static string RenderModulesPage(string moduleTag, string userId, NameValueCollection pForm, NameValueCollection pQuery)
         {
             string text5 = ((pForm["mt"] == null) ? "" : pForm["mt"]);
