@@ -58,6 +58,7 @@ http {
 }
 CONF
 nginx -p "$RUN_DIR/nginx" -c "$RUN_DIR/nginx/nginx.conf" & pids+=($!)
-for _ in $(seq 1 300); do curl -s -o /dev/null "http://127.0.0.1:$HTTP_PORT/install.aspx" && break; sleep 0.5; done
+# nginx answers 502 until fastcgi-mono-server4 is up: wait for the page itself
+for _ in $(seq 1 300); do [ "$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$HTTP_PORT/install.aspx")" = 200 ] && break; sleep 0.5; done
 echo "EldaDex is running at http://127.0.0.1:$HTTP_PORT/  (install: http://127.0.0.1:$HTTP_PORT/install.aspx)"
 wait

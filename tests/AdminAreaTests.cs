@@ -92,6 +92,9 @@ public class AdminAreaTests
         string view = admin.Get(P + "mviewtk&id=" + tid);
         Assert.Contains("<div>On it</div>", view);
         Assert.Contains("status 3", view);
+        // a ticked box stores the reply as already mailed, so sendMessages leaves it alone
+        Assert.Contains("<input type=\"checkbox\" name=\"email\" value=\"1\"> do not e-mail the user", view);
+        Assert.Equal("0", Db.Text("select email from [ticket_list] where ttid=@p0", int.Parse(tid)));
         Assert.Equal("0", admin.Post(P + "mticket&at=status_4", "ids=" + tid));
         Assert.Equal(tid, Row(admin.Get(P + "mticket&uid=" + uid + "&tstatus=4"), "Printer"));
         Assert.Equal("0", admin.Post(P + "mticket&at=del", "ids=" + tid));

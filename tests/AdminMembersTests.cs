@@ -34,7 +34,12 @@ public class AdminMembersTests
         Assert.Equal(new[] { uid.ToString() }, Rows(admin.Get("/eldaDex.aspx?c=muser&uname=" + name + "&utype=0&ustatus=0")));
         Assert.Equal("0|0", admin.Post("/eldaDex.aspx?c=muser&at=save", Edit(uid, name, "utype=0&udes=note" + uid + "&extfield1=ext" + uid + "&upass=newpass1")));
         Assert.Equal(new[] { uid.ToString() }, Rows(admin.Get("/eldaDex.aspx?c=muser&udes=note" + uid + "&extfield1=ext" + uid)));
-        site.Login(name, "newpass1");
+        Browser member = site.Login(name, "newpass1");
+        // a member suspended while logged in is handled as anonymous until reactivated
+        Assert.Equal("0|0", admin.Post("/eldaDex.aspx?c=muser&at=save", Edit(uid, name, "utype=0").Replace("ustatus=0", "ustatus=2")));
+        Assert.DoesNotContain("<b>" + name + "</b>", member.Get("/eldaDex.aspx"));
+        Assert.Equal("0|0", admin.Post("/eldaDex.aspx?c=muser&at=save", Edit(uid, name, "utype=0")));
+        Assert.Contains("<b>" + name + "</b>", site.Login(name, "newpass1").Get("/eldaDex.aspx"));
         Assert.Equal("-1|Description is empty", admin.Post("/eldaDex.aspx?c=muser&at=cb", "uid=" + uid + "&balance=5&total=5&pdes="));
         Assert.Equal("0|0", admin.Post("/eldaDex.aspx?c=muser&at=cb", "uid=" + uid + "&balance=25.5&total=30&pdes=topup"));
         Assert.Contains("<td>25.50</td><td>30.00</td>", admin.Get("/eldaDex.aspx?c=muser&uid=" + uid));
@@ -42,6 +47,7 @@ public class AdminMembersTests
         Assert.Equal("-1|Can not delete administrator", admin.Get("/eldaDex.aspx?c=muser&at=del&uid=1"));
         Assert.Equal("0", admin.Get("/eldaDex.aspx?c=muser&at=del&uid=" + uid));
         Assert.Empty(Rows(admin.Get("/eldaDex.aspx?c=muser&uid=" + uid)));
+        Assert.DoesNotContain("<b>" + name + "</b>", member.Get("/eldaDex.aspx"));
         Assert.Null(Db.Text("select pid from [pay_list] where uid=@p0", uid));
     }
 

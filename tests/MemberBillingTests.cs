@@ -126,6 +126,7 @@ public class MemberBillingTests
 
         Assert.Equal("0", member.Get("/eldaDex.aspx?c=renew&serviceid=" + sid + "&cycle=1"));
         Assert.Equal("32.00", Balance(member));
+        Assert.Contains("<select name=\"autorenew\"><option value=\"0\">on</option><option value=\"1\">off</option></select>", member.Get("/eldaDex.aspx?c=myservice&id=" + sid));
         Assert.Equal("0", member.Get("/eldaDex.aspx?c=editservice&id=" + sid + "&autorenew=1"));
         Assert.Equal("1", Db.Text("select autorenew from [service_list] where sid=@p0", sid));
         Assert.StartsWith("0|Account u", member.Get("/eldaDex.aspx?c=module&show=text&serviceid=" + sid + "&action=custom_action&subaction=status"));

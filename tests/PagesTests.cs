@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Configuration;
+using System.Globalization;
 using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
@@ -150,9 +151,13 @@ public class PagesTests
         Assert.Equal("-1|User field exists", Api("action=user_field&subaction=add&userid=" + uid + "&fname=note&fvalue=again"));
         Assert.Equal("0", Api("action=user_field&subaction=set&userid=" + uid + "&fname=note&fvalue=bye"));
         Assert.Equal("bye", Api("action=user_field&subaction=get&userid=" + uid + "&fname=note"));
+        Assert.Equal("-1|Can not delete administrator", Api("action=del_user&suid=1"));
+        Assert.Equal("0", Api("action=del_user&suid=" + uid));
+        Assert.Null(Db.Text("select uname from [user_list] where uid=@p0", int.Parse(uid)));
+        Assert.Null(Db.Text("select uid from [pay_list] where uid=@p0", int.Parse(uid)));
+        Assert.Equal("-1|User does not exist", Api("action=del_user&suid=" + uid));
     }
 
-    // No product module answers in this site, so the service row is written here rather than ordered.
     [Fact]
     public void J30_ServerApiUpgradesGroupAndListsServices()
     {
@@ -183,6 +188,17 @@ public class PagesTests
         Assert.Contains("\"sname\":\"" + sname + "\"", Api("action=service_list&suid=" + uid));
         Assert.Contains("\"sid\":\"" + sid + "\"", Api("action=get_service&serviceid=" + sid));
         Assert.Equal("-1|Service does not exist", Api("action=get_service&serviceid=0"));
+
+        // a service ordered through the product module stand-in, upgraded for its owner and not for another member
+        Assert.Equal("0", Api("action=deposit&suid=" + uid + "&amount=30"));
+        string ordered = Api("action=add_service&suid=" + uid + "&productid=1&cycle=1").Substring(2);
+        Assert.Equal("-1|Service not found", Api("userid=1&action=upgrade_service&serviceid=" + ordered + "&disk=2048"));
+        Assert.Equal("0", Api("userid=" + uid + "&action=upgrade_service&serviceid=" + ordered + "&disk=2048"));
+        Assert.Contains("\"disk\":\"2048\"", Db.Text("select sconfig from [service_list] where sid=@p0", int.Parse(ordered)));
+        Assert.Equal("12", Db.Text("select sprice from [service_list] where sid=@p0", int.Parse(ordered)));
+        Assert.True(double.Parse(Json(Api("action=get_user_info&suid=" + uid), "balance"), CultureInfo.InvariantCulture) < 20);
+        Assert.Equal("-1|Lack of balance", Api("userid=" + uid + "&action=upgrade_service&serviceid=" + ordered + "&disk=40000000"));
+        Assert.Equal("-1|Services exist", Api("action=del_user&suid=" + uid));
     }
 
     [Fact]

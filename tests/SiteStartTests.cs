@@ -50,6 +50,10 @@ public class SiteStartTests
         admin.Get("/eldaDex.aspx?c=logout");
         Assert.Equal("/page.aspx?c=login", admin.Location);
         Assert.True(string.IsNullOrEmpty(admin.Cookie("uss")));
+        // an anonymous visitor of a framed member page is sent to the login page, which returns to it
+        string anonymous = admin.Get("/eldaDex.aspx?c=finance");
+        Assert.Contains("username:''", anonymous);
+        Assert.Contains("if(!eldadex.username)location.replace('/page.aspx?c=login&rurl='", anonymous);
         Assert.Contains("top.location.href='/eldaDex.aspx?adminurl=", admin.Get("/eldaDex.aspx?c=admin"));
     }
 

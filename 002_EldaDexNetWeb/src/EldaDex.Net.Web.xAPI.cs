@@ -223,6 +223,9 @@ namespace EldaDex.Net.Web {
 						case "set_user_info":
 							action = changeUser(identity, userID, post);
 							break;
+						case "del_user":
+							action = delUser(identity, userID, post);
+							break;
 						case "get_user_info":
 							action = getUser(identity, userID, post);
 							break;
@@ -470,23 +473,46 @@ namespace EldaDex.Net.Web {
 		//升级服务
 		private static string upgrade(string identity, string suid, NameValueCollection post) {
 			string serviceid = EldaDex.Net.Lib.Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
+			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			DB.OpenConnection(SiteHelper.connString());
+			string uid = DB.SingleColValue("select uid from [service_list] where sid=" + serviceid);
+			//服务所有者 或 代理商自己的会员
+			if (uid == null || (uid != suid && (identity != "reseller" || suid != DB.SingleColValue("select reseller from [user_list] where uid=" + uid)))) {
+				DB.CloseConnection();
+				return "-1|Service not found";
+			}
+			string serviceData = Ajax.getAjax("service", uid, false, false, false, serviceid, "", "", DB);
+			string pid = EldaDex.Net.Lib.JSON.GetValue(serviceData, "pid");
+			string productData = Ajax.getAjax("product", uid, false, false, false, pid, "ncstock", "", DB);
+			//询问服务的产品模块 upgrade_service，参数同会员自己的升级
 			NameValueCollection postData = new NameValueCollection();
-			postData["uid"] = suid;
-			postData["serviceid"] = serviceid;
+			foreach (string key in post.AllKeys) {
+				postData[key] = EldaDex.Net.Lib.Common.ConvertString(post[key]);
+			}
+			postData["action"] = "upgrade_service";
+			postData["operatorID"] = suid;
+			postData["userID"] = uid;
+			postData["userData"] = Ajax.getAjax("user", uid, false, false, false, "", "", "module", DB);
+			postData["productID"] = pid;
+			postData["moduleID"] = "0";
+			postData["productType"] = DB.SingleColValue("select pgtype from [product_group] where pgid=" + EldaDex.Net.Lib.JSON.GetValue(productData, "pgid"));
+			postData["productData"] = productData;
+			postData["serviceData"] = serviceData;
 			postData["isAdmin"] = "False";
 			postData["isReseller"] = identity == "reseller" ? "True" : "False";
-			int ncpu = EldaDex.Net.Lib.Common.IsNum(post["vcpu"]) ? int.Parse(post["vcpu"]) : 0;
-			int nram = EldaDex.Net.Lib.Common.IsNum(post["vram"]) ? int.Parse(post["vram"]) : 0;
-			int ndisk = EldaDex.Net.Lib.Common.IsNum(post["vdisk"]) ? int.Parse(post["vdisk"]) : 0;
-			int nbw = EldaDex.Net.Lib.Common.IsNum(post["vbw"]) ? int.Parse(post["vbw"]) : 0;
-			int nport = EldaDex.Net.Lib.Common.IsNum(post["vport"]) ? int.Parse(post["vport"]) : -1;
-			postData["ncpu"] = ncpu.ToString();
-			postData["nram"] = nram.ToString();
-			postData["ndisk"] = ndisk.ToString();
-			postData["nbw"] = nbw.ToString();
-			postData["nport"] = nport.ToString();
-
-			string rs = xService.Action("upgrade", postData);
+			DB.CloseConnection();
+			string rs = SiteHelper.ntpIsMatch() ? xModules.Action("getModuleResponse", postData) : "-1|The system time does not match NTP";
+			if (!rs.StartsWith("-1|")) {
+				NameValueCollection upgradeData = new NameValueCollection();
+				upgradeData["serviceID"] = serviceid;
+				upgradeData["userID"] = uid;
+				upgradeData["operatorID"] = suid;
+				upgradeData["couponCode"] = EldaDex.Net.Lib.Common.ConvertString(post["couponcode"]);
+				upgradeData["productData"] = productData;
+				upgradeData["serviceData"] = serviceData;
+				upgradeData["serviceConfig"] = rs;
+				rs = xService.Action("upgrade", upgradeData);
+			}
 			if (rs.StartsWith("-3|")) {
 				rs = "-1|" + rs.Substring(3);
 			}
@@ -535,6 +561,35 @@ namespace EldaDex.Net.Web {
 			postData["isadmin"] = "true";
 			string rs = xUser.Action("setuserinfo", postData);
 			return rs;
+		}
+		//删除会员
+		private static string delUser(string identity, string userID, NameValueCollection post) {
+			string postID = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			if (identity=="user") {
+				postID = userID;
+			}
+			string rs_ = SiteHelper.queryValue("select reseller from [user_list] where uid=@uid", new SqlParameter("@uid", int.Parse(postID)));
+			if (rs_==null) {
+				return "-1|User does not exist";
+			}
+			if (identity != "system") {
+				if (identity == "reseller" && postID != userID) {
+					if (userID != rs_) {
+						return "-1|No permission to control current user";
+					}
+				} else {
+					postID = userID;
+				}
+			}
+			if (SiteHelper.queryValue("select sid from [service_list] where uid=@uid", new SqlParameter("@uid", int.Parse(postID))) != null) {
+				return "-1|Services exist";
+			}
+			if (SiteHelper.queryValue("select uttype from [utype_list] where utype=(select utype from [user_list] where uid=@uid)", new SqlParameter("@uid", int.Parse(postID))) == "10") {
+				return "-1|Can not delete administrator";
+			}
+			SiteHelper.queryValue("delete from [log_list] where uid=@uid;delete from [referral_pay] where uid=@uid;delete from [pay_list] where uid=@uid;delete from [ticket_list] where uid=@uid;delete from [user_list] where uid=@uid;delete from [user_field] where uid=@uid;", new SqlParameter("@uid", int.Parse(postID)));
+			SiteHelper.WebCache["is_banneduid_" + postID] = "yes";
+			return "0";
 		}
 		//添加会员
 		private static string addUser(string identity, string userID, NameValueCollection post) {

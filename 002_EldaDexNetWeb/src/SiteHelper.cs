@@ -78,7 +78,7 @@ namespace EldaDex.Net.Web
         #endregion
 
         #region 配置与模板
-        static string queryValue(string sql, params SqlParameter[] args)
+        internal static string queryValue(string sql, params SqlParameter[] args)
         {
             using (SqlConnection conn = new SqlConnection(connString()))
             {
@@ -202,7 +202,8 @@ namespace EldaDex.Net.Web
             if (part == 0) { part = -1; }
             string decoded = raw == "" ? "" : new Encryption(mCode()).Decode(raw, clientKey() + serverKey() + enkey);
             string[] parts = decoded.Split('.');
-            if (parts.Length != 3 || !Common.IsNum(parts[0]))
+            // 被停用或删除的会员(is_banneduid_)按未登录处理
+            if (parts.Length != 3 || !Common.IsNum(parts[0]) || WebCache["is_banneduid_" + parts[0]] != null)
             {
                 return part == 1 ? "0" : "";
             }

@@ -266,7 +266,7 @@ namespace EldaDex.Net.Web
 			else serviceOwnerUid = uid;
 			if (serviceOwnerUid == "0") { msSql.CloseConnection(); Common.responseMsg("-1|No permission to Control this Service"); }
 
-			// Any value other than "0" turns auto-renew on.
+			// "0" turns auto-renew on; any other value turns it off.
 			string autorenew = postData["autorenew"] == "0" ? "0" : "1";
 			// The uid condition makes the update affect nothing if the service's owner differs
 			// from the resolved uid.
