@@ -164,6 +164,9 @@ public class AdminMembersTests
         string group = "cg" + DateTime.Now.Ticks, code = "C" + DateTime.Now.Ticks;
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mcoupon&at=sg", "gid=0&gname=" + group));
         string gid = Db.Text("select gid from [coupon_group] where gname=@p0", group);
+        // the page posts a gid and a gname per group; a name may hold a comma
+        Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mcoupon&at=sg", "gid=" + gid + "&gname=" + group + "%2C+x&gid=0&gname="));
+        Assert.Equal(group + ", x", Db.Text("select gname from [coupon_group] where gid=@p0", int.Parse(gid)));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mcoupon&at=save", Coupon(code, gid)));
         Assert.Equal("-1|Coupon code already exists", admin.Post("/eldaDex.aspx?c=mcoupon&at=save", Coupon(code, gid)));
         string cid = Rows(admin.Get("/eldaDex.aspx?c=mcoupon&cgid=" + gid + "&kw=" + code)).Single();
@@ -175,7 +178,7 @@ public class AdminMembersTests
         Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mcoupon&at=del&cid=" + cid));
         Assert.Equal("-1|Invalid coupon code", member.Get(check + "order_1_1_1_0_10"));
         Assert.Equal("0", admin.Get("/eldaDex.aspx?c=mcoupon&at=delg&cgid=" + gid));
-        Assert.Null(Db.Text("select gname from [coupon_group] where gname=@p0", group));
+        Assert.Null(Db.Text("select gname from [coupon_group] where gid=@p0", int.Parse(gid)));
     }
 
     [Fact]

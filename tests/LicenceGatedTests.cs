@@ -93,6 +93,8 @@ public class LicenceGatedTests
 
         Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=spgs", "pgtype=" + t + "&pgid=0&pgname=Group" + t + "&pgorder=1&pgpublic=1"));
         string pgid = Db.Text("select pgid from [product_group] where pgtype=" + t);
+        Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=spgs", "pgtype=" + t + "&pgid=" + pgid + "&pgname=Group" + t + "%2C+x&pgorder=1&pgpublic=1"));
+        Assert.Equal("Group" + t + ", x", Db.Text("select pgname from [product_group] where pgid=" + pgid));
         string product = "pid=0&pgid=" + pgid + "&pname=Prod" + t + "&phidden=0&pdes=d&pstock=-1&porder=1&price_pmothod=1&price_cycle=1&price_cprice=5&price_onetime=0&sconfig_time_cycle=0&module=";
         Assert.Equal("-1|Please select a product module", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=sp", product + "0"));
         Assert.Equal("-1|Please add and select a product group", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=sp", product.Replace("pgid=" + pgid, "pgid=0") + module));
@@ -101,9 +103,14 @@ public class LicenceGatedTests
 
         Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=moduleparam", "pid=" + pid + "&config_plan=tiny&config_disk=512&upgrade_disk_price=3"));
         Assert.Equal("{\"disk_price\":\"3\"}", Db.Text("select pupgrade from [product_list] where pid=" + pid));
+        string counts = Db.Text("select sum(pcount) from [product_group] where pgid<>" + pgid);
         string copy = Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=copy&pid=" + pid, null);
         Assert.Matches("^0\\|[0-9]+$", copy);
         string copyId = copy.Substring(2);
+        Assert.Equal(counts, Db.Text("select sum(pcount) from [product_group] where pgid<>" + pgid));
+        // stock and order: a product left without numbers keeps its own, the others are saved
+        Assert.Equal("0", Call("HandleProductMarketing", "c=mproducts&pgtype=" + t + "&at=order", "pids=" + pid + "," + copyId + "&stock" + pid + "=&stock" + copyId + "=7&order" + copyId + "=3"));
+        Assert.Equal("7", Db.Text("select pstock from [product_list] where pid=" + copyId));
         Assert.Equal("Prod" + t + " [Copy]", Db.Text("select pname from [product_list] where pid=" + copyId));
         Assert.Contains("\"plan\":\"tiny\"", Db.Text("select pconfig from [product_list] where pid=" + copyId));
 

@@ -272,5 +272,9 @@ public class MemberAreaTests
         Assert.Equal("-1|No administrative privileges", stranger.Post("/eldaDex.aspx?c=inlinesave", "id=" + sid + "&name=slabel&value=VIP"));
         Assert.Equal("0", site.Admin().Post("/eldaDex.aspx?c=inlinesave", "id=" + sid + "&name=slabel&value=VIP"));
         Assert.Equal("VIP", Db.Text("select slabel from [service_list] where sid=@p0", int.Parse(sid)));
+        // the income count's "sql_" form is for the code's own SQL: a request's text is not run
+        Db.Text("insert into [consumer_list] (serviceid,amount) values (@p0,7)", int.Parse(sid));
+        Assert.StartsWith("7.00|7.00|", site.Admin().Get("/eldaDex.aspx?c=ajax&dt=count&a=true&p1=income&p2=service&id=" + sid));
+        Assert.Equal("0.00|0.00|0.00|0.00|0.00", site.Admin().Get("/eldaDex.aspx?c=ajax&dt=count&a=true&p1=income&p2=sql_" + sid));
     }
 }

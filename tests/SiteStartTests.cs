@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Xunit;
 
 // J1, J2, J5, J6, J15: install, front end, log in and out, member home, admin home.
@@ -24,6 +26,14 @@ public class SiteStartTests
         string home = visitor.Get("/");
         Assert.Contains("<title>Example Hosting</title>", home);
         Assert.DoesNotContain("eldadex_template", home);
+        // a database tag's attributes lose the statements tpEngine strips in any letter case
+        string page = "j2db" + DateTime.Now.Ticks + ".html";
+        Db.Text("insert into [news_list] (ntitle) values (@p0)", page);
+        string nid = Db.Text("select nid from [news_list] where ntitle=@p0", page);
+        File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("EDX_SITE"), "files", "ftheme", "default", "html", page), "<!--eldadex_template type=\"database\" name=\"news_list\" fields=\"nclick\" query=\"nid="
+            + nid + ";UPDATE [news_list] SET nclick=5 WHERE nid=" + nid + "\"-->{$field_nclick_value}<!--/eldadex_template-->");
+        visitor.Get("/index.aspx?eldadex_tp=" + page);
+        Assert.Equal("0", Db.Text("select nclick from [news_list] where nid=" + nid));
         Browser admin = site.Admin();
         try
         {

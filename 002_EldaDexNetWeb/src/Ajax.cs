@@ -38,13 +38,20 @@ namespace EldaDex.Net.Web
             string id = query["id"];
             string p1 = query["p1"];
             string p2 = query["p2"];
+            // the "sql_" form of the income count carries SQL built by the code (admin service list), never by a request
+            if (p2 != null && p2.Split('_')[0] == "sql")
+                p2 = "";
 
             MsSQL msSQL = new MsSQL(SiteHelper.mCode());
             msSQL.OpenConnection(SiteHelper.connString());
-
+            try
+            {
                 result = getAjax(action, uid, isadmin, adminon, isReseller, id, p1, p2, msSQL);
-
-            msSQL.CloseConnection();
+            }
+            finally
+            {
+                msSQL.CloseConnection();
+            }
 
             Common.responseMsg(result);
         }

@@ -351,25 +351,25 @@ namespace EldaDex.Net.Web
 			string q = query.ToLower();
 			if (q.IndexOf("delete") > -1 && q.IndexOf("from") > -1)
 			{
-				query = query.Replace("delete", "").Replace("from", "");
+				query = Regex.Replace(query, "delete|from", "", RegexOptions.IgnoreCase);
 			}
 
 			if (q.IndexOf("update") > -1 && q.IndexOf("set") > -1)
 			{
-				query = query.Replace("update", "").Replace("set", "");
+				query = Regex.Replace(query, "update|set", "", RegexOptions.IgnoreCase);
 			}
 
 			if (q.IndexOf("insert") > -1 && q.IndexOf("into") > -1)
 			{
-				query = query.Replace("insert", "").Replace("into", "");
+				query = Regex.Replace(query, "insert|into", "", RegexOptions.IgnoreCase);
 			}
 
 			if (q.IndexOf("exec ") > -1)
 			{
-				query = query.Replace("exec ", "");
+				query = Regex.Replace(query, "exec ", "", RegexOptions.IgnoreCase);
 			}
 
-			query = query.Replace("--", "&#45;&#45;").Replace("char", "Ｃhar");
+			query = Regex.Replace(query.Replace("--", "&#45;&#45;"), "char", "Ｃhar", RegexOptions.IgnoreCase);
 
 			return query;
 		}//Method: parseSQLStatement
@@ -391,9 +391,10 @@ namespace EldaDex.Net.Web
 			string strOriginal = string.Empty;
 			string strVal = string.Empty;
 
+			SqlDataReader dr = null;
 			try
 			{
-				SqlDataReader dr = (msSQL as MsSQL).ExecuteSqlRs("select " + rows + " " + fields + " from [" + tableName.Replace("]", "]]") + "] " + query + " " + sort);
+				dr = (msSQL as MsSQL).ExecuteSqlRs("select " + rows + " " + fields + " from [" + tableName.Replace("]", "]]") + "] " + query + " " + sort);
 				while (dr.Read())
 				{
 					strOriginal = strContent;
@@ -417,6 +418,7 @@ namespace EldaDex.Net.Web
 			}
 			catch (Exception ex)
 			{
+				if (dr != null) dr.Close();
 				sRet = ex.Message;
 			}
 

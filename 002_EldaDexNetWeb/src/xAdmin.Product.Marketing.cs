@@ -40,11 +40,11 @@ namespace EldaDex.Net.Web
 				if (action == "sg")
 				{
 					string[] @gid = (form["gid"] != null) ? Common.ConvertString(form["gid"]).Split(',') : null;
-					string[] gname = (form["gname"] != null) ? Common.ConvertString(form["gname"]).Split(',') : null;
+					string[] gname = (form["gname"] != null) ? Array.ConvertAll(form.GetValues("gname"), Common.ConvertString) : new string[0];
 					if (@gid != null)
 					{
 						string sql = string.Empty;
-						for (int i = 0; i < @gid.Length; i++)
+						for (int i = 0; i < @gid.Length && i < gname.Length; i++)
 						{
 							if (!Common.IsNum(@gid[i]))
 							{

@@ -172,12 +172,12 @@ namespace EldaDex.Net.Web
 						ptype = Common.IsNum(qParam["pgtype"]) ? int.Parse(qParam["pgtype"]).ToString() : "1";
 						#region 产品组
 						String[] pgids = qParam["pgid"] == null ? null : Common.ConvertString(qParam["pgid"]).Split(',');
-						String[] pgnames = qParam["pgname"] == null ? null : Common.ConvertString(qParam["pgname"]).Split(',');
+						String[] pgnames = qParam["pgname"] == null ? new String[0] : Array.ConvertAll(qParam.GetValues("pgname"), Common.ConvertString);
 						String[] pgorders = qParam["pgorder"] == null ? null : Common.ConvertString(qParam["pgorder"]).Split(',');
 						String[] pgpublics = qParam["pgpublic"] == null ? null : Common.ConvertString(qParam["pgpublic"]).Split(',');
 						if (pgids != null)
 						{
-							for (int i = 0; i < pgids.Length; i++)
+							for (int i = 0; i < pgids.Length && i < pgnames.Length; i++)
 							{
 								if (!Common.IsNum(pgids[i]))
 								{
@@ -329,6 +329,10 @@ namespace EldaDex.Net.Web
 						{
 							for (int i = 0; i < pids.Length; i++)
 							{
+								if (!Common.IsNum(pids[i]) || !Common.IsNum(qParam["stock" + pids[i]]) || !Common.IsNum(qParam["order" + pids[i]]))
+								{
+									continue;
+								}
 								sql += "update [product_list] set pstock=" + int.Parse(qParam["stock" + pids[i]]).ToString() + ",porder=" + int.Parse(qParam["order" + pids[i]]).ToString() + " where pid=" + int.Parse(pids[i]).ToString() + ";";
 							}
 						}
@@ -376,7 +380,7 @@ namespace EldaDex.Net.Web
 						{
 							msCloud.OpenConnection(SiteHelper.connString());
 							pgid = msCloud.SingleColValue("select pgid from [product_list] where pid=" + pid);
-							msCloud.ExecuteSql("insert into [product_list] (pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig) select pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where pgid=" + pgid + ")");
+							msCloud.ExecuteSql("insert into [product_list] (pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig) select pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where pgid=" + pgid + ") where pgid=" + pgid);
 							pid = msCloud.SingleColValue("select top 1 pid from [product_list] where pgid=" + pgid + " order by pid desc");
 							msCloud.ExecuteSql("update [product_list] set pname=pname+' [Copy]' where pid=" + pid);
 							msCloud.CloseConnection();
