@@ -1,4 +1,9 @@
 using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using RalbeNo;
 using Xunit;
 
@@ -52,6 +57,68 @@ public class RalbeNoApiTests
         Assert.Contains("checksum", oAPI.getMessage());
         Assert.NotNull(oAPI.m_oPost.getContent());
     }
+
+    [Fact]
+    public void QuantityTextThatIsNoNumberFailsWith4903()
+    {
+        APIPost oAPI = new APIPost();
+        Assert.False(oAPI.setQuantity("five"));
+        Assert.Equal("4903", oAPI.getCode());
+    }
+
+    [Fact]
+    public void DebugLogKeepsEveryPostOfTheDayAndLeavesTheConsoleAlone()
+    {
+        string prefix = Path.Combine(Path.GetTempPath(), "ralbe-log-" + Guid.NewGuid().ToString("N") + "-");
+        TextWriter console = Console.Out;
+        try
+        {
+            APIPost oAPI = Registrar.NewApi();
+            oAPI.setSaveDebug(prefix);
+            oAPI.setDomain("ralbe-log-one.com");
+            Assert.True(oAPI.postCheck());
+            oAPI.setDomain("ralbe-log-two.com");
+            Assert.True(oAPI.postCheck());
+            Console.WriteLine("posted twice");
+            string log = File.ReadAllText(prefix + DateTime.Now.ToString("yyyy-MM-dd") + ".xml");
+            Assert.Contains("ralbe-log-one.com", log);
+            Assert.Contains("ralbe-log-two.com", log);
+        }
+        finally
+        {
+            Console.SetOut(console);
+            File.Delete(prefix + DateTime.Now.ToString("yyyy-MM-dd") + ".xml");
+        }
+    }
+
+    // The reply comes in two parts, the second after a pause.
+    [Fact]
+    public void ReplyArrivingInTwoPartsIsReadWhole()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Thread server = new Thread(() =>
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                NetworkStream s = client.GetStream();
+                string request = "";
+                byte[] buffer = new byte[4096];
+                while (!request.EndsWith("<boot/>")) { request += Encoding.UTF8.GetString(buffer, 0, s.Read(buffer, 0, buffer.Length)); }
+                byte[] head = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 46\r\nConnection: close\r\n\r\n<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n");
+                s.Write(head, 0, head.Length);
+                Thread.Sleep(500);
+                s.Write(Encoding.UTF8.GetBytes("<boot/>"), 0, 7);
+            }
+        });
+        server.Start();
+        PostHttp oPost = new PostHttp();
+        oPost.addFields("<boot/>");
+        Assert.True(oPost.postPage("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/"));
+        server.Join();
+        listener.Stop();
+        Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<boot/>\r\n", oPost.getContent());
+    }
 }
 
 public class RalbeNoFunctionTests
@@ -75,6 +142,12 @@ public class RalbeNoFunctionTests
         Assert.False(Function.checkEmail("li.ming@"));
         Assert.False(Function.checkEmail("li.ming.example.com"));
         Assert.False(Function.checkEmail("li ming@example.com"));
+    }
+
+    [Fact]
+    public void CheckEnglishTakesEnglishPunctuationWithThePipe()
+    {
+        Assert.True(Function.checkEnglish("Unit 5 | 18 Lake Road, (East)"));
     }
 }
 

@@ -52,13 +52,12 @@ namespace RalbeNo
 		}
 
 		/// <summary>
-		/// Unlike the int overload, a failed length check here returns false and leaves m_iQuantity
-		/// unchanged. Text that passes the length check but holds non-digits makes int.Parse throw
-		/// FormatException.
+		/// Unlike the int overload, a failed check (1-11 digits) here returns false and leaves
+		/// m_iQuantity unchanged.
 		/// </summary>
 		public bool setQuantity(string sQuantity)
 		{
-			if (!Function.checkLength(sQuantity, 1, 11)) {
+			if (!Function.checkNumber(sQuantity, 1, 11)) {
 				setMessage("4903", "Quantity个数不符合要求，长度范围为1-11");
 				return false;
 			} else {

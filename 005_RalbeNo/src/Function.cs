@@ -71,7 +71,7 @@ namespace RalbeNo
 		/// <returns>true or false</returns>
 		public static bool checkEnglish(string sEnglish)
 		{
-			return Regex.IsMatch(sEnglish, @"^([0-9]|[A-Z]|[a-z]| |~|!|@|#|\$|%|\^|\*|\(|\)|_|\+|\\||`|\-|\\|\{|\}|\[|\]|:|'|<|>|\?|\,|\.|/)*$");
+			return Regex.IsMatch(sEnglish, @"^([0-9]|[A-Z]|[a-z]| |~|!|@|#|\$|%|\^|\*|\(|\)|_|\+|\||`|\-|\\|\{|\}|\[|\]|:|'|<|>|\?|\,|\.|/)*$");
 		} // end function
 
 		/// <summary>

@@ -60,9 +60,10 @@ namespace RalbeNo
 			// 向地址发送数据
 			try
 			{
-				Stream writer = request.GetRequestStream();
-				writer.Write(data, 0, data.Length);
-				writer.Close();
+				using(Stream writer = request.GetRequestStream())
+				{
+					writer.Write(data, 0, data.Length);
+				} // end using
 				this.showDebug("PostHttp::成功向远程URL发送数据:", this.m_sXmlContent.Replace(">", ">\n"));
 
 				// 接收返回的信息
@@ -74,7 +75,8 @@ namespace RalbeNo
 				StreamReader ReadStream = new StreamReader(reader, encode);
 
 				StringBuilder temp = new StringBuilder();
-				while(ReadStream.Peek() != -1)
+				// Peek gives -1 once the data received so far is used up; EndOfStream waits for more.
+				while(!ReadStream.EndOfStream)
 				{
 					// ReadLine drops line endings, so every line, including the last, ends with
 					// "\r\n".
@@ -167,33 +169,31 @@ namespace RalbeNo
 			string time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 			try
 			{
-				// The file name is the prefix + yyyy-MM-dd + ".xml". FileMode.Create truncates an
-				// existing file, so each day's file holds only the last exchange.
-				FileStream F = new FileStream(this.m_bSaveDebug + date + ".xml", FileMode.Create);
+				// The file name is the prefix + yyyy-MM-dd + ".xml"; each exchange of the day is
+				// appended to it.
+				FileStream F = new FileStream(this.m_bSaveDebug + date + ".xml", FileMode.Append);
 				StreamWriter W = new StreamWriter(F);
-				// This redirects Console output for the whole process to this file.
-				Console.SetOut(W);
 
-				Console.WriteLine("--------time:" + time + "-----------------------------------------------");
-				Console.WriteLine("server:" + this.m_sServerUrl);
+				W.WriteLine("--------time:" + time + "-----------------------------------------------");
+				W.WriteLine("server:" + this.m_sServerUrl);
 
                 // Outside a request HttpContext.Current is null, and the catch skips the local
                 // line.
                 try
                 {
-                    Console.WriteLine("local:" + HttpContext.Current.Request.ServerVariables["SERVER_NAME"].ToString() + HttpContext.Current.Request.Url.PathAndQuery);
+                    W.WriteLine("local:" + HttpContext.Current.Request.ServerVariables["SERVER_NAME"].ToString() + HttpContext.Current.Request.Url.PathAndQuery);
                 }
                 catch { }
 
-				Console.WriteLine("------");
+				W.WriteLine("------");
                 // This rewrites the stored request itself, not a copy. A later postPage without a
                 // new addFields sends the split text.
                 this.m_sXmlContent = this.m_sXmlContent.Replace(">", ">\r\n");
-				Console.WriteLine(this.m_sXmlContent);
-                Console.WriteLine("------");
-				Console.WriteLine(this.m_sXmlReturn);
-				Console.WriteLine("------------------------------------------------------------------------------");
-				Console.WriteLine("");
+				W.WriteLine(this.m_sXmlContent);
+                W.WriteLine("------");
+				W.WriteLine(this.m_sXmlReturn);
+				W.WriteLine("------------------------------------------------------------------------------");
+				W.WriteLine("");
 
 				W.Close();
 			}
