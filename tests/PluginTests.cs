@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Threading;
 using Xunit;
 
 // J33, J34: the SSL and ticket mail plug-ins, called through their folders' callback.ashx.
@@ -40,7 +42,7 @@ public class PluginTests
     [Fact]
     public void J34_TicketPluginChecksPop3AndTurnsTheOwnersMailedRepliesIntoTicketReplies()
     {
-        using (Pop3Server pop = new Pop3Server("support@example.com", "mailpass"))
+        using (Pop3Server pop = new Pop3Server("support@example.com", "mail\"pass"))
         {
             string name;
             Browser member = site.Member(out name);
@@ -49,23 +51,29 @@ public class PluginTests
             Browser admin = site.Admin();
             string form = "pop3username=support%40example.com&pop3server=127.0.0.1&pop3port=" + pop.Port + "&pop3ssl=0&pop3pwd=";
             Assert.Equal("-ERR invalid user name or password", admin.Post(Ticket + "savepop", form + "wrong&cstatus=1"));
-            Assert.Equal("0", admin.Post(Ticket + "savepop", form + "mailpass&cstatus=1"));
-            Assert.Equal("{\"pop3username\":\"support@example.com\",\"pop3pwd\":\"mailpass\",\"pop3server\":\"127.0.0.1\",\"pop3port\":\"" + pop.Port
+            Assert.Equal("0", admin.Post(Ticket + "savepop", form + "mail%22pass&cstatus=1"));
+            Assert.Equal("{\"pop3username\":\"support@example.com\",\"pop3pwd\":\"mail\\\"pass\",\"pop3server\":\"127.0.0.1\",\"pop3port\":\"" + pop.Port
                 + "\",\"pop3ssl\":\"0\",\"cstatus\":\"1\"}", admin.Get(Ticket + "getticketconfig"));
-            Assert.Equal("0", admin.Post(Ticket + "setenable", form + "mailpass&cstatus=0"));
+            Assert.Equal("0", admin.Post(Ticket + "setenable", form + "mail%22pass&cstatus=0"));
             Assert.Equal("插件已被禁用", admin.Get(Ticket + "runpop"));
-            Assert.Equal("0", admin.Post(Ticket + "setenable", form + "mailpass&cstatus=1"));
+            Assert.Equal("0", admin.Post(Ticket + "setenable", form + "mail%22pass&cstatus=1"));
 
             string subject = "Re: [#" + tid + "] Mailed";
-            pop.Mailbox.Add(Mail(name + "@example.com", subject, "Solved, thanks.\r\n\r\n-----Original Message-----\r\nHello"));
+            pop.Mailbox.Add(Mail(name + "@example.com", subject, "Solved, <b>thanks</b>.\r\n\r\n-----Original Message-----\r\nHello"));
             pop.Mailbox.Add(Mail("stranger@example.org", subject, "Not the owner"));
             pop.Mailbox.Add(Mail(name + "@example.com", "No ticket number", "Hi"));
             Assert.Equal("自动执行命令已经生效！", admin.Get(Ticket + "runpop"));
-            Assert.Equal("Solved, thanks.<br><br>", Db.Value("select tcontent from ticket_list where ttid=@p0", tid));
+            Assert.Equal("Solved, &lt;b&gt;thanks&lt;/b&gt;.<br><br>", Db.Value("select tcontent from ticket_list where ttid=@p0", tid));
             Assert.Equal(2, Convert.ToInt32(Db.Value("select tstatus from ticket_list where tid=@p0", tid)));
             Assert.Equal(1, Convert.ToInt32(Db.Value("select count(*) from ticket_list where ttid=@p0", tid)));
             Assert.Equal(2, pop.Mailbox.Count);
             Assert.DoesNotContain(pop.Mailbox, m => m.Contains("Solved"));
+
+            // switched off, it stays off when the site starts again
+            Assert.Equal("0", admin.Post(Ticket + "setenable", form + "mail%22pass&cstatus=0"));
+            File.SetLastWriteTimeUtc(Path.Combine(Environment.GetEnvironmentVariable("EDX_SITE"), "web.config"), DateTime.UtcNow);
+            Thread.Sleep(3000);
+            Assert.Equal("插件已被禁用", admin.Get(Ticket + "runpop"));
         }
     }
 

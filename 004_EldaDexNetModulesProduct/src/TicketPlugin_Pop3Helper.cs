@@ -154,7 +154,7 @@ namespace EldaDex.Net.Modules.Product
                             senderEmail = senderEmail.Substring(senderEmail.IndexOf("<") + 1);
                             if (senderEmail.IndexOf(">") >= 0)
                                 senderEmail = senderEmail.Substring(0, senderEmail.IndexOf(">"));
-                            repcontent = repcontent.Replace("\r\n", "<br>").Replace("\n", "<br>");
+                            repcontent = System.Web.HttpUtility.HtmlEncode(repcontent).Replace("\r\n", "<br>").Replace("\n", "<br>");
                             if (repcontent.Length >= 1000)
                                 repcontent = repcontent.Substring(0, 999);
                             if (TicketService.InsertData(id, repcontent,senderEmail) > 0)

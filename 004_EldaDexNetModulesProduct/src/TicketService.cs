@@ -16,7 +16,7 @@ namespace EldaDex.Net.Modules.Product
     public class TicketService
     {
         public static string connectionString = string.Empty;
-        static string avilable = "1";
+        static string avilable = EldaDex.Net.Lib.JSON.GetValue(getTicketConfig(AppDomain.CurrentDomain.BaseDirectory + @"\files\js_plugin\ticketplugin\" + @"config.cs"), "cstatus");
         public static void Action()
         {
             string res = string.Empty;
@@ -87,10 +87,10 @@ namespace EldaDex.Net.Modules.Product
                 StreamReader sr = new StreamReader(fs);
                 json.Append("{");
                 json.Append("\"pop3username\":\"");
-                json.Append(sr.ReadLine());
+                json.Append((sr.ReadLine() ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""));
                 json.Append("\"");
                 json.Append(",\"pop3pwd\":\"");
-                json.Append(sr.ReadLine());
+                json.Append((sr.ReadLine() ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""));
                 json.Append("\"");
                 json.Append(",\"pop3server\":\"");
                 json.Append(sr.ReadLine());
