@@ -60,7 +60,7 @@ public partial class index : System.Web.UI.Page
         if (cache != "1") { outputHtml = ""; }
         if (outputHtml == "")
         {
-            page = page.Replace("..", "").Replace("/", "");
+            page = page.Replace("/", "").Replace("..", "");
             string file = page;
             if (file == "") { file = "index.html"; }
             string frontendPages = JSON.GetValue(tp_path, "frontend_pages");

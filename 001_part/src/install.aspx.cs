@@ -148,6 +148,7 @@ public partial class install : System.Web.UI.Page
             }
             catch (Exception ex)
             {
+                conn.CloseConnection();
                 installResult = ex.Message;
             }
         }
