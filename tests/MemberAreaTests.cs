@@ -55,6 +55,11 @@ public class MemberAreaTests
         Assert.Contains("alert('Registration successful');top.location.href='/eldaDex.aspx?", reply);
         Assert.Contains("<b>" + name + "</b>", visitor.Get("/eldaDex.aspx"));
         site.Login(name, "secret1");
+        // a return address or jump link with no path after the host goes to this site's root
+        string other = Unique("reg");
+        Assert.EndsWith("|/", visitor.Post("/eldaDex.aspx?c=reg", "uname=" + other + "&ps=secret1&ps1=secret1&email=" + other + "%40example.com&rurl=http%3A%2F%2Fexample.com"));
+        Assert.Contains("alert('Taken');top.location.href='/'", visitor.Post("/eldaDex.aspx?c=reg", "from=post&msg_Username_exists=Taken%7Chttp%3A%2F%2Fexample.com&uname="
+            + other + "&ps=secret1&ps1=secret1&email=" + other + "%40example.com"));
     }
 
     [Fact]
@@ -130,6 +135,12 @@ public class MemberAreaTests
         Assert.NotEqual(key, Db.Text("select apikey from [user_list] where uname=@p0", name));
         Assert.Equal("0|0", member.Get("/eldaDex.aspx?c=userinfo&at=mapi&ac=disable"));
         Assert.Equal("", Db.Text("select apikey from [user_list] where uname=@p0", name));
+
+        // one code a minute, whatever the browser's cookies say
+        Assert.Equal("0", member.Get("/eldaDex.aspx?c=sendvcode&vt=email&va=editcontact&email=current"));
+        Browser again = new Browser();
+        again.Cookies.Add(new Uri(Browser.Base), new System.Net.Cookie("uss", member.Cookie("uss")));
+        Assert.Equal("-1|Time limited", again.Get("/eldaDex.aspx?c=sendvcode&vt=email&va=editcontact&email=current"));
     }
 
     [Fact]

@@ -233,6 +233,10 @@ public class PagesTests
             SaveSystem(admin, false);
         }
         Assert.StartsWith("0|", v.Post("/eldaDex.aspx?c=login", "uname=" + name + "&ps=secret1"));
+        // every digit and letter can appear in a picture code
+        string many = (string)typeof(EldaDex.Net.Web.xUser).GetMethod("GenerateRandomCode", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 2000 });
+        Assert.Matches("[13579]", many);
+        Assert.Matches("[ACEGIKMOQSUWY]", many);
     }
 
     [Fact]
@@ -246,6 +250,11 @@ public class PagesTests
         Browser v = new Browser();
         v.Get(link);
         Assert.Equal(302, v.Status);
+        Assert.Equal("/", v.Location);
+        // its url value leads only to this site's own pages
+        v.Get(link + "&url=" + Uri.EscapeDataString("http://elsewhere.example/offer"));
+        Assert.Equal("/offer", v.Location);
+        v.Get(link + "&url=" + Uri.EscapeDataString("//elsewhere.example/offer"));
         Assert.Equal("/", v.Location);
         Assert.Equal("var Referral='" + uid + "';\r\nvar Reseller='0';", v.Get("/jsapi.aspx?action=getreferral"));
         // page.aspx?c=reg copies the two cookies into the form, as here.

@@ -47,6 +47,23 @@ public class SiteStartTests
         Assert.Equal("-1|Invalid password", admin.Post("/eldaDex.aspx?c=adminlogin", "aps=wrongpass"));
         Assert.StartsWith("0|?c=admin&", admin.Post("/eldaDex.aspx?c=adminlogin", "aps=xsadmin&adminurl="));
         Assert.Contains("Administrator", admin.Get("/eldaDex.aspx?c=admin"));
+        // a return address with no path after the host goes to this site's root
+        Assert.Equal("0|/", new Browser().Post("/eldaDex.aspx?c=login", "uname=xsadmin&ps=xsadmin&rurl=http%3A%2F%2Fexample.com"));
+        Assert.StartsWith("0|/&", admin.Post("/eldaDex.aspx?c=adminlogin", "aps=xsadmin&adminurl=http%3A%2F%2Fexample.com"));
+        // the admin login notice template is logged as it is, apostrophe included
+        string notice = Db.Text("select cconfig from [sys_config] where cname='mail_admin_login' and ctype=9");
+        Db.Value("update [sys_config] set cconfig=@p0 where cname='mail_admin_login' and ctype=9", notice + "<p>Don't share it.</p>");
+        try
+        {
+            Assert.StartsWith("0|", admin.Post("/eldaDex.aspx?c=adminlogin", "aps=xsadmin&adminurl="));
+            Assert.NotNull(Db.Text("select lid from [log_list] where ldes like @p0", "%Don't share it.%"));
+        }
+        finally
+        {
+            Db.Value("update [sys_config] set cconfig=@p0 where cname='mail_admin_login' and ctype=9", notice);
+        }
+        admin.Get("/eldaDex.aspx?c=logout&rurl=http%3A%2F%2Fexample.com");
+        Assert.Equal("/", admin.Location);
         admin.Get("/eldaDex.aspx?c=logout");
         Assert.Equal("/page.aspx?c=login", admin.Location);
         Assert.True(string.IsNullOrEmpty(admin.Cookie("uss")));

@@ -189,7 +189,7 @@ namespace EldaDex.Net.Web
                         return "-1|Insufficiency of consumption amount|" + consumedAmount + "|" + requiredAmount + "|" + productNameList[i];
                     }
                 }
-                sql = "update [user_list] set sutype=" + targetType + " where uid=" + userId + ";insert into [pay_list] (id,uid,amount,pdes,pstatus) values (" + SiteHelper.getPayLogID(userId) + "," + userId + ",0,'Upgrade to level [" + groupName + "]',1);";
+                sql = "update [user_list] set sutype=" + targetType + " where uid=" + userId + ";insert into [pay_list] (id,uid,amount,pdes,pstatus) values (" + SiteHelper.getPayLogID(userId) + "," + userId + ",0,@pdes,1);";
             }
             else
             {
@@ -234,11 +234,11 @@ namespace EldaDex.Net.Web
                         return "-1|Insufficiency of consumption amount|" + consumedAmount + "|" + requiredAmount + "|" + productNameList[j];
                     }
                 }
-                sql = "update [user_list] set utype=" + targetType + " where uid=" + userId + ";insert into [pay_list] (id,uid,amount,pdes,pstatus) values (" + SiteHelper.getPayLogID(userId) + "," + userId + ",0,'Upgrade to level [" + groupName + "]',1);";
+                sql = "update [user_list] set utype=" + targetType + " where uid=" + userId + ";insert into [pay_list] (id,uid,amount,pdes,pstatus) values (" + SiteHelper.getPayLogID(userId) + "," + userId + ",0,@pdes,1);";
             }
             if (sql != string.Empty)
             {
-                mssql.ExecuteSql(sql);
+                mssql.ExecuteSql(sql, new SqlParameter("@pdes", "Upgrade to level [" + groupName + "]"));
             }
             mssql.CloseConnection();
             return "0";
@@ -257,7 +257,8 @@ namespace EldaDex.Net.Web
             }
             if (returnUrl.StartsWith("http"))
             {
-                returnUrl = returnUrl.Substring(returnUrl.IndexOf("/", returnUrl.IndexOf("://") + 4));
+                int pathStart = returnUrl.IndexOf("/", Math.Min(returnUrl.IndexOf("://") + 4, returnUrl.Length));
+                returnUrl = pathStart < 0 ? "/" : returnUrl.Substring(pathStart);
             }
             if (returnUrl == "")
             {
@@ -284,7 +285,8 @@ namespace EldaDex.Net.Web
             }
             if (returnUrl.ToLower().StartsWith("http"))
             {
-                returnUrl = returnUrl.Substring(returnUrl.IndexOf("/", returnUrl.IndexOf("://") + 4));
+                int pathStart = returnUrl.IndexOf("/", Math.Min(returnUrl.IndexOf("://") + 4, returnUrl.Length));
+                returnUrl = pathStart < 0 ? "/" : returnUrl.Substring(pathStart);
             }
             else if (returnUrl == "")
             {
@@ -510,7 +512,8 @@ namespace EldaDex.Net.Web
                 }
                 else if (adminUrl.StartsWith("http"))
                 {
-                    adminUrl = adminUrl.Substring(adminUrl.IndexOf("/", adminUrl.IndexOf("://") + 4));
+                    int pathStart = adminUrl.IndexOf("/", Math.Min(adminUrl.IndexOf("://") + 4, adminUrl.Length));
+                    adminUrl = pathStart < 0 ? "/" : adminUrl.Substring(pathStart);
                 }
                 adminUrl = adminUrl + "&" + EldaDex.Net.Lib.Common.RandomString(1);
                 string clientIp = (System.Web.HttpContext.Current.Request.UserHostAddress == null) ? "" : System.Web.HttpContext.Current.Request.UserHostAddress;
@@ -554,8 +557,8 @@ namespace EldaDex.Net.Web
                 {
                     tags = tags.Substring(0, 0xff);
                 }
-                sql = sql + "insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values (" + userId + ",0,-1,0,'" + tags + "',1);insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + userId + ",0,'" + clientIp + "','Administrator \"" + SiteHelper.UName() + "\" Logined!'," + EldaDex.Net.Lib.Common.convertTime2Int(System.DateTime.Now) + ");";
-                mssql.ExecuteSql(sql);
+                sql = sql + "insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values (" + userId + ",0,-1,0,@ldes,1);insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + userId + ",0,'" + clientIp + "',@tdes," + EldaDex.Net.Lib.Common.convertTime2Int(System.DateTime.Now) + ");";
+                mssql.ExecuteSql(sql, new SqlParameter("@ldes", tags), new SqlParameter("@tdes", "Administrator \"" + SiteHelper.UName() + "\" Logined!"));
                 mssql.CloseConnection();
                 NameValueCollection adminTokenParams = new NameValueCollection();
                 adminTokenParams["cookieType"] = "admin";

@@ -41,7 +41,8 @@ namespace EldaDex.Net.Web
             if (rurl.ToLower().IndexOf("javascript:") > -1) { rurl = ""; }
             if (rurl.ToLower().StartsWith("http"))
             {
-                rurl = rurl.Substring(rurl.IndexOf("/", rurl.IndexOf("://") + 4));
+                int pathStart = rurl.IndexOf("/", Math.Min(rurl.IndexOf("://") + 4, rurl.Length));
+                rurl = pathStart < 0 ? "/" : rurl.Substring(pathStart);
             }
             else if(rurl == "")
             {
@@ -337,7 +338,8 @@ namespace EldaDex.Net.Web
                     jumpUrl_post = languageMsg[1];
                     if (jumpUrl_post.StartsWith("http"))
                     {
-                        jumpUrl_post = jumpUrl_post.Substring(jumpUrl_post.IndexOf("/", jumpUrl_post.IndexOf("://") + 4));
+                        int pathStart = jumpUrl_post.IndexOf("/", Math.Min(jumpUrl_post.IndexOf("://") + 4, jumpUrl_post.Length));
+                        jumpUrl_post = pathStart < 0 ? "/" : jumpUrl_post.Substring(pathStart);
                     }
                     else if(jumpUrl_post.StartsWith("?"))
                     {
@@ -365,6 +367,12 @@ namespace EldaDex.Net.Web
             string referral = Common.ConvertString(f["u"]);
             string reseller = (!Common.IsNum(f["r"])) ? "0" : f["r"];
             string rurl = (f["url"] == null) ? "" : f["url"];
+            if (rurl.ToLower().StartsWith("http"))
+            {
+                int pathStart = rurl.IndexOf("/", Math.Min(rurl.IndexOf("://") + 4, rurl.Length));
+                rurl = pathStart < 0 ? "/" : rurl.Substring(pathStart);
+            }
+            if (rurl.StartsWith("//") || rurl.StartsWith("/\\")) { rurl = "/"; }
             if( referral != "")
             {
                 HttpContext.Current.Response.Cookies["referral"].Value = referral;
@@ -442,11 +450,16 @@ namespace EldaDex.Net.Web
                     int num2 = random.Next(cBitmap.Width);
                     int num3 = random.Next(cBitmap.Height);
                     int num4 = random.Next(cBitmap.Height);
-                    cGraphics.DrawLine(new Pen(ColorTranslator.FromHtml(s22)), num1, num3, num2, num4);
+                    using (Pen pen = new Pen(ColorTranslator.FromHtml(s22)))
+                    {
+                        cGraphics.DrawLine(pen, num1, num3, num2, num4);
+                    }
                 }
-                Font font = new Font(s2, float.Parse(s1), FontStyle.Bold | FontStyle.Italic);
-                LinearGradientBrush linearGradientBrush = new LinearGradientBrush(new Rectangle(0, 0, cBitmap.Width, cBitmap.Height), ColorTranslator.FromHtml(s33), ColorTranslator.FromHtml(s44), 1.2f, true);
-                cGraphics.DrawString(s4, font, linearGradientBrush, 2f, 5f);
+                using (Font font = new Font(s2, float.Parse(s1), FontStyle.Bold | FontStyle.Italic))
+                using (LinearGradientBrush linearGradientBrush = new LinearGradientBrush(new Rectangle(0, 0, cBitmap.Width, cBitmap.Height), ColorTranslator.FromHtml(s33), ColorTranslator.FromHtml(s44), 1.2f, true))
+                {
+                    cGraphics.DrawString(s4, font, linearGradientBrush, 2f, 5f);
+                }
                 for (int index = 0; index < 80; ++index)
                 {
                     int x = random.Next(cBitmap.Width);
@@ -479,11 +492,11 @@ namespace EldaDex.Net.Web
                     char chVal;
                     if (rnd % 2 == 0)
                     {
-                        chVal = (char)(48 + (ushort)(rnd % 10));
+                        chVal = (char)(48 + (ushort)(rnd / 2 % 10));
                     }
                     else
                     {
-                        chVal = (char)(65 + (ushort)(rnd % 26));
+                        chVal = (char)(65 + (ushort)(rnd / 2 % 26));
                     }
                     num += chVal.ToString();
                 }

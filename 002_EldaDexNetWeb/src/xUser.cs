@@ -27,10 +27,6 @@ namespace EldaDex.Net.Web
             }
 
             string cstr = "is_vcode_" + vtype + "_" + vaction + "_";
-            int last = HttpContext.Current.Request.Cookies[cstr + "lastsend"] == null ? 0 : int.Parse(HttpContext.Current.Request.Cookies[cstr + "lastsend"].Value);
-            if (last > Common.convertTime2Int(DateTime.Now.AddMinutes(-1))) {
-                SiteHelper.responseMsg("Time limited", true);
-            }
 
             MsSQL mCnn = new MsSQL(SiteHelper.mCode());
             mCnn.OpenConnection(SiteHelper.connString());
@@ -218,11 +214,17 @@ namespace EldaDex.Net.Web
                 {
                     SiteHelper.responseMsg("Invalid action", true, mCnn);
                 }
+            // one code a minute to the same address, number or member, kept on the server
+            string lastKey = cstr + "_" + uid + "_lastsend";
+            int last = SiteHelper.WebCache[lastKey] == null ? 0 : (int)SiteHelper.WebCache[lastKey];
+            if (last > Common.convertTime2Int(DateTime.Now.AddMinutes(-1))) {
+                SiteHelper.responseMsg("Time limited", true, mCnn);
+            }
             if (vtype == "email")
             {
                 if (!canSendMail)
                 {
-                    SiteHelper.responseMsg("Email vCode disabled", true);
+                    SiteHelper.responseMsg("Email vCode disabled", true, mCnn);
                 }
                 if (isValidate && mail_verified == "0")
                 {
@@ -238,7 +240,7 @@ namespace EldaDex.Net.Web
             {
                 if (!canSendSMS)
                 {
-                    SiteHelper.responseMsg("SMS vCode disabled", true);
+                    SiteHelper.responseMsg("SMS vCode disabled", true, mCnn);
                 }
                 if (isValidate && mobile_verified == "0")
                 {
@@ -254,7 +256,7 @@ namespace EldaDex.Net.Web
 
             HttpContext.Current.Session[cstr] = html;
             mCnn.CloseConnection();
-            HttpContext.Current.Response.Cookies[cstr.Substring(0, cstr.LastIndexOf("_") + 1) + "lastsend"].Value = Common.convertTime2Int(DateTime.Now).ToString();
+            SiteHelper.WebCache.Insert(lastKey, Common.convertTime2Int(DateTime.Now), null, DateTime.Now.AddMinutes(1), System.Web.Caching.Cache.NoSlidingExpiration);
             Common.responseMsg("0");
         }
 
@@ -437,7 +439,7 @@ namespace EldaDex.Net.Web
                     {
                         sAction = cstr.Replace("$vAction", "editcontact") + encryptor.MD5(cemail, SiteHelper.enkey).Substring(8, 16);
                         vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
-                        if (ovcode == "" || vCode == "" || ovcode != vCode) { SiteHelper.responseMsg("Invalid original email vCode", true); }
+                        if (ovcode == "" || vCode == "" || ovcode != vCode) { SiteHelper.responseMsg("Invalid original email vCode", true, mCnn); }
                     }
                     Hashtable htCfg = new Hashtable();
                     if (cuconfig != string.Empty) { htCfg = (Hashtable)JSON.Deserialize(cuconfig); }
@@ -463,7 +465,7 @@ namespace EldaDex.Net.Web
                     {
                         sAction = cstr.Replace("$vAction", "editcontact") + encryptor.MD5(ctel, SiteHelper.enkey).Substring(8, 16);
                         vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
-                        if (ovcode == "" || vCode == "" || ovcode != vCode) { SiteHelper.responseMsg("Invalid original mobile vCode", true); }
+                        if (ovcode == "" || vCode == "" || ovcode != vCode) { SiteHelper.responseMsg("Invalid original mobile vCode", true, mCnn); }
                     }
                     Hashtable htCfg = new Hashtable();
                     if (cuconfig != string.Empty) { htCfg = (Hashtable)JSON.Deserialize(cuconfig); }
