@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 // J7 finance, J8 services, J10 referral, J11 group upgrade, J12 reseller: member jobs that move money, with the
@@ -58,6 +59,19 @@ public class MemberBillingTests
         return admin.Get("/eldaDex.aspx?c=mgiftcard&at=export&gnumber=" + prefix).Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith(prefix)).ToArray();
     }
 
+    // The same request from count sessions of one member at once.
+    string[] AtOnce(string name, int count, string path)
+    {
+        ServicePointManager.FindServicePoint(new Uri(Browser.Base)).ConnectionLimit = 64;
+        Browser[] tabs = Enumerable.Range(0, count).Select(i => site.Login(name, "secret1")).ToArray();
+        string[] replies = new string[count];
+        Barrier start = new Barrier(count);
+        Thread[] threads = Enumerable.Range(0, count).Select(i => new Thread(() => { start.SignalAndWait(); replies[i] = tabs[i].Get(path); })).ToArray();
+        foreach (Thread t in threads) { t.Start(); }
+        foreach (Thread t in threads) { t.Join(); }
+        return replies;
+    }
+
     static string Card(string card, string action)
     {
         return "/eldaDex.aspx?c=finance&at=card_" + action + "&gnumber=" + card.Split('|')[0] + "&gcode=" + card.Split('|')[1];
@@ -100,6 +114,10 @@ public class MemberBillingTests
         Assert.Equal("-1|Invalid card number", stranger.Get(Card(card, "apply")));
         Assert.Equal("0", member.Get(Card(card, "apply")));
         Assert.Equal("-1|Invalid card status", member.Get(Card(card, "apply")));
+        string once = GiftCards(1, "stime=&etime=")[0];
+        Assert.Equal("0", member.Get(Card(once, "add")));
+        Assert.Single(AtOnce(name, 20, Card(once, "apply")), r => r == "0");
+        Assert.Equal("2.00", Balance(member));
         Assert.Equal("-1|Card has expired", member.Get(Card(GiftCards(1, "stime=&etime=" + DateTime.Now.AddDays(-2).ToString("yyyy-MM-dd"))[0], "add")));
         string later = GiftCards(1, "stime=" + DateTime.Now.AddDays(2).ToString("yyyy-MM-dd") + "&etime=")[0];
         Assert.Equal("0", member.Get(Card(later, "add")));
@@ -121,6 +139,7 @@ public class MemberBillingTests
         Assert.Equal("41.00", Balance(member));
         Assert.Contains("\"account\":", Db.Text("select sconfig from [service_list] where sid=@p0", sid));
         Assert.Contains("<tr id=\"tr" + sid + "\">", member.Get("/eldaDex.aspx?c=myservice"));
+        Assert.Contains("<tr id=\"tr" + sid + "\">", member.Get("/eldaDex.aspx?c=myservice&pagesize=0"));
         Assert.Contains("Remaining time", member.Get("/eldaDex.aspx?c=myservice&id=" + sid));
         Assert.Contains("<th>Plan</th><td>basic</td>", member.Get("/eldaDex.aspx?c=myservice&at=view_service&productid=1&id=" + sid));
 
@@ -181,6 +200,9 @@ public class MemberBillingTests
             Assert.Equal("-1|Not more than the available amount", referrer.Get("/eldaDex.aspx?c=withdraw&m=10&p=balance"));
             Assert.Equal("-1|Not less than the minimum amount", referrer.Get("/eldaDex.aspx?c=withdraw&m=5&p=balance"));
             Assert.Contains("<tr><th>Commission withdrawn</th><td>15</td></tr>", referrer.Get("/eldaDex.aspx?c=referral"));
+            Db.Value("update [sys_config] set cname='referral_off' where cname='referral'");
+            try { Assert.Equal("-1|Feature is temporarily disabled", referrer.Get("/eldaDex.aspx?c=withdraw&m=5&p=balance")); }
+            finally { Db.Value("update [sys_config] set cname='referral' where cname='referral_off'"); }
         }
         finally
         {
@@ -236,6 +258,9 @@ public class MemberBillingTests
         Assert.Equal("0", reseller.Post("/eldaDex.aspx?c=rmuser", "uid=" + suid + "&name=Subby&qq=0&gid=" + gid + "&password="));
         Assert.Contains("<tr id=\"tr" + suid + "\"><td>" + suid + "</td><td>" + sub + "</td><td>Subby</td><td class=\"ct\" name=\"vcount\">0</td><td>5.00</td>", reseller.Get("/eldaDex.aspx?c=rmuser"));
         Assert.Equal("15.00", Balance(reseller));
+        Assert.Equal(15, AtOnce(name, 20, "/eldaDex.aspx?c=rmuser&at=deposit&uid=" + suid + "&amount=1").Count(r => r == "0"));
+        Assert.Equal("0.00", Balance(reseller));
+        Assert.Equal("16", Db.Text("select count(distinct pbalance) from [pay_list] where uid=@p0 and ptype=-4", uid));
 
         Assert.Contains("<title>Brand " + name + "</title>", Send(Browser.Base + "/reseller.aspx", null, domain));
         Assert.Contains("<title>Example Hosting</title>", Send(Browser.Base + "/reseller.aspx", null));

@@ -185,7 +185,7 @@ namespace EldaDex.Net.Web
             MsSQL msSQL = new MsSQL(SiteHelper.mCode());
             msSQL.OpenConnection(SiteHelper.connString());
             string rconfig = msSQL.SingleColValue("select cconfig from [sys_config] where cname='referral'");
-            if (rconfig == string.Empty)
+            if (string.IsNullOrEmpty(rconfig))
             {
                 msSQL.CloseConnection();
                 Common.responseMsg("-1|Feature is temporarily disabled");
@@ -197,6 +197,7 @@ namespace EldaDex.Net.Web
                 // check amount
                 if (int_amount < int.Parse(row_rconfig["min_pay"].ToString()))
                 {
+                    msSQL.CloseConnection();
                     Common.responseMsg("-1|Not less than the minimum amount");
                 }
 
@@ -214,6 +215,7 @@ namespace EldaDex.Net.Web
                 // check amount
                 if (int_amount < int.Parse(row_rconfig["min_trans"].ToString()))
                 {
+                    msSQL.CloseConnection();
                     Common.responseMsg("-1|Not less than the minimum amount");
                 }
 
@@ -459,6 +461,10 @@ namespace EldaDex.Net.Web
                     discount = "1";
                 }
                 productData = productData.Insert(bracketIndex - 1, ",\"discount\":\"" + discount + "\",\"productType\":\"" + productType + "\"");
+            }
+            else
+            {
+                msSQL.CloseConnection();
             }
             NameValueCollection moduleParams = new NameValueCollection();
             foreach (string key in parameters.AllKeys)

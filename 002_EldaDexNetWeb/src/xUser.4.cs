@@ -72,7 +72,7 @@ namespace EldaDex.Net.Web
 				// is used, and 10 is the fallback.
 				if (pageSize == "") pageSize = (HttpContext.Current.Request.Cookies["is_service_pagesize"] == null) ? "" : HttpContext.Current.Request.Cookies["is_service_pagesize"].Value;
 				else HttpContext.Current.Response.Cookies["is_service_pagesize"].Value = pageSize;
-				if (!Common.IsNum(pageSize)) pageSize = "10";
+				if (!Common.IsNum(pageSize) || int.Parse(pageSize) < 1) pageSize = "10";
 
 				int recodeCount = int.Parse(msSql.SingleColValue("select count(sid) from [service_list] where " + sqlwhere));
 				int page = Common.IsNum(postData["page"]) ? int.Parse(postData["page"]) : 1;
@@ -509,11 +509,13 @@ namespace EldaDex.Net.Web
 					// Balance is read before the update so pbalance can record the balance after
 					// the card amount is added.
 					double balance = double.Parse(msSql.SingleColValue("select balance from [user_list] where uid=" + uid));
-					msSql.ExecuteSql("update [gift_card] set gstatus=1 where gnumber=" + cardNumber + 
-						";update [user_list] set balance=balance+" + gamount + " where uid=" + uid + 
+					// The card is used and credited only if it is still the caller's unused card, so a
+					// concurrent apply of the same card gets no row back and credits nothing.
+					if (msSql.SingleColValue("update [gift_card] set gstatus=1 where gnumber=" + cardNumber + " and guid=" + uid + " and gstatus=0" +
+						";if @@ROWCOUNT=1 begin update [user_list] set balance=balance+" + gamount + " where uid=" + uid + 
 						";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + 
 						SiteHelper.getPayLogID(uid) + "," + uid + "," + gamount + ",'使用充值卡充值，卡号：[" + cardNumber + 
-						"]',1,7," + (balance + Convert.ToDouble(gamount)) + ");");
+						"]',1,7," + (balance + Convert.ToDouble(gamount)) + ");select 1 end;") == null) SiteHelper.responseMsg("Invalid card status", true, msSql);
 				}
 				else if (action == "push")
 				{

@@ -420,7 +420,8 @@ namespace EldaDex.Net.Web
             if (!isAdmin)
             {
                 double balance = double.Parse(msSQL.SingleColValue("select balance from [user_list] where uid=" + condition));
-                sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance-", amount, " where uid=", condition, ";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(condition) + "," + condition + ",-", amount, ",'", SqlQuote(args["log_transfer"].ToString()), "',1,-4,", balance - amount, ");" });
+                // the debit takes the amount only while the balance still covers it; the rest of the batch runs only then
+                sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance-", amount, " where uid=", condition, " and balance>=", amount, ";if @@ROWCOUNT=1 begin insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(condition) + "," + condition + ",-", amount, ",'", SqlQuote(args["log_transfer"].ToString()), "',1,-4,(select balance from [user_list] where uid=", condition, "));" });
                 if (balance < amount)
                 {
                     msSQL.CloseConnection();
@@ -434,9 +435,9 @@ namespace EldaDex.Net.Web
             }
             double targetBalance = double.Parse(msSQL.SingleColValue("select balance from [user_list] where uid=" + targetUid));
             sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance+", amount, " where uid=", targetUid, ";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(targetUid) + "," + targetUid + ",", amount, ",'", SqlQuote(args["log_deposit"].ToString()), "',1,4,", targetBalance + amount, ");" });
-            msSQL.ExecuteSql(sql);
+            string done = msSQL.SingleColValue(sql + (isAdmin ? "select 1;" : "select 1 end;"));
             msSQL.CloseConnection();
-            return "0";
+            return (done == null) ? "-1|Amount can not exceed your balance" : "0";
         }
     }
 }
