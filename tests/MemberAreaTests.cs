@@ -168,6 +168,7 @@ public class MemberAreaTests
         string name, other;
         Browser member = site.Member(out name);
         string tid = OpenTicket(member, Unique("Files"));
+        Assert.Equal("0", Upload(member, "attachment", "Log.TXT", "an upload given up|"));
         Assert.Equal("0", Upload(member, "attachment", "Log.TXT", "part one|"));
         Assert.Equal("0", Upload(member, "attachment", "Log.TXT", "part two", 1));
         Assert.Equal("0|1", member.Post("/IS_Upload.aspx?at=save&upload_action=attachment", "dir=attachment&atype=1&asid=" + tid + "&uploader_count=1&uploader_0_tmpname=log.txt&uploader_0_name=log.txt"));
@@ -203,6 +204,10 @@ public class MemberAreaTests
         Assert.Equal("var demo=1;", File.ReadAllText(Path.Combine(root, dir + "1", "plugin.js")));
         Assert.True(File.Exists(Path.Combine(root, dir + "0", dir + ".zip")));
         Assert.False(File.Exists(Path.Combine(root, dir + "0", "plugin.js")));
+        Assert.Equal("0", admin.Send("/IS_Upload.aspx?chunk=0&name=" + dir + ".js", null, "application/octet-stream", new byte[3000], "action: js_plugin"));
+        Assert.Equal("0", admin.Send("/IS_Upload.aspx?chunk=0&name=" + dir + ".zip", null, "application/octet-stream", zip.ToArray(), "action: js_plugin"));
+        Assert.Contains("\"file_1\":\"" + dir + ".zip\",\"filesize_1\":\"0\"", admin.Post("/IS_Upload.aspx?at=save&upload_action=js_plugin", "uploader_count=2&uploader_0_tmpname=" + dir
+            + ".js&uploader_0_name=" + dir + ".js&uploader_1_tmpname=" + dir + ".zip&uploader_1_name=" + dir + ".zip&dir=" + dir + "2&unzip=1"));
 
         string name;
         Browser member = site.Member(out name);

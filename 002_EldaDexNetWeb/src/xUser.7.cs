@@ -194,24 +194,30 @@ namespace EldaDex.Net.Web
                     }
                     else
                     {
-                        FileStream fStream = new FileStream(file_fullPath, chunk == 0 ? FileMode.OpenOrCreate : FileMode.Append);
-                        byte[] data = null;
-                        if (HttpContext.Current.Request.ContentType == "application/octet-stream" && HttpContext.Current.Request.ContentLength > 0)
+                        FileStream fStream = new FileStream(file_fullPath, chunk == 0 ? FileMode.Create : FileMode.Append);
+                        try
                         {
-                            data = new byte[HttpContext.Current.Request.InputStream.Length];
-                            HttpContext.Current.Request.InputStream.Read(data, 0, data.Length);
+                            byte[] data = null;
+                            if (HttpContext.Current.Request.ContentType == "application/octet-stream" && HttpContext.Current.Request.ContentLength > 0)
+                            {
+                                data = new byte[HttpContext.Current.Request.InputStream.Length];
+                                HttpContext.Current.Request.InputStream.Read(data, 0, data.Length);
+                            }
+                            else if (HttpContext.Current.Request.ContentType.Contains("multipart/form-data") && HttpContext.Current.Request.Files.Count > 0 && HttpContext.Current.Request.Files[0].ContentLength > 0)
+                            {
+                                data = new byte[HttpContext.Current.Request.Files[0].InputStream.Length];
+                                HttpContext.Current.Request.Files[0].InputStream.Read(data, 0, data.Length);
+                            }
+                            if (data != null)
+                            {
+                                fStream.Write(data, 0, data.Length);
+                            }
                         }
-                        else if (HttpContext.Current.Request.ContentType.Contains("multipart/form-data") && HttpContext.Current.Request.Files.Count > 0 && HttpContext.Current.Request.Files[0].ContentLength > 0)
+                        finally
                         {
-                            data = new byte[HttpContext.Current.Request.Files[0].InputStream.Length];
-                            HttpContext.Current.Request.Files[0].InputStream.Read(data, 0, data.Length);
+                            fStream.Close();
+                            fStream.Dispose();
                         }
-                        if (data != null)
-                        {
-                            fStream.Write(data, 0, data.Length);
-                        }
-                        fStream.Close();
-                        fStream.Dispose();
                         return "0";
                     }
                 default:
@@ -275,107 +281,113 @@ namespace EldaDex.Net.Web
                     SiteHelper.responseMsg("Invalid action", true, mssql);
                     break;
             }
-            string unzipPassword = ("." + SiteHelper.getUploadConfig(_action, "exts") + "$;").Replace(",", "$;.");
-            string typeWhiteList = "," + SiteHelper.getUploadConfig(_action, "exts") + ",";
-            int file_count = 0;
-            string up_file_name = string.Empty, file_path = string.Empty, file_name = string.Empty, up_file_ext = string.Empty, file_ext = string.Empty;
-            NameValueCollection filistData = new NameValueCollection();
-            string temp_path = HttpContext.Current.Server.MapPath(SiteHelper.getUploadConfig("get_temp_dir", "prefix"));
-
-            string save_dir = SiteHelper.getUploadConfig(_action, "prefix") + dir + "/";
-            filistData["dir"] = save_dir;
-
-            save_dir = HttpContext.Current.Server.MapPath(save_dir);
-
-            if (!Directory.Exists(save_dir))
+            try
             {
-                Directory.CreateDirectory(save_dir);
-            }
-            long filesize = 0;
-            for (int i = 0; i < uploader_count; i++)
-            {
-                up_file_name = Common.ConvertString(nameValueCollection_1["uploader_" + i.ToString() + "_tmpname"]).ToLower();
-                file_name = Common.ConvertString(nameValueCollection_1["uploader_" + i.ToString() + "_name"]).ToLower();
-                up_file_name = up_file_name.Replace("..", "").Replace("/", "");
-                file_name = file_name.Replace("..", "").Replace("/", "");
-                if (up_file_name.IndexOf(".") < 0 || file_name.IndexOf(".") < 0)
-                {
-                    continue;
-                }
-                up_file_ext = up_file_name.Substring(up_file_name.LastIndexOf(".") + 1);
-                file_ext = file_name.Substring(file_name.LastIndexOf(".") + 1);
-                if (typeWhiteList.IndexOf("," + up_file_ext + ",") < 0 || typeWhiteList.IndexOf("," + file_ext + ",") < 0)
-                {
-                    continue;
-                }
-                up_file_name = encryptor.MD5(up_file_name, passwordSalt).ToLower() + "." + file_ext;
-                file_path = temp_path + up_file_name;
+                string unzipPassword = ("." + SiteHelper.getUploadConfig(_action, "exts") + "$;").Replace(",", "$;.");
+                string typeWhiteList = "," + SiteHelper.getUploadConfig(_action, "exts") + ",";
+                int file_count = 0;
+                string up_file_name = string.Empty, file_path = string.Empty, file_name = string.Empty, up_file_ext = string.Empty, file_ext = string.Empty;
+                NameValueCollection filistData = new NameValueCollection();
+                string temp_path = HttpContext.Current.Server.MapPath(SiteHelper.getUploadConfig("get_temp_dir", "prefix"));
 
-                if (File.Exists(file_path)) //临时文件是存在的。
+                string save_dir = SiteHelper.getUploadConfig(_action, "prefix") + dir + "/";
+                filistData["dir"] = save_dir;
+
+                save_dir = HttpContext.Current.Server.MapPath(save_dir);
+
+                if (!Directory.Exists(save_dir))
                 {
-                    if (file_ext == "zip" && unzip != false)
+                    Directory.CreateDirectory(save_dir);
+                }
+                long filesize = 0;
+                for (int i = 0; i < uploader_count; i++)
+                {
+                    up_file_name = Common.ConvertString(nameValueCollection_1["uploader_" + i.ToString() + "_tmpname"]).ToLower();
+                    file_name = Common.ConvertString(nameValueCollection_1["uploader_" + i.ToString() + "_name"]).ToLower();
+                    up_file_name = up_file_name.Replace("..", "").Replace("/", "");
+                    file_name = file_name.Replace("..", "").Replace("/", "");
+                    if (up_file_name.IndexOf(".") < 0 || file_name.IndexOf(".") < 0)
                     {
-                        if (ZipEntriesInsideFolder(file_path, save_dir))
-                        {
-                            new ICSharpCode.SharpZipLib.Zip.FastZip().ExtractZip(file_path, save_dir, unzipPassword);
-                        }
+                        continue;
                     }
-                    else
+                    up_file_ext = up_file_name.Substring(up_file_name.LastIndexOf(".") + 1);
+                    file_ext = file_name.Substring(file_name.LastIndexOf(".") + 1);
+                    if (typeWhiteList.IndexOf("," + up_file_ext + ",") < 0 || typeWhiteList.IndexOf("," + file_ext + ",") < 0)
+                    {
+                        continue;
+                    }
+                    up_file_name = encryptor.MD5(up_file_name, passwordSalt).ToLower() + "." + file_ext;
+                    file_path = temp_path + up_file_name;
+
+                    if (File.Exists(file_path)) //临时文件是存在的。
                     {
                         filesize = new FileInfo(file_path).Length / 1024;
-                        if (isAttachment)
+                        if (file_ext == "zip" && unzip != false)
                         {
-                            if (File.Exists(save_dir + up_file_name))
+                            if (ZipEntriesInsideFolder(file_path, save_dir))
                             {
-                                File.Delete(save_dir + up_file_name);
+                                new ICSharpCode.SharpZipLib.Zip.FastZip().ExtractZip(file_path, save_dir, unzipPassword);
                             }
-                            File.Move(file_path, save_dir + up_file_name);
                         }
                         else
                         {
-                            if (File.Exists(save_dir + file_name))
+                            if (isAttachment)
                             {
-                                File.Delete(save_dir + file_name);
+                                if (File.Exists(save_dir + up_file_name))
+                                {
+                                    File.Delete(save_dir + up_file_name);
+                                }
+                                File.Move(file_path, save_dir + up_file_name);
                             }
-                            File.Move(file_path, save_dir + file_name);
+                            else
+                            {
+                                if (File.Exists(save_dir + file_name))
+                                {
+                                    File.Delete(save_dir + file_name);
+                                }
+                                File.Move(file_path, save_dir + file_name);
+                            }
                         }
+                        File.Delete(file_path);
+                        filistData["tempfile_" + i.ToString()] = up_file_name;
+                        filistData["file_" + i.ToString()] = file_name;
+                        filistData["filesize_" + i.ToString()] = filesize.ToString();
+                        file_count++;
                     }
-                    File.Delete(file_path);
-                    filistData["tempfile_" + i.ToString()] = up_file_name;
-                    filistData["file_" + i.ToString()] = file_name;
-                    filistData["filesize_" + i.ToString()] = filesize.ToString();
-                    file_count++;
-                }
 
-            }
-            filistData["file_count"] = file_count.ToString();
-            if (_action == "attachment")
-            {
-                if (file_count > 0)
-                {
-                    for (int i = 0; i < uploader_count; i++)
-                    {
-                        if (filistData["file_" + i.ToString()] == null)
-                        {
-                            continue;
-                        }
-                        mssql.ExecuteSql("insert into [attachment_list] (atype,asid,aname,aurl,atime,extfield1) values (" +
-                            atype + "," + asid + ",'" + filistData["file_" + i.ToString()].Replace("'", "''") + "','" +
-                            filistData["dir"] + filistData["tempfile_" + i.ToString()] + "'," +
-                            Common.convertTime2Int(DateTime.Now).ToString() + "," + filistData["filesize_" + i.ToString()] + ")");
-                    }
-                    if (atype == "1")
-                    {
-                        mssql.ExecuteSql("update [ticket_list] set attcount=(select count(aid) from [attachment_list] where atype=" + atype + " and asid=" + asid + ") where tid=" + asid);
-                    }
                 }
-                result = "0|" + filistData["file_count"];
+                filistData["file_count"] = file_count.ToString();
+                if (_action == "attachment")
+                {
+                    if (file_count > 0)
+                    {
+                        for (int i = 0; i < uploader_count; i++)
+                        {
+                            if (filistData["file_" + i.ToString()] == null)
+                            {
+                                continue;
+                            }
+                            mssql.ExecuteSql("insert into [attachment_list] (atype,asid,aname,aurl,atime,extfield1) values (" +
+                                atype + "," + asid + ",'" + filistData["file_" + i.ToString()].Replace("'", "''") + "','" +
+                                filistData["dir"] + filistData["tempfile_" + i.ToString()] + "'," +
+                                Common.convertTime2Int(DateTime.Now).ToString() + "," + filistData["filesize_" + i.ToString()] + ")");
+                        }
+                        if (atype == "1")
+                        {
+                            mssql.ExecuteSql("update [ticket_list] set attcount=(select count(aid) from [attachment_list] where atype=" + atype + " and asid=" + asid + ") where tid=" + asid);
+                        }
+                    }
+                    result = "0|" + filistData["file_count"];
+                }
+                else
+                {
+                    result = "0|" + JSON.Serialize(filistData);
+                }
             }
-            else
+            finally
             {
-                result = "0|" + JSON.Serialize(filistData);
+                mssql.CloseConnection();
             }
-            mssql.CloseConnection();
             return result;
         }
 
