@@ -1,12 +1,18 @@
 using System;
 using System.Collections;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web;
 using EldaDex.Net.Lib;
+using EldaDex.Net.Web;
 using Xunit;
 
 // Rights, J16-J20, J26, J27: the admin sections, used through the portal page as the administrator does.
@@ -36,6 +42,12 @@ public class AdminAreaTests
         string s = "";
         foreach (string k in f.AllKeys) { s += "&" + k + "=" + HttpUtility.UrlEncode(f[k]); }
         return s.Substring(1);
+    }
+
+    // The list's link to page 2, followed.
+    static string PageTwo(Browser admin, string list)
+    {
+        return admin.Get("/eldaDex.aspx" + HttpUtility.HtmlDecode(Regex.Match(admin.Get(list), "\"pages\">.*?<a href=\"([^\"]*)\">2</a>").Groups[1].Value));
     }
 
     static string Uid(Browser member) { return JSON.GetValue(member.Get(P + "ajax&dt=user"), "uid"); }
@@ -99,6 +111,11 @@ public class AdminAreaTests
         Assert.Equal(tid, Row(admin.Get(P + "mticket&uid=" + uid + "&tstatus=4"), "Printer"));
         Assert.Equal("0", admin.Post(P + "mticket&at=del", "ids=" + tid));
         Assert.Contains("Ticket not found!", admin.Get(P + "mviewtk&id=" + tid));
+        // the page links keep the department filter
+        Db.Value("insert into [ticket_list] (uid,ttitle,email) values (@p0,'Other',1)", int.Parse(uid));
+        for (int i = 0; i < 11; i++) { Db.Value("insert into [ticket_list] (uid,ttitle,email,tdepartment) values (@p0,'Paged',1,7)", int.Parse(uid)); }
+        Assert.Contains("11 tickets", PageTwo(admin, P + "mticket&uid=" + uid + "&tdepartment=7"));
+        Db.Value("delete from [ticket_list] where uid=@p0", int.Parse(uid));
     }
 
     [Fact]
@@ -120,6 +137,8 @@ public class AdminAreaTests
         Assert.Equal("0", admin.Post(P + "mnotice", "uids=&pids=&utypes=" + utype + "&uservice=0&ntype=0&ntype=1&ntitle=Outage+" + s + "&ncontent=Tonight"));
         Assert.Contains("Outage " + s, member.Get(P + "tklist"));
         Assert.Equal(1, Db.Value("select count(*) from [mail_list] where uid=@p0 and subject=@p1", int.Parse(uid), "Outage " + s));
+        Assert.Equal("0", admin.Post(P + "mnotice", "uids=" + uid + ",&pids=&utypes=&uservice=0&ntype=0&ntitle=Again+" + s + "&ncontent=Tonight"));
+        Assert.Contains("Again " + s, member.Get(P + "tklist"));
     }
 
     [Fact]
@@ -138,6 +157,14 @@ public class AdminAreaTests
         Assert.Equal("2026-01-02 10:00:00", JSON.GetValue(shown, "ntime"));
         Assert.Equal("0", admin.Get(P + "mnews&at=del&nid=" + nid));
         Assert.Equal("", Row(admin.Get(P + "mnews&ntype=2"), title));
+        // a type posted without a name is saved with an empty one
+        string types = Db.Text("select cconfig from [sys_config] where cname='news_type' and ctype=5");
+        try
+        {
+            Assert.Equal("0", admin.Post(P + "mnews&at=snt", "tid=1,2&tname=Announcements"));
+            Assert.Equal("{\"nt_1\":\"Announcements\",\"nt_2\":\"\"}", Db.Text("select cconfig from [sys_config] where cname='news_type' and ctype=5"));
+        }
+        finally { Db.Value("update [sys_config] set cconfig=@p0 where cname='news_type' and ctype=5", types); }
     }
 
     // The base settings form as the page fills it from the stored rows.
@@ -268,6 +295,10 @@ public class AdminAreaTests
         string list = admin.Get(P + "mlog&uid=" + uid + "&kw=" + name);
         Assert.NotEqual("", Row(list, "old " + name));
         Assert.Equal("", Row(admin.Get(P + "mlog&uid=" + uid + "&lstatus=2"), "old " + name));
+        // the page links keep the keyword
+        for (int i = 0; i < 11; i++) { Db.Value("insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values (@p0,0,0,0,@p1,1)", int.Parse(uid), "paged " + name); }
+        Assert.Contains("11 entries", PageTwo(admin, P + "mlog&uid=" + uid + "&kw=paged"));
+        Db.Value("delete from [log_list] where ldes=@p0", "paged " + name);
         Assert.Equal("-1|The number of days for data cleaning up can not be less than 1", admin.Post(P + "mclear", "cdt=log&cdays=0"));
         Assert.Equal("0", admin.Post(P + "mclear", "cdt=log&cdt=ticket&cdays=365"));
         list = admin.Get(P + "mlog&uid=" + uid);
@@ -352,5 +383,50 @@ public class AdminAreaTests
         Assert.Equal("3.1.3", JSON.GetValue(update, "newVersion"));
         Assert.Equal("", JSON.GetValue(update, "errorMsg"));
         Assert.Equal("{\"status\":\"error\",\"msg\":\"Not available\"}", admin.Get(P + "market&subaction=list&type=3"));
+    }
+
+    // Runs a private xAdmin method in-process (the leading arguments, then the request's query and form) on a pool
+    // of one connection, then takes that connection itself: one the method left open makes this time out.
+    static string InProcess(string method, string query, string form, params object[] head)
+    {
+        LocalRequest request = new LocalRequest("/eldaDex.aspx", query, form, null);
+        string pool = Environment.GetEnvironmentVariable("EDX_SQL") + "Max Pool Size=1;Connect Timeout=5;";
+        ConfigurationManager.AppSettings["connectionStrings"] = pool;
+        typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(request.Context, null);
+        string result = "";
+        try
+        {
+            result = (string)typeof(xAdmin).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, head.Concat(new object[] { request.Context.Request.QueryString, request.Context.Request.Form }).ToArray());
+        }
+        catch (ThreadAbortException) { Thread.ResetAbort(); }
+        catch (TargetInvocationException e) when (e.InnerException is ThreadAbortException) { Thread.ResetAbort(); }
+        using (SqlConnection c = new SqlConnection(pool)) { c.Open(); }
+        return request.Body() + result;
+    }
+
+    [Fact]
+    public void DatesReadUnderAnotherCultureAndConnectionReleasedAfterFinancePageAndFailedBackup()
+    {
+        string name, backup = Path.Combine(Environment.GetEnvironmentVariable("EDX_SITE"), "files", "backup", "database");
+        string uid = Uid(site.Member(out name));
+        Db.Value("insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus,ltime) values (@p0,0,0,0,@p1,1,@p2)", int.Parse(uid), "old " + name, DateTime.Now.AddDays(-400));
+        Db.Value("insert into [ticket_list] (uid,ttitle,email) values (@p0,'Dated',1)", int.Parse(uid));
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("0", InProcess("CleanupOldData", "c=mclear", "cdt=log&cdays=365", "mclear", "1"));
+            Assert.Contains("1 tickets", InProcess("BuildTicketListPage", "c=mticket&uid=" + uid + "&etime=" + DateTime.Now.ToString("yyyy-MM-dd"), null, "mticket", "1"));
+        }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
+        Assert.Null(Db.Text("select lid from [log_list] where ldes=@p0", "old " + name));
+
+        Assert.Contains("update=0", InProcess("BuildAdminReport", "c=mreports&r=finance", null, "mreports"));
+        // a backup folder where no file can be written (here a read-only file system) makes the backup fail
+        Directory.Move(Directory.CreateDirectory(backup).FullName, backup + ".keep");
+        Process.Start("ln", "-s /proc/self " + backup).WaitForExit();
+        try { Assert.NotEqual("0", InProcess("BuildBackupPage", "c=mbackup&at=add&bt=database", null, "mbackup")); }
+        finally { File.Delete(backup); Directory.Move(backup + ".keep", backup); }
     }
 }

@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Web;
 using Xunit;
 
 // J22 members and member groups, J23 reports and pay log, J24 coupons, referral payouts and gift cards.
@@ -34,6 +35,9 @@ public class AdminMembersTests
         Assert.Equal(new[] { uid.ToString() }, Rows(admin.Get("/eldaDex.aspx?c=muser&uname=" + name + "&utype=0&ustatus=0")));
         Assert.Equal("0|0", admin.Post("/eldaDex.aspx?c=muser&at=save", Edit(uid, name, "utype=0&udes=note" + uid + "&extfield1=ext" + uid + "&upass=newpass1")));
         Assert.Equal(new[] { uid.ToString() }, Rows(admin.Get("/eldaDex.aspx?c=muser&udes=note" + uid + "&extfield1=ext" + uid)));
+        // an API key is cut to the 255 characters its column holds
+        Assert.Equal("0|0", admin.Post("/eldaDex.aspx?c=muser&at=save", Edit(uid, name, "utype=0&apikey=" + new string('k', 300))));
+        Assert.Equal(new string('k', 255), Db.Text("select apikey from [user_list] where uid=@p0", uid));
         Browser member = site.Login(name, "newpass1");
         // a member suspended while logged in is handled as anonymous until reactivated
         Assert.Equal("0|0", admin.Post("/eldaDex.aspx?c=muser&at=save", Edit(uid, name, "utype=0").Replace("ustatus=0", "ustatus=2")));
@@ -41,6 +45,7 @@ public class AdminMembersTests
         Assert.Equal("0|0", admin.Post("/eldaDex.aspx?c=muser&at=save", Edit(uid, name, "utype=0")));
         Assert.Contains("<b>" + name + "</b>", site.Login(name, "newpass1").Get("/eldaDex.aspx"));
         Assert.Equal("-1|Description is empty", admin.Post("/eldaDex.aspx?c=muser&at=cb", "uid=" + uid + "&balance=5&total=5&pdes="));
+        Assert.Equal("-1|User does not exist", admin.Post("/eldaDex.aspx?c=muser&at=cb", "uid=999999&balance=5&total=5&pdes=topup"));
         Assert.Equal("0|0", admin.Post("/eldaDex.aspx?c=muser&at=cb", "uid=" + uid + "&balance=25.5&total=30&pdes=topup"));
         Assert.Contains("<td>25.50</td><td>30.00</td>", admin.Get("/eldaDex.aspx?c=muser&uid=" + uid));
         Assert.Contains("name=\"amount\">25.50</td><td class=\"ct\" name=\"balance\">25.50</td><td class=\"ct\" name=\"des\">topup|Old{balance:0,total:0} New{balance:25.5,total:30}", admin.Get("/eldaDex.aspx?c=mplog&uid=" + uid));
@@ -49,6 +54,11 @@ public class AdminMembersTests
         Assert.Empty(Rows(admin.Get("/eldaDex.aspx?c=muser&uid=" + uid)));
         Assert.DoesNotContain("<b>" + name + "</b>", member.Get("/eldaDex.aspx"));
         Assert.Null(Db.Text("select pid from [pay_list] where uid=@p0", uid));
+        // the page links keep the status and extra field filters
+        for (int i = 0; i < 11; i++) { Db.Value("insert into [user_list] (uname,ustatus,extfield2) values (@p0,1,@p1)", "paged" + i + name, name); }
+        string list = admin.Get("/eldaDex.aspx?c=muser&ustatus=1&extfield2=" + name);
+        Assert.Contains("11 members", admin.Get("/eldaDex.aspx" + HttpUtility.HtmlDecode(Regex.Match(list, "\"pages\">.*?<a href=\"([^\"]*)\">2</a>").Groups[1].Value)));
+        Db.Value("delete from [user_list] where extfield2=@p0", name);
     }
 
     // The admin keeps the ugs cookie while logged in as the member; the uss that at=lus issues must still match it.
@@ -238,6 +248,7 @@ public class AdminMembersTests
         string name;
         site.Member(out name);
         int uid = Uid(name);
+        Assert.Equal("-1|Not enough free card numbers for this prefix", admin.Post("/eldaDex.aspx?c=mgiftcard&at=generate", "gcount=9000&prefix=54321&gamount=25&guid=" + uid + "&stime=&etime="));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=generate", "gcount=2&prefix=54321&gamount=25&guid=" + uid + "&stime=2026-01-01&etime="));
         string[] ids = Rows(admin.Get("/eldaDex.aspx?c=mgiftcard&guid=" + uid));
         Assert.Equal(2, ids.Length);

@@ -70,6 +70,11 @@ public class LicenceGatedTests
         string sid = member.Get("/eldaDex.aspx?c=order&at=checkout&pid=1&cycle=1").Substring(2);
 
         Assert.Contains("<tr id=\"tr" + sid + "\">", Call("RenderServiceAdmin", "c=mservice&uid=" + uid, null));
+        Assert.Contains("<tr id=\"tr" + sid + "\">", Call("RenderServiceAdmin", "c=mservice&pagesize=0&uid=" + uid, null));
+        // a consumption record saved without a time keeps its time
+        string cid = Db.Text("select cid from [consumer_list] where serviceid=" + sid), ctime = Db.Text("select ctime from [consumer_list] where cid=" + cid);
+        Assert.Equal("0|" + sid, Call("RenderServiceAdmin", "c=mservice&at=sconsumer", "sid=" + sid + "&amount" + cid + "=9"));
+        Assert.Equal(ctime, Db.Text("select ctime from [consumer_list] where cid=" + cid));
 
         Assert.Equal("0|0", Call("RenderServiceAdmin", "c=mservice", "sid=" + sid + "&uid=" + uid + "&pid=1&newssid=0&sfprice=10&sprice=10&spmothod=1&spcycle=1"
             + "&sstatus=0&autorenew=1&ctime=2024-01-01&stime=2024-01-01&etime=2030-01-01&sname=edited&updatess=1"));

@@ -89,7 +89,7 @@ namespace EldaDex.Net.Web
                         
                         Hashtable CID_COST = new Hashtable();
                         msn.OpenConnection(SiteHelper.connString());
-                        SqlDataReader sdr = msn.ExecuteSqlRs("select cid,amount,stime,etime,cconfig from [consumer_list] where " +gsids);
+                        SqlDataReader sdr = msn.ExecuteSqlRs("select cid,amount,stime,etime,cconfig,ctime from [consumer_list] where " +gsids);
                         gsids = string.Empty;
                         while (sdr.Read())
                         {
@@ -97,7 +97,7 @@ namespace EldaDex.Net.Web
                             string amount = Common.IsNum(nameValue_POST["amount" + cid]) ? double.Parse(nameValue_POST["amount" + cid]).ToString("0.00") : sdr.GetDouble(1).ToString("0.00");
                             string stime = Common.isDateTime(nameValue_POST["stime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["stime" + cid])) : "" + sdr.GetInt32(2);
                             string etime = Common.isDateTime(nameValue_POST["etime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["etime" + cid])) : "" + sdr.GetInt32(3);
-                            string ctime = Common.isDateTime(nameValue_POST["ctime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["ctime" + cid])) : "" + sdr.GetInt32(3);
+                            string ctime = Common.isDateTime(nameValue_POST["ctime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["ctime" + cid])) : "" + sdr.GetInt32(5);
                             string cconfig = sdr.GetString(4);
 
                             string ccost_render = Common.IsNum(nameValue_POST["reseller" + cid]) ? double.Parse(nameValue_POST["reseller" + cid]).ToString("0.00") : "0.00";
@@ -375,7 +375,8 @@ namespace EldaDex.Net.Web
                 {
                     HttpContext.Current.Response.Cookies["is_service_pagesize"].Value = pagesize;
                 }
-                if (!Common.IsNum(pagesize))
+                int pagesizeValue;
+                if (!int.TryParse(pagesize, out pagesizeValue) || pagesizeValue < 1)
                     pagesize = "10";
 
                 int gtotal = 0;

@@ -40,7 +40,12 @@ namespace EldaDex.Net.Web
                     }
 
                     SqlDataReader uRs = Conn.ExecuteSqlRs("select balance,total from [user_list] where uid=" + userId);
-                    uRs.Read();
+                    if (!uRs.Read())
+                    {
+                        uRs.Close();
+                        Conn.CloseConnection();
+                        Common.responseMsg("-1|User does not exist");
+                    }
                     double userOldBalance = uRs.GetDouble(0);
                     double userOldTotal = uRs.GetDouble(1);
                     uRs.Close();
@@ -107,7 +112,7 @@ namespace EldaDex.Net.Web
                         userDes = userDes.Substring(0, 255);
                     string userApiKey = Common.ConvertString(Cookie["apikey"]);
                     if (userApiKey.Length > 255)
-                        userApiKey = userApiKey.Substring(0, 50);
+                        userApiKey = userApiKey.Substring(0, 255);
                     string userPass = Cookie["upass"] == null ? "" : Cookie["upass"].ToLower();
                     string userAdminPass = Cookie["adminps"] == null ? "" : Cookie["adminps"].ToLower();
                     if (userPass != "")
@@ -357,6 +362,7 @@ namespace EldaDex.Net.Web
                 {
                     strWhere = strWhere + " and ustatus=" + ustatus;
                 }
+                string extQuery = string.Empty;
                 for (int i = 1; i < SiteHelper.userExtFieldsCount; i++)
                 {
                     string postColumn = "extfield" + i.ToString();
@@ -364,6 +370,7 @@ namespace EldaDex.Net.Web
                     if (postV != "")
                     {
                         strWhere = strWhere + " and " + postColumn + " like '%" + postV + "%'";
+                        extQuery = extQuery + "&" + postColumn + "=" + postV;
                     }
                 }
 
@@ -405,7 +412,7 @@ namespace EldaDex.Net.Web
                 Conn.CloseConnection();
                 //输出
                 sb.Replace("{$eldadex_ufsetting}", SiteHelper.readConfig("user_extfield_setting")).Replace("{$eldadex_ufcount}", SiteHelper.userExtFieldsCount.ToString()).Replace("{$eldadex_list}", strTemp.ToString()).Replace("{$eldadex_tc}", totalCount.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + strM + "&uid=" + userid + "&uname=" + uName + "&umail=" + uMail + "&utype=" + uType + "&name="
-                            + realName + "&tel=" + uTel + "&qq=" + uQQ + "&udes=" + uDes + "&order=" + order_Str + "&oda=" + os_Str + "&referral=" + uReferral + "&ip=" + ip + "&page=$page", page, pageCount));
+                            + realName + "&tel=" + uTel + "&qq=" + uQQ + "&udes=" + uDes + "&order=" + order_Str + "&oda=" + os_Str + "&referral=" + uReferral + "&ip=" + ip + "&ustatus=" + ustatus + "&reseller=" + uReseller + "&resellerdomain=" + resellerDomain + extQuery + "&page=$page", page, pageCount));
             }
 
             return sb.ToString();

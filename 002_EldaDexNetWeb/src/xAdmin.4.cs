@@ -118,7 +118,7 @@ namespace EldaDex.Net.Web
                     }
                     if (etime != "")
                     {
-                        condition = condition + " and ttime<'" + DateTime.Parse(etime).AddDays(1.0).ToShortDateString() + "'";
+                        condition = condition + " and ttime<'" + DateTime.Parse(etime).AddDays(1.0).ToString("s") + "'";
                     }
                     if (tdepartment != "-1")
                     {
@@ -176,7 +176,7 @@ namespace EldaDex.Net.Web
                 {
                     refresh = "0";
                 }
-                stringBuilder.Replace("{$eldadex_autoRefresh}", refresh).Replace("{$eldadex_showTakeTime}", JSON.GetValue(ticketSetting, "taketime")).Replace("{$eldadex_departments}", departments).Replace("{$eldadex_list}", list).Replace("{$eldadex_tc}", totalCount.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString(string.Concat(new object[] { "?c=", tplFile, "&tid=", tid, "&uid=", uid, "&vid=", vid, "&title=", title, "&tstatus=", tstatus, "&stime=", stime, "&&etime=", etime, "&order=", order, "&oda=", direction, "&page=$page" }), pageSize, pageCount));
+                stringBuilder.Replace("{$eldadex_autoRefresh}", refresh).Replace("{$eldadex_showTakeTime}", JSON.GetValue(ticketSetting, "taketime")).Replace("{$eldadex_departments}", departments).Replace("{$eldadex_list}", list).Replace("{$eldadex_tc}", totalCount.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString(string.Concat(new object[] { "?c=", tplFile, "&tid=", tid, "&uid=", uid, "&vid=", vid, "&title=", title, "&tstatus=", tstatus, "&tdepartment=", tdepartment, "&stime=", stime, "&&etime=", etime, "&order=", order, "&oda=", direction, "&page=$page" }), pageSize, pageCount));
             }
             return stringBuilder.ToString();
         }

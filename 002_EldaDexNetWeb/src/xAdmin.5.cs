@@ -613,9 +613,9 @@ namespace EldaDex.Net.Web
 
                     if (cdt.IndexOf(",log,") > -1)
                     {
-                        // dt.ToString() uses the server's current culture date format inside the
-                        // SQL literal.
-                        sqlstr += "delete from [log_list] where ltime<'" + dt.ToString() + "';";
+                        // dt.ToString("s") is the ISO 8601 form (yyyy-MM-ddTHH:mm:ss), which the
+                        // database reads the same whatever the server's culture.
+                        sqlstr += "delete from [log_list] where ltime<'" + dt.ToString("s") + "';";
                     }
                     if (cdt.IndexOf(",mail,") > -1)
                     {
@@ -626,19 +626,19 @@ namespace EldaDex.Net.Web
 
                     if (cdt.IndexOf(",ticket,") > -1)
                     {
-                        sqlstr += "delete from [ticket_list] where ttime<'" + dt.ToString() + "';";
+                        sqlstr += "delete from [ticket_list] where ttime<'" + dt.ToString("s") + "';";
                     }
 
                     if (cdt.IndexOf(",plog,") > -1)
                     {
                         // Pay records of types 4 to 7 are kept whatever their age.
-                        sqlstr += "delete from [pay_list] where ptime<'" + dt.ToString() + "' and ptype not in (4,5,6,7);";
+                        sqlstr += "delete from [pay_list] where ptime<'" + dt.ToString("s") + "' and ptype not in (4,5,6,7);";
                     }
 
                     if (cdt.IndexOf(",referral,") > -1)
                     {
                         // Only referrals with rstatus 1 are removed.
-                        sqlstr += "delete from [referral_pay] where rstatus=1 and rtime<'" + dt.ToString() + "';";
+                        sqlstr += "delete from [referral_pay] where rstatus=1 and rtime<'" + dt.ToString("s") + "';";
                     }
 
                     if (sqlstr != "")

@@ -81,7 +81,7 @@ namespace EldaDex.Net.Web
             htmlstr.Replace("{$eldadex_list}", html_view.ToString())
                 .Replace("{$eldadex_tc}", tcount.ToString())
                 .Replace("{$eldadex_pc}", pagecount.ToString())
-                .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + type + "&uid=" + uid + "&vid=" + vid + "&lstatus=" + lstatus + "&page=$page", i_page, pagecount));
+                .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + type + "&uid=" + uid + "&vid=" + vid + "&lstatus=" + lstatus + "&kw=" + keyword + "&page=$page", i_page, pagecount));
             return htmlstr.ToString();
         }
 
@@ -91,9 +91,9 @@ namespace EldaDex.Net.Web
             StringBuilder htmlstr = new StringBuilder(SiteHelper.readTP("admin_customer_support", type));
             if (HttpContext.Current.Request.HttpMethod == "POST")
             {
-                string pid = Common.ConvertString(postdata["pids"]);
-                string utype = Common.ConvertString(postdata["utypes"]);
-                string uid = Common.ConvertString(postdata["uids"]);
+                string pid = string.Join(",", Common.ConvertString(postdata["pids"]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+                string utype = string.Join(",", Common.ConvertString(postdata["utypes"]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+                string uid = string.Join(",", Common.ConvertString(postdata["uids"]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
                 string ruser = postdata["ruser"] == "1" ? "1" : "0";
                 string uservice = Common.IsNum(postdata["uservice"]) ? int.Parse(postdata["uservice"]).ToString() : "1";
                 if (uid != "")

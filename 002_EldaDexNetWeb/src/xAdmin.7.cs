@@ -43,6 +43,12 @@ namespace EldaDex.Net.Web
 						prefix = prefix.Substring(0, 5);
 					}
 					db.OpenConnection(SiteHelper.connString());
+					// Suffixes run from 1000 to 9998, so at most 8999 cards fit one prefix.
+					if (count > 8999 - int.Parse(db.SingleColValue("select count(gid) from [gift_card] where gnumber between " + prefix + "1000 and " + prefix + "9998")))
+					{
+						db.CloseConnection();
+						Common.responseMsg("-1|Not enough free card numbers for this prefix");
+					}
 					for (int i = 0; i < count; i++)
 					{
 						string cardNumber = prefix + random.Next(1000, 9999);
@@ -241,11 +247,12 @@ namespace EldaDex.Net.Web
 							{
 								typeIds[i] = "1";
 							}
-							if (typeNames[i].Length > 50)
+							string typeName = (typeNames != null && i < typeNames.Length) ? typeNames[i] : "";
+							if (typeName.Length > 50)
 							{
-								typeNames[i] = typeNames[i].Substring(0, 50);
+								typeName = typeName.Substring(0, 50);
 							}
-							types["nt_" + typeIds[i]] = typeNames[i];
+							types["nt_" + typeIds[i]] = typeName;
 						}
 						db.OpenConnection(SiteHelper.connString());
 						db.ExecuteSql("update [sys_config] set cconfig='" + SqlLiteral(JSON.Serialize(types)) + "' where cname='news_type' and ctype=5");

@@ -142,8 +142,8 @@ namespace EldaDex.Net.Web
                 string sPList = string.Empty;
                 tDB.OpenConnection(SiteHelper.connString());
                 // update=0 only returns the live figures as JSON and stores nothing. update=2
-                // first clears all finance snapshots. Any other value opens and leaves the
-                // connection without a response.
+                // first clears all finance snapshots. Any other value closes the connection
+                // again and returns the template.
                 if (sUpdate == "0")
                 {
                     sParamOut = tDB.SingleColValue("select sum(amount) from [pay_list] where pstatus>0 and ptime>'" + oTime.ToString("yyyy/MM/dd 00:00:00") + "' and ptype in (5,6,7)");
@@ -233,6 +233,7 @@ namespace EldaDex.Net.Web
                     tDB.CloseConnection();
                     Common.responseMsg("0");
                 }
+                tDB.CloseConnection();
             }
             #endregion
             #region "Service"

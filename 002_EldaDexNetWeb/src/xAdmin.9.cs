@@ -60,9 +60,15 @@ namespace EldaDex.Net.Web
                         fileName = dbBackPath + fileName + ".bak.cs";
                         MsSQL oDB = new MsSQL(SiteHelper.mCode());
                         oDB.OpenConnection(SiteHelper.connString());
-                        string dbName = oDB.SingleColValue("select db_name()");
-                        oDB.ExecuteSql("backup database \""+ dbName +"\" to disk='" + fileName + "' with format,compression;");
-                        oDB.CloseConnection();
+                        try
+                        {
+                            string dbName = oDB.SingleColValue("select db_name()");
+                            oDB.ExecuteSql("backup database \""+ dbName +"\" to disk='" + fileName + "' with format,compression;");
+                        }
+                        finally
+                        {
+                            oDB.CloseConnection();
+                        }
                     }
                 }
                 catch (Exception errMsg)
