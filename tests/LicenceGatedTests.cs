@@ -2,12 +2,14 @@ using System;
 using System.Collections.Specialized;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using EldaDex.Net.Lib;
 using EldaDex.Net.Web;
 using Xunit;
 
@@ -76,11 +78,17 @@ public class LicenceGatedTests
         Assert.Equal("edited", Db.Text("select sname from [service_list] where sid=" + sid));
         Assert.Contains(": active,", member.Get("/eldaDex.aspx?c=module&show=text&serviceid=" + sid + "&action=custom_action&subaction=status"));
 
+        // two current bills, the first with paid referral commission: the clearing settlement keeps each bill's used
+        // part less its own commission (8 and 10, 11 of 30 days used, the day of deletion included)
+        int from = Common.convertTime2Int(DateTime.Now.AddDays(-10)), to = Common.convertTime2Int(DateTime.Now.AddDays(20));
+        Db.Value("update [consumer_list] set amount=10,stime=@p0,etime=@p1,cconfig='{\"referral_revenue\":\"2\"}' where serviceid=@p2", from, to, int.Parse(sid));
+        Db.Value("insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values (@p0,10,@p1,@p2,'bill','',@p1,1,@p3,1)", int.Parse(sid), from, to, int.Parse(uid));
         // remove_service is one of the module actions that the licence check in xModules refuses, so only a forced
         // delete goes through, and the module's refusal is logged
         Assert.Matches("^0\\|[0-9.]+$", Call("RenderServiceAdmin", "c=mservice&at=del&forcedelete=true&sid=" + sid, null));
         Assert.Null(Db.Text("select sid from [service_list] where sid=" + sid));
         Assert.Contains("error:Invalid License Domain", Db.Text("select top 1 ldes from [log_list] where vid=" + sid + " order by lid desc"));
+        Assert.InRange(double.Parse(Db.Text("select amount from [consumer_list] where serviceid=" + sid + " and cdes='Clearing settlement'"), CultureInfo.InvariantCulture), 6.55, 6.65);
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -43,6 +45,74 @@ public class TaskTests
         Assert.True(Convert.ToInt32(Db.Value("select etime from service_list where sid=@p0", renewed)) > Common.convertTime2Int(DateTime.Now.AddDays(20)));
         Assert.Equal("80", Db.Text("select balance from user_list where uname=@p0", rich));
         Assert.Equal("Service[" + unpaid + "] auto Renewal fails. lack of balance!", Db.Value("select pdes from pay_list where uid=(select uid from user_list where uname=@p0)", name));
+    }
+
+    [Fact]
+    public void J28_AutoRenewalPaidStaysRenewedWhenTheModuleCannotUpdateTheService()
+    {
+        string name;
+        site.Member(out name);
+        Db.Value("update user_list set balance=100 where uname=@p0", name);
+        int sid = Service(name, 3, DateTime.Now.AddHours(-1));
+        // a product module that prices the renewal (meanwhile a deposit of 50 lands) but fails the update that follows it
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+        free.Stop();
+        string given = Db.Text("select cvalue from sys_config where cname='example' and ctype=3");
+        using (HttpListener module = new HttpListener())
+        {
+            module.Prefixes.Add(url);
+            module.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext c = module.GetContext();
+                        bool renew = new StreamReader(c.Request.InputStream).ReadToEnd().Contains("action=renew_service");
+                        if (renew) { Db.Value("update user_list set balance=balance+50 where uname=@p0", name); }
+                        byte[] b = Encoding.UTF8.GetBytes(renew ? "{\"price\":\"10\"}" : "-1|Module busy");
+                        c.Response.OutputStream.Write(b, 0, b.Length);
+                        c.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                Db.Value("update sys_config set cvalue=@p0 where cname='example' and ctype=3", given.Replace("http://127.0.0.1:8091/module", url));
+                Run("checkStatus");
+            }
+            finally
+            {
+                Db.Value("update sys_config set cvalue=@p0 where cname='example' and ctype=3", given);
+            }
+        }
+        Assert.Equal("140", Db.Text("select balance from user_list where uname=@p0", name));
+        Assert.Equal(0, Status(sid));
+        Assert.Equal("0", Db.Text("select autorenew from service_list where sid=@p0", sid));
+    }
+
+    [Fact]
+    public void J28_RenewalFailedNoticeTakesATemplateWithAnApostrophe()
+    {
+        string name, given = Db.Text("select cconfig from sys_config where cname='mail_renew_failed' and ctype=9");
+        site.Member(out name);
+        int unpaid = Service(name, 3, DateTime.Now.AddHours(-1));
+        try
+        {
+            // HTML-encoded, as the admin's config form stores it
+            Db.Value("update sys_config set cconfig=@p0 where cname='mail_renew_failed' and ctype=9", "<p>We&#39;re sorry: service #{＄service_id} was not renewed.</p>");
+            Run("checkStatus");
+        }
+        finally
+        {
+            Db.Value("update sys_config set cconfig=@p0 where cname='mail_renew_failed' and ctype=9", given);
+        }
+        Assert.Equal(4, Status(unpaid));
+        Assert.Equal("<p>We're sorry: service #" + unpaid + " was not renewed.</p>", Db.Text("select tcontent from ticket_list where vid=@p0 and ttype=1", unpaid));
     }
 
     [Fact]

@@ -354,7 +354,7 @@ namespace EldaDex.Net.Web
                 autoclean_notice = "30";
             if (autoclean_notice != "0")
             {
-                SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select tid from [ticket_list] where ttype>0 and ttime<'" + DateTime.Now.AddDays(-int.Parse(autoclean_notice)) + "'");
+                SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select tid from [ticket_list] where ttype>0 and ttime<@ttime", new SqlParameter("@ttime", DateTime.Now.AddDays(-int.Parse(autoclean_notice))));
                 while (sqlDataReader.Read())
                 {
                     int temp = sqlDataReader.GetInt32(0);
@@ -371,8 +371,8 @@ namespace EldaDex.Net.Web
                 execSQL += "update [ticket_list] set tstatus=4 where tstatus=3 and rtime<" + Common.convertTime2Int(DateTime.Now.AddDays(-int.Parse(autoclose))) + ";";
 
             }
-            execSQL += "delete from [mail_list] where mtime<" + Common.convertTime2Int(DateTime.Now.AddDays(-3)) + " and mtype=2;delete from [mail_list] where mtime<" + Common.convertTime2Int(DateTime.Now.AddMonths(-2)) + ";delete from [is_tracker_list] where ttime<" + Common.convertTime2Int(DateTime.Now.AddMonths(-3)) + ";delete from [pay_list] where pstatus=0 and ptime<'" + DateTime.Now.AddMonths(-2).ToString() + "';";
-            msSQL.ExecuteSql(execSQL);
+            execSQL += "delete from [mail_list] where mtime<" + Common.convertTime2Int(DateTime.Now.AddDays(-3)) + " and mtype=2;delete from [mail_list] where mtime<" + Common.convertTime2Int(DateTime.Now.AddMonths(-2)) + ";delete from [is_tracker_list] where ttime<" + Common.convertTime2Int(DateTime.Now.AddMonths(-3)) + ";delete from [pay_list] where pstatus=0 and ptime<@ptime;";
+            msSQL.ExecuteSql(execSQL, new SqlParameter("@ptime", DateTime.Now.AddMonths(-2)));
         }
 
         private static string add(NameValueCollection postParams, NameValueCollection formStrings)
@@ -746,7 +746,7 @@ namespace EldaDex.Net.Web
 					{
 						if((Support_dep[key].ToString()=="1" && stauts=="-2") || Support_dep[key].ToString()=="2")
 						{
-                            msSQL.ExecuteSql("insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,tdepartment,rtime) values (" + uid + "," + serviceID + ",1,'" + titleTpl + "','" + bodyTpl + "',0," + key.Substring(10) + "," + Common.convertTime2Int(DateTime.Now).ToString() + ");");
+                            msSQL.ExecuteSql("insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,tdepartment,rtime) values (" + uid + "," + serviceID + ",1,'" + titleTpl + "','" + bodyTpl.Replace("'", "''") + "',0," + key.Substring(10) + "," + Common.convertTime2Int(DateTime.Now).ToString() + ");");
                         }
 					}
 				}
@@ -1052,7 +1052,7 @@ namespace EldaDex.Net.Web
 				if(oldSSetting!="")
 					_oldSSetting=(Hashtable)JSON.Deserialize(oldSSetting);
 				_oldSSetting["time_cycle"]=time_cycle;
-				string execSQL="update [user_list] set balance="+user_balance.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",spcycle="+cycle+",etime="+Common.convertTime2Int(sDueDate).ToString()+",sstatus="+sStatus+",checktime=0,strial=0,ssetting='"+JSON.Serialize(_oldSSetting)+"' where sid="+sID+";";
+				string execSQL="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",spcycle="+cycle+",etime="+Common.convertTime2Int(sDueDate).ToString()+",sstatus="+sStatus+",checktime=0,strial=0,ssetting='"+JSON.Serialize(_oldSSetting)+"' where sid="+sID+";";
 				string reseller_date=String.Empty;
 				if(resellerID!="0" && reseller_revenue>0)
 				{
@@ -1426,7 +1426,7 @@ namespace EldaDex.Net.Web
                         }
 						double diftime=(etime.Subtract(cTime1).TotalMinutes)/(etime.Subtract(stime).TotalMinutes);
 						//去掉剩下的时间的转帐总值
-						revenue_r=(amount-_reseller_revenue-referralCount)*(1-diftime);
+						revenue_r=(amount-_reseller_revenue-_referral_revenue)*(1-diftime);
 						amount*=diftime;
 						_reseller_revenue*=diftime;
 						_referral_revenue*=diftime;
@@ -1607,8 +1607,8 @@ namespace EldaDex.Net.Web
                     sconfig = "Activate service " + sid + " error:" + sconfig.Substring(3);
                     if (sconfig.Length > 255)
                         sconfig = sconfig.Substring(0, 255);
-					execSQL="insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values ("+uid+","+sid+",1,0,'"+sconfig+"',-1);update [service_list] set sstatus=-2 where sid="+sid+";";
-					msSQL1.ExecuteSql(execSQL);
+					execSQL="insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values ("+uid+","+sid+",1,0,@ldes,-1);update [service_list] set sstatus=-2 where sid="+sid+";";
+					msSQL1.ExecuteSql(execSQL,new SqlParameter("@ldes",sconfig));
 					HttpContext.Current.Response.Write(sconfig+"<br />");
 					SiteHelper.WebCache.Remove("is_activate_service_"+sid);
 					continue;
@@ -1776,7 +1776,8 @@ namespace EldaDex.Net.Web
                             formStrings1["isAdmin"] = "False";
                             formStrings1["isReseller"] = "False";
                             renewResult = Action("renew", formStrings1);
-                            if (renewResult == "0")
+                            //模块更新服务(update_service)只是续费后的可选步骤：到期时间已延长即已扣费续费成功
+                            if (renewResult == "0" || msSQL1.SingleColValue("select etime from [service_list] where sid=" + sid) != Common.convertTime2Int(sDueDate).ToString())
                             {
                                 delete_service = false;
                                 message = "";
@@ -1806,7 +1807,7 @@ namespace EldaDex.Net.Web
                         execSQL = execSQL + "update [service_list] set sstatus=4 where sid=" + sid + ";";
                         if (sendMaildel == "1")
                         {
-                            execSQL = execSQL + "insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,rtime) values (" + uid + "," + sid + ",1,'" + sent_subject + "','" + sent_body + "',5,"+Common.convertTime2Int(DateTime.Now)+");";
+                            execSQL = execSQL + "insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,rtime) values (" + uid + "," + sid + ",1,'" + sent_subject.Replace("'", "''") + "','" + sent_body.Replace("'", "''") + "',5,"+Common.convertTime2Int(DateTime.Now)+");";
                         }
                         if (sms_setting != "0" && sendSMSdel == "1" && SiteHelper.isMPNumber(mobiles))
                         {
@@ -1902,7 +1903,7 @@ namespace EldaDex.Net.Web
                     execSQL=execSQL+"update [service_list] set sstatus=3,checktime="+noticeTiems+" where sid="+sid+";";
                     if (sendMailnew == "1")
                     {
-                        execSQL = execSQL + "insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,rtime) values (" + uid + "," + sid + ",2,'" + sent_subject + "','" + sent_body + "',5,"+Common.convertTime2Int(DateTime.Now)+");";
+                        execSQL = execSQL + "insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,rtime) values (" + uid + "," + sid + ",2,'" + sent_subject.Replace("'", "''") + "','" + sent_body.Replace("'", "''") + "',5,"+Common.convertTime2Int(DateTime.Now)+");";
                     }
                     if (sms_setting != "0" && sendSMSnew == "1" && SiteHelper.isMPNumber(mobiles))
                     {
