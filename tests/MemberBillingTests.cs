@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -108,6 +109,15 @@ public class MemberBillingTests
         Assert.Equal("-1|Invalid amount", member.Get("/eldaDex.aspx?c=payment&at=url&pmid=1&amount=0"));
         Assert.Equal("-1|Invalid payment method", member.Get("/eldaDex.aspx?c=payment&at=url&pmid=99999&amount=5"));
         Assert.Equal("-1|Invalid sign|S1", member.Post("/process.aspx?c=payment", "type=payment&action=complete&pmid=" + Db.Text("select cid from [sys_config] where cname=@p0 and ctype=1", "example_payment") + "&pid=1&sign=bad"));
+
+        // a signed completion of a plain deposit whose unsigned reseller fields name a reseller with this gateway
+        string reseller, pmid = Db.Text("select cid from [sys_config] where cname=@p0 and ctype=1", "example_payment");
+        site.Member(out reseller);
+        Db.Value("update [user_list] set balance=100 where uname=@p0;insert into [reseller_config] (uid,rctype,rcname,rcvalue,rcstatus) values ((select uid from [user_list] where uname=@p0),5,@p1,'{}',1)", reseller, "pmid" + pmid);
+        string pid = Regex.Match(member.Get("/eldaDex.aspx?c=payment&at=url&pmid=" + pmid + "&amount=5"), "pid=([0-9]+)").Groups[1].Value;
+        string sign = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(pid + pmid + "examplekeyhttp://127.0.0.1:8091/"))).Replace("-", "").ToLower();
+        Assert.Equal("0|1", member.Post("/process.aspx?c=payment", "type=payment&action=complete&pmid=" + pmid + "&pid=" + pid + "&resellerMode=1&resellerID=" + Uid(reseller) + "&sign=" + sign));
+        Assert.Equal("100", Db.Text("select balance from [user_list] where uname=@p0", reseller));
     }
 
     [Fact]

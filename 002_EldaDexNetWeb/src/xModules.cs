@@ -222,6 +222,13 @@ namespace EldaDex.Net.Web
             string pmMOd = null;
             MsSQL sql = new MsSQL(SiteHelper.mCode());
             sql.OpenConnection(SiteHelper.connString());
+            if (modAction == "complete")
+            {
+                //签名只含付款记录编号：代理模式(ptype 4)与代理商取自该记录及其会员，不取回调中未签名的字段
+                string payID = (!Common.IsNum(datas["pid"])) ? "0" : long.Parse(datas["pid"]).ToString();
+                resellerMode = sql.SingleColValue("select [ptype] from [pay_list] where id=" + payID) == "4" ? "1" : "0";
+                uid = (resellerMode == "1") ? (sql.SingleColValue("select [reseller] from [user_list] where uid=(select [uid] from [pay_list] where id=" + payID + ")") ?? "0") : "0";
+            }
             string pmSqlStr = "select cvalue,cconfig from [sys_config] where cid=" + pmid + " and ctype=1 and ";
             if (resellerMode == "1")
             {
@@ -319,8 +326,8 @@ namespace EldaDex.Net.Web
                     if (pmRes == "0")
                     {
                         double sourceUidBalance = double.Parse(sql.SingleColValue("select balance from [user_list] where uid=" + curUid));
-                        sql.ExecuteSql("update [pay_list] set pdes='" + pmDesc.Replace("'", "''") + "',pstatus=pstatus+1,pbalance=" + (sourceUidBalance + double.Parse(curAmount)) + " where id=" + orderID);
-                        pmRes = sql.SingleColValue("select [pstatus] from [pay_list] where id=" + orderID);
+                        //只有把记录从未付(0)改为已付的那次回调才入账，同时到达的重复回调不再入账
+                        pmRes = sql.SingleColValue("update [pay_list] set pdes='" + pmDesc.Replace("'", "''") + "',pstatus=pstatus+1,pbalance=" + (sourceUidBalance + double.Parse(curAmount)) + " where id=" + orderID + " and pstatus=0;if @@ROWCOUNT=1 begin select [pstatus] from [pay_list] where id=" + orderID + " end") ?? "2";
                         if (pmRes == "1")
                         {
                             if (resellerMode == "1")
