@@ -176,6 +176,8 @@ public class PagesTests
         {
             Assert.Equal("0", Api("action=upgrade_user_group&suid=" + uid + "&groupid=" + gid));
             Assert.Contains("\"utype\":\"" + gid + "\"", Api("action=get_user_info&suid=" + uid));
+            // the member's own API call: its new group's settings say nothing of the API, its key is not set
+            Assert.Equal("-1|API disabled", new Browser().Post("/api.aspx", "userid=" + uid + "&api_username=" + name + "&api_key=&action=get_user_info"));
         }
         finally
         {

@@ -185,7 +185,7 @@ namespace EldaDex.Net.Web {
 			string iRet;
 			if (hostkey == string.Empty) {
 				iRet = "-1|Identity name is empty";
-			} else if (funcManageUser["api"].ToString() == "-1") {
+			} else if (Convert.ToString(funcManageUser["api"]) == "-1") {
 				iRet = "-1|No permission to use the API";
 			} else if (userkey == "") {
 				iRet = "-1|API disabled";
@@ -863,7 +863,7 @@ namespace EldaDex.Net.Web {
 			postData["mobile"] = mobile;
 			postData["email"] = email;
 			string rs = xUser.Action("send_verification_code", postData);
-			return "0";
+			return rs;
 		}
 		//用户登陆
 		private static string userLogin(string identity, string userID, string hostkey, NameValueCollection post) {

@@ -45,7 +45,7 @@ namespace EldaDex.Net.Web
                     result = BuildAuthToken(uParam);   //获取COOKIE值
                     break;
                 case "send_verification_code":
-                    SendStoredVerificationCode(uParam);//发送邮件验证代码
+                    result = SendStoredVerificationCode(uParam);//发送邮件验证代码
                     break;
 
             }

@@ -258,22 +258,24 @@ namespace EldaDex.Net.Web
             Common.responseMsg("0");
         }
 
-        private static void SendStoredVerificationCode(NameValueCollection data)
+        private static string SendStoredVerificationCode(NameValueCollection data)
         {
+            string result = "-1|Invalid vtype";
             MsSQL mCnn = new MsSQL(SiteHelper.mCode());
             mCnn.OpenConnection(SiteHelper.connString());
             if (data["vType"] == "sms")
             {
-                SendSmsVerificationCode(data["vCode"], mCnn, data["userID"], data["mobile"], "0");
+                result = SendSmsVerificationCode(data["vCode"], mCnn, data["userID"], data["mobile"], "0");
             }
             else if (data["vType"] == "email")
             {
-                SendEmailVerificationCode(data["vCode"], mCnn, data["userID"], data["email"], "0");
+                result = SendEmailVerificationCode(data["vCode"], mCnn, data["userID"], data["email"], "0");
             }
             mCnn.CloseConnection();
+            return result;
         }
 
-        private static void SendSmsVerificationCode(string code, MsSQL db, string userId, string mobile, string resellerId)
+        private static string SendSmsVerificationCode(string code, MsSQL db, string userId, string mobile, string resellerId)
         {
             if (userId != "0" && mobile == "")
             {
@@ -283,10 +285,10 @@ namespace EldaDex.Net.Web
             cconfig = cconfig.Replace("{＄verification_code}", code);
             NameValueCollection extData = new NameValueCollection();
             extData["resellerID"] = resellerId;
-            SiteHelper.sendMessages(false, userId, "0", "SMS Sender", cconfig, mobile, "104", "", false, db, extData);
+            return SiteHelper.sendMessages(false, userId, "0", "SMS Sender", cconfig, mobile, "104", "", false, db, extData);
         }
 
-        private static void SendEmailVerificationCode(string code, MsSQL db, string userId, string email, string resellerId)
+        private static string SendEmailVerificationCode(string code, MsSQL db, string userId, string email, string resellerId)
         {
             string sname = String.Empty;
             string cconfig = String.Empty;
@@ -298,7 +300,7 @@ namespace EldaDex.Net.Web
             cconfig = cconfig.Replace("{＄user_mail}", email);
             NameValueCollection extData = new NameValueCollection();
             extData["resellerID"] = resellerId;
-            SiteHelper.sendMessages(false, userId, "0", sname, cconfig, email, "5", JSON.GetValue(cvalue, "sendername"), JSON.GetValue(cvalue, "ishtml") == "1", db, extData);
+            return SiteHelper.sendMessages(false, userId, "0", sname, cconfig, email, "5", JSON.GetValue(cvalue, "sendername"), JSON.GetValue(cvalue, "ishtml") == "1", db, extData);
         }
 
         private static string UpdateUserProfile(NameValueCollection data)
