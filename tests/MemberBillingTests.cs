@@ -145,6 +145,12 @@ public class MemberBillingTests
         Assert.True(double.Parse(Balance(member)) < 32);
         Assert.Equal("11", Db.Text("select sprice from [service_list] where sid=@p0", sid));
         Assert.Contains("\"disk\":\"2048\"", Db.Text("select sconfig from [service_list] where sid=@p0", sid));
+
+        // a coupon code with a limited number of uses: the order counts one use
+        string code = "LIM" + DateTime.Now.Ticks;
+        Assert.Equal("0", site.Admin().Post("/eldaDex.aspx?c=mcoupon&at=save", "cid=0&discount=1&cdes=one&limit_order=1&code=" + code + "&cgid=0&ctype=0&climit=5&edate=2099-01-01&pids=-1&utypes=-1"));
+        Assert.Matches("^0\\|[0-9]+$", Funded(out name, 10).Get("/eldaDex.aspx?c=order&at=checkout&pid=1&cycle=1&couponcode=" + code));
+        Assert.Equal("4", Db.Text("select climit from [coupon_code] where code=@p0", code));
     }
 
     [Fact]

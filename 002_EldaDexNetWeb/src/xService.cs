@@ -759,7 +759,7 @@ namespace EldaDex.Net.Web
             string execSQL = string.Empty;
             string coupon_list = msSQL.SingleColValue("select fvalue from [user_field] where uid=" + uid + " and ftype=2 and fsid=" + cid);
             if (coupon_list == null)
-                execSQL += "insert into [user_field] (uid,ftype,fsid,fname,fvalue) values (" + uid + ",2," + cid + ",'" + couponCode.Replace("'", "''") + "','1')";
+                execSQL += "insert into [user_field] (uid,ftype,fsid,fname,fvalue) values (" + uid + ",2," + cid + ",'" + couponCode.Replace("'", "''") + "','1');";
             else
             {
                 int temp = int.Parse(coupon_list) + 1;
