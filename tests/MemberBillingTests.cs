@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -126,6 +127,15 @@ public class MemberBillingTests
         Assert.Equal("-1|Invalid amount", member.Get("/eldaDex.aspx?c=payment&at=url&pmid=1&amount=0"));
         Assert.Equal("-1|Invalid payment method", member.Get("/eldaDex.aspx?c=payment&at=url&pmid=99999&amount=5"));
         Assert.Equal("-1|Invalid sign|S1", member.Post("/process.aspx?c=payment", "type=payment&action=complete&pmid=" + Db.Text("select cid from [sys_config] where cname=@p0 and ctype=1", "example_payment") + "&pid=1&sign=bad"));
+
+        // a signed completion of a plain deposit whose unsigned reseller fields name a reseller with this gateway
+        string reseller, pmid = Db.Text("select cid from [sys_config] where cname=@p0 and ctype=1", "example_payment");
+        site.Member(out reseller);
+        Db.Value("update [user_list] set balance=100 where uname=@p0;insert into [reseller_config] (uid,rctype,rcname,rcvalue,rcstatus) values ((select uid from [user_list] where uname=@p0),5,@p1,'{}',1)", reseller, "pmid" + pmid);
+        string pid = Regex.Match(member.Get("/eldaDex.aspx?c=payment&at=url&pmid=" + pmid + "&amount=5"), "pid=([0-9]+)").Groups[1].Value;
+        string sign = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(pid + pmid + "examplekeyhttp://127.0.0.1:8091/"))).Replace("-", "").ToLower();
+        Assert.Equal("0|1", member.Post("/process.aspx?c=payment", "type=payment&action=complete&pmid=" + pmid + "&pid=" + pid + "&resellerMode=1&resellerID=" + Uid(reseller) + "&sign=" + sign));
+        Assert.Equal("100", Db.Text("select balance from [user_list] where uname=@p0", reseller));
     }
 
     [Fact]
@@ -154,6 +164,12 @@ public class MemberBillingTests
         Assert.True(double.Parse(Balance(member)) < 32);
         Assert.Equal("11", Db.Text("select sprice from [service_list] where sid=@p0", sid));
         Assert.Contains("\"disk\":\"2048\"", Db.Text("select sconfig from [service_list] where sid=@p0", sid));
+
+        // a coupon code with a limited number of uses: the order counts one use
+        string code = "LIM" + DateTime.Now.Ticks;
+        Assert.Equal("0", site.Admin().Post("/eldaDex.aspx?c=mcoupon&at=save", "cid=0&discount=1&cdes=one&limit_order=1&code=" + code + "&cgid=0&ctype=0&climit=5&edate=2099-01-01&pids=-1&utypes=-1"));
+        Assert.Matches("^0\\|[0-9]+$", Funded(out name, 10).Get("/eldaDex.aspx?c=order&at=checkout&pid=1&cycle=1&couponcode=" + code));
+        Assert.Equal("4", Db.Text("select climit from [coupon_code] where code=@p0", code));
     }
 
     [Fact]
