@@ -271,7 +271,7 @@ namespace EldaDex.Net.Web
                     curPluginUrl = curPluginUrl + "/";
                 }
                 Uri urls = HttpContext.Current.Request.Url;
-                curPluginUrl = urls.Scheme + "://" + urls.Host + curPluginUrl;
+                curPluginUrl = urls.Scheme + "://" + urls.Authority + curPluginUrl;
             }
             curPluginUrl = curPluginUrl.Substring(0, curPluginUrl.LastIndexOf("/") + 1);
 
@@ -409,7 +409,7 @@ namespace EldaDex.Net.Web
                     module = module + "/";
                 }
                 Uri urls = HttpContext.Current.Request.Url;
-                module = urls.Scheme + "://" + urls.Host + module;
+                module = urls.Scheme + "://" + urls.Authority + module;
             }
             string curOsk = JSON.GetValue(curPmOd, "encryption_key");
             if (curOsk == "")

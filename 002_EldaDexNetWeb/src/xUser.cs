@@ -46,7 +46,7 @@ namespace EldaDex.Net.Web
             bool isValidate = false;
             string ACSS = SiteHelper.readConfig("access_control");
             bool canSendMail = false, canSendSMS = false;
-            string html = String.Empty;
+            string html = String.Empty, sent = "0";
                 if (vaction == "resetps") 
                 {
                     isValidate = true;
@@ -234,7 +234,7 @@ namespace EldaDex.Net.Web
                 {
                     html = Common.RandomString(2);
                 }
-                SendEmailVerificationCode(html, mCnn, uid, umail, RCID);
+                sent = SendEmailVerificationCode(html, mCnn, uid, umail, RCID);
             }
             else if (vtype == "sms") 
             {
@@ -251,7 +251,11 @@ namespace EldaDex.Net.Web
                     html = Common.RandomString(2);
                     html = html.Substring(html.Length - 8);
                 }
-                SendSmsVerificationCode(html, mCnn, uid, tel, RCID);
+                sent = SendSmsVerificationCode(html, mCnn, uid, tel, RCID);
+            }
+            if (sent != "0")
+            {
+                SiteHelper.responseMsg(sent, true, mCnn);
             }
 
             HttpContext.Current.Session[cstr] = html;
