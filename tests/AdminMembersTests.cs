@@ -252,7 +252,7 @@ public class AdminMembersTests
         site.Member(out name);
         int uid = Uid(name);
         Assert.Equal("-1|Not enough free card numbers for this prefix", admin.Post("/eldaDex.aspx?c=mgiftcard&at=generate", "gcount=9000&prefix=54321&gamount=25&guid=" + uid + "&stime=&etime="));
-        Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=generate", "gcount=2&prefix=54321&gamount=25&guid=" + uid + "&stime=2026-01-01&etime="));
+        Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=generate", "gcount=2&prefix=54321&gamount=25&guid=" + uid + "&stime=2026-01-01"));
         string[] ids = Rows(admin.Get("/eldaDex.aspx?c=mgiftcard&guid=" + uid));
         Assert.Equal(2, ids.Length);
         string export = admin.Get("/eldaDex.aspx?c=mgiftcard&at=export&guid=" + uid);
@@ -260,6 +260,7 @@ public class AdminMembersTests
         string save = "gid=" + ids[0] + "&gcode=newcode&gamount=40&guid=" + uid + "&gstatus=0&stime=2026-01-01&etime=2030-01-01&gnumber=";
         Assert.Equal("-1|Number already exists", admin.Post("/eldaDex.aspx?c=mgiftcard&at=save", save + Db.Text("select gnumber from [gift_card] where gid=@p0", int.Parse(ids[1]))));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=save", save + Db.Text("select gnumber from [gift_card] where gid=@p0", int.Parse(ids[0]))));
+        Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=save", "gid=" + ids[1] + "&gcode=othercode&gamount=25&guid=" + uid + "&gstatus=0&gnumber=" + Db.Text("select gnumber from [gift_card] where gid=@p0", int.Parse(ids[1]))));
         Assert.Contains("\"gcode\":\"newcode\",\"gamount\":\"40\"", admin.Get("/eldaDex.aspx?c=ajax&dt=gift_card&a=true&id=" + ids[0]));
         Assert.Equal("0", admin.Post("/eldaDex.aspx?c=mgiftcard&at=status_1", "ids=" + string.Join(",", ids)));
         Assert.Equal(2, Rows(admin.Get("/eldaDex.aspx?c=mgiftcard&gstatus=1&guid=" + uid)).Length);

@@ -28,8 +28,8 @@ namespace EldaDex.Net.Web
 					string prefix = Common.IsNum(query["prefix"]) ? Convert.ToString(int.Parse(query["prefix"])) : "88888";
 					string amount = Common.IsNum(query["gamount"]) ? double.Parse(query["gamount"]).ToString("0.00") : "100";
 					string userId = Common.IsNum(query["guid"]) ? Convert.ToString(int.Parse(query["guid"])) : "0";
-					string startTime = (!(query["stime"] == "")) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["stime"]))) : Convert.ToString(Common.convertTime2Int(DateTime.Now.Date));
-					string endTime = (!(query["etime"] == "")) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["etime"]))) : "0";
+					string startTime = (!string.IsNullOrEmpty(query["stime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["stime"]))) : Convert.ToString(Common.convertTime2Int(DateTime.Now.Date));
+					string endTime = (!string.IsNullOrEmpty(query["etime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["etime"]))) : "0";
 					Random random = new Random();
 					if (prefix.Length < 5)
 					{
@@ -105,8 +105,8 @@ namespace EldaDex.Net.Web
 					string userId = Common.IsNum(query["guid"]) ? Convert.ToString(int.Parse(query["guid"])) : "0";
 					string status = Common.IsNum(query["gstatus"]) ? Convert.ToString(int.Parse(query["gstatus"])) : "0";
 					string cardCode = Common.ConvertString(query["gcode"]);
-					string startTime = (!(query["stime"] == "")) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["stime"]))) : Convert.ToString(Common.convertTime2Int(DateTime.Now.Date));
-					string endTime = (!(query["etime"] == "")) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["etime"]))) : "0";
+					string startTime = (!string.IsNullOrEmpty(query["stime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["stime"]))) : Convert.ToString(Common.convertTime2Int(DateTime.Now.Date));
+					string endTime = (!string.IsNullOrEmpty(query["etime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["etime"]))) : "0";
 					db.OpenConnection(SiteHelper.connString());
 					if (cardNumber == "0" || db.SingleColValue("select gid from [gift_card] where gid<>" + cardId + " and gnumber=" + cardNumber) != null)
 					{
