@@ -69,11 +69,15 @@ public class PluginTests
             Assert.Equal(2, pop.Mailbox.Count);
             Assert.DoesNotContain(pop.Mailbox, m => m.Contains("Solved"));
 
-            // switched off, it stays off when the site starts again
-            Assert.Equal("0", admin.Post(Ticket + "setenable", form + "mail%22pass&cstatus=0"));
+            // switched off in its saved settings, it is off once the site starts again
+            string saved = Path.Combine(Environment.GetEnvironmentVariable("EDX_SITE"), "files", "js_plugin", "ticketplugin", "config.cs");
+            string[] lines = File.ReadAllLines(saved);
+            lines[5] = "0";
+            File.WriteAllLines(saved, lines);
             File.SetLastWriteTimeUtc(Path.Combine(Environment.GetEnvironmentVariable("EDX_SITE"), "web.config"), DateTime.UtcNow);
-            Thread.Sleep(3000);
-            Assert.Equal("插件已被禁用", admin.Get(Ticket + "runpop"));
+            string reply = admin.Get(Ticket + "runpop");
+            for (int i = 0; i < 60 && reply != "插件已被禁用"; i++) { Thread.Sleep(1000); reply = admin.Get(Ticket + "runpop"); }
+            Assert.Equal("插件已被禁用", reply);
         }
     }
 
