@@ -12,7 +12,7 @@ DB_FILE=${DB_FILE:-$(dirname "$RUN_DIR")/eldadex-data/eldadex.db}
 export MONO_IOMAP=all
 [ "${NO_BUILD:-}" = 1 ] || dotnet build EldaDex.slnx -nologo -v q
 rm -rf "$RUN_DIR"; mkdir -p "$RUN_DIR/nginx" "$(dirname "$DB_FILE")"
-cp -a 001_part/src "$RUN_DIR/site"
+cp -a EldaDex.Site/src "$RUN_DIR/site"
 sed -i "s/127.0.0.1,[0-9]*;/127.0.0.1,$SQL_PORT;/" "$RUN_DIR/site/web.config"
 pids=()
 stop() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; }

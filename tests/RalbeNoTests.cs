@@ -19,7 +19,7 @@ public static class Registrar
     }
 }
 
-// The registrar client as 005_RalbeNo/example uses it, against the stand-in.
+// The registrar client as RalbeNo/example uses it, against the stand-in.
 public class RalbeNoApiTests
 {
     [Fact]

@@ -5,7 +5,7 @@ namespace RalbeNo.Example
 	/// <summary>
 	/// 示例：通过 APIPost 查询、开通、续费邮局，读取状态与联系人
 	/// Runs against the registrar stand-in (stubs/Registrar):
-	/// mono 005_RalbeNo/example/bin/Debug/net48/RalbeNoExample.exe [server url] [agent] [password]
+	/// mono RalbeNo/example/bin/Debug/net48/RalbeNoExample.exe [server url] [agent] [password]
 	/// </summary>
 	public class Program
 	{
