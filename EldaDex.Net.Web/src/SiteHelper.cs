@@ -131,7 +131,7 @@ namespace EldaDex.Net.Web
             if (useCache && WebCache[cacheKey] != null) { return WebCache[cacheKey].ToString(); }
             if (path == "" || !File.Exists(HttpContext.Current.Server.MapPath(path.TrimEnd('/') + "/" + file + ".html")))
             {
-                path = XS.defaultTpPath;
+                path = defaultTpPath;
             }
             path = path.TrimEnd('/');
             string templateFile = HttpContext.Current.Server.MapPath(path + "/" + file + ".html");
@@ -142,7 +142,7 @@ namespace EldaDex.Net.Web
             template = template.Substring(start + tag.Length + 9);
             int end = template.IndexOf("<!--e#" + tag + "-->");
             if (end < 0) { return "TP end tag not found!"; }
-            template = template.Substring(0, end).Trim().Replace("{$eldadex_defaultThemePath}", XS.defaultTpPath).Replace("{$eldadex_themePath}", path);
+            template = template.Substring(0, end).Trim().Replace("{$eldadex_defaultThemePath}", defaultTpPath).Replace("{$eldadex_themePath}", path);
             if (useCache) { WebCache[cacheKey] = template; }
             return template;
         }
@@ -462,27 +462,17 @@ namespace EldaDex.Net.Web
             return DateTime.Now > synced.AddMinutes(-10);
         }
         #endregion
-    }
 
-    /// <summary>
-    /// SiteHelper 的简称，页面入口专用的成员
-    /// </summary>
-    public class XS : SiteHelper
-    {
+        #region 页面入口
         public static string defaultTpPath
         {
             get { return "/files/btheme/default"; }
         }
 
-        public static Cache cache
-        {
-            get { return WebCache; }
-        }
-
         /// <summary>
         /// 页面输出编码
         /// </summary>
-        public static void SFT()
+        public static void setResponseEncoding()
         {
             HttpContext.Current.Response.ContentEncoding = Encoding.UTF8;
             HttpContext.Current.Response.Charset = "utf-8";
@@ -507,5 +497,6 @@ namespace EldaDex.Net.Web
                 responseMsg("Too many requests", true);
             }
         }
+        #endregion
     }
 }

@@ -25,11 +25,11 @@ public partial class IS_Upload : System.Web.UI.Page
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        XS.SFT();
+        SiteHelper.setResponseEncoding();
         string actionType = Request.QueryString["at"];
         string outputMsg = string.Empty;
         if (actionType == "save") { outputMsg = xUser.Action("savefile"); }
         else { outputMsg = xUser.Action("upload"); }
-        XS.responseMsg(outputMsg, false, null);
+        SiteHelper.responseMsg(outputMsg, false, null);
     }
 }

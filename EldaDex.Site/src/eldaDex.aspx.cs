@@ -30,9 +30,9 @@ public partial class eldaDex : System.Web.UI.Page
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        XS.SFT();
-        XS.ccProtection_page();
-        string fUss = XS.getUCS("uss", 1);
+        SiteHelper.setResponseEncoding();
+        SiteHelper.ccProtection_page();
+        string fUss = SiteHelper.getUCS("uss", 1);
         string contentHtml = string.Empty;
         bool adminOn = false;
         string action = Request.QueryString["c"] == null ? "" : Request.QueryString["c"].ToLower();
@@ -73,23 +73,23 @@ public partial class eldaDex : System.Web.UI.Page
     }
     void bindPage(string executeAction, string fUss, bool adminOn, string actionResult)
     {
-        StringBuilder outputHtml = new StringBuilder(XS.readTP("eldadex", "main"));
-        string tp_path = XS.readConfig("tp_path").Replace("\\", "");
-        string currentUserName = XS.UName();
-        string homeName = XS.readConfig("idcname");
-        string homeMail = XS.readConfig("idcmail");
-        string homePage = XS.readConfig("homepage");
+        StringBuilder outputHtml = new StringBuilder(SiteHelper.readTP("eldadex", "main"));
+        string tp_path = SiteHelper.readConfig("tp_path").Replace("\\", "");
+        string currentUserName = SiteHelper.UName();
+        string homeName = SiteHelper.readConfig("idcname");
+        string homeMail = SiteHelper.readConfig("idcmail");
+        string homePage = SiteHelper.readConfig("homepage");
         string homeLogo = JSON.GetValue(tp_path, "backend") + "images/eldadex_logo.png";
         if (!File.Exists(Server.MapPath(homeLogo)))
         {
-            homeLogo = XS.defaultTpPath + "/images/eldadex_logo.png";
+            homeLogo = SiteHelper.defaultTpPath + "/images/eldadex_logo.png";
         }
-        string resellerDomain = XS.getRCID();
+        string resellerDomain = SiteHelper.getRCID();
         bool resellerMode = false;
-        bool isAdmin = XS.isAdmin();
-        bool isreseller = XS.isReseller();
-        MsSQL msconn = new MsSQL(XS.mCode());
-        msconn.OpenConnection(XS.connString());
+        bool isAdmin = SiteHelper.isAdmin();
+        bool isreseller = SiteHelper.isReseller();
+        MsSQL msconn = new MsSQL(SiteHelper.mCode());
+        msconn.OpenConnection(SiteHelper.connString());
         if (Common.IsNum(resellerDomain) && int.Parse(resellerDomain) > 0)
         {
             SqlDataReader drr = msconn.ExecuteSqlRs("select uid,rcvalue from [reseller_config] where rcid=" + resellerDomain);
@@ -104,29 +104,29 @@ public partial class eldaDex : System.Web.UI.Page
             drr.Close();
             resellerMode = true;
         }
-        string tTypeKey = XS.getUCS("uss", 3);
+        string tTypeKey = SiteHelper.getUCS("uss", 3);
         string cacheKey = "is_menu_xs_left_" + tTypeKey + "_" + adminOn.ToString() + "_" + isreseller.ToString() + "_" + resellerMode.ToString();
         string leftMenu = string.Empty;
         if (adminOn)
         {
-            leftMenu = XS.cache[cacheKey] == null ? "" : XS.cache[cacheKey].ToString();
+            leftMenu = SiteHelper.WebCache[cacheKey] == null ? "" : SiteHelper.WebCache[cacheKey].ToString();
             if (leftMenu == "")
             {
-                leftMenu = XS.readTP("eldadex", "AdminLeftMenu");
+                leftMenu = SiteHelper.readTP("eldadex", "AdminLeftMenu");
                 leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("8", "0", tTypeKey, adminOn, isreseller, resellerMode));
-                XS.cache[cacheKey] = leftMenu;
+                SiteHelper.WebCache[cacheKey] = leftMenu;
             }
             string utconfig = Session["autconfig"] == null ? "" : Session["autconfig"].ToString();
             leftMenu = leftMenu.Replace("{$eldadex_utconfig}", utconfig);
         }//管理菜单
         else
         {
-            leftMenu = XS.cache[cacheKey] == null ? "" : XS.cache[cacheKey].ToString();
+            leftMenu = SiteHelper.WebCache[cacheKey] == null ? "" : SiteHelper.WebCache[cacheKey].ToString();
             if (leftMenu == "")
             {
-                leftMenu = XS.readTP("eldadex", "UserLeftMenu");
+                leftMenu = SiteHelper.readTP("eldadex", "UserLeftMenu");
                 leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("7", "0", tTypeKey, adminOn, isreseller, resellerMode));
-                XS.cache[cacheKey] = leftMenu;
+                SiteHelper.WebCache[cacheKey] = leftMenu;
             }
             string lus = Request.Cookies["lus"] == null ? "" : Request.Cookies["lus"].Value;
             if (lus != "") { lus = "true"; } else { lus = "false"; }
@@ -140,21 +140,21 @@ public partial class eldaDex : System.Web.UI.Page
         string ptData = Ajax.getAjax("ptlist", "0", isAdmin, isAdmin, false, "0", "", "", msconn);
         msconn.CloseConnection();
         cacheKey = "is_menu_xs_top_" + tTypeKey + "_" + adminOn.ToString() + "_" + isreseller.ToString() + "_" + resellerMode.ToString();
-        string topMenu = XS.cache[cacheKey] == null ? "" : XS.cache[cacheKey].ToString();
+        string topMenu = SiteHelper.WebCache[cacheKey] == null ? "" : SiteHelper.WebCache[cacheKey].ToString();
         if (topMenu == "")
         {
             topMenu = getleftMenu("6", "0", tTypeKey, adminOn, isreseller, resellerMode);
-            XS.cache[cacheKey] = topMenu;
+            SiteHelper.WebCache[cacheKey] = topMenu;
         }
-        string newMsg = XS.cache["is_msg_" + fUss] == null ? "0" : XS.cache["is_msg_" + fUss].ToString();
+        string newMsg = SiteHelper.WebCache["is_msg_" + fUss] == null ? "0" : SiteHelper.WebCache["is_msg_" + fUss].ToString();
         outputHtml.Replace("{$eldadex_newMsg}", newMsg).Replace("{$eldadex_topMenu}", topMenu).Replace("{$eldadex_leftMenu}", leftMenu).Replace("{$eldadex_resellerMode}", resellerMode.ToString().ToLower()).Replace("{$eldadex_uttype}", tTypeKey).Replace("{$eldadex_isAdmin}", isAdmin.ToString().ToLower()).Replace("{$eldadex_adminOn}", adminOn.ToString().ToLower()).Replace("{$eldadex_activatedMenu}", activatedMenu).Replace("{$eldadex_content}", actionResult).Replace("{$eldadex_username}", currentUserName).Replace("{$eldadex_ptData}", ptData);
-        outputHtml.Replace("{$eldadex_idcname}", homeName).Replace("{$eldadex_logo}", homeLogo).Replace("{$eldadex_idcmail}", homeMail).Replace("{$eldadex_idchomepage}", homePage).Replace("{$eldadex_version}", XS.isVersion).Replace("{$eldadex_year}", DateTime.Now.Year.ToString());
+        outputHtml.Replace("{$eldadex_idcname}", homeName).Replace("{$eldadex_logo}", homeLogo).Replace("{$eldadex_idcmail}", homeMail).Replace("{$eldadex_idchomepage}", homePage).Replace("{$eldadex_version}", SiteHelper.isVersion).Replace("{$eldadex_year}", DateTime.Now.Year.ToString());
         Common.responseMsg(outputHtml.ToString());
     }
     string getleftMenu(string mip, string parentID, string tType, bool adminOn, bool isreseller, bool resellerMode)
     {
-        MsSQL msc = new MsSQL(XS.mCode());
-        msc.OpenConnection(XS.connString());
+        MsSQL msc = new MsSQL(SiteHelper.mCode());
+        msc.OpenConnection(SiteHelper.connString());
         SqlDataReader drr = msc.ExecuteSqlRs("select cid,sname,cname,cvalue,cstatus,extfield2 from [sys_config] where ctype=" + mip + " and extfield1=" + parentID + " order by corder asc");
         string sname = string.Empty;
         string cvalue = string.Empty;

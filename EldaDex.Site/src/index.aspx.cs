@@ -26,36 +26,36 @@ public partial class index : System.Web.UI.Page
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        XS.SFT();
-        string homePageUrl = XS.readConfig("homepage_url");
+        SiteHelper.setResponseEncoding();
+        string homePageUrl = SiteHelper.readConfig("homepage_url");
         string homeUrl = JSON.GetValue(homePageUrl, "url");
         string homeMode = JSON.GetValue(homePageUrl, "mode");
         checkResellerDomain();
         if (homeMode == "0") { showFrontend(); return; }
-        else if (homeMode == "1" || homeUrl == "") { homeUrl = XS.getFilePath(0); }
+        else if (homeMode == "1" || homeUrl == "") { homeUrl = SiteHelper.getFilePath(0); }
         homeUrl = homeUrl.Replace("\\", "");
         Response.Redirect(homeUrl);
     }
     void checkResellerDomain()
     {
-        string resellerDomain = XS.getRCID();
+        string resellerDomain = SiteHelper.getRCID();
         if (Common.IsNum(resellerDomain) && int.Parse(resellerDomain) > 0)
         {
-            string tUrl = XS.getFilePath(1);
+            string tUrl = SiteHelper.getFilePath(1);
             if (tUrl == "") { tUrl = "reseller.aspx"; }
             Response.Redirect(tUrl);
         }
     }
     void showFrontend()
     {
-        string tTypeKey = XS.getUCS("uss", -1); ;
+        string tTypeKey = SiteHelper.getUCS("uss", -1); ;
         if (tTypeKey.IndexOf(".") > -1) { tTypeKey = tTypeKey.Substring(0, tTypeKey.IndexOf(".")); }
         else { tTypeKey = "0"; }
         string page = Request.QueryString["eldadex_tp"] == null ? "" : Request.QueryString["eldadex_tp"].ToLower();
-        string tp_path = XS.readConfig("tp_path");
+        string tp_path = SiteHelper.readConfig("tp_path");
         string id = Common.CheckChar(Request.QueryString["id"]) ? Request.QueryString["id"] : "0";
         string cacheKey = "is_tp_frontend_" + tTypeKey + "_" + page + "_" + id;
-        string outputHtml = XS.cache[cacheKey] == null ? "" : XS.cache[cacheKey].ToString();
+        string outputHtml = SiteHelper.WebCache[cacheKey] == null ? "" : SiteHelper.WebCache[cacheKey].ToString();
         string cache = JSON.GetValue(tp_path, "frontend_cache");
         if (cache != "1") { outputHtml = ""; }
         if (outputHtml == "")
@@ -66,11 +66,11 @@ public partial class index : System.Web.UI.Page
             string frontendPages = JSON.GetValue(tp_path, "frontend_pages");
             file = JSON.GetValue(tp_path, "frontend") + frontendPages + file;
             string templateKey = JSON.GetValue(tp_path, "frontend_theme_key");
-            if (templateKey != "") { Encryption ec = new Encryption(XS.mCode()); templateKey = ec.MD5(XS.readConfig("hostkey") + "z_T", templateKey); }
+            if (templateKey != "") { Encryption ec = new Encryption(SiteHelper.mCode()); templateKey = ec.MD5(SiteHelper.readConfig("hostkey") + "z_T", templateKey); }
             outputHtml = EldaDex.Net.Web.tpEngine.templateParser(file, templateKey);
             if (cache == "1" && outputHtml.IndexOf("<!--no-cache-->") < 0)
             {
-                XS.cache[cacheKey] = outputHtml;
+                SiteHelper.WebCache[cacheKey] = outputHtml;
             }
         }
         Common.responseMsg(outputHtml);

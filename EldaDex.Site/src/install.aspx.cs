@@ -32,8 +32,8 @@ public partial class install : System.Web.UI.Page
     }
     protected void Page_Load(object sender, EventArgs e)
     {
-        XS.SFT();
-        XS.ccProtection_page();
+        SiteHelper.setResponseEncoding();
+        SiteHelper.ccProtection_page();
         sqlFolder = Server.MapPath("/files/sql/");
         string c = Request.QueryString["c"];
         if (c == "install") { installDB(); return; }
@@ -51,10 +51,10 @@ public partial class install : System.Web.UI.Page
         StringBuilder outputHtml = new StringBuilder(readTemplate("page", "main"));
         string tpStr = readTemplate("page", "install");
         outputHtml.Replace("{$eldadex_content}", tpStr);
-        outputHtml.Replace("{$page_footer}", "Copyright © 示例平台 2011-" + DateTime.Now.Year.ToString() + ". All rights reserved. Powered by EldaDex Ver " + XS.isVersion + " Platform");
-        string pageLogo = XS.defaultTpPath + "/images/page_logo.png";
+        outputHtml.Replace("{$page_footer}", "Copyright © 示例平台 2011-" + DateTime.Now.Year.ToString() + ". All rights reserved. Powered by EldaDex Ver " + SiteHelper.isVersion + " Platform");
+        string pageLogo = SiteHelper.defaultTpPath + "/images/page_logo.png";
         outputHtml.Replace("{$eldadex_page_logo}", pageLogo).Replace("{$eldadex_idcname}", "RenbeNix");
-        MsSQL msc = new MsSQL(XS.mCode());
+        MsSQL msc = new MsSQL(SiteHelper.mCode());
         NameValueCollection checkResults = new NameValueCollection();
         checkResults["sqlconnect"] = "x";
         checkResults["sqlpermissions"] = "x";
@@ -87,7 +87,7 @@ public partial class install : System.Web.UI.Page
     }
     static string readTemplate(string file, string sTag)
     {
-        string path = XS.defaultTpPath;
+        string path = SiteHelper.defaultTpPath;
         if (path.EndsWith("/")) { path = path.Substring(0, path.Length - 1); }
         file = path + "/" + file + ".html";
         string templateFile = HttpContext.Current.Server.MapPath(file);
@@ -97,7 +97,7 @@ public partial class install : System.Web.UI.Page
         template = template.Substring(template.IndexOf("<!--s#" + sTag + "-->") + sTag.Length + 9);
         if (template.IndexOf("<!--e#" + sTag + "-->") < 0) { return "TP end tag not found!"; }
         template = template.Substring(0, template.IndexOf("<!--e#" + sTag + "-->")).Trim();
-        template = template.Replace("{$eldadex_defaultThemePath}", XS.defaultTpPath).Replace("{$eldadex_themePath}", path);
+        template = template.Replace("{$eldadex_defaultThemePath}", SiteHelper.defaultTpPath).Replace("{$eldadex_themePath}", path);
         return template;
     }
     #endregion
@@ -107,20 +107,20 @@ public partial class install : System.Web.UI.Page
         string hostKey = Request.QueryString["hostkey"] == null ? "" : Common.ConvertString(Request.QueryString["hostkey"]);
         bool exampleData = Request.QueryString["exampledata"] == "1";
         string installResult = "0";
-        if (clientID <= 0) { XS.responseMsg("Invalid client ID", true, null); }
-        else if (hostKey.Length != 19) { XS.responseMsg("Invalid host key", true, null); }
+        if (clientID <= 0) { SiteHelper.responseMsg("Invalid client ID", true, null); }
+        else if (hostKey.Length != 19) { SiteHelper.responseMsg("Invalid host key", true, null); }
         else
         {
             NameValueCollection hostCheck = new NameValueCollection();
             hostCheck["action"] = "install";
             hostCheck["hostKey"] = hostKey;
             hostCheck["clientID"] = clientID.ToString();
-            installResult = XS.hostOnlineCheck(hostCheck);
+            installResult = SiteHelper.hostOnlineCheck(hostCheck);
             if (installResult == "-1|UDP Request Timeout Error") { installResult = "0"; }
         }
         if (installResult == "0")
         {
-            MsSQL conn = new MsSQL(XS.mCode());
+            MsSQL conn = new MsSQL(SiteHelper.mCode());
             try
             {
                 string sql = File.ReadAllText(sqlFolder + "install.sql");
@@ -138,7 +138,7 @@ public partial class install : System.Web.UI.Page
                     {
                         if (sqlArr[i].IndexOf("[") > -1) { conn.ExecuteSql(sqlArr[i]); }
                     }
-                    string mdxPass = new Encryption(XS.mCode()).MD5("xsadmin", XS.enkey);
+                    string mdxPass = new Encryption(SiteHelper.mCode()).MD5("xsadmin", SiteHelper.enkey);
                     conn.ExecuteSql("update [sys_config] set cvalue='" + clientID.ToString() + "' where cname='clientid';" +
                         "update [sys_config] set cvalue='" + hostKey.Replace("'", "''") + "' where cname='hostkey';" +
                         "insert into [user_list] (uname,name,upass,umail,utype,adminps) values ('xsadmin','Administrator','" + mdxPass + "','admin@email.com',10,'" + mdxPass + "');");

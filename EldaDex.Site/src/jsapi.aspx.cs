@@ -8,7 +8,7 @@ public partial class jsapi : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        XS.SFT();
+        SiteHelper.setResponseEncoding();
         xAPI.jsapi();
     }
 }

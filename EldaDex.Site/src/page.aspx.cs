@@ -11,12 +11,12 @@ public partial class page : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        XS.SFT();
+        SiteHelper.setResponseEncoding();
         string c = Request.QueryString["c"] == "reg" ? "reg" : "login";
-        StringBuilder outputHtml = new StringBuilder(XS.readTP("page", "main"));
-        outputHtml.Replace("{$eldadex_content}", XS.readTP("page", c));
-        outputHtml.Replace("{$page_footer}", "Copyright © " + XS.readConfig("idcname") + " " + DateTime.Now.Year.ToString() + ". Powered by EldaDex Ver " + XS.isVersion);
-        outputHtml.Replace("{$eldadex_page_logo}", XS.defaultTpPath + "/images/page_logo.png").Replace("{$eldadex_idcname}", XS.readConfig("idcname"));
+        StringBuilder outputHtml = new StringBuilder(SiteHelper.readTP("page", "main"));
+        outputHtml.Replace("{$eldadex_content}", SiteHelper.readTP("page", c));
+        outputHtml.Replace("{$page_footer}", "Copyright © " + SiteHelper.readConfig("idcname") + " " + DateTime.Now.Year.ToString() + ". Powered by EldaDex Ver " + SiteHelper.isVersion);
+        outputHtml.Replace("{$eldadex_page_logo}", SiteHelper.defaultTpPath + "/images/page_logo.png").Replace("{$eldadex_idcname}", SiteHelper.readConfig("idcname"));
         Common.responseMsg(outputHtml.ToString());
     }
 }

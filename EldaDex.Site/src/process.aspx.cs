@@ -11,7 +11,7 @@ public partial class process : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        XS.SFT();
+        SiteHelper.setResponseEncoding();
         string c = Request.QueryString["c"] == null ? "" : Request.QueryString["c"];
         switch (c)
         {
@@ -34,7 +34,7 @@ public partial class process : System.Web.UI.Page
                 break;
             case "checkcode":
                 string type = Common.CheckChar(Request.QueryString["type"]) ? Request.QueryString["type"] : "login";
-                string access = XS.readConfig("access_control");
+                string access = SiteHelper.readConfig("access_control");
                 NameValueCollection settings = new NameValueCollection();
                 settings["sessionName"] = "is_vcode_graph_" + type + "_exKey";
                 settings["length"] = JSON.GetValue(access, "vcode_length");
@@ -44,7 +44,7 @@ public partial class process : System.Web.UI.Page
                 xUser.Action("checkcode", settings);
                 break;
             case "go":
-                Response.Redirect(XS.getFilePath(0) + Request.QueryString["url"]);
+                Response.Redirect(SiteHelper.getFilePath(0) + Request.QueryString["url"]);
                 break;
         }
     }

@@ -53,7 +53,7 @@ namespace sslPlugin
 		private static string GetConfig(string path)
 		{			
 			string resultData = "您没有操作权限！";
-			if(XS.isAdmin())
+			if(SiteHelper.isAdmin())
 			{
 				if(!File.Exists(path))
 				{
@@ -70,7 +70,7 @@ namespace sslPlugin
 		private static string SetConfig(string path, NameValueCollection rPost)
 		{			
 			string resultData = "您没有操作权限！";
-			if(XS.isAdmin())
+			if(SiteHelper.isAdmin())
 			{
 				try
 				{
