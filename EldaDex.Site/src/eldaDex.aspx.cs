@@ -32,7 +32,7 @@ public partial class eldaDex : System.Web.UI.Page
     {
         SiteHelper.setResponseEncoding();
         SiteHelper.ccProtection_page();
-        string fUss = SiteHelper.getUCS("uss", 1);
+        string uid = SiteHelper.getUCS("uss", 1);
         string contentHtml = string.Empty;
         bool adminOn = false;
         string action = Request.QueryString["c"] == null ? "" : Request.QueryString["c"].ToLower();
@@ -69,9 +69,9 @@ public partial class eldaDex : System.Web.UI.Page
             }
             contentHtml = xUser.Action(action);
         }
-        bindPage(action, fUss, adminOn, contentHtml);
+        bindPage(action, uid, adminOn, contentHtml);
     }
-    void bindPage(string executeAction, string fUss, bool adminOn, string actionResult)
+    void bindPage(string executeAction, string uid, bool adminOn, string actionResult)
     {
         StringBuilder outputHtml = new StringBuilder(SiteHelper.readTP("eldadex", "main"));
         string tp_path = SiteHelper.readConfig("tp_path").Replace("\\", "");
@@ -84,15 +84,15 @@ public partial class eldaDex : System.Web.UI.Page
         {
             homeLogo = SiteHelper.defaultTpPath + "/images/eldadex_logo.png";
         }
-        string resellerDomain = SiteHelper.getRCID();
+        string rcid = SiteHelper.getRCID();
         bool resellerMode = false;
         bool isAdmin = SiteHelper.isAdmin();
         bool isreseller = SiteHelper.isReseller();
         MsSQL msconn = new MsSQL(SiteHelper.mCode());
         msconn.OpenConnection(SiteHelper.connString());
-        if (Common.IsNum(resellerDomain) && int.Parse(resellerDomain) > 0)
+        if (Common.IsNum(rcid) && int.Parse(rcid) > 0)
         {
-            SqlDataReader drr = msconn.ExecuteSqlRs("select uid,rcvalue from [reseller_config] where rcid=" + resellerDomain);
+            SqlDataReader drr = msconn.ExecuteSqlRs("select uid,rcvalue from [reseller_config] where rcid=" + rcid);
             if (drr.Read())
             {
                 string rValue = drr.GetString(1).Replace("\\", "");
@@ -104,8 +104,8 @@ public partial class eldaDex : System.Web.UI.Page
             drr.Close();
             resellerMode = true;
         }
-        string tTypeKey = SiteHelper.getUCS("uss", 3);
-        string cacheKey = "is_menu_xs_left_" + tTypeKey + "_" + adminOn.ToString() + "_" + isreseller.ToString() + "_" + resellerMode.ToString();
+        string userType = SiteHelper.getUCS("uss", 3);
+        string cacheKey = "is_menu_xs_left_" + userType + "_" + adminOn.ToString() + "_" + isreseller.ToString() + "_" + resellerMode.ToString();
         string leftMenu = string.Empty;
         if (adminOn)
         {
@@ -113,7 +113,7 @@ public partial class eldaDex : System.Web.UI.Page
             if (leftMenu == "")
             {
                 leftMenu = SiteHelper.readTP("eldadex", "AdminLeftMenu");
-                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("8", "0", tTypeKey, adminOn, isreseller, resellerMode));
+                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("8", "0", userType, adminOn, isreseller, resellerMode));
                 SiteHelper.WebCache[cacheKey] = leftMenu;
             }
             string utconfig = Session["autconfig"] == null ? "" : Session["autconfig"].ToString();
@@ -125,12 +125,12 @@ public partial class eldaDex : System.Web.UI.Page
             if (leftMenu == "")
             {
                 leftMenu = SiteHelper.readTP("eldadex", "UserLeftMenu");
-                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("7", "0", tTypeKey, adminOn, isreseller, resellerMode));
+                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("7", "0", userType, adminOn, isreseller, resellerMode));
                 SiteHelper.WebCache[cacheKey] = leftMenu;
             }
             string lus = Request.Cookies["lus"] == null ? "" : Request.Cookies["lus"].Value;
             if (lus != "") { lus = "true"; } else { lus = "false"; }
-            string uTconfig = msconn.SingleColValue("select utconfig from [utype_list] where utype=(select utype from [user_list] where uid=" + (Common.IsNum(fUss) ? fUss : "0") + ")");
+            string uTconfig = msconn.SingleColValue("select utconfig from [utype_list] where utype=(select utype from [user_list] where uid=" + (Common.IsNum(uid) ? uid : "0") + ")");
             NameValueCollection allow = new NameValueCollection();
             allow["allow_trial"] = JSON.GetValue(uTconfig, "allow_trial") == "1" ? "1" : "0";
             allow["allow_referral"] = JSON.GetValue(uTconfig, "allow_referral") == "1" ? "1" : "0";
@@ -139,31 +139,31 @@ public partial class eldaDex : System.Web.UI.Page
         }//用户菜单
         string ptData = Ajax.getAjax("ptlist", "0", isAdmin, isAdmin, false, "0", "", "", msconn);
         msconn.CloseConnection();
-        cacheKey = "is_menu_xs_top_" + tTypeKey + "_" + adminOn.ToString() + "_" + isreseller.ToString() + "_" + resellerMode.ToString();
+        cacheKey = "is_menu_xs_top_" + userType + "_" + adminOn.ToString() + "_" + isreseller.ToString() + "_" + resellerMode.ToString();
         string topMenu = SiteHelper.WebCache[cacheKey] == null ? "" : SiteHelper.WebCache[cacheKey].ToString();
         if (topMenu == "")
         {
-            topMenu = getleftMenu("6", "0", tTypeKey, adminOn, isreseller, resellerMode);
+            topMenu = getleftMenu("6", "0", userType, adminOn, isreseller, resellerMode);
             SiteHelper.WebCache[cacheKey] = topMenu;
         }
-        string newMsg = SiteHelper.WebCache["is_msg_" + fUss] == null ? "0" : SiteHelper.WebCache["is_msg_" + fUss].ToString();
-        outputHtml.Replace("{$eldadex_newMsg}", newMsg).Replace("{$eldadex_topMenu}", topMenu).Replace("{$eldadex_leftMenu}", leftMenu).Replace("{$eldadex_resellerMode}", resellerMode.ToString().ToLower()).Replace("{$eldadex_uttype}", tTypeKey).Replace("{$eldadex_isAdmin}", isAdmin.ToString().ToLower()).Replace("{$eldadex_adminOn}", adminOn.ToString().ToLower()).Replace("{$eldadex_activatedMenu}", activatedMenu).Replace("{$eldadex_content}", actionResult).Replace("{$eldadex_username}", currentUserName).Replace("{$eldadex_ptData}", ptData);
+        string newMsg = SiteHelper.WebCache["is_msg_" + uid] == null ? "0" : SiteHelper.WebCache["is_msg_" + uid].ToString();
+        outputHtml.Replace("{$eldadex_newMsg}", newMsg).Replace("{$eldadex_topMenu}", topMenu).Replace("{$eldadex_leftMenu}", leftMenu).Replace("{$eldadex_resellerMode}", resellerMode.ToString().ToLower()).Replace("{$eldadex_uttype}", userType).Replace("{$eldadex_isAdmin}", isAdmin.ToString().ToLower()).Replace("{$eldadex_adminOn}", adminOn.ToString().ToLower()).Replace("{$eldadex_activatedMenu}", activatedMenu).Replace("{$eldadex_content}", actionResult).Replace("{$eldadex_username}", currentUserName).Replace("{$eldadex_ptData}", ptData);
         outputHtml.Replace("{$eldadex_idcname}", homeName).Replace("{$eldadex_logo}", homeLogo).Replace("{$eldadex_idcmail}", homeMail).Replace("{$eldadex_idchomepage}", homePage).Replace("{$eldadex_version}", SiteHelper.isVersion).Replace("{$eldadex_year}", DateTime.Now.Year.ToString());
         Common.responseMsg(outputHtml.ToString());
     }
-    string getleftMenu(string mip, string parentID, string tType, bool adminOn, bool isreseller, bool resellerMode)
+    string getleftMenu(string menuType, string parentID, string userType, bool adminOn, bool isreseller, bool resellerMode)
     {
         MsSQL msc = new MsSQL(SiteHelper.mCode());
         msc.OpenConnection(SiteHelper.connString());
-        SqlDataReader drr = msc.ExecuteSqlRs("select cid,sname,cname,cvalue,cstatus,extfield2 from [sys_config] where ctype=" + mip + " and extfield1=" + parentID + " order by corder asc");
-        string sname = string.Empty;
+        SqlDataReader drr = msc.ExecuteSqlRs("select cid,sname,cname,cvalue,cstatus,extfield2 from [sys_config] where ctype=" + menuType + " and extfield1=" + parentID + " order by corder asc");
+        string className = string.Empty;
         string cvalue = string.Empty;
         string outPut = "\r\n<ul>\r\n";
         while (drr.Read())
         {
             string cid = drr.GetInt32(0).ToString();
-            sname = drr.GetString(2);
-            if (sname == "none") { sname = ""; }
+            className = drr.GetString(2);
+            if (className == "none") { className = ""; }
             cvalue = drr.GetString(3);
             switch (JSON.GetValue(cvalue, "area"))
             {
@@ -177,10 +177,10 @@ public partial class eldaDex : System.Web.UI.Page
             switch (drr.GetInt32(4))
             {
                 case 1:
-                    if (tType != "10" && isreseller == false) { continue; }
+                    if (userType != "10" && isreseller == false) { continue; }
                     break;
                 case 2:
-                    if (tType != "10") { continue; }
+                    if (userType != "10") { continue; }
                     break;
                 case 3:
                     if (resellerMode) { continue; }
@@ -190,14 +190,14 @@ public partial class eldaDex : System.Web.UI.Page
             }
             if (JSON.GetValue(cvalue, "active") == "1")
             {
-                if (sname != "") { sname += " "; }
-                sname += "menu_active";
+                if (className != "") { className += " "; }
+                className += "menu_active";
             }
-            if (sname != "") { sname = " class=\"" + sname + "\""; }
-            outPut += String.Format("<li" + sname + "><a href=\"" + Common.UnConvertString(JSON.GetValue(cvalue, "url")).Replace("\\", "") + "\" target=\"" + JSON.GetValue(cvalue, "target") + "\">{1}</a>", cid, drr.GetString(1), sname);
+            if (className != "") { className = " class=\"" + className + "\""; }
+            outPut += String.Format("<li" + className + "><a href=\"" + Common.UnConvertString(JSON.GetValue(cvalue, "url")).Replace("\\", "") + "\" target=\"" + JSON.GetValue(cvalue, "target") + "\">{1}</a>", cid, drr.GetString(1), className);
             if (drr.GetInt32(5) > 0)
             {
-                outPut += getleftMenu(mip, cid, tType, adminOn, isreseller, resellerMode);
+                outPut += getleftMenu(menuType, cid, userType, adminOn, isreseller, resellerMode);
             }
             outPut += "</li>\r\n";
         }
