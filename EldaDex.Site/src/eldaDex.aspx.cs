@@ -113,7 +113,7 @@ public partial class eldaDex : System.Web.UI.Page
             if (leftMenu == "")
             {
                 leftMenu = SiteHelper.readTP("eldadex", "AdminLeftMenu");
-                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("8", "0", userType, adminOn, isreseller, resellerMode));
+                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getMenuList("8", "0", userType, adminOn, isreseller, resellerMode));
                 SiteHelper.WebCache[cacheKey] = leftMenu;
             }
             string utconfig = Session["autconfig"] == null ? "" : Session["autconfig"].ToString();
@@ -125,7 +125,7 @@ public partial class eldaDex : System.Web.UI.Page
             if (leftMenu == "")
             {
                 leftMenu = SiteHelper.readTP("eldadex", "UserLeftMenu");
-                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getleftMenu("7", "0", userType, adminOn, isreseller, resellerMode));
+                leftMenu = leftMenu.Replace("{$eldadex_menuList}", getMenuList("7", "0", userType, adminOn, isreseller, resellerMode));
                 SiteHelper.WebCache[cacheKey] = leftMenu;
             }
             string lus = Request.Cookies["lus"] == null ? "" : Request.Cookies["lus"].Value;
@@ -143,7 +143,7 @@ public partial class eldaDex : System.Web.UI.Page
         string topMenu = SiteHelper.WebCache[cacheKey] == null ? "" : SiteHelper.WebCache[cacheKey].ToString();
         if (topMenu == "")
         {
-            topMenu = getleftMenu("6", "0", userType, adminOn, isreseller, resellerMode);
+            topMenu = getMenuList("6", "0", userType, adminOn, isreseller, resellerMode);
             SiteHelper.WebCache[cacheKey] = topMenu;
         }
         string newMsg = SiteHelper.WebCache["is_msg_" + uid] == null ? "0" : SiteHelper.WebCache["is_msg_" + uid].ToString();
@@ -151,7 +151,7 @@ public partial class eldaDex : System.Web.UI.Page
         outputHtml.Replace("{$eldadex_idcname}", homeName).Replace("{$eldadex_logo}", homeLogo).Replace("{$eldadex_idcmail}", homeMail).Replace("{$eldadex_idchomepage}", homePage).Replace("{$eldadex_version}", SiteHelper.isVersion).Replace("{$eldadex_year}", DateTime.Now.Year.ToString());
         Common.responseMsg(outputHtml.ToString());
     }
-    string getleftMenu(string menuType, string parentID, string userType, bool adminOn, bool isreseller, bool resellerMode)
+    string getMenuList(string menuType, string parentID, string userType, bool adminOn, bool isreseller, bool resellerMode)
     {
         MsSQL msc = new MsSQL(SiteHelper.mCode());
         msc.OpenConnection(SiteHelper.connString());
@@ -197,7 +197,7 @@ public partial class eldaDex : System.Web.UI.Page
             outPut += String.Format("<li" + className + "><a href=\"" + Common.UnConvertString(JSON.GetValue(cvalue, "url")).Replace("\\", "") + "\" target=\"" + JSON.GetValue(cvalue, "target") + "\">{1}</a>", cid, drr.GetString(1), className);
             if (drr.GetInt32(5) > 0)
             {
-                outPut += getleftMenu(menuType, cid, userType, adminOn, isreseller, resellerMode);
+                outPut += getMenuList(menuType, cid, userType, adminOn, isreseller, resellerMode);
             }
             outPut += "</li>\r\n";
         }
