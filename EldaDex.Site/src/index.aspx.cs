@@ -38,23 +38,23 @@ public partial class index : System.Web.UI.Page
     }
     void checkResellerDomain()
     {
-        string resellerDomain = SiteHelper.getRCID();
-        if (Common.IsNum(resellerDomain) && int.Parse(resellerDomain) > 0)
+        string rcid = SiteHelper.getRCID();
+        if (Common.IsNum(rcid) && int.Parse(rcid) > 0)
         {
-            string tUrl = SiteHelper.getFilePath(1);
-            if (tUrl == "") { tUrl = "reseller.aspx"; }
-            Response.Redirect(tUrl);
+            string resellerUrl = SiteHelper.getFilePath(1);
+            if (resellerUrl == "") { resellerUrl = "reseller.aspx"; }
+            Response.Redirect(resellerUrl);
         }
     }
     void showFrontend()
     {
-        string tTypeKey = SiteHelper.getUCS("uss", -1); ;
-        if (tTypeKey.IndexOf(".") > -1) { tTypeKey = tTypeKey.Substring(0, tTypeKey.IndexOf(".")); }
-        else { tTypeKey = "0"; }
+        string uid = SiteHelper.getUCS("uss", -1);
+        if (uid.IndexOf(".") > -1) { uid = uid.Substring(0, uid.IndexOf(".")); }
+        else { uid = "0"; }
         string page = Request.QueryString["eldadex_tp"] == null ? "" : Request.QueryString["eldadex_tp"].ToLower();
         string tp_path = SiteHelper.readConfig("tp_path");
         string id = Common.CheckChar(Request.QueryString["id"]) ? Request.QueryString["id"] : "0";
-        string cacheKey = "is_tp_frontend_" + tTypeKey + "_" + page + "_" + id;
+        string cacheKey = "is_tp_frontend_" + uid + "_" + page + "_" + id;
         string outputHtml = SiteHelper.WebCache[cacheKey] == null ? "" : SiteHelper.WebCache[cacheKey].ToString();
         string cache = JSON.GetValue(tp_path, "frontend_cache");
         if (cache != "1") { outputHtml = ""; }
@@ -67,7 +67,7 @@ public partial class index : System.Web.UI.Page
             file = JSON.GetValue(tp_path, "frontend") + frontendPages + file;
             string templateKey = JSON.GetValue(tp_path, "frontend_theme_key");
             if (templateKey != "") { Encryption ec = new Encryption(SiteHelper.mCode()); templateKey = ec.MD5(SiteHelper.readConfig("hostkey") + "z_T", templateKey); }
-            outputHtml = EldaDex.Net.Web.tpEngine.templateParser(file, templateKey);
+            outputHtml = tpEngine.templateParser(file, templateKey);
             if (cache == "1" && outputHtml.IndexOf("<!--no-cache-->") < 0)
             {
                 SiteHelper.WebCache[cacheKey] = outputHtml;
