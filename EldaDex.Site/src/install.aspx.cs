@@ -19,7 +19,7 @@ using System.IO;
 /// </summary>
 public partial class install : System.Web.UI.Page
 {
-    string conStr = System.Configuration.ConfigurationManager.AppSettings["connectionStrings"];
+    string conStr = ConfigurationManager.AppSettings["connectionStrings"];
     string sqlFolder = string.Empty;
 
     new protected DefaultProfile Profile//屏蔽FORM中的profile属性，避免与根据profile动态生成的同名属性发生冲突
@@ -92,7 +92,7 @@ public partial class install : System.Web.UI.Page
         file = path + "/" + file + ".html";
         string templateFile = HttpContext.Current.Server.MapPath(file);
         if (!File.Exists(templateFile)) { return "Template file not found!"; }
-        string template = File.ReadAllText(templateFile, System.Text.Encoding.UTF8);
+        string template = File.ReadAllText(templateFile, Encoding.UTF8);
         if (template.IndexOf("<!--s#" + sTag + "-->") < 0) { return "TP start tag not found!"; }
         template = template.Substring(template.IndexOf("<!--s#" + sTag + "-->") + sTag.Length + 9);
         if (template.IndexOf("<!--e#" + sTag + "-->") < 0) { return "TP end tag not found!"; }
