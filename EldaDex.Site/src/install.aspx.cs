@@ -138,10 +138,10 @@ public partial class install : System.Web.UI.Page
                     {
                         if (sqlArr[i].IndexOf("[") > -1) { conn.ExecuteSql(sqlArr[i]); }
                     }
-                    string mdxPass = new Encryption(SiteHelper.mCode()).MD5("xsadmin", SiteHelper.enkey);
+                    string adminPassHash = new Encryption(SiteHelper.mCode()).MD5("xsadmin", SiteHelper.enkey);
                     conn.ExecuteSql("update [sys_config] set cvalue='" + clientID.ToString() + "' where cname='clientid';" +
                         "update [sys_config] set cvalue='" + hostKey.Replace("'", "''") + "' where cname='hostkey';" +
-                        "insert into [user_list] (uname,name,upass,umail,utype,adminps) values ('xsadmin','Administrator','" + mdxPass + "','admin@email.com',10,'" + mdxPass + "');");
+                        "insert into [user_list] (uname,name,upass,umail,utype,adminps) values ('xsadmin','Administrator','" + adminPassHash + "','admin@email.com',10,'" + adminPassHash + "');");
                 }
                 conn.CloseConnection();
                 if (Directory.Exists(sqlFolder)) { Directory.Delete(sqlFolder, true); }
