@@ -71,29 +71,29 @@ namespace RalbeNo
 				xmldecl=m_oXML.CreateXmlDeclaration("1.0","UTF-8",null);
 				m_oXML.AppendChild(xmldecl);
 
-                XmlElement oBoot,oRequest,sNode,oChecksum;
-                XmlText sText;
+                XmlElement oBoot,oRequest,oNode,oChecksum;
+                XmlText oText;
                 oBoot=m_oXML.CreateElement("","boot","");
                 m_oXML.AppendChild(oBoot);
 
-				sNode=m_oXML.CreateElement("","command","");
-                sText=m_oXML.CreateTextNode(sCommand);
-                sNode.AppendChild(sText);
-                m_oXML.ChildNodes.Item(1).AppendChild(sNode);
+				oNode=m_oXML.CreateElement("","command","");
+                oText=m_oXML.CreateTextNode(sCommand);
+                oNode.AppendChild(oText);
+                m_oXML.ChildNodes.Item(1).AppendChild(oNode);
 
-                sNode=m_oXML.CreateElement("","owner","");
-				sNode.SetAttribute("epp","3.0");
-				sNode.SetAttribute("origin","API");
-                sText=m_oXML.CreateTextNode(this.m_sUserName);
-                sNode.AppendChild(sText);
-                m_oXML.ChildNodes.Item(1).AppendChild(sNode);
+                oNode=m_oXML.CreateElement("","owner","");
+				oNode.SetAttribute("epp","3.0");
+				oNode.SetAttribute("origin","API");
+                oText=m_oXML.CreateTextNode(this.m_sUserName);
+                oNode.AppendChild(oText);
+                m_oXML.ChildNodes.Item(1).AppendChild(oNode);
 				
                 oRequest=m_oXML.CreateElement("","request","");
                 m_oXML.ChildNodes.Item(1).AppendChild(oRequest);
 
                 oChecksum=m_oXML.CreateElement("","checksum","");
-                sText=m_oXML.CreateTextNode(this.creatChecksum(sCommand,sParam));
-                oChecksum.AppendChild(sText);
+                oText=m_oXML.CreateTextNode(this.createChecksum(sCommand,sParam));
+                oChecksum.AppendChild(oText);
 				m_oXML.ChildNodes.Item(1).AppendChild(oChecksum);
 			}
 			catch
@@ -133,7 +133,7 @@ namespace RalbeNo
 				}
 				catch(Exception e)
 				{
-					this.setMessage("1902","XML解析错误："+e.Message.ToString());
+					this.setMessage("1902","XML解析错误："+e.Message);
 					return false;
 				}
 			}
@@ -157,25 +157,25 @@ namespace RalbeNo
 			return sValue.Trim();
 		}
 
-		protected String getAttributes(String sNode,String sValue)
+		protected String getAttributes(String sNode,String sAttribute)
 		{
 			String sRe="";
 			try
 			{
                 XmlElement oElement;
 				oElement=m_oServerXML.SelectSingleNode(sNode) as XmlElement;
-				sRe=oElement.GetAttribute(sValue);
+				sRe=oElement.GetAttribute(sAttribute);
 			}
 			catch
 			{
-				this.setMessage("1804","XML解析错误：缺少属性"+sNode+":"+sValue);
+				this.setMessage("1804","XML解析错误：缺少属性"+sNode+":"+sAttribute);
 			}
 
 			return sRe;
 
 		}
 
-		protected String getAttributes(XmlNode oNode,String sValue)
+		protected String getAttributes(XmlNode oNode,String sAttribute)
 		{
 			String sRe="";
 			try
@@ -184,7 +184,7 @@ namespace RalbeNo
 				oAttributes=oNode.Attributes;
 				for(int i=0;i<oAttributes.Count;i++)
 				{
-					if(oAttributes.Item(i).Name==sValue)
+					if(oAttributes.Item(i).Name==sAttribute)
 					{
 						sRe=oAttributes.Item(i).Value;
 					}
@@ -192,14 +192,14 @@ namespace RalbeNo
 			}
 			catch
 			{
-				this.setMessage("1805","XML解析错误：缺少属性"+sValue);
+				this.setMessage("1805","XML解析错误：缺少属性"+sAttribute);
 			}
 
 			return sRe;
 
 		}
 		
-		private String creatChecksum(String sCommand,String sParam)
+		private String createChecksum(String sCommand,String sParam)
 		{
 			return Function.MD5Encrypt(sCommand+this.m_sUserName+sParam+Function.MD5Encrypt(this.m_sLinkPass));
 		}
