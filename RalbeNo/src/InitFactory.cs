@@ -16,8 +16,8 @@ namespace RalbeNo
 			this.m_sMessage="NO";
 			this.m_sUserName="";
 			this.m_sLinkPass="";
-			this.m_oPost.m_bShowDebug="";
-			this.m_oPost.m_bSaveDebug="";
+			this.m_oPost.m_sShowDebug="";
+			this.m_oPost.m_sSaveDebug="";
 		}
 
 		private string m_sUserName;
@@ -40,13 +40,13 @@ namespace RalbeNo
 
 		public bool setSaveDebug(String sSaveDir)
 		{
-			this.m_oPost.m_bSaveDebug=sSaveDir;
+			this.m_oPost.m_sSaveDebug=sSaveDir;
 			return true;
 		}
 
 		public bool setPostDebug(String sShowDebug)
 		{
-			this.m_oPost.m_bShowDebug=sShowDebug;
+			this.m_oPost.m_sShowDebug=sShowDebug;
 			return true;
 		}
 

@@ -13,11 +13,11 @@ namespace RalbeNo
         /// <summary>
         /// Debug HTML is built only when this is exactly "true", case-sensitive.
         /// </summary>
-        public string m_bShowDebug;
+        public string m_sShowDebug;
         /// <summary>
         /// This is a path prefix for the log file; null or empty turns logging off.
         /// </summary>
-        public string m_bSaveDebug;
+        public string m_sSaveDebug;
 
         private string m_sServerUrl;
         private string m_sXmlContent;
@@ -118,11 +118,11 @@ namespace RalbeNo
         /// <summary>
 		/// 打印出调试信息
 		/// </summary>
-		/// <param name="sMessager">过程消息</param>
+		/// <param name="sMessage">过程消息</param>
 		/// <param name="sCode">状态（"0" 或 "1"，"1" 以红色显示），或需要显示的内容</param>
-		public void showDebug(string sMessager, string sCode)
+		public void showDebug(string sMessage, string sCode)
 		{           
-			if(this.m_bShowDebug != "true")
+			if(this.m_sShowDebug != "true")
 			{
 				return;
 			} // end if
@@ -138,7 +138,7 @@ namespace RalbeNo
 			} // end if
 
 			this.m_sResult += "<b>PostHttp Debug --</b>\n";
-			this.m_sResult += "[<font color=000077>" + sMessager + "</font>]<br>\n";
+			this.m_sResult += "[<font color=000077>" + sMessage + "</font>]<br>\n";
 
 			if(sCode != "0" && sCode != "1")
 			{
@@ -160,7 +160,7 @@ namespace RalbeNo
 		/// </summary>
 		public void saveDebug()
 		{
-			if(string.IsNullOrEmpty(this.m_bSaveDebug))
+			if(string.IsNullOrEmpty(this.m_sSaveDebug))
 			{
 				return;
 			} // end if
@@ -171,7 +171,7 @@ namespace RalbeNo
 			{
 				// The file name is the prefix + yyyy-MM-dd + ".xml"; each exchange of the day is
 				// appended to it.
-				FileStream F = new FileStream(this.m_bSaveDebug + date + ".xml", FileMode.Append);
+				FileStream F = new FileStream(this.m_sSaveDebug + date + ".xml", FileMode.Append);
 				StreamWriter W = new StreamWriter(F);
 
 				W.WriteLine("--------time:" + time + "-----------------------------------------------");
