@@ -71,16 +71,16 @@ namespace RalbeNo
 				// Non-success HTTP statuses throw here and end in the catch with false.
 				// m_sXmlReturn then keeps its earlier value.
 				response = (HttpWebResponse)request.GetResponse();
-				Stream reader = response.GetResponseStream();
-				StreamReader ReadStream = new StreamReader(reader, encode);
+				Stream responseStream = response.GetResponseStream();
+				StreamReader streamReader = new StreamReader(responseStream, encode);
 
 				StringBuilder temp = new StringBuilder();
 				// Peek gives -1 once the data received so far is used up; EndOfStream waits for more.
-				while(!ReadStream.EndOfStream)
+				while(!streamReader.EndOfStream)
 				{
 					// ReadLine drops line endings, so every line, including the last, ends with
 					// "\r\n".
-					temp.Append(ReadStream.ReadLine() + "\r\n");
+					temp.Append(streamReader.ReadLine() + "\r\n");
 				} // end while
 				response.Close();
 				this.m_sXmlReturn = temp.ToString();
