@@ -61,8 +61,7 @@ namespace RalbeNo
 				setMessage("4903", "Quantity个数不符合要求，长度范围为1-11");
 				return false;
 			} else {
-				int iQuantity = int.Parse(sQuantity);
-				m_iQuantity = iQuantity;
+				m_iQuantity = int.Parse(sQuantity);
 				return true;
 			}
 		}
@@ -543,9 +542,7 @@ namespace RalbeNo
 
 			request.AppendChild(xmlContactNode);
 			//开始发送
-			bool postSetContact = sendServer();
-
-			return postSetContact;
+			return sendServer();
 		}
 		#endregion
 	}
