@@ -208,9 +208,9 @@ namespace RalbeNo
 			// If setXML did not create /boot/request, SelectSingleNode returns null and the
 			// AppendChild below throws NullReferenceException.
 			System.Xml.XmlNode request = m_oXML.SelectSingleNode("/boot/request");
-			System.Xml.XmlElement xmlProduct = m_oXML.CreateElement("domainname");
-			xmlProduct.InnerText = m_sDomain;
-			request.AppendChild(xmlProduct);
+			System.Xml.XmlElement xmlRequestTag = m_oXML.CreateElement("domainname");
+			xmlRequestTag.InnerText = m_sDomain;
+			request.AppendChild(xmlRequestTag);
 			if (!sendServer()) {
 				return false;
 			} else {
@@ -240,21 +240,21 @@ namespace RalbeNo
 			setXML("POST_NEW", m_sProduct + m_iQuantity.ToString() + m_sDomain + m_iPeriod.ToString());
 
 			System.Xml.XmlNode request = m_oXML.SelectSingleNode("/boot/request");
-			System.Xml.XmlElement xmlProduct = m_oXML.CreateElement("product");
-			xmlProduct.InnerText = m_sProduct;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("quantity");
-			xmlProduct.InnerText = m_iQuantity.ToString();
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("domainname");
-			xmlProduct.InnerText = m_sDomain;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("group");
-			xmlProduct.InnerText = m_sGroup;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("period");
-			xmlProduct.InnerText = m_iPeriod.ToString();
-			request.AppendChild(xmlProduct);
+			System.Xml.XmlElement xmlRequestTag = m_oXML.CreateElement("product");
+			xmlRequestTag.InnerText = m_sProduct;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("quantity");
+			xmlRequestTag.InnerText = m_iQuantity.ToString();
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("domainname");
+			xmlRequestTag.InnerText = m_sDomain;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("group");
+			xmlRequestTag.InnerText = m_sGroup;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("period");
+			xmlRequestTag.InnerText = m_iPeriod.ToString();
+			request.AppendChild(xmlRequestTag);
 			// 获取contact信息
 			DTOPost oContact = getContactInfo();
 			//contact xml创建
@@ -333,23 +333,23 @@ namespace RalbeNo
 			setXML("POST_UPDATE", sNewProduct + iNewQuantity.ToString() + m_sDomain + m_iPeriod.ToString());
 
 			System.Xml.XmlNode request = m_oXML.SelectSingleNode("/boot/request");
-			System.Xml.XmlElement xmlProduct = m_oXML.CreateElement("product");
-			xmlProduct.SetAttribute("exist", m_sProduct);
-			xmlProduct.SetAttribute("quantity", m_iQuantity.ToString());
-			xmlProduct.InnerText = sNewProduct;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("quantity");
-			xmlProduct.InnerText = iNewQuantity.ToString();
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("domainname");
-			xmlProduct.InnerText = m_sDomain;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("group");
-			xmlProduct.InnerText = m_sGroup;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("period");
-			xmlProduct.InnerText = m_iPeriod.ToString();
-			request.AppendChild(xmlProduct);
+			System.Xml.XmlElement xmlRequestTag = m_oXML.CreateElement("product");
+			xmlRequestTag.SetAttribute("exist", m_sProduct);
+			xmlRequestTag.SetAttribute("quantity", m_iQuantity.ToString());
+			xmlRequestTag.InnerText = sNewProduct;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("quantity");
+			xmlRequestTag.InnerText = iNewQuantity.ToString();
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("domainname");
+			xmlRequestTag.InnerText = m_sDomain;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("group");
+			xmlRequestTag.InnerText = m_sGroup;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("period");
+			xmlRequestTag.InnerText = m_iPeriod.ToString();
+			request.AppendChild(xmlRequestTag);
 			//开始发送
 			if (!sendServer()) {
 				return false;
@@ -379,18 +379,18 @@ namespace RalbeNo
 			setXML("POST_RENEW", m_sProduct + m_iQuantity.ToString() + m_sDomain + m_iPeriod.ToString());
 
 			System.Xml.XmlNode request = m_oXML.SelectSingleNode("/boot/request");
-			System.Xml.XmlElement xmlProduct = m_oXML.CreateElement("product");
-			xmlProduct.InnerText = m_sProduct;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("quantity");
-			xmlProduct.InnerText = m_iQuantity.ToString();
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("domainname");
-			xmlProduct.InnerText = m_sDomain;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("period");
-			xmlProduct.InnerText = m_iPeriod.ToString();
-			request.AppendChild(xmlProduct);
+			System.Xml.XmlElement xmlRequestTag = m_oXML.CreateElement("product");
+			xmlRequestTag.InnerText = m_sProduct;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("quantity");
+			xmlRequestTag.InnerText = m_iQuantity.ToString();
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("domainname");
+			xmlRequestTag.InnerText = m_sDomain;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("period");
+			xmlRequestTag.InnerText = m_iPeriod.ToString();
+			request.AppendChild(xmlRequestTag);
 			//开始发送
 			if (!sendServer()) {
 				return false;
@@ -414,15 +414,15 @@ namespace RalbeNo
 			setXML("POST_GET_STATUS", m_sProduct + m_iQuantity.ToString() + m_sDomain);
 
 			System.Xml.XmlNode request = m_oXML.SelectSingleNode("/boot/request");
-			System.Xml.XmlElement xmlProduct = m_oXML.CreateElement("product");
-			xmlProduct.InnerText = m_sProduct;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("quantity");
-			xmlProduct.InnerText = m_iQuantity.ToString();
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("domainname");
-			xmlProduct.InnerText = m_sDomain;
-			request.AppendChild(xmlProduct);
+			System.Xml.XmlElement xmlRequestTag = m_oXML.CreateElement("product");
+			xmlRequestTag.InnerText = m_sProduct;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("quantity");
+			xmlRequestTag.InnerText = m_iQuantity.ToString();
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("domainname");
+			xmlRequestTag.InnerText = m_sDomain;
+			request.AppendChild(xmlRequestTag);
 			//开始发送
 			if (!sendServer()) {
 				return false;
@@ -447,15 +447,15 @@ namespace RalbeNo
 			setXML("POST_GET_CONTACT", m_sProduct + m_iQuantity.ToString() + m_sDomain);
 
 			System.Xml.XmlNode request = m_oXML.SelectSingleNode("/boot/request");
-			System.Xml.XmlElement xmlProduct = m_oXML.CreateElement("product");
-			xmlProduct.InnerText = m_sProduct;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("quantity");
-			xmlProduct.InnerText = m_iQuantity.ToString();
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("domainname");
-			xmlProduct.InnerText = m_sDomain;
-			request.AppendChild(xmlProduct);
+			System.Xml.XmlElement xmlRequestTag = m_oXML.CreateElement("product");
+			xmlRequestTag.InnerText = m_sProduct;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("quantity");
+			xmlRequestTag.InnerText = m_iQuantity.ToString();
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("domainname");
+			xmlRequestTag.InnerText = m_sDomain;
+			request.AppendChild(xmlRequestTag);
 			//开始发送
 			if (!sendServer()) {
 				return false;
@@ -486,15 +486,15 @@ namespace RalbeNo
 			setXML("POST_SET_CONTACT", m_sProduct + m_iQuantity.ToString() + m_sDomain);
 
 			System.Xml.XmlNode request = m_oXML.SelectSingleNode("/boot/request");
-			System.Xml.XmlElement xmlProduct = m_oXML.CreateElement("product");
-			xmlProduct.InnerText = m_sProduct;
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("quantity");
-			xmlProduct.InnerText = m_iQuantity.ToString();
-			request.AppendChild(xmlProduct);
-			xmlProduct = m_oXML.CreateElement("domainname");
-			xmlProduct.InnerText = m_sDomain;
-			request.AppendChild(xmlProduct);
+			System.Xml.XmlElement xmlRequestTag = m_oXML.CreateElement("product");
+			xmlRequestTag.InnerText = m_sProduct;
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("quantity");
+			xmlRequestTag.InnerText = m_iQuantity.ToString();
+			request.AppendChild(xmlRequestTag);
+			xmlRequestTag = m_oXML.CreateElement("domainname");
+			xmlRequestTag.InnerText = m_sDomain;
+			request.AppendChild(xmlRequestTag);
 			// 获取contact信息
 
 			DTOPost oContact = this.getContactInfo();
