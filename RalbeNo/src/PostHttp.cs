@@ -13,11 +13,11 @@ namespace RalbeNo
         /// <summary>
         /// Debug HTML is built only when this is exactly "true", case-sensitive.
         /// </summary>
-        public string m_bShowDebug;
+        public string m_sShowDebug;
         /// <summary>
         /// This is a path prefix for the log file; null or empty turns logging off.
         /// </summary>
-        public string m_bSaveDebug;
+        public string m_sSaveDebug;
 
         private string m_sServerUrl;
         private string m_sXmlContent;
@@ -71,16 +71,16 @@ namespace RalbeNo
 				// Non-success HTTP statuses throw here and end in the catch with false.
 				// m_sXmlReturn then keeps its earlier value.
 				response = (HttpWebResponse)request.GetResponse();
-				Stream reader = response.GetResponseStream();
-				StreamReader ReadStream = new StreamReader(reader, encode);
+				Stream responseStream = response.GetResponseStream();
+				StreamReader streamReader = new StreamReader(responseStream, encode);
 
 				StringBuilder temp = new StringBuilder();
 				// Peek gives -1 once the data received so far is used up; EndOfStream waits for more.
-				while(!ReadStream.EndOfStream)
+				while(!streamReader.EndOfStream)
 				{
 					// ReadLine drops line endings, so every line, including the last, ends with
 					// "\r\n".
-					temp.Append(ReadStream.ReadLine() + "\r\n");
+					temp.Append(streamReader.ReadLine() + "\r\n");
 				} // end while
 				response.Close();
 				this.m_sXmlReturn = temp.ToString();
@@ -118,11 +118,11 @@ namespace RalbeNo
         /// <summary>
 		/// 打印出调试信息
 		/// </summary>
-		/// <param name="sMessager">过程消息</param>
+		/// <param name="sMessage">过程消息</param>
 		/// <param name="sCode">状态（"0" 或 "1"，"1" 以红色显示），或需要显示的内容</param>
-		public void showDebug(string sMessager, string sCode)
+		public void showDebug(string sMessage, string sCode)
 		{           
-			if(this.m_bShowDebug != "true")
+			if(this.m_sShowDebug != "true")
 			{
 				return;
 			} // end if
@@ -138,7 +138,7 @@ namespace RalbeNo
 			} // end if
 
 			this.m_sResult += "<b>PostHttp Debug --</b>\n";
-			this.m_sResult += "[<font color=000077>" + sMessager + "</font>]<br>\n";
+			this.m_sResult += "[<font color=000077>" + sMessage + "</font>]<br>\n";
 
 			if(sCode != "0" && sCode != "1")
 			{
@@ -160,7 +160,7 @@ namespace RalbeNo
 		/// </summary>
 		public void saveDebug()
 		{
-			if(string.IsNullOrEmpty(this.m_bSaveDebug))
+			if(string.IsNullOrEmpty(this.m_sSaveDebug))
 			{
 				return;
 			} // end if
@@ -171,7 +171,7 @@ namespace RalbeNo
 			{
 				// The file name is the prefix + yyyy-MM-dd + ".xml"; each exchange of the day is
 				// appended to it.
-				FileStream F = new FileStream(this.m_bSaveDebug + date + ".xml", FileMode.Append);
+				FileStream F = new FileStream(this.m_sSaveDebug + date + ".xml", FileMode.Append);
 				StreamWriter W = new StreamWriter(F);
 
 				W.WriteLine("--------time:" + time + "-----------------------------------------------");
