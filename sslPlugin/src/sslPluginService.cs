@@ -18,7 +18,7 @@ namespace sslPlugin
 			string result = string.Empty;
 
 			// A missing action becomes empty and gets the default error reply.
-			string action = get["action"]==null?string.Empty:get["action"].ToString();
+			string action = get["action"]==null?string.Empty:get["action"];
 			switch(action)
 			{
 				case "getConfig":
