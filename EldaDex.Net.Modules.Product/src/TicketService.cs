@@ -16,7 +16,7 @@ namespace EldaDex.Net.Modules.Product
     public class TicketService
     {
         public static string connectionString = string.Empty;
-        static string avilable = EldaDex.Net.Lib.JSON.GetValue(getTicketConfig(AppDomain.CurrentDomain.BaseDirectory + @"\files\js_plugin\ticketplugin\" + @"config.cs"), "cstatus");
+        static string available = EldaDex.Net.Lib.JSON.GetValue(getTicketConfig(AppDomain.CurrentDomain.BaseDirectory + @"\files\js_plugin\ticketplugin\" + @"config.cs"), "cstatus");
         public static void Action()
         {
             string res = string.Empty;
@@ -49,7 +49,7 @@ namespace EldaDex.Net.Modules.Product
             }
             else if (rGet["c"] == "runpop")
             {
-                if (avilable == "0")
+                if (available == "0")
                 {
                     res = "插件已被禁用";
                 }
@@ -59,7 +59,7 @@ namespace EldaDex.Net.Modules.Product
                 }
 
             }
-            responeMsg(res);
+            responseMsg(res);
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace EldaDex.Net.Modules.Product
         /// <param name="rPost"></param>
         private static void setTicketConfig(string path, NameValueCollection rPost)
         {
-            avilable = rPost["cstatus"].ToString();
+            available = rPost["cstatus"].ToString();
             using (FileStream fs = new FileStream(path, FileMode.Create))
             {
                 StreamWriter sw = new StreamWriter(fs);
@@ -131,7 +131,7 @@ namespace EldaDex.Net.Modules.Product
             }
         }
 
-        private static void responeMsg(string str)
+        private static void responseMsg(string str)
         {
             HttpContext.Current.Response.Write(str);
             HttpContext.Current.Response.End();
