@@ -95,7 +95,7 @@ namespace EldaDex.Net.Modules.Product
         /// 检查邮件
         /// </summary>
         /// <returns></returns>
-        public static void CheckEmails(string[] ArrRegex)
+        public static void CheckEmails(string[] quoteRegexes)
         {
             //定义Pop3Cli
             POP3_Client pop3Client = new POP3_Client();
@@ -132,7 +132,7 @@ namespace EldaDex.Net.Modules.Product
                             if (html == null) html = "";
 
                             string repcontent = "";
-                            foreach (string strRegex in ArrRegex)
+                            foreach (string strRegex in quoteRegexes)
                             {
                                 rx = new Regex(strRegex.Replace("\\\\","\\"));
                                 ma = rx.Match(html);

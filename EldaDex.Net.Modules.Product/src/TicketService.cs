@@ -148,15 +148,15 @@ namespace EldaDex.Net.Modules.Product
             if (String.IsNullOrEmpty(TicketPlugin_Pop3Helper.Pop3UserName))
             {
                 string res = getTicketConfig(path);
-                Hashtable hs = (Hashtable)EldaDex.Net.Lib.JSON.Deserialize(res);
-                TicketPlugin_Pop3Helper.Pop3UserName = hs["pop3username"].ToString();
-                TicketPlugin_Pop3Helper.Pop3UserPwd = hs["pop3pwd"].ToString();
-                TicketPlugin_Pop3Helper.Pop3Port = Convert.ToInt32(hs["pop3port"].ToString());
-                TicketPlugin_Pop3Helper.Pop3UseSsl = hs["pop3ssl"].ToString() == "1" ? true : false;
-                TicketPlugin_Pop3Helper.Pop3Server = hs["pop3server"].ToString();
+                Hashtable config = (Hashtable)EldaDex.Net.Lib.JSON.Deserialize(res);
+                TicketPlugin_Pop3Helper.Pop3UserName = config["pop3username"].ToString();
+                TicketPlugin_Pop3Helper.Pop3UserPwd = config["pop3pwd"].ToString();
+                TicketPlugin_Pop3Helper.Pop3Port = Convert.ToInt32(config["pop3port"].ToString());
+                TicketPlugin_Pop3Helper.Pop3UseSsl = config["pop3ssl"].ToString() == "1" ? true : false;
+                TicketPlugin_Pop3Helper.Pop3Server = config["pop3server"].ToString();
             }
-            string[] ArrRegex = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + @"\files\js_plugin\ticketplugin\" + @"ticket_regex.txt");
-            TicketPlugin_Pop3Helper.CheckEmails(ArrRegex);
+            string[] quoteRegexes = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + @"\files\js_plugin\ticketplugin\" + @"ticket_regex.txt");
+            TicketPlugin_Pop3Helper.CheckEmails(quoteRegexes);
             return "自动执行命令已经生效！";
         }
 
@@ -176,18 +176,18 @@ namespace EldaDex.Net.Modules.Product
 
             //获取邮件地址，检查是否存在
             sql = "select uid,utype,uname,name,adminps from user_list where umail=@umail";
-            DataRow trow = ExecuteDataRow(sql, new SqlParameter[] { new SqlParameter("@umail", senderEmail) });
-            if (trow == null) return 0;
+            DataRow userRow = ExecuteDataRow(sql, new SqlParameter[] { new SqlParameter("@umail", senderEmail) });
+            if (userRow == null) return 0;
 
             int status = 3;
             string sutype = "2";
-            if (trow["utype"].ToString() == "0")
+            if (userRow["utype"].ToString() == "0")
             {
-                if (row["uid"].ToString() != trow["uid"].ToString()) return 0;
+                if (row["uid"].ToString() != userRow["uid"].ToString()) return 0;
                 sutype = "1";
                 status = 2;
             }
-            string submitter = "{\"username\":\"" + trow["uname"] + "\",\"role\":" + sutype + ",\"userid\":" + trow["uid"] + ",\"name\":\"" + trow["name"] + "\"}";
+            string submitter = "{\"username\":\"" + userRow["uname"] + "\",\"role\":" + sutype + ",\"userid\":" + userRow["uid"] + ",\"name\":\"" + userRow["name"] + "\"}";
 
             sql = "INSERT INTO ticket_list"
         + "(ttid,uid,vid,ttype,ttitle,tcontent,ttime,tstatus,email,tdepartment,rtime,tnote,submitter,attcount)"
@@ -244,10 +244,10 @@ namespace EldaDex.Net.Modules.Product
                 }
                 cn.Open();
                 var dataAdapter = new SqlDataAdapter(cmd);
-                var ds = new DataTable();
-                dataAdapter.Fill(ds);
-                if (ds != null && ds.Rows.Count > 0)
-                    return ds.Rows[0];
+                var dt = new DataTable();
+                dataAdapter.Fill(dt);
+                if (dt != null && dt.Rows.Count > 0)
+                    return dt.Rows[0];
                 return null;
             }
         }
