@@ -115,41 +115,41 @@ namespace EldaDex.Net.Modules.Product
                     byte[] data = message.MessageToByte();
 
                     //解析邮件
-                    Mime m = Mime.Parse(data);
-                    if (!string.IsNullOrEmpty(m.MainEntity.Subject))
+                    Mime mime = Mime.Parse(data);
+                    if (!string.IsNullOrEmpty(mime.MainEntity.Subject))
                     {
                         //获取邮件Id
-                        string x = m.MainEntity.Subject;
+                        string subject = mime.MainEntity.Subject;
                         Regex rx = new Regex(@"\[#(?<id>\d+)\]");
-                        Match ma = rx.Match(x);
-                        if (ma.Success)
+                        Match match = rx.Match(subject);
+                        if (match.Success)
                         {
                             //保存Ticket的ID
-                            string id = ma.Groups["id"].Value;
+                            string id = match.Groups["id"].Value;
                             //保存邮件内容对象
-                            string html = m.BodyText;
-                            if (html == null) html = m.BodyHtml;
-                            if (html == null) html = "";
+                            string body = mime.BodyText;
+                            if (body == null) body = mime.BodyHtml;
+                            if (body == null) body = "";
 
                             string repcontent = "";
                             foreach (string strRegex in quoteRegexes)
                             {
                                 rx = new Regex(strRegex.Replace("\\\\","\\"));
-                                ma = rx.Match(html);
-                                if (ma.Success)
+                                match = rx.Match(body);
+                                if (match.Success)
                                 {
-                                    repcontent = html.Substring(0, ma.Index);
+                                    repcontent = body.Substring(0, match.Index);
                                     break;
                                 }
                             }
                             if (repcontent.Length <= 0)
                             {
-                                if (html.Length >= 1000)
-                                    repcontent = html.Substring(0, 999);
+                                if (body.Length >= 1000)
+                                    repcontent = body.Substring(0, 999);
                                 else
-                                    repcontent = html;
+                                    repcontent = body;
                             }
-                            string senderEmail =m.MainEntity.From.ToAddressListString();
+                            string senderEmail =mime.MainEntity.From.ToAddressListString();
 
                             senderEmail = senderEmail.Substring(senderEmail.IndexOf("<") + 1);
                             if (senderEmail.IndexOf(">") >= 0)
