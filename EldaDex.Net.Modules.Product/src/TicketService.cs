@@ -16,7 +16,7 @@ namespace EldaDex.Net.Modules.Product
     public class TicketService
     {
         public static string connectionString = string.Empty;
-        static string available = EldaDex.Net.Lib.JSON.GetValue(getTicketConfig(AppDomain.CurrentDomain.BaseDirectory + @"\files\js_plugin\ticketplugin\" + @"config.cs"), "cstatus");
+        static string available = JSON.GetValue(getTicketConfig(AppDomain.CurrentDomain.BaseDirectory + @"\files\js_plugin\ticketplugin\" + @"config.cs"), "cstatus");
         public static void Action()
         {
             string res = string.Empty;
@@ -148,7 +148,7 @@ namespace EldaDex.Net.Modules.Product
             if (String.IsNullOrEmpty(TicketPlugin_Pop3Helper.Pop3UserName))
             {
                 string res = getTicketConfig(path);
-                Hashtable config = (Hashtable)EldaDex.Net.Lib.JSON.Deserialize(res);
+                Hashtable config = (Hashtable)JSON.Deserialize(res);
                 TicketPlugin_Pop3Helper.Pop3UserName = config["pop3username"].ToString();
                 TicketPlugin_Pop3Helper.Pop3UserPwd = config["pop3pwd"].ToString();
                 TicketPlugin_Pop3Helper.Pop3Port = Convert.ToInt32(config["pop3port"].ToString());
@@ -201,7 +201,7 @@ namespace EldaDex.Net.Modules.Product
 					new SqlParameter("@tcontent",repcontent),
 					new SqlParameter("@ttime",DateTime.Now),
 					new SqlParameter("@tstatus",status),
-					new SqlParameter("@email",Convert.ToBoolean(0)),					
+					new SqlParameter("@email",false),					
 					new SqlParameter("@tdepartment",Convert.ToInt32(row["tdepartment"])),
 					new SqlParameter("@rtime",ConvertDateTimeInt(DateTime.Now)),
                     new SqlParameter("@tnote",""),
