@@ -28,7 +28,7 @@ namespace sslPlugin
 					result = SetConfig(path,post);	
 					break;
 				case "getdomain":
-					result = Getdomain(path);
+					result = GetDomain(path);
 					break;
 				default:
 					result = "-1|ErrorMesage:方法未定义。";
@@ -38,7 +38,7 @@ namespace sslPlugin
 			response.End();
 		}
 		
-		private static string Getdomain(string path)
+		private static string GetDomain(string path)
 		{
 			// With no file, callers get SSL off and an empty domain list; otherwise the file text
 			// is returned as stored.
