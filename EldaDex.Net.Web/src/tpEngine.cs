@@ -15,15 +15,15 @@ namespace EldaDex.Net.Web
 	public class tpEngine
 	{
 		private static string tag_name = "eldadex_template";
-		private static EldaDex.Net.Lib.Encryption encryption;
+		private static Encryption encryption;
 
 		public static string templateParser(string tpFilePath, string tpLicenseKey)
 		{
 			encryption = new Encryption(SiteHelper.mCode());
-			return templateParser0(tpFilePath, tpLicenseKey);
+			return parseTemplateFile(tpFilePath, tpLicenseKey);
 		}
 
-		private static string templateParser0(string tpFilePath, string tpLicenseKey)
+		private static string parseTemplateFile(string tpFilePath, string tpLicenseKey)
 		{
 			tpFilePath = tpFilePath.Replace("\\", "").Replace("..", "").Replace(".aspx", "").Replace(".ashx", "").Replace(".dll", "").Replace(".config", "").Replace(".cs", "");
 
@@ -83,32 +83,32 @@ namespace EldaDex.Net.Web
 
 				return strTemplate;
 			}
-		}//Method: templateParser0
+		}//Method: parseTemplateFile
 
 		private static string templateUpdater(string strTemplate, int cnt, MatchCollection mc, string str_tagType, string str_RelativeFilePath, string str_licenseKey)
 		{
 			string sRet = string.Empty;
-			string str = string.Empty;
+			string tagStr = string.Empty;
 			MsSQL msSQL = new MsSQL(SiteHelper.mCode());
 			if (str_tagType == "database") msSQL.OpenConnection(SiteHelper.connString());
 
 			for (int i = 0; i < cnt; i++)
 			{
-				str = mc[i].ToString();
+				tagStr = mc[i].ToString();
 
-				if (str.IndexOf("-->") < tag_name.Length + 3)
-					return str;
+				if (tagStr.IndexOf("-->") < tag_name.Length + 3)
+					return tagStr;
 
-				string str0 = str.Substring(0, str.IndexOf("-->"));
-				string tagType = getAttribute(str0, "type").ToLower();
-				string tagName = getAttribute(str0, "name");
+				string openTag = tagStr.Substring(0, tagStr.IndexOf("-->"));
+				string tagType = getAttribute(openTag, "type").ToLower();
+				string tagName = getAttribute(openTag, "name");
 
 				if (tagType == "" || tagName == "" || tagType != str_tagType)
 					continue;
 				else
 				{
-					sRet = tagParser(str, str0, str_tagType, tagName, msSQL, str_RelativeFilePath, str_licenseKey);
-					strTemplate = strTemplate.Replace(str, sRet);
+					sRet = tagParser(tagStr, openTag, str_tagType, tagName, msSQL, str_RelativeFilePath, str_licenseKey);
+					strTemplate = strTemplate.Replace(tagStr, sRet);
 				}
 			}
 
@@ -116,7 +116,7 @@ namespace EldaDex.Net.Web
 			return strTemplate;
 		}//templateUpdater()
 
-		private static string tagParser(string tagStr, string attributeStr, string tagType, string tagName, MsSQL msSQL, string relativeFilePath, string lincenseKey)
+		private static string tagParser(string tagStr, string attributeStr, string tagType, string tagName, MsSQL msSQL, string relativeFilePath, string licenseKey)
 		{
 			//Get template raw code
 			tagStr = tagStr.Substring(tagStr.IndexOf("-->") + 3).Replace("<!--/" + tag_name + "-->", "");
@@ -127,7 +127,7 @@ namespace EldaDex.Net.Web
 			if (tagType != null)
 			{
 				if (tagType == "request") strRet = parseRequestVariable(tagStr, tagName, attributeStr);
-				else if (tagType == "file") strRet = parseFileVariable(tagStr, tagName, attributeStr, relativeFilePath, lincenseKey);
+				else if (tagType == "file") strRet = parseFileVariable(tagStr, tagName, attributeStr, relativeFilePath, licenseKey);
 				else if (tagType == "variable") strRet = parseSysVariable(tagStr, tagName, attributeStr);
 				else if (tagType == "define") strRet = parseVariableDefine(tagStr, tagName, attributeStr);
 				else if (tagType == "database") strRet = parseDatabase(tagStr, tagName, attributeStr, msSQL);
@@ -175,9 +175,9 @@ namespace EldaDex.Net.Web
 				reqValue = reqDefault;
 
 			if (",int,float,double,".IndexOf("," + valueType + ",") > -1)
-				reqValue = Lib.Common.IsNum(reqValue) ? reqValue : reqDefault;
+				reqValue = Common.IsNum(reqValue) ? reqValue : reqDefault;
 
-			reqValue = Lib.Common.ConvertString(reqValue);
+			reqValue = Common.ConvertString(reqValue);
 
 			if (strContent.IndexOf("{$request_value}") > -1)
 				reqValue = strContent.Replace("{$request_value}", reqValue);
@@ -189,13 +189,12 @@ namespace EldaDex.Net.Web
 		{
 			MsSQL msSQL = new MsSQL(SiteHelper.mCode());
 
-			string sermail0;
 			string[] info;
-			string[] info0 = SiteHelper.getUCS("uss", -1).Split(new char[] { '.' });
-			if (info0.Length < 3)
+			string[] ucsParts = SiteHelper.getUCS("uss", -1).Split(new char[] { '.' });
+			if (ucsParts.Length < 3)
 				info = new string[] { "", "", "", };
 			else
-				info = info0;
+				info = ucsParts;
 
 			string format = getAttribute(attributeStr, "format");
 			string varValue = "Variable is not found!";
@@ -246,8 +245,7 @@ namespace EldaDex.Net.Web
 					varValue = SiteHelper.readConfig("user_extfield_setting");
 					break;
 				case "referral_user":
-					sermail0 = HttpContext.Current.Request.Cookies["referral"] == null ? "" : HttpContext.Current.Request.Cookies["referral"].Value;
-					varValue = sermail0;
+					varValue = HttpContext.Current.Request.Cookies["referral"] == null ? "" : HttpContext.Current.Request.Cookies["referral"].Value;
 					break;
 				case "template_path":
 					varValue = JSON.GetValue(SiteHelper.readConfig("tp_path"), "frontend").Replace("\\", "");
@@ -273,7 +271,7 @@ namespace EldaDex.Net.Web
 					//Get frontend theme config data
 					if (varValue != "")
 					{
-						IDictionaryEnumerator iDic = ((System.Collections.Hashtable)JSON.Deserialize(varValue)).GetEnumerator();
+						IDictionaryEnumerator iDic = ((Hashtable)JSON.Deserialize(varValue)).GetEnumerator();
 						varValue = "";
 						while (iDic.MoveNext())
 						{
@@ -310,15 +308,15 @@ namespace EldaDex.Net.Web
 			{
 				if (varList[i].StartsWith("$") && varList[i].IndexOf("=\"") > 0)
 				{
-					string var0 = varList[i].Substring(1, varList[i].IndexOf("=\"") - 1);
-					string var1 = varList[i].Substring(varList[i].IndexOf("=\"") + 2);
+					string defineName = varList[i].Substring(1, varList[i].IndexOf("=\"") - 1);
+					string defineValue = varList[i].Substring(varList[i].IndexOf("=\"") + 2);
 
-					if (var1.IndexOf("\";") > -1)
-						var1 = var1.Substring(0, var1.LastIndexOf("\";"));
-					else if (var1.IndexOf("\"") > -1)
-						var1 = var1.Substring(0, var1.LastIndexOf("\""));
+					if (defineValue.IndexOf("\";") > -1)
+						defineValue = defineValue.Substring(0, defineValue.LastIndexOf("\";"));
+					else if (defineValue.IndexOf("\"") > -1)
+						defineValue = defineValue.Substring(0, defineValue.LastIndexOf("\""));
 
-					SiteHelper.WebCache["is_tp_define_" + var0] = var1;
+					SiteHelper.WebCache["is_tp_define_" + defineName] = defineValue;
 				}//if (varList[i].StartsWith("$") && varList[i].IndexOf("=\"") > 0)
 			}
 
@@ -337,7 +335,7 @@ namespace EldaDex.Net.Web
 				filename = relativeFilePath + filename;
 			}
 
-			string fileValue = templateParser0(filename, str_licenseKey);
+			string fileValue = parseTemplateFile(filename, str_licenseKey);
 
 			if (strContent.IndexOf("{$file_content}") > -1) fileValue = strContent.Replace("{$file_content}", fileValue);
 
@@ -394,7 +392,7 @@ namespace EldaDex.Net.Web
 			SqlDataReader dr = null;
 			try
 			{
-				dr = (msSQL as MsSQL).ExecuteSqlRs("select " + rows + " " + fields + " from [" + tableName.Replace("]", "]]") + "] " + query + " " + sort);
+				dr = msSQL.ExecuteSqlRs("select " + rows + " " + fields + " from [" + tableName.Replace("]", "]]") + "] " + query + " " + sort);
 				while (dr.Read())
 				{
 					strOriginal = strContent;
