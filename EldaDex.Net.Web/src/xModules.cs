@@ -91,10 +91,10 @@ namespace EldaDex.Net.Web
             }
             else
             {
-                string curPid = !Common.IsNum(datas["productID"]) ? "0" : datas["productID"].ToString();
-                string curMid = !Common.IsNum(datas["moduleID"]) ? "0" : datas["moduleID"].ToString();
-                string curUid = !Common.IsNum(datas["userID"]) ? "0" : datas["userID"].ToString();
-                string curPageType = (datas["subaction"] == null) ? "" : datas["subaction"].ToString();
+                string curPid = !Common.IsNum(datas["productID"]) ? "0" : datas["productID"];
+                string curMid = !Common.IsNum(datas["moduleID"]) ? "0" : datas["moduleID"];
+                string curUid = !Common.IsNum(datas["userID"]) ? "0" : datas["userID"];
+                string curPageType = (datas["subaction"] == null) ? "" : datas["subaction"];
                 MsSQL sql = new MsSQL(SiteHelper.mCode());
                 sql.OpenConnection(SiteHelper.connString());
 
@@ -104,7 +104,7 @@ namespace EldaDex.Net.Web
                 }
 
                 string curMcfg = null;
-                string curMcName = string.Empty;
+                string curMcConfig = string.Empty;
                 int curMcSts = 0;
                 if (curMid != null)
                 {
@@ -112,7 +112,7 @@ namespace EldaDex.Net.Web
                     if (moduleSrc.Read())
                     {
                         curMcfg = moduleSrc.GetString(0);
-                        curMcName = moduleSrc.GetString(1);
+                        curMcConfig = moduleSrc.GetString(1);
                         curMcSts = moduleSrc.GetInt32(2);
                     }
                     moduleSrc.Close();
@@ -138,28 +138,28 @@ namespace EldaDex.Net.Web
                 }
                 else
                 {
-                    string modules = JSON.GetValue(curMcfg, "module").Replace("\\","");
-                    if (!modules.StartsWith("http"))
+                    string moduleUrl = JSON.GetValue(curMcfg, "module").Replace("\\","");
+                    if (!moduleUrl.StartsWith("http"))
                     {
-                        if (!modules.StartsWith("/"))
+                        if (!moduleUrl.StartsWith("/"))
                         {
-                            modules = "/" + modules;
+                            moduleUrl = "/" + moduleUrl;
                         }
-                        if ((modules.LastIndexOf(".") < 0) && !modules.EndsWith("/"))
+                        if ((moduleUrl.LastIndexOf(".") < 0) && !moduleUrl.EndsWith("/"))
                         {
-                            modules = modules + "/";
+                            moduleUrl = moduleUrl + "/";
                         }
                         Uri requestUrl = HttpContext.Current.Request.Url;
-                        modules = requestUrl.Scheme + "://" + requestUrl.Authority + modules;
+                        moduleUrl = requestUrl.Scheme + "://" + requestUrl.Authority + moduleUrl;
                     }
                     string requestCacheVal = "is_module_" + curMid + "_" + modAction + "_" + curPageType;
                     resultStr = ((SiteHelper.WebCache[requestCacheVal] == null) ? "" : SiteHelper.WebCache[requestCacheVal].ToString());
                     if (resultStr == "")
                     {
-                        string curOsk = JSON.GetValue(curMcfg, "encryption_key");
-                        if (curOsk == "")
+                        string encryptionKey = JSON.GetValue(curMcfg, "encryption_key");
+                        if (encryptionKey == "")
                         {
-                            curOsk = defaultKey;
+                            encryptionKey = defaultKey;
                         }
                         string isResellerMode = "0";
                         if (curRcid != "0")
@@ -171,10 +171,10 @@ namespace EldaDex.Net.Web
                         datas["operatorIP"] = HttpContext.Current.Request.UserHostAddress;
                         datas["isAdmin"] = SiteHelper.getAdminStatus().ToString();
                         datas["moduleID"] = curMid;
-                        datas["moduleConfig"] = curMcName;
+                        datas["moduleConfig"] = curMcConfig;
                         datas["licenseVersion"] = licStat;
-                        datas["sign"] = encryption.MD5(curMid + curOsk + curUid + modAction, "");
-                        resultStr = (new Networks(SiteHelper.mCode())).PostData(modules, datas, "utf-8");
+                        datas["sign"] = encryption.MD5(curMid + encryptionKey + curUid + modAction, "");
+                        resultStr = (new Networks(SiteHelper.mCode())).PostData(moduleUrl, datas, "utf-8");
                         datas.Clear();
                         if (resultStr.StartsWith("Error:"))
                         {
@@ -200,11 +200,10 @@ namespace EldaDex.Net.Web
         {
             NameValueCollection queryString = HttpContext.Current.Request.QueryString;
             NameValueCollection form = HttpContext.Current.Request.Form;
-            string resultStr = form["type"];
-            string str2 = resultStr;
-            if (str2 != null)
+            string type = form["type"];
+            if (type != null)
             {
-                if (str2 == "payment")
+                if (type == "payment")
                 {
                     BuildPaymentCallbackResponse(form);
                 }
@@ -219,7 +218,7 @@ namespace EldaDex.Net.Web
             string resellerMode = (Common.IsNum(datas["resellerMode"])) ? int.Parse(datas["resellerMode"]).ToString() : "0";
             string sign = datas["sign"];
             string pmCfg = string.Empty;
-            string pmMOd = null;
+            string pmParameter = null;
             MsSQL sql = new MsSQL(SiteHelper.mCode());
             sql.OpenConnection(SiteHelper.connString());
             if (modAction == "complete")
@@ -242,23 +241,23 @@ namespace EldaDex.Net.Web
             if (pmSrc.Read())
             {
                 pmCfg = pmSrc.GetString(0);
-                pmMOd = pmSrc.GetString(1);
+                pmParameter = pmSrc.GetString(1);
             }
             pmSrc.Close();
             if (resellerMode == "1")
             {
-                pmMOd = sql.SingleColValue("select rcvalue from [reseller_config] where uid=" + uid + " and rctype=5 and rcname='pmid" + pmid + "';");
+                pmParameter = sql.SingleColValue("select rcvalue from [reseller_config] where uid=" + uid + " and rctype=5 and rcname='pmid" + pmid + "';");
             }
             sql.CloseConnection();
-            if (pmMOd == null)
+            if (pmParameter == null)
             {
                 Common.responseMsg("-1|Module not found");
             }
             string curPluginUrl = JSON.GetValue(pmCfg, "module").Replace("\\","");
-            string curOsk = JSON.GetValue(pmCfg, "encryption_key");
-            if (curOsk == "")
+            string encryptionKey = JSON.GetValue(pmCfg, "encryption_key");
+            if (encryptionKey == "")
             {
-                curOsk = defaultKey;
+                encryptionKey = defaultKey;
             }
             if (!curPluginUrl.StartsWith("http"))
             {
@@ -277,36 +276,36 @@ namespace EldaDex.Net.Web
 
             if (modAction == "get_parameter")
             {
-                if (sign != encryption.MD5(pmid + curOsk + curPluginUrl, ""))
+                if (sign != encryption.MD5(pmid + encryptionKey + curPluginUrl, ""))
                 {
                     Common.responseMsg("-1|Invalid sign|S1");
                 }
-                Common.responseMsg(pmMOd);
+                Common.responseMsg(pmParameter);
             }
             else if (modAction == "complete")
             {
                 string orderID = (!Common.IsNum(datas["pid"])) ? "0" : long.Parse(datas["pid"]).ToString();
-                if (sign != encryption.MD5(orderID + pmid + curOsk + curPluginUrl, ""))
+                if (sign != encryption.MD5(orderID + pmid + encryptionKey + curPluginUrl, ""))
                 {
                     Common.responseMsg("-1|Invalid sign|S1");
                 }
                 string pmDesc = Common.ConvertString(datas["description"]);
                 if (pmDesc.Length > 255)
                 {
-                    pmDesc = pmDesc.Substring(0, 0xff);
+                    pmDesc = pmDesc.Substring(0, 255);
                 }
                 sql.OpenConnection(SiteHelper.connString());
                 string curUid = "0";
                 string curAmount = "0";
                 string pmRes = "-1";
-                SqlDataReader ysrc = sql.ExecuteSqlRs("select [uid],[amount],[pstatus] from [pay_list] where id=" + orderID);
-                if (ysrc.Read())
+                SqlDataReader paySrc = sql.ExecuteSqlRs("select [uid],[amount],[pstatus] from [pay_list] where id=" + orderID);
+                if (paySrc.Read())
                 {
-                    curUid = ysrc.GetInt32(0).ToString();
-                    curAmount = ysrc.GetDouble(1).ToString();
-                    pmRes = ysrc.GetInt32(2).ToString();
+                    curUid = paySrc.GetInt32(0).ToString();
+                    curAmount = paySrc.GetDouble(1).ToString();
+                    pmRes = paySrc.GetInt32(2).ToString();
                 }
-                ysrc.Close();
+                paySrc.Close();
                 if (pmRes == "0")
                 {
                     string curBalance = "0";
@@ -346,21 +345,21 @@ namespace EldaDex.Net.Web
 
         private static string GetPaymentResponse(NameValueCollection datas)
         {
-            string pmid = (datas["pmid"] == null) ? "" : datas["pmid"].ToString();
+            string pmid = (datas["pmid"] == null) ? "" : datas["pmid"];
             if (!Common.IsNum(pmid))
             {
                 Common.responseMsg("-1|Invalid payment method");
             }
             string modAction = datas["action"];
-            string callbackUrl = (datas["subaction"] == null) ? "" : datas["subaction"].ToString();
+            string callbackUrl = (datas["subaction"] == null) ? "" : datas["subaction"];
             MsSQL sql = new MsSQL(SiteHelper.mCode());
             sql.OpenConnection(SiteHelper.connString());
             string pmSts = "0";
         SqlDataReader payConfig = sql.ExecuteSqlRs("select cvalue,cstatus from [sys_config] where cid=" + pmid + " and ctype=1");
-        string curPmOd = string.Empty;
+        string pmCfg = string.Empty;
         if (payConfig.Read())
         {
-            curPmOd = payConfig.GetString(0);
+            pmCfg = payConfig.GetString(0);
             pmSts = payConfig.GetInt32(1).ToString();
         }
         payConfig.Close();
@@ -368,12 +367,12 @@ namespace EldaDex.Net.Web
         string uRcid = (!Common.IsNum(SiteHelper.getRCID())) ? "0" : SiteHelper.getRCID();
         if (uRcid != "0")
         {
-            string par_5 = string.Empty;
+            string rcValue = string.Empty;
             payConfig = sql.ExecuteSqlRs("select uid,rcvalue from [reseller_config] where rcid=" + uRcid);
             if (payConfig.Read())
             {
                 uRcid = payConfig.GetInt32(0).ToString();
-                par_5 = payConfig.GetString(1);
+                rcValue = payConfig.GetString(1);
             }
             else
             {
@@ -382,14 +381,14 @@ namespace EldaDex.Net.Web
             payConfig.Close();
             if (uRcid != "0")
             {
-                if (JSON.GetValue(par_5, "payment") == "2")
+                if (JSON.GetValue(rcValue, "payment") == "2")
                 {
                     isResellerMode = "1";
                 }
             }
         }
         sql.CloseConnection();
-        if (curPmOd == string.Empty)
+        if (pmCfg == string.Empty)
         {
             Common.responseMsg("-1|Invalid payment method");
         }
@@ -397,7 +396,7 @@ namespace EldaDex.Net.Web
         string resultStr = ((SiteHelper.WebCache[cacheVar] == null) ? "" : SiteHelper.WebCache[cacheVar].ToString());
         if (resultStr == "")
         {
-            string module = JSON.GetValue(curPmOd, "module").Replace("\\","");
+            string module = JSON.GetValue(pmCfg, "module").Replace("\\","");
             if (!module.StartsWith("http"))
             {
                 if (!module.StartsWith("/"))
@@ -411,10 +410,10 @@ namespace EldaDex.Net.Web
                 Uri urls = HttpContext.Current.Request.Url;
                 module = urls.Scheme + "://" + urls.Authority + module;
             }
-            string curOsk = JSON.GetValue(curPmOd, "encryption_key");
-            if (curOsk == "")
+            string encryptionKey = JSON.GetValue(pmCfg, "encryption_key");
+            if (encryptionKey == "")
             {
-                curOsk = defaultKey;
+                encryptionKey = defaultKey;
             }
             string paySign = string.Empty;
             switch (modAction)
@@ -431,11 +430,11 @@ namespace EldaDex.Net.Web
                     {
                         Common.responseMsg("-1|Invalid payment method");
                     }
-                    paySign = encryption.MD5(datas["pid"].ToString() + datas["amount"].ToString() + curOsk + pmid, "");
+                    paySign = encryption.MD5(datas["pid"].ToString() + datas["amount"].ToString() + encryptionKey + pmid, "");
                     break;
                 case "admin_payment_config":
                 case "reseller_payment_config":
-                   paySign = encryption.MD5(modAction + callbackUrl + curOsk + pmid, "");
+                   paySign = encryption.MD5(modAction + callbackUrl + encryptionKey + pmid, "");
                     break;
             }
             datas["resellerMode"] = isResellerMode;
@@ -489,7 +488,7 @@ namespace EldaDex.Net.Web
             }
             if (!isResellerCache)
             {
-                string sqlCfg = string.Empty;
+                string themePath = string.Empty;
                 resultStr = ((SiteHelper.WebCache["is_css_backend_system"]) == null) ? "null" : SiteHelper.WebCache["is_css_backend_system"].ToString();
                 if (resultStr == "null")
                 {
@@ -498,12 +497,12 @@ namespace EldaDex.Net.Web
                     SqlDataReader sysCfgSrc = sql.ExecuteSqlRs("select [cvalue],[cconfig] from [sys_config] where [ctype]=4 and [cstatus]=1 order by corder asc");
                     while (sysCfgSrc.Read())
                     {
-                        sqlCfg = JSON.GetValue(sysCfgSrc.GetString(0), "path").Replace("\\","");
-                        if (!sqlCfg.EndsWith("/"))
+                        themePath = JSON.GetValue(sysCfgSrc.GetString(0), "path").Replace("\\","");
+                        if (!themePath.EndsWith("/"))
                         {
-                            sqlCfg = sqlCfg + "/";
+                            themePath = themePath + "/";
                         }
-                        resultStr = resultStr + Common.UnConvertString(sysCfgSrc.GetString(1)).Replace("{$themePath}", sqlCfg) + "\r\n";
+                        resultStr = resultStr + Common.UnConvertString(sysCfgSrc.GetString(1)).Replace("{$themePath}", themePath) + "\r\n";
                     }
                     sysCfgSrc.Close();
                     SiteHelper.WebCache["is_css_backend_system"] = resultStr;
@@ -527,61 +526,60 @@ namespace EldaDex.Net.Web
             string curAc = SiteHelper.CIXL("version");
             if (Common.IsNum(curRcid) && (int.Parse(curRcid) > 0))
             {
-                string res_sys_var = ((SiteHelper.WebCache["is_js_plugin_" + curRcid]) == null) ? "null" : SiteHelper.WebCache["is_js_plugin_" + curRcid].ToString();
-                if (res_sys_var == "null")
+                string resellerJs = ((SiteHelper.WebCache["is_js_plugin_" + curRcid]) == null) ? "null" : SiteHelper.WebCache["is_js_plugin_" + curRcid].ToString();
+                if (resellerJs == "null")
                 {
                     sql.OpenConnection(SiteHelper.connString());
-                    res_sys_var = sql.SingleColValue("select rcvalue from [reseller_config] where uid=(select uid from [reseller_config] where rcid=" + curRcid + ") and rctype=3");
+                    resellerJs = sql.SingleColValue("select rcvalue from [reseller_config] where uid=(select uid from [reseller_config] where rcid=" + curRcid + ") and rctype=3");
                     sql.CloseConnection();
-                    if (res_sys_var == null)
+                    if (resellerJs == null)
                     {
-                        res_sys_var = "";
+                        resellerJs = "";
                     }
                     else
                     {
-                        res_sys_var = Common.UnConvertString(res_sys_var);
+                        resellerJs = Common.UnConvertString(resellerJs);
                     }
-                    SiteHelper.WebCache["is_js_plugin_" + curRcid] = res_sys_var;
+                    SiteHelper.WebCache["is_js_plugin_" + curRcid] = resellerJs;
                 }
                 else
                 {
-                    res_sys_var = "/* RenbeNix JS Plugins Cached. */\r\n" + res_sys_var;
+                    resellerJs = "/* RenbeNix JS Plugins Cached. */\r\n" + resellerJs;
                 }
-                resultStr = res_sys_var;
+                resultStr = resellerJs;
                 isResellerCache = true;
             }
             if (!isResellerCache)
             {
-                string sqlPath;
-                string sqlFull = string.Empty;
-                string sqlCfg = string.Empty;
+                string pluginPath;
+                string pluginFile = string.Empty;
+                string pluginName = string.Empty;
                 resultStr = ((SiteHelper.WebCache["is_js_plugin_system"]) == null) ? "null" : SiteHelper.WebCache["is_js_plugin_system"].ToString();
                 if (resultStr == "null")
                 {
                     resultStr = "";
-                    sqlPath = string.Empty;
-                    sqlCfg = string.Empty;
+                    pluginPath = string.Empty;
+                    pluginName = string.Empty;
                     sql.OpenConnection(SiteHelper.connString());
                     SqlDataReader sysCfgSrc = sql.ExecuteSqlRs("select [cid],[cname],[cvalue],[cconfig] from [sys_config] where [ctype]=2 and [cstatus]=1 order by corder asc");
                     while (sysCfgSrc.Read())
                     {
-                        int nn = sysCfgSrc.GetInt32(0);
-                        string sqlId = nn.ToString();
-                        sqlCfg = sysCfgSrc.GetString(1);
-                        sqlPath = JSON.GetValue(sysCfgSrc.GetString(2), "jspath").Replace("\\","");
-                        if (sqlPath.StartsWith(SiteHelper.getUploadConfig("js_plugin", "prefix")))
+                        string pluginId = sysCfgSrc.GetInt32(0).ToString();
+                        pluginName = sysCfgSrc.GetString(1);
+                        pluginPath = JSON.GetValue(sysCfgSrc.GetString(2), "jspath").Replace("\\","");
+                        if (pluginPath.StartsWith(SiteHelper.getUploadConfig("js_plugin", "prefix")))
                         {
-                            if (!sqlPath.EndsWith("/"))
+                            if (!pluginPath.EndsWith("/"))
                             {
-                                sqlPath = sqlPath + "/";
+                                pluginPath = pluginPath + "/";
                             }
-                            sqlFull = System.Web.HttpContext.Current.Server.MapPath(sqlPath + "plugin.js");
-                            if (File.Exists(sqlFull))
+                            pluginFile = HttpContext.Current.Server.MapPath(pluginPath + "plugin.js");
+                            if (File.Exists(pluginFile))
                             {
-                                sqlFull = File.ReadAllText(sqlFull, Encoding.UTF8);
-                                sqlFull = sqlFull.Replace("$pluginid$", sqlId).Replace("$pluginpath$", sqlPath);
-                                sqlFull = sqlFull.Replace("{$eldadex_pluginid}", sqlId).Replace("{$eldadex_pluginname}", sqlCfg).Replace("{$eldadex_pluginpath}", sqlPath);
-                                resultStr = resultStr + sqlFull + "\r\n";
+                                pluginFile = File.ReadAllText(pluginFile, Encoding.UTF8);
+                                pluginFile = pluginFile.Replace("$pluginid$", pluginId).Replace("$pluginpath$", pluginPath);
+                                pluginFile = pluginFile.Replace("{$eldadex_pluginid}", pluginId).Replace("{$eldadex_pluginname}", pluginName).Replace("{$eldadex_pluginpath}", pluginPath);
+                                resultStr = resultStr + pluginFile + "\r\n";
                             }
                         }
                     }
@@ -622,30 +620,30 @@ namespace EldaDex.Net.Web
         private static void BuildLoadScriptResponse(NameValueCollection datas)
         {
             string resultStr = string.Empty;
-            string par_1 = Common.ConvertString(datas["sn"]);
-            string par_2 = Common.ConvertString(datas["sf"]);
-            if (!Common.CheckChar(par_1))
+            string scriptFile = Common.ConvertString(datas["sn"]);
+            string scriptFunctions = Common.ConvertString(datas["sf"]);
+            if (!Common.CheckChar(scriptFile))
             {
-                par_1 = "";
+                scriptFile = "";
             }
-            if (!Common.CheckChar(par_2.Replace(",", "")))
+            if (!Common.CheckChar(scriptFunctions.Replace(",", "")))
             {
-                par_2 = "";
+                scriptFunctions = "";
             }
-            if ((par_1 != "") && (par_2 != ""))
+            if ((scriptFile != "") && (scriptFunctions != ""))
             {
-                string loadScriptCache = "is_loadscript_" + par_1 + "_" + par_2.Replace(",", "");
+                string loadScriptCache = "is_loadscript_" + scriptFile + "_" + scriptFunctions.Replace(",", "");
                 resultStr = ((SiteHelper.WebCache[loadScriptCache]) == null) ? "" : SiteHelper.WebCache[loadScriptCache].ToString();
                 if (resultStr == "")
                 {
-                    par_1 = System.Web.HttpContext.Current.Server.MapPath("/files/js/" + par_1 + ".js");
-                    if (File.Exists(par_1))
+                    scriptFile = HttpContext.Current.Server.MapPath("/files/js/" + scriptFile + ".js");
+                    if (File.Exists(scriptFile))
                     {
-                        string JsSourceData = File.ReadAllText(par_1, Encoding.UTF8);
-                        string[] jsFunction = par_2.Split(',');
+                        string jsSource = File.ReadAllText(scriptFile, Encoding.UTF8);
+                        string[] jsFunction = scriptFunctions.Split(',');
                         for (int ii = 0; ii < jsFunction.Length; ii++)
                         {
-                            resultStr += LoadScriptAryL(JsSourceData, jsFunction[ii]);
+                            resultStr += GetScriptFunction(jsSource, jsFunction[ii]);
                         }
                         SiteHelper.WebCache[loadScriptCache] = resultStr;
                     }
@@ -658,7 +656,7 @@ namespace EldaDex.Net.Web
             HttpContext.Current.Response.ContentType = "text/javascript";
             Common.responseMsg(resultStr);
         }
-        private static string LoadScriptAryL(string source, string functionName)
+        private static string GetScriptFunction(string source, string functionName)
         {
             string functionStr;
             if (source.IndexOf("//s#" + functionName) < 0)
