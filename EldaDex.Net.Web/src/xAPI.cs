@@ -137,28 +137,27 @@ namespace EldaDex.Net.Web {
 			return callAPI();
 		}
 		private static string callAPI() {
-			_ = HttpContext.Current.Request.QueryString;
 			NameValueCollection post = HttpContext.Current.Request.Form;
-			string action = "0";
+			string actionResult = "0";
 
 			string identity = post["identity"] == null ? "" : post["identity"];
 			string api_username = EldaDex.Net.Lib.Common.ConvertString(post["api_username"]);
 			string userID = EldaDex.Net.Lib.Common.IsNum(post["userid"]) ? int.Parse(post["userid"]).ToString() : "0";
 			string api_key = EldaDex.Net.Lib.Common.ConvertString(post["api_key"]);
-			string Func = EldaDex.Net.Lib.Common.ConvertString(post["action"]).ToLower();
+			string apiAction = EldaDex.Net.Lib.Common.ConvertString(post["action"]).ToLower();
 
 			string hostkey = string.Empty;
 			string userkey = string.Empty;
 			string utype = "0";
 			string reseller = "0";
-			Hashtable funcManageUser = new Hashtable();
+			Hashtable groupConfig = new Hashtable();
 
 			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			if (identity == "system") {
 				hostkey = SiteHelper.readConfig("hostkey");
 				userkey = SiteHelper.readConfig("apikey");
-				funcManageUser["api"] = "0";
+				groupConfig["api"] = "0";
 			} else {
 				identity = "user";
 				SqlDataReader rs = DB.ExecuteSqlRs("select uname,utype,apikey from [user_list] where uid=" + userID);
@@ -172,7 +171,7 @@ namespace EldaDex.Net.Web {
 					rs = DB.ExecuteSqlRs("select uttype,utconfig from [utype_list] where utype=" + utype);
 					if (rs.Read()) {
 						reseller = rs.GetInt32(0).ToString();
-						funcManageUser = (Hashtable)EldaDex.Net.Lib.JSON.Deserialize(rs.GetString(1));
+						groupConfig = (Hashtable)EldaDex.Net.Lib.JSON.Deserialize(rs.GetString(1));
 					}
 					rs.Close();
 					if (reseller == "1") {
@@ -185,82 +184,82 @@ namespace EldaDex.Net.Web {
 			string iRet;
 			if (hostkey == string.Empty) {
 				iRet = "-1|Identity name is empty";
-			} else if (Convert.ToString(funcManageUser["api"]) == "-1") {
+			} else if (Convert.ToString(groupConfig["api"]) == "-1") {
 				iRet = "-1|No permission to use the API";
 			} else if (userkey == "") {
 				iRet = "-1|API disabled";
 			} else if (api_username != hostkey || api_key != userkey) {
 				iRet = "-1|Authentication failed";
 			} else {
-				if ("|add_service|upgrade_service|renew_service|del_service|service_list|get_service|".IndexOf("|" + Func + "|") > -1) {
+				if ("|add_service|upgrade_service|renew_service|del_service|service_list|get_service|".IndexOf("|" + apiAction + "|") > -1) {
 					//开通服务--升级服务--续费服务--退款服务--服务列表--获取服务信息
-					switch (Func) {
+					switch (apiAction) {
 						case "add_service":
-							action = createService(identity, userID, post);
+							actionResult = createService(identity, userID, post);
 							break;
 						case "upgrade_service":
-							action = upgrade(identity, userID, post);
+							actionResult = upgrade(identity, userID, post);
 							break;
 						case "renew_service":
-							action = renew(identity, userID, post);
+							actionResult = renew(identity, userID, post);
 							break;
 						case "del_service":
-							action = cancelService(identity, userID, post);
+							actionResult = cancelService(identity, userID, post);
 							break;
 						case "service_list":
-							action = getService(identity, userID, post);
+							actionResult = getService(identity, userID, post);
 							break;
 						case "get_service":
-							action = getAServiceInfo(identity, userID, post);
+							actionResult = getAServiceInfo(identity, userID, post);
 							break;
 					}
-				} else if ("|user_add|get_user_info|set_user_info|del_user|user_login|user_field|deposit|upgrade_user_group|get_pay_log|".IndexOf("|" + Func + "|") > -1) {
+				} else if ("|user_add|get_user_info|set_user_info|del_user|user_login|user_field|deposit|upgrade_user_group|get_pay_log|".IndexOf("|" + apiAction + "|") > -1) {
 					//添加会员-获取会员信息-修改会员信息-删除会员-会员登陆-会员扩展信息-充值-会员升级-充值记录
-					switch (Func) {
+					switch (apiAction) {
 						case "user_add":
-							action = addUser(identity, userID, post);
+							actionResult = addUser(identity, userID, post);
 							break;
 						case "set_user_info":
-							action = changeUser(identity, userID, post);
+							actionResult = changeUser(identity, userID, post);
 							break;
 						case "del_user":
-							action = delUser(identity, userID, post);
+							actionResult = delUser(identity, userID, post);
 							break;
 						case "get_user_info":
-							action = getUser(identity, userID, post);
+							actionResult = getUser(identity, userID, post);
 							break;
 						case "user_login":
-							action = userLogin(identity, userID, hostkey, post);
+							actionResult = userLogin(identity, userID, hostkey, post);
 							break;
 						case "deposit":
-							action = userDeposit(identity, userID, post);
+							actionResult = userDeposit(identity, userID, post);
 							break;
 						case "upgrade_user_group":
-							action = changeUserGroup(identity, userID, post);
+							actionResult = changeUserGroup(identity, userID, post);
 							break;
 						case "user_field":
-							action = manageUserField(identity, userID, post);
+							actionResult = manageUserField(identity, userID, post);
 							break;
 						case "get_pay_log":
-							action = getPayLog(identity, userID, post);
+							actionResult = getPayLog(identity, userID, post);
 							break;
 					}
-				} else if ("|sms|send_verification_code|get_system_config|".IndexOf("|" + Func + "|") > -1) {
+				} else if ("|sms|send_verification_code|get_system_config|".IndexOf("|" + apiAction + "|") > -1) {
 					//发送短信-获取系统参数
 					checkAPIAuth(identity);
-					switch (Func) {
+					switch (apiAction) {
 						case "sms":
-							action = sendSMS(post);
+							actionResult = sendSMS(post);
 							break;
 						case "send_verification_code":
-							action = sendVerificationCode(userID, post);
+							actionResult = sendVerificationCode(userID, post);
 							break;
 						case "get_system_config":
-							action = getSysConfig(post);
+							actionResult = getSysConfig(post);
 							break;
 					}
 				}
-				iRet = action;
+				iRet = actionResult;
 			}
 			return iRet;
 		}
@@ -370,13 +369,13 @@ namespace EldaDex.Net.Web {
 			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			string uid = string.Empty;
-			string reseller = "0";
+			string pid = "0";
 			string status = "0";
 			SqlDataReader rs_ = DB.ExecuteSqlRs("select sid,uid,pid,stype,ssid,sstatus from [service_list] where " + (serviceid == "0" ? "stype=" + stype + " and ssid=" + ssid : "sid=" + serviceid));
 			if (rs_.Read()) {
 				serviceid = rs_.GetInt32(0).ToString();
 				uid = rs_.GetInt32(1).ToString();
-				reseller= rs_.GetInt32(2).ToString();
+				pid= rs_.GetInt32(2).ToString();
 				stype = rs_.GetInt32(3).ToString();
 				ssid = rs_.GetInt32(4).ToString();
 				status = rs_.GetInt32(5).ToString();
@@ -520,11 +519,11 @@ namespace EldaDex.Net.Web {
 		}
 		//修改会员信息
 		private static string changeUser(string identity, string userID, NameValueCollection post) {
-			string postID = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			string suid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
 			if (identity=="user") {
-				postID = userID;
+				suid = userID;
 			}
-			string ps0 = EldaDex.Net.Lib.Common.ConvertString(post["ps"]).ToLower();
+			string ps = EldaDex.Net.Lib.Common.ConvertString(post["ps"]).ToLower();
 			string ps1 = EldaDex.Net.Lib.Common.ConvertString(post["ps1"]).ToLower();
 			string ps2 = EldaDex.Net.Lib.Common.ConvertString(post["ps2"]).ToLower();
 			string name = EldaDex.Net.Lib.Common.ConvertString(post["name"]);
@@ -533,25 +532,25 @@ namespace EldaDex.Net.Web {
 			string qq = EldaDex.Net.Lib.Common.IsNum(post["qq"]) ? long.Parse(post["qq"]).ToString() : "0";
 			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
-			string rs_ = DB.SingleColValue("select reseller from [user_list] where uid=" + postID);
+			string rs_ = DB.SingleColValue("select reseller from [user_list] where uid=" + suid);
 
 			DB.CloseConnection();
 			if (rs_==null) {
 				return "-1|User does not exist";
 			}
 			if (identity != "system") {
-				if (identity == "reseller" && postID != userID) {
+				if (identity == "reseller" && suid != userID) {
 					if (userID != rs_) {
 						return "-1|No permission to control current user";
 					}
 				} else {
-					postID = userID;
+					suid = userID;
 				}
 			}
 
 			NameValueCollection postData = new NameValueCollection();
-			postData["uid"] = postID;
-			postData["ps"] = ps0;
+			postData["uid"] = suid;
+			postData["ps"] = ps;
 			postData["ps1"] = ps1;
 			postData["ps2"] = ps2;
 			postData["name"] = name;
@@ -559,36 +558,35 @@ namespace EldaDex.Net.Web {
 			postData["tel"] = tel;
 			postData["qq"] = qq;
 			postData["isadmin"] = "true";
-			string rs = xUser.Action("setuserinfo", postData);
-			return rs;
+			return xUser.Action("setuserinfo", postData);
 		}
 		//删除会员
 		private static string delUser(string identity, string userID, NameValueCollection post) {
-			string postID = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			string suid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
 			if (identity=="user") {
-				postID = userID;
+				suid = userID;
 			}
-			string rs_ = SiteHelper.queryValue("select reseller from [user_list] where uid=@uid", new SqlParameter("@uid", int.Parse(postID)));
+			string rs_ = SiteHelper.queryValue("select reseller from [user_list] where uid=@uid", new SqlParameter("@uid", int.Parse(suid)));
 			if (rs_==null) {
 				return "-1|User does not exist";
 			}
 			if (identity != "system") {
-				if (identity == "reseller" && postID != userID) {
+				if (identity == "reseller" && suid != userID) {
 					if (userID != rs_) {
 						return "-1|No permission to control current user";
 					}
 				} else {
-					postID = userID;
+					suid = userID;
 				}
 			}
-			if (SiteHelper.queryValue("select sid from [service_list] where uid=@uid", new SqlParameter("@uid", int.Parse(postID))) != null) {
+			if (SiteHelper.queryValue("select sid from [service_list] where uid=@uid", new SqlParameter("@uid", int.Parse(suid))) != null) {
 				return "-1|Services exist";
 			}
-			if (SiteHelper.queryValue("select uttype from [utype_list] where utype=(select utype from [user_list] where uid=@uid)", new SqlParameter("@uid", int.Parse(postID))) == "10") {
+			if (SiteHelper.queryValue("select uttype from [utype_list] where utype=(select utype from [user_list] where uid=@uid)", new SqlParameter("@uid", int.Parse(suid))) == "10") {
 				return "-1|Can not delete administrator";
 			}
-			SiteHelper.queryValue("delete from [log_list] where uid=@uid;delete from [referral_pay] where uid=@uid;delete from [pay_list] where uid=@uid;delete from [ticket_list] where uid=@uid;delete from [user_list] where uid=@uid;delete from [user_field] where uid=@uid;", new SqlParameter("@uid", int.Parse(postID)));
-			SiteHelper.WebCache["is_banneduid_" + postID] = "yes";
+			SiteHelper.queryValue("delete from [log_list] where uid=@uid;delete from [referral_pay] where uid=@uid;delete from [pay_list] where uid=@uid;delete from [ticket_list] where uid=@uid;delete from [user_list] where uid=@uid;delete from [user_field] where uid=@uid;", new SqlParameter("@uid", int.Parse(suid)));
+			SiteHelper.WebCache["is_banneduid_" + suid] = "yes";
 			return "0";
 		}
 		//添加会员
@@ -621,11 +619,11 @@ namespace EldaDex.Net.Web {
 			string rs = xUser.Action("adduser", postData);
 			if (rs.StartsWith("0|")) {
 				postData = new NameValueCollection();
-				string[] rsarry = rs.Split('|');
-				postData["userid"] = rsarry[1];
+				string[] rsParts = rs.Split('|');
+				postData["userid"] = rsParts[1];
 				postData["username"] = username;
-				postData["user_verification"] = rsarry[2];
-				postData["login_verification"] = rsarry[3];
+				postData["user_verification"] = rsParts[2];
+				postData["login_verification"] = rsParts[3];
 				rs = EldaDex.Net.Lib.JSON.Serialize(postData);
 			}
 			postData.Clear();
@@ -640,10 +638,10 @@ namespace EldaDex.Net.Web {
 			}
 			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
-			bool isupper_ = true;
+			bool isSystem = true;
 			string wtype = "";
 			if (identity != "system") {
-				isupper_ = false;
+				isSystem = false;
 				if (identity == "reseller" && suid != userID) {
 					if (DB.SingleColValue("select uid from [user_list] where uid="+ suid +" and reseller=" + userID + ";") == null) {
 						DB.CloseConnection();
@@ -655,7 +653,7 @@ namespace EldaDex.Net.Web {
 					suid = userID;
 				}
 			}
-			string rs = Ajax.getAjax("user",userID, false, isupper_, false, suid, "", wtype, DB);
+			string rs = Ajax.getAjax("user",userID, false, isSystem, false, suid, "", wtype, DB);
 			DB.CloseConnection();
 			iRet = rs;
 			return iRet;
@@ -793,18 +791,17 @@ namespace EldaDex.Net.Web {
 			NameValueCollection postData = new NameValueCollection();
 			postData["uid"] = suid;
 			postData["page"] = page.ToString();
-			string rs = xUser.Action("getpaylog", postData);
-			return rs;
+			return xUser.Action("getpaylog", postData);
 		}
 		//发送短信
 		private static string sendSMS(NameValueCollection post) {
-			string px = EldaDex.Net.Lib.Common.ConvertString(post["mobiles"]);
-			string pxa = EldaDex.Net.Lib.Common.ConvertString(post["content"]);
-			if (pxa == "") return "-1|SMS content is empty";
-			if (pxa.Length > 67) {
-				pxa = pxa.Substring(0, 67);
+			string mobiles = EldaDex.Net.Lib.Common.ConvertString(post["mobiles"]);
+			string content = EldaDex.Net.Lib.Common.ConvertString(post["content"]);
+			if (content == "") return "-1|SMS content is empty";
+			if (content.Length > 67) {
+				content = content.Substring(0, 67);
 			}
-			if (px == "") return "-1|Userid or Mobile number is empty";
+			if (mobiles == "") return "-1|Userid or Mobile number is empty";
 			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			string reg_sms = SiteHelper.readConfig("sms");
@@ -812,27 +809,27 @@ namespace EldaDex.Net.Web {
 				DB.CloseConnection();
 				return "-1|Inadequate SMS balance";
 			}
-			string[] pxpxArr = px.Split(',');
-			int pxCount = pxpxArr.Length;
-			int mbCount = 0;
+			string[] mobileArr = mobiles.Split(',');
+			int mobileCount = mobileArr.Length;
+			int batchCount = 0;
 			string sqls = string.Empty;
-			px = "";
-			for (int i = 0; i < pxCount; i++) {
-				if (EldaDex.Net.Lib.Common.IsNum(pxpxArr[i]) && !SiteHelper.isMPNumber(pxpxArr[i])) {
-					pxpxArr[i] = DB.SingleColValue("select tel from [user_list] where uid=" + pxpxArr[i]);
+			mobiles = "";
+			for (int i = 0; i < mobileCount; i++) {
+				if (EldaDex.Net.Lib.Common.IsNum(mobileArr[i]) && !SiteHelper.isMPNumber(mobileArr[i])) {
+					mobileArr[i] = DB.SingleColValue("select tel from [user_list] where uid=" + mobileArr[i]);
 				}
-				if (SiteHelper.isMPNumber(pxpxArr[i])) {
+				if (SiteHelper.isMPNumber(mobileArr[i])) {
 					//检查电话是否有效
-					px = px + "," + pxpxArr[i];
-					mbCount += 1;
+					mobiles = mobiles + "," + mobileArr[i];
+					batchCount += 1;
 				}
-				if (mbCount > 360 || (i >= pxCount - 1)) {
-					if (px != "") {
-						px = px.Substring(1);
-						sqls += SiteHelper.sendMessages(true, "0", "0", pxa, px, string.Empty, "107",string.Empty, false, null,null);
+				if (batchCount > 360 || (i >= mobileCount - 1)) {
+					if (mobiles != "") {
+						mobiles = mobiles.Substring(1);
+						sqls += SiteHelper.sendMessages(true, "0", "0", content, mobiles, string.Empty, "107",string.Empty, false, null,null);
 					}
-					px = "";
-					mbCount = 0;
+					mobiles = "";
+					batchCount = 0;
 				}
 			}
 			if (sqls != string.Empty) {
@@ -862,8 +859,7 @@ namespace EldaDex.Net.Web {
 			postData["userID"] = userID;
 			postData["mobile"] = mobile;
 			postData["email"] = email;
-			string rs = xUser.Action("send_verification_code", postData);
-			return rs;
+			return xUser.Action("send_verification_code", postData);
 		}
 		//用户登陆
 		private static string userLogin(string identity, string userID, string hostkey, NameValueCollection post) {
