@@ -372,15 +372,14 @@ namespace EldaDex.Net.Web
                         }
                         else
                         {
-                            string sid = "";
-                            sid = msSQL.SingleColValue("select uid from [service_list] where sid=" + id);
-                            if (sid != null)
+                            string suid = msSQL.SingleColValue("select uid from [service_list] where sid=" + id);
+                            if (suid != null)
                             {
-                                if (uid != sid && isadmin == false)
+                                if (uid != suid && isadmin == false)
                                 {
                                     if (isReseller)
                                     {
-                                        if (uid != msSQL.SingleColValue("select reseller from [user_list] where uid=" + sid))
+                                        if (uid != msSQL.SingleColValue("select reseller from [user_list] where uid=" + suid))
                                             fields = "";
                                     }
                                     else
@@ -808,11 +807,11 @@ namespace EldaDex.Net.Web
         {
             string uid = SiteHelper.getUCS("uss", 1);
             bool isadmin = SiteHelper.isAdmin();
-            NameValueCollection query = HttpContext.Current.Request.Form;
+            NameValueCollection form = HttpContext.Current.Request.Form;
 
-            string id = Common.IsNum(query["id"]) ? int.Parse(query["id"]).ToString() : "0";
-            string name = Common.ConvertString(query["name"]);
-            string value = Common.ConvertString(query["value"]);
+            string id = Common.IsNum(form["id"]) ? int.Parse(form["id"]).ToString() : "0";
+            string name = Common.ConvertString(form["name"]);
+            string value = Common.ConvertString(form["value"]);
 
             string result = "0";
             if (id != "0")
