@@ -289,7 +289,7 @@ namespace EldaDex.Net.Web
         /// <summary>
         /// IP 未在黑名单中时返回 true；名单以 | 分隔，可用 * 结尾作前缀匹配
         /// </summary>
-        public static bool checkIpBlocked(string ip, string blacklist)
+        public static bool isIpAllowed(string ip, string blacklist)
         {
             foreach (string item in (blacklist ?? "").Split('|'))
             {

@@ -881,7 +881,7 @@ namespace EldaDex.Net.Web {
 			int ustatus = 0;
 			string access_control = SiteHelper.readConfig("access_control");
 			string access_control_json = DB.SingleColValue("select cconfig from [sys_config] where cname='access_control'");
-			if (!SiteHelper.checkIpBlocked(loginIP, EldaDex.Net.Lib.JSON.GetValue(access_control_json, "ip_blacklist"))) {
+			if (!SiteHelper.isIpAllowed(loginIP, EldaDex.Net.Lib.JSON.GetValue(access_control_json, "ip_blacklist"))) {
 				SiteHelper.responseMsg("IP blocked", true, DB);
 			}
 			SqlDataReader rs = DB.ExecuteSqlRs("select uid,uname,upass,utype,ustatus from [user_list] where " + wherestr);

@@ -322,7 +322,7 @@ namespace EldaDex.Net.Web
             mssql.OpenConnection(SiteHelper.connString());
             string configJSON = SiteHelper.readConfig("access_control");
             string accessConfig = mssql.SingleColValue("select cconfig from [sys_config] where cname='access_control'");
-            if (!SiteHelper.checkIpBlocked(clientIp, EldaDex.Net.Lib.JSON.GetValue(accessConfig, "ip_blacklist")))
+            if (!SiteHelper.isIpAllowed(clientIp, EldaDex.Net.Lib.JSON.GetValue(accessConfig, "ip_blacklist")))
             {
                 mssql.CloseConnection();
                 ShowResponse(from, "IP_blocked", parameters);

@@ -184,7 +184,7 @@ namespace EldaDex.Net.Web
                             doConn.OpenConnection(SiteHelper.connString());
                             string userRules = doConn.SingleColValue("select cconfig from [sys_config] where cname='access_control'");
                             //check ip_blacklist
-                            if (!SiteHelper.checkIpBlocked(reg_ip, JSON.GetValue(userRules, "ip_blacklist")))
+                            if (!SiteHelper.isIpAllowed(reg_ip, JSON.GetValue(userRules, "ip_blacklist")))
                             {
                                 doConn.CloseConnection();
                                 returnValue = "-1|IP_blocked";
