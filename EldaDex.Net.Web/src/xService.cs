@@ -573,14 +573,7 @@ namespace EldaDex.Net.Web
 			int allowusetimes=0;
 			if(couponCode!="")
 			{
-				string iCN="couponcode";
-				string iUID=uid;
-				bool iCX=false;
-				bool noUC=false;
-				bool iIG=false;
-				string iIT="0";
-				string iIV=couponCode;
-				iCC=Ajax.getAjax(iCN,iUID,iCX,noUC,iIG,iIT,iIV,"order_"+pid+"_"+pmothod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"order_"+pid+"_"+pmothod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
 				if(iCC.StartsWith("0|")!=true)
 				{
 					msSQL.CloseConnection();
@@ -946,14 +939,7 @@ namespace EldaDex.Net.Web
 			string iCC="";
 			if(couponCode!="")
 			{
-				string iCN="couponcode";
-				string iUID=uid;
-				bool iCX=false;
-				bool noUC=false;
-				bool iIG=false;
-				string iIT="0";
-				string iIV=couponCode;
-				iCC=Ajax.getAjax(iCN,iUID,iCX,noUC,iIG,iIT,iIV,"renew_"+pID+"_"+smthod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"renew_"+pID+"_"+smthod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
 				if(iCC.StartsWith("0|")!=true)
 				{
 					msSQL.CloseConnection();
@@ -1175,14 +1161,7 @@ namespace EldaDex.Net.Web
 			int allowusetimes=0;
 			if(couponCode!="")
 			{
-				string iCN="couponcode";
-				string iUID=uid;
-				bool iCX=false;
-				bool noUC=false;
-				bool iIG=false;
-				string iIT="0";
-				string iIV=couponCode;
-				iCC=Ajax.getAjax(iCN,iUID,iCX,noUC,iIG,iIT,iIV,"upgrade_"+pID+"_"+sMothod+"_"+sCycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"upgrade_"+pID+"_"+sMothod+"_"+sCycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
 				if(iCC.StartsWith("0|"))
 				{
 					iCC=iCC.Substring(2);
