@@ -66,8 +66,8 @@ namespace EldaDex.Net.Web
 			string execSQL=string.Empty;
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
 			msSQL.OpenConnection(SiteHelper.connString());
-            MsSQL msSQL1 = new MsSQL(SiteHelper.mCode());
-			msSQL1.OpenConnection(SiteHelper.connString());
+            MsSQL innerSQL = new MsSQL(SiteHelper.mCode());
+			innerSQL.OpenConnection(SiteHelper.connString());
 
 			string subjectTpl=string.Empty,mailConfig=string.Empty,bodyTpl=string.Empty;
 			SqlDataReader sqlDataReader=msSQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_ticket' and ctype=9");
@@ -100,7 +100,7 @@ namespace EldaDex.Net.Web
 				}
 				else
 				{
-					subject="Re:["+"#"+ttid+"]"+msSQL1.SingleColValue("select ttitle from [ticket_list] where tid="+ttid);
+					subject="Re:["+"#"+ttid+"]"+innerSQL.SingleColValue("select ttitle from [ticket_list] where tid="+ttid);
 				}
 				url="http://{＄domain}/process.aspx?c=go&url="+HttpContext.Current.Server.UrlEncode("?c=viewtk&id=")+ttid;
 				subject=subjectTpl.Replace("{＄ticket_id}",ttid).Replace("{＄ticket_title}",subject);
@@ -165,7 +165,7 @@ namespace EldaDex.Net.Web
 				int mtype=sqlDataReader.GetInt32(5);
 				string to=sqlDataReader.GetString(6);
 				mconfig=sqlDataReader.GetString(7);
-				msSQL1.ExecuteSql("update [mail_list] set mstatus=1 where mailid="+mailID);
+				innerSQL.ExecuteSql("update [mail_list] set mstatus=1 where mailid="+mailID);
 				string resellerID="0";
 				nvc["host"]=string.Empty;
 				umail="";
@@ -174,7 +174,7 @@ namespace EldaDex.Net.Web
 				formStrings=new NameValueCollection();
 				if(user_id!="0")
 				{
-					SqlDataReader userReader=msSQL1.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid="+user_id);
+					SqlDataReader userReader=innerSQL.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid="+user_id);
 					if(userReader.Read())
 					{
 						formStrings["user_id"]=user_id;
@@ -200,7 +200,7 @@ namespace EldaDex.Net.Web
 				}
 				if(resellerID!="0")
 				{
-					resellerID=msSQL1.SingleColValue("select rcvalue from [reseller_config] where uid="+resellerID+" and rctype=0 and rcname='base_config'");
+					resellerID=innerSQL.SingleColValue("select rcvalue from [reseller_config] where uid="+resellerID+" and rctype=0 and rcname='base_config'");
 					if(resellerID!=null)
 					{
 						domain=JSON.GetValue(resellerID,"domain");
@@ -217,7 +217,7 @@ namespace EldaDex.Net.Web
 				}
 				if(service_id!="0")
 				{
-					SqlDataReader serviceReader=msSQL1.ExecuteSqlRs("select sprice,etime,sname from [service_list] where sid="+service_id);
+					SqlDataReader serviceReader=innerSQL.ExecuteSqlRs("select sprice,etime,sname from [service_list] where sid="+service_id);
 					if(serviceReader.Read())
 					{
 						formStrings["service_id"]=service_id;
@@ -307,12 +307,12 @@ namespace EldaDex.Net.Web
 					}
                 }
 				execSQL+="update [mail_list] set mstatus="+mstatus+" where mailid="+mailID+";";
-				msSQL1.ExecuteSql(execSQL);
+				innerSQL.ExecuteSql(execSQL);
 
 				HttpContext.Current.Response.Write("Message["+mailID+"] send:"+result+"<br />");
             }
 			sqlDataReader.Close();
-			msSQL1.CloseConnection();
+			innerSQL.CloseConnection();
 			msSQL.CloseConnection();
 		}
 
@@ -1516,16 +1516,16 @@ namespace EldaDex.Net.Web
 		private static string checkStatus()
 		{
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
-			MsSQL msSQL1 = new MsSQL(SiteHelper.mCode());
+			MsSQL innerSQL = new MsSQL(SiteHelper.mCode());
 			msSQL.OpenConnection(SiteHelper.connString());
-			msSQL1.OpenConnection(SiteHelper.connString());
+			innerSQL.OpenConnection(SiteHelper.connString());
             if (msSQL.SingleColValue("select sid from [service_list] where sstatus=-1") != null)
             {
-                consoleResult(msSQL, msSQL1);
+                consoleResult(msSQL, innerSQL);
             }
-            checkAutoMatic(msSQL, msSQL1);
+            checkAutoMatic(msSQL, innerSQL);
 
-            msSQL1.CloseConnection();
+            innerSQL.CloseConnection();
             ntpSync(msSQL);
             HttpContext.Current.Response.Write(SiteHelper.GetLicenseCheckResult(msSQL) + "<br />");
             msSQL.CloseConnection();
@@ -1533,7 +1533,7 @@ namespace EldaDex.Net.Web
 			return "";
         }
 
-        private static void consoleResult(MsSQL msSQL, MsSQL msSQL1)
+        private static void consoleResult(MsSQL msSQL, MsSQL innerSQL)
         {
             //讀取為開通服務(sstatus=-1)
             Hashtable Setting=null;
@@ -1562,7 +1562,7 @@ namespace EldaDex.Net.Web
                 moduleStrings["serviceID"] = sid;
                 moduleStrings["serviceType"] = pgType;
                 moduleStrings["serviceConfig"] = sconfig;
-                moduleStrings["userData"] = Ajax.getAjax("user", uid, false, false, false, "", "", "module", msSQL1);//传输包含产品使用的上下文信息
+                moduleStrings["userData"] = Ajax.getAjax("user", uid, false, false, false, "", "", "module", innerSQL);//传输包含产品使用的上下文信息
                 sconfig = xModules.Action("getModuleResponse", moduleStrings);
                 string execSQL;
                 if(!sconfig.StartsWith("-1|"))
@@ -1587,18 +1587,18 @@ namespace EldaDex.Net.Web
                     if (sconfig.Length > 255)
                         sconfig = sconfig.Substring(0, 255);
 					execSQL="insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values ("+uid+","+sid+",1,0,@ldes,-1);update [service_list] set sstatus=-2 where sid="+sid+";";
-					msSQL1.ExecuteSql(execSQL,new SqlParameter("@ldes",sconfig));
+					innerSQL.ExecuteSql(execSQL,new SqlParameter("@ldes",sconfig));
 					HttpContext.Current.Response.Write(sconfig+"<br />");
 					SiteHelper.WebCache.Remove("is_activate_service_"+sid);
 					continue;
                 }
                 sname = Setting["serviceName"]==null?sname:Common.ConvertString(Setting["serviceName"].ToString());
                 if (sname == "")
-                    sname = msSQL1.SingleColValue("select ptename from [product_type] where ptid=" + pgType) + "#" + ssid;
+                    sname = innerSQL.SingleColValue("select ptename from [product_type] where ptid=" + pgType) + "#" + ssid;
                 if (sname.Length > 255)
                     sname = sname.Substring(0, 255);
 				execSQL="update [service_list] set ssid="+ssid+",sstatus=0,sconfig='"+JSON.Serialize(Setting)+"',sname='"+sname+"' where sid="+sid;
-				msSQL1.ExecuteSql(execSQL);
+				innerSQL.ExecuteSql(execSQL);
 
                 HttpContext.Current.Response.Write("Activate service " + sid + " OK!<br />");
                 SiteHelper.WebCache.Remove("is_activate_service_" + sid);
@@ -1607,7 +1607,7 @@ namespace EldaDex.Net.Web
 
         }
 	
-        private static string checkAutoMatic(MsSQL mySQL, MsSQL msSQL1)
+        private static string checkAutoMatic(MsSQL msSQL, MsSQL innerSQL)
         {
             if (!SiteHelper.ntpIsMatch()) return "-1|The system time does not match NTP";
             //获取到期服务
@@ -1626,8 +1626,8 @@ namespace EldaDex.Net.Web
             string sendSMSdel = JSON.GetValue(notification, "sms_service_del");
             string mobiles = "0", umail = string.Empty;
             string products=string.Empty;
-            SqlDataReader sqlDataReader1;
-            SqlDataReader sqlDataReader = mySQL.ExecuteSqlRs("select ptid,ptname,ptconfig from [product_type]");
+            SqlDataReader innerReader;
+            SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select ptid,ptname,ptconfig from [product_type]");
             NameValueCollection product_service_types=new NameValueCollection();//商品类型，供发邮件取值用
             while (sqlDataReader.Read())
             {
@@ -1652,23 +1652,23 @@ namespace EldaDex.Net.Web
 					days=Common.convertTime2Int(DateTime.Now.AddDays(int.Parse(days))).ToString();
                     if (autorenew == 1)
                     {
-                        sqlDataReader1 = msSQL1.ExecuteSqlRs("select sid from [service_list] where stype=" + serviceType + " and etime<" + days + " and sstatus=0");
+                        innerReader = innerSQL.ExecuteSqlRs("select sid from [service_list] where stype=" + serviceType + " and etime<" + days + " and sstatus=0");
                     }
                     else
                     {
-                        sqlDataReader1 = msSQL1.ExecuteSqlRs("select sid from [service_list] where stype=" + serviceType + " and etime<" + days + " and etime>" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3 and checktime=" + autorenew);
+                        innerReader = innerSQL.ExecuteSqlRs("select sid from [service_list] where stype=" + serviceType + " and etime<" + days + " and etime>" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3 and checktime=" + autorenew);
                     }
-                    while (sqlDataReader1.Read())
+                    while (innerReader.Read())
                     {
-                        symbol = symbol + "," + sqlDataReader1.GetInt32(0);
+                        symbol = symbol + "," + innerReader.GetInt32(0);
                     }
-                    sqlDataReader1.Close();
+                    innerReader.Close();
                 }
             }
             sqlDataReader.Close();
-            if (mySQL.SingleColValue("select sid from [service_list] where etime<" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3") != null)
+            if (msSQL.SingleColValue("select sid from [service_list] where etime<" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3") != null)
             {
-                sqlDataReader = mySQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_renew_failed' and ctype=9");
+                sqlDataReader = msSQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_renew_failed' and ctype=9");
                 if (sqlDataReader.Read())
                 {
                     titleTpl = Common.UnConvertString(sqlDataReader.GetString(0));
@@ -1676,8 +1676,8 @@ namespace EldaDex.Net.Web
                     bodyTpl = Common.UnConvertString(sqlDataReader.GetString(2));
                 }
                 sqlDataReader.Close();
-                string sms_format = mySQL.SingleColValue("select cconfig from [sys_config] where cname='sms_renew_failed' and ctype=9");
-                sqlDataReader = mySQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,autorenew,sname from [service_list] where etime<" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3");
+                string sms_format = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sms_renew_failed' and ctype=9");
+                sqlDataReader = msSQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,autorenew,sname from [service_list] where etime<" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3");
                 while (sqlDataReader.Read())
                 {
                     string sid = sqlDataReader.GetInt32(0).ToString();
@@ -1692,25 +1692,25 @@ namespace EldaDex.Net.Web
                     string sname = sqlDataReader.GetString(9);
                     NameValueCollection formStrings = new NameValueCollection();
                     string resellerID = "0";
-                    sqlDataReader1 = msSQL1.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid=" + uid);
-                    if (sqlDataReader1.Read())
+                    innerReader = innerSQL.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid=" + uid);
+                    if (innerReader.Read())
                     {
                         formStrings["user_id"] = uid;
-                        formStrings["user_name"] = sqlDataReader1.GetString(0);
-                        formStrings["nickname"] = sqlDataReader1.GetString(1);
-                        umail = sqlDataReader1.GetString(2);
+                        formStrings["user_name"] = innerReader.GetString(0);
+                        formStrings["nickname"] = innerReader.GetString(1);
+                        umail = innerReader.GetString(2);
                         formStrings["user_mail"] = umail;
-                        formStrings["user_services"] = sqlDataReader1.GetInt32(3).ToString();
-                        user_balance = sqlDataReader1.GetDouble(4);
+                        formStrings["user_services"] = innerReader.GetInt32(3).ToString();
+                        user_balance = innerReader.GetDouble(4);
                         formStrings["user_balance"] = user_balance.ToString("0.00");
-                        formStrings["user_spending"] = sqlDataReader1.GetDouble(5).ToString("0.00");
-                        long user_mobile = sqlDataReader1.GetInt64(6);
+                        formStrings["user_spending"] = innerReader.GetDouble(5).ToString("0.00");
+                        long user_mobile = innerReader.GetInt64(6);
                         mobiles = user_mobile.ToString();
                         formStrings["user_mobile"] = mobiles;
-                        int temp = sqlDataReader1.GetInt32(7);
+                        int temp = innerReader.GetInt32(7);
                         resellerID = temp.ToString();
                     }
-                    sqlDataReader1.Close();
+                    innerReader.Close();
                     formStrings["service_id"] = sid;
                     formStrings["service_price"] = sprice.ToString("0.00");
                     formStrings["due_date"] = sDueDate.ToString("yyyy-MM-dd HH:mm:ss");
@@ -1722,7 +1722,7 @@ namespace EldaDex.Net.Web
                     formStrings["domain"] = HttpContext.Current.Request.Url.Host;
                     if (resellerID != "0")
                     {
-                        resellerID = msSQL1.SingleColValue("select rcvalue from [reseller_config] where uid=" + resellerID + " and rctype=0 and rcname='base_config'");
+                        resellerID = innerSQL.SingleColValue("select rcvalue from [reseller_config] where uid=" + resellerID + " and rctype=0 and rcname='base_config'");
                         if (resellerID != null)
                         {
                             formStrings["idc_name"] = JSON.GetValue(resellerID, "name");
@@ -1756,7 +1756,7 @@ namespace EldaDex.Net.Web
                             formStrings1["isReseller"] = "False";
                             renewResult = Action("renew", formStrings1);
                             //模块更新服务(update_service)只是续费后的可选步骤：到期时间已延长即已扣费续费成功
-                            if (renewResult == "0" || msSQL1.SingleColValue("select etime from [service_list] where sid=" + sid) != Common.convertTime2Int(sDueDate).ToString())
+                            if (renewResult == "0" || innerSQL.SingleColValue("select etime from [service_list] where sid=" + sid) != Common.convertTime2Int(sDueDate).ToString())
                             {
                                 delete_service = false;
                                 message = "";
@@ -1799,7 +1799,7 @@ namespace EldaDex.Net.Web
                         execSQL += "insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(uid) + "," + uid + ",-" + sprice.ToString() + ",'" + message + "',1,-1," + (user_balance - sprice) + ");";
                     }
                     if (execSQL != string.Empty)
-                        msSQL1.ExecuteSql(execSQL);
+                        innerSQL.ExecuteSql(execSQL);
                 }
                 sqlDataReader.Close();
             }
@@ -1808,7 +1808,7 @@ namespace EldaDex.Net.Web
             {
                 symbol = symbol.Substring(2);
                 execSQL = "";
-                sqlDataReader = mySQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_renew' and ctype=9");
+                sqlDataReader = msSQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_renew' and ctype=9");
                 if (sqlDataReader.Read())
                 {
                     titleTpl = Common.UnConvertString(sqlDataReader.GetString(0));
@@ -1816,8 +1816,8 @@ namespace EldaDex.Net.Web
                     bodyTpl = Common.UnConvertString(sqlDataReader.GetString(2));
                 }
                 sqlDataReader.Close();
-                string sms_format = mySQL.SingleColValue("select cconfig from [sys_config] where cname='sms_renew' and ctype=9");
-                sqlDataReader = mySQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,sstatus,sname,checktime from [service_list] where sid in (" + symbol + ")");
+                string sms_format = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sms_renew' and ctype=9");
+                sqlDataReader = msSQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,sstatus,sname,checktime from [service_list] where sid in (" + symbol + ")");
                 while (sqlDataReader.Read())
                 {
                     string sid = sqlDataReader.GetInt32(0).ToString();
@@ -1836,24 +1836,24 @@ namespace EldaDex.Net.Web
                         noticeTiems = 1;
                     NameValueCollection formStrings = new NameValueCollection();
                     string resellerID = "0";
-                    sqlDataReader1 = msSQL1.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid=" + uid);
-                    if (sqlDataReader1.Read())
+                    innerReader = innerSQL.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid=" + uid);
+                    if (innerReader.Read())
                     {
                         formStrings["user_id"] = uid;
-                        formStrings["user_name"] = sqlDataReader1.GetString(0);
-                        formStrings["nickname"] = sqlDataReader1.GetString(1);
-                        umail = sqlDataReader1.GetString(2);
+                        formStrings["user_name"] = innerReader.GetString(0);
+                        formStrings["nickname"] = innerReader.GetString(1);
+                        umail = innerReader.GetString(2);
                         formStrings["user_mail"] = umail;
-                        formStrings["user_services"] = sqlDataReader1.GetInt32(3).ToString();
-                        formStrings["user_balance"] = sqlDataReader1.GetDouble(4).ToString("0.00");
-                        formStrings["user_spending"] = sqlDataReader1.GetDouble(5).ToString("0.00");
-                        long user_mobile = sqlDataReader1.GetInt64(6);
+                        formStrings["user_services"] = innerReader.GetInt32(3).ToString();
+                        formStrings["user_balance"] = innerReader.GetDouble(4).ToString("0.00");
+                        formStrings["user_spending"] = innerReader.GetDouble(5).ToString("0.00");
+                        long user_mobile = innerReader.GetInt64(6);
                         mobiles = user_mobile.ToString();
                         formStrings["user_mobile"] = mobiles;
-                        temp = sqlDataReader1.GetInt32(7);
+                        temp = innerReader.GetInt32(7);
                         resellerID = temp.ToString();
                     }
-                    sqlDataReader1.Close();
+                    innerReader.Close();
                     formStrings["service_id"] = sid;
                     formStrings["service_price"] = sprice.ToString("0.00");
                     formStrings["due_date"] = sDueDate.ToString("yyyy-MM-dd HH:mm:ss");
@@ -1865,7 +1865,7 @@ namespace EldaDex.Net.Web
                     formStrings["domain"] = HttpContext.Current.Request.Url.Host;
                     if (resellerID != "0")
                     {
-                        resellerID = msSQL1.SingleColValue("select rcvalue from [reseller_config] where uid=" + resellerID + " and rctype=0 and rcname='base_config'");
+                        resellerID = innerSQL.SingleColValue("select rcvalue from [reseller_config] where uid=" + resellerID + " and rctype=0 and rcname='base_config'");
                         if (resellerID != null)
                         {
                             formStrings["idc_name"] = JSON.GetValue(resellerID, "name");
@@ -1891,7 +1891,7 @@ namespace EldaDex.Net.Web
                 }
                 sqlDataReader.Close();
                 if (execSQL != string.Empty)
-                    msSQL1.ExecuteSql(execSQL);
+                    innerSQL.ExecuteSql(execSQL);
             }
             return "";
         }
