@@ -456,8 +456,8 @@ namespace EldaDex.Net.Web
 				time_cycle="0";
 			double price=-1;
 			bool custom=false;
-			string pmothod=psconfig["pmothod"].ToString();
-			switch(pmothod)
+			string pmethod=psconfig["pmothod"].ToString();
+			switch(pmethod)
 			{
 				case "1":
 					for(int i=0;i<temp.Length;i++)
@@ -523,7 +523,7 @@ namespace EldaDex.Net.Web
 			moduleStrings["moduleID"]=moduleID;
 			moduleStrings["userID"]=uid;
 			moduleStrings["productID"]=pid;
-			moduleStrings["billingMethod"]=pmothod;
+			moduleStrings["billingMethod"]=pmethod;
 			moduleStrings["billingCycle"]=cycle.ToString();
 			moduleStrings["timeCycle"]=time_cycle;
 			moduleStrings["basePrice"]=price.ToString();
@@ -573,7 +573,7 @@ namespace EldaDex.Net.Web
 			int allowusetimes=0;
 			if(couponCode!="")
 			{
-				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"order_"+pid+"_"+pmothod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"order_"+pid+"_"+pmethod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
 				if(iCC.StartsWith("0|")!=true)
 				{
 					msSQL.CloseConnection();
@@ -663,9 +663,9 @@ namespace EldaDex.Net.Web
 			string name=serviceConfig["serviceName"]==null?"":Common.ConvertString(serviceConfig["serviceName"].ToString());
 			if(name.Length>255)
 				name=name.Substring(0,255);
-			string stauts=JSON.GetValue(pSConfig,"servicestatus");
-			if(stauts=="")
-				stauts="-1";
+			string sstatus=JSON.GetValue(pSConfig,"servicestatus");
+			if(sstatus=="")
+				sstatus="-1";
 			order_des="Create "+serviceTypeName+" Service[#$serviceID]: "+order_des;
 			if(trial)
 			{
@@ -679,10 +679,10 @@ namespace EldaDex.Net.Web
 			}
 			NameValueCollection configStrings = new NameValueCollection();
 			configStrings["time_cycle"]=time_cycle;
-			msSQL.ExecuteSql("update [user_list] set vcount=vcount+1,balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";insert into [service_list] (uid,pid,stype,sfprice,sprice,spmothod,spcycle,ctime,stime,etime,sstatus,sdes,sconfig,sname,strial,ssetting) values ("+uid+","+pid+","+pgType+","+service_price.ToString()+","+service_renew_price.ToString()+","+pmothod+","+cycle.ToString()+","+ctime+","+ctime+","+etime.ToString()+","+stauts+",'"+order_des.Replace("[#$serviceID]","")+"','"+JSON.Serialize(serviceConfig)+"','"+name+"',"+traily_use+",'"+JSON.Serialize(configStrings)+"');");
+			msSQL.ExecuteSql("update [user_list] set vcount=vcount+1,balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";insert into [service_list] (uid,pid,stype,sfprice,sprice,spmothod,spcycle,ctime,stime,etime,sstatus,sdes,sconfig,sname,strial,ssetting) values ("+uid+","+pid+","+pgType+","+service_price.ToString()+","+service_renew_price.ToString()+","+pmethod+","+cycle.ToString()+","+ctime+","+ctime+","+etime.ToString()+","+sstatus+",'"+order_des.Replace("[#$serviceID]","")+"','"+JSON.Serialize(serviceConfig)+"','"+name+"',"+traily_use+",'"+JSON.Serialize(configStrings)+"');");
 			string serviceID=msSQL.SingleColValue("select top 1 sid from [service_list] where uid="+uid+" and stype="+pgType+" order by sid desc");
 			order_des=order_des.Replace("$serviceID",serviceID);
-			string reseller_date=String.Empty;
+			string reseller_data=String.Empty;
 			if(resellerID!="0" && reseller_revenue>0)
 			{
 				//计算下级转账
@@ -694,12 +694,12 @@ namespace EldaDex.Net.Web
 						user_balance1="0";
 					Hashtable _cDes=new Hashtable();
 					_cDes["reseller_revenue"]=reseller_revenue.ToString();
-					reseller_date=JSON.Serialize(_cDes);
+					reseller_data=JSON.Serialize(_cDes);
 					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+serviceID+"] revenue',1,2,"+(double.Parse(user_balance1)+reseller_revenue)+");";
 				}
 			}
 			order_des+=operatorID;
-			execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+serviceID+","+service_price.ToString()+","+ctime+","+etime.ToString()+",'"+order_des+"','"+reseller_date+"',"+ctime+","+pid+","+uid+","+pgType+");update [product_list] set "+(stock>0?"pstock=pstock-1,":"")+"psales=psales+1 where pid="+pid+";";
+			execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+serviceID+","+service_price.ToString()+","+ctime+","+etime.ToString()+",'"+order_des+"','"+reseller_data+"',"+ctime+","+pid+","+uid+","+pgType+");update [product_list] set "+(stock>0?"pstock=pstock-1,":"")+"psales=psales+1 where pid="+pid+";";
 			if(trial)
 			{
 				NameValueCollection trialStrings=new NameValueCollection();
@@ -737,7 +737,7 @@ namespace EldaDex.Net.Web
 				{
 					if(key.StartsWith("dponotice_"))
 					{
-						if((Support_dep[key].ToString()=="1" && stauts=="-2") || Support_dep[key].ToString()=="2")
+						if((Support_dep[key].ToString()=="1" && sstatus=="-2") || Support_dep[key].ToString()=="2")
 						{
                             msSQL.ExecuteSql("insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,tdepartment,rtime) values (" + uid + "," + serviceID + ",1,'" + titleTpl + "','" + bodyTpl.Replace("'", "''") + "',0," + key.Substring(10) + "," + Common.convertTime2Int(DateTime.Now).ToString() + ");");
                         }
@@ -781,7 +781,7 @@ namespace EldaDex.Net.Web
 			string pID="0";
 			string stype="1";
 			string ssid="0";
-			string smthod="1";
+			string smethod="1";
 			string scycle="1";
 			int etime=0;
 			string sStatus="0";
@@ -797,7 +797,7 @@ namespace EldaDex.Net.Web
 				stype=sqlDataReader.GetInt32(2).ToString();
 				ssid=sqlDataReader.GetInt32(3).ToString();
 				service_set_price=sqlDataReader.GetDouble(4);
-				smthod=sqlDataReader.GetInt32(5).ToString();
+				smethod=sqlDataReader.GetInt32(5).ToString();
 				scycle=sqlDataReader.GetInt32(6).ToString();
 				etime=sqlDataReader.GetInt32(7);
 				sDueDate=Common.convertInt2Time(etime);
@@ -836,7 +836,7 @@ namespace EldaDex.Net.Web
 				msSQL.CloseConnection();
 				return "-1|Service not found";
 			}
-			if(smthod!="1")
+			if(smethod!="1")
 			{
 				msSQL.CloseConnection();
 				return "-1|Service does not support renewals";
@@ -883,7 +883,7 @@ namespace EldaDex.Net.Web
 			moduleStrings["ssid"]=ssid;
 			moduleStrings["basePrice"]=price.ToString();
 			moduleStrings["serviceConfig"]=oldSConfig;
-			moduleStrings["billingMethod"]=smthod;
+			moduleStrings["billingMethod"]=smethod;
 			moduleStrings["billingCycle"]=cycle.ToString();
 			moduleStrings["timeCycle"]=time_cycle;
 			moduleStrings["productID"]=pID;
@@ -912,13 +912,13 @@ namespace EldaDex.Net.Web
 				return "-1|Invalid payment cycle";
 			}
 			double service_price=service_set_price;
-			string moudlePrice=serviceConfig["price"]==null?"":serviceConfig["price"].ToString();
-			if(!Common.IsNum(moudlePrice))
+			string modulePrice=serviceConfig["price"]==null?"":serviceConfig["price"].ToString();
+			if(!Common.IsNum(modulePrice))
 			{
 				msSQL.CloseConnection();
 				return "-1|Invalid module price";
 			}
-			price=double.Parse(moudlePrice);
+			price=double.Parse(modulePrice);
 			if(scycle!=cycle)
 				service_price=price;
 			switch(time_cycle)
@@ -939,7 +939,7 @@ namespace EldaDex.Net.Web
 			string iCC="";
 			if(couponCode!="")
 			{
-				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"renew_"+pID+"_"+smthod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"renew_"+pID+"_"+smethod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
 				if(iCC.StartsWith("0|")!=true)
 				{
 					msSQL.CloseConnection();
@@ -1039,7 +1039,7 @@ namespace EldaDex.Net.Web
 					_oldSSetting=(Hashtable)JSON.Deserialize(oldSSetting);
 				_oldSSetting["time_cycle"]=time_cycle;
 				string execSQL="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",spcycle="+cycle+",etime="+Common.convertTime2Int(sDueDate).ToString()+",sstatus="+sStatus+",checktime=0,strial=0,ssetting='"+JSON.Serialize(_oldSSetting)+"' where sid="+sID+";";
-				string reseller_date=String.Empty;
+				string reseller_data=String.Empty;
 				if(resellerID!="0" && reseller_revenue>0)
 				{
 					//计算下级转账
@@ -1051,11 +1051,11 @@ namespace EldaDex.Net.Web
 							user_balance1="0";
 						Hashtable _cDes=new Hashtable();
 						_cDes["reseller_revenue"]=reseller_revenue.ToString();
-						reseller_date=JSON.Serialize(_cDes);
+						reseller_data=JSON.Serialize(_cDes);
 						execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(user_balance1)+reseller_revenue)+");";
 					}
 				}
-				execSQL+="insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+etime.ToString()+","+Common.convertTime2Int(sDueDate).ToString()+",'"+order_des+"','"+reseller_date+"',"+Common.convertTime2Int(DateTime.Now).ToString()+","+pID+","+uid+","+stype+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+user_balance+");";
+				execSQL+="insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+etime.ToString()+","+Common.convertTime2Int(sDueDate).ToString()+",'"+order_des+"','"+reseller_data+"',"+Common.convertTime2Int(DateTime.Now).ToString()+","+pID+","+uid+","+stype+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+user_balance+");";
                 string cid = JSON.GetValue(iCC, "cid");
                 if (Common.IsNum(cid))
                     execSQL += setCoupon(msSQL, uid, cid, couponCode, climit);
@@ -1118,7 +1118,7 @@ namespace EldaDex.Net.Web
 			string pgType=JSON.GetValue(serviceData,"stype");
 			if(!Common.IsNum(uid) || !Common.IsNum(sID) || !Common.IsNum(pID) || !Common.IsNum(pgType))
 				return "-1|Service not found";
-			int sMothod=int.Parse(JSON.GetValue(serviceData,"spmothod"));
+			int sMethod=int.Parse(JSON.GetValue(serviceData,"spmothod"));
 			int sCycle=int.Parse(JSON.GetValue(serviceData,"spcycle"));
 			int sDueDate=int.Parse(JSON.GetValue(serviceData,"etime"));
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
@@ -1127,20 +1127,20 @@ namespace EldaDex.Net.Web
 			string time_cycle=JSON.GetValue(pSConfig,"time_cycle");
 			if(!Common.IsNum(time_cycle))
 				time_cycle="0";
-			string userTainUnit="";
+			string timeUnit="";
 			switch(time_cycle)
 			{
 				case "1":
-					userTainUnit="day";
+					timeUnit="day";
 					break;
 				case "2":
-					userTainUnit="hour";
+					timeUnit="hour";
 					break;
 				default:
-					userTainUnit="month";
+					timeUnit="month";
 					break;
             }
-			double remainTime=double.Parse(SiteHelper.remainTime(Common.convertInt2Time(sDueDate),userTainUnit,0,3));
+			double remainTime=double.Parse(SiteHelper.remainTime(Common.convertInt2Time(sDueDate),timeUnit,0,3));
             SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select balance,utype,reseller,sutype from [user_list] where uid="+uid);
 			sqlDataReader.Read();
 			double user_balance=double.Parse(sqlDataReader.GetDouble(0).ToString("0.00"));
@@ -1161,7 +1161,7 @@ namespace EldaDex.Net.Web
 			int allowusetimes=0;
 			if(couponCode!="")
 			{
-				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"upgrade_"+pID+"_"+sMothod+"_"+sCycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"upgrade_"+pID+"_"+sMethod+"_"+sCycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
 				if(iCC.StartsWith("0|"))
 				{
 					iCC=iCC.Substring(2);
@@ -1252,7 +1252,7 @@ namespace EldaDex.Net.Web
 				return "-1|Lack of balance";
 			}
 			string execSQL=string.Empty;
-			string reseller_date=String.Empty;
+			string reseller_data=String.Empty;
 			if(resellerID!="0" && reseller_revenue>0)
 			{
 				//计算下级转账
@@ -1264,7 +1264,7 @@ namespace EldaDex.Net.Web
 						user_balance1="0";
 					Hashtable _cDes=new Hashtable();
 					_cDes["reseller_revenue"]=reseller_revenue.ToString();
-					reseller_date=JSON.Serialize(_cDes);
+					reseller_data=JSON.Serialize(_cDes);
 					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(user_balance1)+reseller_revenue)+");";
 				}
 			}
@@ -1279,7 +1279,7 @@ namespace EldaDex.Net.Web
 			int ctime=Common.convertTime2Int(DateTime.Now);
 			string atime=ctime.ToString();
 			string sname=Common.ConvertString(serviceConfig["serviceName"].ToString());
-			execSQL+="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",sname='"+sname+"',sconfig='"+JSON.Serialize(serviceConfig)+"' where sid="+sID+";insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+atime+","+sDueDate.ToString()+",'"+order_des+"','"+reseller_date+"',"+atime+","+pID+","+uid+","+pgType+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");";
+			execSQL+="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",sname='"+sname+"',sconfig='"+JSON.Serialize(serviceConfig)+"' where sid="+sID+";insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+atime+","+sDueDate.ToString()+",'"+order_des+"','"+reseller_data+"',"+atime+","+pID+","+uid+","+pgType+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");";
             string cid1 = JSON.GetValue(iCC, "cid");
             if (Common.IsNum(cid1))
                 execSQL += setCoupon(msSQL, uid, cid1, couponCode, allowusetimes);
@@ -1685,7 +1685,7 @@ namespace EldaDex.Net.Web
                     string serviceType = sqlDataReader.GetInt32(2).ToString();
                     string ssid = sqlDataReader.GetInt32(3).ToString();
                     double sprice = sqlDataReader.GetDouble(4);
-                    int smothod = sqlDataReader.GetInt32(5);
+                    int smethod = sqlDataReader.GetInt32(5);
                     int cycle = sqlDataReader.GetInt32(6);
                     sDueDate = Common.convertInt2Time(sqlDataReader.GetInt32(7));
                     int autorenew = sqlDataReader.GetInt32(8);
@@ -1737,7 +1737,7 @@ namespace EldaDex.Net.Web
                     execSQL = "";
                     message = "Service[" + sid + "] Renewal fails.";
                     bool delete_service = true;
-                    if (autorenew == 0 && smothod == 1)
+                    if (autorenew == 0 && smethod == 1)
                     {
                         if (user_balance >= sprice)
                         {
@@ -1825,15 +1825,15 @@ namespace EldaDex.Net.Web
                     string serviceType = sqlDataReader.GetInt32(2).ToString();
                     string ssid= sqlDataReader.GetInt32(3).ToString();
                     double sprice= sqlDataReader.GetDouble(4);
-                    int smothod= sqlDataReader.GetInt32(5);
+                    int smethod= sqlDataReader.GetInt32(5);
                     int cycle = sqlDataReader.GetInt32(6);
                     sDueDate = Common.convertInt2Time(sqlDataReader.GetInt32(7));
                     int sstatus = sqlDataReader.GetInt32(8);
                     string sname = sqlDataReader.GetString(9);
                     int temp = sqlDataReader.GetInt32(10);
-                    int noticeTiems = temp;
+                    int noticeTimes = temp;
                     if (sstatus == 0)
-                        noticeTiems = 1;
+                        noticeTimes = 1;
                     NameValueCollection formStrings = new NameValueCollection();
                     string resellerID = "0";
                     innerReader = innerSQL.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid=" + uid);
@@ -1874,12 +1874,12 @@ namespace EldaDex.Net.Web
                             formStrings["domain"] = JSON.GetValue(resellerID, "domain");
                         }
                     }
-                    formStrings["notice_times"] = noticeTiems.ToString();
+                    formStrings["notice_times"] = noticeTimes.ToString();
                     string sent_subject = SiteHelper.setMsgTags(titleTpl, formStrings);
                     string sent_body = SiteHelper.setMsgTags(bodyTpl, formStrings);
                     string sms_body = SiteHelper.setMsgTags(sms_format, formStrings);
-					noticeTiems++;
-                    execSQL=execSQL+"update [service_list] set sstatus=3,checktime="+noticeTiems+" where sid="+sid+";";
+					noticeTimes++;
+                    execSQL=execSQL+"update [service_list] set sstatus=3,checktime="+noticeTimes+" where sid="+sid+";";
                     if (sendMailnew == "1")
                     {
                         execSQL = execSQL + "insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,rtime) values (" + uid + "," + sid + ",2,'" + sent_subject.Replace("'", "''") + "','" + sent_body.Replace("'", "''") + "',5,"+Common.convertTime2Int(DateTime.Now)+");";
