@@ -395,7 +395,7 @@ namespace EldaDex.Net.Web
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
 			msSQL.OpenConnection(SiteHelper.connString());
 			int stock=0;
-			Hashtable psconfig=new Hashtable();
+			Hashtable priceConfig=new Hashtable();
 			string accessControl=SiteHelper.readConfig("access_control");
 			string moduleID="0";
 			string pname=string.Empty;
@@ -409,7 +409,7 @@ namespace EldaDex.Net.Web
 				pgID=sqlDataReader.GetInt32(0).ToString();
 				pname=sqlDataReader.GetString(1);
 				stock=sqlDataReader.GetInt32(2);
-				psconfig=(Hashtable)JSON.Deserialize(sqlDataReader.GetString(3));
+				priceConfig=(Hashtable)JSON.Deserialize(sqlDataReader.GetString(3));
 				pConfig=sqlDataReader.GetString(4);
 				pUpgrade=sqlDataReader.GetString(5);
 				moduleID=sqlDataReader.GetInt32(6).ToString();
@@ -448,24 +448,24 @@ namespace EldaDex.Net.Web
 				return "-1|No permission to order";
 			}
 			int etime=0;
-			string[] temp,temp1;
-			temp=psconfig["cycle"].ToString().Split(',');
-			temp1=psconfig["cprice"].ToString().Split(',');
+			string[] cycles,cyclePrices;
+			cycles=priceConfig["cycle"].ToString().Split(',');
+			cyclePrices=priceConfig["cprice"].ToString().Split(',');
 			string time_cycle=JSON.GetValue(pSConfig,"time_cycle");
 			if(!Common.IsNum(time_cycle))
 				time_cycle="0";
 			double price=-1;
-			bool custom=false;
-			string pmethod=psconfig["pmothod"].ToString();
+			bool cycleFound=false;
+			string pmethod=priceConfig["pmothod"].ToString();
 			switch(pmethod)
 			{
 				case "1":
-					for(int i=0;i<temp.Length;i++)
+					for(int i=0;i<cycles.Length;i++)
 					{
-						custom=(double.Parse(temp1[i])>0 && cycle==int.Parse(temp[i]));
-						if(custom==true)
+						cycleFound=(double.Parse(cyclePrices[i])>0 && cycle==int.Parse(cycles[i]));
+						if(cycleFound==true)
 						{
-							price=double.Parse(temp1[i]);
+							price=double.Parse(cyclePrices[i]);
 							switch(time_cycle)
 							{
 								case "1":
@@ -483,9 +483,9 @@ namespace EldaDex.Net.Web
 					}
 					break;
 				case "2":
-					price=double.Parse(psconfig["onetime"].ToString());
+					price=double.Parse(priceConfig["onetime"].ToString());
 					etime=Common.convertTime2Int(DateTime.Now.AddYears(20));
-					custom=true;
+					cycleFound=true;
 					break;
 			}
             string traily_use = "0";
@@ -547,7 +547,7 @@ namespace EldaDex.Net.Web
 				msSQL.CloseConnection();
 				return "-1|"+err.Message;
             }
-			if(!custom && JSON.GetValue(returnStr,"customCycles")!="1")		
+			if(!cycleFound && JSON.GetValue(returnStr,"customCycles")!="1")		
 			{
 				msSQL.CloseConnection();
 				return "-1|Invalid payment cycle";
@@ -569,31 +569,31 @@ namespace EldaDex.Net.Web
 			double discount=-1;
 			double reseller_revenue=-1;
 			string order_des="";
-			string iCC="";
+			string couponData="";
 			int allowusetimes=0;
 			if(couponCode!="")
 			{
-				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"order_"+pid+"_"+pmethod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
-				if(iCC.StartsWith("0|")!=true)
+				couponData=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"order_"+pid+"_"+pmethod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				if(couponData.StartsWith("0|")!=true)
 				{
 					msSQL.CloseConnection();
-					return iCC;
+					return couponData;
 				}
-				iCC=iCC.Substring(2);
-				discount=double.Parse(JSON.GetValue(iCC,"discount"));
-				order_des=("[Coupon Code:"+couponCode+"]").Replace("'","''")+JSON.GetValue(iCC,"cdes");
+				couponData=couponData.Substring(2);
+				discount=double.Parse(JSON.GetValue(couponData,"discount"));
+				order_des=("[Coupon Code:"+couponCode+"]").Replace("'","''")+JSON.GetValue(couponData,"cdes");
 				if(discount>=1)
 					service_price-=discount;
 				else if(discount>0 && discount<1)
 					service_price*=discount;
-				if(JSON.GetValue(iCC,"ctype")=="0")
+				if(JSON.GetValue(couponData,"ctype")=="0")
 				{
 					if(discount>=1)
 						service_renew_price-=discount;
 					else if(discount>0 && discount<1)
 						service_renew_price*=discount;
 				}
-				allowusetimes=int.Parse(JSON.GetValue(iCC,"climit"));
+				allowusetimes=int.Parse(JSON.GetValue(couponData,"climit"));
 			}
 			else
 			{
@@ -708,7 +708,7 @@ namespace EldaDex.Net.Web
 				trialStrings["hours"]=traily_use;
 				execSQL+="insert into [user_field] (uid,ftype,fsid,fname,fvalue) values ("+uid+",3,"+pid+",'Product trial "+pid+"','"+JSON.Serialize(trialStrings)+"');";
 			}
-            string cid = JSON.GetValue(iCC, "cid");
+            string cid = JSON.GetValue(couponData, "cid");
             if (Common.IsNum(cid))
                 execSQL += setCoupon(msSQL, uid, cid, couponCode, allowusetimes);
             msSQL.ExecuteSql(execSQL);
@@ -750,14 +750,14 @@ namespace EldaDex.Net.Web
         private static string setCoupon(MsSQL msSQL, string uid, string cid, string couponCode, int climit)
         {
             string execSQL = string.Empty;
-            string coupon_list = msSQL.SingleColValue("select fvalue from [user_field] where uid=" + uid + " and ftype=2 and fsid=" + cid);
-            if (coupon_list == null)
+            string useCount = msSQL.SingleColValue("select fvalue from [user_field] where uid=" + uid + " and ftype=2 and fsid=" + cid);
+            if (useCount == null)
                 execSQL += "insert into [user_field] (uid,ftype,fsid,fname,fvalue) values (" + uid + ",2," + cid + ",'" + couponCode.Replace("'", "''") + "','1');";
             else
             {
-                int temp = int.Parse(coupon_list) + 1;
-                coupon_list=temp.ToString();
-                execSQL += "update [user_field] set fvalue='" + coupon_list + "' where uid=" + uid + " and ftype=2 and fsid=" + cid + ";";
+                int temp = int.Parse(useCount) + 1;
+                useCount=temp.ToString();
+                execSQL += "update [user_field] set fvalue='" + useCount + "' where uid=" + uid + " and ftype=2 and fsid=" + cid + ";";
             }
             if (climit > 0)
                 execSQL += "update [coupon_code] set climit=climit-1 where cid=" + cid + ";";
@@ -842,14 +842,14 @@ namespace EldaDex.Net.Web
 				return "-1|Service does not support renewals";
             }
 			double price=0;
-			Hashtable psconfig=new Hashtable();
+			Hashtable priceConfig=new Hashtable();
 			string pConfig=string.Empty;
 			string pUpgrade=string.Empty;
 			string pSConfig=string.Empty;
 			sqlDataReader=msSQL.ExecuteSqlRs("select pprice,pconfig,pupgrade,psconfig from [product_list] where pid="+pID);
 			if(sqlDataReader.Read())
 			{
-				psconfig=(Hashtable)JSON.Deserialize(sqlDataReader.GetString(0));
+				priceConfig=(Hashtable)JSON.Deserialize(sqlDataReader.GetString(0));
 				pConfig=sqlDataReader.GetString(1);
 				pUpgrade=sqlDataReader.GetString(2);
 				pSConfig=sqlDataReader.GetString(3);
@@ -860,18 +860,18 @@ namespace EldaDex.Net.Web
 				time_cycle=JSON.GetValue(oldSSetting,"time_cycle");
 			if(!Common.IsNum(time_cycle))
 				time_cycle="0";
-			bool custom=false;
-			if(psconfig.Count>1)
+			bool cycleFound=false;
+			if(priceConfig.Count>1)
 			{
-				string [] temp=psconfig["cycle"].ToString().Split(',');
-				string [] temp1=psconfig["cprice"].ToString().Split(',');
+				string [] cycles=priceConfig["cycle"].ToString().Split(',');
+				string [] cyclePrices=priceConfig["cprice"].ToString().Split(',');
 				price=0;
-				for(int i=0;i<temp.Length;i++)
+				for(int i=0;i<cycles.Length;i++)
 				{
-					if(double.Parse(temp1[i])>0 && cycle==temp[i])
+					if(double.Parse(cyclePrices[i])>0 && cycle==cycles[i])
 					{
-						price=double.Parse(temp1[i]);
-						custom=true;
+						price=double.Parse(cyclePrices[i]);
+						cycleFound=true;
 						break;
 					}
 				}
@@ -906,7 +906,7 @@ namespace EldaDex.Net.Web
 				msSQL.CloseConnection();
 				return "-1|"+err.Message;
 			}
-			if(!custom && JSON.GetValue(returnStr,"customCycles")!="1")
+			if(!cycleFound && JSON.GetValue(returnStr,"customCycles")!="1")
 			{
 				msSQL.CloseConnection();
 				return "-1|Invalid payment cycle";
@@ -936,18 +936,18 @@ namespace EldaDex.Net.Web
 			double discount=-1;
 			double reseller_revenue=-1;
 			string order_des="Service[#"+sID+"] Renewal.";
-			string iCC="";
+			string couponData="";
 			if(couponCode!="")
 			{
-				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"renew_"+pID+"_"+smethod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
-				if(iCC.StartsWith("0|")!=true)
+				couponData=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"renew_"+pID+"_"+smethod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				if(couponData.StartsWith("0|")!=true)
 				{
 					msSQL.CloseConnection();
-					return iCC;
+					return couponData;
 				}
-				iCC=iCC.Substring(2);
-				discount=double.Parse(JSON.GetValue(iCC,"discount"));
-				order_des+="["+"Coupon Code:"+couponCode+"]"+JSON.GetValue(iCC,"cdes");
+				couponData=couponData.Substring(2);
+				discount=double.Parse(JSON.GetValue(couponData,"discount"));
+				order_des+="["+"Coupon Code:"+couponCode+"]"+JSON.GetValue(couponData,"cdes");
 				if(scycle==cycle)
 					service_price=price;
 				else
@@ -956,9 +956,9 @@ namespace EldaDex.Net.Web
 					service_price-=discount;
 				else if(discount>0 && discount<1)
 					service_price*=discount;
-				if(JSON.GetValue(iCC,"ctype")=="0")
+				if(JSON.GetValue(couponData,"ctype")=="0")
 					service_set_price=service_price;
-                climit = int.Parse(JSON.GetValue(iCC, "climit"));
+                climit = int.Parse(JSON.GetValue(couponData, "climit"));
 			}
 			else
 			{
@@ -1056,7 +1056,7 @@ namespace EldaDex.Net.Web
 					}
 				}
 				execSQL+="insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+etime.ToString()+","+Common.convertTime2Int(sDueDate).ToString()+",'"+order_des+"','"+reseller_data+"',"+Common.convertTime2Int(DateTime.Now).ToString()+","+pID+","+uid+","+stype+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+user_balance+");";
-                string cid = JSON.GetValue(iCC, "cid");
+                string cid = JSON.GetValue(couponData, "cid");
                 if (Common.IsNum(cid))
                     execSQL += setCoupon(msSQL, uid, cid, couponCode, climit);
                 string UpdateResult = "0";
@@ -1157,18 +1157,18 @@ namespace EldaDex.Net.Web
 			double discount=-1;
 			double reseller_revenue=-1;
 			string order_des="Service[#"+sID+"] Upgrade.";
-			string iCC="";
+			string couponData="";
 			int allowusetimes=0;
 			if(couponCode!="")
 			{
-				iCC=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"upgrade_"+pID+"_"+sMethod+"_"+sCycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
-				if(iCC.StartsWith("0|"))
+				couponData=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"upgrade_"+pID+"_"+sMethod+"_"+sCycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				if(couponData.StartsWith("0|"))
 				{
-					iCC=iCC.Substring(2);
-					discount=double.Parse(JSON.GetValue(iCC,"discount"));
+					couponData=couponData.Substring(2);
+					discount=double.Parse(JSON.GetValue(couponData,"discount"));
 					if(noDiscount=="1")
 						discount=0;
-					order_des+="["+"CouponCode:"+couponCode+"]"+JSON.GetValue(iCC,"cdes");
+					order_des+="["+"CouponCode:"+couponCode+"]"+JSON.GetValue(couponData,"cdes");
 					if(discount>=1)
 					{
 						if(service_price>discount)
@@ -1176,13 +1176,13 @@ namespace EldaDex.Net.Web
 					}
 					else if(discount>0 && discount<1)
 						service_price*=discount;
-					if(JSON.GetValue(iCC,"ctype")=="0")
+					if(JSON.GetValue(couponData,"ctype")=="0")
 						service_set_price+=service_price*sCycle;
 					else
 						service_set_price+=price*sCycle;
 					//再计算按天
 					service_price*=remainTime;
-					allowusetimes=int.Parse(JSON.GetValue(iCC,"climit"));
+					allowusetimes=int.Parse(JSON.GetValue(couponData,"climit"));
                 }
                 else
                 {
@@ -1280,7 +1280,7 @@ namespace EldaDex.Net.Web
 			string atime=ctime.ToString();
 			string sname=Common.ConvertString(serviceConfig["serviceName"].ToString());
 			execSQL+="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",sname='"+sname+"',sconfig='"+JSON.Serialize(serviceConfig)+"' where sid="+sID+";insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+atime+","+sDueDate.ToString()+",'"+order_des+"','"+reseller_data+"',"+atime+","+pID+","+uid+","+pgType+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");";
-            string cid1 = JSON.GetValue(iCC, "cid");
+            string cid1 = JSON.GetValue(couponData, "cid");
             if (Common.IsNum(cid1))
                 execSQL += setCoupon(msSQL, uid, cid1, couponCode, allowusetimes);
             msSQL.ExecuteSql(execSQL);
