@@ -689,13 +689,13 @@ namespace EldaDex.Net.Web
 				reseller_revenue=service_price-reseller_revenue;
 				if(reseller_revenue>0)
 				{
-					string user_balance1=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
-					if(user_balance1==null)
-						user_balance1="0";
-					Hashtable _cDes=new Hashtable();
-					_cDes["reseller_revenue"]=reseller_revenue.ToString();
-					reseller_data=JSON.Serialize(_cDes);
-					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+serviceID+"] revenue',1,2,"+(double.Parse(user_balance1)+reseller_revenue)+");";
+					string reseller_balance=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
+					if(reseller_balance==null)
+						reseller_balance="0";
+					Hashtable cConfig=new Hashtable();
+					cConfig["reseller_revenue"]=reseller_revenue.ToString();
+					reseller_data=JSON.Serialize(cConfig);
+					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+serviceID+"] revenue',1,2,"+(double.Parse(reseller_balance)+reseller_revenue)+");";
 				}
 			}
 			order_des+=operatorID;
@@ -731,13 +731,13 @@ namespace EldaDex.Net.Web
 			string support_department=msSQL.SingleColValue("select cconfig from [sys_config] where cname='support_department' and ctype=5");
 			if(support_department!="")
 			{
-				Hashtable Support_dep=new Hashtable();
-				Support_dep=(Hashtable)JSON.Deserialize(support_department);
-				foreach(string key in Support_dep.Keys)
+				Hashtable departments=new Hashtable();
+				departments=(Hashtable)JSON.Deserialize(support_department);
+				foreach(string key in departments.Keys)
 				{
 					if(key.StartsWith("dponotice_"))
 					{
-						if((Support_dep[key].ToString()=="1" && sstatus=="-2") || Support_dep[key].ToString()=="2")
+						if((departments[key].ToString()=="1" && sstatus=="-2") || departments[key].ToString()=="2")
 						{
                             msSQL.ExecuteSql("insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,tdepartment,rtime) values (" + uid + "," + serviceID + ",1,'" + titleTpl + "','" + bodyTpl.Replace("'", "''") + "',0," + key.Substring(10) + "," + Common.convertTime2Int(DateTime.Now).ToString() + ");");
                         }
@@ -1034,11 +1034,11 @@ namespace EldaDex.Net.Web
 				user_balance-=service_price;
 				if(",3,4,".IndexOf(","+sStatus+",")>-1 && sDueDate>DateTime.Now)
 					sStatus="0";
-				Hashtable _oldSSetting=new Hashtable();
+				Hashtable serviceSetting=new Hashtable();
 				if(oldSSetting!="")
-					_oldSSetting=(Hashtable)JSON.Deserialize(oldSSetting);
-				_oldSSetting["time_cycle"]=time_cycle;
-				string execSQL="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",spcycle="+cycle+",etime="+Common.convertTime2Int(sDueDate).ToString()+",sstatus="+sStatus+",checktime=0,strial=0,ssetting='"+JSON.Serialize(_oldSSetting)+"' where sid="+sID+";";
+					serviceSetting=(Hashtable)JSON.Deserialize(oldSSetting);
+				serviceSetting["time_cycle"]=time_cycle;
+				string execSQL="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",spcycle="+cycle+",etime="+Common.convertTime2Int(sDueDate).ToString()+",sstatus="+sStatus+",checktime=0,strial=0,ssetting='"+JSON.Serialize(serviceSetting)+"' where sid="+sID+";";
 				string reseller_data=String.Empty;
 				if(resellerID!="0" && reseller_revenue>0)
 				{
@@ -1046,20 +1046,20 @@ namespace EldaDex.Net.Web
 					reseller_revenue=service_price-reseller_revenue;
 					if(reseller_revenue>0)
 					{
-						string user_balance1=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
-						if(user_balance1==null)
-							user_balance1="0";
-						Hashtable _cDes=new Hashtable();
-						_cDes["reseller_revenue"]=reseller_revenue.ToString();
-						reseller_data=JSON.Serialize(_cDes);
-						execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(user_balance1)+reseller_revenue)+");";
+						string reseller_balance=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
+						if(reseller_balance==null)
+							reseller_balance="0";
+						Hashtable cConfig=new Hashtable();
+						cConfig["reseller_revenue"]=reseller_revenue.ToString();
+						reseller_data=JSON.Serialize(cConfig);
+						execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(reseller_balance)+reseller_revenue)+");";
 					}
 				}
 				execSQL+="insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+etime.ToString()+","+Common.convertTime2Int(sDueDate).ToString()+",'"+order_des+"','"+reseller_data+"',"+Common.convertTime2Int(DateTime.Now).ToString()+","+pID+","+uid+","+stype+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+user_balance+");";
                 string cid = JSON.GetValue(couponData, "cid");
                 if (Common.IsNum(cid))
                     execSQL += setCoupon(msSQL, uid, cid, couponCode, climit);
-                string UpdateResult = "0";
+                string updateResult = "0";
 				try
 				{
 					msSQL.ExecuteSql(execSQL);
@@ -1074,15 +1074,15 @@ namespace EldaDex.Net.Web
 					moduleStrings["serviceConfig"]=oldSConfig;
 					moduleStrings["actionFrom"]="renew";
 					moduleStrings["serviceData"]=Ajax.getAjax("service",uid,false,false,false,sID,"","",msSQL);//传输包含产品使用的上下文信息
-					UpdateResult=xModules.Action("getModuleResponse",moduleStrings);//Optional step
+					updateResult=xModules.Action("getModuleResponse",moduleStrings);//Optional step
 				}
-				catch(Exception err1)
+				catch(Exception err)
 				{
-					UpdateResult="-1|"+err1.Message;
+					updateResult="-1|"+err.Message;
 				}
 				
 				msSQL.CloseConnection();
-				return UpdateResult;
+				return updateResult;
 			}
 		}
 
@@ -1104,9 +1104,9 @@ namespace EldaDex.Net.Web
 			{
 				serviceConfig=(Hashtable)JSON.Deserialize(postParams["serviceConfig"]);
 			}
-			catch(Exception err1)
+			catch(Exception err)
 			{
-				return "-1|Module service config Error:"+err1.Message;
+				return "-1|Module service config Error:"+err.Message;
 			}
 			if(serviceConfig["price"]==null)
 				Common.responseMsg("-1|Price parameter is incorrect");
@@ -1259,13 +1259,13 @@ namespace EldaDex.Net.Web
 				reseller_revenue=service_price-reseller_revenue;
 				if(reseller_revenue>0)
 				{
-					string user_balance1=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
-					if(user_balance1==null)
-						user_balance1="0";
-					Hashtable _cDes=new Hashtable();
-					_cDes["reseller_revenue"]=reseller_revenue.ToString();
-					reseller_data=JSON.Serialize(_cDes);
-					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(user_balance1)+reseller_revenue)+");";
+					string reseller_balance=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
+					if(reseller_balance==null)
+						reseller_balance="0";
+					Hashtable cConfig=new Hashtable();
+					cConfig["reseller_revenue"]=reseller_revenue.ToString();
+					reseller_data=JSON.Serialize(cConfig);
+					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(reseller_balance)+reseller_revenue)+");";
 				}
 			}
 			order_des+=operatorID;
@@ -1280,9 +1280,9 @@ namespace EldaDex.Net.Web
 			string atime=ctime.ToString();
 			string sname=Common.ConvertString(serviceConfig["serviceName"].ToString());
 			execSQL+="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",sname='"+sname+"',sconfig='"+JSON.Serialize(serviceConfig)+"' where sid="+sID+";insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+atime+","+sDueDate.ToString()+",'"+order_des+"','"+reseller_data+"',"+atime+","+pID+","+uid+","+pgType+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");";
-            string cid1 = JSON.GetValue(couponData, "cid");
-            if (Common.IsNum(cid1))
-                execSQL += setCoupon(msSQL, uid, cid1, couponCode, allowusetimes);
+            string cid = JSON.GetValue(couponData, "cid");
+            if (Common.IsNum(cid))
+                execSQL += setCoupon(msSQL, uid, cid, couponCode, allowusetimes);
             msSQL.ExecuteSql(execSQL);
 			msSQL.CloseConnection();
 			return "0";
@@ -1481,10 +1481,10 @@ namespace EldaDex.Net.Web
 			}
 			if(resellerCount>0 && resellerID!="0")
 			{
-				string user_balance1=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
-				if(user_balance1==null)
-					user_balance1="0";
-				execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+",-"+reseller_revenue+",'"+logDes.Replace("'","''")+", remove revenue',1,-2,"+(double.Parse(user_balance1)-double.Parse(reseller_revenue))+");update [user_list] set balance=balance-"+reseller_revenue+" where uid="+resellerID+";";
+				string reseller_balance=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
+				if(reseller_balance==null)
+					reseller_balance="0";
+				execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+",-"+reseller_revenue+",'"+logDes.Replace("'","''")+", remove revenue',1,-2,"+(double.Parse(reseller_balance)-double.Parse(reseller_revenue))+");update [user_list] set balance=balance-"+reseller_revenue+" where uid="+resellerID+";";
 			}
 			if(referralCount>0 && referral!="0")//处理推介返点，只对现金账户有操作
 			{
