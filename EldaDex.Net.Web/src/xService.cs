@@ -323,7 +323,7 @@ namespace EldaDex.Net.Web
             string autoclean_all = JSON.GetValue(support_setting, "autoclean_all");
             if (!Common.IsNum(autoclean_all))
                 autoclean_all = "0";
-            string attch = "0";
+            string ticketIDs = "0";
             if (autoclean_all != "0")
             {
                 SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select tid from [ticket_list] where rtime<" + Common.convertTime2Int(DateTime.Now.AddDays(-int.Parse(autoclean_all))) + ";");
@@ -331,14 +331,14 @@ namespace EldaDex.Net.Web
                 {
                     int temp = sqlDataReader.GetInt32(0);
                     string tid = temp.ToString();
-                    attch += "," + tid;
+                    ticketIDs += "," + tid;
                 }
                 sqlDataReader.Close();
-                if (attch != "0")
+                if (ticketIDs != "0")
                 {
-                    attch = attch.Substring(2);
+                    ticketIDs = ticketIDs.Substring(2);
                     string file_attach = string.Empty;
-                    sqlDataReader = msSQL.ExecuteSqlRs("select aurl from [attachment_list] where atype=1 and asid in (select tid from [ticket_list] where tid in (" + attch + ") or ttid in (" + attch + "))");
+                    sqlDataReader = msSQL.ExecuteSqlRs("select aurl from [attachment_list] where atype=1 and asid in (select tid from [ticket_list] where tid in (" + ticketIDs + ") or ttid in (" + ticketIDs + "))");
                     while (sqlDataReader.Read())
                     {
                         file_attach = HttpContext.Current.Server.MapPath(sqlDataReader.GetString(0));
@@ -346,7 +346,7 @@ namespace EldaDex.Net.Web
                             File.Delete(file_attach);
                     }
                     sqlDataReader.Close();
-                    execSQL+="delete from [attachment_list] where atype=1 and asid in (select tid from [ticket_list] where tid in (" + attch + ") or ttid in (" + attch + "));delete from [ticket_list] where tid in (" + attch + ") or ttid in (" + attch + ");";
+                    execSQL+="delete from [attachment_list] where atype=1 and asid in (select tid from [ticket_list] where tid in (" + ticketIDs + ") or ttid in (" + ticketIDs + "));delete from [ticket_list] where tid in (" + ticketIDs + ") or ttid in (" + ticketIDs + ");";
                 }
             }
             string autoclean_notice = JSON.GetValue(support_setting, "autoclean_notice");
@@ -1294,8 +1294,8 @@ namespace EldaDex.Net.Web
 				return "-1|The system time does not match NTP";
 
 			string sID=(postParams["serviceid"]==null?"0":postParams["serviceid"]);
-			string ReturnBalance=(postParams["returnBalance"]==null?"1":postParams["returnBalance"]);
-			string ForceDelete=(postParams["forceDelete"]==null?"0":postParams["forceDelete"]);
+			string returnBalance=(postParams["returnBalance"]==null?"1":postParams["returnBalance"]);
+			string forceDelete=(postParams["forceDelete"]==null?"0":postParams["forceDelete"]);
 			if(!Common.IsNum(sID))
 				return "-1|Service not found";
 			string uid="0";
@@ -1344,15 +1344,15 @@ namespace EldaDex.Net.Web
 				resellerID=sqlDataReader.GetInt32(5).ToString();
 			}
 			sqlDataReader.Close();
-			if(ForceDelete!="1")//后台删除不判断是否允许客户操作
+			if(forceDelete!="1")//后台删除不判断是否允许客户操作
 			{
-				Hashtable tempUtype=(Hashtable)JSON.Deserialize(msSQL.SingleColValue("select utconfig from [utype_list] where utype="+utype));
-				if(tempUtype["delservice"]==null)
-					tempUtype["delservice"]="-1";
-				if(tempUtype["olimit_cycle"]==null)
-					tempUtype["olimit_cycle"]="1";
-				int delservice=int.Parse(tempUtype["delservice"].ToString());
-				int olimit_cycle=int.Parse(tempUtype["olimit_cycle"].ToString());
+				Hashtable utConfig=(Hashtable)JSON.Deserialize(msSQL.SingleColValue("select utconfig from [utype_list] where utype="+utype));
+				if(utConfig["delservice"]==null)
+					utConfig["delservice"]="-1";
+				if(utConfig["olimit_cycle"]==null)
+					utConfig["olimit_cycle"]="1";
+				int delservice=int.Parse(utConfig["delservice"].ToString());
+				int olimit_cycle=int.Parse(utConfig["olimit_cycle"].ToString());
 				if(delservice==-1)
 				{
 					msSQL.CloseConnection();
@@ -1372,7 +1372,7 @@ namespace EldaDex.Net.Web
 			}
 			string service_pay="0",reseller_revenue="0",referral_revenue="0",revenue_settle="0",settle_time="0";
 			double payCount=0,resellerCount=0,referralCount=0,settleCount=0,revenue_r=0;
-			if(ReturnBalance=="1")//是否退回账户余额
+			if(returnBalance=="1")//是否退回账户余额
 			{
 				DateTime cTime=DateTime.Now;
 				sqlDataReader=msSQL.ExecuteSqlRs("select amount,stime,etime,cconfig,ctime from [consumer_list] where serviceid="+sID+" and etime>"+c_time);
@@ -1390,20 +1390,20 @@ namespace EldaDex.Net.Web
 					//按时间计算差额
 					if(stime<cTime && etime>cTime)
 					{
-						DateTime cTime1;
+						DateTime nextTime;
 						switch(time_cycle)
 						{
 							case "1":
-								cTime1=cTime.AddHours(1);
+								nextTime=cTime.AddHours(1);
 								break;
 							case "2":
-								cTime1=cTime.AddMinutes(1);
+								nextTime=cTime.AddMinutes(1);
 								break;
 							default:
-								cTime1=cTime.AddDays(1);
+								nextTime=cTime.AddDays(1);
 								break;
                         }
-						double diftime=(etime.Subtract(cTime1).TotalMinutes)/(etime.Subtract(stime).TotalMinutes);
+						double diftime=(etime.Subtract(nextTime).TotalMinutes)/(etime.Subtract(stime).TotalMinutes);
 						//去掉剩下的时间的转帐总值
 						revenue_r=(amount-_reseller_revenue-_referral_revenue)*(1-diftime);
 						amount*=diftime;
@@ -1452,7 +1452,7 @@ namespace EldaDex.Net.Web
 			string returnStr=xModules.Action("getModuleResponse",moduleStrings);
 			if(returnStr!="0")
 			{
-				if(ForceDelete!="1")
+				if(forceDelete!="1")
 				{
 					msSQL.CloseConnection();
 					if(returnStr.StartsWith("-1|")==false)
@@ -1488,15 +1488,15 @@ namespace EldaDex.Net.Web
 			}
 			if(referralCount>0 && referral!="0")//处理推介返点，只对现金账户有操作
 			{
-				string user_spending=msSQL.SingleColValue("select fvalue from [user_field] where uid="+referral+" and ftype=0 and fname='commision_total'");
-				if(!Common.IsNum(user_spending))
-					user_spending="0";
-				user_spending=(double.Parse(user_spending)-double.Parse(referral_revenue)).ToString();
-				execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype) values ("+SiteHelper.getPayLogID(referral)+","+referral+",-"+referral_revenue+",'"+logDes.Replace("'","''")+", remove revenue',1,-2);update [user_field] set fvalue='"+user_spending+"' where uid="+referral+" and ftype=0 and fname='commision_total';";
+				string commissionTotal=msSQL.SingleColValue("select fvalue from [user_field] where uid="+referral+" and ftype=0 and fname='commision_total'");
+				if(!Common.IsNum(commissionTotal))
+					commissionTotal="0";
+				commissionTotal=(double.Parse(commissionTotal)-double.Parse(referral_revenue)).ToString();
+				execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype) values ("+SiteHelper.getPayLogID(referral)+","+referral+",-"+referral_revenue+",'"+logDes.Replace("'","''")+", remove revenue',1,-2);update [user_field] set fvalue='"+commissionTotal+"' where uid="+referral+" and ftype=0 and fname='commision_total';";
 			}
 			logDes+=", refund the balance["+service_pay+"]. |"+sname;
-			string ptCon=msSQL.SingleColValue("select psconfig from [product_list] where pid="+pID);
-			string nastock=JSON.GetValue(ptCon,"nastock");
+			string pSConfig=msSQL.SingleColValue("select psconfig from [product_list] where pid="+pID);
+			string nastock=JSON.GetValue(pSConfig,"nastock");
             execSQL += "insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(uid) + "," + uid + "," + service_pay + ",'" + logDes.Replace("'", "''") + "',1,1," + (user_balance + double.Parse(service_pay)) + ");update [user_list] set vcount=vcount-1,balance=balance+" + service_pay + ",total=total-" + service_pay + ",cvdate=" + cvdate.ToString() + ",dvcount=" + dvcount + " where uid=" + uid + ";update [product_list] set psales=psales-1 where pid=" + pID + ";";
 			if(nastock!="1")
 				execSQL+="update [product_list] set pstock=pstock+1 where pid="+pID+" and pstock>-1;";
