@@ -80,7 +80,7 @@ namespace EldaDex.Net.Web
 			sqlDataReader.Close();
 
 			string url=string.Empty;
-			string departmentIDs=string.Empty;
+			string memberIDs=string.Empty;
 			string support_department=msSQL.SingleColValue("select cconfig from [sys_config] where cname='support_department' and ctype=5");
 			sqlDataReader=msSQL.ExecuteSqlRs("select tid,ttid,uid,vid,ttype,ttitle,tcontent,tstatus,tdepartment from [ticket_list] where email=0");
 			while(sqlDataReader.Read())
@@ -111,14 +111,14 @@ namespace EldaDex.Net.Web
 				{
 					if(JSON.GetValue(support_department,"dpsend_"+tdepartment)=="0")
 					{
-						departmentIDs=JSON.GetValue(support_department,"dpmember_"+tdepartment);
-						string[] arrMail=departmentIDs.Split(',');
-						if(arrMail[0]!="")
+						memberIDs=JSON.GetValue(support_department,"dpmember_"+tdepartment);
+						string[] members=memberIDs.Split(',');
+						if(members[0]!="")
 						{
 							message=message.Replace("viewtk","mviewtk");
-							for(int i=0;i<arrMail.Length;i++)
+							for(int i=0;i<members.Length;i++)
 							{
-								execSQL+=SiteHelper.sendMessages(true,arrMail[i],vid,subject,message,"","2",JSON.GetValue(mailConfig,"sendername"),JSON.GetValue(mailConfig,"ishtml")=="1",null,null);
+								execSQL+=SiteHelper.sendMessages(true,members[i],vid,subject,message,"","2",JSON.GetValue(mailConfig,"sendername"),JSON.GetValue(mailConfig,"ishtml")=="1",null,null);
 							}
 						}
 					}
@@ -145,7 +145,7 @@ namespace EldaDex.Net.Web
 			Networks networks=new Networks(SiteHelper.mCode());
 			string serverApi="https://vs"+new Random().Next(1,11).ToString()+".sms-gateway.example/app.aspx?c=sms";
 			NameValueCollection smsStrings=new NameValueCollection();
-			NameValueCollection nvc=new NameValueCollection();
+			NameValueCollection mailStrings=new NameValueCollection();
 			NameValueCollection formStrings=new NameValueCollection();
 
 			sqlDataReader=msSQL.ExecuteSqlRs("select top "+numberofsend+" mailid,uid,vid,subject,body,mtype,[to],mconfig from [mail_list] where mstatus=0");
@@ -167,7 +167,7 @@ namespace EldaDex.Net.Web
 				mconfig=sqlDataReader.GetString(7);
 				innerSQL.ExecuteSql("update [mail_list] set mstatus=1 where mailid="+mailID);
 				string resellerID="0";
-				nvc["host"]=string.Empty;
+				mailStrings["host"]=string.Empty;
 				umail="";
 				string mobile="0";
 				string result;
@@ -207,11 +207,11 @@ namespace EldaDex.Net.Web
 						idc_name=JSON.GetValue(resellerID,"name");
 						idc_mail=JSON.GetValue(resellerID,"email");
 						idc_homepage=JSON.GetValue(resellerID,"homepage");
-						nvc["host"]=JSON.GetValue(resellerID,"smtp_server");
-						nvc["username"]=JSON.GetValue(resellerID,"smtp_account");
-						nvc["password"]=JSON.GetValue(resellerID,"smtp_password");
-						nvc["port"]=JSON.GetValue(resellerID,"smtp_port");
-						nvc["enablessl"]=JSON.GetValue(resellerID,"smtp_enablessl")=="1"?"true":"false";
+						mailStrings["host"]=JSON.GetValue(resellerID,"smtp_server");
+						mailStrings["username"]=JSON.GetValue(resellerID,"smtp_account");
+						mailStrings["password"]=JSON.GetValue(resellerID,"smtp_password");
+						mailStrings["port"]=JSON.GetValue(resellerID,"smtp_port");
+						mailStrings["enablessl"]=JSON.GetValue(resellerID,"smtp_enablessl")=="1"?"true":"false";
 						smsSignature=JSON.GetValue(resellerID,"sms_signature");
 					}
 				}
@@ -275,26 +275,26 @@ namespace EldaDex.Net.Web
 						to=umail;
 					if(message.StartsWith("\r\n"))
 						message=message.Substring(2);
-					if(nvc["host"]=="")
+					if(mailStrings["host"]=="")
 					{
-						nvc["host"]=JSON.GetValue(smtp,"host");
-						nvc["username"]=JSON.GetValue(smtp,"username");
-						nvc["password"]=JSON.GetValue(smtp,"password");
-						nvc["port"]=JSON.GetValue(smtp,"port");
-						nvc["enablessl"]=JSON.GetValue(smtp,"enablessl")=="1"?"true":"false";
+						mailStrings["host"]=JSON.GetValue(smtp,"host");
+						mailStrings["username"]=JSON.GetValue(smtp,"username");
+						mailStrings["password"]=JSON.GetValue(smtp,"password");
+						mailStrings["port"]=JSON.GetValue(smtp,"port");
+						mailStrings["enablessl"]=JSON.GetValue(smtp,"enablessl")=="1"?"true":"false";
                     }
-					nvc["ishtml"]=JSON.GetValue(mconfig,"ishtml");
-					if (nvc["ishtml"]!="true" && message.StartsWith("<") && message.EndsWith(">"))
+					mailStrings["ishtml"]=JSON.GetValue(mconfig,"ishtml");
+					if (mailStrings["ishtml"]!="true" && message.StartsWith("<") && message.EndsWith(">"))
 					{
 						message=message.Replace("<br />","\r\n").Replace("</p>","\r\n");
 						message=Regex.Replace(message,"<[^>]*>",string.Empty);
 					}
-					nvc["sendername"]=sendername;
-					nvc["to"]=to;
-					nvc["subject"]=subject;
-					nvc["body"]=message;
-					nvc["timeout"]=timeout;
-					result=networks.sendMail(nvc);
+					mailStrings["sendername"]=sendername;
+					mailStrings["to"]=to;
+					mailStrings["subject"]=subject;
+					mailStrings["body"]=message;
+					mailStrings["timeout"]=timeout;
+					result=networks.sendMail(mailStrings);
 					if(result!="0")
 					{
 						if(result.StartsWith("-1|"))
