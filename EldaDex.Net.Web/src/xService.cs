@@ -1536,7 +1536,7 @@ namespace EldaDex.Net.Web
         private static void consoleResult(MsSQL msSQL, MsSQL innerSQL)
         {
             //讀取為開通服務(sstatus=-1)
-            Hashtable Setting=null;
+            Hashtable serviceConfig=null;
             SqlDataReader sqlDataReader;
             sqlDataReader = msSQL.ExecuteSqlRs("select top 3 sid,uid,pid,stype,ssid,sconfig,sname from [service_list] where sid in (select top 10 sid from [service_list] where sstatus=-1) order by newid()");
             while(sqlDataReader.Read())
@@ -1548,8 +1548,8 @@ namespace EldaDex.Net.Web
                 string ssid = sqlDataReader.GetInt32(4).ToString();
                 string sconfig = sqlDataReader.GetString(5);
                 string sname = sqlDataReader.GetString(6);
-                string db_servicing = (SiteHelper.WebCache["is_activate_service_" + sid] == null ? "0" : SiteHelper.WebCache["is_activate_service_" + sid].ToString());
-                if (db_servicing=="1")
+                string activating = (SiteHelper.WebCache["is_activate_service_" + sid] == null ? "0" : SiteHelper.WebCache["is_activate_service_" + sid].ToString());
+                if (activating=="1")
                 {
                     HttpContext.Current.Response.Write("Service " + sid + " are already being activating!" + "<br />");
                     continue;
@@ -1569,8 +1569,8 @@ namespace EldaDex.Net.Web
                 {
                     try
                     {
-                        Setting = (Hashtable)JSON.Deserialize(sconfig);
-                        ssid = Setting["ssid"] == null ? "" : Setting["ssid"].ToString();
+                        serviceConfig = (Hashtable)JSON.Deserialize(sconfig);
+                        ssid = serviceConfig["ssid"] == null ? "" : serviceConfig["ssid"].ToString();
                         if (!Common.IsNum(ssid))
                             ssid = "0";
                         if (ssid == "0")
@@ -1592,12 +1592,12 @@ namespace EldaDex.Net.Web
 					SiteHelper.WebCache.Remove("is_activate_service_"+sid);
 					continue;
                 }
-                sname = Setting["serviceName"]==null?sname:Common.ConvertString(Setting["serviceName"].ToString());
+                sname = serviceConfig["serviceName"]==null?sname:Common.ConvertString(serviceConfig["serviceName"].ToString());
                 if (sname == "")
                     sname = innerSQL.SingleColValue("select ptename from [product_type] where ptid=" + pgType) + "#" + ssid;
                 if (sname.Length > 255)
                     sname = sname.Substring(0, 255);
-				execSQL="update [service_list] set ssid="+ssid+",sstatus=0,sconfig='"+JSON.Serialize(Setting)+"',sname='"+sname+"' where sid="+sid;
+				execSQL="update [service_list] set ssid="+ssid+",sstatus=0,sconfig='"+JSON.Serialize(serviceConfig)+"',sname='"+sname+"' where sid="+sid;
 				innerSQL.ExecuteSql(execSQL);
 
                 HttpContext.Current.Response.Write("Activate service " + sid + " OK!<br />");
@@ -1611,7 +1611,7 @@ namespace EldaDex.Net.Web
         {
             if (!SiteHelper.ntpIsMatch()) return "-1|The system time does not match NTP";
             //获取到期服务
-            string symbol = "0";
+            string noticeIDs = "0";
             string titleTpl = string.Empty, bodyTpl = string.Empty;
             string execSQL = string.Empty;
             string message = string.Empty;
@@ -1620,12 +1620,12 @@ namespace EldaDex.Net.Web
             DateTime sDueDate = DateTime.Now;
             string sms_setting = SiteHelper.readConfig("sms");
             string notification = SiteHelper.readConfig("notification");
-            string sendMailnew = JSON.GetValue(notification, "email_service_renew");
-            string sendMaildel = JSON.GetValue(notification, "email_service_del");
-            string sendSMSnew = JSON.GetValue(notification, "sms_service_renew");
-            string sendSMSdel = JSON.GetValue(notification, "sms_service_del");
-            string mobiles = "0", umail = string.Empty;
-            string products=string.Empty;
+            string sendMailRenew = JSON.GetValue(notification, "email_service_renew");
+            string sendMailDel = JSON.GetValue(notification, "email_service_del");
+            string sendSMSRenew = JSON.GetValue(notification, "sms_service_renew");
+            string sendSMSDel = JSON.GetValue(notification, "sms_service_del");
+            string mobile = "0", umail = string.Empty;
+            string ptConfig=string.Empty;
             SqlDataReader innerReader;
             SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select ptid,ptname,ptconfig from [product_type]");
             NameValueCollection product_service_types=new NameValueCollection();//商品类型，供发邮件取值用
@@ -1635,10 +1635,10 @@ namespace EldaDex.Net.Web
                 int type = sqlDataReader.GetInt32(0);
                 string serviceType = type.ToString();
                 product_service_types["pt_" + serviceType] = sqlDataReader.GetString(1);
-                products = sqlDataReader.GetString(2);
+                ptConfig = sqlDataReader.GetString(2);
                 for (autorenew = 1; autorenew < 4; autorenew++)
                 {
-                    string days = JSON.GetValue(products, "noticedays" + autorenew.ToString());
+                    string days = JSON.GetValue(ptConfig, "noticedays" + autorenew.ToString());
                     if (!Common.IsNum(days))
                     {
                         if (autorenew == 1)
@@ -1660,7 +1660,7 @@ namespace EldaDex.Net.Web
                     }
                     while (innerReader.Read())
                     {
-                        symbol = symbol + "," + innerReader.GetInt32(0);
+                        noticeIDs = noticeIDs + "," + innerReader.GetInt32(0);
                     }
                     innerReader.Close();
                 }
@@ -1705,8 +1705,8 @@ namespace EldaDex.Net.Web
                         formStrings["user_balance"] = user_balance.ToString("0.00");
                         formStrings["user_spending"] = innerReader.GetDouble(5).ToString("0.00");
                         long user_mobile = innerReader.GetInt64(6);
-                        mobiles = user_mobile.ToString();
-                        formStrings["user_mobile"] = mobiles;
+                        mobile = user_mobile.ToString();
+                        formStrings["user_mobile"] = mobile;
                         int temp = innerReader.GetInt32(7);
                         resellerID = temp.ToString();
                     }
@@ -1741,20 +1741,20 @@ namespace EldaDex.Net.Web
                     {
                         if (user_balance >= sprice)
                         {
-                            string db_renewing = (SiteHelper.WebCache["is_renew_service_" + sid] == null ? "0" : SiteHelper.WebCache["is_renew_service_" + sid].ToString());
-                            if (db_renewing == "1")
+                            string renewing = (SiteHelper.WebCache["is_renew_service_" + sid] == null ? "0" : SiteHelper.WebCache["is_renew_service_" + sid].ToString());
+                            if (renewing == "1")
                             {
                                 HttpContext.Current.Response.Write("Service " + sid + " are already being renewing!" + "<br />");
                                 continue;
                             }
                             SiteHelper.WebCache["is_renew_service_" + sid] = "1";
-                            NameValueCollection formStrings1 = new NameValueCollection();
-                            formStrings1["uid"] = uid;
-                            formStrings1["serviceid"] = sid;
-                            formStrings1["cycle"] = cycle.ToString();
-                            formStrings1["isAdmin"] = "False";
-                            formStrings1["isReseller"] = "False";
-                            renewResult = Action("renew", formStrings1);
+                            NameValueCollection renewStrings = new NameValueCollection();
+                            renewStrings["uid"] = uid;
+                            renewStrings["serviceid"] = sid;
+                            renewStrings["cycle"] = cycle.ToString();
+                            renewStrings["isAdmin"] = "False";
+                            renewStrings["isReseller"] = "False";
+                            renewResult = Action("renew", renewStrings);
                             //模块更新服务(update_service)只是续费后的可选步骤：到期时间已延长即已扣费续费成功
                             if (renewResult == "0" || innerSQL.SingleColValue("select etime from [service_list] where sid=" + sid) != Common.convertTime2Int(sDueDate).ToString())
                             {
@@ -1784,13 +1784,13 @@ namespace EldaDex.Net.Web
                     if (delete_service == true)
                     {
                         execSQL = execSQL + "update [service_list] set sstatus=4 where sid=" + sid + ";";
-                        if (sendMaildel == "1")
+                        if (sendMailDel == "1")
                         {
                             execSQL = execSQL + "insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,rtime) values (" + uid + "," + sid + ",1,'" + sent_subject.Replace("'", "''") + "','" + sent_body.Replace("'", "''") + "',5,"+Common.convertTime2Int(DateTime.Now)+");";
                         }
-                        if (sms_setting != "0" && sendSMSdel == "1" && SiteHelper.isMPNumber(mobiles))
+                        if (sms_setting != "0" && sendSMSDel == "1" && SiteHelper.isMPNumber(mobile))
                         {
-                            execSQL += SiteHelper.sendMessages(true, uid, sid, "SMS Sender", sms_body, mobiles, "102", "", false, null, null);
+                            execSQL += SiteHelper.sendMessages(true, uid, sid, "SMS Sender", sms_body, mobile, "102", "", false, null, null);
                         }
                         sprice = 0;
                     }
@@ -1804,9 +1804,9 @@ namespace EldaDex.Net.Web
                 sqlDataReader.Close();
             }
 
-            if (symbol != "0")
+            if (noticeIDs != "0")
             {
-                symbol = symbol.Substring(2);
+                noticeIDs = noticeIDs.Substring(2);
                 execSQL = "";
                 sqlDataReader = msSQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_renew' and ctype=9");
                 if (sqlDataReader.Read())
@@ -1817,7 +1817,7 @@ namespace EldaDex.Net.Web
                 }
                 sqlDataReader.Close();
                 string sms_format = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sms_renew' and ctype=9");
-                sqlDataReader = msSQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,sstatus,sname,checktime from [service_list] where sid in (" + symbol + ")");
+                sqlDataReader = msSQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,sstatus,sname,checktime from [service_list] where sid in (" + noticeIDs + ")");
                 while (sqlDataReader.Read())
                 {
                     string sid = sqlDataReader.GetInt32(0).ToString();
@@ -1848,8 +1848,8 @@ namespace EldaDex.Net.Web
                         formStrings["user_balance"] = innerReader.GetDouble(4).ToString("0.00");
                         formStrings["user_spending"] = innerReader.GetDouble(5).ToString("0.00");
                         long user_mobile = innerReader.GetInt64(6);
-                        mobiles = user_mobile.ToString();
-                        formStrings["user_mobile"] = mobiles;
+                        mobile = user_mobile.ToString();
+                        formStrings["user_mobile"] = mobile;
                         temp = innerReader.GetInt32(7);
                         resellerID = temp.ToString();
                     }
@@ -1880,13 +1880,13 @@ namespace EldaDex.Net.Web
                     string sms_body = SiteHelper.setMsgTags(sms_format, formStrings);
 					noticeTimes++;
                     execSQL=execSQL+"update [service_list] set sstatus=3,checktime="+noticeTimes+" where sid="+sid+";";
-                    if (sendMailnew == "1")
+                    if (sendMailRenew == "1")
                     {
                         execSQL = execSQL + "insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,rtime) values (" + uid + "," + sid + ",2,'" + sent_subject.Replace("'", "''") + "','" + sent_body.Replace("'", "''") + "',5,"+Common.convertTime2Int(DateTime.Now)+");";
                     }
-                    if (sms_setting != "0" && sendSMSnew == "1" && SiteHelper.isMPNumber(mobiles))
+                    if (sms_setting != "0" && sendSMSRenew == "1" && SiteHelper.isMPNumber(mobile))
                     {
-                        execSQL+= SiteHelper.sendMessages(true, uid, sid, "SMS Sender", sms_body, mobiles, "103", "", false, null, null);
+                        execSQL+= SiteHelper.sendMessages(true, uid, sid, "SMS Sender", sms_body, mobile, "103", "", false, null, null);
                     }
                 }
                 sqlDataReader.Close();
@@ -2065,13 +2065,13 @@ namespace EldaDex.Net.Web
             }
             if (ntp_enabled != "0" && ntp_time > new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc))
             {
-                Hashtable cTxt = new Hashtable();
-                cTxt["server"] = ntpServer;
-                cTxt["enabled"] = ntp_enabled;
-                cTxt["time"] = ntp_time.ToString("yyyy-MM-dd HH:mm:ss");
+                Hashtable ntpConfig = new Hashtable();
+                ntpConfig["server"] = ntpServer;
+                ntpConfig["enabled"] = ntp_enabled;
+                ntpConfig["time"] = ntp_time.ToString("yyyy-MM-dd HH:mm:ss");
 
-                msSQL.ExecuteSql("update [sys_config] set cvalue='" + JSON.Serialize(cTxt) + "' where cname='ntp_setting' and ctype=0;");
-                SiteHelper.WebCache["is_config_ntp_setting"] = JSON.Serialize(cTxt);
+                msSQL.ExecuteSql("update [sys_config] set cvalue='" + JSON.Serialize(ntpConfig) + "' where cname='ntp_setting' and ctype=0;");
+                SiteHelper.WebCache["is_config_ntp_setting"] = JSON.Serialize(ntpConfig);
             }
             HttpContext.Current.Response.Write(ntp_time.ToString() + "<br />");
         }
