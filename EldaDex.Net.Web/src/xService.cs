@@ -185,8 +185,7 @@ namespace EldaDex.Net.Web
 						formStrings["user_services"]=userReader.GetInt32(3).ToString();
 						formStrings["user_balance"]=userReader.GetDouble(4).ToString("0.00");
 						formStrings["user_spending"]=userReader.GetDouble(5).ToString("0.00");
-						long user_mobile=userReader.GetInt64(6);
-						mobile=user_mobile.ToString();
+						mobile=userReader.GetInt64(6).ToString();
 						formStrings["user_mobile"]=mobile;
 						resellerID=userReader.GetInt32(7).ToString();
 					}
@@ -329,8 +328,7 @@ namespace EldaDex.Net.Web
                 SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select tid from [ticket_list] where rtime<" + Common.convertTime2Int(DateTime.Now.AddDays(-int.Parse(autoclean_all))) + ";");
                 while (sqlDataReader.Read())
                 {
-                    int temp = sqlDataReader.GetInt32(0);
-                    string tid = temp.ToString();
+                    string tid = sqlDataReader.GetInt32(0).ToString();
                     ticketIDs += "," + tid;
                 }
                 sqlDataReader.Close();
@@ -357,8 +355,7 @@ namespace EldaDex.Net.Web
                 SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select tid from [ticket_list] where ttype>0 and ttime<@ttime", new SqlParameter("@ttime", DateTime.Now.AddDays(-int.Parse(autoclean_notice))));
                 while (sqlDataReader.Read())
                 {
-                    int temp = sqlDataReader.GetInt32(0);
-                    string tid = temp.ToString();
+                    string tid = sqlDataReader.GetInt32(0).ToString();
                     execSQL += "delete from [ticket_list] where tid=" + tid + " or ttid=" + tid + ";";
                 }
                 sqlDataReader.Close();
@@ -755,8 +752,7 @@ namespace EldaDex.Net.Web
                 execSQL += "insert into [user_field] (uid,ftype,fsid,fname,fvalue) values (" + uid + ",2," + cid + ",'" + couponCode.Replace("'", "''") + "','1');";
             else
             {
-                int temp = int.Parse(useCount) + 1;
-                useCount=temp.ToString();
+                useCount=(int.Parse(useCount) + 1).ToString();
                 execSQL += "update [user_field] set fvalue='" + useCount + "' where uid=" + uid + " and ftype=2 and fsid=" + cid + ";";
             }
             if (climit > 0)
@@ -1304,8 +1300,7 @@ namespace EldaDex.Net.Web
 			string ssid="0";
 			string sname=string.Empty;
 			string ssetting=string.Empty;
-			int rtime=Common.convertTime2Int(DateTime.Now);
-			string c_time=rtime.ToString();
+			string c_time=Common.convertTime2Int(DateTime.Now).ToString();
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
 			msSQL.OpenConnection(SiteHelper.connString());
 			SqlDataReader sqlDataReader=msSQL.ExecuteSqlRs("select uid,pid,stype,ssid,sconfig,sname,ssetting from [service_list] where sid="+sID);
@@ -1632,8 +1627,7 @@ namespace EldaDex.Net.Web
             while (sqlDataReader.Read())
             {
                 int autorenew;
-                int type = sqlDataReader.GetInt32(0);
-                string serviceType = type.ToString();
+                string serviceType = sqlDataReader.GetInt32(0).ToString();
                 product_service_types["pt_" + serviceType] = sqlDataReader.GetString(1);
                 ptConfig = sqlDataReader.GetString(2);
                 for (autorenew = 1; autorenew < 4; autorenew++)
@@ -1704,11 +1698,9 @@ namespace EldaDex.Net.Web
                         user_balance = innerReader.GetDouble(4);
                         formStrings["user_balance"] = user_balance.ToString("0.00");
                         formStrings["user_spending"] = innerReader.GetDouble(5).ToString("0.00");
-                        long user_mobile = innerReader.GetInt64(6);
-                        mobile = user_mobile.ToString();
+                        mobile = innerReader.GetInt64(6).ToString();
                         formStrings["user_mobile"] = mobile;
-                        int temp = innerReader.GetInt32(7);
-                        resellerID = temp.ToString();
+                        resellerID = innerReader.GetInt32(7).ToString();
                     }
                     innerReader.Close();
                     formStrings["service_id"] = sid;
@@ -1830,8 +1822,7 @@ namespace EldaDex.Net.Web
                     sDueDate = Common.convertInt2Time(sqlDataReader.GetInt32(7));
                     int sstatus = sqlDataReader.GetInt32(8);
                     string sname = sqlDataReader.GetString(9);
-                    int temp = sqlDataReader.GetInt32(10);
-                    int noticeTimes = temp;
+                    int noticeTimes = sqlDataReader.GetInt32(10);
                     if (sstatus == 0)
                         noticeTimes = 1;
                     NameValueCollection formStrings = new NameValueCollection();
@@ -1847,11 +1838,9 @@ namespace EldaDex.Net.Web
                         formStrings["user_services"] = innerReader.GetInt32(3).ToString();
                         formStrings["user_balance"] = innerReader.GetDouble(4).ToString("0.00");
                         formStrings["user_spending"] = innerReader.GetDouble(5).ToString("0.00");
-                        long user_mobile = innerReader.GetInt64(6);
-                        mobile = user_mobile.ToString();
+                        mobile = innerReader.GetInt64(6).ToString();
                         formStrings["user_mobile"] = mobile;
-                        temp = innerReader.GetInt32(7);
-                        resellerID = temp.ToString();
+                        resellerID = innerReader.GetInt32(7).ToString();
                     }
                     innerReader.Close();
                     formStrings["service_id"] = sid;
@@ -2056,8 +2045,7 @@ namespace EldaDex.Net.Web
             if (ntp_enabled != "0")
             {
                 Networks networks = new Networks(SiteHelper.mCode());
-                DateTime nd = networks.GetNTP(ntpServer);
-                ntp_time = nd.ToLocalTime();
+                ntp_time = networks.GetNTP(ntpServer).ToLocalTime();
                 if (ntp_time < new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc))
                 {
                     ntp_time = networks.GetNTP("pool.ntp.org").ToLocalTime();
