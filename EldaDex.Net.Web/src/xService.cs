@@ -1430,7 +1430,7 @@ namespace EldaDex.Net.Web
 				referral_revenue=referralCount.ToString("0.00");
 				revenue_settle=settleCount.ToString("0.00");
 			}
-			string logDes=postParams["logDes"]==null?"":postParams["logDes"].ToString();
+			string logDes=postParams["logDes"]==null?"":postParams["logDes"];
 			string serviceTypeName=msSQL.SingleColValue("select ptname from [product_type] where ptid="+pgType);
 			if(logDes=="")
 				logDes="Remove service[#"+sID+"], "+serviceTypeName+"[#"+ssid+"]";
@@ -1927,7 +1927,7 @@ namespace EldaDex.Net.Web
                     delStrings["forceDelete"] = "1";
                     result = Action("del", delStrings);
                     if (result == "0|0")
-                        result = delStrings["logDes"].ToString();
+                        result = delStrings["logDes"];
                     if (result.StartsWith("-1|"))
                     {
                         result = "Remove expired Service[" + sid + "] error: " + Common.ConvertString(result.Substring(3));
