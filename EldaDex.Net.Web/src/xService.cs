@@ -1272,10 +1272,9 @@ namespace EldaDex.Net.Web
 			order_des=order_des.Replace("'","''");
 			serviceConfig.Remove("noDiscount");
 			serviceConfig.Remove("description");
-			int ctime=Common.convertTime2Int(DateTime.Now);
-			string atime=ctime.ToString();
+			string ctime=Common.convertTime2Int(DateTime.Now).ToString();
 			string sname=Common.ConvertString(serviceConfig["serviceName"].ToString());
-			execSQL+="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",sname='"+sname+"',sconfig='"+JSON.Serialize(serviceConfig)+"' where sid="+sID+";insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+atime+","+sDueDate.ToString()+",'"+order_des+"','"+reseller_data+"',"+atime+","+pID+","+uid+","+pgType+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");";
+			execSQL+="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",sname='"+sname+"',sconfig='"+JSON.Serialize(serviceConfig)+"' where sid="+sID+";insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+ctime+","+sDueDate.ToString()+",'"+order_des+"','"+reseller_data+"',"+ctime+","+pID+","+uid+","+pgType+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");";
             string cid = JSON.GetValue(couponData, "cid");
             if (Common.IsNum(cid))
                 execSQL += setCoupon(msSQL, uid, cid, couponCode, allowusetimes);
