@@ -62,7 +62,7 @@ namespace EldaDex.Net.Web
             string message=string.Empty;
 			string clientid=SiteHelper.readConfig("clientid");
 			string hostkey=SiteHelper.readConfig("hostkey");
-			string smsApi=SiteHelper.readConfig("sms");
+			string smsSetting=SiteHelper.readConfig("sms");
 			string execSQL=string.Empty;
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
 			msSQL.OpenConnection(SiteHelper.connString());
@@ -256,8 +256,8 @@ namespace EldaDex.Net.Web
 					result=networks.PostData(serverApi,smsStrings,"utf-8");
 					if(result.StartsWith("0|"))
 					{
-						smsApi=result.Substring(2);
-						execSQL+="update [sys_config] set cvalue='"+smsApi.Replace("'","''")+"' where cname='sms'";
+						smsSetting=result.Substring(2);
+						execSQL+="update [sys_config] set cvalue='"+smsSetting.Replace("'","''")+"' where cname='sms'";
 					}
 					else
 					{
