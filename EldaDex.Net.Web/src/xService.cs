@@ -1515,7 +1515,7 @@ namespace EldaDex.Net.Web
 			innerSQL.OpenConnection(SiteHelper.connString());
             if (msSQL.SingleColValue("select sid from [service_list] where sstatus=-1") != null)
             {
-                consoleResult(msSQL, innerSQL);
+                activateServices(msSQL, innerSQL);
             }
             checkAutoMatic(msSQL, innerSQL);
 
@@ -1527,7 +1527,7 @@ namespace EldaDex.Net.Web
 			return "";
         }
 
-        private static void consoleResult(MsSQL msSQL, MsSQL innerSQL)
+        private static void activateServices(MsSQL msSQL, MsSQL innerSQL)
         {
             //讀取為開通服務(sstatus=-1)
             Hashtable serviceConfig=null;
