@@ -62,12 +62,12 @@ namespace EldaDex.Net.Web
             string message=string.Empty;
 			string clientid=SiteHelper.readConfig("clientid");
 			string hostkey=SiteHelper.readConfig("hostkey");
-			string smsApi=SiteHelper.readConfig("sms");
+			string smsSetting=SiteHelper.readConfig("sms");
 			string execSQL=string.Empty;
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
 			msSQL.OpenConnection(SiteHelper.connString());
-            MsSQL msSQL1 = new MsSQL(SiteHelper.mCode());
-			msSQL1.OpenConnection(SiteHelper.connString());
+            MsSQL innerSQL = new MsSQL(SiteHelper.mCode());
+			innerSQL.OpenConnection(SiteHelper.connString());
 
 			string subjectTpl=string.Empty,mailConfig=string.Empty,bodyTpl=string.Empty;
 			SqlDataReader sqlDataReader=msSQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_ticket' and ctype=9");
@@ -80,7 +80,7 @@ namespace EldaDex.Net.Web
 			sqlDataReader.Close();
 
 			string url=string.Empty;
-			string departmentIDs=string.Empty;
+			string memberIDs=string.Empty;
 			string support_department=msSQL.SingleColValue("select cconfig from [sys_config] where cname='support_department' and ctype=5");
 			sqlDataReader=msSQL.ExecuteSqlRs("select tid,ttid,uid,vid,ttype,ttitle,tcontent,tstatus,tdepartment from [ticket_list] where email=0");
 			while(sqlDataReader.Read())
@@ -100,7 +100,7 @@ namespace EldaDex.Net.Web
 				}
 				else
 				{
-					subject="Re:["+"#"+ttid+"]"+msSQL1.SingleColValue("select ttitle from [ticket_list] where tid="+ttid);
+					subject="Re:["+"#"+ttid+"]"+innerSQL.SingleColValue("select ttitle from [ticket_list] where tid="+ttid);
 				}
 				url="http://{＄domain}/process.aspx?c=go&url="+HttpContext.Current.Server.UrlEncode("?c=viewtk&id=")+ttid;
 				subject=subjectTpl.Replace("{＄ticket_id}",ttid).Replace("{＄ticket_title}",subject);
@@ -111,14 +111,14 @@ namespace EldaDex.Net.Web
 				{
 					if(JSON.GetValue(support_department,"dpsend_"+tdepartment)=="0")
 					{
-						departmentIDs=JSON.GetValue(support_department,"dpmember_"+tdepartment);
-						string[] arrMail=departmentIDs.Split(',');
-						if(arrMail[0]!="")
+						memberIDs=JSON.GetValue(support_department,"dpmember_"+tdepartment);
+						string[] members=memberIDs.Split(',');
+						if(members[0]!="")
 						{
 							message=message.Replace("viewtk","mviewtk");
-							for(int i=0;i<arrMail.Length;i++)
+							for(int i=0;i<members.Length;i++)
 							{
-								execSQL+=SiteHelper.sendMessages(true,arrMail[i],vid,subject,message,"","2",JSON.GetValue(mailConfig,"sendername"),JSON.GetValue(mailConfig,"ishtml")=="1",null,null);
+								execSQL+=SiteHelper.sendMessages(true,members[i],vid,subject,message,"","2",JSON.GetValue(mailConfig,"sendername"),JSON.GetValue(mailConfig,"ishtml")=="1",null,null);
 							}
 						}
 					}
@@ -145,7 +145,7 @@ namespace EldaDex.Net.Web
 			Networks networks=new Networks(SiteHelper.mCode());
 			string serverApi="https://vs"+new Random().Next(1,11).ToString()+".sms-gateway.example/app.aspx?c=sms";
 			NameValueCollection smsStrings=new NameValueCollection();
-			NameValueCollection nvc=new NameValueCollection();
+			NameValueCollection mailStrings=new NameValueCollection();
 			NameValueCollection formStrings=new NameValueCollection();
 
 			sqlDataReader=msSQL.ExecuteSqlRs("select top "+numberofsend+" mailid,uid,vid,subject,body,mtype,[to],mconfig from [mail_list] where mstatus=0");
@@ -165,16 +165,16 @@ namespace EldaDex.Net.Web
 				int mtype=sqlDataReader.GetInt32(5);
 				string to=sqlDataReader.GetString(6);
 				mconfig=sqlDataReader.GetString(7);
-				msSQL1.ExecuteSql("update [mail_list] set mstatus=1 where mailid="+mailID);
+				innerSQL.ExecuteSql("update [mail_list] set mstatus=1 where mailid="+mailID);
 				string resellerID="0";
-				nvc["host"]=string.Empty;
+				mailStrings["host"]=string.Empty;
 				umail="";
 				string mobile="0";
 				string result;
 				formStrings=new NameValueCollection();
 				if(user_id!="0")
 				{
-					SqlDataReader userReader=msSQL1.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid="+user_id);
+					SqlDataReader userReader=innerSQL.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid="+user_id);
 					if(userReader.Read())
 					{
 						formStrings["user_id"]=user_id;
@@ -185,8 +185,7 @@ namespace EldaDex.Net.Web
 						formStrings["user_services"]=userReader.GetInt32(3).ToString();
 						formStrings["user_balance"]=userReader.GetDouble(4).ToString("0.00");
 						formStrings["user_spending"]=userReader.GetDouble(5).ToString("0.00");
-						long user_mobile=userReader.GetInt64(6);
-						mobile=user_mobile.ToString();
+						mobile=userReader.GetInt64(6).ToString();
 						formStrings["user_mobile"]=mobile;
 						resellerID=userReader.GetInt32(7).ToString();
 					}
@@ -200,24 +199,24 @@ namespace EldaDex.Net.Web
 				}
 				if(resellerID!="0")
 				{
-					resellerID=msSQL1.SingleColValue("select rcvalue from [reseller_config] where uid="+resellerID+" and rctype=0 and rcname='base_config'");
+					resellerID=innerSQL.SingleColValue("select rcvalue from [reseller_config] where uid="+resellerID+" and rctype=0 and rcname='base_config'");
 					if(resellerID!=null)
 					{
 						domain=JSON.GetValue(resellerID,"domain");
 						idc_name=JSON.GetValue(resellerID,"name");
 						idc_mail=JSON.GetValue(resellerID,"email");
 						idc_homepage=JSON.GetValue(resellerID,"homepage");
-						nvc["host"]=JSON.GetValue(resellerID,"smtp_server");
-						nvc["username"]=JSON.GetValue(resellerID,"smtp_account");
-						nvc["password"]=JSON.GetValue(resellerID,"smtp_password");
-						nvc["port"]=JSON.GetValue(resellerID,"smtp_port");
-						nvc["enablessl"]=JSON.GetValue(resellerID,"smtp_enablessl")=="1"?"true":"false";
+						mailStrings["host"]=JSON.GetValue(resellerID,"smtp_server");
+						mailStrings["username"]=JSON.GetValue(resellerID,"smtp_account");
+						mailStrings["password"]=JSON.GetValue(resellerID,"smtp_password");
+						mailStrings["port"]=JSON.GetValue(resellerID,"smtp_port");
+						mailStrings["enablessl"]=JSON.GetValue(resellerID,"smtp_enablessl")=="1"?"true":"false";
 						smsSignature=JSON.GetValue(resellerID,"sms_signature");
 					}
 				}
 				if(service_id!="0")
 				{
-					SqlDataReader serviceReader=msSQL1.ExecuteSqlRs("select sprice,etime,sname from [service_list] where sid="+service_id);
+					SqlDataReader serviceReader=innerSQL.ExecuteSqlRs("select sprice,etime,sname from [service_list] where sid="+service_id);
 					if(serviceReader.Read())
 					{
 						formStrings["service_id"]=service_id;
@@ -257,8 +256,8 @@ namespace EldaDex.Net.Web
 					result=networks.PostData(serverApi,smsStrings,"utf-8");
 					if(result.StartsWith("0|"))
 					{
-						smsApi=result.Substring(2);
-						execSQL+="update [sys_config] set cvalue='"+smsApi.Replace("'","''")+"' where cname='sms'";
+						smsSetting=result.Substring(2);
+						execSQL+="update [sys_config] set cvalue='"+smsSetting.Replace("'","''")+"' where cname='sms'";
 					}
 					else
 					{
@@ -275,26 +274,26 @@ namespace EldaDex.Net.Web
 						to=umail;
 					if(message.StartsWith("\r\n"))
 						message=message.Substring(2);
-					if(nvc["host"]=="")
+					if(mailStrings["host"]=="")
 					{
-						nvc["host"]=JSON.GetValue(smtp,"host");
-						nvc["username"]=JSON.GetValue(smtp,"username");
-						nvc["password"]=JSON.GetValue(smtp,"password");
-						nvc["port"]=JSON.GetValue(smtp,"port");
-						nvc["enablessl"]=JSON.GetValue(smtp,"enablessl")=="1"?"true":"false";
+						mailStrings["host"]=JSON.GetValue(smtp,"host");
+						mailStrings["username"]=JSON.GetValue(smtp,"username");
+						mailStrings["password"]=JSON.GetValue(smtp,"password");
+						mailStrings["port"]=JSON.GetValue(smtp,"port");
+						mailStrings["enablessl"]=JSON.GetValue(smtp,"enablessl")=="1"?"true":"false";
                     }
-					nvc["ishtml"]=JSON.GetValue(mconfig,"ishtml");
-					if (nvc["ishtml"]!="true" && message.StartsWith("<") && message.EndsWith(">"))
+					mailStrings["ishtml"]=JSON.GetValue(mconfig,"ishtml");
+					if (mailStrings["ishtml"]!="true" && message.StartsWith("<") && message.EndsWith(">"))
 					{
 						message=message.Replace("<br />","\r\n").Replace("</p>","\r\n");
 						message=Regex.Replace(message,"<[^>]*>",string.Empty);
 					}
-					nvc["sendername"]=sendername;
-					nvc["to"]=to;
-					nvc["subject"]=subject;
-					nvc["body"]=message;
-					nvc["timeout"]=timeout;
-					result=networks.sendMail(nvc);
+					mailStrings["sendername"]=sendername;
+					mailStrings["to"]=to;
+					mailStrings["subject"]=subject;
+					mailStrings["body"]=message;
+					mailStrings["timeout"]=timeout;
+					result=networks.sendMail(mailStrings);
 					if(result!="0")
 					{
 						if(result.StartsWith("-1|"))
@@ -307,12 +306,12 @@ namespace EldaDex.Net.Web
 					}
                 }
 				execSQL+="update [mail_list] set mstatus="+mstatus+" where mailid="+mailID+";";
-				msSQL1.ExecuteSql(execSQL);
+				innerSQL.ExecuteSql(execSQL);
 
 				HttpContext.Current.Response.Write("Message["+mailID+"] send:"+result+"<br />");
             }
 			sqlDataReader.Close();
-			msSQL1.CloseConnection();
+			innerSQL.CloseConnection();
 			msSQL.CloseConnection();
 		}
 
@@ -323,22 +322,21 @@ namespace EldaDex.Net.Web
             string autoclean_all = JSON.GetValue(support_setting, "autoclean_all");
             if (!Common.IsNum(autoclean_all))
                 autoclean_all = "0";
-            string attch = "0";
+            string ticketIDs = "0";
             if (autoclean_all != "0")
             {
                 SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select tid from [ticket_list] where rtime<" + Common.convertTime2Int(DateTime.Now.AddDays(-int.Parse(autoclean_all))) + ";");
                 while (sqlDataReader.Read())
                 {
-                    int temp = sqlDataReader.GetInt32(0);
-                    string tid = temp.ToString();
-                    attch += "," + tid;
+                    string tid = sqlDataReader.GetInt32(0).ToString();
+                    ticketIDs += "," + tid;
                 }
                 sqlDataReader.Close();
-                if (attch != "0")
+                if (ticketIDs != "0")
                 {
-                    attch = attch.Substring(2);
+                    ticketIDs = ticketIDs.Substring(2);
                     string file_attach = string.Empty;
-                    sqlDataReader = msSQL.ExecuteSqlRs("select aurl from [attachment_list] where atype=1 and asid in (select tid from [ticket_list] where tid in (" + attch + ") or ttid in (" + attch + "))");
+                    sqlDataReader = msSQL.ExecuteSqlRs("select aurl from [attachment_list] where atype=1 and asid in (select tid from [ticket_list] where tid in (" + ticketIDs + ") or ttid in (" + ticketIDs + "))");
                     while (sqlDataReader.Read())
                     {
                         file_attach = HttpContext.Current.Server.MapPath(sqlDataReader.GetString(0));
@@ -346,7 +344,7 @@ namespace EldaDex.Net.Web
                             File.Delete(file_attach);
                     }
                     sqlDataReader.Close();
-                    execSQL+="delete from [attachment_list] where atype=1 and asid in (select tid from [ticket_list] where tid in (" + attch + ") or ttid in (" + attch + "));delete from [ticket_list] where tid in (" + attch + ") or ttid in (" + attch + ");";
+                    execSQL+="delete from [attachment_list] where atype=1 and asid in (select tid from [ticket_list] where tid in (" + ticketIDs + ") or ttid in (" + ticketIDs + "));delete from [ticket_list] where tid in (" + ticketIDs + ") or ttid in (" + ticketIDs + ");";
                 }
             }
             string autoclean_notice = JSON.GetValue(support_setting, "autoclean_notice");
@@ -357,8 +355,7 @@ namespace EldaDex.Net.Web
                 SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select tid from [ticket_list] where ttype>0 and ttime<@ttime", new SqlParameter("@ttime", DateTime.Now.AddDays(-int.Parse(autoclean_notice))));
                 while (sqlDataReader.Read())
                 {
-                    int temp = sqlDataReader.GetInt32(0);
-                    string tid = temp.ToString();
+                    string tid = sqlDataReader.GetInt32(0).ToString();
                     execSQL += "delete from [ticket_list] where tid=" + tid + " or ttid=" + tid + ";";
                 }
                 sqlDataReader.Close();
@@ -395,7 +392,7 @@ namespace EldaDex.Net.Web
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
 			msSQL.OpenConnection(SiteHelper.connString());
 			int stock=0;
-			Hashtable psconfig=new Hashtable();
+			Hashtable priceConfig=new Hashtable();
 			string accessControl=SiteHelper.readConfig("access_control");
 			string moduleID="0";
 			string pname=string.Empty;
@@ -409,7 +406,7 @@ namespace EldaDex.Net.Web
 				pgID=sqlDataReader.GetInt32(0).ToString();
 				pname=sqlDataReader.GetString(1);
 				stock=sqlDataReader.GetInt32(2);
-				psconfig=(Hashtable)JSON.Deserialize(sqlDataReader.GetString(3));
+				priceConfig=(Hashtable)JSON.Deserialize(sqlDataReader.GetString(3));
 				pConfig=sqlDataReader.GetString(4);
 				pUpgrade=sqlDataReader.GetString(5);
 				moduleID=sqlDataReader.GetInt32(6).ToString();
@@ -448,24 +445,24 @@ namespace EldaDex.Net.Web
 				return "-1|No permission to order";
 			}
 			int etime=0;
-			string[] temp,temp1;
-			temp=psconfig["cycle"].ToString().Split(',');
-			temp1=psconfig["cprice"].ToString().Split(',');
+			string[] cycles,cyclePrices;
+			cycles=priceConfig["cycle"].ToString().Split(',');
+			cyclePrices=priceConfig["cprice"].ToString().Split(',');
 			string time_cycle=JSON.GetValue(pSConfig,"time_cycle");
 			if(!Common.IsNum(time_cycle))
 				time_cycle="0";
 			double price=-1;
-			bool custom=false;
-			string pmothod=psconfig["pmothod"].ToString();
-			switch(pmothod)
+			bool cycleFound=false;
+			string pmethod=priceConfig["pmothod"].ToString();
+			switch(pmethod)
 			{
 				case "1":
-					for(int i=0;i<temp.Length;i++)
+					for(int i=0;i<cycles.Length;i++)
 					{
-						custom=(double.Parse(temp1[i])>0 && cycle==int.Parse(temp[i]));
-						if(custom==true)
+						cycleFound=(double.Parse(cyclePrices[i])>0 && cycle==int.Parse(cycles[i]));
+						if(cycleFound==true)
 						{
-							price=double.Parse(temp1[i]);
+							price=double.Parse(cyclePrices[i]);
 							switch(time_cycle)
 							{
 								case "1":
@@ -483,9 +480,9 @@ namespace EldaDex.Net.Web
 					}
 					break;
 				case "2":
-					price=double.Parse(psconfig["onetime"].ToString());
+					price=double.Parse(priceConfig["onetime"].ToString());
 					etime=Common.convertTime2Int(DateTime.Now.AddYears(20));
-					custom=true;
+					cycleFound=true;
 					break;
 			}
             string traily_use = "0";
@@ -523,7 +520,7 @@ namespace EldaDex.Net.Web
 			moduleStrings["moduleID"]=moduleID;
 			moduleStrings["userID"]=uid;
 			moduleStrings["productID"]=pid;
-			moduleStrings["billingMethod"]=pmothod;
+			moduleStrings["billingMethod"]=pmethod;
 			moduleStrings["billingCycle"]=cycle.ToString();
 			moduleStrings["timeCycle"]=time_cycle;
 			moduleStrings["basePrice"]=price.ToString();
@@ -547,7 +544,7 @@ namespace EldaDex.Net.Web
 				msSQL.CloseConnection();
 				return "-1|"+err.Message;
             }
-			if(!custom && JSON.GetValue(returnStr,"customCycles")!="1")		
+			if(!cycleFound && JSON.GetValue(returnStr,"customCycles")!="1")		
 			{
 				msSQL.CloseConnection();
 				return "-1|Invalid payment cycle";
@@ -569,38 +566,31 @@ namespace EldaDex.Net.Web
 			double discount=-1;
 			double reseller_revenue=-1;
 			string order_des="";
-			string iCC="";
+			string couponData="";
 			int allowusetimes=0;
 			if(couponCode!="")
 			{
-				string iCN="couponcode";
-				string iUID=uid;
-				bool iCX=false;
-				bool noUC=false;
-				bool iIG=false;
-				string iIT="0";
-				string iIV=couponCode;
-				iCC=Ajax.getAjax(iCN,iUID,iCX,noUC,iIG,iIT,iIV,"order_"+pid+"_"+pmothod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
-				if(iCC.StartsWith("0|")!=true)
+				couponData=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"order_"+pid+"_"+pmethod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				if(couponData.StartsWith("0|")!=true)
 				{
 					msSQL.CloseConnection();
-					return iCC;
+					return couponData;
 				}
-				iCC=iCC.Substring(2);
-				discount=double.Parse(JSON.GetValue(iCC,"discount"));
-				order_des=("[Coupon Code:"+couponCode+"]").Replace("'","''")+JSON.GetValue(iCC,"cdes");
+				couponData=couponData.Substring(2);
+				discount=double.Parse(JSON.GetValue(couponData,"discount"));
+				order_des=("[Coupon Code:"+couponCode+"]").Replace("'","''")+JSON.GetValue(couponData,"cdes");
 				if(discount>=1)
 					service_price-=discount;
 				else if(discount>0 && discount<1)
 					service_price*=discount;
-				if(JSON.GetValue(iCC,"ctype")=="0")
+				if(JSON.GetValue(couponData,"ctype")=="0")
 				{
 					if(discount>=1)
 						service_renew_price-=discount;
 					else if(discount>0 && discount<1)
 						service_renew_price*=discount;
 				}
-				allowusetimes=int.Parse(JSON.GetValue(iCC,"climit"));
+				allowusetimes=int.Parse(JSON.GetValue(couponData,"climit"));
 			}
 			else
 			{
@@ -670,9 +660,9 @@ namespace EldaDex.Net.Web
 			string name=serviceConfig["serviceName"]==null?"":Common.ConvertString(serviceConfig["serviceName"].ToString());
 			if(name.Length>255)
 				name=name.Substring(0,255);
-			string stauts=JSON.GetValue(pSConfig,"servicestatus");
-			if(stauts=="")
-				stauts="-1";
+			string sstatus=JSON.GetValue(pSConfig,"servicestatus");
+			if(sstatus=="")
+				sstatus="-1";
 			order_des="Create "+serviceTypeName+" Service[#$serviceID]: "+order_des;
 			if(trial)
 			{
@@ -686,27 +676,27 @@ namespace EldaDex.Net.Web
 			}
 			NameValueCollection configStrings = new NameValueCollection();
 			configStrings["time_cycle"]=time_cycle;
-			msSQL.ExecuteSql("update [user_list] set vcount=vcount+1,balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";insert into [service_list] (uid,pid,stype,sfprice,sprice,spmothod,spcycle,ctime,stime,etime,sstatus,sdes,sconfig,sname,strial,ssetting) values ("+uid+","+pid+","+pgType+","+service_price.ToString()+","+service_renew_price.ToString()+","+pmothod+","+cycle.ToString()+","+ctime+","+ctime+","+etime.ToString()+","+stauts+",'"+order_des.Replace("[#$serviceID]","")+"','"+JSON.Serialize(serviceConfig)+"','"+name+"',"+traily_use+",'"+JSON.Serialize(configStrings)+"');");
+			msSQL.ExecuteSql("update [user_list] set vcount=vcount+1,balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";insert into [service_list] (uid,pid,stype,sfprice,sprice,spmothod,spcycle,ctime,stime,etime,sstatus,sdes,sconfig,sname,strial,ssetting) values ("+uid+","+pid+","+pgType+","+service_price.ToString()+","+service_renew_price.ToString()+","+pmethod+","+cycle.ToString()+","+ctime+","+ctime+","+etime.ToString()+","+sstatus+",'"+order_des.Replace("[#$serviceID]","")+"','"+JSON.Serialize(serviceConfig)+"','"+name+"',"+traily_use+",'"+JSON.Serialize(configStrings)+"');");
 			string serviceID=msSQL.SingleColValue("select top 1 sid from [service_list] where uid="+uid+" and stype="+pgType+" order by sid desc");
 			order_des=order_des.Replace("$serviceID",serviceID);
-			string reseller_date=String.Empty;
+			string reseller_data=String.Empty;
 			if(resellerID!="0" && reseller_revenue>0)
 			{
 				//计算下级转账
 				reseller_revenue=service_price-reseller_revenue;
 				if(reseller_revenue>0)
 				{
-					string user_balance1=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
-					if(user_balance1==null)
-						user_balance1="0";
-					Hashtable _cDes=new Hashtable();
-					_cDes["reseller_revenue"]=reseller_revenue.ToString();
-					reseller_date=JSON.Serialize(_cDes);
-					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+serviceID+"] revenue',1,2,"+(double.Parse(user_balance1)+reseller_revenue)+");";
+					string reseller_balance=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
+					if(reseller_balance==null)
+						reseller_balance="0";
+					Hashtable cConfig=new Hashtable();
+					cConfig["reseller_revenue"]=reseller_revenue.ToString();
+					reseller_data=JSON.Serialize(cConfig);
+					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+serviceID+"] revenue',1,2,"+(double.Parse(reseller_balance)+reseller_revenue)+");";
 				}
 			}
 			order_des+=operatorID;
-			execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+serviceID+","+service_price.ToString()+","+ctime+","+etime.ToString()+",'"+order_des+"','"+reseller_date+"',"+ctime+","+pid+","+uid+","+pgType+");update [product_list] set "+(stock>0?"pstock=pstock-1,":"")+"psales=psales+1 where pid="+pid+";";
+			execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+serviceID+","+service_price.ToString()+","+ctime+","+etime.ToString()+",'"+order_des+"','"+reseller_data+"',"+ctime+","+pid+","+uid+","+pgType+");update [product_list] set "+(stock>0?"pstock=pstock-1,":"")+"psales=psales+1 where pid="+pid+";";
 			if(trial)
 			{
 				NameValueCollection trialStrings=new NameValueCollection();
@@ -715,7 +705,7 @@ namespace EldaDex.Net.Web
 				trialStrings["hours"]=traily_use;
 				execSQL+="insert into [user_field] (uid,ftype,fsid,fname,fvalue) values ("+uid+",3,"+pid+",'Product trial "+pid+"','"+JSON.Serialize(trialStrings)+"');";
 			}
-            string cid = JSON.GetValue(iCC, "cid");
+            string cid = JSON.GetValue(couponData, "cid");
             if (Common.IsNum(cid))
                 execSQL += setCoupon(msSQL, uid, cid, couponCode, allowusetimes);
             msSQL.ExecuteSql(execSQL);
@@ -738,13 +728,13 @@ namespace EldaDex.Net.Web
 			string support_department=msSQL.SingleColValue("select cconfig from [sys_config] where cname='support_department' and ctype=5");
 			if(support_department!="")
 			{
-				Hashtable Support_dep=new Hashtable();
-				Support_dep=(Hashtable)JSON.Deserialize(support_department);
-				foreach(string key in Support_dep.Keys)
+				Hashtable departments=new Hashtable();
+				departments=(Hashtable)JSON.Deserialize(support_department);
+				foreach(string key in departments.Keys)
 				{
 					if(key.StartsWith("dponotice_"))
 					{
-						if((Support_dep[key].ToString()=="1" && stauts=="-2") || Support_dep[key].ToString()=="2")
+						if((departments[key].ToString()=="1" && sstatus=="-2") || departments[key].ToString()=="2")
 						{
                             msSQL.ExecuteSql("insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,tdepartment,rtime) values (" + uid + "," + serviceID + ",1,'" + titleTpl + "','" + bodyTpl.Replace("'", "''") + "',0," + key.Substring(10) + "," + Common.convertTime2Int(DateTime.Now).ToString() + ");");
                         }
@@ -757,14 +747,13 @@ namespace EldaDex.Net.Web
         private static string setCoupon(MsSQL msSQL, string uid, string cid, string couponCode, int climit)
         {
             string execSQL = string.Empty;
-            string coupon_list = msSQL.SingleColValue("select fvalue from [user_field] where uid=" + uid + " and ftype=2 and fsid=" + cid);
-            if (coupon_list == null)
+            string useCount = msSQL.SingleColValue("select fvalue from [user_field] where uid=" + uid + " and ftype=2 and fsid=" + cid);
+            if (useCount == null)
                 execSQL += "insert into [user_field] (uid,ftype,fsid,fname,fvalue) values (" + uid + ",2," + cid + ",'" + couponCode.Replace("'", "''") + "','1');";
             else
             {
-                int temp = int.Parse(coupon_list) + 1;
-                coupon_list=temp.ToString();
-                execSQL += "update [user_field] set fvalue='" + coupon_list + "' where uid=" + uid + " and ftype=2 and fsid=" + cid + ";";
+                useCount=(int.Parse(useCount) + 1).ToString();
+                execSQL += "update [user_field] set fvalue='" + useCount + "' where uid=" + uid + " and ftype=2 and fsid=" + cid + ";";
             }
             if (climit > 0)
                 execSQL += "update [coupon_code] set climit=climit-1 where cid=" + cid + ";";
@@ -788,7 +777,7 @@ namespace EldaDex.Net.Web
 			string pID="0";
 			string stype="1";
 			string ssid="0";
-			string smthod="1";
+			string smethod="1";
 			string scycle="1";
 			int etime=0;
 			string sStatus="0";
@@ -804,7 +793,7 @@ namespace EldaDex.Net.Web
 				stype=sqlDataReader.GetInt32(2).ToString();
 				ssid=sqlDataReader.GetInt32(3).ToString();
 				service_set_price=sqlDataReader.GetDouble(4);
-				smthod=sqlDataReader.GetInt32(5).ToString();
+				smethod=sqlDataReader.GetInt32(5).ToString();
 				scycle=sqlDataReader.GetInt32(6).ToString();
 				etime=sqlDataReader.GetInt32(7);
 				sDueDate=Common.convertInt2Time(etime);
@@ -843,20 +832,20 @@ namespace EldaDex.Net.Web
 				msSQL.CloseConnection();
 				return "-1|Service not found";
 			}
-			if(smthod!="1")
+			if(smethod!="1")
 			{
 				msSQL.CloseConnection();
 				return "-1|Service does not support renewals";
             }
 			double price=0;
-			Hashtable psconfig=new Hashtable();
+			Hashtable priceConfig=new Hashtable();
 			string pConfig=string.Empty;
 			string pUpgrade=string.Empty;
 			string pSConfig=string.Empty;
 			sqlDataReader=msSQL.ExecuteSqlRs("select pprice,pconfig,pupgrade,psconfig from [product_list] where pid="+pID);
 			if(sqlDataReader.Read())
 			{
-				psconfig=(Hashtable)JSON.Deserialize(sqlDataReader.GetString(0));
+				priceConfig=(Hashtable)JSON.Deserialize(sqlDataReader.GetString(0));
 				pConfig=sqlDataReader.GetString(1);
 				pUpgrade=sqlDataReader.GetString(2);
 				pSConfig=sqlDataReader.GetString(3);
@@ -867,18 +856,18 @@ namespace EldaDex.Net.Web
 				time_cycle=JSON.GetValue(oldSSetting,"time_cycle");
 			if(!Common.IsNum(time_cycle))
 				time_cycle="0";
-			bool custom=false;
-			if(psconfig.Count>1)
+			bool cycleFound=false;
+			if(priceConfig.Count>1)
 			{
-				string [] temp=psconfig["cycle"].ToString().Split(',');
-				string [] temp1=psconfig["cprice"].ToString().Split(',');
+				string [] cycles=priceConfig["cycle"].ToString().Split(',');
+				string [] cyclePrices=priceConfig["cprice"].ToString().Split(',');
 				price=0;
-				for(int i=0;i<temp.Length;i++)
+				for(int i=0;i<cycles.Length;i++)
 				{
-					if(double.Parse(temp1[i])>0 && cycle==temp[i])
+					if(double.Parse(cyclePrices[i])>0 && cycle==cycles[i])
 					{
-						price=double.Parse(temp1[i]);
-						custom=true;
+						price=double.Parse(cyclePrices[i]);
+						cycleFound=true;
 						break;
 					}
 				}
@@ -890,7 +879,7 @@ namespace EldaDex.Net.Web
 			moduleStrings["ssid"]=ssid;
 			moduleStrings["basePrice"]=price.ToString();
 			moduleStrings["serviceConfig"]=oldSConfig;
-			moduleStrings["billingMethod"]=smthod;
+			moduleStrings["billingMethod"]=smethod;
 			moduleStrings["billingCycle"]=cycle.ToString();
 			moduleStrings["timeCycle"]=time_cycle;
 			moduleStrings["productID"]=pID;
@@ -913,19 +902,19 @@ namespace EldaDex.Net.Web
 				msSQL.CloseConnection();
 				return "-1|"+err.Message;
 			}
-			if(!custom && JSON.GetValue(returnStr,"customCycles")!="1")
+			if(!cycleFound && JSON.GetValue(returnStr,"customCycles")!="1")
 			{
 				msSQL.CloseConnection();
 				return "-1|Invalid payment cycle";
 			}
 			double service_price=service_set_price;
-			string moudlePrice=serviceConfig["price"]==null?"":serviceConfig["price"].ToString();
-			if(!Common.IsNum(moudlePrice))
+			string modulePrice=serviceConfig["price"]==null?"":serviceConfig["price"].ToString();
+			if(!Common.IsNum(modulePrice))
 			{
 				msSQL.CloseConnection();
 				return "-1|Invalid module price";
 			}
-			price=double.Parse(moudlePrice);
+			price=double.Parse(modulePrice);
 			if(scycle!=cycle)
 				service_price=price;
 			switch(time_cycle)
@@ -943,25 +932,18 @@ namespace EldaDex.Net.Web
 			double discount=-1;
 			double reseller_revenue=-1;
 			string order_des="Service[#"+sID+"] Renewal.";
-			string iCC="";
+			string couponData="";
 			if(couponCode!="")
 			{
-				string iCN="couponcode";
-				string iUID=uid;
-				bool iCX=false;
-				bool noUC=false;
-				bool iIG=false;
-				string iIT="0";
-				string iIV=couponCode;
-				iCC=Ajax.getAjax(iCN,iUID,iCX,noUC,iIG,iIT,iIV,"renew_"+pID+"_"+smthod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
-				if(iCC.StartsWith("0|")!=true)
+				couponData=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"renew_"+pID+"_"+smethod+"_"+cycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				if(couponData.StartsWith("0|")!=true)
 				{
 					msSQL.CloseConnection();
-					return iCC;
+					return couponData;
 				}
-				iCC=iCC.Substring(2);
-				discount=double.Parse(JSON.GetValue(iCC,"discount"));
-				order_des+="["+"Coupon Code:"+couponCode+"]"+JSON.GetValue(iCC,"cdes");
+				couponData=couponData.Substring(2);
+				discount=double.Parse(JSON.GetValue(couponData,"discount"));
+				order_des+="["+"Coupon Code:"+couponCode+"]"+JSON.GetValue(couponData,"cdes");
 				if(scycle==cycle)
 					service_price=price;
 				else
@@ -970,9 +952,9 @@ namespace EldaDex.Net.Web
 					service_price-=discount;
 				else if(discount>0 && discount<1)
 					service_price*=discount;
-				if(JSON.GetValue(iCC,"ctype")=="0")
+				if(JSON.GetValue(couponData,"ctype")=="0")
 					service_set_price=service_price;
-                climit = int.Parse(JSON.GetValue(iCC, "climit"));
+                climit = int.Parse(JSON.GetValue(couponData, "climit"));
 			}
 			else
 			{
@@ -1048,32 +1030,32 @@ namespace EldaDex.Net.Web
 				user_balance-=service_price;
 				if(",3,4,".IndexOf(","+sStatus+",")>-1 && sDueDate>DateTime.Now)
 					sStatus="0";
-				Hashtable _oldSSetting=new Hashtable();
+				Hashtable serviceSetting=new Hashtable();
 				if(oldSSetting!="")
-					_oldSSetting=(Hashtable)JSON.Deserialize(oldSSetting);
-				_oldSSetting["time_cycle"]=time_cycle;
-				string execSQL="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",spcycle="+cycle+",etime="+Common.convertTime2Int(sDueDate).ToString()+",sstatus="+sStatus+",checktime=0,strial=0,ssetting='"+JSON.Serialize(_oldSSetting)+"' where sid="+sID+";";
-				string reseller_date=String.Empty;
+					serviceSetting=(Hashtable)JSON.Deserialize(oldSSetting);
+				serviceSetting["time_cycle"]=time_cycle;
+				string execSQL="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",spcycle="+cycle+",etime="+Common.convertTime2Int(sDueDate).ToString()+",sstatus="+sStatus+",checktime=0,strial=0,ssetting='"+JSON.Serialize(serviceSetting)+"' where sid="+sID+";";
+				string reseller_data=String.Empty;
 				if(resellerID!="0" && reseller_revenue>0)
 				{
 					//计算下级转账
 					reseller_revenue=service_price-reseller_revenue;
 					if(reseller_revenue>0)
 					{
-						string user_balance1=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
-						if(user_balance1==null)
-							user_balance1="0";
-						Hashtable _cDes=new Hashtable();
-						_cDes["reseller_revenue"]=reseller_revenue.ToString();
-						reseller_date=JSON.Serialize(_cDes);
-						execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(user_balance1)+reseller_revenue)+");";
+						string reseller_balance=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
+						if(reseller_balance==null)
+							reseller_balance="0";
+						Hashtable cConfig=new Hashtable();
+						cConfig["reseller_revenue"]=reseller_revenue.ToString();
+						reseller_data=JSON.Serialize(cConfig);
+						execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(reseller_balance)+reseller_revenue)+");";
 					}
 				}
-				execSQL+="insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+etime.ToString()+","+Common.convertTime2Int(sDueDate).ToString()+",'"+order_des+"','"+reseller_date+"',"+Common.convertTime2Int(DateTime.Now).ToString()+","+pID+","+uid+","+stype+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+user_balance+");";
-                string cid = JSON.GetValue(iCC, "cid");
+				execSQL+="insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+etime.ToString()+","+Common.convertTime2Int(sDueDate).ToString()+",'"+order_des+"','"+reseller_data+"',"+Common.convertTime2Int(DateTime.Now).ToString()+","+pID+","+uid+","+stype+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+user_balance+");";
+                string cid = JSON.GetValue(couponData, "cid");
                 if (Common.IsNum(cid))
                     execSQL += setCoupon(msSQL, uid, cid, couponCode, climit);
-                string UpdateResult = "0";
+                string updateResult = "0";
 				try
 				{
 					msSQL.ExecuteSql(execSQL);
@@ -1088,15 +1070,15 @@ namespace EldaDex.Net.Web
 					moduleStrings["serviceConfig"]=oldSConfig;
 					moduleStrings["actionFrom"]="renew";
 					moduleStrings["serviceData"]=Ajax.getAjax("service",uid,false,false,false,sID,"","",msSQL);//传输包含产品使用的上下文信息
-					UpdateResult=xModules.Action("getModuleResponse",moduleStrings);//Optional step
+					updateResult=xModules.Action("getModuleResponse",moduleStrings);//Optional step
 				}
-				catch(Exception err1)
+				catch(Exception err)
 				{
-					UpdateResult="-1|"+err1.Message;
+					updateResult="-1|"+err.Message;
 				}
 				
 				msSQL.CloseConnection();
-				return UpdateResult;
+				return updateResult;
 			}
 		}
 
@@ -1118,9 +1100,9 @@ namespace EldaDex.Net.Web
 			{
 				serviceConfig=(Hashtable)JSON.Deserialize(postParams["serviceConfig"]);
 			}
-			catch(Exception err1)
+			catch(Exception err)
 			{
-				return "-1|Module service config Error:"+err1.Message;
+				return "-1|Module service config Error:"+err.Message;
 			}
 			if(serviceConfig["price"]==null)
 				Common.responseMsg("-1|Price parameter is incorrect");
@@ -1132,7 +1114,7 @@ namespace EldaDex.Net.Web
 			string pgType=JSON.GetValue(serviceData,"stype");
 			if(!Common.IsNum(uid) || !Common.IsNum(sID) || !Common.IsNum(pID) || !Common.IsNum(pgType))
 				return "-1|Service not found";
-			int sMothod=int.Parse(JSON.GetValue(serviceData,"spmothod"));
+			int sMethod=int.Parse(JSON.GetValue(serviceData,"spmothod"));
 			int sCycle=int.Parse(JSON.GetValue(serviceData,"spcycle"));
 			int sDueDate=int.Parse(JSON.GetValue(serviceData,"etime"));
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
@@ -1141,20 +1123,20 @@ namespace EldaDex.Net.Web
 			string time_cycle=JSON.GetValue(pSConfig,"time_cycle");
 			if(!Common.IsNum(time_cycle))
 				time_cycle="0";
-			string userTainUnit="";
+			string timeUnit="";
 			switch(time_cycle)
 			{
 				case "1":
-					userTainUnit="day";
+					timeUnit="day";
 					break;
 				case "2":
-					userTainUnit="hour";
+					timeUnit="hour";
 					break;
 				default:
-					userTainUnit="month";
+					timeUnit="month";
 					break;
             }
-			double remainTime=double.Parse(SiteHelper.remainTime(Common.convertInt2Time(sDueDate),userTainUnit,0,3));
+			double remainTime=double.Parse(SiteHelper.remainTime(Common.convertInt2Time(sDueDate),timeUnit,0,3));
             SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select balance,utype,reseller,sutype from [user_list] where uid="+uid);
 			sqlDataReader.Read();
 			double user_balance=double.Parse(sqlDataReader.GetDouble(0).ToString("0.00"));
@@ -1171,25 +1153,18 @@ namespace EldaDex.Net.Web
 			double discount=-1;
 			double reseller_revenue=-1;
 			string order_des="Service[#"+sID+"] Upgrade.";
-			string iCC="";
+			string couponData="";
 			int allowusetimes=0;
 			if(couponCode!="")
 			{
-				string iCN="couponcode";
-				string iUID=uid;
-				bool iCX=false;
-				bool noUC=false;
-				bool iIG=false;
-				string iIT="0";
-				string iIV=couponCode;
-				iCC=Ajax.getAjax(iCN,iUID,iCX,noUC,iIG,iIT,iIV,"upgrade_"+pID+"_"+sMothod+"_"+sCycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
-				if(iCC.StartsWith("0|"))
+				couponData=Ajax.getAjax("couponcode",uid,false,false,false,"0",couponCode,"upgrade_"+pID+"_"+sMethod+"_"+sCycle+"_"+utype+"_"+service_price.ToString("0.00"),msSQL);
+				if(couponData.StartsWith("0|"))
 				{
-					iCC=iCC.Substring(2);
-					discount=double.Parse(JSON.GetValue(iCC,"discount"));
+					couponData=couponData.Substring(2);
+					discount=double.Parse(JSON.GetValue(couponData,"discount"));
 					if(noDiscount=="1")
 						discount=0;
-					order_des+="["+"CouponCode:"+couponCode+"]"+JSON.GetValue(iCC,"cdes");
+					order_des+="["+"CouponCode:"+couponCode+"]"+JSON.GetValue(couponData,"cdes");
 					if(discount>=1)
 					{
 						if(service_price>discount)
@@ -1197,13 +1172,13 @@ namespace EldaDex.Net.Web
 					}
 					else if(discount>0 && discount<1)
 						service_price*=discount;
-					if(JSON.GetValue(iCC,"ctype")=="0")
+					if(JSON.GetValue(couponData,"ctype")=="0")
 						service_set_price+=service_price*sCycle;
 					else
 						service_set_price+=price*sCycle;
 					//再计算按天
 					service_price*=remainTime;
-					allowusetimes=int.Parse(JSON.GetValue(iCC,"climit"));
+					allowusetimes=int.Parse(JSON.GetValue(couponData,"climit"));
                 }
                 else
                 {
@@ -1273,20 +1248,20 @@ namespace EldaDex.Net.Web
 				return "-1|Lack of balance";
 			}
 			string execSQL=string.Empty;
-			string reseller_date=String.Empty;
+			string reseller_data=String.Empty;
 			if(resellerID!="0" && reseller_revenue>0)
 			{
 				//计算下级转账
 				reseller_revenue=service_price-reseller_revenue;
 				if(reseller_revenue>0)
 				{
-					string user_balance1=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
-					if(user_balance1==null)
-						user_balance1="0";
-					Hashtable _cDes=new Hashtable();
-					_cDes["reseller_revenue"]=reseller_revenue.ToString();
-					reseller_date=JSON.Serialize(_cDes);
-					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(user_balance1)+reseller_revenue)+");";
+					string reseller_balance=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
+					if(reseller_balance==null)
+						reseller_balance="0";
+					Hashtable cConfig=new Hashtable();
+					cConfig["reseller_revenue"]=reseller_revenue.ToString();
+					reseller_data=JSON.Serialize(cConfig);
+					execSQL+="update [user_list] set balance=balance+"+reseller_revenue.ToString()+" where uid="+resellerID+";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+","+reseller_revenue.ToString()+",'Reseller service[#"+sID+"] revenue',1,2,"+(double.Parse(reseller_balance)+reseller_revenue)+");";
 				}
 			}
 			order_des+=operatorID;
@@ -1297,13 +1272,12 @@ namespace EldaDex.Net.Web
 			order_des=order_des.Replace("'","''");
 			serviceConfig.Remove("noDiscount");
 			serviceConfig.Remove("description");
-			int ctime=Common.convertTime2Int(DateTime.Now);
-			string atime=ctime.ToString();
+			string ctime=Common.convertTime2Int(DateTime.Now).ToString();
 			string sname=Common.ConvertString(serviceConfig["serviceName"].ToString());
-			execSQL+="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",sname='"+sname+"',sconfig='"+JSON.Serialize(serviceConfig)+"' where sid="+sID+";insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+atime+","+sDueDate.ToString()+",'"+order_des+"','"+reseller_date+"',"+atime+","+pID+","+uid+","+pgType+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");";
-            string cid1 = JSON.GetValue(iCC, "cid");
-            if (Common.IsNum(cid1))
-                execSQL += setCoupon(msSQL, uid, cid1, couponCode, allowusetimes);
+			execSQL+="update [user_list] set balance=balance-"+service_price.ToString()+",total=total+"+service_price.ToString()+" where uid="+uid+";update [service_list] set sprice="+service_set_price.ToString()+",sname='"+sname+"',sconfig='"+JSON.Serialize(serviceConfig)+"' where sid="+sID+";insert into [consumer_list] (serviceid,amount,stime,etime,cdes,cconfig,ctime,pid,uid,stype) values ("+sID+","+service_price.ToString()+","+ctime+","+sDueDate.ToString()+",'"+order_des+"','"+reseller_data+"',"+ctime+","+pID+","+uid+","+pgType+");insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(uid)+","+uid+",-"+service_price.ToString()+",'"+order_des+"',1,-1,"+(user_balance-service_price)+");";
+            string cid = JSON.GetValue(couponData, "cid");
+            if (Common.IsNum(cid))
+                execSQL += setCoupon(msSQL, uid, cid, couponCode, allowusetimes);
             msSQL.ExecuteSql(execSQL);
 			msSQL.CloseConnection();
 			return "0";
@@ -1315,8 +1289,8 @@ namespace EldaDex.Net.Web
 				return "-1|The system time does not match NTP";
 
 			string sID=(postParams["serviceid"]==null?"0":postParams["serviceid"]);
-			string ReturnBalance=(postParams["returnBalance"]==null?"1":postParams["returnBalance"]);
-			string ForceDelete=(postParams["forceDelete"]==null?"0":postParams["forceDelete"]);
+			string returnBalance=(postParams["returnBalance"]==null?"1":postParams["returnBalance"]);
+			string forceDelete=(postParams["forceDelete"]==null?"0":postParams["forceDelete"]);
 			if(!Common.IsNum(sID))
 				return "-1|Service not found";
 			string uid="0";
@@ -1325,8 +1299,7 @@ namespace EldaDex.Net.Web
 			string ssid="0";
 			string sname=string.Empty;
 			string ssetting=string.Empty;
-			int rtime=Common.convertTime2Int(DateTime.Now);
-			string c_time=rtime.ToString();
+			string c_time=Common.convertTime2Int(DateTime.Now).ToString();
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
 			msSQL.OpenConnection(SiteHelper.connString());
 			SqlDataReader sqlDataReader=msSQL.ExecuteSqlRs("select uid,pid,stype,ssid,sconfig,sname,ssetting from [service_list] where sid="+sID);
@@ -1365,15 +1338,15 @@ namespace EldaDex.Net.Web
 				resellerID=sqlDataReader.GetInt32(5).ToString();
 			}
 			sqlDataReader.Close();
-			if(ForceDelete!="1")//后台删除不判断是否允许客户操作
+			if(forceDelete!="1")//后台删除不判断是否允许客户操作
 			{
-				Hashtable tempUtype=(Hashtable)JSON.Deserialize(msSQL.SingleColValue("select utconfig from [utype_list] where utype="+utype));
-				if(tempUtype["delservice"]==null)
-					tempUtype["delservice"]="-1";
-				if(tempUtype["olimit_cycle"]==null)
-					tempUtype["olimit_cycle"]="1";
-				int delservice=int.Parse(tempUtype["delservice"].ToString());
-				int olimit_cycle=int.Parse(tempUtype["olimit_cycle"].ToString());
+				Hashtable utConfig=(Hashtable)JSON.Deserialize(msSQL.SingleColValue("select utconfig from [utype_list] where utype="+utype));
+				if(utConfig["delservice"]==null)
+					utConfig["delservice"]="-1";
+				if(utConfig["olimit_cycle"]==null)
+					utConfig["olimit_cycle"]="1";
+				int delservice=int.Parse(utConfig["delservice"].ToString());
+				int olimit_cycle=int.Parse(utConfig["olimit_cycle"].ToString());
 				if(delservice==-1)
 				{
 					msSQL.CloseConnection();
@@ -1393,7 +1366,7 @@ namespace EldaDex.Net.Web
 			}
 			string service_pay="0",reseller_revenue="0",referral_revenue="0",revenue_settle="0",settle_time="0";
 			double payCount=0,resellerCount=0,referralCount=0,settleCount=0,revenue_r=0;
-			if(ReturnBalance=="1")//是否退回账户余额
+			if(returnBalance=="1")//是否退回账户余额
 			{
 				DateTime cTime=DateTime.Now;
 				sqlDataReader=msSQL.ExecuteSqlRs("select amount,stime,etime,cconfig,ctime from [consumer_list] where serviceid="+sID+" and etime>"+c_time);
@@ -1411,20 +1384,20 @@ namespace EldaDex.Net.Web
 					//按时间计算差额
 					if(stime<cTime && etime>cTime)
 					{
-						DateTime cTime1;
+						DateTime nextTime;
 						switch(time_cycle)
 						{
 							case "1":
-								cTime1=cTime.AddHours(1);
+								nextTime=cTime.AddHours(1);
 								break;
 							case "2":
-								cTime1=cTime.AddMinutes(1);
+								nextTime=cTime.AddMinutes(1);
 								break;
 							default:
-								cTime1=cTime.AddDays(1);
+								nextTime=cTime.AddDays(1);
 								break;
                         }
-						double diftime=(etime.Subtract(cTime1).TotalMinutes)/(etime.Subtract(stime).TotalMinutes);
+						double diftime=(etime.Subtract(nextTime).TotalMinutes)/(etime.Subtract(stime).TotalMinutes);
 						//去掉剩下的时间的转帐总值
 						revenue_r=(amount-_reseller_revenue-_referral_revenue)*(1-diftime);
 						amount*=diftime;
@@ -1456,7 +1429,7 @@ namespace EldaDex.Net.Web
 				referral_revenue=referralCount.ToString("0.00");
 				revenue_settle=settleCount.ToString("0.00");
 			}
-			string logDes=postParams["logDes"]==null?"":postParams["logDes"].ToString();
+			string logDes=postParams["logDes"]==null?"":postParams["logDes"];
 			string serviceTypeName=msSQL.SingleColValue("select ptname from [product_type] where ptid="+pgType);
 			if(logDes=="")
 				logDes="Remove service[#"+sID+"], "+serviceTypeName+"[#"+ssid+"]";
@@ -1473,7 +1446,7 @@ namespace EldaDex.Net.Web
 			string returnStr=xModules.Action("getModuleResponse",moduleStrings);
 			if(returnStr!="0")
 			{
-				if(ForceDelete!="1")
+				if(forceDelete!="1")
 				{
 					msSQL.CloseConnection();
 					if(returnStr.StartsWith("-1|")==false)
@@ -1502,22 +1475,22 @@ namespace EldaDex.Net.Web
 			}
 			if(resellerCount>0 && resellerID!="0")
 			{
-				string user_balance1=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
-				if(user_balance1==null)
-					user_balance1="0";
-				execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+",-"+reseller_revenue+",'"+logDes.Replace("'","''")+", remove revenue',1,-2,"+(double.Parse(user_balance1)-double.Parse(reseller_revenue))+");update [user_list] set balance=balance-"+reseller_revenue+" where uid="+resellerID+";";
+				string reseller_balance=msSQL.SingleColValue("select balance from [user_list] where uid="+resellerID);
+				if(reseller_balance==null)
+					reseller_balance="0";
+				execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values ("+SiteHelper.getPayLogID(resellerID)+","+resellerID+",-"+reseller_revenue+",'"+logDes.Replace("'","''")+", remove revenue',1,-2,"+(double.Parse(reseller_balance)-double.Parse(reseller_revenue))+");update [user_list] set balance=balance-"+reseller_revenue+" where uid="+resellerID+";";
 			}
 			if(referralCount>0 && referral!="0")//处理推介返点，只对现金账户有操作
 			{
-				string user_spending=msSQL.SingleColValue("select fvalue from [user_field] where uid="+referral+" and ftype=0 and fname='commision_total'");
-				if(!Common.IsNum(user_spending))
-					user_spending="0";
-				user_spending=(double.Parse(user_spending)-double.Parse(referral_revenue)).ToString();
-				execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype) values ("+SiteHelper.getPayLogID(referral)+","+referral+",-"+referral_revenue+",'"+logDes.Replace("'","''")+", remove revenue',1,-2);update [user_field] set fvalue='"+user_spending+"' where uid="+referral+" and ftype=0 and fname='commision_total';";
+				string commissionTotal=msSQL.SingleColValue("select fvalue from [user_field] where uid="+referral+" and ftype=0 and fname='commision_total'");
+				if(!Common.IsNum(commissionTotal))
+					commissionTotal="0";
+				commissionTotal=(double.Parse(commissionTotal)-double.Parse(referral_revenue)).ToString();
+				execSQL+="insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype) values ("+SiteHelper.getPayLogID(referral)+","+referral+",-"+referral_revenue+",'"+logDes.Replace("'","''")+", remove revenue',1,-2);update [user_field] set fvalue='"+commissionTotal+"' where uid="+referral+" and ftype=0 and fname='commision_total';";
 			}
 			logDes+=", refund the balance["+service_pay+"]. |"+sname;
-			string ptCon=msSQL.SingleColValue("select psconfig from [product_list] where pid="+pID);
-			string nastock=JSON.GetValue(ptCon,"nastock");
+			string pSConfig=msSQL.SingleColValue("select psconfig from [product_list] where pid="+pID);
+			string nastock=JSON.GetValue(pSConfig,"nastock");
             execSQL += "insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(uid) + "," + uid + "," + service_pay + ",'" + logDes.Replace("'", "''") + "',1,1," + (user_balance + double.Parse(service_pay)) + ");update [user_list] set vcount=vcount-1,balance=balance+" + service_pay + ",total=total-" + service_pay + ",cvdate=" + cvdate.ToString() + ",dvcount=" + dvcount + " where uid=" + uid + ";update [product_list] set psales=psales-1 where pid=" + pID + ";";
 			if(nastock!="1")
 				execSQL+="update [product_list] set pstock=pstock+1 where pid="+pID+" and pstock>-1;";
@@ -1537,16 +1510,16 @@ namespace EldaDex.Net.Web
 		private static string checkStatus()
 		{
 			MsSQL msSQL=new MsSQL(SiteHelper.mCode());
-			MsSQL msSQL1 = new MsSQL(SiteHelper.mCode());
+			MsSQL innerSQL = new MsSQL(SiteHelper.mCode());
 			msSQL.OpenConnection(SiteHelper.connString());
-			msSQL1.OpenConnection(SiteHelper.connString());
+			innerSQL.OpenConnection(SiteHelper.connString());
             if (msSQL.SingleColValue("select sid from [service_list] where sstatus=-1") != null)
             {
-                consoleResult(msSQL, msSQL1);
+                activateServices(msSQL, innerSQL);
             }
-            checkAutoMatic(msSQL, msSQL1);
+            checkAutoMatic(msSQL, innerSQL);
 
-            msSQL1.CloseConnection();
+            innerSQL.CloseConnection();
             ntpSync(msSQL);
             HttpContext.Current.Response.Write(SiteHelper.GetLicenseCheckResult(msSQL) + "<br />");
             msSQL.CloseConnection();
@@ -1554,10 +1527,10 @@ namespace EldaDex.Net.Web
 			return "";
         }
 
-        private static void consoleResult(MsSQL msSQL, MsSQL msSQL1)
+        private static void activateServices(MsSQL msSQL, MsSQL innerSQL)
         {
             //讀取為開通服務(sstatus=-1)
-            Hashtable Setting=null;
+            Hashtable serviceConfig=null;
             SqlDataReader sqlDataReader;
             sqlDataReader = msSQL.ExecuteSqlRs("select top 3 sid,uid,pid,stype,ssid,sconfig,sname from [service_list] where sid in (select top 10 sid from [service_list] where sstatus=-1) order by newid()");
             while(sqlDataReader.Read())
@@ -1569,8 +1542,8 @@ namespace EldaDex.Net.Web
                 string ssid = sqlDataReader.GetInt32(4).ToString();
                 string sconfig = sqlDataReader.GetString(5);
                 string sname = sqlDataReader.GetString(6);
-                string db_servicing = (SiteHelper.WebCache["is_activate_service_" + sid] == null ? "0" : SiteHelper.WebCache["is_activate_service_" + sid].ToString());
-                if (db_servicing=="1")
+                string activating = (SiteHelper.WebCache["is_activate_service_" + sid] == null ? "0" : SiteHelper.WebCache["is_activate_service_" + sid].ToString());
+                if (activating=="1")
                 {
                     HttpContext.Current.Response.Write("Service " + sid + " are already being activating!" + "<br />");
                     continue;
@@ -1583,15 +1556,15 @@ namespace EldaDex.Net.Web
                 moduleStrings["serviceID"] = sid;
                 moduleStrings["serviceType"] = pgType;
                 moduleStrings["serviceConfig"] = sconfig;
-                moduleStrings["userData"] = Ajax.getAjax("user", uid, false, false, false, "", "", "module", msSQL1);//传输包含产品使用的上下文信息
+                moduleStrings["userData"] = Ajax.getAjax("user", uid, false, false, false, "", "", "module", innerSQL);//传输包含产品使用的上下文信息
                 sconfig = xModules.Action("getModuleResponse", moduleStrings);
                 string execSQL;
                 if(!sconfig.StartsWith("-1|"))
                 {
                     try
                     {
-                        Setting = (Hashtable)JSON.Deserialize(sconfig);
-                        ssid = Setting["ssid"] == null ? "" : Setting["ssid"].ToString();
+                        serviceConfig = (Hashtable)JSON.Deserialize(sconfig);
+                        ssid = serviceConfig["ssid"] == null ? "" : serviceConfig["ssid"].ToString();
                         if (!Common.IsNum(ssid))
                             ssid = "0";
                         if (ssid == "0")
@@ -1608,18 +1581,18 @@ namespace EldaDex.Net.Web
                     if (sconfig.Length > 255)
                         sconfig = sconfig.Substring(0, 255);
 					execSQL="insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values ("+uid+","+sid+",1,0,@ldes,-1);update [service_list] set sstatus=-2 where sid="+sid+";";
-					msSQL1.ExecuteSql(execSQL,new SqlParameter("@ldes",sconfig));
+					innerSQL.ExecuteSql(execSQL,new SqlParameter("@ldes",sconfig));
 					HttpContext.Current.Response.Write(sconfig+"<br />");
 					SiteHelper.WebCache.Remove("is_activate_service_"+sid);
 					continue;
                 }
-                sname = Setting["serviceName"]==null?sname:Common.ConvertString(Setting["serviceName"].ToString());
+                sname = serviceConfig["serviceName"]==null?sname:Common.ConvertString(serviceConfig["serviceName"].ToString());
                 if (sname == "")
-                    sname = msSQL1.SingleColValue("select ptename from [product_type] where ptid=" + pgType) + "#" + ssid;
+                    sname = innerSQL.SingleColValue("select ptename from [product_type] where ptid=" + pgType) + "#" + ssid;
                 if (sname.Length > 255)
                     sname = sname.Substring(0, 255);
-				execSQL="update [service_list] set ssid="+ssid+",sstatus=0,sconfig='"+JSON.Serialize(Setting)+"',sname='"+sname+"' where sid="+sid;
-				msSQL1.ExecuteSql(execSQL);
+				execSQL="update [service_list] set ssid="+ssid+",sstatus=0,sconfig='"+JSON.Serialize(serviceConfig)+"',sname='"+sname+"' where sid="+sid;
+				innerSQL.ExecuteSql(execSQL);
 
                 HttpContext.Current.Response.Write("Activate service " + sid + " OK!<br />");
                 SiteHelper.WebCache.Remove("is_activate_service_" + sid);
@@ -1628,11 +1601,11 @@ namespace EldaDex.Net.Web
 
         }
 	
-        private static string checkAutoMatic(MsSQL mySQL, MsSQL msSQL1)
+        private static string checkAutoMatic(MsSQL msSQL, MsSQL innerSQL)
         {
             if (!SiteHelper.ntpIsMatch()) return "-1|The system time does not match NTP";
             //获取到期服务
-            string symbol = "0";
+            string noticeIDs = "0";
             string titleTpl = string.Empty, bodyTpl = string.Empty;
             string execSQL = string.Empty;
             string message = string.Empty;
@@ -1641,25 +1614,24 @@ namespace EldaDex.Net.Web
             DateTime sDueDate = DateTime.Now;
             string sms_setting = SiteHelper.readConfig("sms");
             string notification = SiteHelper.readConfig("notification");
-            string sendMailnew = JSON.GetValue(notification, "email_service_renew");
-            string sendMaildel = JSON.GetValue(notification, "email_service_del");
-            string sendSMSnew = JSON.GetValue(notification, "sms_service_renew");
-            string sendSMSdel = JSON.GetValue(notification, "sms_service_del");
-            string mobiles = "0", umail = string.Empty;
-            string products=string.Empty;
-            SqlDataReader sqlDataReader1;
-            SqlDataReader sqlDataReader = mySQL.ExecuteSqlRs("select ptid,ptname,ptconfig from [product_type]");
+            string sendMailRenew = JSON.GetValue(notification, "email_service_renew");
+            string sendMailDel = JSON.GetValue(notification, "email_service_del");
+            string sendSMSRenew = JSON.GetValue(notification, "sms_service_renew");
+            string sendSMSDel = JSON.GetValue(notification, "sms_service_del");
+            string mobile = "0", umail = string.Empty;
+            string ptConfig=string.Empty;
+            SqlDataReader innerReader;
+            SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select ptid,ptname,ptconfig from [product_type]");
             NameValueCollection product_service_types=new NameValueCollection();//商品类型，供发邮件取值用
             while (sqlDataReader.Read())
             {
                 int autorenew;
-                int type = sqlDataReader.GetInt32(0);
-                string serviceType = type.ToString();
+                string serviceType = sqlDataReader.GetInt32(0).ToString();
                 product_service_types["pt_" + serviceType] = sqlDataReader.GetString(1);
-                products = sqlDataReader.GetString(2);
+                ptConfig = sqlDataReader.GetString(2);
                 for (autorenew = 1; autorenew < 4; autorenew++)
                 {
-                    string days = JSON.GetValue(products, "noticedays" + autorenew.ToString());
+                    string days = JSON.GetValue(ptConfig, "noticedays" + autorenew.ToString());
                     if (!Common.IsNum(days))
                     {
                         if (autorenew == 1)
@@ -1673,23 +1645,23 @@ namespace EldaDex.Net.Web
 					days=Common.convertTime2Int(DateTime.Now.AddDays(int.Parse(days))).ToString();
                     if (autorenew == 1)
                     {
-                        sqlDataReader1 = msSQL1.ExecuteSqlRs("select sid from [service_list] where stype=" + serviceType + " and etime<" + days + " and sstatus=0");
+                        innerReader = innerSQL.ExecuteSqlRs("select sid from [service_list] where stype=" + serviceType + " and etime<" + days + " and sstatus=0");
                     }
                     else
                     {
-                        sqlDataReader1 = msSQL1.ExecuteSqlRs("select sid from [service_list] where stype=" + serviceType + " and etime<" + days + " and etime>" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3 and checktime=" + autorenew);
+                        innerReader = innerSQL.ExecuteSqlRs("select sid from [service_list] where stype=" + serviceType + " and etime<" + days + " and etime>" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3 and checktime=" + autorenew);
                     }
-                    while (sqlDataReader1.Read())
+                    while (innerReader.Read())
                     {
-                        symbol = symbol + "," + sqlDataReader1.GetInt32(0);
+                        noticeIDs = noticeIDs + "," + innerReader.GetInt32(0);
                     }
-                    sqlDataReader1.Close();
+                    innerReader.Close();
                 }
             }
             sqlDataReader.Close();
-            if (mySQL.SingleColValue("select sid from [service_list] where etime<" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3") != null)
+            if (msSQL.SingleColValue("select sid from [service_list] where etime<" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3") != null)
             {
-                sqlDataReader = mySQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_renew_failed' and ctype=9");
+                sqlDataReader = msSQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_renew_failed' and ctype=9");
                 if (sqlDataReader.Read())
                 {
                     titleTpl = Common.UnConvertString(sqlDataReader.GetString(0));
@@ -1697,8 +1669,8 @@ namespace EldaDex.Net.Web
                     bodyTpl = Common.UnConvertString(sqlDataReader.GetString(2));
                 }
                 sqlDataReader.Close();
-                string sms_format = mySQL.SingleColValue("select cconfig from [sys_config] where cname='sms_renew_failed' and ctype=9");
-                sqlDataReader = mySQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,autorenew,sname from [service_list] where etime<" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3");
+                string sms_format = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sms_renew_failed' and ctype=9");
+                sqlDataReader = msSQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,autorenew,sname from [service_list] where etime<" + Common.convertTime2Int(DateTime.Now) + " and sstatus=3");
                 while (sqlDataReader.Read())
                 {
                     string sid = sqlDataReader.GetInt32(0).ToString();
@@ -1706,32 +1678,30 @@ namespace EldaDex.Net.Web
                     string serviceType = sqlDataReader.GetInt32(2).ToString();
                     string ssid = sqlDataReader.GetInt32(3).ToString();
                     double sprice = sqlDataReader.GetDouble(4);
-                    int smothod = sqlDataReader.GetInt32(5);
+                    int smethod = sqlDataReader.GetInt32(5);
                     int cycle = sqlDataReader.GetInt32(6);
                     sDueDate = Common.convertInt2Time(sqlDataReader.GetInt32(7));
                     int autorenew = sqlDataReader.GetInt32(8);
                     string sname = sqlDataReader.GetString(9);
                     NameValueCollection formStrings = new NameValueCollection();
                     string resellerID = "0";
-                    sqlDataReader1 = msSQL1.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid=" + uid);
-                    if (sqlDataReader1.Read())
+                    innerReader = innerSQL.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid=" + uid);
+                    if (innerReader.Read())
                     {
                         formStrings["user_id"] = uid;
-                        formStrings["user_name"] = sqlDataReader1.GetString(0);
-                        formStrings["nickname"] = sqlDataReader1.GetString(1);
-                        umail = sqlDataReader1.GetString(2);
+                        formStrings["user_name"] = innerReader.GetString(0);
+                        formStrings["nickname"] = innerReader.GetString(1);
+                        umail = innerReader.GetString(2);
                         formStrings["user_mail"] = umail;
-                        formStrings["user_services"] = sqlDataReader1.GetInt32(3).ToString();
-                        user_balance = sqlDataReader1.GetDouble(4);
+                        formStrings["user_services"] = innerReader.GetInt32(3).ToString();
+                        user_balance = innerReader.GetDouble(4);
                         formStrings["user_balance"] = user_balance.ToString("0.00");
-                        formStrings["user_spending"] = sqlDataReader1.GetDouble(5).ToString("0.00");
-                        long user_mobile = sqlDataReader1.GetInt64(6);
-                        mobiles = user_mobile.ToString();
-                        formStrings["user_mobile"] = mobiles;
-                        int temp = sqlDataReader1.GetInt32(7);
-                        resellerID = temp.ToString();
+                        formStrings["user_spending"] = innerReader.GetDouble(5).ToString("0.00");
+                        mobile = innerReader.GetInt64(6).ToString();
+                        formStrings["user_mobile"] = mobile;
+                        resellerID = innerReader.GetInt32(7).ToString();
                     }
-                    sqlDataReader1.Close();
+                    innerReader.Close();
                     formStrings["service_id"] = sid;
                     formStrings["service_price"] = sprice.ToString("0.00");
                     formStrings["due_date"] = sDueDate.ToString("yyyy-MM-dd HH:mm:ss");
@@ -1743,7 +1713,7 @@ namespace EldaDex.Net.Web
                     formStrings["domain"] = HttpContext.Current.Request.Url.Host;
                     if (resellerID != "0")
                     {
-                        resellerID = msSQL1.SingleColValue("select rcvalue from [reseller_config] where uid=" + resellerID + " and rctype=0 and rcname='base_config'");
+                        resellerID = innerSQL.SingleColValue("select rcvalue from [reseller_config] where uid=" + resellerID + " and rctype=0 and rcname='base_config'");
                         if (resellerID != null)
                         {
                             formStrings["idc_name"] = JSON.GetValue(resellerID, "name");
@@ -1758,26 +1728,26 @@ namespace EldaDex.Net.Web
                     execSQL = "";
                     message = "Service[" + sid + "] Renewal fails.";
                     bool delete_service = true;
-                    if (autorenew == 0 && smothod == 1)
+                    if (autorenew == 0 && smethod == 1)
                     {
                         if (user_balance >= sprice)
                         {
-                            string db_renewing = (SiteHelper.WebCache["is_renew_service_" + sid] == null ? "0" : SiteHelper.WebCache["is_renew_service_" + sid].ToString());
-                            if (db_renewing == "1")
+                            string renewing = (SiteHelper.WebCache["is_renew_service_" + sid] == null ? "0" : SiteHelper.WebCache["is_renew_service_" + sid].ToString());
+                            if (renewing == "1")
                             {
                                 HttpContext.Current.Response.Write("Service " + sid + " are already being renewing!" + "<br />");
                                 continue;
                             }
                             SiteHelper.WebCache["is_renew_service_" + sid] = "1";
-                            NameValueCollection formStrings1 = new NameValueCollection();
-                            formStrings1["uid"] = uid;
-                            formStrings1["serviceid"] = sid;
-                            formStrings1["cycle"] = cycle.ToString();
-                            formStrings1["isAdmin"] = "False";
-                            formStrings1["isReseller"] = "False";
-                            renewResult = Action("renew", formStrings1);
+                            NameValueCollection renewStrings = new NameValueCollection();
+                            renewStrings["uid"] = uid;
+                            renewStrings["serviceid"] = sid;
+                            renewStrings["cycle"] = cycle.ToString();
+                            renewStrings["isAdmin"] = "False";
+                            renewStrings["isReseller"] = "False";
+                            renewResult = Action("renew", renewStrings);
                             //模块更新服务(update_service)只是续费后的可选步骤：到期时间已延长即已扣费续费成功
-                            if (renewResult == "0" || msSQL1.SingleColValue("select etime from [service_list] where sid=" + sid) != Common.convertTime2Int(sDueDate).ToString())
+                            if (renewResult == "0" || innerSQL.SingleColValue("select etime from [service_list] where sid=" + sid) != Common.convertTime2Int(sDueDate).ToString())
                             {
                                 delete_service = false;
                                 message = "";
@@ -1805,13 +1775,13 @@ namespace EldaDex.Net.Web
                     if (delete_service == true)
                     {
                         execSQL = execSQL + "update [service_list] set sstatus=4 where sid=" + sid + ";";
-                        if (sendMaildel == "1")
+                        if (sendMailDel == "1")
                         {
                             execSQL = execSQL + "insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,rtime) values (" + uid + "," + sid + ",1,'" + sent_subject.Replace("'", "''") + "','" + sent_body.Replace("'", "''") + "',5,"+Common.convertTime2Int(DateTime.Now)+");";
                         }
-                        if (sms_setting != "0" && sendSMSdel == "1" && SiteHelper.isMPNumber(mobiles))
+                        if (sms_setting != "0" && sendSMSDel == "1" && SiteHelper.isMPNumber(mobile))
                         {
-                            execSQL += SiteHelper.sendMessages(true, uid, sid, "SMS Sender", sms_body, mobiles, "102", "", false, null, null);
+                            execSQL += SiteHelper.sendMessages(true, uid, sid, "SMS Sender", sms_body, mobile, "102", "", false, null, null);
                         }
                         sprice = 0;
                     }
@@ -1820,16 +1790,16 @@ namespace EldaDex.Net.Web
                         execSQL += "insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(uid) + "," + uid + ",-" + sprice.ToString() + ",'" + message + "',1,-1," + (user_balance - sprice) + ");";
                     }
                     if (execSQL != string.Empty)
-                        msSQL1.ExecuteSql(execSQL);
+                        innerSQL.ExecuteSql(execSQL);
                 }
                 sqlDataReader.Close();
             }
 
-            if (symbol != "0")
+            if (noticeIDs != "0")
             {
-                symbol = symbol.Substring(2);
+                noticeIDs = noticeIDs.Substring(2);
                 execSQL = "";
-                sqlDataReader = mySQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_renew' and ctype=9");
+                sqlDataReader = msSQL.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_renew' and ctype=9");
                 if (sqlDataReader.Read())
                 {
                     titleTpl = Common.UnConvertString(sqlDataReader.GetString(0));
@@ -1837,8 +1807,8 @@ namespace EldaDex.Net.Web
                     bodyTpl = Common.UnConvertString(sqlDataReader.GetString(2));
                 }
                 sqlDataReader.Close();
-                string sms_format = mySQL.SingleColValue("select cconfig from [sys_config] where cname='sms_renew' and ctype=9");
-                sqlDataReader = mySQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,sstatus,sname,checktime from [service_list] where sid in (" + symbol + ")");
+                string sms_format = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sms_renew' and ctype=9");
+                sqlDataReader = msSQL.ExecuteSqlRs("select sid,uid,stype,ssid,sprice,spmothod,spcycle,etime,sstatus,sname,checktime from [service_list] where sid in (" + noticeIDs + ")");
                 while (sqlDataReader.Read())
                 {
                     string sid = sqlDataReader.GetInt32(0).ToString();
@@ -1846,35 +1816,32 @@ namespace EldaDex.Net.Web
                     string serviceType = sqlDataReader.GetInt32(2).ToString();
                     string ssid= sqlDataReader.GetInt32(3).ToString();
                     double sprice= sqlDataReader.GetDouble(4);
-                    int smothod= sqlDataReader.GetInt32(5);
+                    int smethod= sqlDataReader.GetInt32(5);
                     int cycle = sqlDataReader.GetInt32(6);
                     sDueDate = Common.convertInt2Time(sqlDataReader.GetInt32(7));
                     int sstatus = sqlDataReader.GetInt32(8);
                     string sname = sqlDataReader.GetString(9);
-                    int temp = sqlDataReader.GetInt32(10);
-                    int noticeTiems = temp;
+                    int noticeTimes = sqlDataReader.GetInt32(10);
                     if (sstatus == 0)
-                        noticeTiems = 1;
+                        noticeTimes = 1;
                     NameValueCollection formStrings = new NameValueCollection();
                     string resellerID = "0";
-                    sqlDataReader1 = msSQL1.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid=" + uid);
-                    if (sqlDataReader1.Read())
+                    innerReader = innerSQL.ExecuteSqlRs("select uname,name,umail,vcount,balance,total,tel,reseller from [user_list] where uid=" + uid);
+                    if (innerReader.Read())
                     {
                         formStrings["user_id"] = uid;
-                        formStrings["user_name"] = sqlDataReader1.GetString(0);
-                        formStrings["nickname"] = sqlDataReader1.GetString(1);
-                        umail = sqlDataReader1.GetString(2);
+                        formStrings["user_name"] = innerReader.GetString(0);
+                        formStrings["nickname"] = innerReader.GetString(1);
+                        umail = innerReader.GetString(2);
                         formStrings["user_mail"] = umail;
-                        formStrings["user_services"] = sqlDataReader1.GetInt32(3).ToString();
-                        formStrings["user_balance"] = sqlDataReader1.GetDouble(4).ToString("0.00");
-                        formStrings["user_spending"] = sqlDataReader1.GetDouble(5).ToString("0.00");
-                        long user_mobile = sqlDataReader1.GetInt64(6);
-                        mobiles = user_mobile.ToString();
-                        formStrings["user_mobile"] = mobiles;
-                        temp = sqlDataReader1.GetInt32(7);
-                        resellerID = temp.ToString();
+                        formStrings["user_services"] = innerReader.GetInt32(3).ToString();
+                        formStrings["user_balance"] = innerReader.GetDouble(4).ToString("0.00");
+                        formStrings["user_spending"] = innerReader.GetDouble(5).ToString("0.00");
+                        mobile = innerReader.GetInt64(6).ToString();
+                        formStrings["user_mobile"] = mobile;
+                        resellerID = innerReader.GetInt32(7).ToString();
                     }
-                    sqlDataReader1.Close();
+                    innerReader.Close();
                     formStrings["service_id"] = sid;
                     formStrings["service_price"] = sprice.ToString("0.00");
                     formStrings["due_date"] = sDueDate.ToString("yyyy-MM-dd HH:mm:ss");
@@ -1886,7 +1853,7 @@ namespace EldaDex.Net.Web
                     formStrings["domain"] = HttpContext.Current.Request.Url.Host;
                     if (resellerID != "0")
                     {
-                        resellerID = msSQL1.SingleColValue("select rcvalue from [reseller_config] where uid=" + resellerID + " and rctype=0 and rcname='base_config'");
+                        resellerID = innerSQL.SingleColValue("select rcvalue from [reseller_config] where uid=" + resellerID + " and rctype=0 and rcname='base_config'");
                         if (resellerID != null)
                         {
                             formStrings["idc_name"] = JSON.GetValue(resellerID, "name");
@@ -1895,24 +1862,24 @@ namespace EldaDex.Net.Web
                             formStrings["domain"] = JSON.GetValue(resellerID, "domain");
                         }
                     }
-                    formStrings["notice_times"] = noticeTiems.ToString();
+                    formStrings["notice_times"] = noticeTimes.ToString();
                     string sent_subject = SiteHelper.setMsgTags(titleTpl, formStrings);
                     string sent_body = SiteHelper.setMsgTags(bodyTpl, formStrings);
                     string sms_body = SiteHelper.setMsgTags(sms_format, formStrings);
-					noticeTiems++;
-                    execSQL=execSQL+"update [service_list] set sstatus=3,checktime="+noticeTiems+" where sid="+sid+";";
-                    if (sendMailnew == "1")
+					noticeTimes++;
+                    execSQL=execSQL+"update [service_list] set sstatus=3,checktime="+noticeTimes+" where sid="+sid+";";
+                    if (sendMailRenew == "1")
                     {
                         execSQL = execSQL + "insert into [ticket_list] (uid,vid,ttype,ttitle,tcontent,tstatus,rtime) values (" + uid + "," + sid + ",2,'" + sent_subject.Replace("'", "''") + "','" + sent_body.Replace("'", "''") + "',5,"+Common.convertTime2Int(DateTime.Now)+");";
                     }
-                    if (sms_setting != "0" && sendSMSnew == "1" && SiteHelper.isMPNumber(mobiles))
+                    if (sms_setting != "0" && sendSMSRenew == "1" && SiteHelper.isMPNumber(mobile))
                     {
-                        execSQL+= SiteHelper.sendMessages(true, uid, sid, "SMS Sender", sms_body, mobiles, "103", "", false, null, null);
+                        execSQL+= SiteHelper.sendMessages(true, uid, sid, "SMS Sender", sms_body, mobile, "103", "", false, null, null);
                     }
                 }
                 sqlDataReader.Close();
                 if (execSQL != string.Empty)
-                    msSQL1.ExecuteSql(execSQL);
+                    innerSQL.ExecuteSql(execSQL);
             }
             return "";
         }
@@ -1959,7 +1926,7 @@ namespace EldaDex.Net.Web
                     delStrings["forceDelete"] = "1";
                     result = Action("del", delStrings);
                     if (result == "0|0")
-                        result = delStrings["logDes"].ToString();
+                        result = delStrings["logDes"];
                     if (result.StartsWith("-1|"))
                     {
                         result = "Remove expired Service[" + sid + "] error: " + Common.ConvertString(result.Substring(3));
@@ -2077,8 +2044,7 @@ namespace EldaDex.Net.Web
             if (ntp_enabled != "0")
             {
                 Networks networks = new Networks(SiteHelper.mCode());
-                DateTime nd = networks.GetNTP(ntpServer);
-                ntp_time = nd.ToLocalTime();
+                ntp_time = networks.GetNTP(ntpServer).ToLocalTime();
                 if (ntp_time < new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc))
                 {
                     ntp_time = networks.GetNTP("pool.ntp.org").ToLocalTime();
@@ -2086,13 +2052,13 @@ namespace EldaDex.Net.Web
             }
             if (ntp_enabled != "0" && ntp_time > new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc))
             {
-                Hashtable cTxt = new Hashtable();
-                cTxt["server"] = ntpServer;
-                cTxt["enabled"] = ntp_enabled;
-                cTxt["time"] = ntp_time.ToString("yyyy-MM-dd HH:mm:ss");
+                Hashtable ntpConfig = new Hashtable();
+                ntpConfig["server"] = ntpServer;
+                ntpConfig["enabled"] = ntp_enabled;
+                ntpConfig["time"] = ntp_time.ToString("yyyy-MM-dd HH:mm:ss");
 
-                msSQL.ExecuteSql("update [sys_config] set cvalue='" + JSON.Serialize(cTxt) + "' where cname='ntp_setting' and ctype=0;");
-                SiteHelper.WebCache["is_config_ntp_setting"] = JSON.Serialize(cTxt);
+                msSQL.ExecuteSql("update [sys_config] set cvalue='" + JSON.Serialize(ntpConfig) + "' where cname='ntp_setting' and ctype=0;");
+                SiteHelper.WebCache["is_config_ntp_setting"] = JSON.Serialize(ntpConfig);
             }
             HttpContext.Current.Response.Write(ntp_time.ToString() + "<br />");
         }
