@@ -1,561 +1,540 @@
 using System;
-using System.Collections;
-using System.Web;
-using System.Data;
-using System.Data.SqlClient;
-using System.Collections.Specialized;
-using System.Security.Cryptography;
 using System.Text;
-
+using System.Collections.Specialized;
+using System.Data.SqlClient;
+using System.IO;
+using System.Web;
 using EldaDex.Net.Lib;
 
 namespace EldaDex.Net.Web
 {
     public partial class xUser
     {
-        private static void SendVerificationCode()
+        static string passwordSalt = SiteHelper.enkey;
+        static Encryption encryptor = new Encryption(SiteHelper.mCode());
+
+        #region userAction
+
+        public static string Action(string action, NameValueCollection uParam)
         {
-            NameValueCollection nv = HttpContext.Current.Request.QueryString;
-            string vtype = Common.ConvertString(nv["vt"]);
-            string vaction = Common.ConvertString(nv["va"]);
-            if (",sms,email,".IndexOf("," + vtype + ",") < 0) {
-                SiteHelper.responseMsg("Invalid vtype", true);
-            }
-            if (vaction == "")
+            string result = string.Empty;
+            switch (action)
             {
-                SiteHelper.responseMsg("Invalid action", true);
-            }
+                case "adduser":
+                    result = CreateAccount(uParam);  //添加用户
+                    break;
+                case "setuserinfo":
+                    result = UpdateUserProfile(uParam);  //修改用户信息
+                    break;
+                case "deposit":
+                    result = TransferFunds(uParam);  //充值
+                    break;
+                case "getpaylog":
+                    result = BuildPaymentHistory(uParam);
+                    break;
+                case "upgradeusergroup":
+                    result = ProcessUpgrade(uParam); //变更用户分组
+                    break;
+                case "checkcode":
+                    WriteCaptchaImage(uParam); //检查验证码
+                    break;
+                case "saveticket":
+                    result = SubmitTicket(uParam);   //保存用户工单
+                    break;
+                case "getcookies":
+                    result = BuildAuthToken(uParam);   //获取COOKIE值
+                    break;
+                case "send_verification_code":
+                    result = SendStoredVerificationCode(uParam);//发送邮件验证代码
+                    break;
 
-            string cstr = "is_vcode_" + vtype + "_" + vaction + "_";
-
-            MsSQL mCnn = new MsSQL(SiteHelper.mCode());
-            mCnn.OpenConnection(SiteHelper.connString());
-            string RCID = (!Common.IsNum(SiteHelper.getRCID()) ? "0" : SiteHelper.getRCID());
-            if (RCID != "0")
-            {
-                RCID = mCnn.SingleColValue("select uid from [reseller_config] where rcid=" + RCID);
-                if(RCID == null){ RCID = "0";}
             }
-            string enableMSG = mCnn.SingleColValue("select cvalue from [sys_config] where cname='sms'");
-            if (vtype == "sms" && enableMSG == "0")
-            {
-                SiteHelper.responseMsg("SMS vCode disabled", true, mCnn);
-            }
-
-            string uid = "0", tel = "0", umail = String.Empty, mobile_verified = "0", mail_verified = "0";
-            bool isValidate = false;
-            string ACSS = SiteHelper.readConfig("access_control");
-            bool canSendMail = false, canSendSMS = false;
-            string html = String.Empty, sent = "0";
-                if (vaction == "resetps") 
-                {
-                    isValidate = true;
-                    string username = Common.ConvertString(nv["username"]);
-                    if (username == "")
-                    {
-                        SiteHelper.responseMsg("Invalid username or email", true, mCnn);
-                    }
-                    SqlDataReader drReader = mCnn.ExecuteSqlRs("select uid,tel,umail,uconfig,ustatus from [user_list] where " + (username.IndexOf('@') > 0 ? "umail='" + EscapeSql(username) + "'" : "uname='" + EscapeSql(username) + "'"));
-                    if (drReader.Read()){uid = drReader.GetInt32(0).ToString(); tel = drReader.GetInt64(1).ToString(); umail = drReader.GetString(2); mobile_verified = JSON.GetValue(drReader.GetString(3), "mobile_verified"); mail_verified = JSON.GetValue(drReader.GetString(3), "mail_verified"); if(mobile_verified == ""){mobile_verified = "0";} if(mail_verified == ""){mail_verified = "0";} int ustatus = drReader.GetInt32(4);}
-                    drReader.Close();
-                    if (uid == "0")
-                    {
-                        SiteHelper.responseMsg("Invalid username or email", true, mCnn);
-                    }
-                    cstr += uid;
-                    canSendMail = JSON.GetValue(ACSS, "vcode_resetps_email") == "1";
-                    canSendSMS = JSON.GetValue(ACSS, "vcode_resetps_sms") == "1";
-                }
-                else if (vaction == "reg") 
-                {
-                    if (vtype == "email")
-                    {
-                        umail = Common.ConvertString(nv["email"]);
-                        if (!Common.IsEmail(umail))
-                        {
-                            SiteHelper.responseMsg("Invalid email", true, mCnn);
-                        }
-                        if (mCnn.SingleColValue("select uid from [user_list] where umail='" + EscapeSql(umail) + "'") != null)
-                        {
-                            SiteHelper.responseMsg("Email exists", true, mCnn);
-                        }
-                        cstr += encryptor.MD5(umail, SiteHelper.enkey).Substring(8, 16);
-                    }
-                    else
-                    {
-                        tel = Common.ConvertString(nv["mobile"]);
-                        if (!SiteHelper.isMPNumber(tel))
-                        {
-                            SiteHelper.responseMsg("Invalid mobile", true, mCnn);
-                        }
-                        if (mCnn.SingleColValue("select uid from [user_list] where tel=" + tel) != null)
-                        {
-                            SiteHelper.responseMsg("Mobile exists", true, mCnn);
-                        }
-                        cstr += encryptor.MD5(tel, SiteHelper.enkey).Substring(8, 16);
-                    }
-                    canSendMail = JSON.GetValue(ACSS, "vcode_reg_email") == "1";
-                    canSendSMS = JSON.GetValue(ACSS, "vcode_reg_sms") == "1";
-                }
-                else if (vaction == "verifycontact" || vaction == "editcontact") 
-                {
-                    uid = SiteHelper.getUCS("uss", 1);
-                    string current_mobile = "0",current_email = string.Empty;
-                    SqlDataReader drReader = mCnn.ExecuteSqlRs("select tel,umail,uconfig from [user_list] where uid=" + uid);
-                    if(drReader.Read()){current_mobile = drReader.GetInt64(0).ToString();current_email = drReader.GetString(1); mobile_verified = JSON.GetValue(drReader.GetString(2), "mobile_verified"); mail_verified = JSON.GetValue(drReader.GetString(2), "mail_verified"); if(mobile_verified == ""){mobile_verified = "0";} if(mail_verified == ""){mail_verified = "0";}}
-                    drReader.Close();
-                    if (vtype == "email") 
-                    {
-                        umail = Common.ConvertString(nv["email"]);
-                        if (mail_verified == "1")
-                        {
-                            if (umail == "current")
-                            {
-                                umail = current_email;
-                            }
-                            else
-                            {
-                                if (!Common.IsEmail(umail))
-                                {
-                                    SiteHelper.responseMsg("Invalid email", true, mCnn);
-                                }
-                                if (mCnn.SingleColValue("select uid from [user_list] where umail='" + EscapeSql(umail) + "'") != null)
-                                {
-                                    SiteHelper.responseMsg("Email exists", true, mCnn);
-                                }
-                            }
-                        }
-                        else
-                        {
-                            if (!Common.IsEmail(umail))
-                            {
-                                SiteHelper.responseMsg("Invalid email", true, mCnn);
-                            }
-                            if (mCnn.SingleColValue("select uid from [user_list] where uid<>" + uid + " and umail='" + EscapeSql(umail) + "'") != null)
-                            {
-                                SiteHelper.responseMsg("Email exists", true, mCnn);
-                            }
-                        }
-                        cstr += encryptor.MD5(umail, SiteHelper.enkey).Substring(8, 16);
-                    }
-                    else
-                    {
-                        tel = Common.ConvertString(nv["mobile"]);
-                        if (mobile_verified == "1")
-                        {
-                            if (tel == "current")
-                            {
-                                tel = current_mobile;
-                            }
-                            else
-                            {
-                                if (!SiteHelper.isMPNumber(tel))
-                                {
-                                    SiteHelper.responseMsg("Invalid mobile", true, mCnn);
-                                }
-                                if (mCnn.SingleColValue("select uid from [user_list] where tel=" + tel) != null)
-                                {
-                                    SiteHelper.responseMsg("Mobile exists", true, mCnn);
-                                }
-                            }
-                        }
-                        else
-                        {
-                            if (!SiteHelper.isMPNumber(tel))
-                            {
-                                SiteHelper.responseMsg("Invalid mobile", true, mCnn);
-                            }
-                            if (mCnn.SingleColValue("select uid from [user_list] where uid<>" + uid + " and tel=" + tel) != null)
-                            {
-                                SiteHelper.responseMsg("Mobile exists", true, mCnn);
-                            }
-                        }
-                        cstr += encryptor.MD5(tel, SiteHelper.enkey).Substring(8, 16);
-                    }
-                    canSendMail = canSendSMS = true;
-                }
-                else if (vaction == "module") 
-                {
-                    uid = SiteHelper.getUCS("uss", 1);
-                    string moduleid = (Common.IsNum(nv["moduleid"]) ? int.Parse(nv["moduleid"]).ToString() : "0");
-                    isValidate = true;
-                    SqlDataReader drReader = mCnn.ExecuteSqlRs("select tel,umail,uconfig from [user_list] where uid=" + uid);
-                    if (drReader.Read()) { tel = drReader.GetInt64(0).ToString(); umail = drReader.GetString(1); mobile_verified = JSON.GetValue(drReader.GetString(2), "mobile_verified"); mail_verified = JSON.GetValue(drReader.GetString(2), "mail_verified"); if (mobile_verified == "") { mobile_verified = "0"; } if (mail_verified == "") { mail_verified = "0"; } }
-                    drReader.Close();
-                    cstr += moduleid;
-                    NameValueCollection extData = new NameValueCollection();
-                    foreach (string key in nv.AllKeys)
-                    {
-                        extData[key] = Common.ConvertString(nv[key]);
-                    }
-                    extData["action"] = "verification_code";
-                    extData["verificationType"] = vtype;
-                    extData["userID"] = uid;
-                    extData["moduleID"] = moduleid;
-                    extData.Remove("vt");
-                    extData.Remove("va");
-                    html = xModules.Action("getModuleResponse", extData);
-                    extData.Clear();
-                    if (html.StartsWith("0|")) { html = html.Substring(3); }
-                    else { SiteHelper.responseMsg(html, true, mCnn); }
-                    canSendMail = canSendSMS = true;
-                }
-                else if (vaction == "common") 
-                {
-                    uid = SiteHelper.getUCS("uss", 1);
-                    isValidate = true;
-                    SqlDataReader drReader = mCnn.ExecuteSqlRs("select tel,umail,uconfig from [user_list] where uid=" + uid);
-                    if (drReader.Read()) { tel = drReader.GetInt64(0).ToString(); umail = drReader.GetString(1); mobile_verified = JSON.GetValue(drReader.GetString(2), "mobile_verified"); mail_verified = JSON.GetValue(drReader.GetString(2), "mail_verified"); if (mobile_verified == "") { mobile_verified = "0"; } if (mail_verified == "") { mail_verified = "0"; } }
-                    drReader.Close();
-                    cstr += uid;
-                    canSendMail = canSendSMS = true;
-                }
-                else
-                {
-                    SiteHelper.responseMsg("Invalid action", true, mCnn);
-                }
-            // one code a minute to the same address, number or member, kept on the server
-            string lastKey = cstr + "_" + uid + "_lastsend";
-            int last = SiteHelper.WebCache[lastKey] == null ? 0 : (int)SiteHelper.WebCache[lastKey];
-            if (last > Common.convertTime2Int(DateTime.Now.AddMinutes(-1))) {
-                SiteHelper.responseMsg("Time limited", true, mCnn);
-            }
-            if (vtype == "email")
-            {
-                if (!canSendMail)
-                {
-                    SiteHelper.responseMsg("Email vCode disabled", true, mCnn);
-                }
-                if (isValidate && mail_verified == "0")
-                {
-                    SiteHelper.responseMsg("Email is not verified", true, mCnn);
-                }
-                if (html == string.Empty)
-                {
-                    html = Common.RandomString(2);
-                }
-                sent = SendEmailVerificationCode(html, mCnn, uid, umail, RCID);
-            }
-            else if (vtype == "sms") 
-            {
-                if (!canSendSMS)
-                {
-                    SiteHelper.responseMsg("SMS vCode disabled", true, mCnn);
-                }
-                if (isValidate && mobile_verified == "0")
-                {
-                    SiteHelper.responseMsg("Mobile is not verified", true, mCnn);
-                }
-                if (html == string.Empty)
-                {
-                    html = Common.RandomString(2);
-                    html = html.Substring(html.Length - 8);
-                }
-                sent = SendSmsVerificationCode(html, mCnn, uid, tel, RCID);
-            }
-            if (sent != "0")
-            {
-                SiteHelper.responseMsg(sent, true, mCnn);
-            }
-
-            HttpContext.Current.Session[cstr] = html;
-            mCnn.CloseConnection();
-            SiteHelper.WebCache.Insert(lastKey, Common.convertTime2Int(DateTime.Now), null, DateTime.Now.AddMinutes(1), System.Web.Caching.Cache.NoSlidingExpiration);
-            Common.responseMsg("0");
-        }
-
-        private static string SendStoredVerificationCode(NameValueCollection data)
-        {
-            string result = "-1|Invalid vtype";
-            MsSQL mCnn = new MsSQL(SiteHelper.mCode());
-            mCnn.OpenConnection(SiteHelper.connString());
-            if (data["vType"] == "sms")
-            {
-                result = SendSmsVerificationCode(data["vCode"], mCnn, data["userID"], data["mobile"], "0");
-            }
-            else if (data["vType"] == "email")
-            {
-                result = SendEmailVerificationCode(data["vCode"], mCnn, data["userID"], data["email"], "0");
-            }
-            mCnn.CloseConnection();
             return result;
         }
 
-        private static string SendSmsVerificationCode(string code, MsSQL db, string userId, string mobile, string resellerId)
+        public static string Action(string action)
         {
-            if (userId != "0" && mobile == "")
+            NameValueCollection nameValueCollection_0 = HttpContext.Current.Request.QueryString;
+            NameValueCollection nameValueCollection_1 = HttpContext.Current.Request.Form;
+            string result = string.Empty;
+            switch (action)
             {
-                mobile = db.SingleColValue("select tel from [user_list] where uid=" + userId);
-            }
-            string cconfig = db.SingleColValue("select cconfig from [sys_config] where cname='sms_verify' and ctype=9");
-            cconfig = cconfig.Replace("{＄verification_code}", code);
-            NameValueCollection extData = new NameValueCollection();
-            extData["resellerID"] = resellerId;
-            return SiteHelper.sendMessages(false, userId, "0", "SMS Sender", cconfig, mobile, "104", "", false, db, extData);
+                case "reg":
+                    Register(nameValueCollection_1);   //注册用户
+                    break;
+                case "login":
+                    Login(nameValueCollection_1);  //前台登陆
+                    break;
+                case "logout":
+                    Logout(nameValueCollection_0);
+                    break;
+                case "adminlogin":
+                    AuthorizeAdmin(nameValueCollection_0, nameValueCollection_1);//后台登陆
+                    break;
+                case "userHomepage":
+                    result = BuildHomepage(action); //渲染购买人主页
+                    break;
+                case "userinfo":
+                    result = ProcessUserAccountPage(action, nameValueCollection_0, nameValueCollection_1);  //渲染购买人信息展示页
+                    break;
+                case "finance":
+                    result = BuildFinancePage(action, nameValueCollection_0);   //渲染购买人财务信息
+                    break;
+                case "payment":
+                    HandlePayment(nameValueCollection_0);    //跳转到支付页面
+                    break;
+                case "renew":
+                    RenewService(nameValueCollection_0);  //续费
+                    break;
+                case "tklist":
+                    result = BuildTicketList(action, nameValueCollection_0, nameValueCollection_1);  //渲染购买人工单列表
+                    break;
+                case "viewtk":
+                    result = BuildTicketDetail(action, nameValueCollection_0);   //渲染购买人工工单详情
+                    break;
+                case "ut":
+                    result = RenderUserPage(nameValueCollection_0);
+                    break;
+                case "referral":
+                    result = BuildReferralPage(action, nameValueCollection_0);   //渲染用户推荐页
+                    break;
+                case "withdraw":
+                    RequestWithdrawal(nameValueCollection_0);   //提现
+                    break;
+                case "goReferralUrl":
+                    ReferralRedirect(nameValueCollection_0);  //处理推荐URL
+                    break;
+                case "rconfig":
+                    result = ResellerConfigPage(action, nameValueCollection_0, nameValueCollection_1);
+                    break;
+                case "rmuser":
+                    result = UserManagePage(action, nameValueCollection_0, nameValueCollection_1);  //渲染会员修改
+                    break;
+                case "sendvcode":
+                    SendVerificationCode();
+                    break;
+                case "order":
+                    result = HandleRequest(action, nameValueCollection_0);     //渲染购买人下单转移
+                    break;
+                case "myservice":
+                    result = BuildServiceList(action, nameValueCollection_0); //渲染购买人全部订单
+                    break;
+                case "editservice":
+                    SetAutoRenew(nameValueCollection_0);    //编辑订单
+                    break;
+                case "module":
+                    result = ExecuteModuleAction(nameValueCollection_0,nameValueCollection_1);
+                    break;
+				case "upload":
+                    result = ProcessChunkUpload();
+                    break;
+                case "savefile":
+                    result = SaveUploadedFiles(nameValueCollection_0, nameValueCollection_1);
+                    break;
+                case "attachment":
+                    DownloadAttachment(nameValueCollection_0);
+                    break;
+				  case "plugin":
+                    result = RunPlugin(nameValueCollection_0,nameValueCollection_1);
+                    break;
+			}
+            return result;
         }
 
-        private static string SendEmailVerificationCode(string code, MsSQL db, string userId, string email, string resellerId)
+        private static string ProcessChunkUpload()
         {
-            string sname = String.Empty;
-            string cconfig = String.Empty;
-            string cvalue = String.Empty;
-            SqlDataReader drReader = db.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_verify' and ctype=9");
-            if (drReader.Read()) { sname = drReader.GetString(0); cvalue = drReader.GetString(1); cconfig = drReader.GetString(2).Replace("{＄verification_code}", code); }
-            drReader.Close();
-            sname = sname.Replace("{＄user_mail}", email);
-            cconfig = cconfig.Replace("{＄user_mail}", email);
-            NameValueCollection extData = new NameValueCollection();
-            extData["resellerID"] = resellerId;
-            return SiteHelper.sendMessages(false, userId, "0", sname, cconfig, email, "5", JSON.GetValue(cvalue, "sendername"), JSON.GetValue(cvalue, "ishtml") == "1", db, extData);
-        }
-
-        private static string UpdateUserProfile(NameValueCollection data)
-        {
-            bool isAdmin = data["isadmin"] == "true";
-            string uid = (!Common.IsNum(data["uid"]) ? "0" : data["uid"]),
-                   ps = Common.ConvertString(data["ps"]), ps1 = Common.ConvertString(data["ps1"]), ps2 = Common.ConvertString(data["ps2"]),
-                   name = Common.ConvertString(data["name"]), email = Common.ConvertString(data["email"]), tel = (!Common.IsNum(data["tel"]) ? "0" : data["tel"]), qq = (!Common.IsNum(data["qq"]) ? "0" : data["qq"]);
-            if (name.Length > 50) { name = name.Substring(0, 50); }
-            string otherQuery = string.Empty;
-            if (name != string.Empty) { otherQuery += ",name='" + EscapeSql(name) + "'"; }
-            if (ps1 !="" || ps2 !="")
+            string ucs = SiteHelper.getUCS("uss", 1);
+            bool isadmin = SiteHelper.isAdmin();
+            string _action = HttpContext.Current.Request.Headers["action"];
+            string temp_dir = HttpContext.Current.Server.MapPath(SiteHelper.getUploadConfig("get_temp_dir", "prefix"));
+            switch (_action)
             {
-                if (ps1.Length < 6 || ps2.Length < 6)
-                {
-                    return "-1|Invalid password length";
-                }
-                if (ps1 != ps2)
-                {
-                    return "-1|Password does not match";
-                }
-                otherQuery += ",upass='" + encryptor.MD5(ps1, passwordSalt) + "'";
-            }
-            if (email != string.Empty)
-            {
-                if (!Common.IsEmail(email))
-                {
-                    return "-1|Invalid email";
-                }
-                if (email.Length > 255)
-                {
-                    email = email.Substring(0, 255);
-                }
-                otherQuery += ",umail='" + EscapeSql(email) + "'";
-            }
-            if (tel != "0")
-            {
-                if (!SiteHelper.isMPNumber(tel))
-                {
-                    return "-1|Invalid phone number";
-                }
-                otherQuery += ",tel=" + tel;
-            }
-            if (qq != "0")
-            {
-                otherQuery += ",qq=" + qq;
-            }
-
-            string uExtSetting = SiteHelper.readConfig("user_extfield_setting");
-            for (int i = 1; i < SiteHelper.userExtFieldsCount; i++)
-            {
-                string tname = "extfield" + i.ToString();
-                if (JSON.GetValue(uExtSetting, "readonly_" + i.ToString()) == "1" || data[tname] == null)
-                {
-                    continue;
-                }
-                data[tname] = Common.ConvertString(data[tname]);
-                if (JSON.GetValue(uExtSetting, "required_" + i.ToString()) == "1" && data[tname] == "" && !isAdmin)
-                {
-                    return "-1|" + i.ToString() + ".Can not be empty";
-                }
-                if (data[tname].Length > 255) { data[tname] = data[tname].Substring(0, 255); }
-                otherQuery += "," + tname + "='" + EscapeSql(data[tname]) + "'";
-            }
-            ps = encryptor.MD5(ps, passwordSalt);
-            MsSQL mCnn = new MsSQL(SiteHelper.mCode());
-            mCnn.OpenConnection(SiteHelper.connString());
-            if (!isAdmin)
-            {
-                string ps0 = mCnn.SingleColValue("select upass from [user_list] where uid=" + uid);
-                if (ps0 != ps || ps.Length < 6)
-                {
-                    mCnn.CloseConnection();
-                    return "-1|Invalid original password";
-                }
-            }
-            if (email != string.Empty && mCnn.SingleColValue("select uid from [user_list] where uid<>" + uid + " and umail='" + EscapeSql(email) + "'") != null)
-            {
-                mCnn.CloseConnection();
-                return "-1|Email exists";
-            }
-            if (otherQuery != string.Empty)
-            {
-                otherQuery = otherQuery.Substring(1);
-                otherQuery = "update [user_list] set " + otherQuery + " where uid=" + uid;
-                mCnn.ExecuteSql(otherQuery);
-            }
-            mCnn.CloseConnection();
-            return "0";
-        }
-
-        private static string ProcessUserAccountPage(string url, NameValueCollection query, NameValueCollection form)
-        {
-            string uid = SiteHelper.getUCS("uss", 1);
-            StringBuilder myinfoTemplate = null;
-            string action = query["at"];
-            MsSQL mCnn = new MsSQL(SiteHelper.mCode());
-            if (HttpContext.Current.Request.HttpMethod == "POST")
-            {
-                string ps = Common.ConvertString(form["ps"]).ToLower(),
-                        ps1 = Common.ConvertString(form["ps1"]).ToLower(),
-                        ps2 = Common.ConvertString(form["ps2"]).ToLower(),
-                        name = Common.ConvertString(form["name"]),
-                        qq = (Common.IsNum(form["qq"]) ? long.Parse(form["qq"]).ToString() : "0");
-                NameValueCollection otherData = new NameValueCollection();
-                otherData["uid"] = uid;
-                otherData["ps"] = ps;
-                otherData["ps1"] = ps1;
-                otherData["ps2"] = ps2;
-                otherData["name"] = name;
-                otherData["qq"] = qq;
-                otherData["isadmin"] = "false";
-                for (int j = 1; j < SiteHelper.userExtFieldsCount; j++)
-                {
-                    string tname = "extfield" + j.ToString();
-                    otherData[tname] = form[tname];
-                }
-                Common.responseMsg(UpdateUserProfile(otherData));
-            }
-            else
-            {
-                if (action == "mailverify")
-                {
-                    string nemail = Common.ConvertString(query["email"]), ovcode = Common.ConvertString(query["ovcode"]).ToUpper(), nvcode = Common.ConvertString(query["nvcode"]).ToUpper();
-                    if (!Common.IsEmail(nemail)) { SiteHelper.responseMsg("Invalid email", true); }
-                    string cstr = "is_vcode_email_$vAction_", sAction = cstr.Replace("$vAction", "verifycontact") + encryptor.MD5(nemail, SiteHelper.enkey).Substring(8, 16), vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
-                    if (nvcode == "" || vCode == "" || nvcode != vCode) { SiteHelper.responseMsg("Invalid new email vCode", true); }
-                    mCnn.OpenConnection(SiteHelper.connString());
-                    string cemail = string.Empty, cuconfig = string.Empty;
-                    SqlDataReader drReader = mCnn.ExecuteSqlRs("select umail,uconfig from [user_list] where uid=" + uid);
-                    if (drReader.Read()) { cemail = drReader.GetString(0); cuconfig = drReader.GetString(1); }
-                    drReader.Close();
-                    string mailverified = JSON.GetValue(cuconfig, "mail_verified");
-                    if (mailverified == "") { mailverified = "0"; }
-                    if (mailverified == "1")
+                case "ftheme":
+                case "btheme":
+                case "js_plugin":
+                case "attachment":
+                    if (_action != "attachment" && !isadmin) return "-1|No administrative privileges";
+                    int chunk = HttpContext.Current.Request.Params["chunk"] != null ? int.Parse(HttpContext.Current.Request.Params["chunk"]) : 0;
+                    string file_path = HttpContext.Current.Request.Headers["filepath"] == null ? "" : HttpContext.Current.Request.Headers["filepath"]; //文件客户端路径，该参数存在时，直接写到指定路径
+                    string file_name = string.Empty, file_ext = string.Empty, file_fullPath = string.Empty;
+                    if (file_path != "" && isadmin != false)
                     {
-                        sAction = cstr.Replace("$vAction", "editcontact") + encryptor.MD5(cemail, SiteHelper.enkey).Substring(8, 16);
-                        vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
-                        if (ovcode == "" || vCode == "" || ovcode != vCode) { SiteHelper.responseMsg("Invalid original email vCode", true, mCnn); }
-                    }
-                    Hashtable htCfg = new Hashtable();
-                    if (cuconfig != string.Empty) { htCfg = (Hashtable)JSON.Deserialize(cuconfig); }
-                    htCfg["mail_verified"] = "1";
-                    mCnn.ExecuteSql("update [user_list] set umail='" + EscapeSql(nemail) + "',uconfig='" + JSON.Serialize(htCfg) + "' where uid=" + uid);
-                    mCnn.CloseConnection();
-                    Common.responseMsg("0");
-                }
-                else if (action == "mobileverify")
-                {
-                    string nmobile = Common.ConvertString(query["mobile"]), ovcode = Common.ConvertString(query["ovcode"]).ToUpper(), nvcode = Common.ConvertString(query["nvcode"]).ToUpper();
-                    if (!SiteHelper.isMPNumber(nmobile)) { SiteHelper.responseMsg("Invalid mobile", true); }
-                    string cstr = "is_vcode_sms_$vAction_", sAction = cstr.Replace("$vAction", "verifycontact") + encryptor.MD5(nmobile, SiteHelper.enkey).Substring(8, 16), vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
-                    if (nvcode == "" || vCode == "" || nvcode != vCode) { SiteHelper.responseMsg("Invalid new mobile vCode", true); }
-                    mCnn.OpenConnection(SiteHelper.connString());
-                    string ctel = string.Empty, cuconfig = string.Empty;
-                    SqlDataReader drReader = mCnn.ExecuteSqlRs("select tel,uconfig from [user_list] where uid=" + uid);
-                    if (drReader.Read()) { ctel = drReader.GetInt64(0).ToString(); cuconfig = drReader.GetString(1); }
-                    drReader.Close();
-                    string mobileverified = JSON.GetValue(cuconfig, "mobile_verified");
-                    if (mobileverified == "") { mobileverified = "0"; }
-                    if (mobileverified == "1")
-                    {
-                        sAction = cstr.Replace("$vAction", "editcontact") + encryptor.MD5(ctel, SiteHelper.enkey).Substring(8, 16);
-                        vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
-                        if (ovcode == "" || vCode == "" || ovcode != vCode) { SiteHelper.responseMsg("Invalid original mobile vCode", true, mCnn); }
-                    }
-                    Hashtable htCfg = new Hashtable();
-                    if (cuconfig != string.Empty) { htCfg = (Hashtable)JSON.Deserialize(cuconfig); }
-                    htCfg["mobile_verified"] = "1";
-                    mCnn.ExecuteSql("update [user_list] set tel=" + nmobile + ",uconfig='" + JSON.Serialize(htCfg) + "' where uid=" + uid);
-                    mCnn.CloseConnection();
-                    Common.responseMsg("0");
-                }
-                else if (action == "mapi")
-                {
-                    string ac = query["ac"];
-                    string apikey = string.Empty, sql = string.Empty;
-                    mCnn.OpenConnection(SiteHelper.connString());
-                    SqlDataReader drReader = mCnn.ExecuteSqlRs("select apikey,uconfig from [user_list] where uid=" + uid);
-                    drReader.Read();
-                    apikey = drReader.GetString(0);
-                    string uconfig = drReader.GetString(1);
-                    drReader.Close();
-                    switch (ac)
-                    {
-                        case "enable":
-                        case "generate":
-                            byte[] keyBytes = new byte[16];
-                            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider()) { rng.GetBytes(keyBytes); }
-                            apikey = BitConverter.ToString(keyBytes).Replace("-", "").ToLower();
-                            sql = "update [user_list] set apikey='" + apikey + "' where uid=" + uid + ";";
-                            break;
-                        case "disable":
-                            apikey = "";
-                            sql = "update [user_list] set apikey='' where uid=" + uid;
-                            break;
-                        case "send":
-                            break;
-                        default:
-                            apikey = "";
-                            break;
-                    }
-                    string responseMsg = "0|0";
-                    if (apikey != "")
-                    {
-                        string vail_mail = JSON.GetValue(uconfig, "mail_verified");
-                        if (vail_mail != "1")
+                        file_ext = file_path.LastIndexOf(".") < 0 ? "unknow" : file_path.Substring(file_path.LastIndexOf(".") + 1).ToLower();
+                        if (!file_path.StartsWith(SiteHelper.getUploadConfig(_action, "prefix")))
                         {
-                            mCnn.CloseConnection();
-                            Common.responseMsg("-1|Email is not verified");
+                            return "-1|Invalid file path";
                         }
-                        string sname0 = string.Empty, cconfig0 = string.Empty, cvalue0 = string.Empty;
-                        drReader = mCnn.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_apikey' and ctype=9");
-                        if (drReader.Read()) { sname0 = drReader.GetString(0); cvalue0 = drReader.GetString(1); cconfig0 = drReader.GetString(2); }
-                        drReader.Close();
-                        sql += SiteHelper.sendMessages(true, uid, "0", sname0, cconfig0.Replace("{＄apikey}", apikey), "", "3", JSON.GetValue(cvalue0, "sendername"), JSON.GetValue(cvalue0, "ishtml") == "1");
-                        responseMsg = "0|1";
+                        else
+                        {
+                            file_fullPath = HttpContext.Current.Server.MapPath(file_path);
+                            file_fullPath = file_fullPath.Replace("..", "");    //过滤一些特殊字符，防止越界访问
+                            if (!IsInsideFolder(file_fullPath, HttpContext.Current.Server.MapPath(SiteHelper.getUploadConfig(_action, "prefix"))))
+                            {
+                                return "-1|Invalid file path";
+                            }
+                        }
                     }
-                    if (sql != string.Empty)
+                    else
                     {
-                        mCnn.ExecuteSql(sql);
+
+                        file_name = HttpContext.Current.Request.Params["name"] != null ?
+                        Common.ConvertString(HttpContext.Current.Request.Params["name"].ToLower()) :
+                        "temp.jpg";
+
+                        file_name = file_name.Replace("..", "");    //过滤一些特殊字符，防止越界访问，指定名称时此过滤相当重要。
+
+                        file_ext = file_name.LastIndexOf(".") < 0 ? "unknow" : file_name.Substring(file_name.LastIndexOf(".") + 1).ToLower();
+                        file_fullPath = temp_dir + encryptor.MD5(file_name, passwordSalt).ToLower() + "." + file_ext; //保存文件到临时文件夹。
                     }
-                    mCnn.CloseConnection();
-                    Common.responseMsg(responseMsg);
-                }
-                myinfoTemplate = new StringBuilder(SiteHelper.readTP("user", "userinfo"));
-                mCnn.OpenConnection(SiteHelper.connString());
-                string utype = string.Empty, rcid = "0", suid = "0", apiconfig = string.Empty;
-                SqlDataReader drReader1 = mCnn.ExecuteSqlRs("select utype,apikey,reseller,sutype from [user_list] where uid=" + uid);
-                if (drReader1.Read()) { utype = drReader1.GetInt32(0).ToString(); apiconfig = drReader1.GetString(1); rcid = drReader1.GetInt32(2).ToString(); suid = drReader1.GetInt32(3).ToString(); }
-                drReader1.Close();
-                if (apiconfig != "") { apiconfig = "1"; } else { apiconfig = "0"; }
-                string gname;
-                if (rcid != "0" && suid != "0")
+                    string _exts = "," + SiteHelper.getUploadConfig(_action, "exts") + ",";
+                    if (_exts.IndexOf("," + file_ext + ",") < 0)
+                    {
+                        AppendLog(temp_dir, "UserID:" + ucs + "\r\nUserIP:" + HttpContext.Current.Request.UserHostAddress + "\r\nMessage: Invalid file type:" + file_fullPath);
+                        return "-1|Invalid file format|" + file_ext;
+                    }
+                    else
+                    {
+                        FileStream fStream = new FileStream(file_fullPath, chunk == 0 ? FileMode.Create : FileMode.Append);
+                        try
+                        {
+                            byte[] data = null;
+                            if (HttpContext.Current.Request.ContentType == "application/octet-stream" && HttpContext.Current.Request.ContentLength > 0)
+                            {
+                                data = new byte[HttpContext.Current.Request.InputStream.Length];
+                                HttpContext.Current.Request.InputStream.Read(data, 0, data.Length);
+                            }
+                            else if (HttpContext.Current.Request.ContentType.Contains("multipart/form-data") && HttpContext.Current.Request.Files.Count > 0 && HttpContext.Current.Request.Files[0].ContentLength > 0)
+                            {
+                                data = new byte[HttpContext.Current.Request.Files[0].InputStream.Length];
+                                HttpContext.Current.Request.Files[0].InputStream.Read(data, 0, data.Length);
+                            }
+                            if (data != null)
+                            {
+                                fStream.Write(data, 0, data.Length);
+                            }
+                        }
+                        finally
+                        {
+                            fStream.Close();
+                            fStream.Dispose();
+                        }
+                        return "0";
+                    }
+                default:
+                    return "It works!";
+            }
+        }
+
+        private static string SaveUploadedFiles(NameValueCollection nameValueCollection_0, NameValueCollection nameValueCollection_1)
+        {
+            string ucs = SiteHelper.getUCS("uss", 1);
+            bool isadmin = SiteHelper.isAdmin();
+
+            string atype = EldaDex.Net.Lib.Common.IsNum(nameValueCollection_1["atype"]) ? (int.Parse(nameValueCollection_1["atype"])).ToString() : "1";
+            string asid = EldaDex.Net.Lib.Common.IsNum(nameValueCollection_1["asid"]) ? (int.Parse(nameValueCollection_1["asid"])).ToString() : "0";
+            int uploader_count = !EldaDex.Net.Lib.Common.IsNum(nameValueCollection_1["uploader_count"]) ? 0 : int.Parse(nameValueCollection_1["uploader_count"]);
+            string dir = nameValueCollection_1["dir"] == null ? "" : nameValueCollection_1["dir"];
+            if (!Common.CheckChar(dir))
+            {
+                return "-1|Invalid folder name";
+            }
+            bool unzip = nameValueCollection_1["unzip"] == "1";
+            string _action = nameValueCollection_0["upload_action"];
+            string result = string.Empty;
+            bool isAttachment = false;
+            MsSQL mssql = new MsSQL(SiteHelper.mCode());
+            mssql.OpenConnection(SiteHelper.connString());
+            switch (_action)
+            {
+                case "ftheme":
+                case "btheme":
+                case "js_plugin":
+                    if (!isadmin)
+                    {
+                        SiteHelper.responseMsg("No administrative privileges", true, mssql);
+                    }
+                    break;
+                case "attachment":
+                    if (uploader_count <= 0)
+                    {
+                        SiteHelper.responseMsg("Please upload the files", true, mssql);
+                    }
+                    dir = DateTime.Now.ToString("yyyy/MM/dd");
+                    unzip = false;
+                    isAttachment = true;
+                    if (atype == "1")
+                    {
+                        if (mssql.SingleColValue("select uid from [ticket_list] where tid=" + asid) != ucs)
+                        {
+                            if (!isadmin)
+                            {
+                                SiteHelper.responseMsg("Authentication failed", true, mssql);
+                            }
+                        }
+                    }
+                    else
+                    {
+                        SiteHelper.responseMsg("Invalid attachment type", true, mssql);
+                    }
+                    break;
+                default:
+                    SiteHelper.responseMsg("Invalid action", true, mssql);
+                    break;
+            }
+            try
+            {
+                string unzipPassword = ("." + SiteHelper.getUploadConfig(_action, "exts") + "$;").Replace(",", "$;.");
+                string typeWhiteList = "," + SiteHelper.getUploadConfig(_action, "exts") + ",";
+                int file_count = 0;
+                string up_file_name = string.Empty, file_path = string.Empty, file_name = string.Empty, up_file_ext = string.Empty, file_ext = string.Empty;
+                NameValueCollection filistData = new NameValueCollection();
+                string temp_path = HttpContext.Current.Server.MapPath(SiteHelper.getUploadConfig("get_temp_dir", "prefix"));
+
+                string save_dir = SiteHelper.getUploadConfig(_action, "prefix") + dir + "/";
+                filistData["dir"] = save_dir;
+
+                save_dir = HttpContext.Current.Server.MapPath(save_dir);
+
+                if (!Directory.Exists(save_dir))
                 {
-                    suid = mCnn.SingleColValue("select rcvalue from [reseller_config] where rcid=" + suid + " and uid=" + rcid + " and rctype=4");
-                    gname = JSON.GetValue(suid, "gname");
+                    Directory.CreateDirectory(save_dir);
+                }
+                long filesize = 0;
+                for (int i = 0; i < uploader_count; i++)
+                {
+                    up_file_name = Common.ConvertString(nameValueCollection_1["uploader_" + i.ToString() + "_tmpname"]).ToLower();
+                    file_name = Common.ConvertString(nameValueCollection_1["uploader_" + i.ToString() + "_name"]).ToLower();
+                    up_file_name = up_file_name.Replace("..", "").Replace("/", "");
+                    file_name = file_name.Replace("..", "").Replace("/", "");
+                    if (up_file_name.IndexOf(".") < 0 || file_name.IndexOf(".") < 0)
+                    {
+                        continue;
+                    }
+                    up_file_ext = up_file_name.Substring(up_file_name.LastIndexOf(".") + 1);
+                    file_ext = file_name.Substring(file_name.LastIndexOf(".") + 1);
+                    if (typeWhiteList.IndexOf("," + up_file_ext + ",") < 0 || typeWhiteList.IndexOf("," + file_ext + ",") < 0)
+                    {
+                        continue;
+                    }
+                    up_file_name = encryptor.MD5(up_file_name, passwordSalt).ToLower() + "." + file_ext;
+                    file_path = temp_path + up_file_name;
+
+                    if (File.Exists(file_path)) //临时文件是存在的。
+                    {
+                        filesize = new FileInfo(file_path).Length / 1024;
+                        if (file_ext == "zip" && unzip != false)
+                        {
+                            if (ZipEntriesInsideFolder(file_path, save_dir))
+                            {
+                                new ICSharpCode.SharpZipLib.Zip.FastZip().ExtractZip(file_path, save_dir, unzipPassword);
+                            }
+                        }
+                        else
+                        {
+                            if (isAttachment)
+                            {
+                                if (File.Exists(save_dir + up_file_name))
+                                {
+                                    File.Delete(save_dir + up_file_name);
+                                }
+                                File.Move(file_path, save_dir + up_file_name);
+                            }
+                            else
+                            {
+                                if (File.Exists(save_dir + file_name))
+                                {
+                                    File.Delete(save_dir + file_name);
+                                }
+                                File.Move(file_path, save_dir + file_name);
+                            }
+                        }
+                        File.Delete(file_path);
+                        filistData["tempfile_" + i.ToString()] = up_file_name;
+                        filistData["file_" + i.ToString()] = file_name;
+                        filistData["filesize_" + i.ToString()] = filesize.ToString();
+                        file_count++;
+                    }
+
+                }
+                filistData["file_count"] = file_count.ToString();
+                if (_action == "attachment")
+                {
+                    if (file_count > 0)
+                    {
+                        for (int i = 0; i < uploader_count; i++)
+                        {
+                            if (filistData["file_" + i.ToString()] == null)
+                            {
+                                continue;
+                            }
+                            mssql.ExecuteSql("insert into [attachment_list] (atype,asid,aname,aurl,atime,extfield1) values (" +
+                                atype + "," + asid + ",'" + filistData["file_" + i.ToString()].Replace("'", "''") + "','" +
+                                filistData["dir"] + filistData["tempfile_" + i.ToString()] + "'," +
+                                Common.convertTime2Int(DateTime.Now).ToString() + "," + filistData["filesize_" + i.ToString()] + ")");
+                        }
+                        if (atype == "1")
+                        {
+                            mssql.ExecuteSql("update [ticket_list] set attcount=(select count(aid) from [attachment_list] where atype=" + atype + " and asid=" + asid + ") where tid=" + asid);
+                        }
+                    }
+                    result = "0|" + filistData["file_count"];
                 }
                 else
                 {
-                    gname = mCnn.SingleColValue("select tname from [utype_list] where utype=" + utype);
+                    result = "0|" + JSON.Serialize(filistData);
                 }
-                utype = Ajax.getAjax("user", uid, false, false, false, "", "", "", mCnn);
-                utype = utype.Replace("/", "\\/");
-                string ACSS = SiteHelper.readConfig("access_control");
-                myinfoTemplate.Replace("{$eldadex_ufsetting}", SiteHelper.readConfig("user_extfield_setting")).Replace("{$eldadex_ufcount}", SiteHelper.userExtFieldsCount.ToString()).Replace("{$eldadex_userinfo}", utype).Replace("{$eldadex_tname}", gname).Replace("{$eldadex_apiEnabled}", apiconfig).Replace("{$eldadex_verification_sms}", JSON.GetValue(ACSS, "verification_sms")).Replace("{$eldadex_verification_email}", JSON.GetValue(ACSS, "verification_email")).Replace("{$eldadex_verification_manual}", JSON.GetValue(ACSS, "verification_manual"));
-                mCnn.CloseConnection();
             }
-            return myinfoTemplate.ToString();
+            finally
+            {
+                mssql.CloseConnection();
+            }
+            return result;
         }
+
+        private static void DownloadAttachment(NameValueCollection nameValueCollection_0)
+        {
+            HttpContext.Current.Response.ClearHeaders();
+            HttpContext.Current.Response.ClearContent();
+            string ucs = SiteHelper.getUCS("uss", 1);
+            bool isadmin = SiteHelper.isAdmin();
+            string id = !EldaDex.Net.Lib.Common.IsNum(nameValueCollection_0["id"]) ? "0" : int.Parse(nameValueCollection_0["id"]).ToString();
+
+            string filename = string.Empty,
+                file_fullPath = string.Empty;
+
+            MsSQL mssql = new MsSQL(SiteHelper.mCode());
+            mssql.OpenConnection(SiteHelper.connString());
+            if (id != "0")
+            {
+                string resultDataArray = Ajax.getAjax("attachment", ucs, isadmin, isadmin, false, id, "", "", mssql);
+                if (resultDataArray != "")
+                {
+                    filename = EldaDex.Net.Lib.JSON.GetValue(resultDataArray, "aname");
+                    file_fullPath = mssql.SingleColValue("select aurl from [attachment_list] where aid=" + id);
+                }
+            }
+            mssql.CloseConnection();
+
+            if (filename == string.Empty)
+            {
+                Common.ShowMessage("您下载的文件并不存在！", "back", "", true);
+            }
+            Stream fStream = null;
+            try
+            {
+                byte[] readFile = new byte[100000];
+                fStream = new FileStream(HttpContext.Current.Server.MapPath(file_fullPath), FileMode.Open, FileAccess.Read, FileShare.Read);
+                long dataToRead = fStream.Length;
+                HttpContext.Current.Response.ContentType = "application/octet-stream";
+                HttpContext.Current.Response.AddHeader("Content-Disposition", "attachment;Content-Length=" + dataToRead.ToString() + "; filename=" + filename);
+                while (dataToRead > 0)
+                {
+                    if (HttpContext.Current.Response.IsClientConnected)
+                    {
+                        int length = fStream.Read(readFile, 0, 100000);
+                        HttpContext.Current.Response.OutputStream.Write(readFile, 0, length);
+                        HttpContext.Current.Response.Flush();
+                        readFile = new byte[100000];
+                        dataToRead = dataToRead - length;
+                    }
+                    else
+                    {
+                        dataToRead = -1;
+                    }
+                }
+            }
+            catch
+            {
+                Common.ShowMessage("附件下载错误！", "back", "", false);
+            }
+            finally
+            {
+                if (fStream != null)
+                {
+                    fStream.Close();
+                    fStream.Dispose();
+                }
+            }
+            HttpContext.Current.Response.End();
+        }
+
+        private static bool IsInsideFolder(string path, string folder)
+        {
+            try
+            {
+                string root = Path.GetFullPath(folder);
+                if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                {
+                    root += Path.DirectorySeparatorChar;
+                }
+                return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static bool ZipEntriesInsideFolder(string zipPath, string folder)
+        {
+            using (ICSharpCode.SharpZipLib.Zip.ZipFile zipFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipPath))
+            {
+                foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry entry in zipFile)
+                {
+                    string entryName = entry.Name.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar);
+                    string target;
+                    try
+                    {
+                        target = Path.Combine(folder, entryName);
+                    }
+                    catch (Exception)
+                    {
+                        return false;
+                    }
+                    if (Path.IsPathRooted(entryName) || !IsInsideFolder(target, folder))
+                    {
+                        return false;
+                    }
+                }
+            }
+            return true;
+        }
+
+        private static string AppendLog(string _path, string log)
+        {
+            File.AppendAllText(_path + "log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + log + "\r\n-------------------------------------------\r\n");
+            return log;
+        }
+
+        private static string BuildHomepage(string action)
+        {
+            string ucs = SiteHelper.getUCS("uss", 1);
+            StringBuilder tp = new StringBuilder(SiteHelper.readTP("user", "homepage"));
+            MsSQL mssql = new MsSQL(SiteHelper.mCode());
+            mssql.OpenConnection(SiteHelper.connString());
+            SqlDataReader reader = mssql.ExecuteSqlRs("select name,vcount,balance,total,utype from [user_list] where uid=" + ucs);
+            string name = string.Empty, utype = "0";
+            if (reader.Read())
+            {
+                name = reader.GetString(0);
+                if (name == "")
+                {
+                    name = "<strong><a href=\"?c=userinfo\">未设置</a></strong>";
+                }
+                tp.Replace("{$eldadex_name}", name).Replace("{$eldadex_serviceCount}", reader.GetInt32(1).ToString());
+                tp.Replace("{$eldadex_balance}", reader.GetDouble(2).ToString("0.00")).Replace("{$eldadex_total}", reader.GetDouble(3).ToString("0.00"));
+                utype = reader.GetInt32(4).ToString();
+            }
+            reader.Close();
+            tp.Replace("{$eldadex_utype}", mssql.SingleColValue("select tname from [utype_list] where utype=" + utype));
+            tp.Replace("{$eldadex_scount_0}", mssql.SingleColValue("select count(sid) from [service_list] where uid=" + ucs + " and sstatus=0"));
+            tp.Replace("{$eldadex_scount_3}", mssql.SingleColValue("select count(sid) from [service_list] where uid=" + ucs + " and sstatus=3"));
+            tp.Replace("{$eldadex_scount_4}", mssql.SingleColValue("select count(sid) from [service_list] where uid=" + ucs + " and sstatus=4"));
+            mssql.CloseConnection();
+            return tp.ToString();
+        }
+
+        #endregion
+
     }
 }
