@@ -54,88 +54,88 @@ namespace EldaDex.Net.Web
 
         public static string Action(string action)
         {
-            NameValueCollection nameValueCollection_0 = HttpContext.Current.Request.QueryString;
-            NameValueCollection nameValueCollection_1 = HttpContext.Current.Request.Form;
+            NameValueCollection query = HttpContext.Current.Request.QueryString;
+            NameValueCollection form = HttpContext.Current.Request.Form;
             string result = string.Empty;
             switch (action)
             {
                 case "reg":
-                    Register(nameValueCollection_1);   //注册用户
+                    Register(form);   //注册用户
                     break;
                 case "login":
-                    Login(nameValueCollection_1);  //前台登陆
+                    Login(form);  //前台登陆
                     break;
                 case "logout":
-                    Logout(nameValueCollection_0);
+                    Logout(query);
                     break;
                 case "adminlogin":
-                    AuthorizeAdmin(nameValueCollection_0, nameValueCollection_1);//后台登陆
+                    AuthorizeAdmin(query, form);//后台登陆
                     break;
                 case "userHomepage":
                     result = BuildHomepage(action); //渲染购买人主页
                     break;
                 case "userinfo":
-                    result = ProcessUserAccountPage(action, nameValueCollection_0, nameValueCollection_1);  //渲染购买人信息展示页
+                    result = ProcessUserAccountPage(action, query, form);  //渲染购买人信息展示页
                     break;
                 case "finance":
-                    result = BuildFinancePage(action, nameValueCollection_0);   //渲染购买人财务信息
+                    result = BuildFinancePage(action, query);   //渲染购买人财务信息
                     break;
                 case "payment":
-                    HandlePayment(nameValueCollection_0);    //跳转到支付页面
+                    HandlePayment(query);    //跳转到支付页面
                     break;
                 case "renew":
-                    RenewService(nameValueCollection_0);  //续费
+                    RenewService(query);  //续费
                     break;
                 case "tklist":
-                    result = BuildTicketList(action, nameValueCollection_0, nameValueCollection_1);  //渲染购买人工单列表
+                    result = BuildTicketList(action, query, form);  //渲染购买人工单列表
                     break;
                 case "viewtk":
-                    result = BuildTicketDetail(action, nameValueCollection_0);   //渲染购买人工工单详情
+                    result = BuildTicketDetail(action, query);   //渲染购买人工工单详情
                     break;
                 case "ut":
-                    result = RenderUserPage(nameValueCollection_0);
+                    result = RenderUserPage(query);
                     break;
                 case "referral":
-                    result = BuildReferralPage(action, nameValueCollection_0);   //渲染用户推荐页
+                    result = BuildReferralPage(action, query);   //渲染用户推荐页
                     break;
                 case "withdraw":
-                    RequestWithdrawal(nameValueCollection_0);   //提现
+                    RequestWithdrawal(query);   //提现
                     break;
                 case "goReferralUrl":
-                    ReferralRedirect(nameValueCollection_0);  //处理推荐URL
+                    ReferralRedirect(query);  //处理推荐URL
                     break;
                 case "rconfig":
-                    result = ResellerConfigPage(action, nameValueCollection_0, nameValueCollection_1);
+                    result = ResellerConfigPage(action, query, form);
                     break;
                 case "rmuser":
-                    result = UserManagePage(action, nameValueCollection_0, nameValueCollection_1);  //渲染会员修改
+                    result = UserManagePage(action, query, form);  //渲染会员修改
                     break;
                 case "sendvcode":
                     SendVerificationCode();
                     break;
                 case "order":
-                    result = HandleRequest(action, nameValueCollection_0);     //渲染购买人下单转移
+                    result = HandleRequest(action, query);     //渲染购买人下单转移
                     break;
                 case "myservice":
-                    result = BuildServiceList(action, nameValueCollection_0); //渲染购买人全部订单
+                    result = BuildServiceList(action, query); //渲染购买人全部订单
                     break;
                 case "editservice":
-                    SetAutoRenew(nameValueCollection_0);    //编辑订单
+                    SetAutoRenew(query);    //编辑订单
                     break;
                 case "module":
-                    result = ExecuteModuleAction(nameValueCollection_0,nameValueCollection_1);
+                    result = ExecuteModuleAction(query,form);
                     break;
 				case "upload":
                     result = ProcessChunkUpload();
                     break;
                 case "savefile":
-                    result = SaveUploadedFiles(nameValueCollection_0, nameValueCollection_1);
+                    result = SaveUploadedFiles(query, form);
                     break;
                 case "attachment":
-                    DownloadAttachment(nameValueCollection_0);
+                    DownloadAttachment(query);
                     break;
 				  case "plugin":
-                    result = RunPlugin(nameValueCollection_0,nameValueCollection_1);
+                    result = RunPlugin(query,form);
                     break;
 			}
             return result;
@@ -225,21 +225,21 @@ namespace EldaDex.Net.Web
             }
         }
 
-        private static string SaveUploadedFiles(NameValueCollection nameValueCollection_0, NameValueCollection nameValueCollection_1)
+        private static string SaveUploadedFiles(NameValueCollection query, NameValueCollection form)
         {
             string ucs = SiteHelper.getUCS("uss", 1);
             bool isadmin = SiteHelper.isAdmin();
 
-            string atype = EldaDex.Net.Lib.Common.IsNum(nameValueCollection_1["atype"]) ? (int.Parse(nameValueCollection_1["atype"])).ToString() : "1";
-            string asid = EldaDex.Net.Lib.Common.IsNum(nameValueCollection_1["asid"]) ? (int.Parse(nameValueCollection_1["asid"])).ToString() : "0";
-            int uploader_count = !EldaDex.Net.Lib.Common.IsNum(nameValueCollection_1["uploader_count"]) ? 0 : int.Parse(nameValueCollection_1["uploader_count"]);
-            string dir = nameValueCollection_1["dir"] == null ? "" : nameValueCollection_1["dir"];
+            string atype = Common.IsNum(form["atype"]) ? (int.Parse(form["atype"])).ToString() : "1";
+            string asid = Common.IsNum(form["asid"]) ? (int.Parse(form["asid"])).ToString() : "0";
+            int uploader_count = !Common.IsNum(form["uploader_count"]) ? 0 : int.Parse(form["uploader_count"]);
+            string dir = form["dir"] == null ? "" : form["dir"];
             if (!Common.CheckChar(dir))
             {
                 return "-1|Invalid folder name";
             }
-            bool unzip = nameValueCollection_1["unzip"] == "1";
-            string _action = nameValueCollection_0["upload_action"];
+            bool unzip = form["unzip"] == "1";
+            string _action = query["upload_action"];
             string result = string.Empty;
             bool isAttachment = false;
             MsSQL mssql = new MsSQL(SiteHelper.mCode());
@@ -283,15 +283,15 @@ namespace EldaDex.Net.Web
             }
             try
             {
-                string unzipPassword = ("." + SiteHelper.getUploadConfig(_action, "exts") + "$;").Replace(",", "$;.");
+                string fileFilter = ("." + SiteHelper.getUploadConfig(_action, "exts") + "$;").Replace(",", "$;.");
                 string typeWhiteList = "," + SiteHelper.getUploadConfig(_action, "exts") + ",";
                 int file_count = 0;
                 string up_file_name = string.Empty, file_path = string.Empty, file_name = string.Empty, up_file_ext = string.Empty, file_ext = string.Empty;
-                NameValueCollection filistData = new NameValueCollection();
+                NameValueCollection fileList = new NameValueCollection();
                 string temp_path = HttpContext.Current.Server.MapPath(SiteHelper.getUploadConfig("get_temp_dir", "prefix"));
 
                 string save_dir = SiteHelper.getUploadConfig(_action, "prefix") + dir + "/";
-                filistData["dir"] = save_dir;
+                fileList["dir"] = save_dir;
 
                 save_dir = HttpContext.Current.Server.MapPath(save_dir);
 
@@ -302,8 +302,8 @@ namespace EldaDex.Net.Web
                 long filesize = 0;
                 for (int i = 0; i < uploader_count; i++)
                 {
-                    up_file_name = Common.ConvertString(nameValueCollection_1["uploader_" + i.ToString() + "_tmpname"]).ToLower();
-                    file_name = Common.ConvertString(nameValueCollection_1["uploader_" + i.ToString() + "_name"]).ToLower();
+                    up_file_name = Common.ConvertString(form["uploader_" + i.ToString() + "_tmpname"]).ToLower();
+                    file_name = Common.ConvertString(form["uploader_" + i.ToString() + "_name"]).ToLower();
                     up_file_name = up_file_name.Replace("..", "").Replace("/", "");
                     file_name = file_name.Replace("..", "").Replace("/", "");
                     if (up_file_name.IndexOf(".") < 0 || file_name.IndexOf(".") < 0)
@@ -326,7 +326,7 @@ namespace EldaDex.Net.Web
                         {
                             if (ZipEntriesInsideFolder(file_path, save_dir))
                             {
-                                new ICSharpCode.SharpZipLib.Zip.FastZip().ExtractZip(file_path, save_dir, unzipPassword);
+                                new ICSharpCode.SharpZipLib.Zip.FastZip().ExtractZip(file_path, save_dir, fileFilter);
                             }
                         }
                         else
@@ -349,39 +349,39 @@ namespace EldaDex.Net.Web
                             }
                         }
                         File.Delete(file_path);
-                        filistData["tempfile_" + i.ToString()] = up_file_name;
-                        filistData["file_" + i.ToString()] = file_name;
-                        filistData["filesize_" + i.ToString()] = filesize.ToString();
+                        fileList["tempfile_" + i.ToString()] = up_file_name;
+                        fileList["file_" + i.ToString()] = file_name;
+                        fileList["filesize_" + i.ToString()] = filesize.ToString();
                         file_count++;
                     }
 
                 }
-                filistData["file_count"] = file_count.ToString();
+                fileList["file_count"] = file_count.ToString();
                 if (_action == "attachment")
                 {
                     if (file_count > 0)
                     {
                         for (int i = 0; i < uploader_count; i++)
                         {
-                            if (filistData["file_" + i.ToString()] == null)
+                            if (fileList["file_" + i.ToString()] == null)
                             {
                                 continue;
                             }
                             mssql.ExecuteSql("insert into [attachment_list] (atype,asid,aname,aurl,atime,extfield1) values (" +
-                                atype + "," + asid + ",'" + filistData["file_" + i.ToString()].Replace("'", "''") + "','" +
-                                filistData["dir"] + filistData["tempfile_" + i.ToString()] + "'," +
-                                Common.convertTime2Int(DateTime.Now).ToString() + "," + filistData["filesize_" + i.ToString()] + ")");
+                                atype + "," + asid + ",'" + fileList["file_" + i.ToString()].Replace("'", "''") + "','" +
+                                fileList["dir"] + fileList["tempfile_" + i.ToString()] + "'," +
+                                Common.convertTime2Int(DateTime.Now).ToString() + "," + fileList["filesize_" + i.ToString()] + ")");
                         }
                         if (atype == "1")
                         {
                             mssql.ExecuteSql("update [ticket_list] set attcount=(select count(aid) from [attachment_list] where atype=" + atype + " and asid=" + asid + ") where tid=" + asid);
                         }
                     }
-                    result = "0|" + filistData["file_count"];
+                    result = "0|" + fileList["file_count"];
                 }
                 else
                 {
-                    result = "0|" + JSON.Serialize(filistData);
+                    result = "0|" + JSON.Serialize(fileList);
                 }
             }
             finally
@@ -391,13 +391,13 @@ namespace EldaDex.Net.Web
             return result;
         }
 
-        private static void DownloadAttachment(NameValueCollection nameValueCollection_0)
+        private static void DownloadAttachment(NameValueCollection query)
         {
             HttpContext.Current.Response.ClearHeaders();
             HttpContext.Current.Response.ClearContent();
             string ucs = SiteHelper.getUCS("uss", 1);
             bool isadmin = SiteHelper.isAdmin();
-            string id = !EldaDex.Net.Lib.Common.IsNum(nameValueCollection_0["id"]) ? "0" : int.Parse(nameValueCollection_0["id"]).ToString();
+            string id = !Common.IsNum(query["id"]) ? "0" : int.Parse(query["id"]).ToString();
 
             string filename = string.Empty,
                 file_fullPath = string.Empty;
@@ -409,7 +409,7 @@ namespace EldaDex.Net.Web
                 string resultDataArray = Ajax.getAjax("attachment", ucs, isadmin, isadmin, false, id, "", "", mssql);
                 if (resultDataArray != "")
                 {
-                    filename = EldaDex.Net.Lib.JSON.GetValue(resultDataArray, "aname");
+                    filename = JSON.GetValue(resultDataArray, "aname");
                     file_fullPath = mssql.SingleColValue("select aurl from [attachment_list] where aid=" + id);
                 }
             }
