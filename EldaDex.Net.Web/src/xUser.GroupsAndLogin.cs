@@ -8,7 +8,7 @@ namespace EldaDex.Net.Web
     public partial class xUser
     {
 
-        private static string RenderUserPage(NameValueCollection parameters)
+        private static string BuildUserGroupPage(NameValueCollection parameters)
         {
             string userId = SiteHelper.getUCS("uss", 1);
             System.Text.StringBuilder stringBuilder = null;

@@ -503,7 +503,7 @@ namespace EldaDex.Net.Web
             }
             return num;
         }
-        private static string HandleRequest(string rawurl, NameValueCollection nameValueCollection_0)
+        private static string BuildOrderPage(string rawurl, NameValueCollection nameValueCollection_0)
         {
             //get public value
             string siteReferer = rawurl;

@@ -264,7 +264,7 @@ namespace EldaDex.Net.Web
             Common.responseMsg("0");
         }
 
-        private static string SendStoredVerificationCode(NameValueCollection data)
+        private static string SendSuppliedVerificationCode(NameValueCollection data)
         {
             string result = "-1|Invalid vtype";
             MsSQL mCnn = new MsSQL(SiteHelper.mCode());

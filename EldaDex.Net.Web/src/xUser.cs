@@ -45,7 +45,7 @@ namespace EldaDex.Net.Web
                     result = BuildAuthToken(uParam);   //获取COOKIE值
                     break;
                 case "send_verification_code":
-                    result = SendStoredVerificationCode(uParam);//发送邮件验证代码
+                    result = SendSuppliedVerificationCode(uParam);//发送邮件验证代码
                     break;
 
             }
@@ -93,7 +93,7 @@ namespace EldaDex.Net.Web
                     result = BuildTicketDetail(action, query);   //渲染购买人工工单详情
                     break;
                 case "ut":
-                    result = RenderUserPage(query);
+                    result = BuildUserGroupPage(query);
                     break;
                 case "referral":
                     result = BuildReferralPage(action, query);   //渲染用户推荐页
@@ -114,7 +114,7 @@ namespace EldaDex.Net.Web
                     SendVerificationCode();
                     break;
                 case "order":
-                    result = HandleRequest(action, query);     //渲染购买人下单转移
+                    result = BuildOrderPage(action, query);     //渲染购买人下单转移
                     break;
                 case "myservice":
                     result = BuildServiceList(action, query); //渲染购买人全部订单
