@@ -15,9 +15,9 @@ namespace EldaDex.Net.Web
     {
         private static void SendVerificationCode()
         {
-            NameValueCollection nv = HttpContext.Current.Request.QueryString;
-            string vtype = Common.ConvertString(nv["vt"]);
-            string vaction = Common.ConvertString(nv["va"]);
+            NameValueCollection query = HttpContext.Current.Request.QueryString;
+            string vtype = Common.ConvertString(query["vt"]);
+            string vaction = Common.ConvertString(query["va"]);
             if (",sms,email,".IndexOf("," + vtype + ",") < 0) {
                 SiteHelper.responseMsg("Invalid vtype", true);
             }
@@ -26,15 +26,15 @@ namespace EldaDex.Net.Web
                 SiteHelper.responseMsg("Invalid action", true);
             }
 
-            string cstr = "is_vcode_" + vtype + "_" + vaction + "_";
+            string sessionKey = "is_vcode_" + vtype + "_" + vaction + "_";
 
             MsSQL mCnn = new MsSQL(SiteHelper.mCode());
             mCnn.OpenConnection(SiteHelper.connString());
-            string RCID = (!Common.IsNum(SiteHelper.getRCID()) ? "0" : SiteHelper.getRCID());
-            if (RCID != "0")
+            string resellerId = (!Common.IsNum(SiteHelper.getRCID()) ? "0" : SiteHelper.getRCID());
+            if (resellerId != "0")
             {
-                RCID = mCnn.SingleColValue("select uid from [reseller_config] where rcid=" + RCID);
-                if(RCID == null){ RCID = "0";}
+                resellerId = mCnn.SingleColValue("select uid from [reseller_config] where rcid=" + resellerId);
+                if(resellerId == null){ resellerId = "0";}
             }
             string enableMSG = mCnn.SingleColValue("select cvalue from [sys_config] where cname='sms'");
             if (vtype == "sms" && enableMSG == "0")
@@ -44,13 +44,13 @@ namespace EldaDex.Net.Web
 
             string uid = "0", tel = "0", umail = String.Empty, mobile_verified = "0", mail_verified = "0";
             bool isValidate = false;
-            string ACSS = SiteHelper.readConfig("access_control");
+            string accessControl = SiteHelper.readConfig("access_control");
             bool canSendMail = false, canSendSMS = false;
-            string html = String.Empty, sent = "0";
+            string code = String.Empty, sent = "0";
                 if (vaction == "resetps") 
                 {
                     isValidate = true;
-                    string username = Common.ConvertString(nv["username"]);
+                    string username = Common.ConvertString(query["username"]);
                     if (username == "")
                     {
                         SiteHelper.responseMsg("Invalid username or email", true, mCnn);
@@ -62,15 +62,15 @@ namespace EldaDex.Net.Web
                     {
                         SiteHelper.responseMsg("Invalid username or email", true, mCnn);
                     }
-                    cstr += uid;
-                    canSendMail = JSON.GetValue(ACSS, "vcode_resetps_email") == "1";
-                    canSendSMS = JSON.GetValue(ACSS, "vcode_resetps_sms") == "1";
+                    sessionKey += uid;
+                    canSendMail = JSON.GetValue(accessControl, "vcode_resetps_email") == "1";
+                    canSendSMS = JSON.GetValue(accessControl, "vcode_resetps_sms") == "1";
                 }
                 else if (vaction == "reg") 
                 {
                     if (vtype == "email")
                     {
-                        umail = Common.ConvertString(nv["email"]);
+                        umail = Common.ConvertString(query["email"]);
                         if (!Common.IsEmail(umail))
                         {
                             SiteHelper.responseMsg("Invalid email", true, mCnn);
@@ -79,11 +79,11 @@ namespace EldaDex.Net.Web
                         {
                             SiteHelper.responseMsg("Email exists", true, mCnn);
                         }
-                        cstr += encryptor.MD5(umail, SiteHelper.enkey).Substring(8, 16);
+                        sessionKey += encryptor.MD5(umail, SiteHelper.enkey).Substring(8, 16);
                     }
                     else
                     {
-                        tel = Common.ConvertString(nv["mobile"]);
+                        tel = Common.ConvertString(query["mobile"]);
                         if (!SiteHelper.isMPNumber(tel))
                         {
                             SiteHelper.responseMsg("Invalid mobile", true, mCnn);
@@ -92,10 +92,10 @@ namespace EldaDex.Net.Web
                         {
                             SiteHelper.responseMsg("Mobile exists", true, mCnn);
                         }
-                        cstr += encryptor.MD5(tel, SiteHelper.enkey).Substring(8, 16);
+                        sessionKey += encryptor.MD5(tel, SiteHelper.enkey).Substring(8, 16);
                     }
-                    canSendMail = JSON.GetValue(ACSS, "vcode_reg_email") == "1";
-                    canSendSMS = JSON.GetValue(ACSS, "vcode_reg_sms") == "1";
+                    canSendMail = JSON.GetValue(accessControl, "vcode_reg_email") == "1";
+                    canSendSMS = JSON.GetValue(accessControl, "vcode_reg_sms") == "1";
                 }
                 else if (vaction == "verifycontact" || vaction == "editcontact") 
                 {
@@ -106,7 +106,7 @@ namespace EldaDex.Net.Web
                     drReader.Close();
                     if (vtype == "email") 
                     {
-                        umail = Common.ConvertString(nv["email"]);
+                        umail = Common.ConvertString(query["email"]);
                         if (mail_verified == "1")
                         {
                             if (umail == "current")
@@ -136,11 +136,11 @@ namespace EldaDex.Net.Web
                                 SiteHelper.responseMsg("Email exists", true, mCnn);
                             }
                         }
-                        cstr += encryptor.MD5(umail, SiteHelper.enkey).Substring(8, 16);
+                        sessionKey += encryptor.MD5(umail, SiteHelper.enkey).Substring(8, 16);
                     }
                     else
                     {
-                        tel = Common.ConvertString(nv["mobile"]);
+                        tel = Common.ConvertString(query["mobile"]);
                         if (mobile_verified == "1")
                         {
                             if (tel == "current")
@@ -170,23 +170,23 @@ namespace EldaDex.Net.Web
                                 SiteHelper.responseMsg("Mobile exists", true, mCnn);
                             }
                         }
-                        cstr += encryptor.MD5(tel, SiteHelper.enkey).Substring(8, 16);
+                        sessionKey += encryptor.MD5(tel, SiteHelper.enkey).Substring(8, 16);
                     }
                     canSendMail = canSendSMS = true;
                 }
                 else if (vaction == "module") 
                 {
                     uid = SiteHelper.getUCS("uss", 1);
-                    string moduleid = (Common.IsNum(nv["moduleid"]) ? int.Parse(nv["moduleid"]).ToString() : "0");
+                    string moduleid = (Common.IsNum(query["moduleid"]) ? int.Parse(query["moduleid"]).ToString() : "0");
                     isValidate = true;
                     SqlDataReader drReader = mCnn.ExecuteSqlRs("select tel,umail,uconfig from [user_list] where uid=" + uid);
                     if (drReader.Read()) { tel = drReader.GetInt64(0).ToString(); umail = drReader.GetString(1); mobile_verified = JSON.GetValue(drReader.GetString(2), "mobile_verified"); mail_verified = JSON.GetValue(drReader.GetString(2), "mail_verified"); if (mobile_verified == "") { mobile_verified = "0"; } if (mail_verified == "") { mail_verified = "0"; } }
                     drReader.Close();
-                    cstr += moduleid;
+                    sessionKey += moduleid;
                     NameValueCollection extData = new NameValueCollection();
-                    foreach (string key in nv.AllKeys)
+                    foreach (string key in query.AllKeys)
                     {
-                        extData[key] = Common.ConvertString(nv[key]);
+                        extData[key] = Common.ConvertString(query[key]);
                     }
                     extData["action"] = "verification_code";
                     extData["verificationType"] = vtype;
@@ -194,10 +194,10 @@ namespace EldaDex.Net.Web
                     extData["moduleID"] = moduleid;
                     extData.Remove("vt");
                     extData.Remove("va");
-                    html = xModules.Action("getModuleResponse", extData);
+                    code = xModules.Action("getModuleResponse", extData);
                     extData.Clear();
-                    if (html.StartsWith("0|")) { html = html.Substring(3); }
-                    else { SiteHelper.responseMsg(html, true, mCnn); }
+                    if (code.StartsWith("0|")) { code = code.Substring(3); }
+                    else { SiteHelper.responseMsg(code, true, mCnn); }
                     canSendMail = canSendSMS = true;
                 }
                 else if (vaction == "common") 
@@ -207,7 +207,7 @@ namespace EldaDex.Net.Web
                     SqlDataReader drReader = mCnn.ExecuteSqlRs("select tel,umail,uconfig from [user_list] where uid=" + uid);
                     if (drReader.Read()) { tel = drReader.GetInt64(0).ToString(); umail = drReader.GetString(1); mobile_verified = JSON.GetValue(drReader.GetString(2), "mobile_verified"); mail_verified = JSON.GetValue(drReader.GetString(2), "mail_verified"); if (mobile_verified == "") { mobile_verified = "0"; } if (mail_verified == "") { mail_verified = "0"; } }
                     drReader.Close();
-                    cstr += uid;
+                    sessionKey += uid;
                     canSendMail = canSendSMS = true;
                 }
                 else
@@ -215,7 +215,7 @@ namespace EldaDex.Net.Web
                     SiteHelper.responseMsg("Invalid action", true, mCnn);
                 }
             // one code a minute to the same address, number or member, kept on the server
-            string lastKey = cstr + "_" + uid + "_lastsend";
+            string lastKey = sessionKey + "_" + uid + "_lastsend";
             int last = SiteHelper.WebCache[lastKey] == null ? 0 : (int)SiteHelper.WebCache[lastKey];
             if (last > Common.convertTime2Int(DateTime.Now.AddMinutes(-1))) {
                 SiteHelper.responseMsg("Time limited", true, mCnn);
@@ -230,11 +230,11 @@ namespace EldaDex.Net.Web
                 {
                     SiteHelper.responseMsg("Email is not verified", true, mCnn);
                 }
-                if (html == string.Empty)
+                if (code == string.Empty)
                 {
-                    html = Common.RandomString(2);
+                    code = Common.RandomString(2);
                 }
-                sent = SendEmailVerificationCode(html, mCnn, uid, umail, RCID);
+                sent = SendEmailVerificationCode(code, mCnn, uid, umail, resellerId);
             }
             else if (vtype == "sms") 
             {
@@ -246,19 +246,19 @@ namespace EldaDex.Net.Web
                 {
                     SiteHelper.responseMsg("Mobile is not verified", true, mCnn);
                 }
-                if (html == string.Empty)
+                if (code == string.Empty)
                 {
-                    html = Common.RandomString(2);
-                    html = html.Substring(html.Length - 8);
+                    code = Common.RandomString(2);
+                    code = code.Substring(code.Length - 8);
                 }
-                sent = SendSmsVerificationCode(html, mCnn, uid, tel, RCID);
+                sent = SendSmsVerificationCode(code, mCnn, uid, tel, resellerId);
             }
             if (sent != "0")
             {
                 SiteHelper.responseMsg(sent, true, mCnn);
             }
 
-            HttpContext.Current.Session[cstr] = html;
+            HttpContext.Current.Session[sessionKey] = code;
             mCnn.CloseConnection();
             SiteHelper.WebCache.Insert(lastKey, Common.convertTime2Int(DateTime.Now), null, DateTime.Now.AddMinutes(1), System.Web.Caching.Cache.NoSlidingExpiration);
             Common.responseMsg("0");
@@ -376,8 +376,8 @@ namespace EldaDex.Net.Web
             mCnn.OpenConnection(SiteHelper.connString());
             if (!isAdmin)
             {
-                string ps0 = mCnn.SingleColValue("select upass from [user_list] where uid=" + uid);
-                if (ps0 != ps || ps.Length < 6)
+                string storedPassword = mCnn.SingleColValue("select upass from [user_list] where uid=" + uid);
+                if (storedPassword != ps || ps.Length < 6)
                 {
                     mCnn.CloseConnection();
                     return "-1|Invalid original password";
@@ -432,7 +432,7 @@ namespace EldaDex.Net.Web
                 {
                     string nemail = Common.ConvertString(query["email"]), ovcode = Common.ConvertString(query["ovcode"]).ToUpper(), nvcode = Common.ConvertString(query["nvcode"]).ToUpper();
                     if (!Common.IsEmail(nemail)) { SiteHelper.responseMsg("Invalid email", true); }
-                    string cstr = "is_vcode_email_$vAction_", sAction = cstr.Replace("$vAction", "verifycontact") + encryptor.MD5(nemail, SiteHelper.enkey).Substring(8, 16), vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
+                    string keyTemplate = "is_vcode_email_$vAction_", sessionKey = keyTemplate.Replace("$vAction", "verifycontact") + encryptor.MD5(nemail, SiteHelper.enkey).Substring(8, 16), vCode = HttpContext.Current.Session[sessionKey] == null ? "" : HttpContext.Current.Session[sessionKey].ToString();
                     if (nvcode == "" || vCode == "" || nvcode != vCode) { SiteHelper.responseMsg("Invalid new email vCode", true); }
                     mCnn.OpenConnection(SiteHelper.connString());
                     string cemail = string.Empty, cuconfig = string.Empty;
@@ -443,8 +443,8 @@ namespace EldaDex.Net.Web
                     if (mailverified == "") { mailverified = "0"; }
                     if (mailverified == "1")
                     {
-                        sAction = cstr.Replace("$vAction", "editcontact") + encryptor.MD5(cemail, SiteHelper.enkey).Substring(8, 16);
-                        vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
+                        sessionKey = keyTemplate.Replace("$vAction", "editcontact") + encryptor.MD5(cemail, SiteHelper.enkey).Substring(8, 16);
+                        vCode = HttpContext.Current.Session[sessionKey] == null ? "" : HttpContext.Current.Session[sessionKey].ToString();
                         if (ovcode == "" || vCode == "" || ovcode != vCode) { SiteHelper.responseMsg("Invalid original email vCode", true, mCnn); }
                     }
                     Hashtable htCfg = new Hashtable();
@@ -458,7 +458,7 @@ namespace EldaDex.Net.Web
                 {
                     string nmobile = Common.ConvertString(query["mobile"]), ovcode = Common.ConvertString(query["ovcode"]).ToUpper(), nvcode = Common.ConvertString(query["nvcode"]).ToUpper();
                     if (!SiteHelper.isMPNumber(nmobile)) { SiteHelper.responseMsg("Invalid mobile", true); }
-                    string cstr = "is_vcode_sms_$vAction_", sAction = cstr.Replace("$vAction", "verifycontact") + encryptor.MD5(nmobile, SiteHelper.enkey).Substring(8, 16), vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
+                    string keyTemplate = "is_vcode_sms_$vAction_", sessionKey = keyTemplate.Replace("$vAction", "verifycontact") + encryptor.MD5(nmobile, SiteHelper.enkey).Substring(8, 16), vCode = HttpContext.Current.Session[sessionKey] == null ? "" : HttpContext.Current.Session[sessionKey].ToString();
                     if (nvcode == "" || vCode == "" || nvcode != vCode) { SiteHelper.responseMsg("Invalid new mobile vCode", true); }
                     mCnn.OpenConnection(SiteHelper.connString());
                     string ctel = string.Empty, cuconfig = string.Empty;
@@ -469,8 +469,8 @@ namespace EldaDex.Net.Web
                     if (mobileverified == "") { mobileverified = "0"; }
                     if (mobileverified == "1")
                     {
-                        sAction = cstr.Replace("$vAction", "editcontact") + encryptor.MD5(ctel, SiteHelper.enkey).Substring(8, 16);
-                        vCode = HttpContext.Current.Session[sAction] == null ? "" : HttpContext.Current.Session[sAction].ToString();
+                        sessionKey = keyTemplate.Replace("$vAction", "editcontact") + encryptor.MD5(ctel, SiteHelper.enkey).Substring(8, 16);
+                        vCode = HttpContext.Current.Session[sessionKey] == null ? "" : HttpContext.Current.Session[sessionKey].ToString();
                         if (ovcode == "" || vCode == "" || ovcode != vCode) { SiteHelper.responseMsg("Invalid original mobile vCode", true, mCnn); }
                     }
                     Hashtable htCfg = new Hashtable();
@@ -512,17 +512,17 @@ namespace EldaDex.Net.Web
                     string responseMsg = "0|0";
                     if (apikey != "")
                     {
-                        string vail_mail = JSON.GetValue(uconfig, "mail_verified");
-                        if (vail_mail != "1")
+                        string mailVerified = JSON.GetValue(uconfig, "mail_verified");
+                        if (mailVerified != "1")
                         {
                             mCnn.CloseConnection();
                             Common.responseMsg("-1|Email is not verified");
                         }
-                        string sname0 = string.Empty, cconfig0 = string.Empty, cvalue0 = string.Empty;
+                        string mailSubject = string.Empty, mailBody = string.Empty, mailOptions = string.Empty;
                         drReader = mCnn.ExecuteSqlRs("select sname,cvalue,cconfig from [sys_config] where cname='mail_apikey' and ctype=9");
-                        if (drReader.Read()) { sname0 = drReader.GetString(0); cvalue0 = drReader.GetString(1); cconfig0 = drReader.GetString(2); }
+                        if (drReader.Read()) { mailSubject = drReader.GetString(0); mailOptions = drReader.GetString(1); mailBody = drReader.GetString(2); }
                         drReader.Close();
-                        sql += SiteHelper.sendMessages(true, uid, "0", sname0, cconfig0.Replace("{＄apikey}", apikey), "", "3", JSON.GetValue(cvalue0, "sendername"), JSON.GetValue(cvalue0, "ishtml") == "1");
+                        sql += SiteHelper.sendMessages(true, uid, "0", mailSubject, mailBody.Replace("{＄apikey}", apikey), "", "3", JSON.GetValue(mailOptions, "sendername"), JSON.GetValue(mailOptions, "ishtml") == "1");
                         responseMsg = "0|1";
                     }
                     if (sql != string.Empty)
@@ -535,9 +535,9 @@ namespace EldaDex.Net.Web
                 myinfoTemplate = new StringBuilder(SiteHelper.readTP("user", "userinfo"));
                 mCnn.OpenConnection(SiteHelper.connString());
                 string utype = string.Empty, rcid = "0", suid = "0", apiconfig = string.Empty;
-                SqlDataReader drReader1 = mCnn.ExecuteSqlRs("select utype,apikey,reseller,sutype from [user_list] where uid=" + uid);
-                if (drReader1.Read()) { utype = drReader1.GetInt32(0).ToString(); apiconfig = drReader1.GetString(1); rcid = drReader1.GetInt32(2).ToString(); suid = drReader1.GetInt32(3).ToString(); }
-                drReader1.Close();
+                SqlDataReader userReader = mCnn.ExecuteSqlRs("select utype,apikey,reseller,sutype from [user_list] where uid=" + uid);
+                if (userReader.Read()) { utype = userReader.GetInt32(0).ToString(); apiconfig = userReader.GetString(1); rcid = userReader.GetInt32(2).ToString(); suid = userReader.GetInt32(3).ToString(); }
+                userReader.Close();
                 if (apiconfig != "") { apiconfig = "1"; } else { apiconfig = "0"; }
                 string gname;
                 if (rcid != "0" && suid != "0")
@@ -551,8 +551,8 @@ namespace EldaDex.Net.Web
                 }
                 utype = Ajax.getAjax("user", uid, false, false, false, "", "", "", mCnn);
                 utype = utype.Replace("/", "\\/");
-                string ACSS = SiteHelper.readConfig("access_control");
-                myinfoTemplate.Replace("{$eldadex_ufsetting}", SiteHelper.readConfig("user_extfield_setting")).Replace("{$eldadex_ufcount}", SiteHelper.userExtFieldsCount.ToString()).Replace("{$eldadex_userinfo}", utype).Replace("{$eldadex_tname}", gname).Replace("{$eldadex_apiEnabled}", apiconfig).Replace("{$eldadex_verification_sms}", JSON.GetValue(ACSS, "verification_sms")).Replace("{$eldadex_verification_email}", JSON.GetValue(ACSS, "verification_email")).Replace("{$eldadex_verification_manual}", JSON.GetValue(ACSS, "verification_manual"));
+                string accessControl = SiteHelper.readConfig("access_control");
+                myinfoTemplate.Replace("{$eldadex_ufsetting}", SiteHelper.readConfig("user_extfield_setting")).Replace("{$eldadex_ufcount}", SiteHelper.userExtFieldsCount.ToString()).Replace("{$eldadex_userinfo}", utype).Replace("{$eldadex_tname}", gname).Replace("{$eldadex_apiEnabled}", apiconfig).Replace("{$eldadex_verification_sms}", JSON.GetValue(accessControl, "verification_sms")).Replace("{$eldadex_verification_email}", JSON.GetValue(accessControl, "verification_email")).Replace("{$eldadex_verification_manual}", JSON.GetValue(accessControl, "verification_manual"));
                 mCnn.CloseConnection();
             }
             return myinfoTemplate.ToString();
