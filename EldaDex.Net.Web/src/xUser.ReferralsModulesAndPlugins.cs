@@ -15,10 +15,10 @@ namespace EldaDex.Net.Web
             return (value == null) ? null : value.Replace("'", "''");
         }
 
-        private static string BuildReferralPage(string command, NameValueCollection rform)
+        private static string BuildReferralPage(string command, NameValueCollection query)
         {
             string uid = SiteHelper.getUCS("uss", 1);
-            string action = rform["at"];
+            string action = query["at"];
             StringBuilder htmlSrc = new StringBuilder(SiteHelper.readTP("user", "referral"));
             MsSQL msSQL = new MsSQL(SiteHelper.mCode());
             msSQL.OpenConnection(SiteHelper.connString());
@@ -39,7 +39,7 @@ namespace EldaDex.Net.Web
                 Common.ShowMessage("Your current user group are not allowed to access this feature!", "back", "", true);
             }
             int freeze = int.Parse(JSON.GetValue(rconfig, "freeze"));
-            int page = (!Common.IsNum(rform["page"])) ? 1 : int.Parse(rform["page"]);
+            int page = (!Common.IsNum(query["page"])) ? 1 : int.Parse(query["page"]);
             string reseller = msSQL.SingleColValue("select reseller from [user_list] where uid=" + uid);
             int iCount = int.Parse(msSQL.SingleColValue("select count(uid) from [user_list] where referral=" + uid));
             string total_consumer = "0";
@@ -78,8 +78,8 @@ namespace EldaDex.Net.Web
                         }
                         sqlDataReader.Close();
                         string[] productTypes = typeIds.Split(',');
-                        MsSQL msSQL2 = new MsSQL(SiteHelper.mCode());
-                        msSQL2.OpenConnection(SiteHelper.connString());
+                        MsSQL innerSQL = new MsSQL(SiteHelper.mCode());
+                        innerSQL.OpenConnection(SiteHelper.connString());
                         for (int i = 1; i < productTypes.Length; i++)
                         {
                             defaultRate = JSON.GetValue(rconfig, "commission_" + productTypes[i]);
@@ -95,7 +95,7 @@ namespace EldaDex.Net.Web
                                 double revenue = sqlDataReader.GetDouble(1);
                                 consumerConfig = sqlDataReader.GetString(2);
                                 int productID = sqlDataReader.GetInt32(3);
-                                productRate = JSON.GetValue(msSQL2.SingleColValue("select psconfig from [product_list] where pid=" + productID.ToString()), "referralrate");
+                                productRate = JSON.GetValue(innerSQL.SingleColValue("select psconfig from [product_list] where pid=" + productID.ToString()), "referralrate");
                                 if (!Common.IsNum(productRate))
                                 {
                                     productRate = "0";
@@ -125,11 +125,11 @@ namespace EldaDex.Net.Web
                                 consumerSettings["referral_revenue"] = revenue.ToString();
                                 consumerConfig = JSON.Serialize(consumerSettings);
                                 totalCommission += revenue;
-                                msSQL2.ExecuteSql("update [consumer_list] set cconfig='" + EscapeSql(consumerConfig) + "' where cid=" + consumerID + ";update [user_field] set fvalue='" + totalCommission.ToString() + "' where uid=" + uid + " and ftype=0 and fname='commision_total'");
+                                innerSQL.ExecuteSql("update [consumer_list] set cconfig='" + EscapeSql(consumerConfig) + "' where cid=" + consumerID + ";update [user_field] set fvalue='" + totalCommission.ToString() + "' where uid=" + uid + " and ftype=0 and fname='commision_total'");
                             }
                             sqlDataReader.Close();
                         }
-                        msSQL2.CloseConnection();
+                        innerSQL.CloseConnection();
                         msSQL.CloseConnection();
                         Common.responseMsg("0|" + totalCommission.ToString());
                     }
@@ -166,21 +166,21 @@ namespace EldaDex.Net.Web
                 .Replace("{$eldadex_rcc}", commissionTotal)
                 .Replace("{$eldadex_rc}", iCount.ToString())
                 .Replace("{$eldadex_list}", list.ToString())
-                .Replace("{$eldadex_uid}", uid.ToString())
+                .Replace("{$eldadex_uid}", uid)
                 .Replace("{$eldadex_reseller}", reseller)
                 .Replace("{$eldadex_pages}", pages);
             return htmlSrc.ToString();
 
         }
 
-        private static void RequestWithdrawal(NameValueCollection rform)
+        private static void RequestWithdrawal(NameValueCollection query)
         {
             string uid = SiteHelper.getUCS("uss", 1);
 
             // amount
-            int int_amount = (Common.IsNum(rform["m"])) ? int.Parse(rform["m"]) : 0;
+            int amount = (Common.IsNum(query["m"])) ? int.Parse(query["m"]) : 0;
 
-            string target = Common.ConvertString(rform["p"]);
+            string target = Common.ConvertString(query["p"]);
 
             MsSQL msSQL = new MsSQL(SiteHelper.mCode());
             msSQL.OpenConnection(SiteHelper.connString());
@@ -195,7 +195,7 @@ namespace EldaDex.Net.Web
             if (target != "balance")
             {
                 // check amount
-                if (int_amount < int.Parse(row_rconfig["min_pay"].ToString()))
+                if (amount < int.Parse(row_rconfig["min_pay"].ToString()))
                 {
                     msSQL.CloseConnection();
                     Common.responseMsg("-1|Not less than the minimum amount");
@@ -213,14 +213,14 @@ namespace EldaDex.Net.Web
             else
             {
                 // check amount
-                if (int_amount < int.Parse(row_rconfig["min_trans"].ToString()))
+                if (amount < int.Parse(row_rconfig["min_trans"].ToString()))
                 {
                     msSQL.CloseConnection();
                     Common.responseMsg("-1|Not less than the minimum amount");
                 }
 
             }
-            if (int_amount < 0)
+            if (amount < 0)
             {
                 msSQL.CloseConnection();
                 Common.responseMsg("-1|Not less than the minimum amount");
@@ -239,14 +239,14 @@ namespace EldaDex.Net.Web
                 total = "0";
             }
             double max_amount = double.Parse(total) - double.Parse(withdrew);
-            if (int_amount > max_amount)
+            if (amount > max_amount)
             {
                 msSQL.CloseConnection();
                 Common.responseMsg("-1|Not more than the available amount");
             }
 
             // exec money
-            withdrew = (double.Parse(withdrew) + int_amount).ToString();
+            withdrew = (double.Parse(withdrew) + amount).ToString();
             string sqlStr = "update [user_field] set fvalue='" + withdrew + "' where uid=" + uid + " and ftype=0 and fname='commision_withdrew'" +
                 ((storedWithdrew != null) ? " and fvalue='" + EscapeSql(storedWithdrew) + "'" : "") + ";";
             string ledgerSql = string.Empty;
@@ -256,18 +256,18 @@ namespace EldaDex.Net.Web
                 double totalBalance = double.Parse(msSQL.SingleColValue("select balance from [user_list] where uid=" + uid));
                 ledgerSql = 
                     "insert into [referral_pay] (uid,amount,payto,rstatus,rdes) values (" + uid + "," + 
-                    int_amount.ToString() + ",'" + EscapeSql(target) + 
+                    amount.ToString() + ",'" + EscapeSql(target) + 
                     "',1,'');insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + 
                     SiteHelper.getPayLogID(uid) + "," + uid + "," + 
-                    int_amount.ToString() + ",'Turn money to account',1,3," + (totalBalance + int_amount).ToString() + 
-                    ");update [user_list] set balance=balance+" + int_amount.ToString() + " where uid=" + uid + ";";
+                    amount.ToString() + ",'Turn money to account',1,3," + (totalBalance + amount).ToString() + 
+                    ");update [user_list] set balance=balance+" + amount.ToString() + " where uid=" + uid + ";";
             }
             else
             {
                 //turn to alipay
                 ledgerSql = "insert into [referral_pay] (uid,amount,payto,rstatus,rdes) values (" + 
-                    uid + "," + int_amount.ToString() + ",'" + EscapeSql(target) + 
-                    "',0,'Withdraw [" + int_amount.ToString() + "] to Alipay [" + EscapeSql(target) + "]');";
+                    uid + "," + amount.ToString() + ",'" + EscapeSql(target) + 
+                    "',0,'Withdraw [" + amount.ToString() + "] to Alipay [" + EscapeSql(target) + "]');";
             }
             if (storedWithdrew != null)
             {
@@ -291,8 +291,7 @@ namespace EldaDex.Net.Web
             string serviceID;
             if (Common.IsNum(parameters["serviceid"]))
             {
-                int serviceNumber = int.Parse(parameters["serviceid"]);
-                serviceID = serviceNumber.ToString();
+                serviceID = int.Parse(parameters["serviceid"]).ToString();
             }
             else
             {
@@ -301,8 +300,7 @@ namespace EldaDex.Net.Web
             string productID;
             if (Common.IsNum(parameters["productid"]))
             {
-                int productNumber = int.Parse(parameters["productid"]);
-                productID = productNumber.ToString();
+                productID = int.Parse(parameters["productid"]).ToString();
             }
             else
             {
@@ -311,8 +309,7 @@ namespace EldaDex.Net.Web
             string moduleID;
             if (Common.IsNum(parameters["moduleid"]))
             {
-                int moduleNumber = int.Parse(parameters["moduleid"]);
-                moduleID = moduleNumber.ToString();
+                moduleID = int.Parse(parameters["moduleid"]).ToString();
             }
             else
             {
@@ -360,7 +357,7 @@ namespace EldaDex.Net.Web
                 if (bracketIndex < 0)
                 {
                     msSQL.CloseConnection();
-                    if (!(output == "text"))
+                    if (output != "text")
                     {
                         return "Error:Service not found";
                     }
@@ -394,7 +391,7 @@ namespace EldaDex.Net.Web
                 if (bracketIndex < 0)
                 {
                     msSQL.CloseConnection();
-                    if (!(output == "text"))
+                    if (output != "text")
                     {
                         return "Error:Product not found";
                     }
@@ -414,8 +411,7 @@ namespace EldaDex.Net.Web
                         payMethod = JSON.GetValue(productData, "pmothod");
                         if (Common.IsNum(parameters["cycle"]))
                         {
-                            int cycle = int.Parse(parameters["cycle"]);
-                            payCycle = cycle.ToString();
+                            payCycle = int.Parse(parameters["cycle"]).ToString();
                         }
                         else
                         {
@@ -435,7 +431,7 @@ namespace EldaDex.Net.Web
                     if (couponResult.StartsWith("0|"))
                     {
                         discount = JSON.GetValue(couponResult, "discount");
-                        if ((double.Parse(discount) >= 1.0))
+                        if (double.Parse(discount) >= 1.0)
                         {
                             discount = "-" + discount;
                         }
@@ -695,25 +691,25 @@ namespace EldaDex.Net.Web
                     {
                         encryptionKey = passwordSalt;
                     }
-                    NameValueCollection nameValueCollection = new NameValueCollection();
+                    NameValueCollection pluginParams = new NameValueCollection();
                     foreach (string key in parameters.AllKeys)
                     {
-                        nameValueCollection[key] = Common.ConvertString(parameters[key]);
+                        pluginParams[key] = Common.ConvertString(parameters[key]);
                     }
                     foreach (string key in rform.AllKeys)
                     {
-                        nameValueCollection[key] = Common.ConvertString(rform[key]);
+                        pluginParams[key] = Common.ConvertString(rform[key]);
                     }
-                    nameValueCollection["userID"] = uid;
-                    nameValueCollection["userIP"] = HttpContext.Current.Request.UserHostAddress;
-                    nameValueCollection["pluginID"] = pluginID;
-                    nameValueCollection["userData"] = userData;
-                    nameValueCollection["pluginConfig"] = pluginConfig;
-                    nameValueCollection["isAdmin"] = SiteHelper.isAdmin().ToString();
-                    nameValueCollection["sign"] = encryptor.MD5(pluginID + encryptionKey + uid + item, "");
+                    pluginParams["userID"] = uid;
+                    pluginParams["userIP"] = HttpContext.Current.Request.UserHostAddress;
+                    pluginParams["pluginID"] = pluginID;
+                    pluginParams["userData"] = userData;
+                    pluginParams["pluginConfig"] = pluginConfig;
+                    pluginParams["isAdmin"] = SiteHelper.isAdmin().ToString();
+                    pluginParams["sign"] = encryptor.MD5(pluginID + encryptionKey + uid + item, "");
                     Networks networks = new Networks(SiteHelper.mCode());
-                    response = networks.PostData(callbackUrl, nameValueCollection, "utf-8");
-                    nameValueCollection.Clear();
+                    response = networks.PostData(callbackUrl, pluginParams, "utf-8");
+                    pluginParams.Clear();
                     if (response.StartsWith("Error:"))
                     {
                         response = "-1|" + response;
