@@ -11,7 +11,7 @@ namespace EldaDex.Net.Web
         private static string BuildUserGroupPage(NameValueCollection parameters)
         {
             string userId = SiteHelper.getUCS("uss", 1);
-            System.Text.StringBuilder stringBuilder = null;
+            System.Text.StringBuilder template = null;
             string action = parameters["at"];
             if (action == "upgrade")
             {
@@ -23,7 +23,7 @@ namespace EldaDex.Net.Web
             }
             else
             {
-                stringBuilder = new System.Text.StringBuilder(SiteHelper.readTP("user", "utype"));
+                template = new System.Text.StringBuilder(SiteHelper.readTP("user", "utype"));
                 string groupName = "Default Users";
                 EldaDex.Net.Lib.MsSQL mssql = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
                 mssql.OpenConnection(SiteHelper.connString());
@@ -37,17 +37,17 @@ namespace EldaDex.Net.Web
                 reader.Close();
                 string myType = currentType;
                 string html = "<table><thead><tr><th>&nbsp;</th>";
-                string productIds = string.Empty;
+                string typeIds = string.Empty;
                 reader = mssql.ExecuteSqlRs("select ptid,ptname from [product_type] where pthidden=0 order by ptorder asc");
                 while (reader.Read())
                 {
-                    productIds = productIds + "," + reader.GetInt32(0).ToString();
+                    typeIds = typeIds + "," + reader.GetInt32(0).ToString();
                     html = html + "<th>" + reader.GetString(1) + "</th>";
                 }
                 reader.Close();
-                string[] productIdList = productIds.Split(new char[] { ',' });
+                string[] typeIdList = typeIds.Split(new char[] { ',' });
                 html = html + "<th>&nbsp;</th></tr></thead><tbody>";
-                string info = string.Empty;
+                string groupConfig = string.Empty;
                 if (resellerId != "0")
                 {
                     myType = resellerGroup;
@@ -60,21 +60,21 @@ namespace EldaDex.Net.Web
                     while (reader.Read())
                     {
                         html = html + "<tr id=\"tr" + reader.GetInt32(0).ToString() + "\">";
-                        info = reader.GetString(1);
-                        html = html + "<td class=\"ct\" name=\"tname\">" + JSON.GetValue(info, "gname") + "</td>";
-                        for (int i = 1; i < productIdList.Length; i++)
+                        groupConfig = reader.GetString(1);
+                        html = html + "<td class=\"ct\" name=\"tname\">" + JSON.GetValue(groupConfig, "gname") + "</td>";
+                        for (int i = 1; i < typeIdList.Length; i++)
                         {
-                            string upgradeAmount = JSON.GetValue(info, "gu_" + productIdList[i]);
+                            string upgradeAmount = JSON.GetValue(groupConfig, "gu_" + typeIdList[i]);
                             if (!EldaDex.Net.Lib.Common.IsNum(upgradeAmount))
                             {
                                 upgradeAmount = "-1";
                             }
-                            string price = JSON.GetValue(info, "gp_" + productIdList[i]);
+                            string price = JSON.GetValue(groupConfig, "gp_" + typeIdList[i]);
                             if (!EldaDex.Net.Lib.Common.IsNum(price))
                             {
                                 price = "1";
                             }
-                            string description = JSON.GetValue(info, "gd_" + productIdList[i]);
+                            string description = JSON.GetValue(groupConfig, "gd_" + typeIdList[i]);
                             html = html + "<td class=\"ct\" name=\"utp\">" + price + "$" + upgradeAmount + "$" + description + "</td>";
                         }
                         html = html + "<td class=\"ct\" name=\"mbtns\"></td></tr>";
@@ -94,23 +94,23 @@ namespace EldaDex.Net.Web
                     reader = mssql.ExecuteSqlRs("select utype,tname,utconfig from [utype_list] where uttype=" + typeCategory + " order by utorder asc");
                     while (reader.Read())
                     {
-                        info = reader.GetString(2);
-                        if (JSON.GetValue(info, "upgrade_hidden") != "1")
+                        groupConfig = reader.GetString(2);
+                        if (JSON.GetValue(groupConfig, "upgrade_hidden") != "1")
                         {
                             html = html + "<tr id=\"tr" + reader.GetInt32(0).ToString() + "\"><td>" + reader.GetString(1) + "</td>";
-                            for (int j = 1; j < productIdList.Length; j++)
+                            for (int j = 1; j < typeIdList.Length; j++)
                             {
-                                string upgradeAmount = JSON.GetValue(info, "utupgrade_" + productIdList[j]);
+                                string upgradeAmount = JSON.GetValue(groupConfig, "utupgrade_" + typeIdList[j]);
                                 if (!EldaDex.Net.Lib.Common.IsNum(upgradeAmount))
                                 {
                                     upgradeAmount = "-1";
                                 }
-                                string price = JSON.GetValue(info, "utprice_" + productIdList[j]);
+                                string price = JSON.GetValue(groupConfig, "utprice_" + typeIdList[j]);
                                 if (!EldaDex.Net.Lib.Common.IsNum(price))
                                 {
                                     price = "1";
                                 }
-                                string description = JSON.GetValue(info, "utdes_" + productIdList[j]);
+                                string description = JSON.GetValue(groupConfig, "utdes_" + typeIdList[j]);
                                 html = html + "<td class=\"ct\" name=\"utp\">" + price + "$" + upgradeAmount + "$" + description + "</td>";
                             }
                             html = html + "<td class=\"ct\" name=\"mbtns\"></td></tr>";
@@ -120,9 +120,9 @@ namespace EldaDex.Net.Web
                 }
                 mssql.CloseConnection();
                 html = html + "</tbody></table>";
-                stringBuilder.Replace("{$eldadex_totalRecharge}", (balance + total).ToString("0.00")).Replace("{$eldadex_balance}", balance.ToString("0.00")).Replace("{$eldadex_total}", total.ToString("0.00")).Replace("{$eldadex_myUType}", myType).Replace("{$eldadex_tname}", groupName).Replace("{$eldadex_list}", html);
+                template.Replace("{$eldadex_totalRecharge}", (balance + total).ToString("0.00")).Replace("{$eldadex_balance}", balance.ToString("0.00")).Replace("{$eldadex_total}", total.ToString("0.00")).Replace("{$eldadex_myUType}", myType).Replace("{$eldadex_tname}", groupName).Replace("{$eldadex_list}", html);
             }
-            return stringBuilder.ToString();
+            return template.ToString();
         }
 
         private static string ProcessUpgrade(NameValueCollection parameters)
@@ -141,17 +141,17 @@ namespace EldaDex.Net.Web
             string currentType = reader.GetInt32(0).ToString();
             string resellerId = reader.GetInt32(1).ToString();
             reader.Close();
-            string productIds = string.Empty;
-            string productNames = string.Empty;
+            string typeIds = string.Empty;
+            string typeNames = string.Empty;
             reader = mssql.ExecuteSqlRs("select ptid,ptname from [product_type] where pthidden=0 order by ptorder asc");
             while (reader.Read())
             {
-                productIds = productIds + "," + reader.GetInt32(0).ToString();
-                productNames = productNames + "," + reader.GetString(1).Replace(",", "");
+                typeIds = typeIds + "," + reader.GetInt32(0).ToString();
+                typeNames = typeNames + "," + reader.GetString(1).Replace(",", "");
             }
             reader.Close();
-            string[] productIdList = productIds.Split(new char[] { ',' });
-            string[] productNameList = productNames.Split(new char[] { ',' });
+            string[] typeIdList = typeIds.Split(new char[] { ',' });
+            string[] typeNameList = typeNames.Split(new char[] { ',' });
             string groupConfig = string.Empty;
             string groupName = string.Empty;
             string requiredAmount = string.Empty;
@@ -166,9 +166,9 @@ namespace EldaDex.Net.Web
                     return "-1|Invalid user group";
                 }
                 groupName = JSON.GetValue(groupConfig, "gname");
-                for (int i = 1; i < productIdList.Length; i++)
+                for (int i = 1; i < typeIdList.Length; i++)
                 {
-                    requiredAmount = JSON.GetValue(groupConfig, "gu_" + productIdList[i]);
+                    requiredAmount = JSON.GetValue(groupConfig, "gu_" + typeIdList[i]);
                     if (!EldaDex.Net.Lib.Common.IsNum(requiredAmount))
                     {
                         requiredAmount = "-1";
@@ -178,7 +178,7 @@ namespace EldaDex.Net.Web
                         mssql.CloseConnection();
                         return "-1|Not allowed to upgrade";
                     }
-                    consumedAmount = mssql.SingleColValue("select sum(amount) from [consumer_list] where uid=" + userId + " and stype=" + productIdList[i]);
+                    consumedAmount = mssql.SingleColValue("select sum(amount) from [consumer_list] where uid=" + userId + " and stype=" + typeIdList[i]);
                     if (!EldaDex.Net.Lib.Common.IsNum(consumedAmount))
                     {
                         consumedAmount = "0";
@@ -186,7 +186,7 @@ namespace EldaDex.Net.Web
                     if (double.Parse(consumedAmount) < double.Parse(requiredAmount))
                     {
                         mssql.CloseConnection();
-                        return "-1|Insufficiency of consumption amount|" + consumedAmount + "|" + requiredAmount + "|" + productNameList[i];
+                        return "-1|Insufficiency of consumption amount|" + consumedAmount + "|" + requiredAmount + "|" + typeNameList[i];
                     }
                 }
                 sql = "update [user_list] set sutype=" + targetType + " where uid=" + userId + ";insert into [pay_list] (id,uid,amount,pdes,pstatus) values (" + SiteHelper.getPayLogID(userId) + "," + userId + ",0,@pdes,1);";
@@ -211,9 +211,9 @@ namespace EldaDex.Net.Web
                     mssql.CloseConnection();
                     return "-1|The user group does not exist";
                 }
-                for (int j = 1; j < productIdList.Length; j++)
+                for (int j = 1; j < typeIdList.Length; j++)
                 {
-                    requiredAmount = JSON.GetValue(groupConfig, "utupgrade_" + productIdList[j]);
+                    requiredAmount = JSON.GetValue(groupConfig, "utupgrade_" + typeIdList[j]);
                     if (!EldaDex.Net.Lib.Common.IsNum(requiredAmount))
                     {
                         requiredAmount = "-1";
@@ -223,7 +223,7 @@ namespace EldaDex.Net.Web
                         mssql.CloseConnection();
                         return "-1|Not allowed to upgrade";
                     }
-                    consumedAmount = mssql.SingleColValue("select sum(amount) from [consumer_list] where uid=" + userId + " and stype=" + productIdList[j]);
+                    consumedAmount = mssql.SingleColValue("select sum(amount) from [consumer_list] where uid=" + userId + " and stype=" + typeIdList[j]);
                     if (!EldaDex.Net.Lib.Common.IsNum(consumedAmount))
                     {
                         consumedAmount = "0";
@@ -231,7 +231,7 @@ namespace EldaDex.Net.Web
                     if (double.Parse(consumedAmount) < double.Parse(requiredAmount))
                     {
                         mssql.CloseConnection();
-                        return "-1|Insufficiency of consumption amount|" + consumedAmount + "|" + requiredAmount + "|" + productNameList[j];
+                        return "-1|Insufficiency of consumption amount|" + consumedAmount + "|" + requiredAmount + "|" + typeNameList[j];
                     }
                 }
                 sql = "update [user_list] set utype=" + targetType + " where uid=" + userId + ";insert into [pay_list] (id,uid,amount,pdes,pstatus) values (" + SiteHelper.getPayLogID(userId) + "," + userId + ",0,@pdes,1);";
@@ -302,9 +302,9 @@ namespace EldaDex.Net.Web
                 ShowResponse(from, "Invalid_password", parameters);
             }
             string clientIp = (System.Web.HttpContext.Current.Request.UserHostAddress == null) ? "" : System.Web.HttpContext.Current.Request.UserHostAddress;
-            string info = SiteHelper.readConfig("access_control");
+            string accessControl = SiteHelper.readConfig("access_control");
             string checkCodeKey = "is_vcode_graph_login_exKey";
-            if (EldaDex.Net.Lib.JSON.GetValue(info, "vcode_login_graph") == "1")
+            if (EldaDex.Net.Lib.JSON.GetValue(accessControl, "vcode_login_graph") == "1")
             {
                 string expectedCode = (System.Web.HttpContext.Current.Session[checkCodeKey] == null) ? "" : System.Web.HttpContext.Current.Session[checkCodeKey].ToString();
                 if ((checkCode == "") || (expectedCode == "") || (checkCode != expectedCode))
