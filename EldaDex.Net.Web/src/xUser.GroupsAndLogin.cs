@@ -15,17 +15,17 @@ namespace EldaDex.Net.Web
             string action = parameters["at"];
             if (action == "upgrade")
             {
-                string userType = EldaDex.Net.Lib.Common.IsNum(parameters["ut"]) ? int.Parse(parameters["ut"]).ToString() : "0";
+                string userType = Common.IsNum(parameters["ut"]) ? int.Parse(parameters["ut"]).ToString() : "0";
                 NameValueCollection upgradeParams = new NameValueCollection();
                 upgradeParams["utype"] = userType;
                 upgradeParams["uid"] = userId;
-                EldaDex.Net.Lib.Common.responseMsg(ProcessUpgrade(upgradeParams));
+                Common.responseMsg(ProcessUpgrade(upgradeParams));
             }
             else
             {
                 template = new System.Text.StringBuilder(SiteHelper.readTP("user", "utype"));
                 string groupName = "Default Users";
-                EldaDex.Net.Lib.MsSQL mssql = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+                MsSQL mssql = new MsSQL(SiteHelper.mCode());
                 mssql.OpenConnection(SiteHelper.connString());
                 SqlDataReader reader = mssql.ExecuteSqlRs("select utype,balance,total,reseller,sutype from [user_list] where uid=" + userId);
                 reader.Read();
@@ -65,12 +65,12 @@ namespace EldaDex.Net.Web
                         for (int i = 1; i < typeIdList.Length; i++)
                         {
                             string upgradeAmount = JSON.GetValue(groupConfig, "gu_" + typeIdList[i]);
-                            if (!EldaDex.Net.Lib.Common.IsNum(upgradeAmount))
+                            if (!Common.IsNum(upgradeAmount))
                             {
                                 upgradeAmount = "-1";
                             }
                             string price = JSON.GetValue(groupConfig, "gp_" + typeIdList[i]);
-                            if (!EldaDex.Net.Lib.Common.IsNum(price))
+                            if (!Common.IsNum(price))
                             {
                                 price = "1";
                             }
@@ -101,12 +101,12 @@ namespace EldaDex.Net.Web
                             for (int j = 1; j < typeIdList.Length; j++)
                             {
                                 string upgradeAmount = JSON.GetValue(groupConfig, "utupgrade_" + typeIdList[j]);
-                                if (!EldaDex.Net.Lib.Common.IsNum(upgradeAmount))
+                                if (!Common.IsNum(upgradeAmount))
                                 {
                                     upgradeAmount = "-1";
                                 }
                                 string price = JSON.GetValue(groupConfig, "utprice_" + typeIdList[j]);
-                                if (!EldaDex.Net.Lib.Common.IsNum(price))
+                                if (!Common.IsNum(price))
                                 {
                                     price = "1";
                                 }
@@ -134,7 +134,7 @@ namespace EldaDex.Net.Web
             {
                 return "-1|Invalid user group";
             }
-            EldaDex.Net.Lib.MsSQL mssql = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+            MsSQL mssql = new MsSQL(SiteHelper.mCode());
             mssql.OpenConnection(SiteHelper.connString());
             SqlDataReader reader = mssql.ExecuteSqlRs("select utype,reseller from [user_list] where uid=" + userId);
             reader.Read();
@@ -169,7 +169,7 @@ namespace EldaDex.Net.Web
                 for (int i = 1; i < typeIdList.Length; i++)
                 {
                     requiredAmount = JSON.GetValue(groupConfig, "gu_" + typeIdList[i]);
-                    if (!EldaDex.Net.Lib.Common.IsNum(requiredAmount))
+                    if (!Common.IsNum(requiredAmount))
                     {
                         requiredAmount = "-1";
                     }
@@ -179,7 +179,7 @@ namespace EldaDex.Net.Web
                         return "-1|Not allowed to upgrade";
                     }
                     consumedAmount = mssql.SingleColValue("select sum(amount) from [consumer_list] where uid=" + userId + " and stype=" + typeIdList[i]);
-                    if (!EldaDex.Net.Lib.Common.IsNum(consumedAmount))
+                    if (!Common.IsNum(consumedAmount))
                     {
                         consumedAmount = "0";
                     }
@@ -214,7 +214,7 @@ namespace EldaDex.Net.Web
                 for (int j = 1; j < typeIdList.Length; j++)
                 {
                     requiredAmount = JSON.GetValue(groupConfig, "utupgrade_" + typeIdList[j]);
-                    if (!EldaDex.Net.Lib.Common.IsNum(requiredAmount))
+                    if (!Common.IsNum(requiredAmount))
                     {
                         requiredAmount = "-1";
                     }
@@ -224,7 +224,7 @@ namespace EldaDex.Net.Web
                         return "-1|Not allowed to upgrade";
                     }
                     consumedAmount = mssql.SingleColValue("select sum(amount) from [consumer_list] where uid=" + userId + " and stype=" + typeIdList[j]);
-                    if (!EldaDex.Net.Lib.Common.IsNum(consumedAmount))
+                    if (!Common.IsNum(consumedAmount))
                     {
                         consumedAmount = "0";
                     }
@@ -277,7 +277,7 @@ namespace EldaDex.Net.Web
             string checkCode = Common.ConvertString(parameters["vcode_graph"]).ToUpper();
             string password = Common.ConvertString(parameters["ps"]).ToLower();
             bool remember = parameters["remember"] == "1";
-            string reseller = EldaDex.Net.Lib.Common.IsNum(parameters["reseller"]) ? int.Parse(parameters["reseller"]).ToString() : "0";
+            string reseller = Common.IsNum(parameters["reseller"]) ? int.Parse(parameters["reseller"]).ToString() : "0";
             string returnUrl = parameters["rurl"] == null ? "" : System.Web.HttpContext.Current.Server.UrlDecode(parameters["rurl"]);
             if (returnUrl.ToLower().IndexOf("javascript:") > -1)
             {
@@ -290,7 +290,7 @@ namespace EldaDex.Net.Web
             }
             else if (returnUrl == "")
             {
-                returnUrl = ((reseller != "0") ? SiteHelper.getFilePath(1) : SiteHelper.getFilePath(0)) + "?" + EldaDex.Net.Lib.Common.RandomString(1);
+                returnUrl = ((reseller != "0") ? SiteHelper.getFilePath(1) : SiteHelper.getFilePath(0)) + "?" + Common.RandomString(1);
             }
             string from = Common.ConvertString(parameters["from"]);
             if (userName.Length < 5)
@@ -304,7 +304,7 @@ namespace EldaDex.Net.Web
             string clientIp = (System.Web.HttpContext.Current.Request.UserHostAddress == null) ? "" : System.Web.HttpContext.Current.Request.UserHostAddress;
             string accessControl = SiteHelper.readConfig("access_control");
             string checkCodeKey = "is_vcode_graph_login_exKey";
-            if (EldaDex.Net.Lib.JSON.GetValue(accessControl, "vcode_login_graph") == "1")
+            if (JSON.GetValue(accessControl, "vcode_login_graph") == "1")
             {
                 string expectedCode = (System.Web.HttpContext.Current.Session[checkCodeKey] == null) ? "" : System.Web.HttpContext.Current.Session[checkCodeKey].ToString();
                 if ((checkCode == "") || (expectedCode == "") || (checkCode != expectedCode))
@@ -318,11 +318,11 @@ namespace EldaDex.Net.Web
             {
                 condition = "umail='" + userName.Replace("'", "''") + "'";
             }
-            EldaDex.Net.Lib.MsSQL mssql = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+            MsSQL mssql = new MsSQL(SiteHelper.mCode());
             mssql.OpenConnection(SiteHelper.connString());
             string configJSON = SiteHelper.readConfig("access_control");
             string accessConfig = mssql.SingleColValue("select cconfig from [sys_config] where cname='access_control'");
-            if (!SiteHelper.checkIpBlocked(clientIp, EldaDex.Net.Lib.JSON.GetValue(accessConfig, "ip_blacklist")))
+            if (!SiteHelper.checkIpBlocked(clientIp, JSON.GetValue(accessConfig, "ip_blacklist")))
             {
                 mssql.CloseConnection();
                 ShowResponse(from, "IP_blocked", parameters);
@@ -338,7 +338,7 @@ namespace EldaDex.Net.Web
                     int status = reader.GetInt32(4);
                     string regIp = reader.GetString(5);
                     reader.Close();
-                    if ((EldaDex.Net.Lib.JSON.GetValue(configJSON, "verification_manual") == "1") && (EldaDex.Net.Lib.JSON.GetValue(configJSON, "verification_login") == "1"))
+                    if ((JSON.GetValue(configJSON, "verification_manual") == "1") && (JSON.GetValue(configJSON, "verification_login") == "1"))
                     {
                         if (status == 1)
                         {
@@ -359,14 +359,14 @@ namespace EldaDex.Net.Web
                     userType = mssql.SingleColValue("select uttype from [utype_list] where utype=" + userType);
                     mssql.CloseConnection();
                     string siteStatus = SiteHelper.readConfig("site_status");
-                    if ((EldaDex.Net.Lib.JSON.GetValue(siteStatus, "status") == "1") && (userType != "10"))
+                    if ((JSON.GetValue(siteStatus, "status") == "1") && (userType != "10"))
                     {
-                        ShowResponse(from, EldaDex.Net.Lib.JSON.GetValue(siteStatus, "msg"), parameters);
+                        ShowResponse(from, JSON.GetValue(siteStatus, "msg"), parameters);
                     }
                     System.Web.HttpContext.Current.Response.Cookies["uname"].Value = userName;
                     if (remember)
                     {
-                        System.Web.HttpContext.Current.Response.Cookies["uname"].Expires = System.DateTime.Now.AddDays(365);
+                        System.Web.HttpContext.Current.Response.Cookies["uname"].Expires = DateTime.Now.AddDays(365);
                     }
                     NameValueCollection tokenParams = new NameValueCollection();
                     tokenParams["cookieType"] = "user";
@@ -420,7 +420,7 @@ namespace EldaDex.Net.Web
             if (cookieType == "admin")
             {
                 cookieString = SiteHelper.getUCS("uss", 0);
-                cookieString = encryptor.MD5(cookieString, passwordSalt).Substring(8, 0x10) + "." + serverIp;
+                cookieString = encryptor.MD5(cookieString, passwordSalt).Substring(8, 16) + "." + serverIp;
                 cookieString = encryptor.Encode(cookieString, clientIp + serverIp + passwordSalt);
             }
             return cookieString;
@@ -465,7 +465,7 @@ namespace EldaDex.Net.Web
                 }
                 if (loginToken == "")
                 {
-                    EldaDex.Net.Lib.Common.responseMsg("Unauthorized access, please re-login!");
+                    Common.responseMsg("Unauthorized access, please re-login!");
                 }
             }
             else
@@ -481,9 +481,9 @@ namespace EldaDex.Net.Web
                 }
                 if (adminPassword == "")
                 {
-                    EldaDex.Net.Lib.Common.responseMsg("-1|Invalid password");
+                    Common.responseMsg("-1|Invalid password");
                 }
-                EldaDex.Net.Lib.MsSQL mssql = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+                MsSQL mssql = new MsSQL(SiteHelper.mCode());
                 mssql.OpenConnection(SiteHelper.connString());
                 adminPassword = encryptor.MD5(adminPassword, passwordSalt);
                 string storedPassword = string.Empty;
@@ -498,12 +498,12 @@ namespace EldaDex.Net.Web
                 if (adminPassword != storedPassword)
                 {
                     mssql.CloseConnection();
-                    EldaDex.Net.Lib.Common.responseMsg("-1|Invalid password");
+                    Common.responseMsg("-1|Invalid password");
                 }
                 if (mssql.SingleColValue("select uttype from [utype_list] where utype=" + userType) != "10")
                 {
                     mssql.CloseConnection();
-                    EldaDex.Net.Lib.Common.responseMsg("-1|Invalid administrator role");
+                    Common.responseMsg("-1|Invalid administrator role");
                 }
                 string adminUrl = form["adminurl"] == null ? "" : System.Web.HttpContext.Current.Server.UrlDecode(form["adminurl"]);
                 if (adminUrl == "")
@@ -515,7 +515,7 @@ namespace EldaDex.Net.Web
                     int pathStart = adminUrl.IndexOf("/", Math.Min(adminUrl.IndexOf("://") + 4, adminUrl.Length));
                     adminUrl = pathStart < 0 ? "/" : adminUrl.Substring(pathStart);
                 }
-                adminUrl = adminUrl + "&" + EldaDex.Net.Lib.Common.RandomString(1);
+                adminUrl = adminUrl + "&" + Common.RandomString(1);
                 string clientIp = (System.Web.HttpContext.Current.Request.UserHostAddress == null) ? "" : System.Web.HttpContext.Current.Request.UserHostAddress;
                 string lastMessage = mssql.SingleColValue("select top 1 body from [mail_list] where mtype in (4,106) order by mailid desc");
                 if (lastMessage == null)
@@ -527,7 +527,7 @@ namespace EldaDex.Net.Web
                 NameValueCollection tagValues = new NameValueCollection();
                 tagValues["user_id"] = userId;
                 tagValues["user_name"] = SiteHelper.UName();
-                tagValues["sms_signature"] = EldaDex.Net.Lib.JSON.GetValue(configJSON, "sms_signature");
+                tagValues["sms_signature"] = JSON.GetValue(configJSON, "sms_signature");
                 string subject = string.Empty;
                 string tags = string.Empty;
                 string option = string.Empty;
@@ -542,22 +542,22 @@ namespace EldaDex.Net.Web
                 if (lastMessage.IndexOf(clientIp) < 0)
                 {
                     string smsConfig = SiteHelper.readConfig("sms");
-                    if (EldaDex.Net.Lib.JSON.GetValue(configJSON, "email_admin_login") == "1")
+                    if (JSON.GetValue(configJSON, "email_admin_login") == "1")
                     {
-                        sql = sql + SiteHelper.sendMessages(true, userId, "0", subject, tags, SiteHelper.readConfig("idcmail"), "4", EldaDex.Net.Lib.JSON.GetValue(option, "sendername"), EldaDex.Net.Lib.JSON.GetValue(option, "ishtml") == "1", null, null);
+                        sql = sql + SiteHelper.sendMessages(true, userId, "0", subject, tags, SiteHelper.readConfig("idcmail"), "4", JSON.GetValue(option, "sendername"), JSON.GetValue(option, "ishtml") == "1", null, null);
                     }
-                    if ((EldaDex.Net.Lib.JSON.GetValue(configJSON, "sms_admin_login") == "1") && (smsConfig != "0"))
+                    if ((JSON.GetValue(configJSON, "sms_admin_login") == "1") && (smsConfig != "0"))
                     {
                         string configInfo = mssql.SingleColValue("select cconfig from [sys_config] where cname='sms_admin_login' and ctype=9");
                         sql = sql + SiteHelper.sendMessages(true, userId, "0", "SMS Sender", SiteHelper.setMsgTags(configInfo, tagValues), SiteHelper.readConfig("idcmobile"), "106", "", true, null, null);
                     }
                 }
                 tags = System.Text.RegularExpressions.Regex.Replace(tags, "<[^>]*>", string.Empty);
-                if (tags.Length > 0xff)
+                if (tags.Length > 255)
                 {
-                    tags = tags.Substring(0, 0xff);
+                    tags = tags.Substring(0, 255);
                 }
-                sql = sql + "insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values (" + userId + ",0,-1,0,@ldes,1);insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + userId + ",0,'" + clientIp + "',@tdes," + EldaDex.Net.Lib.Common.convertTime2Int(System.DateTime.Now) + ");";
+                sql = sql + "insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values (" + userId + ",0,-1,0,@ldes,1);insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + userId + ",0,'" + clientIp + "',@tdes," + Common.convertTime2Int(DateTime.Now) + ");";
                 mssql.ExecuteSql(sql, new SqlParameter("@ldes", tags), new SqlParameter("@tdes", "Administrator \"" + SiteHelper.UName() + "\" Logined!"));
                 mssql.CloseConnection();
                 NameValueCollection adminTokenParams = new NameValueCollection();
@@ -565,7 +565,7 @@ namespace EldaDex.Net.Web
                 adminTokenParams["userip"] = (System.Web.HttpContext.Current.Request.UserHostAddress == null) ? "" : System.Web.HttpContext.Current.Request.UserHostAddress;
                 System.Web.HttpContext.Current.Response.Cookies["ugs"].Value = BuildAuthToken(adminTokenParams);
                 adminTokenParams.Clear();
-                EldaDex.Net.Lib.Common.responseMsg("0|" + adminUrl);
+                Common.responseMsg("0|" + adminUrl);
             }
         }
     }
