@@ -116,7 +116,6 @@ namespace EldaDex.Net.Web
             //return add user
             string[] returnAry = returnValue.Split(new char[] { '|' });
             if (returnAry[0] == "-1") { ShowResponse(action, returnAry[1], f); }
-            string username = uname; 
 
             //login: skipped only when both verifications are required
             if (returnAry[2] != "1" || returnAry[3] != "1")
@@ -135,10 +134,10 @@ namespace EldaDex.Net.Web
             HttpContext.Current.Session.Remove(tsKey);
 
             //show response
-            ShowResponse(action, "0|"+ username + "|" + ps2 + "|" + email + "|" + rurl, f);
+            ShowResponse(action, "0|"+ uname + "|" + ps2 + "|" + email + "|" + rurl, f);
         }
 
-        private static string CreateAccount(NameValueCollection nameValueCollection_0)
+        private static string CreateAccount(NameValueCollection data)
         {
             string returnValue;
             string siteStatus = SiteHelper.readConfig("site_status");
@@ -148,18 +147,18 @@ namespace EldaDex.Net.Web
             }
             else
             {
-                string username = nameValueCollection_0["username"].ToLower();
-                string name = (nameValueCollection_0["name"] == null) ? "" : nameValueCollection_0["name"];
-                string ps1 = nameValueCollection_0["ps1"];
-                string ps2 = nameValueCollection_0["ps2"];
-                string email = nameValueCollection_0["email"];
-                string tel = (!Common.IsNum(nameValueCollection_0["tel"])) ? "0" : nameValueCollection_0["tel"];
-                string mail_verified = (!Common.IsNum(nameValueCollection_0["mail_verified"])) ? "0" : nameValueCollection_0["mail_verified"];
-                string mobile_verified = (!Common.IsNum(nameValueCollection_0["mobile_verified"])) ? "0" : nameValueCollection_0["mobile_verified"];
-                string qq = (!Common.IsNum(nameValueCollection_0["qq"])) ? "0" : nameValueCollection_0["qq"];
-                string referral = Common.ConvertString(nameValueCollection_0["referral"]);
-                string reseller = (!Common.IsNum(nameValueCollection_0["reseller"])) ? "0" : nameValueCollection_0["reseller"];
-                string reg_ip = (nameValueCollection_0["reg_ip"] == null) ? HttpContext.Current.Request.UserHostAddress : nameValueCollection_0["reg_ip"];
+                string username = data["username"].ToLower();
+                string name = (data["name"] == null) ? "" : data["name"];
+                string ps1 = data["ps1"];
+                string ps2 = data["ps2"];
+                string email = data["email"];
+                string tel = (!Common.IsNum(data["tel"])) ? "0" : data["tel"];
+                string mail_verified = (!Common.IsNum(data["mail_verified"])) ? "0" : data["mail_verified"];
+                string mobile_verified = (!Common.IsNum(data["mobile_verified"])) ? "0" : data["mobile_verified"];
+                string qq = (!Common.IsNum(data["qq"])) ? "0" : data["qq"];
+                string referral = Common.ConvertString(data["referral"]);
+                string reseller = (!Common.IsNum(data["reseller"])) ? "0" : data["reseller"];
+                string reg_ip = (data["reg_ip"] == null) ? HttpContext.Current.Request.UserHostAddress : data["reg_ip"];
                 reg_ip = Common.ConvertString(reg_ip);
                 //check param format
                 if (username.Length < 5 || username.Length > 30 || !Common.CheckChar(username))
@@ -191,11 +190,11 @@ namespace EldaDex.Net.Web
                                 return returnValue;
                             }
                             //check username_blacklist
-                            string str3 = doConn.SingleColValue("select cconfig from [sys_config] where cname='username_blacklist'");
-                            string[] userFilters = str3.Split(new char[] { ',' });
+                            string usernameBlacklist = doConn.SingleColValue("select cconfig from [sys_config] where cname='username_blacklist'");
+                            string[] userFilters = usernameBlacklist.Split(new char[] { ',' });
                             for (int i = 0; i < userFilters.Length; i++)
                             {
-                                if (!(userFilters[i] == "") && username.IndexOf(userFilters[i]) > -1)
+                                if (userFilters[i] != "" && username.IndexOf(userFilters[i]) > -1)
                                 {
                                     doConn.CloseConnection();
                                     returnValue = "-1|Username_containing_banned_words";
@@ -207,16 +206,16 @@ namespace EldaDex.Net.Web
                             //check extFields
                             for (int i = 1; i < SiteHelper.userExtFieldsCount; i++)
                             {
-                                string str16 = "extfield" + i.ToString();
-                                nameValueCollection_0[str16] = Common.ConvertString(nameValueCollection_0[str16]);
-                                if (JSON.GetValue(extField, "required_" + i.ToString()) == "1" && nameValueCollection_0[str16] == "")
+                                string fieldName = "extfield" + i.ToString();
+                                data[fieldName] = Common.ConvertString(data[fieldName]);
+                                if (JSON.GetValue(extField, "required_" + i.ToString()) == "1" && data[fieldName] == "")
                                 {
                                     doConn.CloseConnection();
                                     returnValue = "-1|" + i.ToString() + ".Can not be empty";
                                     return returnValue;
                                 }
-                                if (nameValueCollection_0[str16].Length > 255)
-                                { nameValueCollection_0[str16] = nameValueCollection_0[str16].Substring(0, 255); }
+                                if (data[fieldName].Length > 255)
+                                { data[fieldName] = data[fieldName].Substring(0, 255); }
                             }
 
                             //check uname or umail
@@ -288,9 +287,9 @@ namespace EldaDex.Net.Web
                                 uValue["mobile_verified"] = mobile_verified;
                                 doConn.ExecuteSql("insert into [user_list] (uname,name,upass,umail,currency,tel,qq,referral,reseller,uconfig,sutype,reg_ip,login_ip,ustatus,extfield1,extfield2,extfield3,extfield4,extfield5,extfield6,extfield7,extfield8,extfield9,extfield10) values ('"
                                     + username + "','" + name + "','" + ps1 + "','" + email + "','RMB'," + tel + "," + qq + "," + referral + "," + reseller + ",'" + JSON.Serialize(uValue) + "',"+ subUtype + ",'" + reg_ip + "','" + reg_ip + "'," + rManual + ",'" + 
-                                    nameValueCollection_0["extfield1"] + "','" + nameValueCollection_0["extfield2"] + "','" + nameValueCollection_0["extfield3"] + "','" + nameValueCollection_0["extfield4"] + "','"
-                                    + nameValueCollection_0["extfield5"] + "','" + nameValueCollection_0["extfield6"] + "','" + nameValueCollection_0["extfield7"] + "','" + nameValueCollection_0["extfield8"] + "','"
-                                    + nameValueCollection_0["extfield9"] + "','" + nameValueCollection_0["extfield10"] + "');");
+                                    data["extfield1"] + "','" + data["extfield2"] + "','" + data["extfield3"] + "','" + data["extfield4"] + "','"
+                                    + data["extfield5"] + "','" + data["extfield6"] + "','" + data["extfield7"] + "','" + data["extfield8"] + "','"
+                                    + data["extfield9"] + "','" + data["extfield10"] + "');");
                                 string newUserID = doConn.SingleColValue("select uid from [user_list] where uname='" + username + "'");
                                 //send a greeting Email 
                                 SiteHelper.sendMessages(false, newUserID, "0", default_sendername, default_subject, email, "6", JSON.GetValue(default_msgtpid, "sendername"), JSON.GetValue(default_msgtpid, "ishtml") == "1", doConn, null);
@@ -304,31 +303,31 @@ namespace EldaDex.Net.Web
             return returnValue;
         }
 
-        private static void ShowResponse(string jumpType, string str2, NameValueCollection nameValueCollection_0)
+        private static void ShowResponse(string jumpType, string message, NameValueCollection form)
         {
             if (jumpType != null && jumpType == "post")
             {
                 
-                if (str2.IndexOf("|") > 0)
+                if (message.IndexOf("|") > 0)
                 {
-                    str2 = str2.Substring(0, str2.IndexOf("|"));
+                    message = message.Substring(0, message.IndexOf("|"));
                 }
                 //get language Text
                 string[] languageMsg;
-                if (nameValueCollection_0["msg_" + str2] != null)
+                if (form["msg_" + message] != null)
                 {
-                    string str3 = Common.ConvertString(nameValueCollection_0["msg_" + str2]);
-                    languageMsg = str3.Split(new char[] { '|' });
+                    string msgText = Common.ConvertString(form["msg_" + message]);
+                    languageMsg = msgText.Split(new char[] { '|' });
                 }
                 else
                 {
-                    string str3 = "";
-                    languageMsg = str3.Split(new char[] { '|' });
+                    string msgText = "";
+                    languageMsg = msgText.Split(new char[] { '|' });
                 }
 
                 if (languageMsg[0] == "")
                 {
-                    languageMsg[0] = str2;
+                    languageMsg[0] = message;
                 }
                 if (languageMsg[0] == "0") { languageMsg[0] = ""; }
                 //set jump link
@@ -355,7 +354,7 @@ namespace EldaDex.Net.Web
             }
             else
             {
-                Common.responseMsg(str2);
+                Common.responseMsg(message);
             }
         }
 
@@ -401,64 +400,64 @@ namespace EldaDex.Net.Web
         /// </summary>
         private static void WriteCaptchaImage(NameValueCollection f)
         {
-            string s = f["length"] == null ? "" : f["length"].ToString();
-            string s1 = f["fontsize"] == null ? "" : f["fontsize"].ToString();
-            string s2 = f["font"] == null ? "" : f["font"].ToString();
-            string s11 = f["color0"] == null ? "" : f["color0"].ToString();
-            string s22 = f["color1"] == null ? "" : f["color1"].ToString();
-            string s33 = f["color2"] == null ? "" : f["color2"].ToString();
-            string s44 = f["color3"] == null ? "" : f["color3"].ToString();
-            if (!Common.IsNum(s))
+            string codeLength = f["length"] == null ? "" : f["length"];
+            string fontSize = f["fontsize"] == null ? "" : f["fontsize"];
+            string fontName = f["font"] == null ? "" : f["font"];
+            string backColor = f["color0"] == null ? "" : f["color0"];
+            string lineColor = f["color1"] == null ? "" : f["color1"];
+            string textColorStart = f["color2"] == null ? "" : f["color2"];
+            string textColorEnd = f["color3"] == null ? "" : f["color3"];
+            if (!Common.IsNum(codeLength))
             {
-                s = "5";
+                codeLength = "5";
             }
-            if (!Common.IsNum(s1))
+            if (!Common.IsNum(fontSize))
             {
-                s1 = "12";
+                fontSize = "12";
             }
-            if (s2 == "")
+            if (fontName == "")
             {
-                s2 = "Verdana";
+                fontName = "Verdana";
             }
-            if (!s11.StartsWith("#"))
+            if (!backColor.StartsWith("#"))
             {
-                s11 = "#ffffff";
+                backColor = "#ffffff";
             }
-            if (!s22.StartsWith("#"))
+            if (!lineColor.StartsWith("#"))
             {
-                s22 = "#b3d7ff";
+                lineColor = "#b3d7ff";
             }
-            if (!s33.StartsWith("#"))
+            if (!textColorStart.StartsWith("#"))
             {
-                s33 = "#0060ca";
+                textColorStart = "#0060ca";
             }
-            if (!s44.StartsWith("#"))
+            if (!textColorEnd.StartsWith("#"))
             {
-                s44 = "#d22000";
+                textColorEnd = "#d22000";
             }
-            string s4 = GenerateRandomCode(int.Parse(s)).ToUpper();
-            HttpContext.Current.Session[f["sessionName"].ToString()] = s4;
-            Bitmap cBitmap = new Bitmap(Convert.ToInt32(Math.Ceiling((double)((double)s4.Length * 13))), 30);
+            string code = GenerateRandomCode(int.Parse(codeLength)).ToUpper();
+            HttpContext.Current.Session[f["sessionName"]] = code;
+            Bitmap cBitmap = new Bitmap(Convert.ToInt32(Math.Ceiling((double)code.Length * 13)), 30);
             Graphics cGraphics = Graphics.FromImage(cBitmap);
             try
             {
                 Random random = new Random();
-                cGraphics.Clear(ColorTranslator.FromHtml(s11));
+                cGraphics.Clear(ColorTranslator.FromHtml(backColor));
                 for (int index = 0; index < 25; ++index)
                 {
-                    int num1 = random.Next(cBitmap.Width);
-                    int num2 = random.Next(cBitmap.Width);
-                    int num3 = random.Next(cBitmap.Height);
-                    int num4 = random.Next(cBitmap.Height);
-                    using (Pen pen = new Pen(ColorTranslator.FromHtml(s22)))
+                    int x1 = random.Next(cBitmap.Width);
+                    int x2 = random.Next(cBitmap.Width);
+                    int y1 = random.Next(cBitmap.Height);
+                    int y2 = random.Next(cBitmap.Height);
+                    using (Pen pen = new Pen(ColorTranslator.FromHtml(lineColor)))
                     {
-                        cGraphics.DrawLine(pen, num1, num3, num2, num4);
+                        cGraphics.DrawLine(pen, x1, y1, x2, y2);
                     }
                 }
-                using (Font font = new Font(s2, float.Parse(s1), FontStyle.Bold | FontStyle.Italic))
-                using (LinearGradientBrush linearGradientBrush = new LinearGradientBrush(new Rectangle(0, 0, cBitmap.Width, cBitmap.Height), ColorTranslator.FromHtml(s33), ColorTranslator.FromHtml(s44), 1.2f, true))
+                using (Font font = new Font(fontName, float.Parse(fontSize), FontStyle.Bold | FontStyle.Italic))
+                using (LinearGradientBrush linearGradientBrush = new LinearGradientBrush(new Rectangle(0, 0, cBitmap.Width, cBitmap.Height), ColorTranslator.FromHtml(textColorStart), ColorTranslator.FromHtml(textColorEnd), 1.2f, true))
                 {
-                    cGraphics.DrawString(s4, font, linearGradientBrush, 2f, 5f);
+                    cGraphics.DrawString(code, font, linearGradientBrush, 2f, 5f);
                 }
                 for (int index = 0; index < 80; ++index)
                 {
@@ -481,7 +480,7 @@ namespace EldaDex.Net.Web
         }
         private static string GenerateRandomCode(int length)
         {
-            string num = String.Empty;
+            string code = String.Empty;
             byte[] buffer = new byte[4];
             using (RandomNumberGenerator cRandom = RandomNumberGenerator.Create())
             {
@@ -492,41 +491,40 @@ namespace EldaDex.Net.Web
                     char chVal;
                     if (rnd % 2 == 0)
                     {
-                        chVal = (char)(48 + (ushort)(rnd / 2 % 10));
+                        chVal = (char)(48 + rnd / 2 % 10);
                     }
                     else
                     {
-                        chVal = (char)(65 + (ushort)(rnd / 2 % 26));
+                        chVal = (char)(65 + rnd / 2 % 26);
                     }
-                    num += chVal.ToString();
+                    code += chVal.ToString();
                 }
             }
-            return num;
+            return code;
         }
-        private static string BuildOrderPage(string rawurl, NameValueCollection nameValueCollection_0)
+        private static string BuildOrderPage(string action, NameValueCollection query)
         {
             //get public value
-            string siteReferer = rawurl;
             string userID = SiteHelper.getUCS("uss", 1);
             
-            string getType = nameValueCollection_0["at"];
-            string productID = (Common.IsNum(nameValueCollection_0["pid"]))? int.Parse(nameValueCollection_0["pid"]).ToString() : "0";
-            string productType = (Common.IsNum(nameValueCollection_0["ptype"]))? int.Parse(nameValueCollection_0["ptype"]).ToString():"1";
+            string getType = query["at"];
+            string productID = (Common.IsNum(query["pid"]))? int.Parse(query["pid"]).ToString() : "0";
+            string productType = (Common.IsNum(query["ptype"]))? int.Parse(query["ptype"]).ToString():"1";
             string utype = "0";
             string reseller = "0";
             string sutype = "0";
-            StringBuilder cStringBuild = null;
+            StringBuilder template = null;
 
             MsSQL doConn = new MsSQL(SiteHelper.mCode());
             if (getType == "product_data")
             {
                 doConn.OpenConnection(SiteHelper.connString());
                 //取产品信息
-                string Pinfo = Ajax.getAjax("product", userID, false, false, false, productID, "", "", doConn);
-                string pgid = JSON.GetValue(Pinfo, "pgid");
+                string productInfo = Ajax.getAjax("product", userID, false, false, false, productID, "", "", doConn);
+                string pgid = JSON.GetValue(productInfo, "pgid");
                 if (pgid != "")
                 {
-                    int endIndex = Pinfo.LastIndexOf("]");
+                    int endIndex = productInfo.LastIndexOf("]");
                     productType = doConn.SingleColValue("select pgtype from [product_group] where pgid=" + pgid);
                     string pConfig = doConn.SingleColValue("select psconfig from [product_list] where pid=" + productID);
                     SqlDataReader rs = doConn.ExecuteSqlRs("select utype,reseller,sutype from [user_list] where uid="+userID);
@@ -555,35 +553,35 @@ namespace EldaDex.Net.Web
                     {
                         paymentDis = "1";
                     }
-                    Pinfo = Pinfo.Insert(endIndex - 1, ",\"discount\":\"" + paymentDis + "\",\"productType\":\"" + productType + "\"");
+                    productInfo = productInfo.Insert(endIndex - 1, ",\"discount\":\"" + paymentDis + "\",\"productType\":\"" + productType + "\"");
                 }
                 doConn.CloseConnection();
-                Common.responseMsg(Pinfo);
+                Common.responseMsg(productInfo);
             }
             else if (getType == "order_config")
             {
-                NameValueCollection f = new NameValueCollection();
-                f["action"] = getType;
-                f["productID"] = productID;
-                f["userID"] = userID;
-                string Pinfo = xModules.Action("getModuleResponse", f);
-                if (Pinfo.StartsWith("-1|"))
+                NameValueCollection moduleParams = new NameValueCollection();
+                moduleParams["action"] = getType;
+                moduleParams["productID"] = productID;
+                moduleParams["userID"] = userID;
+                string moduleResponse = xModules.Action("getModuleResponse", moduleParams);
+                if (moduleResponse.StartsWith("-1|"))
                 {
-                    Pinfo = "$('#OrderConfig').html('<p style=\"color:#ff0000;padding-top:20px;\">" + Pinfo.Substring(3).Replace("'", "`") + "</p>');";
+                    moduleResponse = "$('#OrderConfig').html('<p style=\"color:#ff0000;padding-top:20px;\">" + moduleResponse.Substring(3).Replace("'", "`") + "</p>');";
                 }
-                Common.responseMsg(Pinfo);
+                Common.responseMsg(moduleResponse);
             }
             else if (getType == "checkout")
             {
-                NameValueCollection f = new NameValueCollection();
-                int cycle = (!Common.IsNum(nameValueCollection_0["cycle"]))?1:int.Parse(nameValueCollection_0["cycle"]);
-                string uid = (!Common.IsNum(nameValueCollection_0["userid"])) ? "0" : int.Parse(nameValueCollection_0["userid"]).ToString();
+                NameValueCollection orderParams = new NameValueCollection();
+                int cycle = (!Common.IsNum(query["cycle"]))?1:int.Parse(query["cycle"]);
+                string uid = (!Common.IsNum(query["userid"])) ? "0" : int.Parse(query["userid"]).ToString();
                 if (uid == "0") { uid = userID; }
                 if (cycle < 0)
                 {
                     cycle = 1;
                 }
-                string couponcode = Common.ConvertString(nameValueCollection_0["couponcode"]);
+                string couponcode = Common.ConvertString(query["couponcode"]);
                 doConn.OpenConnection(SiteHelper.connString());
                 if (SiteHelper.isAdmin() && uid != userID)
                 {
@@ -606,18 +604,18 @@ namespace EldaDex.Net.Web
                     uid = userID;
                 }
                 doConn.CloseConnection();
-                f["uid"] = uid;
-                f["pid"] = productID;
-                f["cycle"] = cycle.ToString();
-                f["couponcode"] = couponcode;
-                f["operatorID"] = userID;
-                f["trial"] = ((nameValueCollection_0["trial"] == "yes") ? "true" : "false");
-                Common.responseMsg(xService.Action("add", f));
+                orderParams["uid"] = uid;
+                orderParams["pid"] = productID;
+                orderParams["cycle"] = cycle.ToString();
+                orderParams["couponcode"] = couponcode;
+                orderParams["operatorID"] = userID;
+                orderParams["trial"] = ((query["trial"] == "yes") ? "true" : "false");
+                Common.responseMsg(xService.Action("add", orderParams));
             }
             else
             {
                 //模板语言化
-                cStringBuild = new StringBuilder(SiteHelper.readTP("services", siteReferer));
+                template = new StringBuilder(SiteHelper.readTP("services", action));
                 doConn.OpenConnection(SiteHelper.connString());
                 //取用户信息
                 string userData = Ajax.getAjax("user", userID, false, false, false, "", "", "module", doConn);
@@ -638,15 +636,15 @@ namespace EldaDex.Net.Web
                 }
                 if (!Common.IsNum(paymentDis)) { paymentDis = "1"; }
                 //取产品类型信息
-                string typeAry = Ajax.getAjax("ptlist", "", true, true, false, productType, "", "", doConn);
-                NameValueCollection temParam = new NameValueCollection();
-                temParam["ptname"] = JSON.GetValue(typeAry, "ptname");
-                temParam["ptshow"] = JSON.GetValue(typeAry, "ptshow");
+                string typeData = Ajax.getAjax("ptlist", "", true, true, false, productType, "", "", doConn);
+                NameValueCollection typeParams = new NameValueCollection();
+                typeParams["ptname"] = JSON.GetValue(typeData, "ptname");
+                typeParams["ptshow"] = JSON.GetValue(typeData, "ptshow");
                 doConn.CloseConnection();
 
-                cStringBuild.Replace("{$eldadex_userData}", userData).Replace("{$eldadex_discount}", paymentDis).Replace("{$eldadex_cPTData}", JSON.Serialize(temParam));
+                template.Replace("{$eldadex_userData}", userData).Replace("{$eldadex_discount}", paymentDis).Replace("{$eldadex_cPTData}", JSON.Serialize(typeParams));
             }
-            return cStringBuild.ToString();
+            return template.ToString();
         }
     }
 }
