@@ -9,28 +9,28 @@ namespace EldaDex.Net.Web
 {
 	public partial class xUser
 	{
-		private static string BuildServiceList(string arg, NameValueCollection postData)
+		private static string BuildServiceList(string command, NameValueCollection query)
 		{
 			string uid = SiteHelper.getUCS("uss",1);
 
 			bool isAdmin = SiteHelper.isAdmin();
 			bool isReseller = SiteHelper.isReseller();
 			string id, vuid, stype, ssid, sstatus, sname, order, oda;
-			if (Common.IsNum(postData["id"])) id = int.Parse(postData["id"]).ToString(); else id = "0";
+			if (Common.IsNum(query["id"])) id = int.Parse(query["id"]).ToString(); else id = "0";
 			if (id == "0") // Complete service list area
 			{
-				if (Common.IsNum(postData["serviceid"])) id = int.Parse(postData["serviceid"]).ToString(); else id = "0";
-				if (Common.IsNum(postData["vuid"])) vuid = int.Parse(postData["vuid"]).ToString(); else vuid = "0";
-				if (Common.IsNum(postData["stype"])) stype = int.Parse(postData["stype"]).ToString(); else stype = "0";
-				if (Common.IsNum(postData["ssid"])) ssid = int.Parse(postData["ssid"]).ToString(); else ssid = "0";
+				if (Common.IsNum(query["serviceid"])) id = int.Parse(query["serviceid"]).ToString(); else id = "0";
+				if (Common.IsNum(query["vuid"])) vuid = int.Parse(query["vuid"]).ToString(); else vuid = "0";
+				if (Common.IsNum(query["stype"])) stype = int.Parse(query["stype"]).ToString(); else stype = "0";
+				if (Common.IsNum(query["ssid"])) ssid = int.Parse(query["ssid"]).ToString(); else ssid = "0";
 				// -100 is the "no filter" sentinel because 0 is a usable status value.
-				if (Common.IsNum(postData["sstatus"])) sstatus = int.Parse(postData["sstatus"]).ToString(); else sstatus = "-100";
-				sname = Common.ConvertString(postData["sname"]); order = Common.ConvertString(postData["order"]);
+				if (Common.IsNum(query["sstatus"])) sstatus = int.Parse(query["sstatus"]).ToString(); else sstatus = "-100";
+				sname = Common.ConvertString(query["sname"]); order = Common.ConvertString(query["order"]);
 				if (!Common.CheckChar(order)) order = "sid";
-				oda = (postData["oda"] == "asc") ? "asc" : "desc";
+				oda = (query["oda"] == "asc") ? "asc" : "desc";
 
-				StringBuilder msg = new StringBuilder(SiteHelper.readTP("services", "myservice"));
-				StringBuilder strBuilder = new StringBuilder();
+				StringBuilder template = new StringBuilder(SiteHelper.readTP("services", "myservice"));
+				StringBuilder rows = new StringBuilder();
 				MsSQL msSql = new MsSQL(SiteHelper.mCode());
 				msSql.OpenConnection(SiteHelper.connString());
 				string sqlwhere = "uid=" + uid;
@@ -52,8 +52,7 @@ namespace EldaDex.Net.Web
 					// limits them.
 					vuid = "0";
 				}
-				string myuid = uid;
-				msg.Replace("{$eldadex_myuid}", myuid);
+				template.Replace("{$eldadex_myuid}", uid);
 
 				// A direct serviceid lookup ignores the other filters but stays inside the role
 				// scope.
@@ -67,21 +66,21 @@ namespace EldaDex.Net.Web
 					if (sname != "") sqlwhere = sqlwhere + " and sname like '%" + sname.Replace("'", "''") + "%'";
 				}
 
-				string pageSize = Common.IsNum(postData["pagesize"]) ? postData["pagesize"] : "";
+				string pageSize = Common.IsNum(query["pagesize"]) ? query["pagesize"] : "";
 				// A posted page size wins and is stored in the cookie; otherwise the cookie value
 				// is used, and 10 is the fallback.
 				if (pageSize == "") pageSize = (HttpContext.Current.Request.Cookies["is_service_pagesize"] == null) ? "" : HttpContext.Current.Request.Cookies["is_service_pagesize"].Value;
 				else HttpContext.Current.Response.Cookies["is_service_pagesize"].Value = pageSize;
 				if (!Common.IsNum(pageSize) || int.Parse(pageSize) < 1) pageSize = "10";
 
-				int recodeCount = int.Parse(msSql.SingleColValue("select count(sid) from [service_list] where " + sqlwhere));
-				int page = Common.IsNum(postData["page"]) ? int.Parse(postData["page"]) : 1;
+				int recordCount = int.Parse(msSql.SingleColValue("select count(sid) from [service_list] where " + sqlwhere));
+				int page = Common.IsNum(query["page"]) ? int.Parse(query["page"]) : 1;
 				int pages = 1;
-				if (recodeCount > 0)
+				if (recordCount > 0)
 				{
-					int pgs = int.Parse(pageSize);
-					if (recodeCount > pgs)
-						pages = (recodeCount + pgs - 1) / pgs;
+					int rowsPerPage = int.Parse(pageSize);
+					if (recordCount > rowsPerPage)
+						pages = (recordCount + rowsPerPage - 1) / rowsPerPage;
 					// The page is clamped to 1..pages only when records exist; with none, the
 					// posted page passes through unchanged.
 					if (page < 1)
@@ -89,7 +88,7 @@ namespace EldaDex.Net.Web
 					else if (page > pages)
 						page = pages;
 
-					SqlDataReader rs = msSql.ExecuteSqlRs(pgs, page, "sid,pid,stype,ssid,sprice,spmothod,spcycle,etime,sstatus,autorenew,sname,strial,ssetting,sulabel", "service_list", sqlwhere, "sid", order, oda);
+					SqlDataReader rs = msSql.ExecuteSqlRs(rowsPerPage, page, "sid,pid,stype,ssid,sprice,spmothod,spcycle,etime,sstatus,autorenew,sname,strial,ssetting,sulabel", "service_list", sqlwhere, "sid", order, oda);
 					string line = string.Empty;
 					while (rs.Read())
 					{
@@ -108,7 +107,7 @@ namespace EldaDex.Net.Web
 						int _autorenew = rs.GetInt32(9);
 						string _sname = rs.GetString(10);
 						int _strial = rs.GetInt32(11);
-						strBuilder.Append(string.Format("<tr id=\"tr{0}\"><td>{0}</td><td class=\"ct\" name=\"ssid\">{2}_{3}</td><td id=\"sulabel_{0}\" class=\"ct\" name=\"sname\" title=\"{10}\">{13}</td><td class=\"ct\"  name=\"price\">{1}_{4}_{5}_{6}_{12}</td><td>{7}</td><td class=\"ct\" name=\"status\">{8}_{11}</td><td class=\"ct\" name=\"autorenew\">{9}</td><td class=\"ct\" name=\"mbtns\"></td></tr>",
+						rows.Append(string.Format("<tr id=\"tr{0}\"><td>{0}</td><td class=\"ct\" name=\"ssid\">{2}_{3}</td><td id=\"sulabel_{0}\" class=\"ct\" name=\"sname\" title=\"{10}\">{13}</td><td class=\"ct\"  name=\"price\">{1}_{4}_{5}_{6}_{12}</td><td>{7}</td><td class=\"ct\" name=\"status\">{8}_{11}</td><td class=\"ct\" name=\"autorenew\">{9}</td><td class=\"ct\" name=\"mbtns\"></td></tr>",
 							line, _pid, _stype, _ssid, _sprice, _spmothod, _spcycle, _etime.ToString("yyyy-MM-dd"), _sstatus, _autorenew, HttpUtility.HtmlEncode(_sname), _strial, time_cycle, HttpUtility.HtmlEncode(rs.GetString(13))));
 						// 0(sid),1(pid),2(stype),3(ssid),4(sprice),5(spmothod),6(spcycle),7(etime),8(sstatus),9(autorenew),10(sname),11(strial),12(time_cycle),13(sulabel)
 					}
@@ -116,25 +115,24 @@ namespace EldaDex.Net.Web
 				}
 				string userString = Ajax.getAjax("user",uid,false,false,false,"","","", msSql);
 				msSql.CloseConnection();
-				msg.Replace("{$eldadex_userData}",userString).Replace("{$eldadex_list}", strBuilder.ToString());
-				msg.Replace("{$eldadex_pageSize}", pageSize).
+				template.Replace("{$eldadex_userData}",userString).Replace("{$eldadex_list}", rows.ToString());
+				template.Replace("{$eldadex_pageSize}", pageSize).
 					Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=myservice&vuid=" + vuid + "&stype=" + stype + "&id=" + id + "&ssid=" + ssid + "&sstatus=" + sstatus + "&sname=" + sname + "&order=" + order + "&oda=" + oda + "&page=$page", page, pages));
-				return msg.ToString();
+				return template.ToString();
 			}
 			else // View service detail area
 			{
-				return BuildServiceView(id, postData);
+				return BuildServiceView(id, query);
 			}
 		}
 
-		private static string BuildServiceView(string serviceId, NameValueCollection postData)
+		private static string BuildServiceView(string serviceId, NameValueCollection query)
 		{
 			string uid = SiteHelper.getUCS("uss",1);
 
-			string action = postData["at"];
-			int i;
-			if (Common.IsNum(postData["productid"])) i = int.Parse(postData["productid"]); else i = 0;
-			string productid = i.ToString();
+			string action = query["at"];
+			string productid;
+			if (Common.IsNum(query["productid"])) productid = int.Parse(query["productid"]).ToString(); else productid = "0";
 
 			
 			bool isAdmin = SiteHelper.isAdmin();
@@ -175,7 +173,7 @@ namespace EldaDex.Net.Web
 				}
 				Common.responseMsg(msg);
 			}
-			StringBuilder msg2 = new StringBuilder(SiteHelper.readTP("services", "viewservice"));
+			StringBuilder template = new StringBuilder(SiteHelper.readTP("services", "viewservice"));
 
 			productid = JSON.GetValue(serviceString, "pid");
 			if (productid == "") { msSql.CloseConnection(); Common.ShowMessage("Error:Service not found!", "?c=myservice", "_top", true); }
@@ -240,15 +238,15 @@ namespace EldaDex.Net.Web
 			// etime is stored as an integer time and converted back before counting down. The unit
 			// comes from the product's time_cycle, not the service's.
 			string remainTime = SiteHelper.remainTime(Common.convertInt2Time(int.Parse(JSON.GetValue(serviceString, "etime"))), time_cycle, 0, 3);
-			msg2.Replace("{$eldadex_userData}", userString).Replace("{$eldadex_serviceData}", serviceString).Replace("{$eldadex_productData}", productString).Replace("{$eldadex_remainingTime}", remainTime);
-			return msg2.ToString();
+			template.Replace("{$eldadex_userData}", userString).Replace("{$eldadex_serviceData}", serviceString).Replace("{$eldadex_productData}", productString).Replace("{$eldadex_remainingTime}", remainTime);
+			return template.ToString();
 		}
 
-		private static void SetAutoRenew(NameValueCollection postData)
+		private static void SetAutoRenew(NameValueCollection query)
 		{
 			string uid = SiteHelper.getUCS("uss",1);
 			string id;
-			if (Common.IsNum(postData["id"])) id = int.Parse(postData["id"]).ToString(); else id = "0";
+			if (Common.IsNum(query["id"])) id = int.Parse(query["id"]).ToString(); else id = "0";
 			// Ids below 1, including non-numeric input, are rejected.
 			if (int.Parse(id) < 1) Common.responseMsg("-1|Parameter error");
 			MsSQL msSql = new MsSQL(SiteHelper.mCode());
@@ -267,7 +265,7 @@ namespace EldaDex.Net.Web
 			if (serviceOwnerUid == "0") { msSql.CloseConnection(); Common.responseMsg("-1|No permission to Control this Service"); }
 
 			// "0" turns auto-renew on; any other value turns it off.
-			string autorenew = postData["autorenew"] == "0" ? "0" : "1";
+			string autorenew = query["autorenew"] == "0" ? "0" : "1";
 			// The uid condition makes the update affect nothing if the service's owner differs
 			// from the resolved uid.
 			msSql.ExecuteSql("update [service_list] set autorenew=" + autorenew + " where sid=" + id + " and uid=" + serviceOwnerUid);
@@ -275,15 +273,13 @@ namespace EldaDex.Net.Web
 			Common.responseMsg("0");
 		}
 
-		private static void RenewService(NameValueCollection postData)
+		private static void RenewService(NameValueCollection query)
 		{
 			string uid = SiteHelper.getUCS("uss",1);
 			string id;
-			if (Common.IsNum(postData["serviceid"])) id = int.Parse(postData["serviceid"]).ToString(); else id = "0";
-			string cycle;
-			cycle = Common.IsNum(postData["cycle"]) ?int.Parse(postData["cycle"]).ToString(): "1";
-			string couponcode;
-			couponcode = Common.ConvertString(postData["couponcode"]);
+			if (Common.IsNum(query["serviceid"])) id = int.Parse(query["serviceid"]).ToString(); else id = "0";
+			string cycle = Common.IsNum(query["cycle"]) ?int.Parse(query["cycle"]).ToString(): "1";
+			string couponcode = Common.ConvertString(query["couponcode"]);
 			NameValueCollection request = new NameValueCollection() ;
 			request["uid"]=uid;
 			request["serviceid"]=id;
@@ -295,14 +291,14 @@ namespace EldaDex.Net.Web
 		}
 
 
-		private static void HandlePayment(NameValueCollection postData)
+		private static void HandlePayment(NameValueCollection query)
 		{
 			string uid = SiteHelper.getUCS("uss",1);
-			string action = postData["at"];
+			string action = query["at"];
 
-			string jsonstr = string.Empty;
+			string response = string.Empty;
 			string rcid = SiteHelper.getRCID();
-			string paymentMothod = "0";
+			string paymentMethodIds = "0";
 			if (!Common.IsNum(rcid)) rcid = "0";
 			
 			MsSQL msSql = new MsSQL(SiteHelper.mCode());
@@ -315,63 +311,62 @@ namespace EldaDex.Net.Web
 				if (rcid != "0")
 				{
 					string setting = string.Empty;
-					string Ruid = "0";
+					string resellerUid = "0";
 					SqlDataReader rs = msSql.ExecuteSqlRs("select uid,rcvalue from [reseller_config] where rcid=" + rcid);
 					if (rs.Read())
 					{
-						Ruid = rs.GetInt32(0).ToString();
+						resellerUid = rs.GetInt32(0).ToString();
 						setting = rs.GetString(1);
 					}
 					rs.Close();
 					if (JSON.GetValue(setting,"payment") == "2")
 					{
-						rs = msSql.ExecuteSqlRs("select rcname from [reseller_config] where uid=" + Ruid + " and rctype=5 and rcstatus=1");
+						rs = msSql.ExecuteSqlRs("select rcname from [reseller_config] where uid=" + resellerUid + " and rctype=5 and rcstatus=1");
 						while (rs.Read())
 						{
 							// Each rcname holds "pmid"-prefixed ids; replacing the prefix with a
 							// comma builds an IN list that always starts with 0, e.g. "0" +
 							// "pmid3" + "pmid7" gives "0,3,7".
-							paymentMothod = paymentMothod + rs.GetString(0).Replace("pmid", ",");
+							paymentMethodIds = paymentMethodIds + rs.GetString(0).Replace("pmid", ",");
 						}
 						rs.Close();
 					}
 					// Still "0" means the reseller enabled no payment methods, so an empty marker
 					// is sent instead of querying.
-					if (paymentMothod == "0") SiteHelper.responseMsg("[{\"isEmpty\":\"true\"}]", false, msSql);
+					if (paymentMethodIds == "0") SiteHelper.responseMsg("[{\"isEmpty\":\"true\"}]", false, msSql);
 					// Reseller sites accept cstatus 1 and 3, while the main site accepts 1 and 2.
-					str_where = "cid in (" + paymentMothod + ") and " + str_where + " and cstatus in (1,3)";
+					str_where = "cid in (" + paymentMethodIds + ") and " + str_where + " and cstatus in (1,3)";
 				}
 				else str_where = str_where + " and cstatus in (1,2)";
 
-				SqlDataReader rs1 = msSql.ExecuteSqlRs("select cid,sname,cdes from [sys_config] where " + str_where + " order by corder asc,cid asc");
-				jsonstr = JSON.SqlDataReaderToJson(rs1);
-				rs1.Close();
+				SqlDataReader methodReader = msSql.ExecuteSqlRs("select cid,sname,cdes from [sys_config] where " + str_where + " order by corder asc,cid asc");
+				response = JSON.SqlDataReaderToJson(methodReader);
+				methodReader.Close();
 				msSql.CloseConnection();
-				if (jsonstr == "") jsonstr = "[{\"isEmpty\":\"true\"}]";
-				Common.responseMsg(jsonstr);
+				if (response == "") response = "[{\"isEmpty\":\"true\"}]";
+				Common.responseMsg(response);
 				return;
 			}
 			if (action == "verifypay")
 			{
-				jsonstr = Common.IsNum(postData["pid"])?long.Parse(postData["pid"]).ToString():null;
-				if (jsonstr !=null)
+				response = Common.IsNum(query["pid"])?long.Parse(query["pid"]).ToString():null;
+				if (response !=null)
 				{
 					msSql.OpenConnection(SiteHelper.connString());
 					// An amount is returned only for a record owned by the caller with pstatus
 					// above zero; otherwise the result is null and becomes "-1".
-					jsonstr = msSql.SingleColValue("select amount from [pay_list] where id=" + jsonstr + " and uid=" + uid + " and pstatus>0");
+					response = msSql.SingleColValue("select amount from [pay_list] where id=" + response + " and uid=" + uid + " and pstatus>0");
 					msSql.CloseConnection();
 				}
-				if (jsonstr == null) jsonstr = "-1";
-				Common.responseMsg(jsonstr);
+				if (response == null) response = "-1";
+				Common.responseMsg(response);
 				return;
 			}
 			if (action == "url")
 			{
 				string pmid;
-				if (Common.IsNum(postData["pmid"])) pmid = int.Parse(postData["pmid"]).ToString(); else pmid = "0";
-				string amount;
-				amount = Common.IsNum(postData["amount"]) ? postData["amount"]:"0";
+				if (Common.IsNum(query["pmid"])) pmid = int.Parse(query["pmid"]).ToString(); else pmid = "0";
+				string amount = Common.IsNum(query["amount"]) ? query["amount"]:"0";
 
 				// Normalises to two decimals before the positive check and before the value
 				// reaches the module and the insert, e.g. "5" becomes "5.00".
@@ -386,27 +381,27 @@ namespace EldaDex.Net.Web
 				request["pmid"]=pmid;
 				request["amount"]=amount;
 				request["title"]=SiteHelper.readConfig("idcname");
-				jsonstr = xModules.Action("getPaymentResponse",request);
+				response = xModules.Action("getPaymentResponse",request);
 				// The pay_list row is written only when the payment module answered with "0|". The
 				// id from getPayLogID is reused so later verification can find it.
-				if (jsonstr.StartsWith("0|"))
+				if (response.StartsWith("0|"))
 				{
 					string ptype = "6";
 					msSql.OpenConnection(SiteHelper.connString());
 					if (rcid != "0")
 					{
 						string setting = string.Empty;
-						string RuId = "0";
+						string resellerUid = "0";
 						SqlDataReader rs = msSql.ExecuteSqlRs("select uid,rcvalue from [reseller_config] where rcid=" + rcid);
 						if (rs.Read())
 						{
-							RuId = rs.GetInt32(0).ToString();
+							resellerUid = rs.GetInt32(0).ToString();
 							setting = rs.GetString(1);
 						}
 						rs.Close();
 						if (JSON.GetValue(setting,"payment") == "2")
 						{
-							string rbalance = msSql.SingleColValue("select balance from [user_list] where uid=" + RuId);
+							string rbalance = msSql.SingleColValue("select balance from [user_list] where uid=" + resellerUid);
 							if (!Common.IsNum(rbalance)) rbalance = "-1";
 							// A missing or non-numeric reseller balance becomes -1, so any
 							// positive amount is refused in that case.
@@ -430,27 +425,27 @@ namespace EldaDex.Net.Web
 						")");
 					msSql.CloseConnection();
 				}
-				Common.responseMsg(jsonstr);
+				Common.responseMsg(response);
 			}
 		}
 		
 
-		private static string BuildFinancePage(string arg,NameValueCollection postData)
+		private static string BuildFinancePage(string command,NameValueCollection query)
 		{
 			
-			string uid = SiteHelper.getUCS("uss",1); string action = postData["at"] == null ? "" : postData["at"];
+			string uid = SiteHelper.getUCS("uss",1); string action = query["at"] == null ? "" : query["at"];
 
-			StringBuilder msg = null;
+			StringBuilder template = null;
 			MsSQL msSql = new MsSQL(SiteHelper.mCode());
 			if (action.StartsWith("card_"))
 			{
 
 				action = action.Substring(5);
 				string cardNumber, cardPassword;
-				cardNumber = Common.IsNum(postData["gnumber"])?int.Parse(postData["gnumber"]).ToString():"0";
+				cardNumber = Common.IsNum(query["gnumber"])?int.Parse(query["gnumber"]).ToString():"0";
 				// Both the entered code and the stored gcode are upper-cased, so the password
 				// match ignores case.
-				cardPassword = Common.ConvertString(postData["gcode"]).ToUpper();
+				cardPassword = Common.ConvertString(query["gcode"]).ToUpper();
 				
 				
 				msSql.OpenConnection(SiteHelper.connString());
@@ -537,14 +532,14 @@ namespace EldaDex.Net.Web
 			}
 			else
 			{
-				msg = new StringBuilder(SiteHelper.readTP("user", "finance"));
+				template = new StringBuilder(SiteHelper.readTP("user", "finance"));
 				msSql.OpenConnection(SiteHelper.connString());
 				SqlDataReader rs = msSql.ExecuteSqlRs("select balance,total,currency from [user_list] where uid=" + uid);
-				if (rs.Read()) msg.Replace("{$eldadex_balance}", rs.GetDouble(0).ToString("0.00")).Replace("{$eldadex_total}", rs.GetDouble(1).ToString("0.00")).Replace("{$eldadex_currency}", rs.GetString(2));
+				if (rs.Read()) template.Replace("{$eldadex_balance}", rs.GetDouble(0).ToString("0.00")).Replace("{$eldadex_total}", rs.GetDouble(1).ToString("0.00")).Replace("{$eldadex_currency}", rs.GetString(2));
 				rs.Close();
 
 				string rcid = SiteHelper.getRCID();
-				string paymentMothod = "1";
+				string paymentMode = "1";
 				if (Common.IsNum(rcid) && int.Parse(rcid) > 0)
 				{
 					rs = msSql.ExecuteSqlRs("select uid,rcvalue from [reseller_config] where rcid=" + rcid);
@@ -553,28 +548,28 @@ namespace EldaDex.Net.Web
 						// Backslashes are stripped from the reseller setting before reading
 						// "payment". Without a reseller the mode stays "1".
 						string setting = rs.GetString(1).Replace("\\", "");
-						paymentMothod = JSON.GetValue(setting, "payment");
+						paymentMode = JSON.GetValue(setting, "payment");
 					}
 					rs.Close();
 				}
-				msg.Replace("{$eldadex_reseller_pmothod}", paymentMothod);
+				template.Replace("{$eldadex_reseller_pmothod}", paymentMode);
 				
-				int page = Common.IsNum(postData["page"])?int.Parse(postData["page"]):1;
+				int page = Common.IsNum(query["page"])?int.Parse(query["page"]):1;
 
 				msSql.CloseConnection();
-				NameValueCollection request1 = new NameValueCollection() ;
-				request1["page"]=page.ToString();
-				request1["uid"]=uid;
-				string jsonstr2 = BuildPaymentHistory(request1);
+				NameValueCollection historyParams = new NameValueCollection() ;
+				historyParams["page"]=page.ToString();
+				historyParams["uid"]=uid;
+				string history = BuildPaymentHistory(historyParams);
 
 				// BuildPaymentHistory returns '№'-separated parts: index 1 is the page count and
 				// index 3 the list markup, so at least four parts are required.
-				string[] strArray = jsonstr2.Split(new char[] { '№' });
-				msg.Replace("{$eldadex_list}", strArray[3]);
-				int pages = int.Parse(strArray[1]);
-				msg.Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=finance&page=$page",page,pages));
+				string[] historyParts = history.Split(new char[] { '№' });
+				template.Replace("{$eldadex_list}", historyParts[3]);
+				int pages = int.Parse(historyParts[1]);
+				template.Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=finance&page=$page",page,pages));
 			}
-			return msg.ToString();
+			return template.ToString();
 		}
 
 	}
