@@ -13,13 +13,13 @@ namespace EldaDex.Net.Web
 {
     public partial class xUser
     {
-        private static string BuildPaymentHistory(System.Collections.Specialized.NameValueCollection parameters)
+        private static string BuildPaymentHistory(NameValueCollection parameters)
         {
             int page = int.Parse(parameters["page"]);
             long parsedUserId;
             string userId = long.TryParse(parameters["uid"], out parsedUserId) ? parsedUserId.ToString() : "0";
             string rows = string.Empty;
-            Lib.MsSQL db = new Lib.MsSQL(SiteHelper.mCode());
+            MsSQL db = new MsSQL(SiteHelper.mCode());
             db.OpenConnection(SiteHelper.connString());
             int total = int.Parse(db.SingleColValue("select count(pid) from [pay_list] where uid=" + userId + " and pstatus>0"));
             int pageCount = 1;
@@ -61,61 +61,57 @@ namespace EldaDex.Net.Web
         /// </summary>
         /// <param name="parameters"></param>
         /// <returns></returns>
-        private static string SubmitTicket(System.Collections.Specialized.NameValueCollection parameters)
+        private static string SubmitTicket(NameValueCollection parameters)
         {
-            Lib.MsSQL db = new Lib.MsSQL(SiteHelper.mCode());
+            MsSQL db = new MsSQL(SiteHelper.mCode());
             bool isAdmin = parameters["isadmin"] == "true";
-            string checkCode = Lib.Common.ConvertString(parameters["vcode_graph"]).ToUpper();
-            string adminUserId = !Lib.Common.IsNum(parameters["adminuid"]) ? "0" : parameters["adminuid"];
-            string userName = Lib.Common.ConvertString(parameters["username"]);
-            string submitterName = Lib.Common.ConvertString(parameters["submittername"]);
+            string checkCode = Common.ConvertString(parameters["vcode_graph"]).ToUpper();
+            string adminUserId = !Common.IsNum(parameters["adminuid"]) ? "0" : parameters["adminuid"];
+            string userName = Common.ConvertString(parameters["username"]);
+            string submitterName = Common.ConvertString(parameters["submittername"]);
             string ticketId = "0";
             string status = "0";      // 工单状态
             string ticketType = "0";
-            string parsedUserId;
-            if (Lib.Common.IsNum(parameters["userid"]))
+            string userId;
+            if (Common.IsNum(parameters["userid"]))
             {
-                parsedUserId = int.Parse(parameters["userid"]).ToString();
+                userId = int.Parse(parameters["userid"]).ToString();
             }
             else
             {
-                parsedUserId = "0";
+                userId = "0";
             }
-            string userId = parsedUserId;
-            string parsedServiceId;
-            if (Lib.Common.IsNum(parameters["serviceid"]))
+            string serviceId;
+            if (Common.IsNum(parameters["serviceid"]))
             {
-                parsedServiceId = int.Parse(parameters["serviceid"]).ToString();
+                serviceId = int.Parse(parameters["serviceid"]).ToString();
             }
             else
             {
-                parsedServiceId = "0";
+                serviceId = "0";
             }
-            string serviceId = parsedServiceId;
-            string parsedDepartment;
-            if (Lib.Common.IsNum(parameters["tdepartment"]))
+            string department;
+            if (Common.IsNum(parameters["tdepartment"]))
             {
-                parsedDepartment = int.Parse(parameters["tdepartment"]).ToString();
+                department = int.Parse(parameters["tdepartment"]).ToString();
             }
             else
             {
-                parsedDepartment = "0";
+                department = "0";
             }
-            string department = parsedDepartment;
-            string parsedParentId;
-            if (Lib.Common.IsNum(parameters["ttid"]))
+            string parentId;
+            if (Common.IsNum(parameters["ttid"]))
             {
-                parsedParentId = int.Parse(parameters["ttid"]).ToString();
+                parentId = int.Parse(parameters["ttid"]).ToString();
             }
             else
             {
-                parsedParentId = "0";
+                parentId = "0";
             }
-            string parentId = parsedParentId;
             string content = parameters["content"] == null ? "" : parameters["content"];
             content = Regex.Replace(content, "<[^>]*>", string.Empty);
-            content = Lib.Common.ConvertString(content);
-            string title = Lib.Common.ConvertString(parameters["title"]);
+            content = Common.ConvertString(content);
+            string title = Common.ConvertString(parameters["title"]);
             string sendEmail = parameters["email"] == "1" ? "1" : "0";
             if (parentId != "0")
             {
@@ -135,7 +131,7 @@ namespace EldaDex.Net.Web
             }
             db.OpenConnection(SiteHelper.connString());
             string userTypeConfig = db.SingleColValue("select utconfig from [utype_list] where utype=(select utype from [user_list] where uid=" + userId + ")");
-            string needCheckCode = Lib.JSON.GetValue(userTypeConfig, "tk_checkcode");
+            string needCheckCode = JSON.GetValue(userTypeConfig, "tk_checkcode");
             string ticketSetting = db.SingleColValue("select cconfig from [sys_config] where cname='support_ticket_setting' and ctype=5");
             Hashtable submitter = new Hashtable();
             string submitterId = userId;
@@ -143,36 +139,30 @@ namespace EldaDex.Net.Web
             string checkCodeKey = "is_vcode_graph_ticket_exKey";
             if (isAdmin)
             {
-                string parsedStatus;
-                if (Lib.Common.IsNum(parameters["tstatus"]))
+                if (Common.IsNum(parameters["tstatus"]))
                 {
-                    parsedStatus = int.Parse(parameters["tstatus"]).ToString();
+                    status = int.Parse(parameters["tstatus"]).ToString();
                 }
                 else
                 {
-                    parsedStatus = "5";
+                    status = "5";
                 }
-                status = parsedStatus;
-                string parsedTicketId;
-                if (Lib.Common.IsNum(parameters["ticketid"]))
+                if (Common.IsNum(parameters["ticketid"]))
                 {
-                    parsedTicketId = int.Parse(parameters["ticketid"]).ToString();
+                    ticketId = int.Parse(parameters["ticketid"]).ToString();
                 }
                 else
                 {
-                    parsedTicketId = "0";
+                    ticketId = "0";
                 }
-                ticketId = parsedTicketId;
-                string parsedType;
-                if (Lib.Common.IsNum(parameters["ttype"]))
+                if (Common.IsNum(parameters["ttype"]))
                 {
-                    parsedType = int.Parse(parameters["ttype"]).ToString();
+                    ticketType = int.Parse(parameters["ttype"]).ToString();
                 }
                 else
                 {
-                    parsedType = "0";
+                    ticketType = "0";
                 }
-                ticketType = parsedType;
                 role = "2";
                 submitterId = adminUserId;
                 int msgCount = (SiteHelper.WebCache["is_msg_" + userId] == null) ? 0 : int.Parse(SiteHelper.WebCache["is_msg_" + userId].ToString());
@@ -191,7 +181,7 @@ namespace EldaDex.Net.Web
                 string departmentConfig = db.SingleColValue("select cconfig from [sys_config] where cname='support_department' and ctype=5");
                 if (departmentConfig != "")
                 {
-                    string members = Lib.JSON.GetValue(departmentConfig, "dpmember_" + department);
+                    string members = JSON.GetValue(departmentConfig, "dpmember_" + department);
                     string[] memberIds = members.Split(new char[]
                     {
                         ','
@@ -256,7 +246,7 @@ namespace EldaDex.Net.Web
                 }
                 else
                 {
-                    string closeReply = Lib.JSON.GetValue(ticketSetting, "closereply");
+                    string closeReply = JSON.GetValue(ticketSetting, "closereply");
                     if (closeReply == "1" && currentStatus == 4)
                     {
                         db.CloseConnection();
@@ -277,7 +267,7 @@ namespace EldaDex.Net.Web
                     "update [ticket_list] set tstatus=",
                     status,
                     ",rtime=",
-                    Lib.Common.convertTime2Int(DateTime.Now).ToString(),
+                    Common.convertTime2Int(DateTime.Now).ToString(),
                     ",submitter='",
                     submitterJson,
                     "' where tid=",
@@ -341,7 +331,7 @@ namespace EldaDex.Net.Web
                     ",",
                     department,
                     ",",
-                    Lib.Common.convertTime2Int(DateTime.Now).ToString(),
+                    Common.convertTime2Int(DateTime.Now).ToString(),
                     ",'",
                     JSON.Serialize(submitter),
                     "');"
@@ -359,10 +349,10 @@ namespace EldaDex.Net.Web
         /// <param name="action">操作名称</param>
         /// <param name="query">$_GET</param>
         /// <param name="form">$_POST</param>
-        private static string BuildTicketList(string action, System.Collections.Specialized.NameValueCollection query, System.Collections.Specialized.NameValueCollection form)
+        private static string BuildTicketList(string action, NameValueCollection query, NameValueCollection form)
         {
             string userId = SiteHelper.getUCS("uss", 1);
-            System.Text.StringBuilder template = null;
+            StringBuilder template = null;
             string operation = query["at"];
             if (operation == "save")
             {
@@ -376,26 +366,25 @@ namespace EldaDex.Net.Web
                 ticketArgs["content"] = form["content"];
                 ticketArgs["title"] = form["title"];
                 ticketArgs["vcode_graph"] = form["vcode_graph"];
-                Lib.Common.responseMsg(Action("saveticket", ticketArgs));
+                Common.responseMsg(Action("saveticket", ticketArgs));
             }
             else
             {
-                template = new System.Text.StringBuilder(SiteHelper.readTP("user", action));
+                template = new StringBuilder(SiteHelper.readTP("user", action));
                 // 取出Get参数里的分页
-                int page = !Lib.Common.IsNum(query["page"]) ? 1 : int.Parse(query["page"]);
-                string parsedStatus;
-                if (Lib.Common.IsNum(query["tstatus"]))
+                int page = !Common.IsNum(query["page"]) ? 1 : int.Parse(query["page"]);
+                string status;
+                if (Common.IsNum(query["tstatus"]))
                 {
-                    parsedStatus = int.Parse(query["tstatus"]).ToString();
+                    status = int.Parse(query["tstatus"]).ToString();
                 }
                 else
                 {
-                    parsedStatus = "-1";
+                    status = "-1";
                 }
-                string status = parsedStatus;
                 string rows = string.Empty;
                 int pageCount = 1;
-                Lib.MsSQL db = new Lib.MsSQL(SiteHelper.mCode());
+                MsSQL db = new MsSQL(SiteHelper.mCode());
                 db.OpenConnection(SiteHelper.connString());
                 string where = "ttid=0 and uid=" + userId;
                 if (status != "-1")
@@ -436,8 +425,8 @@ namespace EldaDex.Net.Web
                             reader.GetDateTime(5).ToString("yyyy-MM-dd HH:mm"),
                             reader.GetInt32(6).ToString(),
                             reader.GetInt32(7).ToString(),
-                            Lib.Common.convertInt2Time(reader.GetInt32(8)).ToString("yyyy-MM-dd HH:mm:ss"),
-                            Lib.JSON.GetValue(reader.GetString(9), "staff")
+                            Common.convertInt2Time(reader.GetInt32(8)).ToString("yyyy-MM-dd HH:mm:ss"),
+                            JSON.GetValue(reader.GetString(9), "staff")
                         });
                     }
                     reader.Close();
@@ -448,7 +437,7 @@ namespace EldaDex.Net.Web
                 {
                     while (departments.IndexOf("dpmember_") > -1)
                     {
-                        departments = Lib.JSON.RemoveElement(departments, "dpmember_");
+                        departments = JSON.RemoveElement(departments, "dpmember_");
                     }
                 }
                 template.Replace("{$eldadex_list}", rows).Replace("{$eldadex_action}", action).Replace("{$eldadex_departments}", departments).Replace("{$eldadex_tc}", total.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&tstatus=" + status + "&page=$page", page, pageCount));
@@ -461,35 +450,33 @@ namespace EldaDex.Net.Web
         /// </summary>
         /// <param name="action">操作名称</param>
         /// <param name="query"> $_GET</param>
-        private static string BuildTicketDetail(string action, System.Collections.Specialized.NameValueCollection query)
+        private static string BuildTicketDetail(string action, NameValueCollection query)
         {
             string userId = SiteHelper.getUCS("uss", 1);
             // 模板
-            System.Text.StringBuilder template = null;
+            StringBuilder template = null;
             // 工单ID
-            string parsedTicketId;
-            if (Lib.Common.IsNum(query["id"]))
+            string ticketId;
+            if (Common.IsNum(query["id"]))
             {
-                parsedTicketId = int.Parse(query["id"]).ToString();
+                ticketId = int.Parse(query["id"]).ToString();
             }
             else
             {
-                parsedTicketId = "0";
+                ticketId = "0";
             }
-            string ticketId = parsedTicketId;
             // 工单状态
-            string parsedStatus;
-            if (Lib.Common.IsNum(query["tstatus"]))
+            string status;
+            if (Common.IsNum(query["tstatus"]))
             {
-                parsedStatus = int.Parse(query["tstatus"]).ToString();
+                status = int.Parse(query["tstatus"]).ToString();
             }
             else
             {
-                parsedStatus = "4";
+                status = "4";
             }
-            string status = parsedStatus;
             string operation = query["at"];
-            Lib.MsSQL db = new Lib.MsSQL(SiteHelper.mCode());
+            MsSQL db = new MsSQL(SiteHelper.mCode());
             // tk节点
             string tk_node = string.Empty;
             if (operation == "setstatus")
@@ -499,14 +486,14 @@ namespace EldaDex.Net.Web
                     status = "4";
                 }
                 db.OpenConnection(SiteHelper.connString());
-                db.ExecuteSql("update [ticket_list] set tstatus=" + status + ",rtime=" + Lib.Common.convertTime2Int(DateTime.Now).ToString() + " where tid=" + ticketId + " and uid=" + userId);
+                db.ExecuteSql("update [ticket_list] set tstatus=" + status + ",rtime=" + Common.convertTime2Int(DateTime.Now).ToString() + " where tid=" + ticketId + " and uid=" + userId);
                 db.CloseConnection();
-                Lib.Common.responseMsg("0");
+                Common.responseMsg("0");
             }
             else
             {
                 // 创建模板
-                template = new System.Text.StringBuilder(SiteHelper.readTP("user", action));
+                template = new StringBuilder(SiteHelper.readTP("user", action));
                 // 默认节点
                 string nodeTemplate = SiteHelper.readTP("user", "tknode");
                 // 服务ID
@@ -526,33 +513,29 @@ namespace EldaDex.Net.Web
                 SqlDataReader reader = db.ExecuteSqlRs("select uid,vid,ttype,ttitle,tcontent,ttime,tstatus,tdepartment,rtime,tnote,submitter,attcount from [ticket_list] where tid=" + ticketId + " and ttid=0 and uid=" + userId);
                 if (reader.Read())
                 {
-                    int uid = reader.GetInt32(0);
                     // UID
-                    userId = uid.ToString();
-                    int vid = reader.GetInt32(1);
+                    userId = reader.GetInt32(0).ToString();
                     // VID
-                    serviceId = vid.ToString();
+                    serviceId = reader.GetInt32(1).ToString();
                     title = reader.GetString(3);
                     content = SiteHelper.formatTkContent(action, reader.GetString(4));
                     // tk节点保存工单详情
                     tk_node = nodeTemplate.Replace("{$eldadex_id}", ticketId).Replace("{$eldadex_content}", content).Replace("{$eldadex_time}", reader.GetDateTime(5).ToString("yyy-MM-dd HH:mm:ss"));
-                    int statusValue = reader.GetInt32(6);
                     // 工单状态
-                    ticketStatus = statusValue.ToString();
-                    int departmentValue = reader.GetInt32(7);
+                    ticketStatus = reader.GetInt32(6).ToString();
                     // 工单部门
-                    department = departmentValue.ToString();
+                    department = reader.GetInt32(7).ToString();
                     template.Replace("{$eldadex_title}", title).Replace("{$eldadex_tnote}", reader.GetString(9).Replace("\r\n", "<br />"));
                     submitter = reader.GetString(10);
-                    string role = Lib.JSON.GetValue(submitter, "role");
+                    string role = JSON.GetValue(submitter, "role");
                     if (role == "")
                     {
                         role = "0";
                     }
-                    name = Lib.JSON.GetValue(submitter, "name");
+                    name = JSON.GetValue(submitter, "name");
                     if (role == "1")
                     {
-                        name = Lib.JSON.GetValue(submitter, "username") + "(" + Lib.JSON.GetValue(submitter, "userid") + ")" + ((name != "") ? ("<br />" + name) : "");
+                        name = JSON.GetValue(submitter, "username") + "(" + JSON.GetValue(submitter, "userid") + ")" + ((name != "") ? ("<br />" + name) : "");
                     }
                     role = role + "_" + department;
                     tk_node = tk_node.Replace("{$eldadex_name}", name).Replace("{$eldadex_role}", role).Replace("{$eldadex_attcount}", reader.GetInt32(11).ToString());
@@ -562,7 +545,7 @@ namespace EldaDex.Net.Web
                 if (list == string.Empty)
                 {
                     db.CloseConnection();
-                    Lib.Common.ShowMessage("Ticket not found!", "back", "", true);
+                    Common.ShowMessage("Ticket not found!", "back", "", true);
                 }
                 string services = "";
                 if (serviceId != "0")
@@ -575,7 +558,7 @@ namespace EldaDex.Net.Web
                 }
                 template.Replace("{$eldadex_services}", services).Replace("{$eldadex_ticketid}", ticketId).Replace("{$eldadex_userid}", userId).Replace("{$eldadex_serviceid}", serviceId).Replace("{$eldadex_tdepartment}", department).Replace("{$eldadex_tstatus}", ticketStatus);
                 string ticketSetting = db.SingleColValue("select cconfig from [sys_config] where cname='support_ticket_setting' and ctype=5");
-                string order = Lib.JSON.GetValue(ticketSetting, "order");
+                string order = JSON.GetValue(ticketSetting, "order");
                 if (order == "1")
                 {
                     order = "desc";
@@ -584,36 +567,32 @@ namespace EldaDex.Net.Web
                 {
                     order = "asc";
                 }
-                string closeReply = Lib.JSON.GetValue(ticketSetting, "closereply");
+                string closeReply = JSON.GetValue(ticketSetting, "closereply");
                 SqlDataReader replyReader = db.ExecuteSqlRs("select tid,uid,vid,ttype,ttitle,tcontent,ttime,tstatus,tdepartment,rtime,tnote,submitter,attcount from [ticket_list] where ttid=" + ticketId + " order by tid " + order);
                 while (replyReader.Read())
                 {
-                    int replyId = replyReader.GetInt32(0);
                     // 回复ID
-                    ticketId = replyId.ToString();
-                    int replyUid = replyReader.GetInt32(1);
+                    ticketId = replyReader.GetInt32(0).ToString();
                     // 回复UID
-                    userId = replyUid.ToString();
-                    int replyVid = replyReader.GetInt32(2);
-                    serviceId = replyVid.ToString();
+                    userId = replyReader.GetInt32(1).ToString();
+                    serviceId = replyReader.GetInt32(2).ToString();
                     title = replyReader.GetString(4);
                     // 回复内容
                     content = SiteHelper.formatTkContent(action, replyReader.GetString(5));
                     template.Replace("{$eldadex_title}", title);
-                    int replyDepartment = replyReader.GetInt32(8);
                     // 回复部门
-                    department = replyDepartment.ToString();
-                    tk_node = nodeTemplate.Replace("{$eldadex_id}", ticketId).Replace("{$eldadex_content}", content).Replace("{$eldadex_time}", Lib.Common.convertInt2Time(replyReader.GetInt32(9)).ToString("yyy-MM-dd HH:mm:ss"));
+                    department = replyReader.GetInt32(8).ToString();
+                    tk_node = nodeTemplate.Replace("{$eldadex_id}", ticketId).Replace("{$eldadex_content}", content).Replace("{$eldadex_time}", Common.convertInt2Time(replyReader.GetInt32(9)).ToString("yyy-MM-dd HH:mm:ss"));
                     submitter = replyReader.GetString(11);
-                    string replyRole = Lib.JSON.GetValue(submitter, "role");
+                    string replyRole = JSON.GetValue(submitter, "role");
                     if (replyRole == "")
                     {
                         replyRole = "0";
                     }
-                    name = Lib.JSON.GetValue(submitter, "name");
+                    name = JSON.GetValue(submitter, "name");
                     if (replyRole == "1")
                     {
-                        name = Lib.JSON.GetValue(submitter, "username") + "(" + Lib.JSON.GetValue(submitter, "userid") + ")" + ((name != "") ? ("<br />" + name) : "");
+                        name = JSON.GetValue(submitter, "username") + "(" + JSON.GetValue(submitter, "userid") + ")" + ((name != "") ? ("<br />" + name) : "");
                     }
                     replyRole = replyRole + "_" + department;
                     tk_node = tk_node.Replace("{$eldadex_name}", name).Replace("{$eldadex_role}", replyRole).Replace("{$eldadex_attcount}", replyReader.GetInt32(12).ToString());
@@ -627,7 +606,7 @@ namespace EldaDex.Net.Web
                 {
                     while (departments.IndexOf("dpmember_") > -1)
                     {
-                        departments = Lib.JSON.RemoveElement(departments, "dpmember_");
+                        departments = JSON.RemoveElement(departments, "dpmember_");
                     }
                 }
                 template.Replace("{$eldadex_closeReply}", closeReply).Replace("{$eldadex_departments}", departments).Replace("{$eldadex_list}", list);
