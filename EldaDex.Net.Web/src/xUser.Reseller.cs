@@ -132,11 +132,11 @@ namespace EldaDex.Net.Web
                 if (action == "reseller_payment_config")
                 {
                     string pmid = !Common.IsNum(query["pmid"]) ? "0" : query["pmid"];
-                    NameValueCollection nvc = new NameValueCollection();
-                    nvc["action"] = action;
-                    nvc["subaction"] = "load_param";
-                    nvc["pmid"] = pmid;
-                    string response = xModules.Action("getPaymentResponse", nvc);
+                    NameValueCollection paymentParams = new NameValueCollection();
+                    paymentParams["action"] = action;
+                    paymentParams["subaction"] = "load_param";
+                    paymentParams["pmid"] = pmid;
+                    string response = xModules.Action("getPaymentResponse", paymentParams);
                     if (response.StartsWith("-1|"))
                     {
                         response = "$('#paymentDescription').html('<strong style=\"color:#ff0000;\">" + response.Substring(3).Replace("'", "`") + "</strong>');";
@@ -195,7 +195,7 @@ namespace EldaDex.Net.Web
                     }
                     msSQL.OpenConnection(SiteHelper.connString());
                     string typeConfig = msSQL.SingleColValue("select utconfig from [utype_list] where utype=(select utype from [user_list] where uid=" + ucs + ")");
-                    Hashtable hashtable = new Hashtable();
+                    Hashtable groupConfig = new Hashtable();
                     string minRate = string.Empty;
                     string rate = string.Empty;
                     string limit = string.Empty;
@@ -220,19 +220,19 @@ namespace EldaDex.Net.Web
                         }
                         limit = Common.IsNum(form["gu_" + ptid]) ? double.Parse(form["gu_" + ptid]).ToString() : "-1";
                         description = Common.ConvertString(form["gd_" + ptid]);
-                        hashtable["gp_" + ptid] = rate;
-                        hashtable["gu_" + ptid] = limit;
-                        hashtable["gd_" + ptid] = description;
+                        groupConfig["gp_" + ptid] = rate;
+                        groupConfig["gu_" + ptid] = limit;
+                        groupConfig["gd_" + ptid] = description;
                     }
                     reader.Close();
-                    hashtable["gname"] = groupName;
+                    groupConfig["gname"] = groupName;
                     if (groupId == "0")
                     {
-                        msSQL.ExecuteSql("insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + ",4,'usergroup','" + SqlQuote(JSON.Serialize(hashtable)) + "');");
+                        msSQL.ExecuteSql("insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + ",4,'usergroup','" + SqlQuote(JSON.Serialize(groupConfig)) + "');");
                     }
                     else
                     {
-                        msSQL.ExecuteSql("update [reseller_config] set rcvalue='" + SqlQuote(JSON.Serialize(hashtable)) + "' where rcid=" + groupId + " and uid=" + ucs + " and rctype=4;");
+                        msSQL.ExecuteSql("update [reseller_config] set rcvalue='" + SqlQuote(JSON.Serialize(groupConfig)) + "' where rcid=" + groupId + " and uid=" + ucs + " and rctype=4;");
                     }
                     msSQL.CloseConnection();
                 }
@@ -240,10 +240,10 @@ namespace EldaDex.Net.Web
                 {
                     groupId = Common.IsNum(form["gid"]) ? Common.ConvertString(int.Parse(form["gid"])) : "0";
                     uid = Common.IsNum(form["uid"]) ? Common.ConvertString(int.Parse(form["uid"])) : "0";
-                    string spAshxOrderKey = Common.ConvertString(form["name"]);
-                    if (spAshxOrderKey.Length > 10)
+                    string displayName = Common.ConvertString(form["name"]);
+                    if (displayName.Length > 10)
                     {
-                        spAshxOrderKey = spAshxOrderKey.Substring(0, 10);
+                        displayName = displayName.Substring(0, 10);
                     }
                     string password = Common.ConvertString(form["password"]).ToLower();
                     string qq = !Common.IsNum(form["qq"]) ? "0" : form["qq"];
@@ -256,7 +256,7 @@ namespace EldaDex.Net.Web
                         password = "upass='" + encryptor.MD5(password, passwordSalt) + "',";
                     }
                     msSQL.OpenConnection(SiteHelper.connString());
-                    msSQL.ExecuteSql("update [user_list] set " + password + "name='" + SqlQuote(spAshxOrderKey) + "',qq=" + qq + ",sutype=" + groupId + " where uid=" + uid + " and reseller=" + ucs);
+                    msSQL.ExecuteSql("update [user_list] set " + password + "name='" + SqlQuote(displayName) + "',qq=" + qq + ",sutype=" + groupId + " where uid=" + uid + " and reseller=" + ucs);
                     msSQL.CloseConnection();
                 }
                 Common.responseMsg("0");
@@ -339,32 +339,32 @@ namespace EldaDex.Net.Web
                 int pageIndex = !Common.IsNum(query["page"]) ? 1 : int.Parse(query["page"]);
                 int pageCount = 1;
                 msSQL.OpenConnection(SiteHelper.connString());
-                IDataReader idataReader = msSQL.ExecuteSqlRs("select utype,balance from [user_list] where uid=" + ucs);
-                if (idataReader.Read())
+                IDataReader reader = msSQL.ExecuteSqlRs("select utype,balance from [user_list] where uid=" + ucs);
+                if (reader.Read())
                 {
-                    userType = idataReader.GetInt32(0).ToString();
-                    builder.Replace("{$eldadex_mybalance}", idataReader.GetDouble(1).ToString());
+                    userType = reader.GetInt32(0).ToString();
+                    builder.Replace("{$eldadex_mybalance}", reader.GetDouble(1).ToString());
                 }
-                idataReader.Close();
+                reader.Close();
 
-                string spAshxOrderKey2 = msSQL.SingleColValue("select utconfig from [utype_list] where utype=" + userType);
+                string myTypeConfig = msSQL.SingleColValue("select utconfig from [utype_list] where utype=" + userType);
                 Hashtable prices = new Hashtable();
-                String nomePrice;
-                idataReader = msSQL.ExecuteSqlRs("select ptid from [product_type] order by ptorder asc");
-                while (idataReader.Read())
+                String price;
+                reader = msSQL.ExecuteSqlRs("select ptid from [product_type] order by ptorder asc");
+                while (reader.Read())
                 {
-                    int ptid = idataReader.GetInt32(0);
-                    String stringPrice = ptid.ToString();
-                    nomePrice = JSON.GetValue(spAshxOrderKey2, "utprice_" + stringPrice);
-                    if (!Common.IsNum(nomePrice))
+                    int ptid = reader.GetInt32(0);
+                    String typeId = ptid.ToString();
+                    price = JSON.GetValue(myTypeConfig, "utprice_" + typeId);
+                    if (!Common.IsNum(price))
                     {
-                        nomePrice = "1";
+                        price = "1";
                     }
-                    prices["utprice_" + stringPrice] = nomePrice;
+                    prices["utprice_" + typeId] = price;
                 }
-                idataReader.Close();
-                nomePrice = JSON.Serialize(prices);
-                builder.Replace("{$eldadex_mytprice}", nomePrice);
+                reader.Close();
+                price = JSON.Serialize(prices);
+                builder.Replace("{$eldadex_mytprice}", price);
 
                 int total = int.Parse(msSQL.SingleColValue("select count(uid) from [user_list] where " + condition));
                 if (total > 0)
@@ -382,15 +382,15 @@ namespace EldaDex.Net.Web
                     {
                         pageIndex = pageCount;
                     }
-                    idataReader = msSQL.ExecuteSqlRs(pageSize, pageIndex, "uid,uname,name,vcount,balance,total", "user_list", condition, "uid", order, direction);
-                    while (idataReader.Read())
+                    reader = msSQL.ExecuteSqlRs(pageSize, pageIndex, "uid,uname,name,vcount,balance,total", "user_list", condition, "uid", order, direction);
+                    while (reader.Read())
                     {
-                        int id = idataReader.GetInt32(0);
+                        int id = reader.GetInt32(0);
                         string idText = id.ToString();
-                        rows.Append("<tr id=\"tr" + idText + "\"><td>" + idText + "</td><td>" + HttpUtility.HtmlEncode(idataReader.GetString(1)) + "</td><td>" + HttpUtility.HtmlEncode(idataReader.GetString(2)) + "</td><td class=\"ct\" name=\"vcount\">" + idataReader.GetInt32(3).ToString() + "</td><td>" + idataReader.GetDouble(4).ToString("0.00") + "</td><td>" + idataReader.GetDouble(5).ToString("0.00") + "</td>"
+                        rows.Append("<tr id=\"tr" + idText + "\"><td>" + idText + "</td><td>" + HttpUtility.HtmlEncode(reader.GetString(1)) + "</td><td>" + HttpUtility.HtmlEncode(reader.GetString(2)) + "</td><td class=\"ct\" name=\"vcount\">" + reader.GetInt32(3).ToString() + "</td><td>" + reader.GetDouble(4).ToString("0.00") + "</td><td>" + reader.GetDouble(5).ToString("0.00") + "</td>"
                             + "<td class=\"ct\" name=\"mbtn\"></td></tr>");
                     }
-                    idataReader.Close();
+                    reader.Close();
                 }
                 msSQL.CloseConnection();
                 builder.Replace("{$eldadex_list}", rows.ToString()).Replace("{$eldadex_tc}", total.ToString()).Replace("{$eldadex_pc}", pageCount.ToString());
@@ -406,10 +406,10 @@ namespace EldaDex.Net.Web
         /// <returns>System.String.</returns>
         private static string TransferFunds(NameValueCollection args)
         {
-            double amount = double.Parse(args["amount"].ToString());
-            string condition = args["uid"].ToString();
-            string targetUid = args["suid"].ToString();
-            bool isAdmin = args["isadmin"].ToString() == "true";
+            double amount = double.Parse(args["amount"]);
+            string sourceUid = args["uid"];
+            string targetUid = args["suid"];
+            bool isAdmin = args["isadmin"] == "true";
             if (amount <= 0.0)
             {
                 return "-1|Error amount";
@@ -419,22 +419,22 @@ namespace EldaDex.Net.Web
             string sql = string.Empty;
             if (!isAdmin)
             {
-                double balance = double.Parse(msSQL.SingleColValue("select balance from [user_list] where uid=" + condition));
+                double balance = double.Parse(msSQL.SingleColValue("select balance from [user_list] where uid=" + sourceUid));
                 // the debit takes the amount only while the balance still covers it; the rest of the batch runs only then
-                sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance-", amount, " where uid=", condition, " and balance>=", amount, ";if @@ROWCOUNT=1 begin insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(condition) + "," + condition + ",-", amount, ",'", SqlQuote(args["log_transfer"].ToString()), "',1,-4,(select balance from [user_list] where uid=", condition, "));" });
+                sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance-", amount, " where uid=", sourceUid, " and balance>=", amount, ";if @@ROWCOUNT=1 begin insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(sourceUid) + "," + sourceUid + ",-", amount, ",'", SqlQuote(args["log_transfer"]), "',1,-4,(select balance from [user_list] where uid=", sourceUid, "));" });
                 if (balance < amount)
                 {
                     msSQL.CloseConnection();
                     return "-1|Amount can not exceed your balance";
                 }
-                if (msSQL.SingleColValue("select uid from [user_list] where uid=" + targetUid + " and reseller=" + condition) == null)
+                if (msSQL.SingleColValue("select uid from [user_list] where uid=" + targetUid + " and reseller=" + sourceUid) == null)
                 {
                     msSQL.CloseConnection();
                     return "-1|No permission to control current user";
                 }
             }
             double targetBalance = double.Parse(msSQL.SingleColValue("select balance from [user_list] where uid=" + targetUid));
-            sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance+", amount, " where uid=", targetUid, ";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(targetUid) + "," + targetUid + ",", amount, ",'", SqlQuote(args["log_deposit"].ToString()), "',1,4,", targetBalance + amount, ");" });
+            sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance+", amount, " where uid=", targetUid, ";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(targetUid) + "," + targetUid + ",", amount, ",'", SqlQuote(args["log_deposit"]), "',1,4,", targetBalance + amount, ");" });
             string done = msSQL.SingleColValue(sql + (isAdmin ? "select 1;" : "select 1 end;"));
             msSQL.CloseConnection();
             return (done == null) ? "-1|Amount can not exceed your balance" : "0";
