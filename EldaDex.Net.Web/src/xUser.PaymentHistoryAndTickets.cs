@@ -26,7 +26,7 @@ namespace EldaDex.Net.Web
             if (total > 0)
             {
                 int pageSize = 10;
-                if (total > 10)
+                if (total > pageSize)
                 {
                     pageCount = (total + pageSize - 1) / pageSize;
                 }
@@ -400,7 +400,7 @@ namespace EldaDex.Net.Web
                 if (total > 0)
                 {
                     int pageSize = 10;
-                    if (total > 10)
+                    if (total > pageSize)
                     {
                         pageCount = (total + pageSize - 1) / pageSize;
                     }

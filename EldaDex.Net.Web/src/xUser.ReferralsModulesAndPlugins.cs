@@ -136,7 +136,7 @@ namespace EldaDex.Net.Web
                 }
                 int pageCount = 1;
                 int pageSize = 10;
-                if (iCount > 10)
+                if (iCount > pageSize)
                 {
                     pageCount = (iCount + pageSize - 1) / pageSize;
                 }
