@@ -20,24 +20,24 @@ namespace EldaDex.Net.Web
 {
     public partial class xUser
     {
-        private static void Register(NameValueCollection f)
+        private static void Register(NameValueCollection form)
         {
             //param check andget device info
-            string action = Common.ConvertString(f["from"]);
-            string uname = Common.ConvertString(f["uname"]);
-            string name = Common.ConvertString(f["name"]);
-            string ps1 = Common.ConvertString(f["ps"]).ToLower();
-            string ps2 = Common.ConvertString(f["ps1"]).ToLower();
-            string email = Common.ConvertString(f["email"]);
-            string referral = Common.ConvertString(f["referral"]);
-            string reseller = (Common.IsNum(f["reseller"]))?int.Parse(f["reseller"]).ToString():"0";
-            string tel = f["tel"];
+            string action = Common.ConvertString(form["from"]);
+            string uname = Common.ConvertString(form["uname"]);
+            string name = Common.ConvertString(form["name"]);
+            string ps1 = Common.ConvertString(form["ps"]).ToLower();
+            string ps2 = Common.ConvertString(form["ps1"]).ToLower();
+            string email = Common.ConvertString(form["email"]);
+            string referral = Common.ConvertString(form["referral"]);
+            string reseller = (Common.IsNum(form["reseller"]))?int.Parse(form["reseller"]).ToString():"0";
+            string tel = form["tel"];
             if (tel == null || tel == "") { tel = "0"; }
-            if (!Common.IsNum(tel)) { ShowResponse(action, "-1|Invalid tel number", f); }
-            string qq = f["qq"];
+            if (!Common.IsNum(tel)) { ShowResponse(action, "-1|Invalid tel number", form); }
+            string qq = form["qq"];
             if (qq == null || qq == "") { qq = "0"; }
-            if (!Common.IsNum(qq)) { ShowResponse(action, "-1|Invalid QQ number", f); }
-            string rurl = (f["rurl"] == null) ? "" : HttpContext.Current.Server.UrlDecode(f["rurl"]);
+            if (!Common.IsNum(qq)) { ShowResponse(action, "-1|Invalid QQ number", form); }
+            string rurl = (form["rurl"] == null) ? "" : HttpContext.Current.Server.UrlDecode(form["rurl"]);
             if (rurl.ToLower().IndexOf("javascript:") > -1) { rurl = ""; }
             if (rurl.ToLower().StartsWith("http"))
             {
@@ -58,23 +58,23 @@ namespace EldaDex.Net.Web
             string tsKey = vedKeyTp.Replace("$vtype", "graph");
             if (JSON.GetValue(accessControl, "vcode_reg_graph") == "1")
             {
-                vCode = Common.ConvertString(f["vcode_graph"]).ToUpper();
+                vCode = Common.ConvertString(form["vcode_graph"]).ToUpper();
                 vCodeSession = (HttpContext.Current.Session[tsKey] == null) ? "" : HttpContext.Current.Session[tsKey].ToString();
                 if (vCode == "" || vCodeSession == "" || vCode != vCodeSession)
                 {
-                    ShowResponse(action, "Invalid_graph_vCode", f);
+                    ShowResponse(action, "Invalid_graph_vCode", form);
                 }
             }
 
             string mail_verified = "0";
             if (JSON.GetValue(accessControl, "vcode_reg_email") == "1")
             {
-                vCode = Common.ConvertString(f["vcode_email"]).ToUpper();
+                vCode = Common.ConvertString(form["vcode_email"]).ToUpper();
                 vKey = vedKeyTp.Replace("$vtype", "email").Replace("exKey", encryptor.MD5(email, SiteHelper.enkey).Substring(8, 16));
                 vCodeSession = (HttpContext.Current.Session[vKey] == null) ? "" : HttpContext.Current.Session[vKey].ToString();
                 if (vCode == "" || vCodeSession == "" || vCode != vCodeSession)
                 {
-                    ShowResponse(action, "Invalid_email_vCode", f);
+                    ShowResponse(action, "Invalid_email_vCode", form);
                 }
                 mail_verified = "1";
             }
@@ -82,12 +82,12 @@ namespace EldaDex.Net.Web
             string mobile_verified = "0";
             if (JSON.GetValue(accessControl, "vcode_reg_sms") == "1")
             {
-                vCode = Common.ConvertString(f["vcode_sms"]).ToUpper();
+                vCode = Common.ConvertString(form["vcode_sms"]).ToUpper();
                 vKey = vedKeyTp.Replace("$vtype", "sms").Replace("exKey", encryptor.MD5(tel, SiteHelper.enkey).Substring(8, 16));
                 vCodeSession = (HttpContext.Current.Session[vKey] == null) ? "" : HttpContext.Current.Session[vKey].ToString();
                 if (vCode == "" || vCodeSession == "" || vCode != vCodeSession)
                 {
-                    ShowResponse(action, "Invalid_sms_vCode", f);
+                    ShowResponse(action, "Invalid_sms_vCode", form);
                 }
                 mobile_verified = "1";
             }
@@ -109,13 +109,13 @@ namespace EldaDex.Net.Web
             for (int i = 1; i < SiteHelper.userExtFieldsCount; i++)
             {
                 string extkey = "extfield" + i.ToString();
-                nValue[extkey] = f[extkey];
+                nValue[extkey] = form[extkey];
             }
             string returnValue = CreateAccount(nValue);
 
             //return add user
             string[] returnAry = returnValue.Split(new char[] { '|' });
-            if (returnAry[0] == "-1") { ShowResponse(action, returnAry[1], f); }
+            if (returnAry[0] == "-1") { ShowResponse(action, returnAry[1], form); }
 
             //login: skipped only when both verifications are required
             if (returnAry[2] != "1" || returnAry[3] != "1")
@@ -134,7 +134,7 @@ namespace EldaDex.Net.Web
             HttpContext.Current.Session.Remove(tsKey);
 
             //show response
-            ShowResponse(action, "0|"+ uname + "|" + ps2 + "|" + email + "|" + rurl, f);
+            ShowResponse(action, "0|"+ uname + "|" + ps2 + "|" + email + "|" + rurl, form);
         }
 
         private static string CreateAccount(NameValueCollection data)
@@ -361,11 +361,11 @@ namespace EldaDex.Net.Web
         /// <summary>
         /// 进入注册页的入口
         /// </summary>
-        private static void ReferralRedirect(NameValueCollection f)
+        private static void ReferralRedirect(NameValueCollection query)
         {
-            string referral = Common.ConvertString(f["u"]);
-            string reseller = (!Common.IsNum(f["r"])) ? "0" : f["r"];
-            string rurl = (f["url"] == null) ? "" : f["url"];
+            string referral = Common.ConvertString(query["u"]);
+            string reseller = (!Common.IsNum(query["r"])) ? "0" : query["r"];
+            string rurl = (query["url"] == null) ? "" : query["url"];
             if (rurl.ToLower().StartsWith("http"))
             {
                 int pathStart = rurl.IndexOf("/", Math.Min(rurl.IndexOf("://") + 4, rurl.Length));
@@ -398,15 +398,15 @@ namespace EldaDex.Net.Web
         /// <summary>
         /// 图片验证码
         /// </summary>
-        private static void WriteCaptchaImage(NameValueCollection f)
+        private static void WriteCaptchaImage(NameValueCollection settings)
         {
-            string codeLength = f["length"] == null ? "" : f["length"];
-            string fontSize = f["fontsize"] == null ? "" : f["fontsize"];
-            string fontName = f["font"] == null ? "" : f["font"];
-            string backColor = f["color0"] == null ? "" : f["color0"];
-            string lineColor = f["color1"] == null ? "" : f["color1"];
-            string textColorStart = f["color2"] == null ? "" : f["color2"];
-            string textColorEnd = f["color3"] == null ? "" : f["color3"];
+            string codeLength = settings["length"] == null ? "" : settings["length"];
+            string fontSize = settings["fontsize"] == null ? "" : settings["fontsize"];
+            string fontName = settings["font"] == null ? "" : settings["font"];
+            string backColor = settings["color0"] == null ? "" : settings["color0"];
+            string lineColor = settings["color1"] == null ? "" : settings["color1"];
+            string textColorStart = settings["color2"] == null ? "" : settings["color2"];
+            string textColorEnd = settings["color3"] == null ? "" : settings["color3"];
             if (!Common.IsNum(codeLength))
             {
                 codeLength = "5";
@@ -436,7 +436,7 @@ namespace EldaDex.Net.Web
                 textColorEnd = "#d22000";
             }
             string code = GenerateRandomCode(int.Parse(codeLength)).ToUpper();
-            HttpContext.Current.Session[f["sessionName"]] = code;
+            HttpContext.Current.Session[settings["sessionName"]] = code;
             Bitmap cBitmap = new Bitmap(Convert.ToInt32(Math.Ceiling((double)code.Length * 13)), 30);
             Graphics cGraphics = Graphics.FromImage(cBitmap);
             try

@@ -398,7 +398,7 @@ namespace EldaDex.Net.Web
             return "0";
         }
 
-        private static string ProcessUserAccountPage(string url, NameValueCollection query, NameValueCollection form)
+        private static string ProcessUserAccountPage(string command, NameValueCollection query, NameValueCollection form)
         {
             string uid = SiteHelper.getUCS("uss", 1);
             StringBuilder myinfoTemplate = null;
