@@ -12,28 +12,28 @@ namespace EldaDex.Net.Web
 {
     public partial class xAdmin
     {
-        private static string ProcessUserAdmin(string strM, string clientIP, NameValueCollection NameValueC, NameValueCollection Cookie)
+        private static string ProcessUserAdmin(string action, string adminUid, NameValueCollection query, NameValueCollection form)
         {
             StringBuilder sb = null;
-            string DoType = NameValueC["at"];
+            string at = query["at"];
             MsSQL Conn = new MsSQL(SiteHelper.mCode());
-            string sId = (!Common.IsNum(NameValueC["id"])) ? "0" : NameValueC["id"];
+            string fieldId = (!Common.IsNum(query["id"])) ? "0" : query["id"];
             if (HttpContext.Current.Request.HttpMethod == "POST")
             {
-                if (DoType == "cb")
+                if (at == "cb")
                 {
                     //更改余额
-                    double userNewBalance = (!Common.IsNum(Cookie["balance"])) ? 0 : double.Parse(Cookie["balance"]);
-                    double userNewTotal = (!Common.IsNum(Cookie["total"])) ? 0 : double.Parse(Cookie["total"]);
-                    string userId = (!Common.IsNum(Cookie["uid"])) ? "0" : Cookie["uid"];
-                    string userAddDes = Common.ConvertString(Cookie["pdes"]);
+                    double userNewBalance = (!Common.IsNum(form["balance"])) ? 0 : double.Parse(form["balance"]);
+                    double userNewTotal = (!Common.IsNum(form["total"])) ? 0 : double.Parse(form["total"]);
+                    string userId = (!Common.IsNum(form["uid"])) ? "0" : form["uid"];
+                    string userAddDes = Common.ConvertString(form["pdes"]);
 
                     if (userAddDes == string.Empty)
                         Common.responseMsg("-1|Description is empty");
 
                     Conn.OpenConnection(SiteHelper.connString());
 
-                    if (!IsAdminAllowed(Conn, false, "mbalance", clientIP))
+                    if (!IsAdminAllowed(Conn, false, "mbalance", adminUid))
                     {
                         Conn.CloseConnection();
                         Common.responseMsg("-1|No administrative privileges");
@@ -49,7 +49,7 @@ namespace EldaDex.Net.Web
                     double userOldBalance = uRs.GetDouble(0);
                     double userOldTotal = uRs.GetDouble(1);
                     uRs.Close();
-                    string payLogDes = userAddDes + "|Old{balance:" + userOldBalance + ",total:" + userOldTotal + "} New{balance:" + userNewBalance + ",total:" + userNewTotal + "}|Operator:#" + clientIP;
+                    string payLogDes = userAddDes + "|Old{balance:" + userOldBalance + ",total:" + userOldTotal + "} New{balance:" + userNewBalance + ",total:" + userNewTotal + "}|Operator:#" + adminUid;
                     userOldBalance = userNewBalance - userOldBalance;
 
                     if (userOldBalance != 0)
@@ -62,59 +62,59 @@ namespace EldaDex.Net.Web
 
                     Conn.ExecuteSql("update [user_list] set balance=" + userNewBalance.ToString() + ",total=" + userNewTotal.ToString() + " where uid=" + userId);
 
-                    InsertTrackerLog(clientIP, "0", "Update User[#" + userId + "] Balance: " + payLogDes, Conn);
+                    InsertTrackerLog(adminUid, "0", "Update User[#" + userId + "] Balance: " + payLogDes, Conn);
                     Conn.CloseConnection();
                 }
-                else if (DoType == "suf")
+                else if (at == "suf")
                 {
-                    NameValueCollection ext_fieldSetting = new NameValueCollection();
+                    NameValueCollection extFieldSetting = new NameValueCollection();
 
-                    foreach (string key in Cookie.AllKeys)
+                    foreach (string key in form.AllKeys)
                     {
-                        ext_fieldSetting[key] = Common.ConvertString(Cookie[key]);
+                        extFieldSetting[key] = Common.ConvertString(form[key]);
                     }
 
                     Conn.OpenConnection(SiteHelper.connString());
-                    Conn.ExecuteSql("update [sys_config] set cvalue='" + JSON.Serialize(ext_fieldSetting) + "' where ctype=0 and cname='user_extfield_setting'");
+                    Conn.ExecuteSql("update [sys_config] set cvalue='" + JSON.Serialize(extFieldSetting) + "' where ctype=0 and cname='user_extfield_setting'");
                     Conn.CloseConnection();
                     SiteHelper.readConfig("reload");
                 }
                 else
                 {
                     //修改用户信息
-                    string userId = (!Common.IsNum(Cookie["uid"])) ? "0" : int.Parse(Cookie["uid"]).ToString();
+                    string userId = (!Common.IsNum(form["uid"])) ? "0" : int.Parse(form["uid"]).ToString();
                     if (userId == "0")
                         Common.responseMsg("-1|Parameter error");
-                    string userName = Common.ConvertString(Cookie["uname"]);
+                    string userName = Common.ConvertString(form["uname"]);
                     if (userName.Length < 5 || userName.Length > 30 || !Common.CheckChar(userName))
                     {
                         Common.responseMsg("-1|Invalid username");
                     }
-                    string realName = Common.ConvertString(Cookie["name"]);
+                    string realName = Common.ConvertString(form["name"]);
                     if (realName.Length > 50)
                         realName = realName.Substring(0, 50);
-                    string userMail = Common.ConvertString(Cookie["umail"]);
+                    string userMail = Common.ConvertString(form["umail"]);
                     if (!Common.IsEmail(userMail))
                     {
                         Common.responseMsg("-1|Invalid email");
                     }
-                    string userVC = (!Common.IsNum(Cookie["vcount"])) ? "0" : Cookie["vcount"];
-                    if (int.Parse(userVC) < 0)
-                        userVC = "0";
-                    string groupId = (!Common.IsNum(Cookie["utype"])) ? "0" : Cookie["utype"];
-                    string userTel = (!Common.IsNum(Cookie["tel"])) ? "0" : Cookie["tel"];
-                    string userQq = (!Common.IsNum(Cookie["qq"])) ? "0" : Cookie["qq"];
-                    string userReferral = (!Common.IsNum(Cookie["referral"])) ? "0" : Cookie["referral"];
-                    string userReseller = (!Common.IsNum(Cookie["reseller"])) ? "0" : Cookie["reseller"];
-                    string userStatus = (!Common.IsNum(Cookie["ustatus"])) ? "0" : Cookie["ustatus"];
-                    string userDes = Common.ConvertString(Cookie["udes"]);
+                    string serviceCount = (!Common.IsNum(form["vcount"])) ? "0" : form["vcount"];
+                    if (int.Parse(serviceCount) < 0)
+                        serviceCount = "0";
+                    string groupId = (!Common.IsNum(form["utype"])) ? "0" : form["utype"];
+                    string userTel = (!Common.IsNum(form["tel"])) ? "0" : form["tel"];
+                    string userQq = (!Common.IsNum(form["qq"])) ? "0" : form["qq"];
+                    string userReferral = (!Common.IsNum(form["referral"])) ? "0" : form["referral"];
+                    string userReseller = (!Common.IsNum(form["reseller"])) ? "0" : form["reseller"];
+                    string userStatus = (!Common.IsNum(form["ustatus"])) ? "0" : form["ustatus"];
+                    string userDes = Common.ConvertString(form["udes"]);
                     if (userDes.Length > 255)
                         userDes = userDes.Substring(0, 255);
-                    string userApiKey = Common.ConvertString(Cookie["apikey"]);
+                    string userApiKey = Common.ConvertString(form["apikey"]);
                     if (userApiKey.Length > 255)
                         userApiKey = userApiKey.Substring(0, 255);
-                    string userPass = Cookie["upass"] == null ? "" : Cookie["upass"].ToLower();
-                    string userAdminPass = Cookie["adminps"] == null ? "" : Cookie["adminps"].ToLower();
+                    string userPass = form["upass"] == null ? "" : form["upass"].ToLower();
+                    string userAdminPass = form["adminps"] == null ? "" : form["adminps"].ToLower();
                     if (userPass != "")
                     {
                         userPass = "upass='" + encryptor.MD5(userPass, encryptionKey) + "',";
@@ -123,16 +123,16 @@ namespace EldaDex.Net.Web
                     {
                         userAdminPass = ",adminps='" + encryptor.MD5(userAdminPass, encryptionKey) + "'";
                     }
-                    string cvDate = (!Common.IsNum(Cookie["cvdate"])) ? DateTime.Now.ToString("yyyyMMdd") : Cookie["cvdate"];
-                    string rvCount = (!Common.IsNum(Cookie["rvcount"])) ? "0" : Cookie["rvcount"];
-                    string dvCount = (!Common.IsNum(Cookie["dvcount"])) ? "0" : Cookie["dvcount"];
-                    string mv = Cookie["mail_verified"] == "1" ? "1" : "0";
-                    string pv = Cookie["mobile_verified"] == "1" ? "1" : "0";
-                    Hashtable uConfigH = new Hashtable();
+                    string cvDate = (!Common.IsNum(form["cvdate"])) ? DateTime.Now.ToString("yyyyMMdd") : form["cvdate"];
+                    string rvCount = (!Common.IsNum(form["rvcount"])) ? "0" : form["rvcount"];
+                    string dvCount = (!Common.IsNum(form["dvcount"])) ? "0" : form["dvcount"];
+                    string mailVerified = form["mail_verified"] == "1" ? "1" : "0";
+                    string mobileVerified = form["mobile_verified"] == "1" ? "1" : "0";
+                    Hashtable uconfigTable = new Hashtable();
 
                     Conn.OpenConnection(SiteHelper.connString());
 
-                    if (!IsAdminAllowed(Conn, false, "mut", clientIP))
+                    if (!IsAdminAllowed(Conn, false, "mut", adminUid))
                     {
                         if (Conn.SingleColValue("select uttype from [utype_list] where utype=" + groupId) == "10")
                         {
@@ -143,7 +143,7 @@ namespace EldaDex.Net.Web
 
                         if (oldGroupType == "10")
                         {
-                            if (clientIP != userId)
+                            if (adminUid != userId)
                             {
                                 Conn.CloseConnection();
                                 Common.responseMsg("-1|Can not modify other administrator's profile");
@@ -160,11 +160,11 @@ namespace EldaDex.Net.Web
                         groupId = ",utype=" + groupId;
                     }
 
-                    string U_userConfig = Conn.SingleColValue("select uconfig from [user_list] where uid=" + userId);
-                    if (U_userConfig != string.Empty)
-                        uConfigH = (Hashtable)JSON.Deserialize(U_userConfig);
-                    uConfigH["mail_verified"] = mv;
-                    uConfigH["mobile_verified"] = pv;
+                    string uconfig = Conn.SingleColValue("select uconfig from [user_list] where uid=" + userId);
+                    if (uconfig != string.Empty)
+                        uconfigTable = (Hashtable)JSON.Deserialize(uconfig);
+                    uconfigTable["mail_verified"] = mailVerified;
+                    uconfigTable["mobile_verified"] = mobileVerified;
 
                     if (userStatus == "2")
                     {
@@ -182,19 +182,19 @@ namespace EldaDex.Net.Web
                     if (userTel != "0" && Conn.SingleColValue("select uid from [user_list] where uid<>" + userId + " and tel=" + userTel) != null)
                         SiteHelper.responseMsg("Tel exists", true, Conn);
 
-                    string upStr = "update [user_list] set uname='" + userName + "',name='" + realName + "'," + userPass + "umail='" + userMail + "',vcount=" + userVC + groupId + ",tel=" + userTel + ",qq=" + userQq + ",referral=" + userReferral + ",udes='" + userDes + "',apikey='" + userApiKey + "'" + userAdminPass + ",cvdate=" + cvDate + ",rvcount=" + rvCount + ",dvcount=" + dvCount + ",reseller=" + userReseller + ",uconfig='" + JSON.Serialize(uConfigH) + "',ustatus=" + userStatus;
+                    string upStr = "update [user_list] set uname='" + userName + "',name='" + realName + "'," + userPass + "umail='" + userMail + "',vcount=" + serviceCount + groupId + ",tel=" + userTel + ",qq=" + userQq + ",referral=" + userReferral + ",udes='" + userDes + "',apikey='" + userApiKey + "'" + userAdminPass + ",cvdate=" + cvDate + ",rvcount=" + rvCount + ",dvcount=" + dvCount + ",reseller=" + userReseller + ",uconfig='" + JSON.Serialize(uconfigTable) + "',ustatus=" + userStatus;
 
                     for (int i = 1; i < SiteHelper.userExtFieldsCount; i++)
                     {
                         string fieldKey = "extfield" + i.ToString();
-                        string field_postValue = Cookie[fieldKey];
+                        string fieldValue = form[fieldKey];
 
-                        if (field_postValue != null)
+                        if (fieldValue != null)
                         {
-                            if (field_postValue.Length > 255)
-                                field_postValue = field_postValue.Substring(0, 255);
+                            if (fieldValue.Length > 255)
+                                fieldValue = fieldValue.Substring(0, 255);
 
-                            upStr = upStr + "," + fieldKey + "= '" + field_postValue.Replace("'", "''") + "'";
+                            upStr = upStr + "," + fieldKey + "= '" + fieldValue.Replace("'", "''") + "'";
                         }
                     }
 
@@ -209,11 +209,11 @@ namespace EldaDex.Net.Web
             else
             {
                 //GET
-                sb = new StringBuilder(SiteHelper.readTP("admin_users", strM));
+                sb = new StringBuilder(SiteHelper.readTP("admin_users", action));
 
-                string userid = (!Common.IsNum(NameValueC["uid"])) ? "0" : NameValueC["uid"];
+                string userid = (!Common.IsNum(query["uid"])) ? "0" : query["uid"];
 
-                if (DoType == "del")
+                if (at == "del")
                 {
                     if (userid != "0")
                     {
@@ -231,25 +231,25 @@ namespace EldaDex.Net.Web
                         }
 
                         Conn.ExecuteSql("delete from [log_list] where uid=" + userid + ";delete from [referral_pay] where uid=" + userid + ";delete from [pay_list] where uid=" + userid + ";delete from [ticket_list] where uid=" + userid + ";delete from [user_list] where uid=" + userid + ";delete from [user_field] where uid=" + userid + ";");
-                        InsertTrackerLog(clientIP, "0", "Remove User[#" + userid + "]", Conn);
+                        InsertTrackerLog(adminUid, "0", "Remove User[#" + userid + "]", Conn);
                         Conn.CloseConnection();
                         SiteHelper.WebCache["is_banneduid_" + userid] = "yes";
                     }
 
                     Common.responseMsg("0");
                 }
-                else if (DoType == "del_user_field")
+                else if (at == "del_user_field")
                 {
-                    if (sId != "0")
+                    if (fieldId != "0")
                     {
                         Conn.OpenConnection(SiteHelper.connString());
-                        Conn.ExecuteSql("delete from [user_field] where fid=" + sId + ";");
+                        Conn.ExecuteSql("delete from [user_field] where fid=" + fieldId + ";");
                         Conn.CloseConnection();
                     }
 
                     Common.responseMsg("0");
                 }
-                else if (DoType == "login")
+                else if (at == "login")
                 {
                     if (userid != "0")
                     {
@@ -272,18 +272,18 @@ namespace EldaDex.Net.Web
 
                             HttpContext.Current.Response.Cookies["uname"].Value = userName;
 
-                            NameValueCollection U_uss = new NameValueCollection();
+                            NameValueCollection uss = new NameValueCollection();
 
-                            U_uss["cookieType"] = "user";
-                            U_uss["userid"] = userid;
-                            U_uss["username"] = userName;
-                            U_uss["usertype"] = userType;
-                            U_uss["userip"] = HttpContext.Current.Request.UserHostAddress == null ? "" : HttpContext.Current.Request.UserHostAddress;
+                            uss["cookieType"] = "user";
+                            uss["userid"] = userid;
+                            uss["username"] = userName;
+                            uss["usertype"] = userType;
+                            uss["userip"] = HttpContext.Current.Request.UserHostAddress == null ? "" : HttpContext.Current.Request.UserHostAddress;
 
-                            HttpContext.Current.Response.Cookies["uss"].Value = xUser.Action("getcookies", U_uss);
+                            HttpContext.Current.Response.Cookies["uss"].Value = xUser.Action("getcookies", uss);
 
-                            U_uss.Clear();
-                            userName = userid + "." + clientIP + "." + SiteHelper.UName();
+                            uss.Clear();
+                            userName = userid + "." + adminUid + "." + SiteHelper.UName();
                             HttpContext.Current.Response.Cookies["lus"].Value = encryptor.Encode(userName, userid + encryptionKey);
                         }
                         else
@@ -297,26 +297,26 @@ namespace EldaDex.Net.Web
                     Common.responseMsg("0");
                 }
 
-                StringBuilder strTemp = new StringBuilder();
-                int page = (!Common.IsNum(NameValueC["page"])) ? 1 : int.Parse(NameValueC["page"]);
+                StringBuilder rows = new StringBuilder();
+                int page = (!Common.IsNum(query["page"])) ? 1 : int.Parse(query["page"]);
                 string strWhere = "1=1";
                 int pageCount = 1;
-                string uName = Common.ConvertString(NameValueC["uname"]);
-                string realName = Common.ConvertString(NameValueC["name"]);
-                string uMail = Common.ConvertString(NameValueC["umail"]);
-                string resellerDomain = Common.ConvertString(NameValueC["resellerdomain"]);
-                string uType = (!Common.IsNum(NameValueC["utype"])) ? "-1" : NameValueC["utype"];
-                string uTel = (!Common.IsNum(NameValueC["tel"])) ? "0" : NameValueC["tel"];
-                string uQQ = (!Common.IsNum(NameValueC["qq"])) ? "0" : NameValueC["qq"];
-                string uReferral = (!Common.IsNum(NameValueC["referral"])) ? "0" : NameValueC["referral"];
-                string uReseller = (!Common.IsNum(NameValueC["reseller"])) ? "0" : NameValueC["reseller"];
-                string ustatus = (!Common.IsNum(NameValueC["ustatus"])) ? "-1" : NameValueC["ustatus"];
-                string ip = Common.ConvertString(NameValueC["ip"]);
-                string uDes = Common.ConvertString(NameValueC["udes"]);
-                string order_Str = Common.ConvertString(NameValueC["order"]);
-                if (!Common.CheckChar(order_Str))
-                    order_Str = "uid";
-                string os_Str = NameValueC["oda"] == "asc" ? "asc" : "desc";
+                string uName = Common.ConvertString(query["uname"]);
+                string realName = Common.ConvertString(query["name"]);
+                string uMail = Common.ConvertString(query["umail"]);
+                string resellerDomain = Common.ConvertString(query["resellerdomain"]);
+                string uType = (!Common.IsNum(query["utype"])) ? "-1" : query["utype"];
+                string uTel = (!Common.IsNum(query["tel"])) ? "0" : query["tel"];
+                string uQQ = (!Common.IsNum(query["qq"])) ? "0" : query["qq"];
+                string uReferral = (!Common.IsNum(query["referral"])) ? "0" : query["referral"];
+                string uReseller = (!Common.IsNum(query["reseller"])) ? "0" : query["reseller"];
+                string ustatus = (!Common.IsNum(query["ustatus"])) ? "-1" : query["ustatus"];
+                string ip = Common.ConvertString(query["ip"]);
+                string uDes = Common.ConvertString(query["udes"]);
+                string order = Common.ConvertString(query["order"]);
+                if (!Common.CheckChar(order))
+                    order = "uid";
+                string direction = query["oda"] == "asc" ? "asc" : "desc";
 
                 if (uName != "")
                 {
@@ -365,12 +365,12 @@ namespace EldaDex.Net.Web
                 string extQuery = string.Empty;
                 for (int i = 1; i < SiteHelper.userExtFieldsCount; i++)
                 {
-                    string postColumn = "extfield" + i.ToString();
-                    string postV = Common.ConvertString(NameValueC[postColumn]);
-                    if (postV != "")
+                    string fieldKey = "extfield" + i.ToString();
+                    string fieldValue = Common.ConvertString(query[fieldKey]);
+                    if (fieldValue != "")
                     {
-                        strWhere = strWhere + " and " + postColumn + " like '%" + postV + "%'";
-                        extQuery = extQuery + "&" + postColumn + "=" + postV;
+                        strWhere = strWhere + " and " + fieldKey + " like '%" + fieldValue + "%'";
+                        extQuery = extQuery + "&" + fieldKey + "=" + fieldValue;
                     }
                 }
 
@@ -401,85 +401,85 @@ namespace EldaDex.Net.Web
                     else if (page > pageCount)
                         page = pageCount;
 
-                    SqlDataReader uRs = Conn.ExecuteSqlRs(pageSize, page, "uid,uname,name,vcount,balance,total,utype,udes,ustatus", "user_list", strWhere, "uid", order_Str, os_Str);
+                    SqlDataReader uRs = Conn.ExecuteSqlRs(pageSize, page, "uid,uname,name,vcount,balance,total,utype,udes,ustatus", "user_list", strWhere, "uid", order, direction);
                     while (uRs.Read())
                     {
-                        strTemp.Append(string.Format("<tr id=\"tr{0}\" title=\"{7}\"><td class=\"ct\" name=\"id\">{0}</td><td>{1}</td><td class=\"ct\" name=\"name\">{2}</td><td><strong><a href=\"?c=mservice&uid={0}\" target=\"_blank\">{3}</a></strong></td><td>{4}</td><td>{5}</td><td class=\"ct\" name=\"ut\">{6}</td><td class=\"ct\" name=\"status\">{8}</td><td  class=\"ct\" name=\"mbtn\"></td></tr>", new object[] { uRs.GetInt32(0).ToString(), uRs.GetString(1), uRs.GetString(2), uRs.GetInt32(3).ToString(), uRs.GetDouble(4).ToString("0.00"), uRs.GetDouble(5).ToString("0.00"), uRs.GetInt32(6).ToString(), uRs.GetString(7), uRs.GetInt32(8).ToString() }));
+                        rows.Append(string.Format("<tr id=\"tr{0}\" title=\"{7}\"><td class=\"ct\" name=\"id\">{0}</td><td>{1}</td><td class=\"ct\" name=\"name\">{2}</td><td><strong><a href=\"?c=mservice&uid={0}\" target=\"_blank\">{3}</a></strong></td><td>{4}</td><td>{5}</td><td class=\"ct\" name=\"ut\">{6}</td><td class=\"ct\" name=\"status\">{8}</td><td  class=\"ct\" name=\"mbtn\"></td></tr>", new object[] { uRs.GetInt32(0).ToString(), uRs.GetString(1), uRs.GetString(2), uRs.GetInt32(3).ToString(), uRs.GetDouble(4).ToString("0.00"), uRs.GetDouble(5).ToString("0.00"), uRs.GetInt32(6).ToString(), uRs.GetString(7), uRs.GetInt32(8).ToString() }));
                     }
                     uRs.Close();
                 }
 
                 Conn.CloseConnection();
                 //输出
-                sb.Replace("{$eldadex_ufsetting}", SiteHelper.readConfig("user_extfield_setting")).Replace("{$eldadex_ufcount}", SiteHelper.userExtFieldsCount.ToString()).Replace("{$eldadex_list}", strTemp.ToString()).Replace("{$eldadex_tc}", totalCount.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + strM + "&uid=" + userid + "&uname=" + uName + "&umail=" + uMail + "&utype=" + uType + "&name="
-                            + realName + "&tel=" + uTel + "&qq=" + uQQ + "&udes=" + uDes + "&order=" + order_Str + "&oda=" + os_Str + "&referral=" + uReferral + "&ip=" + ip + "&ustatus=" + ustatus + "&reseller=" + uReseller + "&resellerdomain=" + resellerDomain + extQuery + "&page=$page", page, pageCount));
+                sb.Replace("{$eldadex_ufsetting}", SiteHelper.readConfig("user_extfield_setting")).Replace("{$eldadex_ufcount}", SiteHelper.userExtFieldsCount.ToString()).Replace("{$eldadex_list}", rows.ToString()).Replace("{$eldadex_tc}", totalCount.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&uid=" + userid + "&uname=" + uName + "&umail=" + uMail + "&utype=" + uType + "&name="
+                            + realName + "&tel=" + uTel + "&qq=" + uQQ + "&udes=" + uDes + "&order=" + order + "&oda=" + direction + "&referral=" + uReferral + "&ip=" + ip + "&ustatus=" + ustatus + "&reseller=" + uReseller + "&resellerdomain=" + resellerDomain + extQuery + "&page=$page", page, pageCount));
             }
 
             return sb.ToString();
         }
-        private static string ProcessUserGroup(string strM, NameValueCollection NameValueC, NameValueCollection Cookie)
+        private static string ProcessUserGroup(string action, NameValueCollection query, NameValueCollection form)
         {
             StringBuilder sb = new StringBuilder(SiteHelper.readTP("admin_users", "usergroup"));
 
             string upStr = string.Empty;
-            string DoType = NameValueC["at"];
+            string at = query["at"];
             MsSQL Conn = new MsSQL(SiteHelper.mCode());
             if (HttpContext.Current.Request.HttpMethod == "POST")
             {
-                if (DoType == "sorder")
+                if (at == "sorder")
                 {
-                    string[] uorderPostIds = (Cookie["ids"] != null) ? Common.ConvertString(Cookie["ids"]).Split(',') : null;
-                    if (uorderPostIds != null)
+                    string[] groupIds = (form["ids"] != null) ? Common.ConvertString(form["ids"]).Split(',') : null;
+                    if (groupIds != null)
                     {
-                        for (int i = 0; i < uorderPostIds.Length; i++)
+                        for (int i = 0; i < groupIds.Length; i++)
                         {
-                            if (!Common.IsNum(uorderPostIds[i]))
+                            if (!Common.IsNum(groupIds[i]))
                                 continue;
-                            int uorderPR = (!Common.IsNum(Cookie["order" + uorderPostIds[i]])) ? 0 : int.Parse(Cookie["order" + uorderPostIds[i]]);
-                            upStr = upStr + "update [utype_list] set utorder=" + uorderPR + " where utype=" + uorderPostIds[i] + ";";
+                            int order = (!Common.IsNum(form["order" + groupIds[i]])) ? 0 : int.Parse(form["order" + groupIds[i]]);
+                            upStr = upStr + "update [utype_list] set utorder=" + order + " where utype=" + groupIds[i] + ";";
                         }
                     }
                 }
-                else if (DoType == "del")
+                else if (at == "del")
                 {
-                    string orderType_D = (!Common.IsNum(NameValueC["utype"])) ? "0" : NameValueC["utype"];
-                    if (orderType_D == "0" || orderType_D == "10")
+                    string groupId = (!Common.IsNum(query["utype"])) ? "0" : query["utype"];
+                    if (groupId == "0" || groupId == "10")
                         Common.responseMsg("-1|Can not remove the default user group");
-                    upStr = "update [user_list] set utype=0 where utype=" + orderType_D + ";delete from [utype_list] where utype=" + orderType_D + ";";
+                    upStr = "update [user_list] set utype=0 where utype=" + groupId + ";delete from [utype_list] where utype=" + groupId + ";";
                 }
                 else
                 {
-                    string U_Ugroup = (!Common.IsNum(Cookie["utype"])) ? "-1" : int.Parse(Cookie["utype"]).ToString();
-                    string U_utype = (!Common.IsNum(Cookie["uttype"])) ? "0" : int.Parse(Cookie["uttype"]).ToString();
-                    string U_groupname = Common.ConvertString(Cookie["tname"]);
-                    if (U_groupname.Length < 1 || U_groupname.Length > 50)
+                    string groupId = (!Common.IsNum(form["utype"])) ? "-1" : int.Parse(form["utype"]).ToString();
+                    string groupType = (!Common.IsNum(form["uttype"])) ? "0" : int.Parse(form["uttype"]).ToString();
+                    string groupName = Common.ConvertString(form["tname"]);
+                    if (groupName.Length < 1 || groupName.Length > 50)
                         Common.responseMsg("-1|Username length must be between 1 and 50");
-                    Hashtable uConfigH = new Hashtable();
-                    foreach (string key in Cookie.AllKeys)
+                    Hashtable groupConfig = new Hashtable();
+                    foreach (string key in form.AllKeys)
                     {
                         if (key.StartsWith("config_"))
                         {
-                            string field_postValue = Cookie[key] == null ? "-1" : Common.ConvertString(Cookie[key]);
+                            string configValue = form[key] == null ? "-1" : Common.ConvertString(form[key]);
 
-                            if (U_utype == "10" && key.StartsWith("config_utupgrade"))
+                            if (groupType == "10" && key.StartsWith("config_utupgrade"))
                             {
-                                field_postValue = "-1";
+                                configValue = "-1";
                             }
 
-                            uConfigH[key.Substring(7)] = field_postValue;
+                            groupConfig[key.Substring(7)] = configValue;
                         }
                     }
 
                     Conn.OpenConnection(SiteHelper.connString());
 
-                    if (U_Ugroup == "-2")
+                    if (groupId == "-2")
                     {
-                        U_Ugroup = Conn.SingleColValue("select top 1 utype+1 from [utype_list] order by utype desc");
-                        Conn.ExecuteSql("insert into [utype_list] (utype,tname,uttype,utconfig) values (" + U_Ugroup + ",'" + U_groupname + "'," + U_utype + ",'" + JSON.Serialize(uConfigH) + "')");
+                        groupId = Conn.SingleColValue("select top 1 utype+1 from [utype_list] order by utype desc");
+                        Conn.ExecuteSql("insert into [utype_list] (utype,tname,uttype,utconfig) values (" + groupId + ",'" + groupName + "'," + groupType + ",'" + JSON.Serialize(groupConfig) + "')");
                     }
                     else
                     {
-                        Conn.ExecuteSql("update [utype_list] set tname='" + U_groupname + "',uttype=" + U_utype + ",utconfig='" + JSON.Serialize(uConfigH) + "' where utype=" + U_Ugroup);
+                        Conn.ExecuteSql("update [utype_list] set tname='" + groupName + "',uttype=" + groupType + ",utconfig='" + JSON.Serialize(groupConfig) + "' where utype=" + groupId);
                     }
 
                     Conn.CloseConnection();
@@ -501,9 +501,9 @@ namespace EldaDex.Net.Web
         //Regex验证IP v4地址
         private static bool IsValidIpAddress(string ip)
         {
-            string num = "(25[0-5]|2[0-4]\\d|[0-1]\\d{2}|[1-9]?\\d)";
+            string octet = "(25[0-5]|2[0-4]\\d|[0-1]\\d{2}|[1-9]?\\d)";
 
-            return Regex.IsMatch(ip, ("^" + num + "\\." + num + "\\." + num + "\\." + num + "$"));
+            return Regex.IsMatch(ip, ("^" + octet + "\\." + octet + "\\." + octet + "\\." + octet + "$"));
         }
     }
 }
