@@ -15,222 +15,222 @@ namespace EldaDex.Net.Web
 {
     public partial class xAdmin
     {
-        private static string RenderServiceAdmin(string myCODE, string siteSid, NameValueCollection nameValue_GET, NameValueCollection nameValue_POST)
+        private static string RenderServiceAdmin(string action, string adminUid, NameValueCollection query, NameValueCollection form)
         {
-            StringBuilder sb_tpl = new StringBuilder(SiteHelper.readTP("admin_users", myCODE));
-            string asid = nameValue_GET["sid"] == null ? "" : Common.ConvertString(nameValue_GET["sid"]);
-            if (asid == "") asid = "0";
-            if (!Regex.IsMatch(asid, "^[0-9,]+$")) asid = "0";
+            StringBuilder sb = new StringBuilder(SiteHelper.readTP("admin_users", action));
+            string sid = query["sid"] == null ? "" : Common.ConvertString(query["sid"]);
+            if (sid == "") sid = "0";
+            if (!Regex.IsMatch(sid, "^[0-9,]+$")) sid = "0";
 
             #region GET
 
-            string guid = Common.IsNum(nameValue_GET["uid"]) ? "" + int.Parse(nameValue_GET["uid"]) : "0";
-            string gpid = Common.IsNum(nameValue_GET["pid"]) ? "" + int.Parse(nameValue_GET["pid"]) : "0";
-            string gssid = Common.IsNum(nameValue_GET["ssid"]) ? Common.ConvertString(nameValue_GET["ssid"]) : "0";
-            string atype = nameValue_GET["at"];
-            string gsids = string.Empty;
-            string filter_stype = Common.IsNum(nameValue_GET["stype"]) ? "" + int.Parse(nameValue_GET["stype"]) : "0";
-            string filter_sname = Common.ConvertString(nameValue_GET["sname"]);
-            string filter_slabel = Common.ConvertString(nameValue_GET["slabel"]);
-            string filter_strial = Common.IsNum(nameValue_GET["strial"]) ? Common.ConvertString(nameValue_GET["strial"]) : "0";
+            string uid = Common.IsNum(query["uid"]) ? "" + int.Parse(query["uid"]) : "0";
+            string pid = Common.IsNum(query["pid"]) ? "" + int.Parse(query["pid"]) : "0";
+            string ssid = Common.IsNum(query["ssid"]) ? Common.ConvertString(query["ssid"]) : "0";
+            string at = query["at"];
+            string sql = string.Empty;
+            string filter_stype = Common.IsNum(query["stype"]) ? "" + int.Parse(query["stype"]) : "0";
+            string filter_sname = Common.ConvertString(query["sname"]);
+            string filter_slabel = Common.ConvertString(query["slabel"]);
+            string filter_strial = Common.IsNum(query["strial"]) ? Common.ConvertString(query["strial"]) : "0";
 
             #endregion GET
 
-            MsSQL msn = new MsSQL(SiteHelper.mCode());
+            MsSQL msSQL = new MsSQL(SiteHelper.mCode());
             if (HttpContext.Current.Request.HttpMethod == "POST")
             {
                 #region POST
 
-                if (atype == "ssc")
+                if (at == "ssc")
                 {
-                    if (asid != "0")
+                    if (sid != "0")
                     {
-                        NameValueCollection nameValue_serviceConfig = new NameValueCollection();
-                        foreach (string key in nameValue_POST.AllKeys)
+                        NameValueCollection serviceConfig = new NameValueCollection();
+                        foreach (string key in form.AllKeys)
                         {
-                            nameValue_serviceConfig[key] = Common.ConvertString(nameValue_POST[key]);
+                            serviceConfig[key] = Common.ConvertString(form[key]);
                         }
-                        nameValue_serviceConfig.Remove("updateSubService");
-                        msn.OpenConnection(SiteHelper.connString());
-                        msn.ExecuteSql("update [service_list] set sconfig='" + JSON.Serialize(nameValue_serviceConfig) + "' where sid="+asid+";");
-                        msn.CloseConnection();
-                        if (nameValue_POST["updateSubService"] == "1")
+                        serviceConfig.Remove("updateSubService");
+                        msSQL.OpenConnection(SiteHelper.connString());
+                        msSQL.ExecuteSql("update [service_list] set sconfig='" + JSON.Serialize(serviceConfig) + "' where sid="+sid+";");
+                        msSQL.CloseConnection();
+                        if (form["updateSubService"] == "1")
                         {
-                            nameValue_serviceConfig["action"] = "update_service";
-                            nameValue_serviceConfig["userID"] = guid;
-                            nameValue_serviceConfig["productID"] = gpid;
-                            nameValue_serviceConfig["serviceID"] = asid;
-                            nameValue_serviceConfig["ssid"] = gssid;
-                            nameValue_serviceConfig["actionFrom"] = "admin";
+                            serviceConfig["action"] = "update_service";
+                            serviceConfig["userID"] = uid;
+                            serviceConfig["productID"] = pid;
+                            serviceConfig["serviceID"] = sid;
+                            serviceConfig["ssid"] = ssid;
+                            serviceConfig["actionFrom"] = "admin";
 
-                            string uploadResult = xModules.Action("getModuleResponse", nameValue_serviceConfig);
-                            if (uploadResult != "0")
+                            string moduleReply = xModules.Action("getModuleResponse", serviceConfig);
+                            if (moduleReply != "0")
                             {
-                                if (!uploadResult.StartsWith("-1|"))
-                                    uploadResult = "-1|" + uploadResult;
-                                Common.responseMsg(uploadResult);
+                                if (!moduleReply.StartsWith("-1|"))
+                                    moduleReply = "-1|" + moduleReply;
+                                Common.responseMsg(moduleReply);
                             }
                         }
                     }
                     Common.responseMsg("0|-1");
                 }
-                else if (atype == "sconsumer")
+                else if (at == "sconsumer")
                 {
-                    asid = Common.IsNum(nameValue_POST["sid"]) ? "" + int.Parse(nameValue_POST["sid"]) : "0";
-                    guid = Common.IsNum(nameValue_POST["uid"]) ? "" + int.Parse(nameValue_POST["uid"]) : "0";
-                    if (asid != "0" || guid != "0")
+                    sid = Common.IsNum(form["sid"]) ? "" + int.Parse(form["sid"]) : "0";
+                    uid = Common.IsNum(form["uid"]) ? "" + int.Parse(form["uid"]) : "0";
+                    if (sid != "0" || uid != "0")
                     {
-                        gsids = "serviceid="+ asid;
-                        if (guid != "0")
+                        sql = "serviceid="+ sid;
+                        if (uid != "0")
                         {
-                            gsids = "uid=" + guid;
-                            asid = guid;
+                            sql = "uid=" + uid;
+                            sid = uid;
                         }
                         
-                        Hashtable CID_COST = new Hashtable();
-                        msn.OpenConnection(SiteHelper.connString());
-                        SqlDataReader sdr = msn.ExecuteSqlRs("select cid,amount,stime,etime,cconfig,ctime from [consumer_list] where " +gsids);
-                        gsids = string.Empty;
+                        Hashtable cconfigTable = new Hashtable();
+                        msSQL.OpenConnection(SiteHelper.connString());
+                        SqlDataReader sdr = msSQL.ExecuteSqlRs("select cid,amount,stime,etime,cconfig,ctime from [consumer_list] where " +sql);
+                        sql = string.Empty;
                         while (sdr.Read())
                         {
                             string cid = "" + sdr.GetInt32(0);
-                            string amount = Common.IsNum(nameValue_POST["amount" + cid]) ? double.Parse(nameValue_POST["amount" + cid]).ToString("0.00") : sdr.GetDouble(1).ToString("0.00");
-                            string stime = Common.isDateTime(nameValue_POST["stime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["stime" + cid])) : "" + sdr.GetInt32(2);
-                            string etime = Common.isDateTime(nameValue_POST["etime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["etime" + cid])) : "" + sdr.GetInt32(3);
-                            string ctime = Common.isDateTime(nameValue_POST["ctime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["ctime" + cid])) : "" + sdr.GetInt32(5);
+                            string amount = Common.IsNum(form["amount" + cid]) ? double.Parse(form["amount" + cid]).ToString("0.00") : sdr.GetDouble(1).ToString("0.00");
+                            string stime = Common.isDateTime(form["stime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(form["stime" + cid])) : "" + sdr.GetInt32(2);
+                            string etime = Common.isDateTime(form["etime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(form["etime" + cid])) : "" + sdr.GetInt32(3);
+                            string ctime = Common.isDateTime(form["ctime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(form["ctime" + cid])) : "" + sdr.GetInt32(5);
                             string cconfig = sdr.GetString(4);
 
-                            string ccost_render = Common.IsNum(nameValue_POST["reseller" + cid]) ? double.Parse(nameValue_POST["reseller" + cid]).ToString("0.00") : "0.00";
-                            string mcost_render = Common.IsNum(nameValue_POST["referral" + cid]) ? double.Parse(nameValue_POST["referral" + cid]).ToString("0.00") : "0.00";
+                            string resellerRevenue = Common.IsNum(form["reseller" + cid]) ? double.Parse(form["reseller" + cid]).ToString("0.00") : "0.00";
+                            string referralRevenue = Common.IsNum(form["referral" + cid]) ? double.Parse(form["referral" + cid]).ToString("0.00") : "0.00";
                             if (cconfig != "")
                             {
-                                CID_COST = (Hashtable)JSON.Deserialize(cconfig);
+                                cconfigTable = (Hashtable)JSON.Deserialize(cconfig);
                             }
                             else
                             {
-                                CID_COST = new Hashtable();
+                                cconfigTable = new Hashtable();
                             }
  
-                            CID_COST["reseller_revenue"] = ccost_render;
-                            if (double.Parse(ccost_render) <= 0)
+                            cconfigTable["reseller_revenue"] = resellerRevenue;
+                            if (double.Parse(resellerRevenue) <= 0)
                             {
-                                CID_COST.Remove("reseller_revenue");
+                                cconfigTable.Remove("reseller_revenue");
                             }
-                            CID_COST["referral_revenue"] = mcost_render;
-                            if (double.Parse(mcost_render) <= 0)
+                            cconfigTable["referral_revenue"] = referralRevenue;
+                            if (double.Parse(referralRevenue) <= 0)
                             {
-                                CID_COST.Remove("referral_revenue");
+                                cconfigTable.Remove("referral_revenue");
                             }
-                            cconfig = CID_COST.Count > 0 ? JSON.Serialize(CID_COST) : "";
+                            cconfig = cconfigTable.Count > 0 ? JSON.Serialize(cconfigTable) : "";
 
-                            gsids += "update [consumer_list] set amount=" + amount + ",stime=" + stime + ",etime=" + etime + ",cconfig='" + cconfig + "',ctime=" + ctime + " where cid=" + cid + ";";
+                            sql += "update [consumer_list] set amount=" + amount + ",stime=" + stime + ",etime=" + etime + ",cconfig='" + cconfig + "',ctime=" + ctime + " where cid=" + cid + ";";
                         }
                         sdr.Close();
-                        if (gsids != string.Empty)
-                            msn.ExecuteSql(gsids);
-                        msn.CloseConnection();
-                        Common.responseMsg("0|" + asid);
+                        if (sql != string.Empty)
+                            msSQL.ExecuteSql(sql);
+                        msSQL.CloseConnection();
+                        Common.responseMsg("0|" + sid);
                     }
                 }
                 else
                 {
-                    asid = Common.IsNum(nameValue_POST["sid"]) ? "" + int.Parse(nameValue_POST["sid"]) : "0";
-                    if (asid != "0")
+                    sid = Common.IsNum(form["sid"]) ? "" + int.Parse(form["sid"]) : "0";
+                    if (sid != "0")
                     {
-                        guid = Common.IsNum(nameValue_POST["uid"]) ? "" + int.Parse(nameValue_POST["uid"]) : "0";
-                        gpid = Common.IsNum(nameValue_POST["pid"]) ? "" + int.Parse(nameValue_POST["pid"]) : "1";
-                        string gnewssid = Common.IsNum(nameValue_POST["newssid"]) ? "" + int.Parse(nameValue_POST["newssid"]) : "0";
-                        string gsfprice = Common.IsNum(nameValue_POST["sfprice"]) ? double.Parse(nameValue_POST["sfprice"]).ToString() : "0";
-                        string gsprice = Common.IsNum(nameValue_POST["sprice"]) ? double.Parse(nameValue_POST["sprice"]).ToString() : "0";
-                        string gspmothod = Common.IsNum(nameValue_POST["spmothod"]) ? "" + int.Parse(nameValue_POST["spmothod"]) : "0";
-                        string gspcycle = Common.IsNum(nameValue_POST["spcycle"]) ? "" + int.Parse(nameValue_POST["spcycle"]) : "0";
-                        string gsstatus = Common.IsNum(nameValue_POST["sstatus"]) ? "" + int.Parse(nameValue_POST["sstatus"]) : "0";
-                        string gstrial = Common.IsNum(nameValue_POST["strial"]) ? "" + int.Parse(nameValue_POST["strial"]) : "0";
-                        string autorenew = nameValue_POST["autorenew"] == "0" ? "0" : "1";
-                        string gchecktime = Common.IsNum(nameValue_POST["checktime"]) ? "" + int.Parse(nameValue_POST["checktime"]) : DateTime.Now.ToString("yyyyMMdd");
-                        string cc = nameValue_POST["ctime"];
-                        string cs = nameValue_POST["stime"];
-                        string ce = nameValue_POST["etime"];
-                        if (!Common.isDateTime(cc) || !Common.isDateTime(cs) || !Common.isDateTime(ce))
+                        uid = Common.IsNum(form["uid"]) ? "" + int.Parse(form["uid"]) : "0";
+                        pid = Common.IsNum(form["pid"]) ? "" + int.Parse(form["pid"]) : "1";
+                        string newSsid = Common.IsNum(form["newssid"]) ? "" + int.Parse(form["newssid"]) : "0";
+                        string sfprice = Common.IsNum(form["sfprice"]) ? double.Parse(form["sfprice"]).ToString() : "0";
+                        string sprice = Common.IsNum(form["sprice"]) ? double.Parse(form["sprice"]).ToString() : "0";
+                        string spmothod = Common.IsNum(form["spmothod"]) ? "" + int.Parse(form["spmothod"]) : "0";
+                        string spcycle = Common.IsNum(form["spcycle"]) ? "" + int.Parse(form["spcycle"]) : "0";
+                        string sstatus = Common.IsNum(form["sstatus"]) ? "" + int.Parse(form["sstatus"]) : "0";
+                        string strial = Common.IsNum(form["strial"]) ? "" + int.Parse(form["strial"]) : "0";
+                        string autorenew = form["autorenew"] == "0" ? "0" : "1";
+                        string checktime = Common.IsNum(form["checktime"]) ? "" + int.Parse(form["checktime"]) : DateTime.Now.ToString("yyyyMMdd");
+                        string createTime = form["ctime"];
+                        string startTime = form["stime"];
+                        string endTime = form["etime"];
+                        if (!Common.isDateTime(createTime) || !Common.isDateTime(startTime) || !Common.isDateTime(endTime))
                         {
                             SiteHelper.responseMsg("Create, start or termination time format is incorrect", true);
                         }
-                        cc = "" + Common.convertTime2Int(DateTime.Parse(cc));
-                        cs = "" + Common.convertTime2Int(DateTime.Parse(cs));
-                        ce = "" + Common.convertTime2Int(DateTime.Parse(ce));
+                        createTime = "" + Common.convertTime2Int(DateTime.Parse(createTime));
+                        startTime = "" + Common.convertTime2Int(DateTime.Parse(startTime));
+                        endTime = "" + Common.convertTime2Int(DateTime.Parse(endTime));
 
-                        string gslabel = Common.ConvertString(nameValue_POST["slabel"]);
-                        string gsulabel = Common.ConvertString(nameValue_POST["sulabel"]);
-                        string gsdes = Common.ConvertString(nameValue_POST["sdes"]);
-                        string gsname = Common.ConvertString(nameValue_POST["sname"]);
-                        if (gslabel.Length > 50) gslabel = gslabel.Substring(0, 50);
-                        if (gsulabel.Length > 255) gsulabel = gsulabel.Substring(0, 255);
-                        if (gsdes.Length > 255) gsdes = gsdes.Substring(0, 255);
-                        if (gsname.Length > 255) gsname = gsname.Substring(0, 255);
+                        string slabel = Common.ConvertString(form["slabel"]);
+                        string sulabel = Common.ConvertString(form["sulabel"]);
+                        string sdes = Common.ConvertString(form["sdes"]);
+                        string sname = Common.ConvertString(form["sname"]);
+                        if (slabel.Length > 50) slabel = slabel.Substring(0, 50);
+                        if (sulabel.Length > 255) sulabel = sulabel.Substring(0, 255);
+                        if (sdes.Length > 255) sdes = sdes.Substring(0, 255);
+                        if (sname.Length > 255) sname = sname.Substring(0, 255);
 
                         Hashtable service_setting = new Hashtable();
-                        foreach (string key in nameValue_POST.AllKeys)
+                        foreach (string key in form.AllKeys)
                         {
                             if (key.StartsWith("setting_"))
                             {
-                                service_setting[key.Substring(8)] = Common.ConvertString(nameValue_POST[key]);
+                                service_setting[key.Substring(8)] = Common.ConvertString(form[key]);
                             }
                         }
 
-                        msn.OpenConnection(SiteHelper.connString());
-                        string OLD_GUID = guid;
-                        string OLD_GPID = gpid;
-                        string OLD_SSID = gssid;
-                        string OLD_SCONFIG = "";
-                        SqlDataReader sdr = msn.ExecuteSqlRs("select uid,pid,stype,ssid,sconfig from [service_list] where sid=" + asid);
+                        msSQL.OpenConnection(SiteHelper.connString());
+                        string oldUid = uid;
+                        string oldPid = pid;
+                        string oldSsid = ssid;
+                        string oldSconfig = "";
+                        SqlDataReader sdr = msSQL.ExecuteSqlRs("select uid,pid,stype,ssid,sconfig from [service_list] where sid=" + sid);
                         if (sdr.Read())
                         {
-                            OLD_GUID = "" + sdr.GetInt32(0);
-                            OLD_GPID = "" + sdr.GetInt32(1);
+                            oldUid = "" + sdr.GetInt32(0);
+                            oldPid = "" + sdr.GetInt32(1);
                             filter_stype = "" + sdr.GetInt32(2);
-                            OLD_SSID = "" + sdr.GetInt32(3);
-                            OLD_SCONFIG = sdr.GetString(4);
+                            oldSsid = "" + sdr.GetInt32(3);
+                            oldSconfig = sdr.GetString(4);
                         }
                         sdr.Close();
 
-                        gsids = "update [service_list] set uid=" + guid + ",pid=" + gpid + ",ssid=" + gnewssid + ",sfprice=" + gsfprice + ",sprice=" + gsprice + ",spmothod=" + gspmothod + ",spcycle=" + gspcycle
-                            + ",ctime=" + cc + ",stime=" + cs + ",sstatus=" + gsstatus + ",autorenew=" + autorenew + ",etime=" + ce + ",sdes='" + gsdes + "',sname='" + gsname + "',checktime=" + gchecktime + ",strial=" + gstrial
-                            + ",slabel='" + gslabel + "',ssetting='" + JSON.Serialize(service_setting) + "',sulabel='" + gsulabel + "' where sid=" + asid + ";";
+                        sql = "update [service_list] set uid=" + uid + ",pid=" + pid + ",ssid=" + newSsid + ",sfprice=" + sfprice + ",sprice=" + sprice + ",spmothod=" + spmothod + ",spcycle=" + spcycle
+                            + ",ctime=" + createTime + ",stime=" + startTime + ",sstatus=" + sstatus + ",autorenew=" + autorenew + ",etime=" + endTime + ",sdes='" + sdes + "',sname='" + sname + "',checktime=" + checktime + ",strial=" + strial
+                            + ",slabel='" + slabel + "',ssetting='" + JSON.Serialize(service_setting) + "',sulabel='" + sulabel + "' where sid=" + sid + ";";
 
-                        if (OLD_GUID != guid)
+                        if (oldUid != uid)
                         {
-                            gsids += "update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + OLD_GUID + ") where uid=" + OLD_GUID + ";update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + guid + ") where uid=" + guid + ";";
+                            sql += "update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + oldUid + ") where uid=" + oldUid + ";update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + uid + ") where uid=" + uid + ";";
                         }
-                        if (OLD_GPID != gpid)
+                        if (oldPid != pid)
                         {
-                            gsids += "update [product_list] set psales=(select count(sid) from [service_list] where pid=" + OLD_GPID + ") where pid=" + OLD_GPID + ";update [product_list] set psales=(select count(sid) from [service_list] where pid=" + gpid + ") where pid=" + gpid + ";update [consumer_list] set pid="+gpid+" where serviceid=" + asid + ";";
+                            sql += "update [product_list] set psales=(select count(sid) from [service_list] where pid=" + oldPid + ") where pid=" + oldPid + ";update [product_list] set psales=(select count(sid) from [service_list] where pid=" + pid + ") where pid=" + pid + ";update [consumer_list] set pid="+pid+" where serviceid=" + sid + ";";
                         }
-                        msn.ExecuteSql(gsids);
-                        string outUserData = Ajax.getAjax("user", guid, false, false, false, "", "", "module", msn);
-                        msn.CloseConnection();
-                        if (nameValue_POST["updatess"] == "1")
+                        msSQL.ExecuteSql(sql);
+                        string outUserData = Ajax.getAjax("user", uid, false, false, false, "", "", "module", msSQL);
+                        msSQL.CloseConnection();
+                        if (form["updatess"] == "1")
                         {
                             NameValueCollection service_parameter = new NameValueCollection();
                             service_parameter["action"] = "update_service";
-                            service_parameter["userID"] = OLD_GUID;
-                            service_parameter["productID"] = gpid;
-                            service_parameter["serviceID"] = asid;
-                            service_parameter["ssid"] = OLD_SSID;
+                            service_parameter["userID"] = oldUid;
+                            service_parameter["productID"] = pid;
+                            service_parameter["serviceID"] = sid;
+                            service_parameter["ssid"] = oldSsid;
                             service_parameter["userData"] = outUserData;
-                            if(OLD_GUID != guid)
-                                service_parameter["newUserID"] = guid;
-                            if (OLD_SSID != gnewssid)
-                                service_parameter["newssid"] = gnewssid;
-                            service_parameter["serviceStatus"] = gsstatus; //强制修改交货状态 
-                            service_parameter["serviceConfig"] = OLD_SCONFIG;
+                            if(oldUid != uid)
+                                service_parameter["newUserID"] = uid;
+                            if (oldSsid != newSsid)
+                                service_parameter["newssid"] = newSsid;
+                            service_parameter["serviceStatus"] = sstatus; //强制修改交货状态 
+                            service_parameter["serviceConfig"] = oldSconfig;
                             service_parameter["actionFrom"] = "admin";
-                            string uploadResult = xModules.Action("getModuleResponse", service_parameter);
-                            if (uploadResult != "0")
+                            string moduleReply = xModules.Action("getModuleResponse", service_parameter);
+                            if (moduleReply != "0")
                             {
-                                if (!uploadResult.StartsWith("-1|"))
-                                    uploadResult = "-1|" + uploadResult;
-                                if (uploadResult != "-1|The current operation is not allowed")
-                                    Common.responseMsg(uploadResult);
+                                if (!moduleReply.StartsWith("-1|"))
+                                    moduleReply = "-1|" + moduleReply;
+                                if (moduleReply != "-1|The current operation is not allowed")
+                                    Common.responseMsg(moduleReply);
                             }
                         }
                     }
@@ -241,35 +241,35 @@ namespace EldaDex.Net.Web
             }
             else
             {
-                guid = Common.IsNum(nameValue_GET["uid"]) ? ""+int.Parse(nameValue_GET["uid"]) : "0";
-                gpid = Common.IsNum(nameValue_GET["pid"]) ? ""+int.Parse(nameValue_GET["pid"]) : "0";
-                if (atype == "del")
+                uid = Common.IsNum(query["uid"]) ? ""+int.Parse(query["uid"]) : "0";
+                pid = Common.IsNum(query["pid"]) ? ""+int.Parse(query["pid"]) : "0";
+                if (at == "del")
                 {
                     #region 删除服务
 
-                    NameValueCollection delServiceNameValue = new NameValueCollection();
-                    gssid = Common.IsNum(nameValue_GET["ssid"]) ? ""+int.Parse(nameValue_GET["ssid"]) : "0";
-                    string delSSC = nameValue_GET["unrb"] == "true" ? "0" : "1";
-                    string df = nameValue_GET["forcedelete"] == "true" ? "1" : "0";
-                    delServiceNameValue["serviceid"] = asid;
-                    delServiceNameValue["returnBalance"] = delSSC;
-                    delServiceNameValue["forceDelete"] = df;
-                    delServiceNameValue["logDes"] = "Remove Service[#" + asid + "], Operator:#" + siteSid;
-                    msn.OpenConnection(SiteHelper.connString());
-                    filter_sname = msn.SingleColValue("select sname from [service_list] where sid=" + asid);
-                    InsertTrackerLog(siteSid, asid, "Remove Service[#" + asid + "] \"" + filter_sname + "\"", msn);
-                    msn.CloseConnection();
-                    Common.responseMsg(xService.Action("del", delServiceNameValue));
+                    NameValueCollection delParameters = new NameValueCollection();
+                    ssid = Common.IsNum(query["ssid"]) ? ""+int.Parse(query["ssid"]) : "0";
+                    string returnBalance = query["unrb"] == "true" ? "0" : "1";
+                    string forceDelete = query["forcedelete"] == "true" ? "1" : "0";
+                    delParameters["serviceid"] = sid;
+                    delParameters["returnBalance"] = returnBalance;
+                    delParameters["forceDelete"] = forceDelete;
+                    delParameters["logDes"] = "Remove Service[#" + sid + "], Operator:#" + adminUid;
+                    msSQL.OpenConnection(SiteHelper.connString());
+                    filter_sname = msSQL.SingleColValue("select sname from [service_list] where sid=" + sid);
+                    InsertTrackerLog(adminUid, sid, "Remove Service[#" + sid + "] \"" + filter_sname + "\"", msSQL);
+                    msSQL.CloseConnection();
+                    Common.responseMsg(xService.Action("del", delParameters));
                     #endregion
                 }
-                else if (atype == "service_config")
+                else if (at == "service_config")
                 {
                     #region 获取配置选项
 
                     NameValueCollection getConfigParameter = new NameValueCollection();
                     getConfigParameter["action"] = "admin_service_config";
-                    getConfigParameter["productID"] = gpid;
-                    getConfigParameter["userID"] = siteSid;
+                    getConfigParameter["productID"] = pid;
+                    getConfigParameter["userID"] = adminUid;
                     string responseText = xModules.Action("getModuleResponse", getConfigParameter);
                     if (responseText.StartsWith("-1|"))
                     {
@@ -280,93 +280,93 @@ namespace EldaDex.Net.Web
                     #endregion
                 }
 
-                StringBuilder sb_list = new StringBuilder();
-                int page = Common.IsNum(nameValue_GET["page"]) ? int.Parse(nameValue_GET["page"]) : 1;
-                gsids = "1=1";
-                string gspmothod = Common.IsNum(nameValue_GET["spmothod"]) ? "" + int.Parse(nameValue_GET["spmothod"]) : "0";
-                string gsstatus = Common.IsNum(nameValue_GET["sstatus"]) ? "" + int.Parse(nameValue_GET["sstatus"]) : "-100";
-                string cstime = Common.ConvertString(nameValue_GET["cstime"]);
-                string cetime = Common.ConvertString(nameValue_GET["cetime"]);
-                string sstime = Common.ConvertString(nameValue_GET["sstime"]);
-                string setime = Common.ConvertString(nameValue_GET["setime"]);
-                string order = Common.ConvertString(nameValue_GET["order"]);
+                StringBuilder rows = new StringBuilder();
+                int page = Common.IsNum(query["page"]) ? int.Parse(query["page"]) : 1;
+                sql = "1=1";
+                string spmothod = Common.IsNum(query["spmothod"]) ? "" + int.Parse(query["spmothod"]) : "0";
+                string sstatus = Common.IsNum(query["sstatus"]) ? "" + int.Parse(query["sstatus"]) : "-100";
+                string cstime = Common.ConvertString(query["cstime"]);
+                string cetime = Common.ConvertString(query["cetime"]);
+                string sstime = Common.ConvertString(query["sstime"]);
+                string setime = Common.ConvertString(query["setime"]);
+                string order = Common.ConvertString(query["order"]);
                 if (!Common.CheckChar(order))
                     order = "sid";
-                string oda = nameValue_GET["oda"] == "asc" ? "asc" : "desc";
-                if (asid != "0")
+                string oda = query["oda"] == "asc" ? "asc" : "desc";
+                if (sid != "0")
                 {
-                    if (asid.IndexOf(",") > 0)
+                    if (sid.IndexOf(",") > 0)
                     {
-                        gsids += " and sid in (" + asid + ")";
+                        sql += " and sid in (" + sid + ")";
                     }
                     else
                     {
-                        gsids += " and sid=" + asid;
+                        sql += " and sid=" + sid;
                     }
                 }
                 else
                 {
-                    if (guid != "0")
+                    if (uid != "0")
                     {
-                        gsids += " and uid=" + guid;
+                        sql += " and uid=" + uid;
                     }
-                    if (gpid != "0")
+                    if (pid != "0")
                     {
-                        gsids += " and pid=" + gpid;
+                        sql += " and pid=" + pid;
                     }
                     if (filter_stype != "0")
                     {
-                        gsids += " and stype=" + filter_stype;
+                        sql += " and stype=" + filter_stype;
                     }
-                    if (gssid != "0")
+                    if (ssid != "0")
                     {
-                        if (gssid.IndexOf(",") > 0)
+                        if (ssid.IndexOf(",") > 0)
                         {
-                            gsids += " and ssid in (" + gssid + ")";
+                            sql += " and ssid in (" + ssid + ")";
                         }
                         else
                         {
-                            gsids += " and ssid=" + gssid;
+                            sql += " and ssid=" + ssid;
                         }
                     }
-                    if (gspmothod != "0")
+                    if (spmothod != "0")
                     {
-                        gsids += " and spmothod=" + gspmothod;
+                        sql += " and spmothod=" + spmothod;
                     }
                     if (Common.isDateTime(cstime))
                     {
-                        gsids += " and ctime>" + Common.convertTime2Int(DateTime.Parse(cstime));
+                        sql += " and ctime>" + Common.convertTime2Int(DateTime.Parse(cstime));
                     }
                     if (Common.isDateTime(cetime))
                     {
-                        gsids += " and ctime<" + Common.convertTime2Int(DateTime.Parse(cetime).AddDays(1));
+                        sql += " and ctime<" + Common.convertTime2Int(DateTime.Parse(cetime).AddDays(1));
                     }
                     if (Common.isDateTime(sstime))
                     {
-                        gsids += " and stime>" + Common.convertTime2Int(DateTime.Parse(sstime));
+                        sql += " and stime>" + Common.convertTime2Int(DateTime.Parse(sstime));
                     }
                     if (Common.isDateTime(setime))
                     {
-                        gsids += " and etime<" + Common.convertTime2Int(DateTime.Parse(setime).AddDays(1));
+                        sql += " and etime<" + Common.convertTime2Int(DateTime.Parse(setime).AddDays(1));
                     }
-                    if (gsstatus != "-100")
+                    if (sstatus != "-100")
                     {
-                        gsids += " and sstatus=" + gsstatus;
+                        sql += " and sstatus=" + sstatus;
                     }
                     if (filter_sname != "")
                     {
-                        gsids += " and sname like '%" + filter_sname + "%'";
+                        sql += " and sname like '%" + filter_sname + "%'";
                     }
                     if (filter_strial != "0")
                     {
-                        gsids += " and strial>0";
+                        sql += " and strial>0";
                     }
                     if (filter_slabel != "")
                     {
-                        gsids += " and (slabel like '%" + filter_slabel + "%' or  sulabel like '%" + filter_slabel + "%')";
+                        sql += " and (slabel like '%" + filter_slabel + "%' or  sulabel like '%" + filter_slabel + "%')";
                     }
                 }
-                string pagesize = Common.IsNum(nameValue_GET["pagesize"]) ? nameValue_GET["pagesize"] : "";
+                string pagesize = Common.IsNum(query["pagesize"]) ? query["pagesize"] : "";
                 if (pagesize == "")
                 {
                     pagesize = HttpContext.Current.Request.Cookies["is_service_pagesize"] == null ? "" : HttpContext.Current.Request.Cookies["is_service_pagesize"].Value;
@@ -379,27 +379,27 @@ namespace EldaDex.Net.Web
                 if (!int.TryParse(pagesize, out pagesizeValue) || pagesizeValue < 1)
                     pagesize = "10";
 
-                int gtotal = 0;
-                int tpage = 1;
-                msn.OpenConnection(SiteHelper.connString());
-                gtotal = int.Parse(msn.SingleColValue("select count(sid) from [service_list] where " + gsids));
-                if (gtotal > 0)
+                int total = 0;
+                int pageCount = 1;
+                msSQL.OpenConnection(SiteHelper.connString());
+                total = int.Parse(msSQL.SingleColValue("select count(sid) from [service_list] where " + sql));
+                if (total > 0)
                 {
                     int pageSize = int.Parse(pagesize);
-                    if (gtotal > pageSize)
+                    if (total > pageSize)
                     {
-                        tpage = (gtotal + pageSize - 1) / pageSize;
+                        pageCount = (total + pageSize - 1) / pageSize;
                     }
                     if (page < 1)
                     {
                         page = 1;
                     }
-                    else if (page > tpage)
+                    else if (page > pageCount)
                     {
-                        page = tpage;
+                        page = pageCount;
                     }
 
-                    SqlDataReader sdr = msn.ExecuteSqlRs(pageSize, page, "sid,uid,pid,stype,ssid,sprice,spmothod,spcycle,stime,etime,sstatus,sname,strial,slabel,ssetting", "service_list", gsids, "sid", order, oda);
+                    SqlDataReader sdr = msSQL.ExecuteSqlRs(pageSize, page, "sid,uid,pid,stype,ssid,sprice,spmothod,spcycle,stime,etime,sstatus,sname,strial,slabel,ssetting", "service_list", sql, "sid", order, oda);
                     while (sdr.Read())
                     {
                         string thisSID = "" + sdr.GetInt32(0);
@@ -407,25 +407,25 @@ namespace EldaDex.Net.Web
                         string ssetting_cycle = JSON.GetValue(ssetting, "time_cycle");
                         if (!Common.IsNum(ssetting_cycle))
                             ssetting_cycle = "0";
-                        sb_list.Append(string.Format("<tr id=\"tr{0}\"><td>{0}</td><td class=\"ct\" name=\"uid\">{1}</td><td class=\"ct\" name=\"pid\">{2}_{3}</td><td class=\"ct\" name=\"ssid\" title=\"{11}\">{3}_{4}</td><td class=\"ct\"  name=\"price\">{5}_{6}_{7}_{14}</td><td>{8} - {9}</td><td class=\"ct\" name=\"status\">{10}_{12}</td><td class=\"ct\" name=\"label\" id=\"slabel_{0}\">{13}</td><td class=\"mbtn\"></td></tr>",
+                        rows.Append(string.Format("<tr id=\"tr{0}\"><td>{0}</td><td class=\"ct\" name=\"uid\">{1}</td><td class=\"ct\" name=\"pid\">{2}_{3}</td><td class=\"ct\" name=\"ssid\" title=\"{11}\">{3}_{4}</td><td class=\"ct\"  name=\"price\">{5}_{6}_{7}_{14}</td><td>{8} - {9}</td><td class=\"ct\" name=\"status\">{10}_{12}</td><td class=\"ct\" name=\"label\" id=\"slabel_{0}\">{13}</td><td class=\"mbtn\"></td></tr>",
                             thisSID, "" + sdr.GetInt32(1), "" + sdr.GetInt32(2), "" + sdr.GetInt32(3), "" + sdr.GetInt32(4), sdr.GetDouble(5).ToString("0.00"), "" + sdr.GetInt32(6), "" + sdr.GetInt32(7),
                             Common.convertInt2Time(sdr.GetInt32(8)).ToString("yyyy/MM/dd"), Common.convertInt2Time(sdr.GetInt32(9)).ToString("yyyy/MM/dd"),
                             "" + sdr.GetInt32(10), sdr.GetString(11), "" + sdr.GetInt32(12), sdr.GetString(13), ssetting_cycle));
                     }
                     sdr.Close();
                 }
-                string gssales = Ajax.getAjax("count", siteSid, true, true, false, "0", "income", "sql_selec*t sid fro*m [service$list] wher*e " + gsids, msn);
-                msn.CloseConnection();
-                sb_tpl.Replace("{$eldadex_pageSize}", pagesize)
-                    .Replace("{$eldadex_list}", sb_list.ToString())
-                    .Replace("{$eldadex_tc}", "" + gtotal)
-                    .Replace("{$eldadex_pc}", "" + tpage)
-                    .Replace("{$eldadex_sales}", gssales)
-                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + myCODE + "&sid=" + asid + "&uid=" + guid + "&pid=" + gpid + "&stype=" + filter_stype + "&ssid=" + gssid +
-                        "&sname=" + filter_sname + "&slabel=" + filter_slabel + "&spmothod=" + gspmothod + "&sstatus=" + gsstatus + "&cstime=" + cstime + "&cetime=" + cetime + "&sstime=" + sstime + "&setime=" + setime + "&order=" + order + "&oda=" + oda + "&page=$page", page, tpage));
+                string sales = Ajax.getAjax("count", adminUid, true, true, false, "0", "income", "sql_selec*t sid fro*m [service$list] wher*e " + sql, msSQL);
+                msSQL.CloseConnection();
+                sb.Replace("{$eldadex_pageSize}", pagesize)
+                    .Replace("{$eldadex_list}", rows.ToString())
+                    .Replace("{$eldadex_tc}", "" + total)
+                    .Replace("{$eldadex_pc}", "" + pageCount)
+                    .Replace("{$eldadex_sales}", sales)
+                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&sid=" + sid + "&uid=" + uid + "&pid=" + pid + "&stype=" + filter_stype + "&ssid=" + ssid +
+                        "&sname=" + filter_sname + "&slabel=" + filter_slabel + "&spmothod=" + spmothod + "&sstatus=" + sstatus + "&cstime=" + cstime + "&cetime=" + cetime + "&sstime=" + sstime + "&setime=" + setime + "&order=" + order + "&oda=" + oda + "&page=$page", page, pageCount));
             }
 
-            return sb_tpl.ToString();
+            return sb.ToString();
         }
     }
 }
