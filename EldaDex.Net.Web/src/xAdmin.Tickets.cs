@@ -11,19 +11,19 @@ namespace EldaDex.Net.Web
 
     public partial class xAdmin
     {
-        private static string BuildTicketListPage(string tplFile, string requestid, NameValueCollection coll, NameValueCollection form)
+        private static string BuildTicketListPage(string action, string adminUid, NameValueCollection query, NameValueCollection form)
         {
             StringBuilder stringBuilder = null;
             MsSQL sql = new MsSQL(SiteHelper.mCode());
             string filePath = string.Empty;
-            string at = (coll["at"] == null) ? "" : coll["at"];
+            string at = (query["at"] == null) ? "" : query["at"];
             if (HttpContext.Current.Request.HttpMethod == "POST")
             {
                 if (at == "save")
                 {
                     NameValueCollection postdata = new NameValueCollection();
                     postdata["isadmin"] = SiteHelper.isAdmin().ToString().ToLower();
-                    postdata["adminuid"] = requestid;
+                    postdata["adminuid"] = adminUid;
                     postdata["username"] = SiteHelper.UName();
                     postdata["ticketid"] = form["ticketid"];
                     postdata["userid"] = form["uid"];
@@ -48,9 +48,9 @@ namespace EldaDex.Net.Web
                         while (reader.Read())
                         {
                             filePath = HttpContext.Current.Server.MapPath(reader.GetString(0));
-                            if (System.IO.File.Exists(filePath))
+                            if (File.Exists(filePath))
                             {
-                                System.IO.File.Delete(filePath);
+                                File.Delete(filePath);
                             }
                         }
                         reader.Close();
@@ -58,10 +58,10 @@ namespace EldaDex.Net.Web
                     }
                     else if (at.StartsWith("status_"))
                     {
-                        filePath = at.Substring(at.IndexOf("_") + 1);
-                        if (Common.IsNum(filePath))
+                        string status = at.Substring(at.IndexOf("_") + 1);
+                        if (Common.IsNum(status))
                         {
-                            sql.ExecuteSql("update [ticket_list] set tstatus=" + filePath + ",rtime=" + Common.convertTime2Int(DateTime.Now) + " where tid in (" + ids + ")");
+                            sql.ExecuteSql("update [ticket_list] set tstatus=" + status + ",rtime=" + Common.convertTime2Int(DateTime.Now) + " where tid in (" + ids + ")");
                         }
                     }
                     sql.CloseConnection();
@@ -70,24 +70,24 @@ namespace EldaDex.Net.Web
             }
             else
             {
-                SiteHelper.WebCache.Remove("is_msg_" + requestid);
-                stringBuilder = new StringBuilder(SiteHelper.readTP("admin_customer_support", tplFile));
-                int pageSize = !Common.IsNum(coll["page"]) ? 1 : int.Parse(coll["page"]);
+                SiteHelper.WebCache.Remove("is_msg_" + adminUid);
+                stringBuilder = new StringBuilder(SiteHelper.readTP("admin_customer_support", action));
+                int page = !Common.IsNum(query["page"]) ? 1 : int.Parse(query["page"]);
                 int pageCount = 1;
-                string tid = !Common.IsNum(coll["tid"]) ? "0" : coll["tid"];
-                string uid = !Common.IsNum(coll["uid"]) ? "0" : coll["uid"];
-                string vid = !Common.IsNum(coll["vid"]) ? "0" : coll["vid"];
-                string tstatus = !Common.IsNum(coll["tstatus"]) ? "-1" : coll["tstatus"];
-                string title = Common.ConvertString(coll["title"]);
-                string tdepartment = !Common.IsNum(coll["tdepartment"]) ? "-1" : coll["tdepartment"];
-                string stime = !Common.isDateTime(coll["stime"]) ? "" : coll["stime"];
-                string etime = !Common.isDateTime(coll["etime"]) ? "" : coll["etime"];
-                string order = Common.ConvertString(coll["order"]);
+                string tid = !Common.IsNum(query["tid"]) ? "0" : query["tid"];
+                string uid = !Common.IsNum(query["uid"]) ? "0" : query["uid"];
+                string vid = !Common.IsNum(query["vid"]) ? "0" : query["vid"];
+                string tstatus = !Common.IsNum(query["tstatus"]) ? "-1" : query["tstatus"];
+                string title = Common.ConvertString(query["title"]);
+                string tdepartment = !Common.IsNum(query["tdepartment"]) ? "-1" : query["tdepartment"];
+                string stime = !Common.isDateTime(query["stime"]) ? "" : query["stime"];
+                string etime = !Common.isDateTime(query["etime"]) ? "" : query["etime"];
+                string order = Common.ConvertString(query["order"]);
                 if (!Common.CheckChar(order))
                 {
                     order = "tstatus";
                 }
-                string direction = (coll["oda"] == "desc") ? "desc" : "asc";
+                string direction = (query["oda"] == "desc") ? "desc" : "asc";
                 string condition = string.Empty;
                 if (tid != "0")
                 {
@@ -134,7 +134,7 @@ namespace EldaDex.Net.Web
                     while (enumerator.MoveNext())
                     {
                         string key = enumerator.Key.ToString();
-                        if (key.StartsWith("dpmember_") && (("," + enumerator.Value.ToString() + ",").IndexOf("," + requestid + ",") > -1))
+                        if (key.StartsWith("dpmember_") && (("," + enumerator.Value.ToString() + ",").IndexOf("," + adminUid + ",") > -1))
                         {
                             departmentIds = departmentIds + "," + key.Substring(key.IndexOf("_") + 1);
                         }
@@ -149,20 +149,20 @@ namespace EldaDex.Net.Web
                 string list = string.Empty;
                 if (totalCount > 0)
                 {
-                    int perPage = 10;
-                    if (totalCount > 10)
+                    int pageSize = 10;
+                    if (totalCount > pageSize)
                     {
-                        pageCount = (totalCount + perPage - 1) / perPage;
+                        pageCount = (totalCount + pageSize - 1) / pageSize;
                     }
-                    if (pageSize < 1)
+                    if (page < 1)
                     {
-                        pageSize = 1;
+                        page = 1;
                     }
-                    else if (pageSize > pageCount)
+                    else if (page > pageCount)
                     {
-                        pageSize = pageCount;
+                        page = pageCount;
                     }
-                    SqlDataReader listReader = sql.ExecuteSqlRs(perPage, pageSize, "tid,uid,vid,ttype,ttitle,ttime,tstatus,tdepartment,rtime,submitter", "ticket_list", condition, "tid", order, direction + ",tid desc");
+                    SqlDataReader listReader = sql.ExecuteSqlRs(pageSize, page, "tid,uid,vid,ttype,ttitle,ttime,tstatus,tdepartment,rtime,submitter", "ticket_list", condition, "tid", order, direction + ",tid desc");
                     while (listReader.Read())
                     {
                         list = list + string.Format("<tr id=\"tr{0}\"><td class=\"ct\" name=\"checkbox\">{0}</td><td class=\"ct\" name=\"id\">{0}</td><td class=\"ct\" name=\"uid\">{1}</td><td class=\"ct\" name=\"serviceid\">{2}</td><td class=\"ct\" name=\"title\">{4}</td><td class=\"ct\" name=\"status\">{6}</td><td class=\"ct\" name=\"department\">{7}</td><td class=\"ct\" name=\"staff\">{9}</td><td class=\"ct\" name=\"time\" title=\"{5} ~ {8}\">{5}_{8}</td></tr>", new object[] { listReader.GetInt32(0), listReader.GetInt32(1), listReader.GetInt32(2), listReader.GetInt32(3), listReader.GetString(4), listReader.GetDateTime(5).ToString("yyyy-MM-dd HH:mm"), listReader.GetInt32(6), listReader.GetInt32(7), Common.convertInt2Time(listReader.GetInt32(8)).ToString("yyyy-MM-dd HH:mm"), JSON.GetValue(listReader.GetString(9), "staff") });
@@ -176,7 +176,7 @@ namespace EldaDex.Net.Web
                 {
                     refresh = "0";
                 }
-                stringBuilder.Replace("{$eldadex_autoRefresh}", refresh).Replace("{$eldadex_showTakeTime}", JSON.GetValue(ticketSetting, "taketime")).Replace("{$eldadex_departments}", departments).Replace("{$eldadex_list}", list).Replace("{$eldadex_tc}", totalCount.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString(string.Concat(new object[] { "?c=", tplFile, "&tid=", tid, "&uid=", uid, "&vid=", vid, "&title=", title, "&tstatus=", tstatus, "&tdepartment=", tdepartment, "&stime=", stime, "&&etime=", etime, "&order=", order, "&oda=", direction, "&page=$page" }), pageSize, pageCount));
+                stringBuilder.Replace("{$eldadex_autoRefresh}", refresh).Replace("{$eldadex_showTakeTime}", JSON.GetValue(ticketSetting, "taketime")).Replace("{$eldadex_departments}", departments).Replace("{$eldadex_list}", list).Replace("{$eldadex_tc}", totalCount.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString(string.Concat(new object[] { "?c=", action, "&tid=", tid, "&uid=", uid, "&vid=", vid, "&title=", title, "&tstatus=", tstatus, "&tdepartment=", tdepartment, "&stime=", stime, "&&etime=", etime, "&order=", order, "&oda=", direction, "&page=$page" }), page, pageCount));
             }
             return stringBuilder.ToString();
         }
@@ -199,25 +199,25 @@ namespace EldaDex.Net.Web
             return (result.Length == 0) ? "0" : result.ToString();
         }
 
-        private static string BuildTicketDetailPage(string tplFile, string requestid, NameValueCollection coll, NameValueCollection form)
+        private static string BuildTicketDetailPage(string action, string adminUid, NameValueCollection query, NameValueCollection form)
         {
             StringBuilder stringBuilder = null;
-            string ticketid = (Common.IsNum(coll["id"]) ? Convert.ToInt32(coll["id"]) : 0).ToString();
-            string action = coll["at"];
+            string ticketid = (Common.IsNum(query["id"]) ? Convert.ToInt32(query["id"]) : 0).ToString();
+            string at = query["at"];
             MsSQL sql = new MsSQL(SiteHelper.mCode());
-            string filePath = string.Empty;
-            if (action == "save")
+            string html = string.Empty;
+            if (at == "save")
             {
-                string field = Common.ConvertString(coll["dt"]);
+                string field = Common.ConvertString(query["dt"]);
                 string updateSql = string.Empty;
                 if ((field == "tnote") || (field == "tcontent"))
                 {
-                    filePath = Common.ConvertString(form[field]);
-                    if (filePath.Length > 0x3e8)
+                    html = Common.ConvertString(form[field]);
+                    if (html.Length > 1000)
                     {
-                        filePath = filePath.Substring(0, 0x3e8);
+                        html = html.Substring(0, 1000);
                     }
-                    updateSql = "update [ticket_list] set " + field + "='" + filePath + "' where tid=" + ticketid;
+                    updateSql = "update [ticket_list] set " + field + "='" + html + "' where tid=" + ticketid;
                 }
                 if (updateSql != string.Empty)
                 {
@@ -229,8 +229,8 @@ namespace EldaDex.Net.Web
             }
             else
             {
-                stringBuilder = new StringBuilder(SiteHelper.readTP("admin_customer_support", tplFile));
-                string htmlString = SiteHelper.readTP("admin_customer_support", "tknode");
+                stringBuilder = new StringBuilder(SiteHelper.readTP("admin_customer_support", action));
+                string nodeTemplate = SiteHelper.readTP("admin_customer_support", "tknode");
                 string userId = "0";
                 string serviceId = "0";
                 string role = string.Empty;
@@ -248,8 +248,8 @@ namespace EldaDex.Net.Web
                     userId = reader.GetInt32(0).ToString();
                     serviceId = reader.GetInt32(1).ToString();
                     title = reader.GetString(3);
-                    content = SiteHelper.formatTkContent(tplFile, reader.GetString(4));
-                    filePath = htmlString.Replace("{$eldadex_id}", ticketid).Replace("{$eldadex_content}", content).Replace("{$eldadex_time}", reader.GetDateTime(5).ToString("yyy-MM-dd HH:mm:ss"));
+                    content = SiteHelper.formatTkContent(action, reader.GetString(4));
+                    html = nodeTemplate.Replace("{$eldadex_id}", ticketid).Replace("{$eldadex_content}", content).Replace("{$eldadex_time}", reader.GetDateTime(5).ToString("yyy-MM-dd HH:mm:ss"));
                     status = reader.GetInt32(6).ToString();
                     department = reader.GetInt32(7).ToString();
                     stringBuilder.Replace("{$eldadex_title}", title).Replace("{$eldadex_tnote}", reader.GetString(9).Replace("\r\n", "<br />"));
@@ -270,8 +270,8 @@ namespace EldaDex.Net.Web
                         name = name + "(" + JSON.GetValue(submitter, "userid") + ")";
                     }
                     role = role + "_" + department;
-                    filePath = filePath.Replace("{$eldadex_name}", name).Replace("{$eldadex_role}", role).Replace("{$eldadex_attcount}", reader.GetInt32(11).ToString());
-                    list = list + filePath;
+                    html = html.Replace("{$eldadex_name}", name).Replace("{$eldadex_role}", role).Replace("{$eldadex_attcount}", reader.GetInt32(11).ToString());
+                    list = list + html;
                 }
                 reader.Close();
                 if (list == string.Empty)
@@ -299,10 +299,10 @@ namespace EldaDex.Net.Web
                     userId = reader.GetInt32(1).ToString();
                     serviceId = reader.GetInt32(2).ToString();
                     title = reader.GetString(4);
-                    content = SiteHelper.formatTkContent(tplFile, reader.GetString(5));
+                    content = SiteHelper.formatTkContent(action, reader.GetString(5));
                     stringBuilder.Replace("{$eldadex_title}", title);
                     department = reader.GetInt32(8).ToString();
-                    filePath = htmlString.Replace("{$eldadex_id}", ticketid).Replace("{$eldadex_content}", content).Replace("{$eldadex_time}", Common.convertInt2Time(reader.GetInt32(9)).ToString("yyy-MM-dd HH:mm:ss"));
+                    html = nodeTemplate.Replace("{$eldadex_id}", ticketid).Replace("{$eldadex_content}", content).Replace("{$eldadex_time}", Common.convertInt2Time(reader.GetInt32(9)).ToString("yyy-MM-dd HH:mm:ss"));
                     submitter = reader.GetString(11);
                     role = JSON.GetValue(submitter, "role");
                     if (role == "")
@@ -320,12 +320,12 @@ namespace EldaDex.Net.Web
                         name = name + "(" + JSON.GetValue(submitter, "userid") + ")";
                     }
                     role = role + "_" + department;
-                    filePath = filePath.Replace("{$eldadex_name}", name).Replace("{$eldadex_role}", role).Replace("{$eldadex_attcount}", reader.GetInt32(12).ToString());
-                    list = list + filePath;
+                    html = html.Replace("{$eldadex_name}", name).Replace("{$eldadex_role}", role).Replace("{$eldadex_attcount}", reader.GetInt32(12).ToString());
+                    list = list + html;
                 }
                 reader.Close();
                 string departments = sql.SingleColValue("select cconfig from [sys_config] where cname='support_department' and ctype=5");
-                string submitterName = sql.SingleColValue("select name from [user_list] where uid=" + requestid);
+                string submitterName = sql.SingleColValue("select name from [user_list] where uid=" + adminUid);
                 sql.CloseConnection();
                 stringBuilder.Replace("{$eldadex_departments}", departments).Replace("{$eldadex_list}", list).Replace("{$eldadex_submitterName}", submitterName);
                 string uploadAction = "attachment";
