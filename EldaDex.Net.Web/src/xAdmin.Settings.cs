@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections;
+using System.Collections.Specialized;
 
 using System.Data;
 using System.Data.SqlClient;
@@ -16,7 +17,7 @@ namespace EldaDex.Net.Web
 {
     public partial class xAdmin
     {
-        private static string ProcessAdminRequest(string action, string subaction, System.Collections.Specialized.NameValueCollection pRequest, System.Collections.Specialized.NameValueCollection pForm)
+        private static string RenderConfigPage(string action, string adminUid, NameValueCollection pRequest, NameValueCollection pForm)
         {
             // Parsing and re-printing puts the number in canonical form before it is concatenated
             // into SQL, so "007" becomes "7". A missing or non-numeric ct gives -1 (no type), and
@@ -31,27 +32,27 @@ namespace EldaDex.Net.Web
 
             StringBuilder sb = null;
             MsSQL sql = new MsSQL(SiteHelper.mCode());
-            string tmpstr = pRequest["at"];
+            string at = pRequest["at"];
             string strdata = string.Empty;
             string sqlstr = string.Empty;
             // POST saves settings or a configuration entry. Any other method runs the action named
             // by "at" and then renders the admin page.
-            if (System.Web.HttpContext.Current.Request.HttpMethod == "POST")
+            if (HttpContext.Current.Request.HttpMethod == "POST")
             {
                 //POST
-                switch (tmpstr)
+                switch (at)
                 {
                     // "ids" is a comma list of cids, and each id needs a matching "order<id>"
                     // field. For ids="3,7", the fields order3 and order7 give two updates sent as
                     // one batch. A missing or non-numeric value makes int.Parse throw before
                     // anything is written.
                     case "sorder":
-                        string[] arr1 = pForm["ids"] == null ? null : Common.ConvertString(pForm["ids"]).Split(',');
-                        if (arr1 != null)
+                        string[] ids = pForm["ids"] == null ? null : Common.ConvertString(pForm["ids"]).Split(',');
+                        if (ids != null)
                         {
-                            for (int i = 0; i < arr1.Length; i++)
+                            for (int i = 0; i < ids.Length; i++)
                             {
-                                sqlstr += "update [sys_config] set corder=" + int.Parse(pForm["order" + arr1[i]]).ToString() + " where cid=" + int.Parse(arr1[i]) + ";";
+                                sqlstr += "update [sys_config] set corder=" + int.Parse(pForm["order" + ids[i]]).ToString() + " where cid=" + int.Parse(ids[i]) + ";";
                             }
                             if (sqlstr != String.Empty)
                             {
@@ -131,7 +132,7 @@ namespace EldaDex.Net.Web
                         // in the site_status row.
                         ht["status"] = Common.ConvertString(pForm["site_status_status"]);
                         ht["msg"] = Common.ConvertString(pForm["site_status_msg"]).Trim();
-                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(EldaDex.Net.Lib.JSON.Serialize(ht)) + "' where cname='site_status' and ctype=0;";
+                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(JSON.Serialize(ht)) + "' where cname='site_status' and ctype=0;";
 
                         ht = new Hashtable();
                         ht["server"] = Common.ConvertString(pForm["ntp_setting_server"]);
@@ -141,10 +142,9 @@ namespace EldaDex.Net.Web
                         {
                             // With NTP on, the saved time comes from the given server, converted
                             // to local time.
-                            DateTime dt = new Networks(SiteHelper.mCode()).GetNTP(ht["server"].ToString());
-                            DateTime now = dt.ToLocalTime();
+                            DateTime ntpTime = new Networks(SiteHelper.mCode()).GetNTP(ht["server"].ToString());
 
-                            strdata = now.ToString("yyyy-MM-dd HH:mm:ss");
+                            strdata = ntpTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
                         }
                         else
                         {
@@ -159,7 +159,7 @@ namespace EldaDex.Net.Web
                         }
 
                         ht["time"] = strdata;
-                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(EldaDex.Net.Lib.JSON.Serialize(ht)) + "' where cname='ntp_setting' and ctype=0;";
+                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(JSON.Serialize(ht)) + "' where cname='ntp_setting' and ctype=0;";
 
                         //Access control
                         ht = new Hashtable();
@@ -185,7 +185,7 @@ namespace EldaDex.Net.Web
                         // This statement has no terminator on purpose. The cconfig column and the
                         // WHERE clause are appended below, so access_control gets both columns in
                         // one update. Keep the two appends together and in this order.
-                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(EldaDex.Net.Lib.JSON.Serialize(ht)) + "'";
+                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(JSON.Serialize(ht)) + "'";
 
                         strdata = Common.ConvertString(pForm["ip_blacklist"]);
                         strdata = strdata.Replace("\r", "|").Replace("\n", "|").Replace("||", "|");
@@ -197,7 +197,7 @@ namespace EldaDex.Net.Web
                         }
                         ht = new Hashtable();
                         ht["ip_blacklist"] = strdata;
-                        sqlstr += ",cconfig='" + EscapeSqlText(EldaDex.Net.Lib.JSON.Serialize(ht)) + "' where cname='access_control' and ctype=0;";
+                        sqlstr += ",cconfig='" + EscapeSqlText(JSON.Serialize(ht)) + "' where cname='access_control' and ctype=0;";
                         // User names are lower-cased and comma separated, and are stored as plain
                         // text rather than JSON.
                         strdata = Common.ConvertString(pForm["username_blacklist"]).ToLower();
@@ -229,7 +229,7 @@ namespace EldaDex.Net.Web
                         ht["enablessl"] = pForm["smtp_enablessl"] == "1" ? "1" : "0";
                         ht["numberofsend"] = Common.IsNum(pForm["smtp_numberofsend"]) ? Common.ConvertString(pForm["smtp_numberofsend"]) : "5";
                         ht["timeout"] = Common.IsNum(pForm["smtp_timeout"]) ? Common.ConvertString(pForm["smtp_timeout"]) : "60";
-                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(EldaDex.Net.Lib.JSON.Serialize(ht)) + "' where cname='smtp' and ctype=0;";
+                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(JSON.Serialize(ht)) + "' where cname='smtp' and ctype=0;";
 
                         //Notification
                         ht = new Hashtable();
@@ -247,7 +247,7 @@ namespace EldaDex.Net.Web
                         }
 
                         ht["sms_signature"] = strdata;
-                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(EldaDex.Net.Lib.JSON.Serialize(ht)) + "' where cname='notification' and ctype=0;";
+                        sqlstr += "update [sys_config] set cvalue='" + EscapeSqlText(JSON.Serialize(ht)) + "' where cname='notification' and ctype=0;";
 
                         sql.OpenConnection(SiteHelper.connString());
                         sql.ExecuteSql(sqlstr);
@@ -292,9 +292,9 @@ namespace EldaDex.Net.Web
                             cdes = cdes.Substring(0, 255);
                         }
 
-                        System.Collections.Specialized.NameValueCollection CV = new System.Collections.Specialized.NameValueCollection();
-                        System.Collections.Specialized.NameValueCollection CC = new System.Collections.Specialized.NameValueCollection();
-                        string CP = "";
+                        NameValueCollection cvalueMap = new NameValueCollection();
+                        NameValueCollection cconfigMap = new NameValueCollection();
+                        string cvalue = "";
                         // An oversized cconfig is rejected rather than truncated, unlike the name
                         // and description.
                         if (cconfig != string.Empty && cconfig.Length > 4000)
@@ -317,34 +317,34 @@ namespace EldaDex.Net.Web
                                 if (pForm[item] != "")
                                 {
                                     strdata = pForm["cvalue" + strdata];
-                                    CC[Common.ConvertString(pForm[item])] = Common.ConvertString(strdata);
+                                    cconfigMap[Common.ConvertString(pForm[item])] = Common.ConvertString(strdata);
                                 }
 
                             }
                             else if (item.StartsWith("config_"))
                             {
                                 strdata = item.Substring(item.IndexOf("_") + 1);
-                                CC[Common.ConvertString(strdata)] = Common.ConvertString(pForm[item]);
+                                cconfigMap[Common.ConvertString(strdata)] = Common.ConvertString(pForm[item]);
                             }
                             else if (item.StartsWith("configvalue_"))
                             {
                                 strdata = item.Substring(item.IndexOf("_") + 1);
-                                CV[Common.ConvertString(strdata)] = Common.ConvertString(pForm[item]);
+                                cvalueMap[Common.ConvertString(strdata)] = Common.ConvertString(pForm[item]);
                             }
                         }
 
                         // When any pair or config_ field is posted, the JSON map replaces the raw
                         // cconfig text.
-                        if (CC.Count > 0)
+                        if (cconfigMap.Count > 0)
                         {
-                            cconfig = JSON.Serialize(CC);
+                            cconfig = JSON.Serialize(cconfigMap);
                         }
 
-                        // With no configvalue_ fields, CP stays empty, and the update below clears
+                        // With no configvalue_ fields, cvalue stays empty, and the update below clears
                         // cvalue.
-                        if (CV.Count > 0)
+                        if (cvalueMap.Count > 0)
                         {
-                            CP = JSON.Serialize(CV);
+                            cvalue = JSON.Serialize(cvalueMap);
                         }
 
                         sql.OpenConnection(SiteHelper.connString());
@@ -352,11 +352,11 @@ namespace EldaDex.Net.Web
                         {
                             // The update also matches ctype, so a cid that belongs to another type
                             // is left unchanged.
-                            sql.ExecuteSql("update [sys_config] set sname='" + EscapeSqlText(sname) + "',cname='" + EscapeSqlText(cname) + "',cvalue='" + EscapeSqlText(CP) + "',cdes='" + EscapeSqlText(cdes) + "',cconfig='" + EscapeSqlText(cconfig) + "',cstatus=" + cstatus + ",corder=" + corder + ",extfield1=" + extfield1 + ",extfield2=" + extfield2 + " where cid=" + cid + " and ctype=" + ctype + "");
+                            sql.ExecuteSql("update [sys_config] set sname='" + EscapeSqlText(sname) + "',cname='" + EscapeSqlText(cname) + "',cvalue='" + EscapeSqlText(cvalue) + "',cdes='" + EscapeSqlText(cdes) + "',cconfig='" + EscapeSqlText(cconfig) + "',cstatus=" + cstatus + ",corder=" + corder + ",extfield1=" + extfield1 + ",extfield2=" + extfield2 + " where cid=" + cid + " and ctype=" + ctype + "");
                         }
                         else
                         {
-                            sql.ExecuteSql("insert into [sys_config] (sname,cname,cvalue,cdes,ctype,cconfig,cstatus,corder,extfield1,extfield2) values ('" + EscapeSqlText(sname) + "','" + EscapeSqlText(cname) + "','" + EscapeSqlText(CP) + "','" + EscapeSqlText(cdes) + "'," + ctype + ",'" + EscapeSqlText(cconfig) + "'," + cstatus + "," + corder + "," + extfield1 + "," + extfield2 + ")");
+                            sql.ExecuteSql("insert into [sys_config] (sname,cname,cvalue,cdes,ctype,cconfig,cstatus,corder,extfield1,extfield2) values ('" + EscapeSqlText(sname) + "','" + EscapeSqlText(cname) + "','" + EscapeSqlText(cvalue) + "','" + EscapeSqlText(cdes) + "'," + ctype + ",'" + EscapeSqlText(cconfig) + "'," + cstatus + "," + corder + "," + extfield1 + "," + extfield2 + ")");
                             // The new cid is read back as the highest cid with this name and type.
                             // This assumes cid grows with each insert.
                             cid = sql.SingleColValue("select top 1 cid from [sys_config] where cname='" + EscapeSqlText(cname) + "' and ctype=" + ctype + " order by cid desc");
@@ -370,14 +370,14 @@ namespace EldaDex.Net.Web
             }
             else
             {
-                switch (tmpstr)
+                switch (at)
                 {
                     case "del":
                         // A cid of 0 deletes nothing but still replies "0".
                         if (cid != "0")
                         {
-                            string jsppath = string.Empty;
-                            string jscname = string.Empty;
+                            string pathKey = string.Empty;
+                            string uploadAction = string.Empty;
 
                             sql.OpenConnection(SiteHelper.connString());
                             if (ctype == "3")
@@ -396,26 +396,26 @@ namespace EldaDex.Net.Web
                                 // Plugins (2) and back/front themes (4, 10) keep JSON in cvalue.
                                 // "files" is a "|" list of DLL names, and the path key depends on
                                 // the type.
-                                string _cvalue = sql.SingleColValue("select cvalue from [sys_config] where cid=" + cid + " and ctype=" + ctype + "");
-                                jsppath = string.Empty;
-                                jscname = string.Empty;
-                                string[] arr2 = JSON.GetValue(_cvalue, "files").Split('|');
+                                string cvalue = sql.SingleColValue("select cvalue from [sys_config] where cid=" + cid + " and ctype=" + ctype + "");
+                                pathKey = string.Empty;
+                                uploadAction = string.Empty;
+                                string[] dllFiles = JSON.GetValue(cvalue, "files").Split('|');
 
                                 if (ctype == "2")
                                 {
-                                    jsppath = "jspath";
-                                    jscname = "js_plugin";
+                                    pathKey = "jspath";
+                                    uploadAction = "js_plugin";
                                 }
                                 else if (ctype == "4")
                                 {
-                                    jsppath = "path";
-                                    jscname = "btheme";
+                                    pathKey = "path";
+                                    uploadAction = "btheme";
 
                                 }
                                 else if (ctype == "10")
                                 {
-                                    jsppath = "path";
-                                    jscname = "ftheme";
+                                    pathKey = "path";
+                                    uploadAction = "ftheme";
                                 }
 
                                 try
@@ -423,8 +423,8 @@ namespace EldaDex.Net.Web
                                     // Backslashes are removed from the path. The folder is deleted
                                     // only when the path starts with the upload prefix configured
                                     // for this type.
-                                    strdata = JSON.GetValue(_cvalue, jsppath).Replace(@"\", "");
-                                    if (strdata.StartsWith(SiteHelper.getUploadConfig(jscname, "prefix")))
+                                    strdata = JSON.GetValue(cvalue, pathKey).Replace(@"\", "");
+                                    if (strdata.StartsWith(SiteHelper.getUploadConfig(uploadAction, "prefix")))
                                     {
                                         strdata = HttpContext.Current.Server.MapPath(strdata);
                                         if (Directory.Exists(strdata))
@@ -433,13 +433,13 @@ namespace EldaDex.Net.Web
                                         }
                                     }
                                     //Delete dll file
-                                    for (int i = 0; i < arr2.Length; i++)
+                                    for (int i = 0; i < dllFiles.Length; i++)
                                     {
                                         // Each "files" entry names a DLL in /bin. An empty list
                                         // gives "/bin/.dll", which is skipped when it does not
                                         // exist. Changing /bin makes ASP.NET restart the
                                         // application.
-                                        strdata = HttpContext.Current.Server.MapPath("/bin/" + arr2[i] + ".dll");
+                                        strdata = HttpContext.Current.Server.MapPath("/bin/" + dllFiles[i] + ".dll");
                                         if (File.Exists(strdata))
                                         {
                                             File.Delete(strdata);
@@ -500,22 +500,22 @@ namespace EldaDex.Net.Web
                     case "updatesmsc":
                         // Next(1, 11) excludes 11, so one of hosts vs1 to vs10 is picked.
                         string posturl = "https://vs" + new Random().Next(1, 11).ToString() + ".vendor.example/app.aspx?c=sms";
-                        System.Collections.Specialized.NameValueCollection postdata = new System.Collections.Specialized.NameValueCollection();
+                        NameValueCollection postdata = new NameValueCollection();
                         postdata["clientid"] = SiteHelper.readConfig("clientid");
                         postdata["hostkey"] = SiteHelper.readConfig("hostkey");
                         postdata["action"] = "getbalance";
-                        string posttmpstr = new Networks(SiteHelper.mCode()).PostData(posturl, postdata, "utf-8");
+                        string reply = new Networks(SiteHelper.mCode()).PostData(posturl, postdata, "utf-8");
                         // Only a numeric reply is stored as the balance. Anything else is passed
                         // back to the caller unchanged.
-                        if (Common.IsNum(posttmpstr))
+                        if (Common.IsNum(reply))
                         {
                             sql.OpenConnection(SiteHelper.connString());
                             // This updates every row named "sms", whatever its ctype.
-                            sql.ExecuteSql("update [sys_config] set cvalue='" + posttmpstr + "' where cname='sms'");
+                            sql.ExecuteSql("update [sys_config] set cvalue='" + reply + "' where cname='sms'");
                             sql.CloseConnection();
                             SiteHelper.readConfig("update");
                         }
-                        Common.responseMsg(posttmpstr);
+                        Common.responseMsg(reply);
                         break;
                     case "licensesync":
                         SiteHelper.acsyn();
@@ -588,12 +588,12 @@ namespace EldaDex.Net.Web
         /// Deletes records older than the given number of days for each category listed in cdt, and
         /// can also empty the temp upload folder.
         /// </summary>
-        private static string CleanupOldData(string action, string subaction, System.Collections.Specialized.NameValueCollection pRequest, System.Collections.Specialized.NameValueCollection pForm)
+        private static string CleanupOldData(string action, string adminUid, NameValueCollection pRequest, NameValueCollection pForm)
         {
             StringBuilder sb = new StringBuilder(SiteHelper.readTP("admin_system", action));
             MsSQL sql = new MsSQL(SiteHelper.mCode());
 
-            if (System.Web.HttpContext.Current.Request.HttpMethod == "POST")
+            if (HttpContext.Current.Request.HttpMethod == "POST")
             {
                 string cdt = Common.ConvertString(pForm["cdt"]);
                 int cdays = pForm["cdays"] == null || !Common.IsNum(pForm["cdays"]) ? 0 : int.Parse(pForm["cdays"]);
@@ -605,7 +605,7 @@ namespace EldaDex.Net.Web
 
                 if (cdt != "")
                 {
-                    DateTime dt = System.DateTime.Now.AddDays(-cdays);
+                    DateTime dt = DateTime.Now.AddDays(-cdays);
                     // Wrapping the list in commas makes each test match whole names only.
                     // "log,mail" becomes ",log,mail,", so "plog" never matches ",log,".
                     cdt = "," + cdt + ",";
@@ -643,12 +643,12 @@ namespace EldaDex.Net.Web
 
                     if (sqlstr != "")
                     {
-                        // A log row is added only when at least one table was selected. subaction
+                        // A log row is added only when at least one table was selected. adminUid
                         // is written as the uid.
-                        sqlstr += "insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values (" + subaction + ",0,-1,0,'清理系统数据：" + EscapeSqlText(cdt) + "',1);";
+                        sqlstr += "insert into [log_list] (uid,vid,ltype,lprice,ldes,lstatus) values (" + adminUid + ",0,-1,0,'清理系统数据：" + EscapeSqlText(cdt) + "',1);";
                         sql.OpenConnection(SiteHelper.connString());
                         sql.ExecuteSql(sqlstr);
-                        InsertTrackerLog(subaction, "0", "Clear Date " + dt.ToString() + " Logs: " + cdt, sql);
+                        InsertTrackerLog(adminUid, "0", "Clear Date " + dt.ToString() + " Logs: " + cdt, sql);
                         sql.CloseConnection();
                     }
 

@@ -125,7 +125,7 @@ namespace EldaDex.Net.Web
                     result = BuildSupportSettingsPage(action, req_get, req_post);
                     break;
                 case "mconfig":
-                    result = ProcessAdminRequest(action, uid, req_get, req_post);
+                    result = RenderConfigPage(action, uid, req_get, req_post);
                     break;
                 case "mmodules":
                     result = RenderModulesPage(action, uid, req_get, req_post);
