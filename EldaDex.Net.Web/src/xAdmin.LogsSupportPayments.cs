@@ -11,32 +11,32 @@ namespace EldaDex.Net.Web
 {
     public partial class xAdmin
     {
-        private static string BuildLogListPage(string type, NameValueCollection pagedata, NameValueCollection postdata)
+        private static string BuildLogListPage(string action, NameValueCollection query, NameValueCollection form)
         {
-            StringBuilder htmlstr = new StringBuilder(SiteHelper.readTP("admin_system", type));
+            StringBuilder htmlstr = new StringBuilder(SiteHelper.readTP("admin_system", action));
             MsSQL db = new MsSQL(SiteHelper.mCode());
-            string atype;
-            if (pagedata["at"] == "del")
+            string lid;
+            if (query["at"] == "del")
             {
-                atype = Common.IsNum(pagedata["id"]) ? int.Parse(pagedata["id"]).ToString() : "0";
+                lid = Common.IsNum(query["id"]) ? int.Parse(query["id"]).ToString() : "0";
                 db.OpenConnection(SiteHelper.connString());
-                if (atype != "0")
+                if (lid != "0")
                 {
-                    db.ExecuteSql("delete from [log_list] where lid=" + atype);
+                    db.ExecuteSql("delete from [log_list] where lid=" + lid);
                 }
                 db.CloseConnection();
                 Common.responseMsg("0");
             }
 
-            StringBuilder html_view = new StringBuilder();
+            StringBuilder rows = new StringBuilder();
 
-            int i_page = Common.IsNum(pagedata["page"]) ? int.Parse(pagedata["page"]) : 1;
+            int page = Common.IsNum(query["page"]) ? int.Parse(query["page"]) : 1;
             string strwhere = "1=1";
             int pagecount = 1;
-            string uid = Common.IsNum(pagedata["uid"]) ? int.Parse(pagedata["uid"]).ToString() : "0";
-            string vid = Common.IsNum(pagedata["vid"]) ? int.Parse(pagedata["vid"]).ToString() : "0";
-            string lstatus = Common.IsNum(pagedata["lstatus"]) ? int.Parse(pagedata["lstatus"]).ToString() : "0";
-            string keyword = Common.ConvertString(pagedata["kw"]);
+            string uid = Common.IsNum(query["uid"]) ? int.Parse(query["uid"]).ToString() : "0";
+            string vid = Common.IsNum(query["vid"]) ? int.Parse(query["vid"]).ToString() : "0";
+            string lstatus = Common.IsNum(query["lstatus"]) ? int.Parse(query["lstatus"]).ToString() : "0";
+            string keyword = Common.ConvertString(query["kw"]);
 
             if (uid != "0")
             {
@@ -61,41 +61,41 @@ namespace EldaDex.Net.Web
                 int pagesize = 10;
                 if (tcount > pagesize)
                     pagecount = (tcount + pagesize - 1) / pagesize;
-                if (i_page < 1)
-                    i_page = 1;
-                else if (i_page > pagecount)
-                    i_page = pagecount;
+                if (page < 1)
+                    page = 1;
+                else if (page > pagecount)
+                    page = pagecount;
 
-                SqlDataReader odr = db.ExecuteSqlRs(pagesize, i_page, "lid,uid,vid,ldes,lstatus,ltime", "log_list", strwhere, "lid", "desc");
+                SqlDataReader odr = db.ExecuteSqlRs(pagesize, page, "lid,uid,vid,ldes,lstatus,ltime", "log_list", strwhere, "lid", "desc");
 
                 while (odr.Read())
                 {
-                    atype = odr.GetInt32(0).ToString();
-                    html_view.Append("<tr id=\"tr" + atype + "\"><td class=\"ct\" name=\"id\">" + atype + "</td><td class=\"ct\" name=\"uid\">" + odr.GetInt32(1).ToString() + "</td><td class=\"ct\" name=\"vid\">" + odr.GetInt32(2).ToString() + "</td><td class=\"ct\" name=\"des\">" + odr.GetString(3) + "</td><td class=\"ct\" name=\"status\">" + odr.GetInt32(4).ToString() + "</td><td>" + odr.GetDateTime(5).ToString("yyyy-MM-dd HH:mm") + "</td><td class=\"ct\" name=\"mbtn\"></td></tr>");
+                    lid = odr.GetInt32(0).ToString();
+                    rows.Append("<tr id=\"tr" + lid + "\"><td class=\"ct\" name=\"id\">" + lid + "</td><td class=\"ct\" name=\"uid\">" + odr.GetInt32(1).ToString() + "</td><td class=\"ct\" name=\"vid\">" + odr.GetInt32(2).ToString() + "</td><td class=\"ct\" name=\"des\">" + odr.GetString(3) + "</td><td class=\"ct\" name=\"status\">" + odr.GetInt32(4).ToString() + "</td><td>" + odr.GetDateTime(5).ToString("yyyy-MM-dd HH:mm") + "</td><td class=\"ct\" name=\"mbtn\"></td></tr>");
                 }
 
                 odr.Close();
             }
             db.CloseConnection();
 
-            htmlstr.Replace("{$eldadex_list}", html_view.ToString())
+            htmlstr.Replace("{$eldadex_list}", rows.ToString())
                 .Replace("{$eldadex_tc}", tcount.ToString())
                 .Replace("{$eldadex_pc}", pagecount.ToString())
-                .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + type + "&uid=" + uid + "&vid=" + vid + "&lstatus=" + lstatus + "&kw=" + keyword + "&page=$page", i_page, pagecount));
+                .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&uid=" + uid + "&vid=" + vid + "&lstatus=" + lstatus + "&kw=" + keyword + "&page=$page", page, pagecount));
             return htmlstr.ToString();
         }
 
-        private static string BuildBulkNoticePage(string type, NameValueCollection pagedata, NameValueCollection postdata)
+        private static string BuildBulkNoticePage(string action, NameValueCollection query, NameValueCollection form)
         {
             MsSQL db = new MsSQL(SiteHelper.mCode());
-            StringBuilder htmlstr = new StringBuilder(SiteHelper.readTP("admin_customer_support", type));
+            StringBuilder htmlstr = new StringBuilder(SiteHelper.readTP("admin_customer_support", action));
             if (HttpContext.Current.Request.HttpMethod == "POST")
             {
-                string pid = string.Join(",", Common.ConvertString(postdata["pids"]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
-                string utype = string.Join(",", Common.ConvertString(postdata["utypes"]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
-                string uid = string.Join(",", Common.ConvertString(postdata["uids"]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
-                string ruser = postdata["ruser"] == "1" ? "1" : "0";
-                string uservice = Common.IsNum(postdata["uservice"]) ? int.Parse(postdata["uservice"]).ToString() : "1";
+                string pid = string.Join(",", Common.ConvertString(form["pids"]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+                string utype = string.Join(",", Common.ConvertString(form["utypes"]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+                string uid = string.Join(",", Common.ConvertString(form["uids"]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+                string ruser = form["ruser"] == "1" ? "1" : "0";
+                string uservice = Common.IsNum(form["uservice"]) ? int.Parse(form["uservice"]).ToString() : "1";
                 if (uid != "")
                 {
                     if (!Common.IsNum(uid.Replace(",", "")))
@@ -107,9 +107,9 @@ namespace EldaDex.Net.Web
                 {
                     uid = "0";
                 }
-                string ntype = postdata["ntype"] == null ? "0" : Common.ConvertString(postdata["ntype"]);
-                string ntitle = Common.ConvertString(postdata["ntitle"]);
-                string ncontent = Common.ConvertString(postdata["ncontent"]);
+                string ntype = form["ntype"] == null ? "0" : Common.ConvertString(form["ntype"]);
+                string ntitle = Common.ConvertString(form["ntitle"]);
+                string ncontent = Common.ConvertString(form["ncontent"]);
                 if (uid == "0" && pid == "" && utype == "")
                 {
                     Common.responseMsg("-1|Please select a collection of users");
@@ -171,25 +171,25 @@ namespace EldaDex.Net.Web
                     odr.Close();
                 }
 
-                string exesql = string.Empty;
+                string sql = string.Empty;
 
                 if (uid != "")
                 {
-                    string[] uid_array = uid.Split(',');
+                    string[] uids = uid.Split(',');
 
                     if (uservice == "1")
                     {
-                        exesql += " and vcount>0";
+                        sql += " and vcount>0";
                     }
                     else if (uservice == "2")
                     {
-                        exesql += " and vcount=0";
+                        sql += " and vcount=0";
                     }
 
                     if (ruser == "1")
-                        exesql += " and reseller=0";
+                        sql += " and reseller=0";
 
-                    SqlDataReader odr = db.ExecuteSqlRs("select uid from [user_list] where uid in (" + uid + ")" + exesql);
+                    SqlDataReader odr = db.ExecuteSqlRs("select uid from [user_list] where uid in (" + uid + ")" + sql);
                     uid = "0";
                     while (odr.Read())
                     {
@@ -197,23 +197,23 @@ namespace EldaDex.Net.Web
                     }
                     odr.Close();
 
-                    for (int i = 0; i < uid_array.Length; i++)
+                    for (int i = 0; i < uids.Length; i++)
                     {
-                        if (SiteHelper.isMPNumber(uid_array[i])) uid += "," + uid_array[i];
+                        if (SiteHelper.isMPNumber(uids[i])) uid += "," + uids[i];
                     }
                 }
                 if (uid == "0") uid = "";
                 if (uid != "")
                 {
-                    string[] uid_array = uid.Split(',');
-                    int ucount = uid_array.Length;
+                    string[] uids = uid.Split(',');
+                    int ucount = uids.Length;
 
-                    int num = 0;
-                    string onums = string.Empty;
+                    int mobileCount = 0;
+                    string mobileNumbers = string.Empty;
                     string smscontent = ncontent;
                     if (smscontent.Length > 72) smscontent = smscontent.Substring(0, 72);
-                    string IsNotifySMS = SiteHelper.readConfig("sms");
-                    exesql = "";
+                    string smsBalance = SiteHelper.readConfig("sms");
+                    sql = "";
                     string notifyEmail = string.Empty;
                     string subject = string.Empty;
                     string html = string.Empty;
@@ -229,74 +229,74 @@ namespace EldaDex.Net.Web
 
                     for (int i = 0; i < ucount; i++)
                     {
-                        if (Common.IsNum(uid_array[i]))
+                        if (Common.IsNum(uids[i]))
                         {
-                            if (!SiteHelper.isMPNumber(uid_array[i]) && uid_array[i] != "0")
+                            if (!SiteHelper.isMPNumber(uids[i]) && uids[i] != "0")
                             {
                                 if (ntype.IndexOf(",0,") > -1)
-                                    exesql += "insert into [ticket_list] (ttid,uid,vid,ttype,ttitle,tcontent,tstatus,email,rtime) values (0," + uid_array[i] + ",0,3,'" + ntitle + "','" + ncontent + "',5,1," + Common.convertTime2Int(DateTime.Now) + ");";
+                                    sql += "insert into [ticket_list] (ttid,uid,vid,ttype,ttitle,tcontent,tstatus,email,rtime) values (0," + uids[i] + ",0,3,'" + ntitle + "','" + ncontent + "',5,1," + Common.convertTime2Int(DateTime.Now) + ");";
                                 if (ntype.IndexOf(",1,") > -1)
-                                    exesql += SiteHelper.sendMessages(true, uid_array[i], "0", subject.Replace("{＄bulk_mail_title}",ntitle),
+                                    sql += SiteHelper.sendMessages(true, uids[i], "0", subject.Replace("{＄bulk_mail_title}",ntitle),
                                         html.Replace("{＄bulk_mail_content}",ncontent),
                                         "", "1", JSON.GetValue(emailinfo, "sendername"), JSON.GetValue(emailinfo, "ishtml") == "1");
                             }
-                            if (ntype.IndexOf(",2,") > -1 && IsNotifySMS != "0")
+                            if (ntype.IndexOf(",2,") > -1 && smsBalance != "0")
                             {
-                                if (!SiteHelper.isMPNumber(uid_array[i]))
-                                    uid_array[i] = db.SingleColValue("select tel from [user_list] where uid=" + uid_array[i]);
-                                if (SiteHelper.isMPNumber(uid_array[i]))
+                                if (!SiteHelper.isMPNumber(uids[i]))
+                                    uids[i] = db.SingleColValue("select tel from [user_list] where uid=" + uids[i]);
+                                if (SiteHelper.isMPNumber(uids[i]))
                                 {
-                                    onums = onums + "," + uid_array[i];
-                                    num++;
+                                    mobileNumbers = mobileNumbers + "," + uids[i];
+                                    mobileCount++;
                                 }
-                                if (num > 328 || i >= ucount - 1)
+                                if (mobileCount > 328 || i >= ucount - 1)
                                 {
-                                    if (onums != "")
+                                    if (mobileNumbers != "")
                                     {
-                                        onums = onums.Substring(1);
-                                        exesql += SiteHelper.sendMessages(true, "0", "0", smscontent, onums, "", "101", "", false);
+                                        mobileNumbers = mobileNumbers.Substring(1);
+                                        sql += SiteHelper.sendMessages(true, "0", "0", smscontent, mobileNumbers, "", "101", "", false);
                                     }
-                                    onums = "";
-                                    num = 0;
+                                    mobileNumbers = "";
+                                    mobileCount = 0;
                                 }
                             }
                         }
                     }
-                    if (exesql != string.Empty)
-                        db.ExecuteSql(exesql);
+                    if (sql != string.Empty)
+                        db.ExecuteSql(sql);
                 }
                 db.CloseConnection();
                 Common.responseMsg("0");
             }
             else
             {
-                string IsNotifySMS2 = SiteHelper.readConfig("sms");
-                htmlstr.Replace("{$eldadex_smsc}", IsNotifySMS2);
+                string smsBalance = SiteHelper.readConfig("sms");
+                htmlstr.Replace("{$eldadex_smsc}", smsBalance);
             }
             return htmlstr.ToString();
         }
 
-        private static string BuildSupportSettingsPage(string type, NameValueCollection pagedata, NameValueCollection postdata)
+        private static string BuildSupportSettingsPage(string action, NameValueCollection query, NameValueCollection form)
         {
             MsSQL db = new MsSQL(SiteHelper.mCode());
-            StringBuilder htmlstr = new StringBuilder(SiteHelper.readTP("admin_customer_support", type));
+            StringBuilder htmlstr = new StringBuilder(SiteHelper.readTP("admin_customer_support", action));
 
-            string at = pagedata["at"];
+            string at = query["at"];
 
             if (HttpContext.Current.Request.HttpMethod == "POST")
             {
                 db.OpenConnection(SiteHelper.connString());
                 if (at == "mdepartment")
                 {
-                    db.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(postdata)).Replace("&quot;","\"") + "' where cname='support_department' and ctype=5");
+                    db.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(form)).Replace("&quot;","\"") + "' where cname='support_department' and ctype=5");
                 }
                 else if (at == "mticketsetting")
                 {
-                    db.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(postdata)).Replace("&quot;", "\"") + "' where cname='support_ticket_setting' and ctype=5");
+                    db.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(form)).Replace("&quot;", "\"") + "' where cname='support_ticket_setting' and ctype=5");
                 }
                 else if (at == "quickreply")
                 {
-                    string qgids = Common.ConvertString(postdata["qgids"]);
+                    string qgids = Common.ConvertString(form["qgids"]);
                     if (qgids != "")
                     {
                         string[] qgids_array = qgids.Split(',');
@@ -307,18 +307,18 @@ namespace EldaDex.Net.Web
                         {
                             if (!Common.IsNum(qgids_array[i]))
                                 continue;
-                            NameValueCollection tempnvc = new NameValueCollection();
-                            foreach (string key in postdata.AllKeys)
+                            NameValueCollection quickReplies = new NameValueCollection();
+                            foreach (string key in form.AllKeys)
                             {
                                 if (key.StartsWith("qtitle_" + qgids_array[i] + "_"))
                                 {
-                                    tempnvc[Common.ConvertString(postdata[key])] = Common.ConvertString(postdata[key.Replace("qtitle", "qtext")]);
+                                    quickReplies[Common.ConvertString(form[key])] = Common.ConvertString(form[key.Replace("qtitle", "qtext")]);
                                 }
                             }
-                            qgname = Common.ConvertString(postdata["qgname_" + qgids_array[i]]);
+                            qgname = Common.ConvertString(form["qgname_" + qgids_array[i]]);
                             if (qgname.Length > 50)
                                 qgname = qgname.Substring(0, 50);
-                            qgcontent = JSON.Serialize(tempnvc);
+                            qgcontent = JSON.Serialize(quickReplies);
                             if (qgcontent.Length > 4000)
                                 SiteHelper.responseMsg("content is too long|" + qgname, true, db);
                             exesql += "update [sys_config] set sname='" + qgname + "',cconfig='" + qgcontent + "',corder=" + i + " where cid=" + qgids_array[i] + " and ctype=5;";
@@ -332,26 +332,26 @@ namespace EldaDex.Net.Web
             }
 
             db.OpenConnection(SiteHelper.connString());
-            SqlDataReader uodr = db.ExecuteSqlRs("select uid,uname,name,umail from [user_list] where utype in (select utype from [utype_list] where uttype=10)");
-            string jmanger = JSON.SqlDataReaderToJson(uodr);
-            uodr.Close();
+            SqlDataReader reader = db.ExecuteSqlRs("select uid,uname,name,umail from [user_list] where utype in (select utype from [utype_list] where uttype=10)");
+            string admins = JSON.SqlDataReaderToJson(reader);
+            reader.Close();
             db.CloseConnection();
-            return htmlstr.Replace("{$eldadex_admins}", jmanger).ToString();
+            return htmlstr.Replace("{$eldadex_admins}", admins).ToString();
         }
 
-        private static string BuildPaymentListPage(string type, string userid, NameValueCollection pagedata, NameValueCollection postdata)
+        private static string BuildPaymentListPage(string action, string adminUid, NameValueCollection query, NameValueCollection form)
         {
-            StringBuilder htmlstr = new StringBuilder(SiteHelper.readTP("admin_finance", type));
-            StringBuilder html_view = new StringBuilder();
+            StringBuilder htmlstr = new StringBuilder(SiteHelper.readTP("admin_finance", action));
+            StringBuilder rows = new StringBuilder();
 
-            int i_page = Common.IsNum(pagedata["page"]) ? int.Parse(pagedata["page"]) : 1;
+            int page = Common.IsNum(query["page"]) ? int.Parse(query["page"]) : 1;
             string strwhere = "1=1";
             int pagecount = 1;
-            string lid = Common.IsNum(pagedata["lid"]) ? long.Parse(pagedata["lid"]).ToString() : "0";
-            string uid = Common.IsNum(pagedata["uid"]) ? int.Parse(pagedata["uid"]).ToString() : "0";
-            string pkeyword = Common.ConvertString(pagedata["pkw"]);
-            string stime = Common.ConvertString(pagedata["stime"]);
-            string etime = Common.ConvertString(pagedata["etime"]);
+            string lid = Common.IsNum(query["lid"]) ? long.Parse(query["lid"]).ToString() : "0";
+            string uid = Common.IsNum(query["uid"]) ? int.Parse(query["uid"]).ToString() : "0";
+            string pkeyword = Common.ConvertString(query["pkw"]);
+            string stime = Common.ConvertString(query["stime"]);
+            string etime = Common.ConvertString(query["etime"]);
 
             if (lid != "0")
             {
@@ -377,16 +377,16 @@ namespace EldaDex.Net.Web
             MsSQL db = new MsSQL(SiteHelper.mCode());
             db.OpenConnection(SiteHelper.connString());
 
-            string at = pagedata["at"];
+            string at = query["at"];
             if (at == "del")
             {
-                string id = Common.IsNum(pagedata["id"]) ? long.Parse(pagedata["id"]).ToString() : "0";
+                string id = Common.IsNum(query["id"]) ? long.Parse(query["id"]).ToString() : "0";
                 db.OpenConnection(SiteHelper.connString());
                 if (id != "0")
                 {
                     string pdes = db.SingleColValue("select pdes from [pay_list] where id=" + id);
                     db.ExecuteSql("delete from [pay_list] where id=" + id);
-                    InsertTrackerLog(userid, "0", "Remove Payment Log [#" + id + "]: " + pdes, db);
+                    InsertTrackerLog(adminUid, "0", "Remove Payment Log [#" + id + "]: " + pdes, db);
                 }
                 db.CloseConnection();
                 Common.responseMsg("0");
@@ -398,26 +398,26 @@ namespace EldaDex.Net.Web
                 int pagesize = 10;
                 if (tcount > pagesize)
                     pagecount = (tcount + pagesize - 1) / pagesize;
-                if (i_page < 1)
-                    i_page = 1;
-                else if (i_page > pagecount)
-                    i_page = pagecount;
+                if (page < 1)
+                    page = 1;
+                else if (page > pagecount)
+                    page = pagecount;
 
-                SqlDataReader odr = db.ExecuteSqlRs(pagesize, i_page, "id,uid,amount,pdes,ptime,pbalance", "pay_list", strwhere, "pid", "desc");
+                SqlDataReader odr = db.ExecuteSqlRs(pagesize, page, "id,uid,amount,pdes,ptime,pbalance", "pay_list", strwhere, "pid", "desc");
 
                 while (odr.Read())
                 {
-                    html_view.Append(string.Format("<tr id=\"tr{0}\"><td>{0}</td><td class=\"ct\" name=\"uid\">{1}</td><td class=\"ct\" name=\"amount\">{2}</td><td class=\"ct\" name=\"balance\">{5}</td><td class=\"ct\" name=\"des\">{3}</td><td>{4}</td><td class=\"ct\" name=\"mbtn\"></td></tr>", odr.GetInt64(0).ToString(), odr.GetInt32(1).ToString(), odr.GetDouble(2).ToString("0.00"), odr.GetString(3), odr.GetDateTime(4).ToString("yyyy-MM-dd HH:mm"), odr.GetDouble(5).ToString("0.00")));
+                    rows.Append(string.Format("<tr id=\"tr{0}\"><td>{0}</td><td class=\"ct\" name=\"uid\">{1}</td><td class=\"ct\" name=\"amount\">{2}</td><td class=\"ct\" name=\"balance\">{5}</td><td class=\"ct\" name=\"des\">{3}</td><td>{4}</td><td class=\"ct\" name=\"mbtn\"></td></tr>", odr.GetInt64(0).ToString(), odr.GetInt32(1).ToString(), odr.GetDouble(2).ToString("0.00"), odr.GetString(3), odr.GetDateTime(4).ToString("yyyy-MM-dd HH:mm"), odr.GetDouble(5).ToString("0.00")));
                 }
 
                 odr.Close();
             }
             db.CloseConnection();
 
-            htmlstr.Replace("{$eldadex_list}", html_view.ToString())
+            htmlstr.Replace("{$eldadex_list}", rows.ToString())
                 .Replace("{$eldadex_pc}", pagecount.ToString())
                 .Replace("{$eldadex_tc}", tcount.ToString())
-                .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + type + "&lid=" + lid + "&uid=" + uid + "&pkw=" + pkeyword + "&stime=" + stime + "&etime=" + etime + "&page=$page", i_page, pagecount));
+                .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&lid=" + lid + "&uid=" + uid + "&pkw=" + pkeyword + "&stime=" + stime + "&etime=" + etime + "&page=$page", page, pagecount));
 
 
             return htmlstr.ToString();
