@@ -10,11 +10,11 @@ namespace EldaDex.Net.Web
 {
 	public partial class xAdmin
 	{
-		private static string RenderGiftCardPage(string name, string language, NameValueCollection form, NameValueCollection query)
+		private static string RenderGiftCardPage(string action, string adminUid, NameValueCollection query, NameValueCollection form)
 		{
-			StringBuilder page = new StringBuilder(SiteHelper.readTP("admin_product_marketing", name));
-			string action = (form["at"] == null) ? "" : form["at"];
-			string idList = Common.ConvertString(query["ids"]);
+			StringBuilder page = new StringBuilder(SiteHelper.readTP("admin_product_marketing", action));
+			string at = (query["at"] == null) ? "" : query["at"];
+			string idList = Common.ConvertString(form["ids"]);
 			if (idList == null || !Regex.IsMatch(idList, @"^\d+(,\d+)*$"))
 			{
 				idList = "0";
@@ -22,14 +22,14 @@ namespace EldaDex.Net.Web
 			MsSQL db = new MsSQL(SiteHelper.mCode());
 			if (HttpContext.Current.Request.HttpMethod == "POST")
 			{
-				if (action == "generate")
+				if (at == "generate")
 				{
-					int count = Common.IsNum(query["gcount"]) ? int.Parse(query["gcount"]) : 10;
-					string prefix = Common.IsNum(query["prefix"]) ? Convert.ToString(int.Parse(query["prefix"])) : "88888";
-					string amount = Common.IsNum(query["gamount"]) ? double.Parse(query["gamount"]).ToString("0.00") : "100";
-					string userId = Common.IsNum(query["guid"]) ? Convert.ToString(int.Parse(query["guid"])) : "0";
-					string startTime = (!string.IsNullOrEmpty(query["stime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["stime"]))) : Convert.ToString(Common.convertTime2Int(DateTime.Now.Date));
-					string endTime = (!string.IsNullOrEmpty(query["etime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["etime"]))) : "0";
+					int count = Common.IsNum(form["gcount"]) ? int.Parse(form["gcount"]) : 10;
+					string prefix = Common.IsNum(form["prefix"]) ? Convert.ToString(int.Parse(form["prefix"])) : "88888";
+					string amount = Common.IsNum(form["gamount"]) ? double.Parse(form["gamount"]).ToString("0.00") : "100";
+					string userId = Common.IsNum(form["guid"]) ? Convert.ToString(int.Parse(form["guid"])) : "0";
+					string startTime = (!string.IsNullOrEmpty(form["stime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(form["stime"]))) : Convert.ToString(Common.convertTime2Int(DateTime.Now.Date));
+					string endTime = (!string.IsNullOrEmpty(form["etime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(form["etime"]))) : "0";
 					Random random = new Random();
 					if (prefix.Length < 5)
 					{
@@ -77,19 +77,19 @@ namespace EldaDex.Net.Web
 							i--;
 						}
 					}
-					InsertTrackerLog(language, "0", "Generate " + count + " Gift Cards Amount:" + amount, db);
+					InsertTrackerLog(adminUid, "0", "Generate " + count + " Gift Cards Amount:" + amount, db);
 					db.CloseConnection();
 				}
-				else if (action == "del")
+				else if (at == "del")
 				{
 					db.OpenConnection(SiteHelper.connString());
 					db.ExecuteSql("delete from [gift_card] where gid in (" + idList + ")");
-					InsertTrackerLog(language, "0", "Remove Gift Cards [" + idList + "]", db);
+					InsertTrackerLog(adminUid, "0", "Remove Gift Cards [" + idList + "]", db);
 					db.CloseConnection();
 				}
-				else if (action.StartsWith("status_"))
+				else if (at.StartsWith("status_"))
 				{
-					string status = action.Substring(action.IndexOf("_") + 1);
+					string status = at.Substring(at.IndexOf("_") + 1);
 					if (Common.IsNum(status))
 					{
 						db.OpenConnection(SiteHelper.connString());
@@ -97,16 +97,16 @@ namespace EldaDex.Net.Web
 						db.CloseConnection();
 					}
 				}
-				else if (action == "save")
+				else if (at == "save")
 				{
-					string cardId = Common.IsNum(query["gid"]) ? Convert.ToString(int.Parse(query["gid"])) : "0";
-					string cardNumber = Common.IsNum(query["gnumber"]) ? Convert.ToString(int.Parse(query["gnumber"])) : "0";
-					string amount = Common.IsNum(query["gamount"]) ? double.Parse(query["gamount"]).ToString("0.00") : "100";
-					string userId = Common.IsNum(query["guid"]) ? Convert.ToString(int.Parse(query["guid"])) : "0";
-					string status = Common.IsNum(query["gstatus"]) ? Convert.ToString(int.Parse(query["gstatus"])) : "0";
-					string cardCode = Common.ConvertString(query["gcode"]);
-					string startTime = (!string.IsNullOrEmpty(query["stime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["stime"]))) : Convert.ToString(Common.convertTime2Int(DateTime.Now.Date));
-					string endTime = (!string.IsNullOrEmpty(query["etime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(query["etime"]))) : "0";
+					string cardId = Common.IsNum(form["gid"]) ? Convert.ToString(int.Parse(form["gid"])) : "0";
+					string cardNumber = Common.IsNum(form["gnumber"]) ? Convert.ToString(int.Parse(form["gnumber"])) : "0";
+					string amount = Common.IsNum(form["gamount"]) ? double.Parse(form["gamount"]).ToString("0.00") : "100";
+					string userId = Common.IsNum(form["guid"]) ? Convert.ToString(int.Parse(form["guid"])) : "0";
+					string status = Common.IsNum(form["gstatus"]) ? Convert.ToString(int.Parse(form["gstatus"])) : "0";
+					string cardCode = Common.ConvertString(form["gcode"]);
+					string startTime = (!string.IsNullOrEmpty(form["stime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(form["stime"]))) : Convert.ToString(Common.convertTime2Int(DateTime.Now.Date));
+					string endTime = (!string.IsNullOrEmpty(form["etime"])) ? Convert.ToString(Common.convertTime2Int(DateTime.Parse(form["etime"]))) : "0";
 					db.OpenConnection(SiteHelper.connString());
 					if (cardNumber == "0" || db.SingleColValue("select gid from [gift_card] where gid<>" + cardId + " and gnumber=" + cardNumber) != null)
 					{
@@ -120,14 +120,14 @@ namespace EldaDex.Net.Web
 			}
 			else
 			{
-				string numberFilter = Common.IsNum(form["gnumber"]) ? form["gnumber"] : "0";
+				string numberFilter = Common.IsNum(query["gnumber"]) ? query["gnumber"] : "0";
 				string where = "1=1";
 				StringBuilder rows = new StringBuilder();
-				int pageIndex = Common.IsNum(form["page"]) ? int.Parse(form["page"]) : 1;
+				int pageIndex = Common.IsNum(query["page"]) ? int.Parse(query["page"]) : 1;
 				int pageCount = 1;
-				string amountFilter = Common.IsNum(form["gamount"]) ? form["gamount"] : "-1";
-				string userFilter = Common.IsNum(form["guid"]) ? form["guid"] : "0";
-				string statusFilter = Common.IsNum(form["gstatus"]) ? form["gstatus"] : "-1";
+				string amountFilter = Common.IsNum(query["gamount"]) ? query["gamount"] : "-1";
+				string userFilter = Common.IsNum(query["guid"]) ? query["guid"] : "0";
+				string statusFilter = Common.IsNum(query["gstatus"]) ? query["gstatus"] : "-1";
 				if (numberFilter != "0")
 				{
 					where = "gnumber like '%" + numberFilter + "%'";
@@ -144,14 +144,14 @@ namespace EldaDex.Net.Web
 				{
 					where = where + " and gstatus=" + statusFilter;
 				}
-				string order = Common.ConvertString(form["order"]);
+				string order = Common.ConvertString(query["order"]);
 				if (!Common.CheckChar(order))
 				{
 					order = "gid";
 				}
-				string direction = (form["oda"] == "asc") ? "asc" : "desc";
+				string direction = (query["oda"] == "asc") ? "asc" : "desc";
 				db.OpenConnection(SiteHelper.connString());
-				if (action == "export")
+				if (at == "export")
 				{
 					string exportText = string.Empty;
 					SqlDataReader exportReader = db.ExecuteSqlRs("select gnumber,gcode from [gift_card] where " + where + " order by " + order + " " + direction);
@@ -172,7 +172,7 @@ namespace EldaDex.Net.Web
 				if (total > 0)
 				{
 					int pageSize = 10;
-					if (total > 10)
+					if (total > pageSize)
 					{
 						pageCount = (total + pageSize - 1) / pageSize;
 					}
@@ -194,26 +194,26 @@ namespace EldaDex.Net.Web
 				db.CloseConnection();
 				page.Replace("{$eldadex_list}", rows.ToString()).Replace("{$eldadex_tc}", total.ToString())
 					.Replace("{$eldadex_pc}", pageCount.ToString())
-					.Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + name + "&gamount=" + amountFilter + "&guid=" + userFilter + "&gstatus=" + statusFilter + "&gnumber=" + numberFilter + "&order=" + order + "&oda=" + direction + "&page=$page", pageIndex, pageCount));
+					.Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&gamount=" + amountFilter + "&guid=" + userFilter + "&gstatus=" + statusFilter + "&gnumber=" + numberFilter + "&order=" + order + "&oda=" + direction + "&page=$page", pageIndex, pageCount));
 			}
 			return page.ToString();
 		}
 
-		private static string RenderNewsPage(string name, NameValueCollection form, NameValueCollection query)
+		private static string RenderNewsPage(string action, NameValueCollection query, NameValueCollection form)
 		{
 			MsSQL db = new MsSQL(SiteHelper.mCode());
-			StringBuilder page = new StringBuilder(SiteHelper.readTP("admin", name));
-			string action = (form["at"] == null) ? "" : form["at"];
-			string newsId = Common.IsNum(form["nid"]) ? form["nid"] : "0";
+			StringBuilder page = new StringBuilder(SiteHelper.readTP("admin", action));
+			string at = (query["at"] == null) ? "" : query["at"];
+			string newsId = Common.IsNum(query["nid"]) ? query["nid"] : "0";
 			string sql = string.Empty;
 			if (HttpContext.Current.Request.HttpMethod == "POST")
 			{
-				if (action == "snt")
+				if (at == "snt")
 				{
 					string[] typeIds;
-					if (query["tid"] != null)
+					if (form["tid"] != null)
 					{
-						string idText = Common.ConvertString(query["tid"]);
+						string idText = Common.ConvertString(form["tid"]);
 						char[] separator = new char[1]
 						{
 							','
@@ -225,9 +225,9 @@ namespace EldaDex.Net.Web
 						typeIds = null;
 					}
 					string[] typeNames;
-					if (query["tname"] != null)
+					if (form["tname"] != null)
 					{
-						string nameText = Common.ConvertString(query["tname"]);
+						string nameText = Common.ConvertString(form["tname"]);
 						char[] separator2 = new char[1]
 						{
 							','
@@ -263,20 +263,20 @@ namespace EldaDex.Net.Web
 				}
 				else
 				{
-					newsId = (Common.IsNum(query["nid"]) ? query["nid"] : "0");
-					string title = Common.ConvertString(query["ntitle"]);
+					newsId = (Common.IsNum(form["nid"]) ? form["nid"] : "0");
+					string title = Common.ConvertString(form["ntitle"]);
 					if (title.Length < 1 || title.Length > 100)
 					{
 						SiteHelper.responseMsg("Title length must be between 1 to 100 characters", true, null);
 					}
-					string content = Common.ConvertString(query["ncontent"]);
+					string content = Common.ConvertString(form["ncontent"]);
 					if (content.Length > 4000)
 					{
 						SiteHelper.responseMsg("Content can not be longer than 4000 characters", true, null);
 					}
-					string time = Common.ConvertString(query["ntime"]);
-					string type = (!Common.IsNum(query["ntype"])) ? "1" : query["ntype"];
-					string status = (query["nstatus"] == "0") ? "0" : "1";
+					string time = Common.ConvertString(form["ntime"]);
+					string type = (!Common.IsNum(form["ntype"])) ? "1" : form["ntype"];
+					string status = (form["nstatus"] == "0") ? "0" : "1";
 					db.OpenConnection(SiteHelper.connString());
 					if (newsId == "0")
 					{
@@ -293,18 +293,18 @@ namespace EldaDex.Net.Web
 			}
 			else
 			{
-				if (action != string.Empty)
+				if (at != string.Empty)
 				{
-					if (action == "del")
+					if (at == "del")
 					{
 						if (newsId != "0")
 						{
 							sql = "delete from [news_list] where nid=" + newsId;
 						}
 					}
-					else if (action == "savenstatus" && newsId != "0")
+					else if (at == "savenstatus" && newsId != "0")
 					{
-						sql = "update [news_list] set nstatus=" + int.Parse(form["nstatus"]) + " where nid=" + newsId;
+						sql = "update [news_list] set nstatus=" + int.Parse(query["nstatus"]) + " where nid=" + newsId;
 					}
 					if (sql != string.Empty)
 					{
@@ -315,26 +315,26 @@ namespace EldaDex.Net.Web
 					Common.responseMsg("0");
 				}
 				StringBuilder rows = new StringBuilder();
-				int pageIndex = Common.IsNum(form["page"]) ? int.Parse(form["page"]) : 1;
+				int pageIndex = Common.IsNum(query["page"]) ? int.Parse(query["page"]) : 1;
 				int pageCount = 1;
 				sql = "1=1";
-				string typeFilter = Common.IsNum(form["ntype"]) ? int.Parse(form["ntype"]).ToString() : "0";
+				string typeFilter = Common.IsNum(query["ntype"]) ? int.Parse(query["ntype"]).ToString() : "0";
 				if (typeFilter != "0")
 				{
 					sql = sql + " and ntype=" + typeFilter;
 				}
-				string order = Common.ConvertString(form["order"]);
+				string order = Common.ConvertString(query["order"]);
 				if (!Common.CheckChar(order))
 				{
 					order = "nid";
 				}
-				string direction = (form["oda"] == "asc") ? "asc" : "desc";
+				string direction = (query["oda"] == "asc") ? "asc" : "desc";
 				db.OpenConnection(SiteHelper.connString());
 				int total = int.Parse(db.SingleColValue("select count(nid) from [news_list] where " + sql));
 				if (total > 0)
 				{
 					int pageSize = 10;
-					if (total > 10)
+					if (total > pageSize)
 					{
 						pageCount = (total + pageSize - 1) / pageSize;
 					}
@@ -357,7 +357,7 @@ namespace EldaDex.Net.Web
 				db.CloseConnection();
 				page.Replace("{$eldadex_list}", rows.ToString()).Replace("{$eldadex_tc}", total.ToString()).Replace("{$eldadex_pc}", pageCount.ToString())
 					.Replace("{$eldadex_news_type}", typeConfig)
-					.Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + name + "&ntype=" + typeFilter + "&page=$page", pageIndex, pageCount));
+					.Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&ntype=" + typeFilter + "&page=$page", pageIndex, pageCount));
 			}
 			return page.ToString();
 		}
