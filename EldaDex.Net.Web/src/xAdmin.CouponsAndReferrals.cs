@@ -26,37 +26,37 @@ namespace EldaDex.Net.Web
 		///		kw=							-- key word
 		///		page=						-- page no
 		/// </summary>
-		/// <param name="page"></param>
+		/// <param name="action"></param>
 		/// <param name="query"></param>
 		/// <param name="form"></param>
 		/// <returns></returns>
-		private static string BuildCouponPage(string page, NameValueCollection query, NameValueCollection form)
+		private static string BuildCouponPage(string action, NameValueCollection query, NameValueCollection form)
 		{
-			StringBuilder stringBuilder = new StringBuilder(SiteHelper.readTP("admin_product_marketing", page));
-			string action = query["at"];
+			StringBuilder stringBuilder = new StringBuilder(SiteHelper.readTP("admin_product_marketing", action));
+			string at = query["at"];
 			MsSQL mssql = new MsSQL(SiteHelper.mCode());
 			if (HttpContext.Current.Request.HttpMethod == "POST")
 			{
-				if (action == "sg")
+				if (at == "sg")
 				{
-					string[] @gid = (form["gid"] != null) ? Common.ConvertString(form["gid"]).Split(',') : null;
+					string[] gid = (form["gid"] != null) ? Common.ConvertString(form["gid"]).Split(',') : null;
 					string[] gname = (form["gname"] != null) ? Array.ConvertAll(form.GetValues("gname"), Common.ConvertString) : new string[0];
-					if (@gid != null)
+					if (gid != null)
 					{
 						string sql = string.Empty;
-						for (int i = 0; i < @gid.Length && i < gname.Length; i++)
+						for (int i = 0; i < gid.Length && i < gname.Length; i++)
 						{
-							if (!Common.IsNum(@gid[i]))
+							if (!Common.IsNum(gid[i]))
 							{
-								@gid[i] = "0";
+								gid[i] = "0";
 							}
 							if (gname[i].Length > 50)
 							{
 								gname[i] = gname[i].Substring(0, 50);
 							}
-							if (@gid[i] != "0")
+							if (gid[i] != "0")
 							{
-								sql = sql + "update [coupon_group] set gname='" + gname[i].Replace("'", "''") + "' where gid=" + int.Parse(@gid[i]).ToString() + ";";
+								sql = sql + "update [coupon_group] set gname='" + gname[i].Replace("'", "''") + "' where gid=" + int.Parse(gid[i]).ToString() + ";";
 							}
 							else if (gname[i] != "")
 							{
@@ -97,18 +97,18 @@ namespace EldaDex.Net.Web
 					string limitRenew = (!(form["limit_renew"] == "1")) ? "0" : "1";
 					string limitUpgrade = (!(form["limit_upgrade"] == "1")) ? "0" : "1";
 					string limitAmount = (!Common.IsNum(form["limit_amount"])) ? "0" : double.Parse(form["limit_amount"]).ToString("0.00");
-					Hashtable hashtable = new Hashtable();
-					hashtable["pids"] = pids;
-					hashtable["utypes"] = utypes;
-					hashtable["limit_cycle"] = limitCycle;
-					hashtable["limit_per_user"] = limitPerUser;
-					hashtable["limit_order"] = limitOrder;
-					hashtable["limit_renew"] = limitRenew;
-					hashtable["limit_upgrade"] = limitUpgrade;
-					hashtable["limit_amount"] = limitAmount;
+					Hashtable couponConfig = new Hashtable();
+					couponConfig["pids"] = pids;
+					couponConfig["utypes"] = utypes;
+					couponConfig["limit_cycle"] = limitCycle;
+					couponConfig["limit_per_user"] = limitPerUser;
+					couponConfig["limit_order"] = limitOrder;
+					couponConfig["limit_renew"] = limitRenew;
+					couponConfig["limit_upgrade"] = limitUpgrade;
+					couponConfig["limit_amount"] = limitAmount;
 					string codeSql = code.Replace("'", "''");
 					string cdesSql = cdes.Replace("'", "''");
-					string cconfigSql = JSON.Serialize(hashtable).Replace("'", "''");
+					string cconfigSql = JSON.Serialize(couponConfig).Replace("'", "''");
 					mssql.OpenConnection(SiteHelper.connString());
 					if (mssql.SingleColValue("select cid from [coupon_code] where cid<>" + cid + " and code='" + codeSql + "'") != null)
 					{
@@ -171,9 +171,9 @@ namespace EldaDex.Net.Web
 				string couponId = (!Common.IsNum(query["cid"])) ? "0" : query["cid"];
 				string groupId = (!Common.IsNum(query["cgid"])) ? "0" : query["cgid"];
 				string sql = string.Empty;
-				if (action != null)
+				if (at != null)
 				{
-					if (action == "del")
+					if (at == "del")
 					{
 						if (couponId != "0")
 						{
@@ -187,7 +187,7 @@ namespace EldaDex.Net.Web
 							});
 						}
 					}
-					else if (action == "delg")
+					else if (at == "delg")
 					{
 						if (groupId != "0")
 						{
@@ -254,7 +254,7 @@ namespace EldaDex.Net.Web
 				if (total > 0)
 				{
 					int pageSize = 10;
-					if (total > 10)
+					if (total > pageSize)
 					{
 						pageCount = (total + pageSize - 1) / pageSize;
 					}
@@ -288,7 +288,7 @@ namespace EldaDex.Net.Web
 				stringBuilder.Replace("{$eldadex_list}", rows.ToString()).Replace("{$eldadex_tc}", total.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString(string.Concat(new string[]
 				{
 					"?c=",
-					page,
+					action,
 					"&cid=",
 					couponId,
 					"&ctype=",
@@ -329,20 +329,20 @@ namespace EldaDex.Net.Web
 		///				fupdate		-- force update
 		///		page={$page}		-- page
 		/// </summary>
-		/// <param name="page"></param>
+		/// <param name="action"></param>
 		/// <param name="adminId"></param>
 		/// <param name="query"></param>
 		/// <param name="form"></param>
 		/// <returns></returns>
-		private static string BuildReferralPage(string page, string adminId, NameValueCollection query, NameValueCollection form)
+		private static string BuildReferralPage(string action, string adminId, NameValueCollection query, NameValueCollection form)
 		{
 			StringBuilder stringBuilder = null;
-			string action = query["at"];
+			string at = query["at"];
 			string sql = string.Empty;
 			MsSQL mssql = new MsSQL(SiteHelper.mCode());
 			if (HttpContext.Current.Request.HttpMethod == "POST")
 			{
-				if (action == "config")
+				if (at == "config")
 				{
 					string minPay = (!Common.IsNum(form["min_pay"])) ? "100" : form["min_pay"];
 					string minTrans = (!Common.IsNum(form["min_trans"])) ? "100" : form["min_trans"];
@@ -352,7 +352,7 @@ namespace EldaDex.Net.Web
 					{
 						url = "/";
 					}
-					Hashtable hashtable = new Hashtable();
+					Hashtable settings = new Hashtable();
 					mssql.OpenConnection(SiteHelper.connString());
 					SqlDataReader sqlDataReader = mssql.ExecuteSqlRs("select ptid from [product_type]");
 					while (sqlDataReader.Read())
@@ -361,25 +361,25 @@ namespace EldaDex.Net.Web
 						double commission = (!Common.IsNum(form["commission_" + typeId])) ? -1.0 : double.Parse(form["commission_" + typeId]);
 						if (commission >= 0.0)
 						{
-							hashtable["commission_" + typeId] = commission.ToString();
+							settings["commission_" + typeId] = commission.ToString();
 						}
 					}
 					sqlDataReader.Close();
-					hashtable["min_pay"] = minPay;
-					hashtable["min_trans"] = minTrans;
-					hashtable["freeze"] = freeze;
-					hashtable["url"] = url;
-					mssql.ExecuteSql("update [sys_config] set cconfig='" + JSON.Serialize(hashtable).Replace("'", "''") + "' where cname='referral'");
+					settings["min_pay"] = minPay;
+					settings["min_trans"] = minTrans;
+					settings["freeze"] = freeze;
+					settings["url"] = url;
+					mssql.ExecuteSql("update [sys_config] set cconfig='" + JSON.Serialize(settings).Replace("'", "''") + "' where cname='referral'");
 					mssql.CloseConnection();
 				}
 				Common.responseMsg("0");
 			}
 			else
 			{
-				stringBuilder = new StringBuilder(SiteHelper.readTP("admin_product_marketing", page));
+				stringBuilder = new StringBuilder(SiteHelper.readTP("admin_product_marketing", action));
 				string uid = (!Common.IsNum(query["uid"])) ? "0" : int.Parse(query["uid"]).ToString();
 				string rid = (!Common.IsNum(query["rid"])) ? "0" : int.Parse(query["rid"]).ToString();
-				if (action == "paid")
+				if (at == "paid")
 				{
 					if (rid != "0")
 					{
@@ -411,11 +411,11 @@ namespace EldaDex.Net.Web
 					}
 					Common.responseMsg("0");
 				}
-				else if (action == "srpc")
+				else if (at == "srpc")
 				{
 					string withdrew = (!Common.IsNum(query["rpc"])) ? "-1" : query["rpc"];
-					string commisionTotal = (!Common.IsNum(query["rcc"])) ? "-1" : query["rcc"];
-					if (withdrew == "-1" || commisionTotal == "-1")
+					string commissionTotal = (!Common.IsNum(query["rcc"])) ? "-1" : query["rcc"];
+					if (withdrew == "-1" || commissionTotal == "-1")
 					{
 						Common.responseMsg("Invalid number");
 					}
@@ -425,7 +425,7 @@ namespace EldaDex.Net.Web
 						mssql.ExecuteSql(string.Concat(new string[]
 						{
 							"update [user_field] set fvalue='",
-							commisionTotal,
+							commissionTotal,
 							"' where uid=",
 							uid,
 							" and ftype=0 and fname='commision_total';update [user_field] set fvalue='",
@@ -437,7 +437,7 @@ namespace EldaDex.Net.Web
 							",0,-1,0,'modify user #",
 							uid,
 							" commision total=",
-							commisionTotal,
+							commissionTotal,
 							" withdrew=",
 							withdrew,
 							"',1);"
@@ -446,17 +446,17 @@ namespace EldaDex.Net.Web
 						Common.responseMsg("0");
 					}
 				}
-				else if (action == "update")
+				else if (at == "update")
 				{
 					string endUid = (!Common.IsNum(query["euid"])) ? "0" : int.Parse(query["euid"]).ToString();
 					bool forceUpdate = query["fupdate"] == "1";
 					mssql.OpenConnection(SiteHelper.connString());
-					string referrral_revenueconfig = mssql.SingleColValue("select cconfig from [sys_config] where cname='referral'");
-					if (referrral_revenueconfig == null)
+					string referralConfig = mssql.SingleColValue("select cconfig from [sys_config] where cname='referral'");
+					if (referralConfig == null)
 					{
-						referrral_revenueconfig = string.Empty;
+						referralConfig = string.Empty;
 					}
-					if (referrral_revenueconfig == string.Empty)
+					if (referralConfig == string.Empty)
 					{
 						mssql.CloseConnection();
 						Common.responseMsg("0");
@@ -483,13 +483,13 @@ namespace EldaDex.Net.Web
 					sqlDataReader.Close();
 					if (!(uid == "0") && !(typeIds == "0"))
 					{
-						string[] intype = typeIds.Split(new char[]
+						string[] types = typeIds.Split(new char[]
 						{
 							','
 						});
 						MsSQL productDb = new MsSQL(SiteHelper.mCode());
 						productDb.OpenConnection(SiteHelper.connString());
-						int freezeDays = int.Parse(JSON.GetValue(referrral_revenueconfig, "freeze"));
+						int freezeDays = int.Parse(JSON.GetValue(referralConfig, "freeze"));
 						string[] uids = uid.Split(new char[]
 						{
 							','
@@ -529,9 +529,9 @@ namespace EldaDex.Net.Web
 							{
 								totalCommission = double.Parse(value);
 							}
-							for (int j = 1; j < intype.Length; j++)
+							for (int j = 1; j < types.Length; j++)
 							{
-								value = JSON.GetValue(referrral_revenueconfig, "commission_" + intype[j]);
+								value = JSON.GetValue(referralConfig, "commission_" + types[j]);
 								if (!Common.IsNum(value))
 								{
 									value = "0";
@@ -543,7 +543,7 @@ namespace EldaDex.Net.Web
 									" and uid in (select uid from [user_list] where referral=",
 									uid,
 									") and stype=",
-									intype[j],
+									types[j],
 									";"
 								}));
 								while (sqlDataReader.Read())
@@ -622,7 +622,7 @@ namespace EldaDex.Net.Web
 				if (count > 0)
 				{
 					int pageSize = 10;
-					if (count > 10)
+					if (count > pageSize)
 					{
 						pageCount = (count + pageSize - 1) / pageSize;
 					}
@@ -668,7 +668,7 @@ namespace EldaDex.Net.Web
 				stringBuilder.Replace("{$eldadex_list}", rows.ToString()).Replace("{$eldadex_tc}", count.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString(string.Concat(new string[]
 				{
 					"?c=",
-					page,
+					action,
 					"&uid=",
 					uid,
 					"&rstatus=",
