@@ -16,12 +16,12 @@ namespace EldaDex.Net.Web
 		/// </summary>
 		/// <returns>返回的字符为前台js执行的相关命令</returns>
 		private static String HandleProductType(
-			NameValueCollection qForm,
-			NameValueCollection qParam)
+			NameValueCollection query,
+			NameValueCollection form)
 		{
 			String output = String.Empty;
 			#region 执行操作部分
-			String at = qForm["at"] == null ? "" : qForm["at"];
+			String at = query["at"] == null ? "" : query["at"];
 			String addid = "0";
 			String ptid = "0";
 			if (HttpContext.Current.Request.HttpMethod == "POST")
@@ -32,7 +32,7 @@ namespace EldaDex.Net.Web
 				if (at == "sorder")
 				{
 					#region 排序
-					String[] ids = qParam["ids"] == null ? null : Common.ConvertString(qParam["ids"]).Split(',');
+					String[] ids = form["ids"] == null ? null : Common.ConvertString(form["ids"]).Split(',');
 					if (ids != null)
 					{
 						for (int i = 0; i < ids.Length; i++)
@@ -41,7 +41,7 @@ namespace EldaDex.Net.Web
 							{
 								continue;
 							}
-							int porder = Common.IsNum(qParam["order" + ids[i]]) ? int.Parse(qParam["order" + ids[i]]) : 0;
+							int porder = Common.IsNum(form["order" + ids[i]]) ? int.Parse(form["order" + ids[i]]) : 0;
 							sql += "update [product_type] set ptorder=" + porder.ToString() + " where ptid=" + ids[i] + ";";
 						}
 					}
@@ -52,7 +52,7 @@ namespace EldaDex.Net.Web
 				else
 					if (at == "del")
 					{
-						ptid = Common.IsNum(qForm["id"]) ? qForm["id"] : "0";
+						ptid = Common.IsNum(query["id"]) ? query["id"] : "0";
 						if (ptid != "0")
 						{
 							sql = "delete from [product_type] where ptid=" + ptid + ";";
@@ -62,13 +62,13 @@ namespace EldaDex.Net.Web
 				#region 添加or修改
 				else
 				{
-					addid = Common.IsNum(qParam["id"]) ? qParam["id"] : "0";
+					addid = Common.IsNum(form["id"]) ? form["id"] : "0";
 					//参数提交部分
-					ptid = Common.IsNum(qParam["ptid"]) ? qParam["ptid"] : "1";
-					String ptname = Common.ConvertString(qParam["ptname"]);
-					String ptename = Common.ConvertString(qParam["ptename"]);
-					String ptorder = Common.IsNum(qParam["ptorder"]) ? qParam["ptorder"] : "1";
-					String pthidden = qParam["pthidden"] == "0" ? "0" : "1";
+					ptid = Common.IsNum(form["ptid"]) ? form["ptid"] : "1";
+					String ptname = Common.ConvertString(form["ptname"]);
+					String ptename = Common.ConvertString(form["ptename"]);
+					String ptorder = Common.IsNum(form["ptorder"]) ? form["ptorder"] : "1";
+					String pthidden = form["pthidden"] == "0" ? "0" : "1";
 
 					if (ptname.Length > 100)
 					{
@@ -78,15 +78,15 @@ namespace EldaDex.Net.Web
 					{
 						ptename = ptename.Substring(0, 100);
 					}
-					Hashtable param = new Hashtable();
-					foreach (String key in qParam.AllKeys)
+					Hashtable configTable = new Hashtable();
+					foreach (String key in form.AllKeys)
 					{
 						if (key.StartsWith("ptconfig_"))
 						{
-							param[key.Substring(9)] = Common.ConvertString(qParam[key]);
+							configTable[key.Substring(9)] = Common.ConvertString(form[key]);
 						}
 					}
-					String config = JSON.Serialize(param);
+					String config = JSON.Serialize(configTable);
 
 					if (addid != "0")
 					{
@@ -102,28 +102,28 @@ namespace EldaDex.Net.Web
 				#endregion
 				if (sql != String.Empty)
 				{
-					MsSQL msCloud = new MsSQL(SiteHelper.mCode());
-					msCloud.OpenConnection(SiteHelper.connString());
+					MsSQL msSQL = new MsSQL(SiteHelper.mCode());
+					msSQL.OpenConnection(SiteHelper.connString());
 					if (at == "")
 					{
 						//检测类型是否存在
-						if (ptid == "0" || msCloud.SingleColValue("select id from [product_type] where ptid=" + ptid + " and id<>" + addid) != null)
+						if (ptid == "0" || msSQL.SingleColValue("select id from [product_type] where ptid=" + ptid + " and id<>" + addid) != null)
 						{
-							msCloud.CloseConnection();
+							msSQL.CloseConnection();
 							Common.responseMsg("-1|Product type exists");
 						}
 					}
 					else
 					{
 						//检测是否有相关产品存在
-						if (at == "del" && msCloud.SingleColValue("select pgid from [product_group] where pgtype=" + ptid) != null)
+						if (at == "del" && msSQL.SingleColValue("select pgid from [product_group] where pgtype=" + ptid) != null)
 						{
-							msCloud.CloseConnection();
+							msSQL.CloseConnection();
 							Common.responseMsg("-1|Product exists");
 						}
 					}
-					msCloud.ExecuteSql(sql);
-					msCloud.CloseConnection();
+					msSQL.ExecuteSql(sql);
+					msSQL.CloseConnection();
 				}
 				Common.responseMsg("0");//成功返回
 			}
@@ -142,39 +142,39 @@ namespace EldaDex.Net.Web
 		///产品市场
 		/// </summary>
 		private static String HandleProductMarketing(String action, String userID,
-			NameValueCollection qForm,
-			NameValueCollection qParam)
+			NameValueCollection query,
+			NameValueCollection form)
 		{
 			String output = String.Empty;
-			//1、检测产品类型是否为空，若为空则跳新HandleProductType输出产品类型相关选项卡
-			String ptype = Common.IsNum(qForm["pgtype"]) ? int.Parse(qForm["pgtype"]).ToString() : "0";
+			//检测产品类型是否为空，若为空则跳新HandleProductType输出产品类型相关选项卡
+			String ptype = Common.IsNum(query["pgtype"]) ? int.Parse(query["pgtype"]).ToString() : "0";
 			if (ptype == "0")
 			{
-				ptype = Common.IsNum(qParam["pgtype"]) ? int.Parse(qParam["pgtype"]).ToString() : "0";
+				ptype = Common.IsNum(form["pgtype"]) ? int.Parse(form["pgtype"]).ToString() : "0";
 			}
 			if (ptype == "0")
 			{
-				output = HandleProductType(qForm, qParam);
+				output = HandleProductType(query, form);
 			}
 			else
 			{
-				String module = Common.IsNum(qForm["moduleid"]) ? int.Parse(qForm["moduleid"]).ToString() : "0";
-				StringBuilder mglist = new StringBuilder(SiteHelper.readTP("admin_product_marketing", action));
+				String module = Common.IsNum(query["moduleid"]) ? int.Parse(query["moduleid"]).ToString() : "0";
+				StringBuilder sb = new StringBuilder(SiteHelper.readTP("admin_product_marketing", action));
 				#region 执行操作部分
-				String at = qForm["at"];
-				MsSQL msCloud = new MsSQL(SiteHelper.mCode());
+				String at = query["at"];
+				MsSQL msSQL = new MsSQL(SiteHelper.mCode());
 				if (HttpContext.Current.Request.HttpMethod == "POST")
 				{
 					String sql = String.Empty;
 					#region 保存产品组
 					if (at == "spgs")
 					{
-						ptype = Common.IsNum(qParam["pgtype"]) ? int.Parse(qParam["pgtype"]).ToString() : "1";
+						ptype = Common.IsNum(form["pgtype"]) ? int.Parse(form["pgtype"]).ToString() : "1";
 						#region 产品组
-						String[] pgids = qParam["pgid"] == null ? null : Common.ConvertString(qParam["pgid"]).Split(',');
-						String[] pgnames = qParam["pgname"] == null ? new String[0] : Array.ConvertAll(qParam.GetValues("pgname"), Common.ConvertString);
-						String[] pgorders = qParam["pgorder"] == null ? null : Common.ConvertString(qParam["pgorder"]).Split(',');
-						String[] pgpublics = qParam["pgpublic"] == null ? null : Common.ConvertString(qParam["pgpublic"]).Split(',');
+						String[] pgids = form["pgid"] == null ? null : Common.ConvertString(form["pgid"]).Split(',');
+						String[] pgnames = form["pgname"] == null ? new String[0] : Array.ConvertAll(form.GetValues("pgname"), Common.ConvertString);
+						String[] pgorders = form["pgorder"] == null ? null : Common.ConvertString(form["pgorder"]).Split(',');
+						String[] pgpublics = form["pgpublic"] == null ? null : Common.ConvertString(form["pgpublic"]).Split(',');
 						if (pgids != null)
 						{
 							for (int i = 0; i < pgids.Length && i < pgnames.Length; i++)
@@ -211,12 +211,12 @@ namespace EldaDex.Net.Web
 					#region 保存产品组
 					else if (at == "spg")
 					{
-						String pgid = Common.IsNum(qParam["pgid"]) ? Common.ConvertString(qParam["pgid"]) : "0";
-						String pgname = Common.ConvertString(qParam["pgname"]);
-						String pgdes = Common.ConvertString(qParam["pgdes"]);
-						String pgorder = Common.IsNum(qParam["pgorder"]) ? Common.ConvertString(qParam["pgorder"]) : "0";
-						String pgpublic = Common.IsNum(qParam["pgpublic"]) ? Common.ConvertString(qParam["pgpublic"]) : "0";
-						String pids = (qParam["ids"] == null ? "0" : Common.ConvertString(qParam["ids"]));
+						String pgid = Common.IsNum(form["pgid"]) ? Common.ConvertString(form["pgid"]) : "0";
+						String pgname = Common.ConvertString(form["pgname"]);
+						String pgdes = Common.ConvertString(form["pgdes"]);
+						String pgorder = Common.IsNum(form["pgorder"]) ? Common.ConvertString(form["pgorder"]) : "0";
+						String pgpublic = Common.IsNum(form["pgpublic"]) ? Common.ConvertString(form["pgpublic"]) : "0";
+						String pids = (form["ids"] == null ? "0" : Common.ConvertString(form["ids"]));
 						foreach (String idItem in pids.Split(','))
 						{
 							if (!Common.IsNum(idItem))
@@ -241,14 +241,14 @@ namespace EldaDex.Net.Web
 					#region 保存产品
 					else if (at == "sp")
 					{
-						String pid = Common.IsNum(qParam["pid"]) ? qParam["pid"] : "0";
-						String pgid = Common.IsNum(qParam["pgid"]) ? qParam["pgid"] : "0";
-						String pname = Common.ConvertString(qParam["pname"]);
-						String phidden = Common.IsNum(qParam["phidden"]) ? int.Parse(qParam["phidden"]).ToString() : "0";
-						String pdes = Common.ConvertString(qParam["pdes"]);
-						String pstock = Common.IsNum(qParam["pstock"]) ? int.Parse(qParam["pstock"]).ToString() : "0";
-						String porder = Common.IsNum(qParam["porder"]) ? int.Parse(qParam["porder"]).ToString() : "0";
-						module = Common.IsNum(qParam["module"]) ? qParam["module"] : "0";
+						String pid = Common.IsNum(form["pid"]) ? form["pid"] : "0";
+						String pgid = Common.IsNum(form["pgid"]) ? form["pgid"] : "0";
+						String pname = Common.ConvertString(form["pname"]);
+						String phidden = Common.IsNum(form["phidden"]) ? int.Parse(form["phidden"]).ToString() : "0";
+						String pdes = Common.ConvertString(form["pdes"]);
+						String pstock = Common.IsNum(form["pstock"]) ? int.Parse(form["pstock"]).ToString() : "0";
+						String porder = Common.IsNum(form["porder"]) ? int.Parse(form["porder"]).ToString() : "0";
+						module = Common.IsNum(form["module"]) ? form["module"] : "0";
 
 						if (pname.Length > 50)
 						{
@@ -267,21 +267,21 @@ namespace EldaDex.Net.Web
 							Common.responseMsg("-1|Please select a product module");
 						}
 						//获取价格信息
-						Hashtable param = new Hashtable();
-						Hashtable param2 = new Hashtable();
-						foreach (String key in qParam.AllKeys)
+						Hashtable priceTable = new Hashtable();
+						Hashtable sconfigTable = new Hashtable();
+						foreach (String key in form.AllKeys)
 						{
 							if (key.StartsWith("price_"))
 							{
-								param[key.Substring(6)] = Common.IsNum(qParam[key].Replace(",", "").Replace(".", "")) ? qParam[key] : "0";
+								priceTable[key.Substring(6)] = Common.IsNum(form[key].Replace(",", "").Replace(".", "")) ? form[key] : "0";
 							}
 							else if (key.StartsWith("sconfig_"))
 							{
-								param2[key.Substring(8)] = Common.ConvertString(qParam[key]);
+								sconfigTable[key.Substring(8)] = Common.ConvertString(form[key]);
 							}
 						}
-						String price = JSON.Serialize(param);
-						String sconfig = JSON.Serialize(param2);
+						String price = JSON.Serialize(priceTable);
+						String sconfig = JSON.Serialize(sconfigTable);
 
 						if (pid != "0")
 						{
@@ -300,49 +300,49 @@ namespace EldaDex.Net.Web
 					#region 保存产品模块参数
 					else if (at == "moduleparam")
 					{
-						String pid = Common.IsNum(qParam["pid"]) ? qParam["pid"] : "0";
-						Hashtable param = new Hashtable();
-						Hashtable param2 = new Hashtable();
-						if (qParam.Count <= 1)
+						String pid = Common.IsNum(form["pid"]) ? form["pid"] : "0";
+						Hashtable configTable = new Hashtable();
+						Hashtable upgradeTable = new Hashtable();
+						if (form.Count <= 1)
 						{
 							Common.responseMsg("-1|Nothing need to be saved");
 						}
-						foreach (String key in qParam.AllKeys)
+						foreach (String key in form.AllKeys)
 						{
 							if (key.StartsWith("config_"))
 							{
-								param[key.Substring(7)] = Common.ConvertString(qParam[key]);
+								configTable[key.Substring(7)] = Common.ConvertString(form[key]);
 							}
 							else if (key.StartsWith("upgrade_"))
 							{
-								param2[key.Substring(8)] = Common.ConvertString(qParam[key]);
+								upgradeTable[key.Substring(8)] = Common.ConvertString(form[key]);
 							}
 						}
-						sql = "update [product_list] set pconfig='" + JSON.Serialize(param) + "',pupgrade='" + JSON.Serialize(param2) + "' where pid=" + pid + ";";
+						sql = "update [product_list] set pconfig='" + JSON.Serialize(configTable) + "',pupgrade='" + JSON.Serialize(upgradeTable) + "' where pid=" + pid + ";";
 					}
 					#endregion
 					#region 产品价格表排序
 					else if (at == "order")
 					{
-						String[] pids = qParam["pids"] == null ? null : Common.ConvertString(qParam["pids"]).Split(',');
+						String[] pids = form["pids"] == null ? null : Common.ConvertString(form["pids"]).Split(',');
 						if (pids != null)
 						{
 							for (int i = 0; i < pids.Length; i++)
 							{
-								if (!Common.IsNum(pids[i]) || !Common.IsNum(qParam["stock" + pids[i]]) || !Common.IsNum(qParam["order" + pids[i]]))
+								if (!Common.IsNum(pids[i]) || !Common.IsNum(form["stock" + pids[i]]) || !Common.IsNum(form["order" + pids[i]]))
 								{
 									continue;
 								}
-								sql += "update [product_list] set pstock=" + int.Parse(qParam["stock" + pids[i]]).ToString() + ",porder=" + int.Parse(qParam["order" + pids[i]]).ToString() + " where pid=" + int.Parse(pids[i]).ToString() + ";";
+								sql += "update [product_list] set pstock=" + int.Parse(form["stock" + pids[i]]).ToString() + ",porder=" + int.Parse(form["order" + pids[i]]).ToString() + " where pid=" + int.Parse(pids[i]).ToString() + ";";
 							}
 						}
 					}
 					#endregion
 					if (sql != "")
 					{
-						msCloud.OpenConnection(SiteHelper.connString());
-						msCloud.ExecuteSql(sql);
-						msCloud.CloseConnection();
+						msSQL.OpenConnection(SiteHelper.connString());
+						msSQL.ExecuteSql(sql);
+						msSQL.CloseConnection();
 					}
 					Common.responseMsg("0");//成功返回
 
@@ -350,26 +350,26 @@ namespace EldaDex.Net.Web
 				#region 删除产品
 				else
 				{
-					String pid = Common.IsNum(qForm["pid"]) ? int.Parse(qForm["pid"]).ToString() : "0";
-					String pgid = Common.IsNum(qForm["pgid"]) ? int.Parse(qForm["pgid"]).ToString() : "0";
+					String pid = Common.IsNum(query["pid"]) ? int.Parse(query["pid"]).ToString() : "0";
+					String pgid = Common.IsNum(query["pgid"]) ? int.Parse(query["pgid"]).ToString() : "0";
 
 					if (at == "del")
 					{
 						if (pid != "0")
 						{
-							String output2 = "0";
-							msCloud.OpenConnection(SiteHelper.connString());
-							if (msCloud.SingleColValue("select sid from [service_list] where pid=" + pid) != null)
+							String reply = "0";
+							msSQL.OpenConnection(SiteHelper.connString());
+							if (msSQL.SingleColValue("select sid from [service_list] where pid=" + pid) != null)
 							{
-								output2 = "-1|This product has been related to user services, please clear the services before delete";
+								reply = "-1|This product has been related to user services, please clear the services before delete";
 							}
 							else
 							{
-								msCloud.ExecuteSql("delete from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where [product_list].pgid=[product_group].pgid)");
-								InsertTrackerLog(userID, "0", "Remove Product[#" + pid + "]", msCloud);
+								msSQL.ExecuteSql("delete from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where [product_list].pgid=[product_group].pgid)");
+								InsertTrackerLog(userID, "0", "Remove Product[#" + pid + "]", msSQL);
 							}
-							msCloud.CloseConnection();
-							Common.responseMsg(output2);
+							msSQL.CloseConnection();
+							Common.responseMsg(reply);
 						}
 					}
 					#endregion
@@ -378,12 +378,12 @@ namespace EldaDex.Net.Web
 					{
 						if (pid != "0")
 						{
-							msCloud.OpenConnection(SiteHelper.connString());
-							pgid = msCloud.SingleColValue("select pgid from [product_list] where pid=" + pid);
-							msCloud.ExecuteSql("insert into [product_list] (pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig) select pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where pgid=" + pgid + ") where pgid=" + pgid);
-							pid = msCloud.SingleColValue("select top 1 pid from [product_list] where pgid=" + pgid + " order by pid desc");
-							msCloud.ExecuteSql("update [product_list] set pname=pname+' [Copy]' where pid=" + pid);
-							msCloud.CloseConnection();
+							msSQL.OpenConnection(SiteHelper.connString());
+							pgid = msSQL.SingleColValue("select pgid from [product_list] where pid=" + pid);
+							msSQL.ExecuteSql("insert into [product_list] (pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig) select pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where pgid=" + pgid + ") where pgid=" + pgid);
+							pid = msSQL.SingleColValue("select top 1 pid from [product_list] where pgid=" + pgid + " order by pid desc");
+							msSQL.ExecuteSql("update [product_list] set pname=pname+' [Copy]' where pid=" + pid);
+							msSQL.CloseConnection();
 						}
 						Common.responseMsg("0|" + pid);
 					}
@@ -391,9 +391,9 @@ namespace EldaDex.Net.Web
 					#region 删除产品组
 					else if (at == "delpg" && pgid != "0")
 					{
-						msCloud.OpenConnection(SiteHelper.connString());
-						msCloud.ExecuteSql("delete from [product_group] where pgid=" + pgid);
-						msCloud.CloseConnection();
+						msSQL.OpenConnection(SiteHelper.connString());
+						msSQL.ExecuteSql("delete from [product_group] where pgid=" + pgid);
+						msSQL.CloseConnection();
 						Common.responseMsg("ok");
 					}
 					#endregion
@@ -401,25 +401,25 @@ namespace EldaDex.Net.Web
 					else if (at == "product_config")
 					{
 						//获取产品模块设置选项
-						NameValueCollection nvc = new NameValueCollection();
-						nvc["action"] = "admin_product_config";
-						nvc["moduleID"] = module;
-						nvc["userID"] = userID;
-						String apiStr = xModules.Action("getModuleResponse", nvc);
-						if (apiStr.StartsWith("-1|"))
+						NameValueCollection parameters = new NameValueCollection();
+						parameters["action"] = "admin_product_config";
+						parameters["moduleID"] = module;
+						parameters["userID"] = userID;
+						String reply = xModules.Action("getModuleResponse", parameters);
+						if (reply.StartsWith("-1|"))
 						{
-							apiStr = "$('#ProductConfig').html('<p style=\"color:#ff0000;padding-top:20px;\">" + apiStr.Substring(3).Replace("'", "`") + "</p>');";
+							reply = "$('#ProductConfig').html('<p style=\"color:#ff0000;padding-top:20px;\">" + reply.Substring(3).Replace("'", "`") + "</p>');";
 						}
-						Common.responseMsg(apiStr);
+						Common.responseMsg(reply);
 					}
 					#endregion
 
-					StringBuilder dbFields = new StringBuilder();
-					int page = Common.IsNum(qForm["page"]) ? int.Parse(qForm["page"]) : 1;
+					StringBuilder rows = new StringBuilder();
+					int page = Common.IsNum(query["page"]) ? int.Parse(query["page"]) : 1;
 					String filter = "1=1";
 					int pageCount = 1;
-					String pname = Common.ConvertString(qForm["pname"]);
-					String phidden = Common.IsNum(qForm["phidden"]) ? int.Parse(qForm["phidden"]).ToString() : "";
+					String pname = Common.ConvertString(query["pname"]);
+					String phidden = Common.IsNum(query["phidden"]) ? int.Parse(query["phidden"]).ToString() : "";
 
 					//筛选
 					if (pid != "0")
@@ -449,21 +449,21 @@ namespace EldaDex.Net.Web
 							filter += " and module=" + module;
 						}
 					}
-					String oda = Common.ConvertString(qForm["order"]);
-					if (!Common.CheckChar(oda))
+					String order = Common.ConvertString(query["order"]);
+					if (!Common.CheckChar(order))
 					{
-						oda = "porder";
+						order = "porder";
 					}
-					String odd = (qForm["oda"] == "desc" ? "desc" : "asc");
+					String direction = (query["oda"] == "desc" ? "desc" : "asc");
 
-					msCloud.OpenConnection(SiteHelper.connString());
-					int total = int.Parse(msCloud.SingleColValue("select count(pid) from [product_list] where " + filter));
+					msSQL.OpenConnection(SiteHelper.connString());
+					int total = int.Parse(msSQL.SingleColValue("select count(pid) from [product_list] where " + filter));
 					if (total > 0)
 					{
-						int limit = 10;
-						if (total > 10)
+						int pageSize = 10;
+						if (total > pageSize)
 						{
-							pageCount = (total + limit - 1) / limit;
+							pageCount = (total + pageSize - 1) / pageSize;
 						}
 						if (page < 1)
 						{
@@ -473,19 +473,19 @@ namespace EldaDex.Net.Web
 						{
 							page = pageCount;
 						}
-						SqlDataReader sdr = msCloud.ExecuteSqlRs(limit, page, "pid,pgid,pname,pstock,psales,porder,phidden", "product_list", filter, "pid", oda, odd);
+						SqlDataReader sdr = msSQL.ExecuteSqlRs(pageSize, page, "pid,pgid,pname,pstock,psales,porder,phidden", "product_list", filter, "pid", order, direction);
 						while (sdr.Read())
 						{
-							String pid2 = sdr.GetInt32(0).ToString();
-							dbFields.Append("<tr id=\"tr" + pid2 + "\"><td class=\"ct\" name=\"id\">" + pid2 + "</td><td>" + sdr.GetInt32(1) + "</td><td class=\"ct\" name=\"name\">" + sdr.GetString(2) + "</td><td class=\"ct\" name=\"stock\">" + sdr.GetInt32(3) + "</td><td class=\"ct\" name=\"sales\">" + sdr.GetInt32(4) + "</td><td class=\"ct\" name=\"order\">" + sdr.GetInt32(5) + "</td><td class=\"ct\" name=\"hidden\">" + sdr.GetInt32(6) + "</td><td class=\"mbtn\"></td></tr>");
+							String productId = sdr.GetInt32(0).ToString();
+							rows.Append("<tr id=\"tr" + productId + "\"><td class=\"ct\" name=\"id\">" + productId + "</td><td>" + sdr.GetInt32(1) + "</td><td class=\"ct\" name=\"name\">" + sdr.GetString(2) + "</td><td class=\"ct\" name=\"stock\">" + sdr.GetInt32(3) + "</td><td class=\"ct\" name=\"sales\">" + sdr.GetInt32(4) + "</td><td class=\"ct\" name=\"order\">" + sdr.GetInt32(5) + "</td><td class=\"ct\" name=\"hidden\">" + sdr.GetInt32(6) + "</td><td class=\"mbtn\"></td></tr>");
 						}
 						sdr.Close();
 					}
-					msCloud.CloseConnection();
-					mglist.Replace("{$eldadex_list}", dbFields.ToString()).Replace("{$eldadex_tc}", total.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&pgtype=" + ptype + "&pgid=" + pgid + "&pname=" + pname + "&phidden=" + phidden + "&order=" + oda + "&oda=" + odd + "&page=$page", page, pageCount));
+					msSQL.CloseConnection();
+					sb.Replace("{$eldadex_list}", rows.ToString()).Replace("{$eldadex_tc}", total.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&pgtype=" + ptype + "&pgid=" + pgid + "&pname=" + pname + "&phidden=" + phidden + "&order=" + order + "&oda=" + direction + "&page=$page", page, pageCount));
 				}
 				#endregion
-				output = mglist.ToString();
+				output = sb.ToString();
 			}
 			return output;
 		}
