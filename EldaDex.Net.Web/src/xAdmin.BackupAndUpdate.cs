@@ -17,15 +17,15 @@ namespace EldaDex.Net.Web
 
         #region System Backup
 
-        private static string BuildBackupPage(string content, NameValueCollection action, NameValueCollection setting)
+        private static string BuildBackupPage(string action, NameValueCollection query, NameValueCollection form)
         {
-            string backup_path = WebConfigurationManager.AppSettings["Backup_Path"] == null ? "" : WebConfigurationManager.AppSettings["Backup_Path"];
-            if (backup_path == "")
+            string backupPath = WebConfigurationManager.AppSettings["Backup_Path"] == null ? "" : WebConfigurationManager.AppSettings["Backup_Path"];
+            if (backupPath == "")
             {
-                backup_path = HttpContext.Current.Server.MapPath("/files/backup/");
+                backupPath = HttpContext.Current.Server.MapPath("/files/backup/");
             }
-            string dbBackPath = backup_path + "database\\";
-            string wsBackPath = backup_path + "system\\";
+            string dbBackPath = backupPath + "database\\";
+            string wsBackPath = backupPath + "system\\";
             if (!Directory.Exists(dbBackPath))
             {
                 Directory.CreateDirectory(dbBackPath);
@@ -34,20 +34,20 @@ namespace EldaDex.Net.Web
             {
                 Directory.CreateDirectory(wsBackPath);
             }
-            string mAction = action["at"] == null ? "" : action["at"];
-            string BackType = action["bt"] == "system" ? "system" : "database";
-            StringBuilder R = null;
+            string at = query["at"] == null ? "" : query["at"];
+            string backupType = query["bt"] == "system" ? "system" : "database";
+            StringBuilder sb = null;
             string fileName = string.Empty;
-            if (mAction == "add")
+            if (at == "add")
             {
                 string retMsg = "0";
                 try
                 {
                     fileName = DateTime.Now.ToString("yyyy-MM-dd") + "_" + new Encryption(SiteHelper.mCode()).MD5(Common.RandomString(1), encryptionKey).ToLower().Substring(8, 16);
-                    if (BackType == "system")
+                    if (backupType == "system")
                     {
                         fileName = wsBackPath + fileName + ".zip.cs";
-                        string rootPath = backup_path;
+                        string rootPath = backupPath;
                         if (rootPath.EndsWith("\\")) {
                             rootPath = rootPath.Substring(0, rootPath.Length - 1);
                         }
@@ -58,29 +58,29 @@ namespace EldaDex.Net.Web
                     else
                     {
                         fileName = dbBackPath + fileName + ".bak.cs";
-                        MsSQL oDB = new MsSQL(SiteHelper.mCode());
-                        oDB.OpenConnection(SiteHelper.connString());
+                        MsSQL msSQL = new MsSQL(SiteHelper.mCode());
+                        msSQL.OpenConnection(SiteHelper.connString());
                         try
                         {
-                            string dbName = oDB.SingleColValue("select db_name()");
-                            oDB.ExecuteSql("backup database \""+ dbName +"\" to disk='" + fileName + "' with format,compression;");
+                            string dbName = msSQL.SingleColValue("select db_name()");
+                            msSQL.ExecuteSql("backup database \""+ dbName +"\" to disk='" + fileName + "' with format,compression;");
                         }
                         finally
                         {
-                            oDB.CloseConnection();
+                            msSQL.CloseConnection();
                         }
                     }
                 }
-                catch (Exception errMsg)
+                catch (Exception ex)
                 {
-                    retMsg = errMsg.Message;
+                    retMsg = ex.Message;
                 }
                 Common.responseMsg(retMsg);
             }
-            else if (mAction == "del")
+            else if (at == "del")
             {
-                fileName = Common.ConvertString(action["fname"]).Replace("/", "").Replace("..", "");
-                if (BackType == "system")
+                fileName = Common.ConvertString(query["fname"]).Replace("/", "").Replace("..", "");
+                if (backupType == "system")
                 {
                     fileName = wsBackPath + fileName + ".zip.cs";
                 }
@@ -96,153 +96,153 @@ namespace EldaDex.Net.Web
                         File.Delete(fileName);
                     }
                 }
-                catch (Exception errMsg)
+                catch (Exception ex)
                 {
-                    retMsg = errMsg.Message;
+                    retMsg = ex.Message;
                 }
                 Common.responseMsg(retMsg);
             }
-            else if (mAction == "setting")
+            else if (at == "setting")
             {
-                MsSQL oDB = new MsSQL(SiteHelper.mCode());
-                oDB.OpenConnection(SiteHelper.connString());
-                oDB.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(setting)).Replace("&quot;", "\"").Replace("'", "''") + "' where cname='backup_setting' and ctype=5");
-                oDB.CloseConnection();
+                MsSQL msSQL = new MsSQL(SiteHelper.mCode());
+                msSQL.OpenConnection(SiteHelper.connString());
+                msSQL.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(form)).Replace("&quot;", "\"").Replace("'", "''") + "' where cname='backup_setting' and ctype=5");
+                msSQL.CloseConnection();
                 Common.responseMsg("0");
             }
             else
             {
-                R = new StringBuilder(SiteHelper.readTP("admin_system", content));
-                string dbTRList = string.Empty;
-                string tmpFileName = string.Empty;
+                sb = new StringBuilder(SiteHelper.readTP("admin_system", action));
+                string rows = string.Empty;
+                string backupName = string.Empty;
                 DirectoryInfo di = new DirectoryInfo(dbBackPath);
-                foreach (FileInfo rFile in di.GetFiles("*_*.bak.cs"))
+                foreach (FileInfo file in di.GetFiles("*_*.bak.cs"))
                 {
-                    tmpFileName = rFile.Name;
-                    tmpFileName = tmpFileName.Substring(0, tmpFileName.Length - 7);
-                    dbTRList += String.Format("<tr><td class=\"ct\" name=\"name\">{0}</td><td class=\"ct\" name=\"date\">{1}</td><td class=\"ct\" name=\"time\">{2}</td><td class=\"ct\" name=\"size\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>",
-                        tmpFileName.Substring(tmpFileName.IndexOf("_") + 1),
-                        tmpFileName.Substring(0, tmpFileName.IndexOf("_")),
-                        rFile.CreationTime.ToString("HH:mm:ss"),
-                        (Double.Parse(rFile.Length.ToString()) / 1024 / 1024).ToString("0.00"));
+                    backupName = file.Name;
+                    backupName = backupName.Substring(0, backupName.Length - 7);
+                    rows += String.Format("<tr><td class=\"ct\" name=\"name\">{0}</td><td class=\"ct\" name=\"date\">{1}</td><td class=\"ct\" name=\"time\">{2}</td><td class=\"ct\" name=\"size\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>",
+                        backupName.Substring(backupName.IndexOf("_") + 1),
+                        backupName.Substring(0, backupName.IndexOf("_")),
+                        file.CreationTime.ToString("HH:mm:ss"),
+                        (Double.Parse(file.Length.ToString()) / 1024 / 1024).ToString("0.00"));
                 }
-                R.Replace("{$eldadex_dblist}", dbTRList);
-                dbTRList = "";
+                sb.Replace("{$eldadex_dblist}", rows);
+                rows = "";
                 di = new DirectoryInfo(wsBackPath);
-                foreach (FileInfo rFile in di.GetFiles("*_*.zip.cs"))
+                foreach (FileInfo file in di.GetFiles("*_*.zip.cs"))
                 {
-                    tmpFileName = rFile.Name;
-                    tmpFileName = tmpFileName.Substring(0, tmpFileName.Length - 7);
-                    dbTRList += String.Format("<tr><td class=\"ct\" name=\"name\">{0}</td><td class=\"ct\" name=\"date\">{1}</td><td class=\"ct\" name=\"time\">{2}</td><td class=\"ct\" name=\"size\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>",
-                        tmpFileName.Substring(tmpFileName.IndexOf("_") + 1),
-                        tmpFileName.Substring(0, tmpFileName.IndexOf("_")),
-                        rFile.CreationTime.ToString("HH:mm:ss"),
-                        (Double.Parse(rFile.Length.ToString()) / 1024 / 1024).ToString("0.00"));
+                    backupName = file.Name;
+                    backupName = backupName.Substring(0, backupName.Length - 7);
+                    rows += String.Format("<tr><td class=\"ct\" name=\"name\">{0}</td><td class=\"ct\" name=\"date\">{1}</td><td class=\"ct\" name=\"time\">{2}</td><td class=\"ct\" name=\"size\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>",
+                        backupName.Substring(backupName.IndexOf("_") + 1),
+                        backupName.Substring(0, backupName.IndexOf("_")),
+                        file.CreationTime.ToString("HH:mm:ss"),
+                        (Double.Parse(file.Length.ToString()) / 1024 / 1024).ToString("0.00"));
                 }
-                R.Replace("{$eldadex_wslist}", dbTRList);
+                sb.Replace("{$eldadex_wslist}", rows);
             }
 
-            return R.ToString();
+            return sb.ToString();
         }
         #endregion
 
         #region Auto Update
 
-        private static string HandleUpdateAction(string content, NameValueCollection action, NameValueCollection setting)
+        private static string HandleUpdateAction(string action, NameValueCollection query, NameValueCollection form)
         {
-            StringBuilder R = new StringBuilder(SiteHelper.readTP("admin_system", content));
+            StringBuilder sb = new StringBuilder(SiteHelper.readTP("admin_system", action));
 
-            string mAction = action["at"] == null ? "" : action["at"];
+            string at = query["at"] == null ? "" : query["at"];
             string retMsg = string.Empty;
-            if (mAction == "check")
+            if (at == "check")
             {
                 retMsg = "{\"mtime\":\"\",\"mversion\":\"3.1.3\",\"mconfig\":\"\",\"error\":\"\"}";
-                NameValueCollection tNVC = new NameValueCollection();
-                tNVC["currentBuild"] = SiteHelper.CoreVersion.ToString("yyyyMMddHHmm");
-                tNVC["newBuild"] = JSON.GetValue(retMsg, "mtime");
-                if (tNVC["newBuild"] != "")
+                NameValueCollection versionInfo = new NameValueCollection();
+                versionInfo["currentBuild"] = SiteHelper.CoreVersion.ToString("yyyyMMddHHmm");
+                versionInfo["newBuild"] = JSON.GetValue(retMsg, "mtime");
+                if (versionInfo["newBuild"] != "")
                 {
-                    tNVC["newBuild"] = DateTime.Parse(tNVC["newBuild"]).ToString("yyyyMMddHHmm");
+                    versionInfo["newBuild"] = DateTime.Parse(versionInfo["newBuild"]).ToString("yyyyMMddHHmm");
                 } else {
-                    tNVC["newBuild"] = tNVC["currentBuild"];
+                    versionInfo["newBuild"] = versionInfo["currentBuild"];
                 }
-                tNVC["newVersion"] = JSON.GetValue(retMsg, "mversion");
-                tNVC["updateMsg"] = Common.UnConvertString(JSON.GetValue(retMsg, "mconfig"));
-                tNVC["errorMsg"] = JSON.GetValue(retMsg, "error");
-                Common.responseMsg(JSON.Serialize(tNVC));
+                versionInfo["newVersion"] = JSON.GetValue(retMsg, "mversion");
+                versionInfo["updateMsg"] = Common.UnConvertString(JSON.GetValue(retMsg, "mconfig"));
+                versionInfo["errorMsg"] = JSON.GetValue(retMsg, "error");
+                Common.responseMsg(JSON.Serialize(versionInfo));
             }
-            else if (mAction == "clear_update_tips")
+            else if (at == "clear_update_tips")
             {
-                MsSQL oDB = new MsSQL(SiteHelper.mCode());
-                oDB.OpenConnection(SiteHelper.connString());
-                string tmpContent = oDB.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
-                if (!string.IsNullOrEmpty(tmpContent))
+                MsSQL msSQL = new MsSQL(SiteHelper.mCode());
+                msSQL.OpenConnection(SiteHelper.connString());
+                string updateData = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
+                if (!string.IsNullOrEmpty(updateData))
                 {
-                    Hashtable tmpHT = (Hashtable)JSON.Deserialize(tmpContent);
-                    tmpHT["local_system"] = tmpHT["system"];
-                    tmpContent = JSON.Serialize(tmpHT);
-                    oDB.ExecuteSql("update [sys_config] set cconfig='" + tmpContent.Replace("'", "''") + "' where cname='sys_check_update' and ctype=0");
+                    Hashtable updateInfo = (Hashtable)JSON.Deserialize(updateData);
+                    updateInfo["local_system"] = updateInfo["system"];
+                    updateData = JSON.Serialize(updateInfo);
+                    msSQL.ExecuteSql("update [sys_config] set cconfig='" + updateData.Replace("'", "''") + "' where cname='sys_check_update' and ctype=0");
                 }
-                oDB.CloseConnection();
+                msSQL.CloseConnection();
                 SiteHelper.readConfig("update");
                 Common.responseMsg("0");
             }
 
-            return R.ToString();
+            return sb.ToString();
         }
 
-        private static string NotAvailable(string content, NameValueCollection action)
+        private static string NotAvailable(string action, NameValueCollection parameters)
         {
             return "{\"status\":\"error\",\"msg\":\"Not available\"}";
         }
 
-        private static void ImportPackage(string mType, string fileURL, string mPath)
+        private static void ImportPackage(string packageKey, string fileUrl, string mtag)
         {
-            string tmpFile = SiteHelper.getUploadConfig("get_temp_dir", "prefix") + mType + "_" + Common.RandomString(2) + fileURL.Substring(fileURL.LastIndexOf("."));
-            tmpFile = HttpContext.Current.Server.MapPath(tmpFile);
+            string tempFile = SiteHelper.getUploadConfig("get_temp_dir", "prefix") + packageKey + "_" + Common.RandomString(2) + fileUrl.Substring(fileUrl.LastIndexOf("."));
+            tempFile = HttpContext.Current.Server.MapPath(tempFile);
 
-            Networks NW = new Networks(SiteHelper.mCode());
-            string retMsg = NW.DownFile(fileURL, tmpFile);
+            Networks networks = new Networks(SiteHelper.mCode());
+            string retMsg = networks.DownFile(fileUrl, tempFile);
             if (retMsg != "ok")
             {
                 SiteHelper.responseMsg(retMsg, true, null);
             }
 
-            string tmpPath = "/";
-            if (",system,js_plugin,module_payment,module_product,".IndexOf("," + mType + ",") < 0)
+            string targetPath = "/";
+            if (",system,js_plugin,module_payment,module_product,".IndexOf("," + packageKey + ",") < 0)
             {
-                tmpPath = SiteHelper.getUploadConfig(mType, "prefix") + mPath + "/";
+                targetPath = SiteHelper.getUploadConfig(packageKey, "prefix") + mtag + "/";
             }
-            tmpPath = HttpContext.Current.Server.MapPath(tmpPath);
-            if (!Directory.Exists(tmpPath))
+            targetPath = HttpContext.Current.Server.MapPath(targetPath);
+            if (!Directory.Exists(targetPath))
             {
-                Directory.CreateDirectory(tmpPath);
+                Directory.CreateDirectory(targetPath);
             }
 
             try
             {
                 FastZip fz = new FastZip();
-                fz.ExtractZip(tmpFile, tmpPath, "");
+                fz.ExtractZip(tempFile, targetPath, "");
             }
-            catch (Exception errMsg)
+            catch (Exception ex)
             {
-                SiteHelper.responseMsg(errMsg.Message, true, null);
+                SiteHelper.responseMsg(ex.Message, true, null);
             }
 
-            if (File.Exists(tmpFile))
+            if (File.Exists(tempFile))
             {
-                File.Delete(tmpFile);
+                File.Delete(tempFile);
             }
         }
         #endregion
         #region Tracker Log
-        private static void InsertTrackerLog(string rid, string sid, string tipmsg, MsSQL oDB)
+        private static void InsertTrackerLog(string uid, string sid, string message, MsSQL msSQL)
         {
-            if (tipmsg.Length > 255)
+            if (message.Length > 255)
             {
-                tipmsg = tipmsg.Substring(0, 255);
+                message = message.Substring(0, 255);
             }
-            oDB.ExecuteSql("insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + rid + "," + sid + ",'" + HttpContext.Current.Request.UserHostAddress + "','" + tipmsg.Replace("'", "''") + "'," + Common.convertTime2Int(DateTime.Now) + ")");
+            msSQL.ExecuteSql("insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + uid + "," + sid + ",'" + HttpContext.Current.Request.UserHostAddress + "','" + message.Replace("'", "''") + "'," + Common.convertTime2Int(DateTime.Now) + ")");
         }
         #endregion
     }
