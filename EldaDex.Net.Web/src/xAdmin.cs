@@ -248,7 +248,7 @@ namespace EldaDex.Net.Web
         /// </summary>
         private static void SaveMenuOrder(string mtype, ArrayList menuorder_list, string extfield1, MsSQL msSQL)
         {
-            string sql = string.Empty, nxorder = string.Empty;
+            string sql = string.Empty, nextOrder = string.Empty;
             if (extfield1 == "0")
             {
                 // Only the outermost call resets corder and extfield2 for the whole menu type, so
@@ -261,15 +261,15 @@ namespace EldaDex.Net.Web
                 // Next position is the highest corder among siblings under the same parent plus 1,
                 // or 1 if there are none. Because every row in the type was reset to 0, unsaved
                 // rows never raise it: three top-level items get 1, 2, 3.
-                nxorder = msSQL.SingleColValue("select corder+1 from [sys_config] where ctype=" + mtype + " and extfield1=" + extfield1 + " order by corder desc");
-                if (nxorder == null)
+                nextOrder = msSQL.SingleColValue("select corder+1 from [sys_config] where ctype=" + mtype + " and extfield1=" + extfield1 + " order by corder desc");
+                if (nextOrder == null)
                 {
-                    nxorder = "1";
+                    nextOrder = "1";
                 }
                 // The statement is built before the recursive call but run after it, so children
                 // are saved before their parent row. extfield2 is 1 whenever the item has a
                 // "children" entry, and BuildMenuTree only descends into rows where it is above 0.
-                sql = "update [sys_config] set corder=" + nxorder + ",extfield1=" + extfield1 + (minfo["children"] != null ? ",extfield2=1" : ",extfield2=0");
+                sql = "update [sys_config] set corder=" + nextOrder + ",extfield1=" + extfield1 + (minfo["children"] != null ? ",extfield2=1" : ",extfield2=0");
                 if (minfo["children"] != null)
                 {                    
                     SaveMenuOrder(mtype,(ArrayList)minfo["children"], cid, msSQL);
@@ -287,21 +287,21 @@ namespace EldaDex.Net.Web
             MsSQL msSQL = new MsSQL(SiteHelper.mCode());
             msSQL.OpenConnection(SiteHelper.connString());
             SqlDataReader reader = msSQL.ExecuteSqlRs("select cid,sname,extfield2 from [sys_config] where ctype=" + mtype + " and extfield1=" + extfield1 + " order by corder asc");
-            string strMenu = "\r\n<ol class=\"dd-list\">\r\n";
+            string menuHtml = "\r\n<ol class=\"dd-list\">\r\n";
             string cid = string.Empty;
             while(reader.Read()){
                 cid = reader.GetInt32(0).ToString();
-                strMenu += string.Format("<li class=\"dd-item dd3-item\" data-id=\"{0}\"><div class=\"dd-handle dd3-handle\">Drag</div><div class=\"dd3-content\"><span class=\"mtitle\">{1}</span><a class=\"dd3-button btn_del\"></a><a class=\"dd3-button btn_edit\"></a></div>", cid, reader.GetString(1));
+                menuHtml += string.Format("<li class=\"dd-item dd3-item\" data-id=\"{0}\"><div class=\"dd-handle dd3-handle\">Drag</div><div class=\"dd3-content\"><span class=\"mtitle\">{1}</span><a class=\"dd3-button btn_del\"></a><a class=\"dd3-button btn_edit\"></a></div>", cid, reader.GetString(1));
                 if (reader.GetInt32(2) > 0)
                 {
-                    strMenu += BuildMenuTree(mtype, cid);
+                    menuHtml += BuildMenuTree(mtype, cid);
                 }
-                strMenu += "</li>\r\n";
+                menuHtml += "</li>\r\n";
             }
             reader.Close();
-            strMenu += "</ol>\r\n";
+            menuHtml += "</ol>\r\n";
             msSQL.CloseConnection();
-            return strMenu;
+            return menuHtml;
         }
         #endregion
         private static string ClearCache(string key)
@@ -316,7 +316,7 @@ namespace EldaDex.Net.Web
             {
                 key = "is_" + key;
             }
-            System.Collections.IDictionaryEnumerator enum_cache = SiteHelper.WebCache.GetEnumerator();
+            IDictionaryEnumerator enum_cache = SiteHelper.WebCache.GetEnumerator();
             while (enum_cache.MoveNext())
             {
                 string k = enum_cache.Key.ToString();
@@ -379,36 +379,36 @@ namespace EldaDex.Net.Web
             // fetch happens at most once a day per browser. Otherwise the stored result is reused.
             if (updateList != DateTime.Now.ToString("yyyyMMdd"))
             {
-                NameValueCollection get_0 = new NameValueCollection();
-                get_0["type"] = "0";
-                get_0["action"] = "get_update";
-                get_0["mtag"] = "eldadex_version";
-                update_data = Common.UnConvertString(JSON.GetValue(NotAvailable("market", get_0),"mconfig"));
+                NameValueCollection parameters = new NameValueCollection();
+                parameters["type"] = "0";
+                parameters["action"] = "get_update";
+                parameters["mtag"] = "eldadex_version";
+                update_data = Common.UnConvertString(JSON.GetValue(NotAvailable("market", parameters),"mconfig"));
                 if (update_data != "")
                 {
                     try
                     {
-                        Hashtable mUpdateInfo = (Hashtable)JSON.Deserialize(update_data);
+                        Hashtable updateInfo = (Hashtable)JSON.Deserialize(update_data);
                         // Remote values are first copied into the local_* keys and then replaced
                         // by the stored local_* values when a stored record exists. This keeps the
                         // installed versions while the remote ones refresh.
-                        mUpdateInfo["local_system"] = mUpdateInfo["system"];
-                        mUpdateInfo["local_btheme"] = mUpdateInfo["btheme"];
-                        mUpdateInfo["local_ftheme"] = mUpdateInfo["ftheme"];
-                        mUpdateInfo["local_js_plugin"] = mUpdateInfo["js_plugin"];
-                        mUpdateInfo["local_module_payment"] = mUpdateInfo["module_payment"];
-                        mUpdateInfo["local_module_product"] = mUpdateInfo["module_product"];
+                        updateInfo["local_system"] = updateInfo["system"];
+                        updateInfo["local_btheme"] = updateInfo["btheme"];
+                        updateInfo["local_ftheme"] = updateInfo["ftheme"];
+                        updateInfo["local_js_plugin"] = updateInfo["js_plugin"];
+                        updateInfo["local_module_payment"] = updateInfo["module_payment"];
+                        updateInfo["local_module_product"] = updateInfo["module_product"];
                         update_data = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
                         if (update_data != null && update_data != "")
                         {
-                            mUpdateInfo["local_system"] = JSON.GetValue(update_data, "local_system");
-                            mUpdateInfo["local_btheme"] = JSON.GetValue(update_data, "local_btheme");
-                            mUpdateInfo["local_ftheme"] = JSON.GetValue(update_data, "local_ftheme");
-                            mUpdateInfo["local_js_plugin"] = JSON.GetValue(update_data, "local_js_plugin");
-                            mUpdateInfo["local_module_payment"] = JSON.GetValue(update_data, "local_module_payment");
-                            mUpdateInfo["local_module_product"] = JSON.GetValue(update_data, "local_module_product");
+                            updateInfo["local_system"] = JSON.GetValue(update_data, "local_system");
+                            updateInfo["local_btheme"] = JSON.GetValue(update_data, "local_btheme");
+                            updateInfo["local_ftheme"] = JSON.GetValue(update_data, "local_ftheme");
+                            updateInfo["local_js_plugin"] = JSON.GetValue(update_data, "local_js_plugin");
+                            updateInfo["local_module_payment"] = JSON.GetValue(update_data, "local_module_payment");
+                            updateInfo["local_module_product"] = JSON.GetValue(update_data, "local_module_product");
                         }
-                        update_data = JSON.Serialize(mUpdateInfo);
+                        update_data = JSON.Serialize(updateInfo);
                         msSQL.SingleColValue("update [sys_config] set cconfig='" + update_data.Replace("'", "''") + "' where cname='sys_check_update' and ctype=0");
                         // The cookie is set only after a successful save. An empty or unparsable
                         // reply leaves it unset, so the next homepage load tries again.
