@@ -15,52 +15,52 @@ namespace EldaDex.Net.Web
 {
     public partial class xAdmin
     {
-        private static string RenderServiceAdmin(string action, string adminUid, NameValueCollection query, NameValueCollection form)
+        private static string RenderServiceAdmin(string action, string adminUid, NameValueCollection nameValue_GET, NameValueCollection nameValue_POST)
         {
-            StringBuilder sb = new StringBuilder(SiteHelper.readTP("admin_users", action));
-            string sid = query["sid"] == null ? "" : Common.ConvertString(query["sid"]);
-            if (sid == "") sid = "0";
-            if (!Regex.IsMatch(sid, "^[0-9,]+$")) sid = "0";
+            StringBuilder sb_tpl = new StringBuilder(SiteHelper.readTP("admin_users", action));
+            string asid = nameValue_GET["sid"] == null ? "" : Common.ConvertString(nameValue_GET["sid"]);
+            if (asid == "") asid = "0";
+            if (!Regex.IsMatch(asid, "^[0-9,]+$")) asid = "0";
 
             #region GET
 
-            string uid = Common.IsNum(query["uid"]) ? "" + int.Parse(query["uid"]) : "0";
-            string pid = Common.IsNum(query["pid"]) ? "" + int.Parse(query["pid"]) : "0";
-            string ssid = Common.IsNum(query["ssid"]) ? Common.ConvertString(query["ssid"]) : "0";
-            string at = query["at"];
+            string guid = Common.IsNum(nameValue_GET["uid"]) ? "" + int.Parse(nameValue_GET["uid"]) : "0";
+            string gpid = Common.IsNum(nameValue_GET["pid"]) ? "" + int.Parse(nameValue_GET["pid"]) : "0";
+            string gssid = Common.IsNum(nameValue_GET["ssid"]) ? Common.ConvertString(nameValue_GET["ssid"]) : "0";
+            string at = nameValue_GET["at"];
             string sql = string.Empty;
-            string filter_stype = Common.IsNum(query["stype"]) ? "" + int.Parse(query["stype"]) : "0";
-            string filter_sname = Common.ConvertString(query["sname"]);
-            string filter_slabel = Common.ConvertString(query["slabel"]);
-            string filter_strial = Common.IsNum(query["strial"]) ? Common.ConvertString(query["strial"]) : "0";
+            string filter_stype = Common.IsNum(nameValue_GET["stype"]) ? "" + int.Parse(nameValue_GET["stype"]) : "0";
+            string filter_sname = Common.ConvertString(nameValue_GET["sname"]);
+            string filter_slabel = Common.ConvertString(nameValue_GET["slabel"]);
+            string filter_strial = Common.IsNum(nameValue_GET["strial"]) ? Common.ConvertString(nameValue_GET["strial"]) : "0";
 
             #endregion GET
 
-            MsSQL msSQL = new MsSQL(SiteHelper.mCode());
+            MsSQL msn = new MsSQL(SiteHelper.mCode());
             if (HttpContext.Current.Request.HttpMethod == "POST")
             {
                 #region POST
 
                 if (at == "ssc")
                 {
-                    if (sid != "0")
+                    if (asid != "0")
                     {
                         NameValueCollection serviceConfig = new NameValueCollection();
-                        foreach (string key in form.AllKeys)
+                        foreach (string key in nameValue_POST.AllKeys)
                         {
-                            serviceConfig[key] = Common.ConvertString(form[key]);
+                            serviceConfig[key] = Common.ConvertString(nameValue_POST[key]);
                         }
                         serviceConfig.Remove("updateSubService");
-                        msSQL.OpenConnection(SiteHelper.connString());
-                        msSQL.ExecuteSql("update [service_list] set sconfig='" + JSON.Serialize(serviceConfig) + "' where sid="+sid+";");
-                        msSQL.CloseConnection();
-                        if (form["updateSubService"] == "1")
+                        msn.OpenConnection(SiteHelper.connString());
+                        msn.ExecuteSql("update [service_list] set sconfig='" + JSON.Serialize(serviceConfig) + "' where sid="+asid+";");
+                        msn.CloseConnection();
+                        if (nameValue_POST["updateSubService"] == "1")
                         {
                             serviceConfig["action"] = "update_service";
-                            serviceConfig["userID"] = uid;
-                            serviceConfig["productID"] = pid;
-                            serviceConfig["serviceID"] = sid;
-                            serviceConfig["ssid"] = ssid;
+                            serviceConfig["userID"] = guid;
+                            serviceConfig["productID"] = gpid;
+                            serviceConfig["serviceID"] = asid;
+                            serviceConfig["ssid"] = gssid;
                             serviceConfig["actionFrom"] = "admin";
 
                             string moduleReply = xModules.Action("getModuleResponse", serviceConfig);
@@ -76,32 +76,32 @@ namespace EldaDex.Net.Web
                 }
                 else if (at == "sconsumer")
                 {
-                    sid = Common.IsNum(form["sid"]) ? "" + int.Parse(form["sid"]) : "0";
-                    uid = Common.IsNum(form["uid"]) ? "" + int.Parse(form["uid"]) : "0";
-                    if (sid != "0" || uid != "0")
+                    asid = Common.IsNum(nameValue_POST["sid"]) ? "" + int.Parse(nameValue_POST["sid"]) : "0";
+                    guid = Common.IsNum(nameValue_POST["uid"]) ? "" + int.Parse(nameValue_POST["uid"]) : "0";
+                    if (asid != "0" || guid != "0")
                     {
-                        sql = "serviceid="+ sid;
-                        if (uid != "0")
+                        sql = "serviceid="+ asid;
+                        if (guid != "0")
                         {
-                            sql = "uid=" + uid;
-                            sid = uid;
+                            sql = "uid=" + guid;
+                            asid = guid;
                         }
                         
                         Hashtable cconfigTable = new Hashtable();
-                        msSQL.OpenConnection(SiteHelper.connString());
-                        SqlDataReader sdr = msSQL.ExecuteSqlRs("select cid,amount,stime,etime,cconfig,ctime from [consumer_list] where " +sql);
+                        msn.OpenConnection(SiteHelper.connString());
+                        SqlDataReader sdr = msn.ExecuteSqlRs("select cid,amount,stime,etime,cconfig,ctime from [consumer_list] where " +sql);
                         sql = string.Empty;
                         while (sdr.Read())
                         {
                             string cid = "" + sdr.GetInt32(0);
-                            string amount = Common.IsNum(form["amount" + cid]) ? double.Parse(form["amount" + cid]).ToString("0.00") : sdr.GetDouble(1).ToString("0.00");
-                            string stime = Common.isDateTime(form["stime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(form["stime" + cid])) : "" + sdr.GetInt32(2);
-                            string etime = Common.isDateTime(form["etime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(form["etime" + cid])) : "" + sdr.GetInt32(3);
-                            string ctime = Common.isDateTime(form["ctime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(form["ctime" + cid])) : "" + sdr.GetInt32(5);
+                            string amount = Common.IsNum(nameValue_POST["amount" + cid]) ? double.Parse(nameValue_POST["amount" + cid]).ToString("0.00") : sdr.GetDouble(1).ToString("0.00");
+                            string stime = Common.isDateTime(nameValue_POST["stime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["stime" + cid])) : "" + sdr.GetInt32(2);
+                            string etime = Common.isDateTime(nameValue_POST["etime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["etime" + cid])) : "" + sdr.GetInt32(3);
+                            string ctime = Common.isDateTime(nameValue_POST["ctime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["ctime" + cid])) : "" + sdr.GetInt32(5);
                             string cconfig = sdr.GetString(4);
 
-                            string resellerRevenue = Common.IsNum(form["reseller" + cid]) ? double.Parse(form["reseller" + cid]).ToString("0.00") : "0.00";
-                            string referralRevenue = Common.IsNum(form["referral" + cid]) ? double.Parse(form["referral" + cid]).ToString("0.00") : "0.00";
+                            string resellerRevenue = Common.IsNum(nameValue_POST["reseller" + cid]) ? double.Parse(nameValue_POST["reseller" + cid]).ToString("0.00") : "0.00";
+                            string referralRevenue = Common.IsNum(nameValue_POST["referral" + cid]) ? double.Parse(nameValue_POST["referral" + cid]).ToString("0.00") : "0.00";
                             if (cconfig != "")
                             {
                                 cconfigTable = (Hashtable)JSON.Deserialize(cconfig);
@@ -127,30 +127,30 @@ namespace EldaDex.Net.Web
                         }
                         sdr.Close();
                         if (sql != string.Empty)
-                            msSQL.ExecuteSql(sql);
-                        msSQL.CloseConnection();
-                        Common.responseMsg("0|" + sid);
+                            msn.ExecuteSql(sql);
+                        msn.CloseConnection();
+                        Common.responseMsg("0|" + asid);
                     }
                 }
                 else
                 {
-                    sid = Common.IsNum(form["sid"]) ? "" + int.Parse(form["sid"]) : "0";
-                    if (sid != "0")
+                    asid = Common.IsNum(nameValue_POST["sid"]) ? "" + int.Parse(nameValue_POST["sid"]) : "0";
+                    if (asid != "0")
                     {
-                        uid = Common.IsNum(form["uid"]) ? "" + int.Parse(form["uid"]) : "0";
-                        pid = Common.IsNum(form["pid"]) ? "" + int.Parse(form["pid"]) : "1";
-                        string newSsid = Common.IsNum(form["newssid"]) ? "" + int.Parse(form["newssid"]) : "0";
-                        string sfprice = Common.IsNum(form["sfprice"]) ? double.Parse(form["sfprice"]).ToString() : "0";
-                        string sprice = Common.IsNum(form["sprice"]) ? double.Parse(form["sprice"]).ToString() : "0";
-                        string spmothod = Common.IsNum(form["spmothod"]) ? "" + int.Parse(form["spmothod"]) : "0";
-                        string spcycle = Common.IsNum(form["spcycle"]) ? "" + int.Parse(form["spcycle"]) : "0";
-                        string sstatus = Common.IsNum(form["sstatus"]) ? "" + int.Parse(form["sstatus"]) : "0";
-                        string strial = Common.IsNum(form["strial"]) ? "" + int.Parse(form["strial"]) : "0";
-                        string autorenew = form["autorenew"] == "0" ? "0" : "1";
-                        string checktime = Common.IsNum(form["checktime"]) ? "" + int.Parse(form["checktime"]) : DateTime.Now.ToString("yyyyMMdd");
-                        string createTime = form["ctime"];
-                        string startTime = form["stime"];
-                        string endTime = form["etime"];
+                        guid = Common.IsNum(nameValue_POST["uid"]) ? "" + int.Parse(nameValue_POST["uid"]) : "0";
+                        gpid = Common.IsNum(nameValue_POST["pid"]) ? "" + int.Parse(nameValue_POST["pid"]) : "1";
+                        string gnewssid = Common.IsNum(nameValue_POST["newssid"]) ? "" + int.Parse(nameValue_POST["newssid"]) : "0";
+                        string gsfprice = Common.IsNum(nameValue_POST["sfprice"]) ? double.Parse(nameValue_POST["sfprice"]).ToString() : "0";
+                        string gsprice = Common.IsNum(nameValue_POST["sprice"]) ? double.Parse(nameValue_POST["sprice"]).ToString() : "0";
+                        string gspmothod = Common.IsNum(nameValue_POST["spmothod"]) ? "" + int.Parse(nameValue_POST["spmothod"]) : "0";
+                        string gspcycle = Common.IsNum(nameValue_POST["spcycle"]) ? "" + int.Parse(nameValue_POST["spcycle"]) : "0";
+                        string gsstatus = Common.IsNum(nameValue_POST["sstatus"]) ? "" + int.Parse(nameValue_POST["sstatus"]) : "0";
+                        string gstrial = Common.IsNum(nameValue_POST["strial"]) ? "" + int.Parse(nameValue_POST["strial"]) : "0";
+                        string autorenew = nameValue_POST["autorenew"] == "0" ? "0" : "1";
+                        string gchecktime = Common.IsNum(nameValue_POST["checktime"]) ? "" + int.Parse(nameValue_POST["checktime"]) : DateTime.Now.ToString("yyyyMMdd");
+                        string createTime = nameValue_POST["ctime"];
+                        string startTime = nameValue_POST["stime"];
+                        string endTime = nameValue_POST["etime"];
                         if (!Common.isDateTime(createTime) || !Common.isDateTime(startTime) || !Common.isDateTime(endTime))
                         {
                             SiteHelper.responseMsg("Create, start or termination time format is incorrect", true);
@@ -159,30 +159,30 @@ namespace EldaDex.Net.Web
                         startTime = "" + Common.convertTime2Int(DateTime.Parse(startTime));
                         endTime = "" + Common.convertTime2Int(DateTime.Parse(endTime));
 
-                        string slabel = Common.ConvertString(form["slabel"]);
-                        string sulabel = Common.ConvertString(form["sulabel"]);
-                        string sdes = Common.ConvertString(form["sdes"]);
-                        string sname = Common.ConvertString(form["sname"]);
-                        if (slabel.Length > 50) slabel = slabel.Substring(0, 50);
-                        if (sulabel.Length > 255) sulabel = sulabel.Substring(0, 255);
-                        if (sdes.Length > 255) sdes = sdes.Substring(0, 255);
-                        if (sname.Length > 255) sname = sname.Substring(0, 255);
+                        string gslabel = Common.ConvertString(nameValue_POST["slabel"]);
+                        string gsulabel = Common.ConvertString(nameValue_POST["sulabel"]);
+                        string gsdes = Common.ConvertString(nameValue_POST["sdes"]);
+                        string gsname = Common.ConvertString(nameValue_POST["sname"]);
+                        if (gslabel.Length > 50) gslabel = gslabel.Substring(0, 50);
+                        if (gsulabel.Length > 255) gsulabel = gsulabel.Substring(0, 255);
+                        if (gsdes.Length > 255) gsdes = gsdes.Substring(0, 255);
+                        if (gsname.Length > 255) gsname = gsname.Substring(0, 255);
 
                         Hashtable service_setting = new Hashtable();
-                        foreach (string key in form.AllKeys)
+                        foreach (string key in nameValue_POST.AllKeys)
                         {
                             if (key.StartsWith("setting_"))
                             {
-                                service_setting[key.Substring(8)] = Common.ConvertString(form[key]);
+                                service_setting[key.Substring(8)] = Common.ConvertString(nameValue_POST[key]);
                             }
                         }
 
-                        msSQL.OpenConnection(SiteHelper.connString());
-                        string oldUid = uid;
-                        string oldPid = pid;
-                        string oldSsid = ssid;
+                        msn.OpenConnection(SiteHelper.connString());
+                        string oldUid = guid;
+                        string oldPid = gpid;
+                        string oldSsid = gssid;
                         string oldSconfig = "";
-                        SqlDataReader sdr = msSQL.ExecuteSqlRs("select uid,pid,stype,ssid,sconfig from [service_list] where sid=" + sid);
+                        SqlDataReader sdr = msn.ExecuteSqlRs("select uid,pid,stype,ssid,sconfig from [service_list] where sid=" + asid);
                         if (sdr.Read())
                         {
                             oldUid = "" + sdr.GetInt32(0);
@@ -193,35 +193,35 @@ namespace EldaDex.Net.Web
                         }
                         sdr.Close();
 
-                        sql = "update [service_list] set uid=" + uid + ",pid=" + pid + ",ssid=" + newSsid + ",sfprice=" + sfprice + ",sprice=" + sprice + ",spmothod=" + spmothod + ",spcycle=" + spcycle
-                            + ",ctime=" + createTime + ",stime=" + startTime + ",sstatus=" + sstatus + ",autorenew=" + autorenew + ",etime=" + endTime + ",sdes='" + sdes + "',sname='" + sname + "',checktime=" + checktime + ",strial=" + strial
-                            + ",slabel='" + slabel + "',ssetting='" + JSON.Serialize(service_setting) + "',sulabel='" + sulabel + "' where sid=" + sid + ";";
+                        sql = "update [service_list] set uid=" + guid + ",pid=" + gpid + ",ssid=" + gnewssid + ",sfprice=" + gsfprice + ",sprice=" + gsprice + ",spmothod=" + gspmothod + ",spcycle=" + gspcycle
+                            + ",ctime=" + createTime + ",stime=" + startTime + ",sstatus=" + gsstatus + ",autorenew=" + autorenew + ",etime=" + endTime + ",sdes='" + gsdes + "',sname='" + gsname + "',checktime=" + gchecktime + ",strial=" + gstrial
+                            + ",slabel='" + gslabel + "',ssetting='" + JSON.Serialize(service_setting) + "',sulabel='" + gsulabel + "' where sid=" + asid + ";";
 
-                        if (oldUid != uid)
+                        if (oldUid != guid)
                         {
-                            sql += "update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + oldUid + ") where uid=" + oldUid + ";update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + uid + ") where uid=" + uid + ";";
+                            sql += "update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + oldUid + ") where uid=" + oldUid + ";update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + guid + ") where uid=" + guid + ";";
                         }
-                        if (oldPid != pid)
+                        if (oldPid != gpid)
                         {
-                            sql += "update [product_list] set psales=(select count(sid) from [service_list] where pid=" + oldPid + ") where pid=" + oldPid + ";update [product_list] set psales=(select count(sid) from [service_list] where pid=" + pid + ") where pid=" + pid + ";update [consumer_list] set pid="+pid+" where serviceid=" + sid + ";";
+                            sql += "update [product_list] set psales=(select count(sid) from [service_list] where pid=" + oldPid + ") where pid=" + oldPid + ";update [product_list] set psales=(select count(sid) from [service_list] where pid=" + gpid + ") where pid=" + gpid + ";update [consumer_list] set pid="+gpid+" where serviceid=" + asid + ";";
                         }
-                        msSQL.ExecuteSql(sql);
-                        string outUserData = Ajax.getAjax("user", uid, false, false, false, "", "", "module", msSQL);
-                        msSQL.CloseConnection();
-                        if (form["updatess"] == "1")
+                        msn.ExecuteSql(sql);
+                        string outUserData = Ajax.getAjax("user", guid, false, false, false, "", "", "module", msn);
+                        msn.CloseConnection();
+                        if (nameValue_POST["updatess"] == "1")
                         {
                             NameValueCollection service_parameter = new NameValueCollection();
                             service_parameter["action"] = "update_service";
                             service_parameter["userID"] = oldUid;
-                            service_parameter["productID"] = pid;
-                            service_parameter["serviceID"] = sid;
+                            service_parameter["productID"] = gpid;
+                            service_parameter["serviceID"] = asid;
                             service_parameter["ssid"] = oldSsid;
                             service_parameter["userData"] = outUserData;
-                            if(oldUid != uid)
-                                service_parameter["newUserID"] = uid;
-                            if (oldSsid != newSsid)
-                                service_parameter["newssid"] = newSsid;
-                            service_parameter["serviceStatus"] = sstatus; //强制修改交货状态 
+                            if(oldUid != guid)
+                                service_parameter["newUserID"] = guid;
+                            if (oldSsid != gnewssid)
+                                service_parameter["newssid"] = gnewssid;
+                            service_parameter["serviceStatus"] = gsstatus; //强制修改交货状态 
                             service_parameter["serviceConfig"] = oldSconfig;
                             service_parameter["actionFrom"] = "admin";
                             string moduleReply = xModules.Action("getModuleResponse", service_parameter);
@@ -241,24 +241,24 @@ namespace EldaDex.Net.Web
             }
             else
             {
-                uid = Common.IsNum(query["uid"]) ? ""+int.Parse(query["uid"]) : "0";
-                pid = Common.IsNum(query["pid"]) ? ""+int.Parse(query["pid"]) : "0";
+                guid = Common.IsNum(nameValue_GET["uid"]) ? ""+int.Parse(nameValue_GET["uid"]) : "0";
+                gpid = Common.IsNum(nameValue_GET["pid"]) ? ""+int.Parse(nameValue_GET["pid"]) : "0";
                 if (at == "del")
                 {
                     #region 删除服务
 
                     NameValueCollection delParameters = new NameValueCollection();
-                    ssid = Common.IsNum(query["ssid"]) ? ""+int.Parse(query["ssid"]) : "0";
-                    string returnBalance = query["unrb"] == "true" ? "0" : "1";
-                    string forceDelete = query["forcedelete"] == "true" ? "1" : "0";
-                    delParameters["serviceid"] = sid;
+                    gssid = Common.IsNum(nameValue_GET["ssid"]) ? ""+int.Parse(nameValue_GET["ssid"]) : "0";
+                    string returnBalance = nameValue_GET["unrb"] == "true" ? "0" : "1";
+                    string forceDelete = nameValue_GET["forcedelete"] == "true" ? "1" : "0";
+                    delParameters["serviceid"] = asid;
                     delParameters["returnBalance"] = returnBalance;
                     delParameters["forceDelete"] = forceDelete;
-                    delParameters["logDes"] = "Remove Service[#" + sid + "], Operator:#" + adminUid;
-                    msSQL.OpenConnection(SiteHelper.connString());
-                    filter_sname = msSQL.SingleColValue("select sname from [service_list] where sid=" + sid);
-                    InsertTrackerLog(adminUid, sid, "Remove Service[#" + sid + "] \"" + filter_sname + "\"", msSQL);
-                    msSQL.CloseConnection();
+                    delParameters["logDes"] = "Remove Service[#" + asid + "], Operator:#" + adminUid;
+                    msn.OpenConnection(SiteHelper.connString());
+                    filter_sname = msn.SingleColValue("select sname from [service_list] where sid=" + asid);
+                    InsertTrackerLog(adminUid, asid, "Remove Service[#" + asid + "] \"" + filter_sname + "\"", msn);
+                    msn.CloseConnection();
                     Common.responseMsg(xService.Action("del", delParameters));
                     #endregion
                 }
@@ -268,7 +268,7 @@ namespace EldaDex.Net.Web
 
                     NameValueCollection getConfigParameter = new NameValueCollection();
                     getConfigParameter["action"] = "admin_service_config";
-                    getConfigParameter["productID"] = pid;
+                    getConfigParameter["productID"] = gpid;
                     getConfigParameter["userID"] = adminUid;
                     string responseText = xModules.Action("getModuleResponse", getConfigParameter);
                     if (responseText.StartsWith("-1|"))
@@ -281,57 +281,57 @@ namespace EldaDex.Net.Web
                 }
 
                 StringBuilder rows = new StringBuilder();
-                int page = Common.IsNum(query["page"]) ? int.Parse(query["page"]) : 1;
+                int page = Common.IsNum(nameValue_GET["page"]) ? int.Parse(nameValue_GET["page"]) : 1;
                 sql = "1=1";
-                string spmothod = Common.IsNum(query["spmothod"]) ? "" + int.Parse(query["spmothod"]) : "0";
-                string sstatus = Common.IsNum(query["sstatus"]) ? "" + int.Parse(query["sstatus"]) : "-100";
-                string cstime = Common.ConvertString(query["cstime"]);
-                string cetime = Common.ConvertString(query["cetime"]);
-                string sstime = Common.ConvertString(query["sstime"]);
-                string setime = Common.ConvertString(query["setime"]);
-                string order = Common.ConvertString(query["order"]);
+                string gspmothod = Common.IsNum(nameValue_GET["spmothod"]) ? "" + int.Parse(nameValue_GET["spmothod"]) : "0";
+                string gsstatus = Common.IsNum(nameValue_GET["sstatus"]) ? "" + int.Parse(nameValue_GET["sstatus"]) : "-100";
+                string cstime = Common.ConvertString(nameValue_GET["cstime"]);
+                string cetime = Common.ConvertString(nameValue_GET["cetime"]);
+                string sstime = Common.ConvertString(nameValue_GET["sstime"]);
+                string setime = Common.ConvertString(nameValue_GET["setime"]);
+                string order = Common.ConvertString(nameValue_GET["order"]);
                 if (!Common.CheckChar(order))
                     order = "sid";
-                string oda = query["oda"] == "asc" ? "asc" : "desc";
-                if (sid != "0")
+                string oda = nameValue_GET["oda"] == "asc" ? "asc" : "desc";
+                if (asid != "0")
                 {
-                    if (sid.IndexOf(",") > 0)
+                    if (asid.IndexOf(",") > 0)
                     {
-                        sql += " and sid in (" + sid + ")";
+                        sql += " and sid in (" + asid + ")";
                     }
                     else
                     {
-                        sql += " and sid=" + sid;
+                        sql += " and sid=" + asid;
                     }
                 }
                 else
                 {
-                    if (uid != "0")
+                    if (guid != "0")
                     {
-                        sql += " and uid=" + uid;
+                        sql += " and uid=" + guid;
                     }
-                    if (pid != "0")
+                    if (gpid != "0")
                     {
-                        sql += " and pid=" + pid;
+                        sql += " and pid=" + gpid;
                     }
                     if (filter_stype != "0")
                     {
                         sql += " and stype=" + filter_stype;
                     }
-                    if (ssid != "0")
+                    if (gssid != "0")
                     {
-                        if (ssid.IndexOf(",") > 0)
+                        if (gssid.IndexOf(",") > 0)
                         {
-                            sql += " and ssid in (" + ssid + ")";
+                            sql += " and ssid in (" + gssid + ")";
                         }
                         else
                         {
-                            sql += " and ssid=" + ssid;
+                            sql += " and ssid=" + gssid;
                         }
                     }
-                    if (spmothod != "0")
+                    if (gspmothod != "0")
                     {
-                        sql += " and spmothod=" + spmothod;
+                        sql += " and spmothod=" + gspmothod;
                     }
                     if (Common.isDateTime(cstime))
                     {
@@ -349,9 +349,9 @@ namespace EldaDex.Net.Web
                     {
                         sql += " and etime<" + Common.convertTime2Int(DateTime.Parse(setime).AddDays(1));
                     }
-                    if (sstatus != "-100")
+                    if (gsstatus != "-100")
                     {
-                        sql += " and sstatus=" + sstatus;
+                        sql += " and sstatus=" + gsstatus;
                     }
                     if (filter_sname != "")
                     {
@@ -366,7 +366,7 @@ namespace EldaDex.Net.Web
                         sql += " and (slabel like '%" + filter_slabel + "%' or  sulabel like '%" + filter_slabel + "%')";
                     }
                 }
-                string pagesize = Common.IsNum(query["pagesize"]) ? query["pagesize"] : "";
+                string pagesize = Common.IsNum(nameValue_GET["pagesize"]) ? nameValue_GET["pagesize"] : "";
                 if (pagesize == "")
                 {
                     pagesize = HttpContext.Current.Request.Cookies["is_service_pagesize"] == null ? "" : HttpContext.Current.Request.Cookies["is_service_pagesize"].Value;
@@ -381,8 +381,8 @@ namespace EldaDex.Net.Web
 
                 int total = 0;
                 int pageCount = 1;
-                msSQL.OpenConnection(SiteHelper.connString());
-                total = int.Parse(msSQL.SingleColValue("select count(sid) from [service_list] where " + sql));
+                msn.OpenConnection(SiteHelper.connString());
+                total = int.Parse(msn.SingleColValue("select count(sid) from [service_list] where " + sql));
                 if (total > 0)
                 {
                     int pageSize = int.Parse(pagesize);
@@ -399,7 +399,7 @@ namespace EldaDex.Net.Web
                         page = pageCount;
                     }
 
-                    SqlDataReader sdr = msSQL.ExecuteSqlRs(pageSize, page, "sid,uid,pid,stype,ssid,sprice,spmothod,spcycle,stime,etime,sstatus,sname,strial,slabel,ssetting", "service_list", sql, "sid", order, oda);
+                    SqlDataReader sdr = msn.ExecuteSqlRs(pageSize, page, "sid,uid,pid,stype,ssid,sprice,spmothod,spcycle,stime,etime,sstatus,sname,strial,slabel,ssetting", "service_list", sql, "sid", order, oda);
                     while (sdr.Read())
                     {
                         string thisSID = "" + sdr.GetInt32(0);
@@ -414,18 +414,18 @@ namespace EldaDex.Net.Web
                     }
                     sdr.Close();
                 }
-                string sales = Ajax.getAjax("count", adminUid, true, true, false, "0", "income", "sql_selec*t sid fro*m [service$list] wher*e " + sql, msSQL);
-                msSQL.CloseConnection();
-                sb.Replace("{$eldadex_pageSize}", pagesize)
+                string sales = Ajax.getAjax("count", adminUid, true, true, false, "0", "income", "sql_selec*t sid fro*m [service$list] wher*e " + sql, msn);
+                msn.CloseConnection();
+                sb_tpl.Replace("{$eldadex_pageSize}", pagesize)
                     .Replace("{$eldadex_list}", rows.ToString())
                     .Replace("{$eldadex_tc}", "" + total)
                     .Replace("{$eldadex_pc}", "" + pageCount)
                     .Replace("{$eldadex_sales}", sales)
-                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&sid=" + sid + "&uid=" + uid + "&pid=" + pid + "&stype=" + filter_stype + "&ssid=" + ssid +
-                        "&sname=" + filter_sname + "&slabel=" + filter_slabel + "&spmothod=" + spmothod + "&sstatus=" + sstatus + "&cstime=" + cstime + "&cetime=" + cetime + "&sstime=" + sstime + "&setime=" + setime + "&order=" + order + "&oda=" + oda + "&page=$page", page, pageCount));
+                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&sid=" + asid + "&uid=" + guid + "&pid=" + gpid + "&stype=" + filter_stype + "&ssid=" + gssid +
+                        "&sname=" + filter_sname + "&slabel=" + filter_slabel + "&spmothod=" + gspmothod + "&sstatus=" + gsstatus + "&cstime=" + cstime + "&cetime=" + cetime + "&sstime=" + sstime + "&setime=" + setime + "&order=" + order + "&oda=" + oda + "&page=$page", page, pageCount));
             }
 
-            return sb.ToString();
+            return sb_tpl.ToString();
         }
     }
 }
