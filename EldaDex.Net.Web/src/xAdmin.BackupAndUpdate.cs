@@ -19,13 +19,13 @@ namespace EldaDex.Net.Web
 
         private static string BuildBackupPage(string action, NameValueCollection query, NameValueCollection form)
         {
-            string backupPath = WebConfigurationManager.AppSettings["Backup_Path"] == null ? "" : WebConfigurationManager.AppSettings["Backup_Path"];
-            if (backupPath == "")
+            string backup_path = WebConfigurationManager.AppSettings["Backup_Path"] == null ? "" : WebConfigurationManager.AppSettings["Backup_Path"];
+            if (backup_path == "")
             {
-                backupPath = HttpContext.Current.Server.MapPath("/files/backup/");
+                backup_path = HttpContext.Current.Server.MapPath("/files/backup/");
             }
-            string dbBackPath = backupPath + "database\\";
-            string wsBackPath = backupPath + "system\\";
+            string dbBackPath = backup_path + "database\\";
+            string wsBackPath = backup_path + "system\\";
             if (!Directory.Exists(dbBackPath))
             {
                 Directory.CreateDirectory(dbBackPath);
@@ -35,7 +35,7 @@ namespace EldaDex.Net.Web
                 Directory.CreateDirectory(wsBackPath);
             }
             string at = query["at"] == null ? "" : query["at"];
-            string backupType = query["bt"] == "system" ? "system" : "database";
+            string BackType = query["bt"] == "system" ? "system" : "database";
             StringBuilder sb = null;
             string fileName = string.Empty;
             if (at == "add")
@@ -44,10 +44,10 @@ namespace EldaDex.Net.Web
                 try
                 {
                     fileName = DateTime.Now.ToString("yyyy-MM-dd") + "_" + new Encryption(SiteHelper.mCode()).MD5(Common.RandomString(1), encryptionKey).ToLower().Substring(8, 16);
-                    if (backupType == "system")
+                    if (BackType == "system")
                     {
                         fileName = wsBackPath + fileName + ".zip.cs";
-                        string rootPath = backupPath;
+                        string rootPath = backup_path;
                         if (rootPath.EndsWith("\\")) {
                             rootPath = rootPath.Substring(0, rootPath.Length - 1);
                         }
@@ -58,16 +58,16 @@ namespace EldaDex.Net.Web
                     else
                     {
                         fileName = dbBackPath + fileName + ".bak.cs";
-                        MsSQL msSQL = new MsSQL(SiteHelper.mCode());
-                        msSQL.OpenConnection(SiteHelper.connString());
+                        MsSQL oDB = new MsSQL(SiteHelper.mCode());
+                        oDB.OpenConnection(SiteHelper.connString());
                         try
                         {
-                            string dbName = msSQL.SingleColValue("select db_name()");
-                            msSQL.ExecuteSql("backup database \""+ dbName +"\" to disk='" + fileName + "' with format,compression;");
+                            string dbName = oDB.SingleColValue("select db_name()");
+                            oDB.ExecuteSql("backup database \""+ dbName +"\" to disk='" + fileName + "' with format,compression;");
                         }
                         finally
                         {
-                            msSQL.CloseConnection();
+                            oDB.CloseConnection();
                         }
                     }
                 }
@@ -80,7 +80,7 @@ namespace EldaDex.Net.Web
             else if (at == "del")
             {
                 fileName = Common.ConvertString(query["fname"]).Replace("/", "").Replace("..", "");
-                if (backupType == "system")
+                if (BackType == "system")
                 {
                     fileName = wsBackPath + fileName + ".zip.cs";
                 }
@@ -104,42 +104,42 @@ namespace EldaDex.Net.Web
             }
             else if (at == "setting")
             {
-                MsSQL msSQL = new MsSQL(SiteHelper.mCode());
-                msSQL.OpenConnection(SiteHelper.connString());
-                msSQL.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(form)).Replace("&quot;", "\"").Replace("'", "''") + "' where cname='backup_setting' and ctype=5");
-                msSQL.CloseConnection();
+                MsSQL oDB = new MsSQL(SiteHelper.mCode());
+                oDB.OpenConnection(SiteHelper.connString());
+                oDB.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(form)).Replace("&quot;", "\"").Replace("'", "''") + "' where cname='backup_setting' and ctype=5");
+                oDB.CloseConnection();
                 Common.responseMsg("0");
             }
             else
             {
                 sb = new StringBuilder(SiteHelper.readTP("admin_system", action));
-                string rows = string.Empty;
-                string backupName = string.Empty;
+                string dbTRList = string.Empty;
+                string tmpFileName = string.Empty;
                 DirectoryInfo di = new DirectoryInfo(dbBackPath);
-                foreach (FileInfo file in di.GetFiles("*_*.bak.cs"))
+                foreach (FileInfo rFile in di.GetFiles("*_*.bak.cs"))
                 {
-                    backupName = file.Name;
-                    backupName = backupName.Substring(0, backupName.Length - 7);
-                    rows += String.Format("<tr><td class=\"ct\" name=\"name\">{0}</td><td class=\"ct\" name=\"date\">{1}</td><td class=\"ct\" name=\"time\">{2}</td><td class=\"ct\" name=\"size\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>",
-                        backupName.Substring(backupName.IndexOf("_") + 1),
-                        backupName.Substring(0, backupName.IndexOf("_")),
-                        file.CreationTime.ToString("HH:mm:ss"),
-                        (Double.Parse(file.Length.ToString()) / 1024 / 1024).ToString("0.00"));
+                    tmpFileName = rFile.Name;
+                    tmpFileName = tmpFileName.Substring(0, tmpFileName.Length - 7);
+                    dbTRList += String.Format("<tr><td class=\"ct\" name=\"name\">{0}</td><td class=\"ct\" name=\"date\">{1}</td><td class=\"ct\" name=\"time\">{2}</td><td class=\"ct\" name=\"size\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>",
+                        tmpFileName.Substring(tmpFileName.IndexOf("_") + 1),
+                        tmpFileName.Substring(0, tmpFileName.IndexOf("_")),
+                        rFile.CreationTime.ToString("HH:mm:ss"),
+                        (Double.Parse(rFile.Length.ToString()) / 1024 / 1024).ToString("0.00"));
                 }
-                sb.Replace("{$eldadex_dblist}", rows);
-                rows = "";
+                sb.Replace("{$eldadex_dblist}", dbTRList);
+                dbTRList = "";
                 di = new DirectoryInfo(wsBackPath);
-                foreach (FileInfo file in di.GetFiles("*_*.zip.cs"))
+                foreach (FileInfo rFile in di.GetFiles("*_*.zip.cs"))
                 {
-                    backupName = file.Name;
-                    backupName = backupName.Substring(0, backupName.Length - 7);
-                    rows += String.Format("<tr><td class=\"ct\" name=\"name\">{0}</td><td class=\"ct\" name=\"date\">{1}</td><td class=\"ct\" name=\"time\">{2}</td><td class=\"ct\" name=\"size\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>",
-                        backupName.Substring(backupName.IndexOf("_") + 1),
-                        backupName.Substring(0, backupName.IndexOf("_")),
-                        file.CreationTime.ToString("HH:mm:ss"),
-                        (Double.Parse(file.Length.ToString()) / 1024 / 1024).ToString("0.00"));
+                    tmpFileName = rFile.Name;
+                    tmpFileName = tmpFileName.Substring(0, tmpFileName.Length - 7);
+                    dbTRList += String.Format("<tr><td class=\"ct\" name=\"name\">{0}</td><td class=\"ct\" name=\"date\">{1}</td><td class=\"ct\" name=\"time\">{2}</td><td class=\"ct\" name=\"size\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>",
+                        tmpFileName.Substring(tmpFileName.IndexOf("_") + 1),
+                        tmpFileName.Substring(0, tmpFileName.IndexOf("_")),
+                        rFile.CreationTime.ToString("HH:mm:ss"),
+                        (Double.Parse(rFile.Length.ToString()) / 1024 / 1024).ToString("0.00"));
                 }
-                sb.Replace("{$eldadex_wslist}", rows);
+                sb.Replace("{$eldadex_wslist}", dbTRList);
             }
 
             return sb.ToString();
@@ -173,17 +173,17 @@ namespace EldaDex.Net.Web
             }
             else if (at == "clear_update_tips")
             {
-                MsSQL msSQL = new MsSQL(SiteHelper.mCode());
-                msSQL.OpenConnection(SiteHelper.connString());
-                string updateData = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
+                MsSQL oDB = new MsSQL(SiteHelper.mCode());
+                oDB.OpenConnection(SiteHelper.connString());
+                string updateData = oDB.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
                 if (!string.IsNullOrEmpty(updateData))
                 {
                     Hashtable updateInfo = (Hashtable)JSON.Deserialize(updateData);
                     updateInfo["local_system"] = updateInfo["system"];
                     updateData = JSON.Serialize(updateInfo);
-                    msSQL.ExecuteSql("update [sys_config] set cconfig='" + updateData.Replace("'", "''") + "' where cname='sys_check_update' and ctype=0");
+                    oDB.ExecuteSql("update [sys_config] set cconfig='" + updateData.Replace("'", "''") + "' where cname='sys_check_update' and ctype=0");
                 }
-                msSQL.CloseConnection();
+                oDB.CloseConnection();
                 SiteHelper.readConfig("update");
                 Common.responseMsg("0");
             }
@@ -196,53 +196,53 @@ namespace EldaDex.Net.Web
             return "{\"status\":\"error\",\"msg\":\"Not available\"}";
         }
 
-        private static void ImportPackage(string packageKey, string fileUrl, string mtag)
+        private static void ImportPackage(string packageKey, string fileURL, string mtag)
         {
-            string tempFile = SiteHelper.getUploadConfig("get_temp_dir", "prefix") + packageKey + "_" + Common.RandomString(2) + fileUrl.Substring(fileUrl.LastIndexOf("."));
-            tempFile = HttpContext.Current.Server.MapPath(tempFile);
+            string tmpFile = SiteHelper.getUploadConfig("get_temp_dir", "prefix") + packageKey + "_" + Common.RandomString(2) + fileURL.Substring(fileURL.LastIndexOf("."));
+            tmpFile = HttpContext.Current.Server.MapPath(tmpFile);
 
             Networks networks = new Networks(SiteHelper.mCode());
-            string retMsg = networks.DownFile(fileUrl, tempFile);
+            string retMsg = networks.DownFile(fileURL, tmpFile);
             if (retMsg != "ok")
             {
                 SiteHelper.responseMsg(retMsg, true, null);
             }
 
-            string targetPath = "/";
+            string tmpPath = "/";
             if (",system,js_plugin,module_payment,module_product,".IndexOf("," + packageKey + ",") < 0)
             {
-                targetPath = SiteHelper.getUploadConfig(packageKey, "prefix") + mtag + "/";
+                tmpPath = SiteHelper.getUploadConfig(packageKey, "prefix") + mtag + "/";
             }
-            targetPath = HttpContext.Current.Server.MapPath(targetPath);
-            if (!Directory.Exists(targetPath))
+            tmpPath = HttpContext.Current.Server.MapPath(tmpPath);
+            if (!Directory.Exists(tmpPath))
             {
-                Directory.CreateDirectory(targetPath);
+                Directory.CreateDirectory(tmpPath);
             }
 
             try
             {
                 FastZip fz = new FastZip();
-                fz.ExtractZip(tempFile, targetPath, "");
+                fz.ExtractZip(tmpFile, tmpPath, "");
             }
             catch (Exception ex)
             {
                 SiteHelper.responseMsg(ex.Message, true, null);
             }
 
-            if (File.Exists(tempFile))
+            if (File.Exists(tmpFile))
             {
-                File.Delete(tempFile);
+                File.Delete(tmpFile);
             }
         }
         #endregion
         #region Tracker Log
-        private static void InsertTrackerLog(string uid, string sid, string message, MsSQL msSQL)
+        private static void InsertTrackerLog(string uid, string sid, string message, MsSQL oDB)
         {
             if (message.Length > 255)
             {
                 message = message.Substring(0, 255);
             }
-            msSQL.ExecuteSql("insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + uid + "," + sid + ",'" + HttpContext.Current.Request.UserHostAddress + "','" + message.Replace("'", "''") + "'," + Common.convertTime2Int(DateTime.Now) + ")");
+            oDB.ExecuteSql("insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + uid + "," + sid + ",'" + HttpContext.Current.Request.UserHostAddress + "','" + message.Replace("'", "''") + "'," + Common.convertTime2Int(DateTime.Now) + ")");
         }
         #endregion
     }
