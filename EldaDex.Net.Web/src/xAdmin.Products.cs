@@ -102,28 +102,28 @@ namespace EldaDex.Net.Web
 				#endregion
 				if (sql != String.Empty)
 				{
-					MsSQL msSQL = new MsSQL(SiteHelper.mCode());
-					msSQL.OpenConnection(SiteHelper.connString());
+					MsSQL msCloud = new MsSQL(SiteHelper.mCode());
+					msCloud.OpenConnection(SiteHelper.connString());
 					if (at == "")
 					{
 						//检测类型是否存在
-						if (ptid == "0" || msSQL.SingleColValue("select id from [product_type] where ptid=" + ptid + " and id<>" + addid) != null)
+						if (ptid == "0" || msCloud.SingleColValue("select id from [product_type] where ptid=" + ptid + " and id<>" + addid) != null)
 						{
-							msSQL.CloseConnection();
+							msCloud.CloseConnection();
 							Common.responseMsg("-1|Product type exists");
 						}
 					}
 					else
 					{
 						//检测是否有相关产品存在
-						if (at == "del" && msSQL.SingleColValue("select pgid from [product_group] where pgtype=" + ptid) != null)
+						if (at == "del" && msCloud.SingleColValue("select pgid from [product_group] where pgtype=" + ptid) != null)
 						{
-							msSQL.CloseConnection();
+							msCloud.CloseConnection();
 							Common.responseMsg("-1|Product exists");
 						}
 					}
-					msSQL.ExecuteSql(sql);
-					msSQL.CloseConnection();
+					msCloud.ExecuteSql(sql);
+					msCloud.CloseConnection();
 				}
 				Common.responseMsg("0");//成功返回
 			}
@@ -162,7 +162,7 @@ namespace EldaDex.Net.Web
 				StringBuilder sb = new StringBuilder(SiteHelper.readTP("admin_product_marketing", action));
 				#region 执行操作部分
 				String at = query["at"];
-				MsSQL msSQL = new MsSQL(SiteHelper.mCode());
+				MsSQL msCloud = new MsSQL(SiteHelper.mCode());
 				if (HttpContext.Current.Request.HttpMethod == "POST")
 				{
 					String sql = String.Empty;
@@ -340,9 +340,9 @@ namespace EldaDex.Net.Web
 					#endregion
 					if (sql != "")
 					{
-						msSQL.OpenConnection(SiteHelper.connString());
-						msSQL.ExecuteSql(sql);
-						msSQL.CloseConnection();
+						msCloud.OpenConnection(SiteHelper.connString());
+						msCloud.ExecuteSql(sql);
+						msCloud.CloseConnection();
 					}
 					Common.responseMsg("0");//成功返回
 
@@ -358,17 +358,17 @@ namespace EldaDex.Net.Web
 						if (pid != "0")
 						{
 							String reply = "0";
-							msSQL.OpenConnection(SiteHelper.connString());
-							if (msSQL.SingleColValue("select sid from [service_list] where pid=" + pid) != null)
+							msCloud.OpenConnection(SiteHelper.connString());
+							if (msCloud.SingleColValue("select sid from [service_list] where pid=" + pid) != null)
 							{
 								reply = "-1|This product has been related to user services, please clear the services before delete";
 							}
 							else
 							{
-								msSQL.ExecuteSql("delete from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where [product_list].pgid=[product_group].pgid)");
-								InsertTrackerLog(userID, "0", "Remove Product[#" + pid + "]", msSQL);
+								msCloud.ExecuteSql("delete from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where [product_list].pgid=[product_group].pgid)");
+								InsertTrackerLog(userID, "0", "Remove Product[#" + pid + "]", msCloud);
 							}
-							msSQL.CloseConnection();
+							msCloud.CloseConnection();
 							Common.responseMsg(reply);
 						}
 					}
@@ -378,12 +378,12 @@ namespace EldaDex.Net.Web
 					{
 						if (pid != "0")
 						{
-							msSQL.OpenConnection(SiteHelper.connString());
-							pgid = msSQL.SingleColValue("select pgid from [product_list] where pid=" + pid);
-							msSQL.ExecuteSql("insert into [product_list] (pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig) select pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where pgid=" + pgid + ") where pgid=" + pgid);
-							pid = msSQL.SingleColValue("select top 1 pid from [product_list] where pgid=" + pgid + " order by pid desc");
-							msSQL.ExecuteSql("update [product_list] set pname=pname+' [Copy]' where pid=" + pid);
-							msSQL.CloseConnection();
+							msCloud.OpenConnection(SiteHelper.connString());
+							pgid = msCloud.SingleColValue("select pgid from [product_list] where pid=" + pid);
+							msCloud.ExecuteSql("insert into [product_list] (pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig) select pgid,pname,pdes,pstock,porder,phidden,pprice,pconfig,pupgrade,module,psconfig from [product_list] where pid=" + pid + ";update [product_group] set pcount=(select count(pid) from [product_list]  where pgid=" + pgid + ") where pgid=" + pgid);
+							pid = msCloud.SingleColValue("select top 1 pid from [product_list] where pgid=" + pgid + " order by pid desc");
+							msCloud.ExecuteSql("update [product_list] set pname=pname+' [Copy]' where pid=" + pid);
+							msCloud.CloseConnection();
 						}
 						Common.responseMsg("0|" + pid);
 					}
@@ -391,9 +391,9 @@ namespace EldaDex.Net.Web
 					#region 删除产品组
 					else if (at == "delpg" && pgid != "0")
 					{
-						msSQL.OpenConnection(SiteHelper.connString());
-						msSQL.ExecuteSql("delete from [product_group] where pgid=" + pgid);
-						msSQL.CloseConnection();
+						msCloud.OpenConnection(SiteHelper.connString());
+						msCloud.ExecuteSql("delete from [product_group] where pgid=" + pgid);
+						msCloud.CloseConnection();
 						Common.responseMsg("ok");
 					}
 					#endregion
@@ -456,8 +456,8 @@ namespace EldaDex.Net.Web
 					}
 					String direction = (query["oda"] == "desc" ? "desc" : "asc");
 
-					msSQL.OpenConnection(SiteHelper.connString());
-					int total = int.Parse(msSQL.SingleColValue("select count(pid) from [product_list] where " + filter));
+					msCloud.OpenConnection(SiteHelper.connString());
+					int total = int.Parse(msCloud.SingleColValue("select count(pid) from [product_list] where " + filter));
 					if (total > 0)
 					{
 						int pageSize = 10;
@@ -473,7 +473,7 @@ namespace EldaDex.Net.Web
 						{
 							page = pageCount;
 						}
-						SqlDataReader sdr = msSQL.ExecuteSqlRs(pageSize, page, "pid,pgid,pname,pstock,psales,porder,phidden", "product_list", filter, "pid", order, direction);
+						SqlDataReader sdr = msCloud.ExecuteSqlRs(pageSize, page, "pid,pgid,pname,pstock,psales,porder,phidden", "product_list", filter, "pid", order, direction);
 						while (sdr.Read())
 						{
 							String productId = sdr.GetInt32(0).ToString();
@@ -481,7 +481,7 @@ namespace EldaDex.Net.Web
 						}
 						sdr.Close();
 					}
-					msSQL.CloseConnection();
+					msCloud.CloseConnection();
 					sb.Replace("{$eldadex_list}", rows.ToString()).Replace("{$eldadex_tc}", total.ToString()).Replace("{$eldadex_pc}", pageCount.ToString()).Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&pgtype=" + ptype + "&pgid=" + pgid + "&pname=" + pname + "&phidden=" + phidden + "&order=" + order + "&oda=" + direction + "&page=$page", page, pageCount));
 				}
 				#endregion
