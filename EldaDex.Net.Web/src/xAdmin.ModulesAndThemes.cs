@@ -10,7 +10,7 @@ namespace EldaDex.Net.Web
 {
     public partial class xAdmin
     {
-        private static string RenderModulesPage(string action, string userId, NameValueCollection query, NameValueCollection form)
+        private static string RenderModulesPage(string moduleTag, string userId, NameValueCollection query, NameValueCollection form)
         {
             string moduleType = ((query["mt"] == null) ? "" : query["mt"]);
             MsSQL msSQL = new MsSQL(SiteHelper.mCode());
@@ -24,7 +24,7 @@ namespace EldaDex.Net.Web
             string at = ((query["at"] == null) ? "" : query["at"]);
             string subaction = ((query["subaction"] == null) ? "" : query["subaction"]);
             string where;
-            string updates;
+            string extData;
             string packageList;
             string reply;
             // Maps the module type to its sys_config ctype: payment is 1, plugin is 2, and product
@@ -99,9 +99,9 @@ namespace EldaDex.Net.Web
                     Common.responseMsg(reply);
                 }
             }
-            // Template key is action, an underscore, then the module type. An unknown type
+            // Template key is moduleTag, an underscore, then the module type. An unknown type
             // still loads a template but fills no placeholders.
-            stringBuilder = new StringBuilder(SiteHelper.readTP("admin_modules", action + "_" + moduleType));
+            stringBuilder = new StringBuilder(SiteHelper.readTP("admin_modules", moduleTag + "_" + moduleType));
             if (moduleType == "product")
             {
                 msSQL.OpenConnection(SiteHelper.connString());
@@ -141,50 +141,50 @@ namespace EldaDex.Net.Web
                     {
                         page = pageCount;
                     }
-                    SqlDataReader reader = msSQL.ExecuteSqlRs(pageSize, page, "cid,sname,cname,cstatus", "sys_config", where, "cid", "desc");
-                    while (reader.Read())
+                    SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs(pageSize, page, "cid,sname,cname,cstatus", "sys_config", where, "cid", "desc");
+                    while (sqlDataReader.Read())
                     {
                         // Column {2} (cname) fills both the ptype cell and the mbtn cell.
-                        list += string.Format("<tr id=\"tr{0}\"><td>{0}</td><td>{1}</td><td class=\"ct\" name=\"ptype\">{2}</td><td class=\"ct\" name=\"cstatus\">{3}</td><td class=\"ct\" name=\"mbtn\">{2}</td></tr>", reader.GetInt32(0).ToString(), reader.GetString(1), reader.GetString(2), reader.GetInt32(3).ToString());
+                        list += string.Format("<tr id=\"tr{0}\"><td>{0}</td><td>{1}</td><td class=\"ct\" name=\"ptype\">{2}</td><td class=\"ct\" name=\"cstatus\">{3}</td><td class=\"ct\" name=\"mbtn\">{2}</td></tr>", sqlDataReader.GetInt32(0).ToString(), sqlDataReader.GetString(1), sqlDataReader.GetString(2), sqlDataReader.GetInt32(3).ToString());
                     }
-                    reader.Close();
+                    sqlDataReader.Close();
                 }
                 // The row stores a remote and a local version per package type. The page gets "1"
                 // when they differ and "0" when they match, including when both are absent.
-                updates = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
-                if (JSON.GetValue(updates, "module_product") != JSON.GetValue(updates, "local_module_product"))
+                extData = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
+                if (JSON.GetValue(extData, "module_product") != JSON.GetValue(extData, "local_module_product"))
                 {
-                    updates = "1";
+                    extData = "1";
                 }
                 else
                 {
-                    updates = "0";
+                    extData = "0";
                 }
                 msSQL.CloseConnection();
                 packageList = ListPackageFolders("modules/product");
-                stringBuilder.Replace("{$eldadex_list}", list).Replace("{$eldadex_updates}", updates).Replace("{$eldadex_tc}", total.ToString())
+                stringBuilder.Replace("{$eldadex_list}", list).Replace("{$eldadex_updates}", extData).Replace("{$eldadex_tc}", total.ToString())
                     .Replace("{$eldadex_pc}", pageCount.ToString())
-                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&cname=" + cname + "&mt=" + moduleType + "&page=$page", page, pageCount))
+                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + moduleTag + "&cname=" + cname + "&mt=" + moduleType + "&page=$page", page, pageCount))
                     .Replace("{$eldadex_moduleList}", packageList);
             }
             else if (moduleType == "payment")
             {
                 msSQL.OpenConnection(SiteHelper.connString());
-                SqlDataReader reader = msSQL.ExecuteSqlRs("select cid,sname,cname,cvalue,cstatus,corder,extfield2 from [sys_config] where ctype=" + ctype + " order by corder asc,cid desc");
-                list = JSON.SqlDataReaderToJson(reader);
-                reader.Close();
-                updates = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
-                if (JSON.GetValue(updates, "module_payment") != JSON.GetValue(updates, "local_module_payment"))
+                SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select cid,sname,cname,cvalue,cstatus,corder,extfield2 from [sys_config] where ctype=" + ctype + " order by corder asc,cid desc");
+                list = JSON.SqlDataReaderToJson(sqlDataReader);
+                sqlDataReader.Close();
+                extData = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
+                if (JSON.GetValue(extData, "module_payment") != JSON.GetValue(extData, "local_module_payment"))
                 {
-                    updates = "1";
+                    extData = "1";
                 }
                 else
                 {
-                    updates = "0";
+                    extData = "0";
                 }
                 msSQL.CloseConnection();
                 packageList = ListPackageFolders("modules/payment");
-                stringBuilder.Replace("{$eldadex_paymentList}", list).Replace("{$eldadex_moduleList}", packageList).Replace("{$eldadex_updates}", updates);
+                stringBuilder.Replace("{$eldadex_paymentList}", list).Replace("{$eldadex_moduleList}", packageList).Replace("{$eldadex_updates}", extData);
             }
             else if (moduleType == "plugin")
             {
@@ -210,27 +210,27 @@ namespace EldaDex.Net.Web
                     {
                         page = pageCount;
                     }
-                    SqlDataReader reader = msSQL.ExecuteSqlRs(pageSize, page, "cid,sname,cstatus,corder", "sys_config", where, "cid", "corder", "asc,cid desc");
-                    while (reader.Read())
+                    SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs(pageSize, page, "cid,sname,cstatus,corder", "sys_config", where, "cid", "corder", "asc,cid desc");
+                    while (sqlDataReader.Read())
                     {
-                        list += string.Format("<tr id=\"tr{0}\"><td class=\"ct\" name=\"id\">{0}</td><td>{1}</td><td class=\"ct\" name=\"status\">{2}</td><td class=\"ct\" name=\"order\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>", reader.GetInt32(0).ToString(), reader.GetString(1), reader.GetInt32(2).ToString(), reader.GetInt32(3).ToString());
+                        list += string.Format("<tr id=\"tr{0}\"><td class=\"ct\" name=\"id\">{0}</td><td>{1}</td><td class=\"ct\" name=\"status\">{2}</td><td class=\"ct\" name=\"order\">{3}</td><td class=\"ct\" name=\"mbtn\"></td></tr>", sqlDataReader.GetInt32(0).ToString(), sqlDataReader.GetString(1), sqlDataReader.GetInt32(2).ToString(), sqlDataReader.GetInt32(3).ToString());
                     }
-                    reader.Close();
+                    sqlDataReader.Close();
                 }
-                updates = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
-                if (JSON.GetValue(updates, "js_plugin") != JSON.GetValue(updates, "local_js_plugin"))
+                extData = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
+                if (JSON.GetValue(extData, "js_plugin") != JSON.GetValue(extData, "local_js_plugin"))
                 {
-                    updates = "1";
+                    extData = "1";
                 }
                 else
                 {
-                    updates = "0";
+                    extData = "0";
                 }
                 msSQL.CloseConnection();
                 packageList = ListPackageFolders("js_plugin");
-                stringBuilder.Replace("{$eldadex_list}", list).Replace("{$eldadex_moduleList}", packageList).Replace("{$eldadex_updates}", updates).Replace("{$eldadex_tc}", total.ToString())
+                stringBuilder.Replace("{$eldadex_list}", list).Replace("{$eldadex_moduleList}", packageList).Replace("{$eldadex_updates}", extData).Replace("{$eldadex_tc}", total.ToString())
                     .Replace("{$eldadex_pc}", pageCount.ToString())
-                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&&mt=" + moduleType + "&page=$page", page, pageCount));
+                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + moduleTag + "&&mt=" + moduleType + "&page=$page", page, pageCount));
                 string uploadAction = "js_plugin";
                 stringBuilder.Replace("{$eldadex_upload_action}", uploadAction).Replace("{$eldadex_dir_prefix}", SiteHelper.getUploadConfig(uploadAction, "prefix")).Replace("{$eldadex_file_exts}", SiteHelper.getUploadConfig(uploadAction, "exts"));
             }
@@ -275,7 +275,7 @@ namespace EldaDex.Net.Web
             return JSON.Serialize(folders);
         }
 
-        private static string RenderBackendThemes(string action, NameValueCollection query, NameValueCollection form)
+        private static string RenderBackendThemes(string moduleTag, NameValueCollection query, NameValueCollection form)
         {
             MsSQL msSQL = new MsSQL(SiteHelper.mCode());
             string ctype = "4";
@@ -329,30 +329,30 @@ namespace EldaDex.Net.Web
                 }
                 else
                 {
-                    stringBuilder = new StringBuilder(SiteHelper.readTP("admin_theme", action));
+                    stringBuilder = new StringBuilder(SiteHelper.readTP("admin_theme", moduleTag));
                     string uploadAction = "btheme";
                     msSQL.OpenConnection(SiteHelper.connString());
-                    SqlDataReader reader = msSQL.ExecuteSqlRs("select cid,sname,cname,cvalue,cdes,cstatus,extfield1,extfield2,corder from [sys_config] where ctype=" + ctype + " order by corder asc");
-                    string themeList = JSON.SqlDataReaderToJson(reader);
-                    reader.Close();
-                    string updates = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
-                    if (JSON.GetValue(updates, uploadAction) != JSON.GetValue(updates, "local_" + uploadAction))
+                    SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select cid,sname,cname,cvalue,cdes,cstatus,extfield1,extfield2,corder from [sys_config] where ctype=" + ctype + " order by corder asc");
+                    string themeList = JSON.SqlDataReaderToJson(sqlDataReader);
+                    sqlDataReader.Close();
+                    string value = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
+                    if (JSON.GetValue(value, uploadAction) != JSON.GetValue(value, "local_" + uploadAction))
                     {
-                        updates = "1";
+                        value = "1";
                     }
                     else
                     {
-                        updates = "0";
+                        value = "0";
                     }
                     msSQL.CloseConnection();
-                    stringBuilder.Replace("{$eldadex_themeList}", themeList).Replace("{$eldadex_updates}", updates);
+                    stringBuilder.Replace("{$eldadex_themeList}", themeList).Replace("{$eldadex_updates}", value);
                     stringBuilder.Replace("{$eldadex_upload_action}", uploadAction).Replace("{$eldadex_dir_prefix}", SiteHelper.getUploadConfig(uploadAction, "prefix")).Replace("{$eldadex_file_exts}", SiteHelper.getUploadConfig(uploadAction, "exts"));
                 }
             }
             return stringBuilder.ToString();
         }
 
-        private static string RenderFrontendThemes(string action, NameValueCollection query, NameValueCollection form)
+        private static string RenderFrontendThemes(string moduleTag, NameValueCollection query, NameValueCollection form)
         {
             MsSQL msSQL = new MsSQL(SiteHelper.mCode());
             string ctype = "10";
@@ -415,31 +415,31 @@ namespace EldaDex.Net.Web
                 }
                 else
                 {
-                    stringBuilder = new StringBuilder(SiteHelper.readTP("admin_theme", action));
+                    stringBuilder = new StringBuilder(SiteHelper.readTP("admin_theme", moduleTag));
                     string uploadAction = "ftheme";
                     msSQL.OpenConnection(SiteHelper.connString());
                     // Frontend themes are listed in cid order, while backend themes use corder.
-                    SqlDataReader reader = msSQL.ExecuteSqlRs("select cid,sname,cname,cvalue,cdes,cstatus,extfield2 from [sys_config] where ctype=" + ctype + " order by cid asc");
-                    string themeList = JSON.SqlDataReaderToJson(reader);
-                    reader.Close();
-                    string updates = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
-                    if (JSON.GetValue(updates, uploadAction) != JSON.GetValue(updates, "local_" + uploadAction))
+                    SqlDataReader sqlDataReader = msSQL.ExecuteSqlRs("select cid,sname,cname,cvalue,cdes,cstatus,extfield2 from [sys_config] where ctype=" + ctype + " order by cid asc");
+                    string themeList = JSON.SqlDataReaderToJson(sqlDataReader);
+                    sqlDataReader.Close();
+                    string value = msSQL.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
+                    if (JSON.GetValue(value, uploadAction) != JSON.GetValue(value, "local_" + uploadAction))
                     {
-                        updates = "1";
+                        value = "1";
                     }
                     else
                     {
-                        updates = "0";
+                        value = "0";
                     }
                     msSQL.CloseConnection();
-                    stringBuilder.Replace("{$eldadex_themeList}", themeList).Replace("{$eldadex_updates}", updates);
+                    stringBuilder.Replace("{$eldadex_themeList}", themeList).Replace("{$eldadex_updates}", value);
                     stringBuilder.Replace("{$eldadex_upload_action}", uploadAction).Replace("{$eldadex_dir_prefix}", SiteHelper.getUploadConfig(uploadAction, "prefix")).Replace("{$eldadex_file_exts}", SiteHelper.getUploadConfig(uploadAction, "exts"));
                 }
             }
             return stringBuilder.ToString();
         }
 
-        private static void ProcessMarketRequest(string action, NameValueCollection query, NameValueCollection form)
+        private static void ProcessMarketRequest(string moduleTag, NameValueCollection query, NameValueCollection form)
         {
             string subaction = ((query["subaction"] == null) ? "" : query["subaction"]);
             string type = (Common.IsNum(query["type"]) ? query["type"] : "1");
