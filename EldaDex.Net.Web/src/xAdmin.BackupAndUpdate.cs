@@ -17,7 +17,7 @@ namespace EldaDex.Net.Web
 
         #region System Backup
 
-        private static string BuildBackupPage(string content, NameValueCollection action, NameValueCollection setting)
+        private static string BuildBackupPage(string action, NameValueCollection query, NameValueCollection form)
         {
             string backup_path = WebConfigurationManager.AppSettings["Backup_Path"] == null ? "" : WebConfigurationManager.AppSettings["Backup_Path"];
             if (backup_path == "")
@@ -34,11 +34,11 @@ namespace EldaDex.Net.Web
             {
                 Directory.CreateDirectory(wsBackPath);
             }
-            string mAction = action["at"] == null ? "" : action["at"];
-            string BackType = action["bt"] == "system" ? "system" : "database";
-            StringBuilder R = null;
+            string at = query["at"] == null ? "" : query["at"];
+            string BackType = query["bt"] == "system" ? "system" : "database";
+            StringBuilder sb = null;
             string fileName = string.Empty;
-            if (mAction == "add")
+            if (at == "add")
             {
                 string retMsg = "0";
                 try
@@ -71,15 +71,15 @@ namespace EldaDex.Net.Web
                         }
                     }
                 }
-                catch (Exception errMsg)
+                catch (Exception ex)
                 {
-                    retMsg = errMsg.Message;
+                    retMsg = ex.Message;
                 }
                 Common.responseMsg(retMsg);
             }
-            else if (mAction == "del")
+            else if (at == "del")
             {
-                fileName = Common.ConvertString(action["fname"]).Replace("/", "").Replace("..", "");
+                fileName = Common.ConvertString(query["fname"]).Replace("/", "").Replace("..", "");
                 if (BackType == "system")
                 {
                     fileName = wsBackPath + fileName + ".zip.cs";
@@ -96,23 +96,23 @@ namespace EldaDex.Net.Web
                         File.Delete(fileName);
                     }
                 }
-                catch (Exception errMsg)
+                catch (Exception ex)
                 {
-                    retMsg = errMsg.Message;
+                    retMsg = ex.Message;
                 }
                 Common.responseMsg(retMsg);
             }
-            else if (mAction == "setting")
+            else if (at == "setting")
             {
                 MsSQL oDB = new MsSQL(SiteHelper.mCode());
                 oDB.OpenConnection(SiteHelper.connString());
-                oDB.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(setting)).Replace("&quot;", "\"").Replace("'", "''") + "' where cname='backup_setting' and ctype=5");
+                oDB.ExecuteSql("update [sys_config] set cconfig='" + Common.ConvertString(JSON.Serialize(form)).Replace("&quot;", "\"").Replace("'", "''") + "' where cname='backup_setting' and ctype=5");
                 oDB.CloseConnection();
                 Common.responseMsg("0");
             }
             else
             {
-                R = new StringBuilder(SiteHelper.readTP("admin_system", content));
+                sb = new StringBuilder(SiteHelper.readTP("admin_system", action));
                 string dbTRList = string.Empty;
                 string tmpFileName = string.Empty;
                 DirectoryInfo di = new DirectoryInfo(dbBackPath);
@@ -126,7 +126,7 @@ namespace EldaDex.Net.Web
                         rFile.CreationTime.ToString("HH:mm:ss"),
                         (Double.Parse(rFile.Length.ToString()) / 1024 / 1024).ToString("0.00"));
                 }
-                R.Replace("{$eldadex_dblist}", dbTRList);
+                sb.Replace("{$eldadex_dblist}", dbTRList);
                 dbTRList = "";
                 di = new DirectoryInfo(wsBackPath);
                 foreach (FileInfo rFile in di.GetFiles("*_*.zip.cs"))
@@ -139,79 +139,79 @@ namespace EldaDex.Net.Web
                         rFile.CreationTime.ToString("HH:mm:ss"),
                         (Double.Parse(rFile.Length.ToString()) / 1024 / 1024).ToString("0.00"));
                 }
-                R.Replace("{$eldadex_wslist}", dbTRList);
+                sb.Replace("{$eldadex_wslist}", dbTRList);
             }
 
-            return R.ToString();
+            return sb.ToString();
         }
         #endregion
 
         #region Auto Update
 
-        private static string HandleUpdateAction(string content, NameValueCollection action, NameValueCollection setting)
+        private static string HandleUpdateAction(string action, NameValueCollection query, NameValueCollection form)
         {
-            StringBuilder R = new StringBuilder(SiteHelper.readTP("admin_system", content));
+            StringBuilder sb = new StringBuilder(SiteHelper.readTP("admin_system", action));
 
-            string mAction = action["at"] == null ? "" : action["at"];
+            string at = query["at"] == null ? "" : query["at"];
             string retMsg = string.Empty;
-            if (mAction == "check")
+            if (at == "check")
             {
                 retMsg = "{\"mtime\":\"\",\"mversion\":\"3.1.3\",\"mconfig\":\"\",\"error\":\"\"}";
-                NameValueCollection tNVC = new NameValueCollection();
-                tNVC["currentBuild"] = SiteHelper.CoreVersion.ToString("yyyyMMddHHmm");
-                tNVC["newBuild"] = JSON.GetValue(retMsg, "mtime");
-                if (tNVC["newBuild"] != "")
+                NameValueCollection versionInfo = new NameValueCollection();
+                versionInfo["currentBuild"] = SiteHelper.CoreVersion.ToString("yyyyMMddHHmm");
+                versionInfo["newBuild"] = JSON.GetValue(retMsg, "mtime");
+                if (versionInfo["newBuild"] != "")
                 {
-                    tNVC["newBuild"] = DateTime.Parse(tNVC["newBuild"]).ToString("yyyyMMddHHmm");
+                    versionInfo["newBuild"] = DateTime.Parse(versionInfo["newBuild"]).ToString("yyyyMMddHHmm");
                 } else {
-                    tNVC["newBuild"] = tNVC["currentBuild"];
+                    versionInfo["newBuild"] = versionInfo["currentBuild"];
                 }
-                tNVC["newVersion"] = JSON.GetValue(retMsg, "mversion");
-                tNVC["updateMsg"] = Common.UnConvertString(JSON.GetValue(retMsg, "mconfig"));
-                tNVC["errorMsg"] = JSON.GetValue(retMsg, "error");
-                Common.responseMsg(JSON.Serialize(tNVC));
+                versionInfo["newVersion"] = JSON.GetValue(retMsg, "mversion");
+                versionInfo["updateMsg"] = Common.UnConvertString(JSON.GetValue(retMsg, "mconfig"));
+                versionInfo["errorMsg"] = JSON.GetValue(retMsg, "error");
+                Common.responseMsg(JSON.Serialize(versionInfo));
             }
-            else if (mAction == "clear_update_tips")
+            else if (at == "clear_update_tips")
             {
                 MsSQL oDB = new MsSQL(SiteHelper.mCode());
                 oDB.OpenConnection(SiteHelper.connString());
-                string tmpContent = oDB.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
-                if (!string.IsNullOrEmpty(tmpContent))
+                string updateData = oDB.SingleColValue("select cconfig from [sys_config] where cname='sys_check_update' and ctype=0");
+                if (!string.IsNullOrEmpty(updateData))
                 {
-                    Hashtable tmpHT = (Hashtable)JSON.Deserialize(tmpContent);
-                    tmpHT["local_system"] = tmpHT["system"];
-                    tmpContent = JSON.Serialize(tmpHT);
-                    oDB.ExecuteSql("update [sys_config] set cconfig='" + tmpContent.Replace("'", "''") + "' where cname='sys_check_update' and ctype=0");
+                    Hashtable updateInfo = (Hashtable)JSON.Deserialize(updateData);
+                    updateInfo["local_system"] = updateInfo["system"];
+                    updateData = JSON.Serialize(updateInfo);
+                    oDB.ExecuteSql("update [sys_config] set cconfig='" + updateData.Replace("'", "''") + "' where cname='sys_check_update' and ctype=0");
                 }
                 oDB.CloseConnection();
                 SiteHelper.readConfig("update");
                 Common.responseMsg("0");
             }
 
-            return R.ToString();
+            return sb.ToString();
         }
 
-        private static string NotAvailable(string content, NameValueCollection action)
+        private static string NotAvailable(string action, NameValueCollection parameters)
         {
             return "{\"status\":\"error\",\"msg\":\"Not available\"}";
         }
 
-        private static void ImportPackage(string mType, string fileURL, string mPath)
+        private static void ImportPackage(string packageKey, string fileURL, string mtag)
         {
-            string tmpFile = SiteHelper.getUploadConfig("get_temp_dir", "prefix") + mType + "_" + Common.RandomString(2) + fileURL.Substring(fileURL.LastIndexOf("."));
+            string tmpFile = SiteHelper.getUploadConfig("get_temp_dir", "prefix") + packageKey + "_" + Common.RandomString(2) + fileURL.Substring(fileURL.LastIndexOf("."));
             tmpFile = HttpContext.Current.Server.MapPath(tmpFile);
 
-            Networks NW = new Networks(SiteHelper.mCode());
-            string retMsg = NW.DownFile(fileURL, tmpFile);
+            Networks networks = new Networks(SiteHelper.mCode());
+            string retMsg = networks.DownFile(fileURL, tmpFile);
             if (retMsg != "ok")
             {
                 SiteHelper.responseMsg(retMsg, true, null);
             }
 
             string tmpPath = "/";
-            if (",system,js_plugin,module_payment,module_product,".IndexOf("," + mType + ",") < 0)
+            if (",system,js_plugin,module_payment,module_product,".IndexOf("," + packageKey + ",") < 0)
             {
-                tmpPath = SiteHelper.getUploadConfig(mType, "prefix") + mPath + "/";
+                tmpPath = SiteHelper.getUploadConfig(packageKey, "prefix") + mtag + "/";
             }
             tmpPath = HttpContext.Current.Server.MapPath(tmpPath);
             if (!Directory.Exists(tmpPath))
@@ -224,9 +224,9 @@ namespace EldaDex.Net.Web
                 FastZip fz = new FastZip();
                 fz.ExtractZip(tmpFile, tmpPath, "");
             }
-            catch (Exception errMsg)
+            catch (Exception ex)
             {
-                SiteHelper.responseMsg(errMsg.Message, true, null);
+                SiteHelper.responseMsg(ex.Message, true, null);
             }
 
             if (File.Exists(tmpFile))
@@ -236,13 +236,13 @@ namespace EldaDex.Net.Web
         }
         #endregion
         #region Tracker Log
-        private static void InsertTrackerLog(string rid, string sid, string tipmsg, MsSQL oDB)
+        private static void InsertTrackerLog(string uid, string sid, string message, MsSQL oDB)
         {
-            if (tipmsg.Length > 255)
+            if (message.Length > 255)
             {
-                tipmsg = tipmsg.Substring(0, 255);
+                message = message.Substring(0, 255);
             }
-            oDB.ExecuteSql("insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + rid + "," + sid + ",'" + HttpContext.Current.Request.UserHostAddress + "','" + tipmsg.Replace("'", "''") + "'," + Common.convertTime2Int(DateTime.Now) + ")");
+            oDB.ExecuteSql("insert into [is_tracker_list] (uid,sid,tip,tdes,ttime) values (" + uid + "," + sid + ",'" + HttpContext.Current.Request.UserHostAddress + "','" + message.Replace("'", "''") + "'," + Common.convertTime2Int(DateTime.Now) + ")");
         }
         #endregion
     }

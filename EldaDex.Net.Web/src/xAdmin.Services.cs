@@ -15,9 +15,9 @@ namespace EldaDex.Net.Web
 {
     public partial class xAdmin
     {
-        private static string RenderServiceAdmin(string myCODE, string siteSid, NameValueCollection nameValue_GET, NameValueCollection nameValue_POST)
+        private static string RenderServiceAdmin(string action, string adminUid, NameValueCollection nameValue_GET, NameValueCollection nameValue_POST)
         {
-            StringBuilder sb_tpl = new StringBuilder(SiteHelper.readTP("admin_users", myCODE));
+            StringBuilder sb_tpl = new StringBuilder(SiteHelper.readTP("admin_users", action));
             string asid = nameValue_GET["sid"] == null ? "" : Common.ConvertString(nameValue_GET["sid"]);
             if (asid == "") asid = "0";
             if (!Regex.IsMatch(asid, "^[0-9,]+$")) asid = "0";
@@ -27,8 +27,8 @@ namespace EldaDex.Net.Web
             string guid = Common.IsNum(nameValue_GET["uid"]) ? "" + int.Parse(nameValue_GET["uid"]) : "0";
             string gpid = Common.IsNum(nameValue_GET["pid"]) ? "" + int.Parse(nameValue_GET["pid"]) : "0";
             string gssid = Common.IsNum(nameValue_GET["ssid"]) ? Common.ConvertString(nameValue_GET["ssid"]) : "0";
-            string atype = nameValue_GET["at"];
-            string gsids = string.Empty;
+            string at = nameValue_GET["at"];
+            string sql = string.Empty;
             string filter_stype = Common.IsNum(nameValue_GET["stype"]) ? "" + int.Parse(nameValue_GET["stype"]) : "0";
             string filter_sname = Common.ConvertString(nameValue_GET["sname"]);
             string filter_slabel = Common.ConvertString(nameValue_GET["slabel"]);
@@ -41,56 +41,56 @@ namespace EldaDex.Net.Web
             {
                 #region POST
 
-                if (atype == "ssc")
+                if (at == "ssc")
                 {
                     if (asid != "0")
                     {
-                        NameValueCollection nameValue_serviceConfig = new NameValueCollection();
+                        NameValueCollection serviceConfig = new NameValueCollection();
                         foreach (string key in nameValue_POST.AllKeys)
                         {
-                            nameValue_serviceConfig[key] = Common.ConvertString(nameValue_POST[key]);
+                            serviceConfig[key] = Common.ConvertString(nameValue_POST[key]);
                         }
-                        nameValue_serviceConfig.Remove("updateSubService");
+                        serviceConfig.Remove("updateSubService");
                         msn.OpenConnection(SiteHelper.connString());
-                        msn.ExecuteSql("update [service_list] set sconfig='" + JSON.Serialize(nameValue_serviceConfig) + "' where sid="+asid+";");
+                        msn.ExecuteSql("update [service_list] set sconfig='" + JSON.Serialize(serviceConfig) + "' where sid="+asid+";");
                         msn.CloseConnection();
                         if (nameValue_POST["updateSubService"] == "1")
                         {
-                            nameValue_serviceConfig["action"] = "update_service";
-                            nameValue_serviceConfig["userID"] = guid;
-                            nameValue_serviceConfig["productID"] = gpid;
-                            nameValue_serviceConfig["serviceID"] = asid;
-                            nameValue_serviceConfig["ssid"] = gssid;
-                            nameValue_serviceConfig["actionFrom"] = "admin";
+                            serviceConfig["action"] = "update_service";
+                            serviceConfig["userID"] = guid;
+                            serviceConfig["productID"] = gpid;
+                            serviceConfig["serviceID"] = asid;
+                            serviceConfig["ssid"] = gssid;
+                            serviceConfig["actionFrom"] = "admin";
 
-                            string uploadResult = xModules.Action("getModuleResponse", nameValue_serviceConfig);
-                            if (uploadResult != "0")
+                            string moduleReply = xModules.Action("getModuleResponse", serviceConfig);
+                            if (moduleReply != "0")
                             {
-                                if (!uploadResult.StartsWith("-1|"))
-                                    uploadResult = "-1|" + uploadResult;
-                                Common.responseMsg(uploadResult);
+                                if (!moduleReply.StartsWith("-1|"))
+                                    moduleReply = "-1|" + moduleReply;
+                                Common.responseMsg(moduleReply);
                             }
                         }
                     }
                     Common.responseMsg("0|-1");
                 }
-                else if (atype == "sconsumer")
+                else if (at == "sconsumer")
                 {
                     asid = Common.IsNum(nameValue_POST["sid"]) ? "" + int.Parse(nameValue_POST["sid"]) : "0";
                     guid = Common.IsNum(nameValue_POST["uid"]) ? "" + int.Parse(nameValue_POST["uid"]) : "0";
                     if (asid != "0" || guid != "0")
                     {
-                        gsids = "serviceid="+ asid;
+                        sql = "serviceid="+ asid;
                         if (guid != "0")
                         {
-                            gsids = "uid=" + guid;
+                            sql = "uid=" + guid;
                             asid = guid;
                         }
                         
-                        Hashtable CID_COST = new Hashtable();
+                        Hashtable cconfigTable = new Hashtable();
                         msn.OpenConnection(SiteHelper.connString());
-                        SqlDataReader sdr = msn.ExecuteSqlRs("select cid,amount,stime,etime,cconfig,ctime from [consumer_list] where " +gsids);
-                        gsids = string.Empty;
+                        SqlDataReader sdr = msn.ExecuteSqlRs("select cid,amount,stime,etime,cconfig,ctime from [consumer_list] where " +sql);
+                        sql = string.Empty;
                         while (sdr.Read())
                         {
                             string cid = "" + sdr.GetInt32(0);
@@ -100,34 +100,34 @@ namespace EldaDex.Net.Web
                             string ctime = Common.isDateTime(nameValue_POST["ctime" + cid]) ? "" + Common.convertTime2Int(DateTime.Parse(nameValue_POST["ctime" + cid])) : "" + sdr.GetInt32(5);
                             string cconfig = sdr.GetString(4);
 
-                            string ccost_render = Common.IsNum(nameValue_POST["reseller" + cid]) ? double.Parse(nameValue_POST["reseller" + cid]).ToString("0.00") : "0.00";
-                            string mcost_render = Common.IsNum(nameValue_POST["referral" + cid]) ? double.Parse(nameValue_POST["referral" + cid]).ToString("0.00") : "0.00";
+                            string resellerRevenue = Common.IsNum(nameValue_POST["reseller" + cid]) ? double.Parse(nameValue_POST["reseller" + cid]).ToString("0.00") : "0.00";
+                            string referralRevenue = Common.IsNum(nameValue_POST["referral" + cid]) ? double.Parse(nameValue_POST["referral" + cid]).ToString("0.00") : "0.00";
                             if (cconfig != "")
                             {
-                                CID_COST = (Hashtable)JSON.Deserialize(cconfig);
+                                cconfigTable = (Hashtable)JSON.Deserialize(cconfig);
                             }
                             else
                             {
-                                CID_COST = new Hashtable();
+                                cconfigTable = new Hashtable();
                             }
  
-                            CID_COST["reseller_revenue"] = ccost_render;
-                            if (double.Parse(ccost_render) <= 0)
+                            cconfigTable["reseller_revenue"] = resellerRevenue;
+                            if (double.Parse(resellerRevenue) <= 0)
                             {
-                                CID_COST.Remove("reseller_revenue");
+                                cconfigTable.Remove("reseller_revenue");
                             }
-                            CID_COST["referral_revenue"] = mcost_render;
-                            if (double.Parse(mcost_render) <= 0)
+                            cconfigTable["referral_revenue"] = referralRevenue;
+                            if (double.Parse(referralRevenue) <= 0)
                             {
-                                CID_COST.Remove("referral_revenue");
+                                cconfigTable.Remove("referral_revenue");
                             }
-                            cconfig = CID_COST.Count > 0 ? JSON.Serialize(CID_COST) : "";
+                            cconfig = cconfigTable.Count > 0 ? JSON.Serialize(cconfigTable) : "";
 
-                            gsids += "update [consumer_list] set amount=" + amount + ",stime=" + stime + ",etime=" + etime + ",cconfig='" + cconfig + "',ctime=" + ctime + " where cid=" + cid + ";";
+                            sql += "update [consumer_list] set amount=" + amount + ",stime=" + stime + ",etime=" + etime + ",cconfig='" + cconfig + "',ctime=" + ctime + " where cid=" + cid + ";";
                         }
                         sdr.Close();
-                        if (gsids != string.Empty)
-                            msn.ExecuteSql(gsids);
+                        if (sql != string.Empty)
+                            msn.ExecuteSql(sql);
                         msn.CloseConnection();
                         Common.responseMsg("0|" + asid);
                     }
@@ -148,16 +148,16 @@ namespace EldaDex.Net.Web
                         string gstrial = Common.IsNum(nameValue_POST["strial"]) ? "" + int.Parse(nameValue_POST["strial"]) : "0";
                         string autorenew = nameValue_POST["autorenew"] == "0" ? "0" : "1";
                         string gchecktime = Common.IsNum(nameValue_POST["checktime"]) ? "" + int.Parse(nameValue_POST["checktime"]) : DateTime.Now.ToString("yyyyMMdd");
-                        string cc = nameValue_POST["ctime"];
-                        string cs = nameValue_POST["stime"];
-                        string ce = nameValue_POST["etime"];
-                        if (!Common.isDateTime(cc) || !Common.isDateTime(cs) || !Common.isDateTime(ce))
+                        string createTime = nameValue_POST["ctime"];
+                        string startTime = nameValue_POST["stime"];
+                        string endTime = nameValue_POST["etime"];
+                        if (!Common.isDateTime(createTime) || !Common.isDateTime(startTime) || !Common.isDateTime(endTime))
                         {
                             SiteHelper.responseMsg("Create, start or termination time format is incorrect", true);
                         }
-                        cc = "" + Common.convertTime2Int(DateTime.Parse(cc));
-                        cs = "" + Common.convertTime2Int(DateTime.Parse(cs));
-                        ce = "" + Common.convertTime2Int(DateTime.Parse(ce));
+                        createTime = "" + Common.convertTime2Int(DateTime.Parse(createTime));
+                        startTime = "" + Common.convertTime2Int(DateTime.Parse(startTime));
+                        endTime = "" + Common.convertTime2Int(DateTime.Parse(endTime));
 
                         string gslabel = Common.ConvertString(nameValue_POST["slabel"]);
                         string gsulabel = Common.ConvertString(nameValue_POST["sulabel"]);
@@ -178,59 +178,59 @@ namespace EldaDex.Net.Web
                         }
 
                         msn.OpenConnection(SiteHelper.connString());
-                        string OLD_GUID = guid;
-                        string OLD_GPID = gpid;
-                        string OLD_SSID = gssid;
-                        string OLD_SCONFIG = "";
+                        string oldUid = guid;
+                        string oldPid = gpid;
+                        string oldSsid = gssid;
+                        string oldSconfig = "";
                         SqlDataReader sdr = msn.ExecuteSqlRs("select uid,pid,stype,ssid,sconfig from [service_list] where sid=" + asid);
                         if (sdr.Read())
                         {
-                            OLD_GUID = "" + sdr.GetInt32(0);
-                            OLD_GPID = "" + sdr.GetInt32(1);
+                            oldUid = "" + sdr.GetInt32(0);
+                            oldPid = "" + sdr.GetInt32(1);
                             filter_stype = "" + sdr.GetInt32(2);
-                            OLD_SSID = "" + sdr.GetInt32(3);
-                            OLD_SCONFIG = sdr.GetString(4);
+                            oldSsid = "" + sdr.GetInt32(3);
+                            oldSconfig = sdr.GetString(4);
                         }
                         sdr.Close();
 
-                        gsids = "update [service_list] set uid=" + guid + ",pid=" + gpid + ",ssid=" + gnewssid + ",sfprice=" + gsfprice + ",sprice=" + gsprice + ",spmothod=" + gspmothod + ",spcycle=" + gspcycle
-                            + ",ctime=" + cc + ",stime=" + cs + ",sstatus=" + gsstatus + ",autorenew=" + autorenew + ",etime=" + ce + ",sdes='" + gsdes + "',sname='" + gsname + "',checktime=" + gchecktime + ",strial=" + gstrial
+                        sql = "update [service_list] set uid=" + guid + ",pid=" + gpid + ",ssid=" + gnewssid + ",sfprice=" + gsfprice + ",sprice=" + gsprice + ",spmothod=" + gspmothod + ",spcycle=" + gspcycle
+                            + ",ctime=" + createTime + ",stime=" + startTime + ",sstatus=" + gsstatus + ",autorenew=" + autorenew + ",etime=" + endTime + ",sdes='" + gsdes + "',sname='" + gsname + "',checktime=" + gchecktime + ",strial=" + gstrial
                             + ",slabel='" + gslabel + "',ssetting='" + JSON.Serialize(service_setting) + "',sulabel='" + gsulabel + "' where sid=" + asid + ";";
 
-                        if (OLD_GUID != guid)
+                        if (oldUid != guid)
                         {
-                            gsids += "update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + OLD_GUID + ") where uid=" + OLD_GUID + ";update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + guid + ") where uid=" + guid + ";";
+                            sql += "update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + oldUid + ") where uid=" + oldUid + ";update [user_list] set vcount=(select count(sid) from [service_list] where uid=" + guid + ") where uid=" + guid + ";";
                         }
-                        if (OLD_GPID != gpid)
+                        if (oldPid != gpid)
                         {
-                            gsids += "update [product_list] set psales=(select count(sid) from [service_list] where pid=" + OLD_GPID + ") where pid=" + OLD_GPID + ";update [product_list] set psales=(select count(sid) from [service_list] where pid=" + gpid + ") where pid=" + gpid + ";update [consumer_list] set pid="+gpid+" where serviceid=" + asid + ";";
+                            sql += "update [product_list] set psales=(select count(sid) from [service_list] where pid=" + oldPid + ") where pid=" + oldPid + ";update [product_list] set psales=(select count(sid) from [service_list] where pid=" + gpid + ") where pid=" + gpid + ";update [consumer_list] set pid="+gpid+" where serviceid=" + asid + ";";
                         }
-                        msn.ExecuteSql(gsids);
+                        msn.ExecuteSql(sql);
                         string outUserData = Ajax.getAjax("user", guid, false, false, false, "", "", "module", msn);
                         msn.CloseConnection();
                         if (nameValue_POST["updatess"] == "1")
                         {
                             NameValueCollection service_parameter = new NameValueCollection();
                             service_parameter["action"] = "update_service";
-                            service_parameter["userID"] = OLD_GUID;
+                            service_parameter["userID"] = oldUid;
                             service_parameter["productID"] = gpid;
                             service_parameter["serviceID"] = asid;
-                            service_parameter["ssid"] = OLD_SSID;
+                            service_parameter["ssid"] = oldSsid;
                             service_parameter["userData"] = outUserData;
-                            if(OLD_GUID != guid)
+                            if(oldUid != guid)
                                 service_parameter["newUserID"] = guid;
-                            if (OLD_SSID != gnewssid)
+                            if (oldSsid != gnewssid)
                                 service_parameter["newssid"] = gnewssid;
                             service_parameter["serviceStatus"] = gsstatus; //强制修改交货状态 
-                            service_parameter["serviceConfig"] = OLD_SCONFIG;
+                            service_parameter["serviceConfig"] = oldSconfig;
                             service_parameter["actionFrom"] = "admin";
-                            string uploadResult = xModules.Action("getModuleResponse", service_parameter);
-                            if (uploadResult != "0")
+                            string moduleReply = xModules.Action("getModuleResponse", service_parameter);
+                            if (moduleReply != "0")
                             {
-                                if (!uploadResult.StartsWith("-1|"))
-                                    uploadResult = "-1|" + uploadResult;
-                                if (uploadResult != "-1|The current operation is not allowed")
-                                    Common.responseMsg(uploadResult);
+                                if (!moduleReply.StartsWith("-1|"))
+                                    moduleReply = "-1|" + moduleReply;
+                                if (moduleReply != "-1|The current operation is not allowed")
+                                    Common.responseMsg(moduleReply);
                             }
                         }
                     }
@@ -243,33 +243,33 @@ namespace EldaDex.Net.Web
             {
                 guid = Common.IsNum(nameValue_GET["uid"]) ? ""+int.Parse(nameValue_GET["uid"]) : "0";
                 gpid = Common.IsNum(nameValue_GET["pid"]) ? ""+int.Parse(nameValue_GET["pid"]) : "0";
-                if (atype == "del")
+                if (at == "del")
                 {
                     #region 删除服务
 
-                    NameValueCollection delServiceNameValue = new NameValueCollection();
+                    NameValueCollection delParameters = new NameValueCollection();
                     gssid = Common.IsNum(nameValue_GET["ssid"]) ? ""+int.Parse(nameValue_GET["ssid"]) : "0";
-                    string delSSC = nameValue_GET["unrb"] == "true" ? "0" : "1";
-                    string df = nameValue_GET["forcedelete"] == "true" ? "1" : "0";
-                    delServiceNameValue["serviceid"] = asid;
-                    delServiceNameValue["returnBalance"] = delSSC;
-                    delServiceNameValue["forceDelete"] = df;
-                    delServiceNameValue["logDes"] = "Remove Service[#" + asid + "], Operator:#" + siteSid;
+                    string returnBalance = nameValue_GET["unrb"] == "true" ? "0" : "1";
+                    string forceDelete = nameValue_GET["forcedelete"] == "true" ? "1" : "0";
+                    delParameters["serviceid"] = asid;
+                    delParameters["returnBalance"] = returnBalance;
+                    delParameters["forceDelete"] = forceDelete;
+                    delParameters["logDes"] = "Remove Service[#" + asid + "], Operator:#" + adminUid;
                     msn.OpenConnection(SiteHelper.connString());
                     filter_sname = msn.SingleColValue("select sname from [service_list] where sid=" + asid);
-                    InsertTrackerLog(siteSid, asid, "Remove Service[#" + asid + "] \"" + filter_sname + "\"", msn);
+                    InsertTrackerLog(adminUid, asid, "Remove Service[#" + asid + "] \"" + filter_sname + "\"", msn);
                     msn.CloseConnection();
-                    Common.responseMsg(xService.Action("del", delServiceNameValue));
+                    Common.responseMsg(xService.Action("del", delParameters));
                     #endregion
                 }
-                else if (atype == "service_config")
+                else if (at == "service_config")
                 {
                     #region 获取配置选项
 
                     NameValueCollection getConfigParameter = new NameValueCollection();
                     getConfigParameter["action"] = "admin_service_config";
                     getConfigParameter["productID"] = gpid;
-                    getConfigParameter["userID"] = siteSid;
+                    getConfigParameter["userID"] = adminUid;
                     string responseText = xModules.Action("getModuleResponse", getConfigParameter);
                     if (responseText.StartsWith("-1|"))
                     {
@@ -280,9 +280,9 @@ namespace EldaDex.Net.Web
                     #endregion
                 }
 
-                StringBuilder sb_list = new StringBuilder();
+                StringBuilder rows = new StringBuilder();
                 int page = Common.IsNum(nameValue_GET["page"]) ? int.Parse(nameValue_GET["page"]) : 1;
-                gsids = "1=1";
+                sql = "1=1";
                 string gspmothod = Common.IsNum(nameValue_GET["spmothod"]) ? "" + int.Parse(nameValue_GET["spmothod"]) : "0";
                 string gsstatus = Common.IsNum(nameValue_GET["sstatus"]) ? "" + int.Parse(nameValue_GET["sstatus"]) : "-100";
                 string cstime = Common.ConvertString(nameValue_GET["cstime"]);
@@ -297,73 +297,73 @@ namespace EldaDex.Net.Web
                 {
                     if (asid.IndexOf(",") > 0)
                     {
-                        gsids += " and sid in (" + asid + ")";
+                        sql += " and sid in (" + asid + ")";
                     }
                     else
                     {
-                        gsids += " and sid=" + asid;
+                        sql += " and sid=" + asid;
                     }
                 }
                 else
                 {
                     if (guid != "0")
                     {
-                        gsids += " and uid=" + guid;
+                        sql += " and uid=" + guid;
                     }
                     if (gpid != "0")
                     {
-                        gsids += " and pid=" + gpid;
+                        sql += " and pid=" + gpid;
                     }
                     if (filter_stype != "0")
                     {
-                        gsids += " and stype=" + filter_stype;
+                        sql += " and stype=" + filter_stype;
                     }
                     if (gssid != "0")
                     {
                         if (gssid.IndexOf(",") > 0)
                         {
-                            gsids += " and ssid in (" + gssid + ")";
+                            sql += " and ssid in (" + gssid + ")";
                         }
                         else
                         {
-                            gsids += " and ssid=" + gssid;
+                            sql += " and ssid=" + gssid;
                         }
                     }
                     if (gspmothod != "0")
                     {
-                        gsids += " and spmothod=" + gspmothod;
+                        sql += " and spmothod=" + gspmothod;
                     }
                     if (Common.isDateTime(cstime))
                     {
-                        gsids += " and ctime>" + Common.convertTime2Int(DateTime.Parse(cstime));
+                        sql += " and ctime>" + Common.convertTime2Int(DateTime.Parse(cstime));
                     }
                     if (Common.isDateTime(cetime))
                     {
-                        gsids += " and ctime<" + Common.convertTime2Int(DateTime.Parse(cetime).AddDays(1));
+                        sql += " and ctime<" + Common.convertTime2Int(DateTime.Parse(cetime).AddDays(1));
                     }
                     if (Common.isDateTime(sstime))
                     {
-                        gsids += " and stime>" + Common.convertTime2Int(DateTime.Parse(sstime));
+                        sql += " and stime>" + Common.convertTime2Int(DateTime.Parse(sstime));
                     }
                     if (Common.isDateTime(setime))
                     {
-                        gsids += " and etime<" + Common.convertTime2Int(DateTime.Parse(setime).AddDays(1));
+                        sql += " and etime<" + Common.convertTime2Int(DateTime.Parse(setime).AddDays(1));
                     }
                     if (gsstatus != "-100")
                     {
-                        gsids += " and sstatus=" + gsstatus;
+                        sql += " and sstatus=" + gsstatus;
                     }
                     if (filter_sname != "")
                     {
-                        gsids += " and sname like '%" + filter_sname + "%'";
+                        sql += " and sname like '%" + filter_sname + "%'";
                     }
                     if (filter_strial != "0")
                     {
-                        gsids += " and strial>0";
+                        sql += " and strial>0";
                     }
                     if (filter_slabel != "")
                     {
-                        gsids += " and (slabel like '%" + filter_slabel + "%' or  sulabel like '%" + filter_slabel + "%')";
+                        sql += " and (slabel like '%" + filter_slabel + "%' or  sulabel like '%" + filter_slabel + "%')";
                     }
                 }
                 string pagesize = Common.IsNum(nameValue_GET["pagesize"]) ? nameValue_GET["pagesize"] : "";
@@ -379,27 +379,27 @@ namespace EldaDex.Net.Web
                 if (!int.TryParse(pagesize, out pagesizeValue) || pagesizeValue < 1)
                     pagesize = "10";
 
-                int gtotal = 0;
-                int tpage = 1;
+                int total = 0;
+                int pageCount = 1;
                 msn.OpenConnection(SiteHelper.connString());
-                gtotal = int.Parse(msn.SingleColValue("select count(sid) from [service_list] where " + gsids));
-                if (gtotal > 0)
+                total = int.Parse(msn.SingleColValue("select count(sid) from [service_list] where " + sql));
+                if (total > 0)
                 {
                     int pageSize = int.Parse(pagesize);
-                    if (gtotal > pageSize)
+                    if (total > pageSize)
                     {
-                        tpage = (gtotal + pageSize - 1) / pageSize;
+                        pageCount = (total + pageSize - 1) / pageSize;
                     }
                     if (page < 1)
                     {
                         page = 1;
                     }
-                    else if (page > tpage)
+                    else if (page > pageCount)
                     {
-                        page = tpage;
+                        page = pageCount;
                     }
 
-                    SqlDataReader sdr = msn.ExecuteSqlRs(pageSize, page, "sid,uid,pid,stype,ssid,sprice,spmothod,spcycle,stime,etime,sstatus,sname,strial,slabel,ssetting", "service_list", gsids, "sid", order, oda);
+                    SqlDataReader sdr = msn.ExecuteSqlRs(pageSize, page, "sid,uid,pid,stype,ssid,sprice,spmothod,spcycle,stime,etime,sstatus,sname,strial,slabel,ssetting", "service_list", sql, "sid", order, oda);
                     while (sdr.Read())
                     {
                         string thisSID = "" + sdr.GetInt32(0);
@@ -407,22 +407,22 @@ namespace EldaDex.Net.Web
                         string ssetting_cycle = JSON.GetValue(ssetting, "time_cycle");
                         if (!Common.IsNum(ssetting_cycle))
                             ssetting_cycle = "0";
-                        sb_list.Append(string.Format("<tr id=\"tr{0}\"><td>{0}</td><td class=\"ct\" name=\"uid\">{1}</td><td class=\"ct\" name=\"pid\">{2}_{3}</td><td class=\"ct\" name=\"ssid\" title=\"{11}\">{3}_{4}</td><td class=\"ct\"  name=\"price\">{5}_{6}_{7}_{14}</td><td>{8} - {9}</td><td class=\"ct\" name=\"status\">{10}_{12}</td><td class=\"ct\" name=\"label\" id=\"slabel_{0}\">{13}</td><td class=\"mbtn\"></td></tr>",
+                        rows.Append(string.Format("<tr id=\"tr{0}\"><td>{0}</td><td class=\"ct\" name=\"uid\">{1}</td><td class=\"ct\" name=\"pid\">{2}_{3}</td><td class=\"ct\" name=\"ssid\" title=\"{11}\">{3}_{4}</td><td class=\"ct\"  name=\"price\">{5}_{6}_{7}_{14}</td><td>{8} - {9}</td><td class=\"ct\" name=\"status\">{10}_{12}</td><td class=\"ct\" name=\"label\" id=\"slabel_{0}\">{13}</td><td class=\"mbtn\"></td></tr>",
                             thisSID, "" + sdr.GetInt32(1), "" + sdr.GetInt32(2), "" + sdr.GetInt32(3), "" + sdr.GetInt32(4), sdr.GetDouble(5).ToString("0.00"), "" + sdr.GetInt32(6), "" + sdr.GetInt32(7),
                             Common.convertInt2Time(sdr.GetInt32(8)).ToString("yyyy/MM/dd"), Common.convertInt2Time(sdr.GetInt32(9)).ToString("yyyy/MM/dd"),
                             "" + sdr.GetInt32(10), sdr.GetString(11), "" + sdr.GetInt32(12), sdr.GetString(13), ssetting_cycle));
                     }
                     sdr.Close();
                 }
-                string gssales = Ajax.getAjax("count", siteSid, true, true, false, "0", "income", "sql_selec*t sid fro*m [service$list] wher*e " + gsids, msn);
+                string sales = Ajax.getAjax("count", adminUid, true, true, false, "0", "income", "sql_selec*t sid fro*m [service$list] wher*e " + sql, msn);
                 msn.CloseConnection();
                 sb_tpl.Replace("{$eldadex_pageSize}", pagesize)
-                    .Replace("{$eldadex_list}", sb_list.ToString())
-                    .Replace("{$eldadex_tc}", "" + gtotal)
-                    .Replace("{$eldadex_pc}", "" + tpage)
-                    .Replace("{$eldadex_sales}", gssales)
-                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + myCODE + "&sid=" + asid + "&uid=" + guid + "&pid=" + gpid + "&stype=" + filter_stype + "&ssid=" + gssid +
-                        "&sname=" + filter_sname + "&slabel=" + filter_slabel + "&spmothod=" + gspmothod + "&sstatus=" + gsstatus + "&cstime=" + cstime + "&cetime=" + cetime + "&sstime=" + sstime + "&setime=" + setime + "&order=" + order + "&oda=" + oda + "&page=$page", page, tpage));
+                    .Replace("{$eldadex_list}", rows.ToString())
+                    .Replace("{$eldadex_tc}", "" + total)
+                    .Replace("{$eldadex_pc}", "" + pageCount)
+                    .Replace("{$eldadex_sales}", sales)
+                    .Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&sid=" + asid + "&uid=" + guid + "&pid=" + gpid + "&stype=" + filter_stype + "&ssid=" + gssid +
+                        "&sname=" + filter_sname + "&slabel=" + filter_slabel + "&spmothod=" + gspmothod + "&sstatus=" + gsstatus + "&cstime=" + cstime + "&cetime=" + cetime + "&sstime=" + sstime + "&setime=" + setime + "&order=" + order + "&oda=" + oda + "&page=$page", page, pageCount));
             }
 
             return sb_tpl.ToString();
