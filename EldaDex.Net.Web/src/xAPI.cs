@@ -4,11 +4,12 @@ using System.Collections.Specialized;
 using System.Data;
 using System.Data.SqlClient;
 using System.Web;
+using EldaDex.Net.Lib;
 
 namespace EldaDex.Net.Web {
 	public class xAPI {
 		private static string key = SiteHelper.enkey;
-		private static EldaDex.Net.Lib.Encryption Enc = new EldaDex.Net.Lib.Encryption(SiteHelper.mCode());
+		private static Encryption Enc = new Encryption(SiteHelper.mCode());
 
 		public static void jsapi() {
 			Action();
@@ -38,14 +39,14 @@ namespace EldaDex.Net.Web {
 					iRet = getArticle(get);
 					break;
 			}
-			EldaDex.Net.Lib.Common.responseMsg(iRet);
+			Common.responseMsg(iRet);
 		}
 
 		#region JS调用API方法
 		private static string SearchDomain(NameValueCollection get) {
 			string iRet = string.Empty;
 			string url = "http://api.domainhost.example/domain";
-			EldaDex.Net.Lib.Networks nets = new EldaDex.Net.Lib.Networks(SiteHelper.mCode());
+			Networks nets = new Networks(SiteHelper.mCode());
 			NameValueCollection postData = new NameValueCollection();
 			postData["userid"] = SiteHelper.readConfig("clientid");
 			postData["apikey"] = SiteHelper.readConfig("hostkey");
@@ -75,14 +76,14 @@ namespace EldaDex.Net.Web {
 			return "var result=" + iRet + ";";
 		}
 		private static string getProductGroup(NameValueCollection get) {
-			string ssid = EldaDex.Net.Lib.Common.IsNum(get["id"]) ? int.Parse(get["id"]).ToString() : "0";
-			string stype = EldaDex.Net.Lib.Common.IsNum(get["type"]) ? int.Parse(get["type"]).ToString() : "0";
+			string ssid = Common.IsNum(get["id"]) ? int.Parse(get["id"]).ToString() : "0";
+			string stype = Common.IsNum(get["type"]) ? int.Parse(get["type"]).ToString() : "0";
 			string iRet;
 			if (ssid == "0" && stype == "0") {
 				iRet = "";
 			} else {
 				string rs = string.Empty;
-				EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+				MsSQL DB = new MsSQL(SiteHelper.mCode());
 				DB.OpenConnection(SiteHelper.connString());
 				rs = Ajax.getAjax("pglist", "0", false, false, false, ssid, stype, "", DB);
 				DB.CloseConnection();
@@ -91,15 +92,15 @@ namespace EldaDex.Net.Web {
 			return iRet;
 		}
 		private static string getProduct(NameValueCollection get) {
-			string ssid = EldaDex.Net.Lib.Common.IsNum(get["id"]) ? int.Parse(get["id"]).ToString() : "-1";
-			string pgid = EldaDex.Net.Lib.Common.IsNum(get["groupid"]) ? int.Parse(get["groupid"]).ToString() : "0";
-			string number = get["number"] == null ? "all" : EldaDex.Net.Lib.Common.ConvertString(get["number"]);
+			string ssid = Common.IsNum(get["id"]) ? int.Parse(get["id"]).ToString() : "-1";
+			string pgid = Common.IsNum(get["groupid"]) ? int.Parse(get["groupid"]).ToString() : "0";
+			string number = get["number"] == null ? "all" : Common.ConvertString(get["number"]);
 			string iRet;
 			if (ssid == "-1" && pgid == "0") {
 				iRet = "";
 			} else {
 				string rs = string.Empty;
-				EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+				MsSQL DB = new MsSQL(SiteHelper.mCode());
 				DB.OpenConnection(SiteHelper.connString());
 
 				if (ssid != "-1") {
@@ -112,14 +113,14 @@ namespace EldaDex.Net.Web {
 			return iRet;
 		}
 		private static string getArticle(NameValueCollection get) {
-			string dtNid = EldaDex.Net.Lib.Common.IsNum(get["id"]) ? int.Parse(get["id"]).ToString() : "0";
+			string dtNid = Common.IsNum(get["id"]) ? int.Parse(get["id"]).ToString() : "0";
 			string iRet;
 			if (dtNid == "0") {
 				iRet = "";
 			} else {
-				string dtType = EldaDex.Net.Lib.Common.ConvertString(get["dt"]);
+				string dtType = Common.ConvertString(get["dt"]);
 				string rs = string.Empty;
-				EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+				MsSQL DB = new MsSQL(SiteHelper.mCode());
 				DB.OpenConnection(SiteHelper.connString());
 				if (dtType == "news") {
 					DB.ExecuteSql("update [news_list] set nclick=nclick+1 where nid=" + dtNid);
@@ -141,10 +142,10 @@ namespace EldaDex.Net.Web {
 			string actionResult = "0";
 
 			string identity = post["identity"] == null ? "" : post["identity"];
-			string api_username = EldaDex.Net.Lib.Common.ConvertString(post["api_username"]);
-			string userID = EldaDex.Net.Lib.Common.IsNum(post["userid"]) ? int.Parse(post["userid"]).ToString() : "0";
-			string api_key = EldaDex.Net.Lib.Common.ConvertString(post["api_key"]);
-			string apiAction = EldaDex.Net.Lib.Common.ConvertString(post["action"]).ToLower();
+			string api_username = Common.ConvertString(post["api_username"]);
+			string userID = Common.IsNum(post["userid"]) ? int.Parse(post["userid"]).ToString() : "0";
+			string api_key = Common.ConvertString(post["api_key"]);
+			string apiAction = Common.ConvertString(post["action"]).ToLower();
 
 			string hostkey = string.Empty;
 			string userkey = string.Empty;
@@ -152,7 +153,7 @@ namespace EldaDex.Net.Web {
 			string reseller = "0";
 			Hashtable groupConfig = new Hashtable();
 
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			if (identity == "system") {
 				hostkey = SiteHelper.readConfig("hostkey");
@@ -171,7 +172,7 @@ namespace EldaDex.Net.Web {
 					rs = DB.ExecuteSqlRs("select uttype,utconfig from [utype_list] where utype=" + utype);
 					if (rs.Read()) {
 						reseller = rs.GetInt32(0).ToString();
-						groupConfig = (Hashtable)EldaDex.Net.Lib.JSON.Deserialize(rs.GetString(1));
+						groupConfig = (Hashtable)JSON.Deserialize(rs.GetString(1));
 					}
 					rs.Close();
 					if (reseller == "1") {
@@ -266,13 +267,13 @@ namespace EldaDex.Net.Web {
 		//获取服务信息
 		private static string getService(string identity, string userID, NameValueCollection post) {
 			string iRet = string.Empty;
-			string suid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			string suid = Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
 			if (identity == "user") {
 				suid = userID;
 			}
-			string stype = EldaDex.Net.Lib.Common.IsNum(post["type"]) ? int.Parse(post["type"]).ToString() : "1";
-			string serviceid = EldaDex.Net.Lib.Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
-			string ssid = EldaDex.Net.Lib.Common.IsNum(post["ssid"]) ? int.Parse(post["ssid"]).ToString() : "0";
+			string stype = Common.IsNum(post["type"]) ? int.Parse(post["type"]).ToString() : "1";
+			string serviceid = Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
+			string ssid = Common.IsNum(post["ssid"]) ? int.Parse(post["ssid"]).ToString() : "0";
 			string ssValue = suid;
 			string ssType = "uid";
 			if (serviceid != "0") {
@@ -283,7 +284,7 @@ namespace EldaDex.Net.Web {
 				ssType = "ssid";
 			}
 
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 
 			string rs_resell = DB.SingleColValue("select reseller from [user_list] where uid=" + suid);
@@ -314,8 +315,8 @@ namespace EldaDex.Net.Web {
 		//获取服务
 		private static string getAServiceInfo(string identity, string userID, NameValueCollection post) {
 			string iRet = string.Empty;
-			string serviceid = EldaDex.Net.Lib.Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			string serviceid = Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 
 			string suid = "0";
@@ -362,11 +363,11 @@ namespace EldaDex.Net.Web {
 		//取消预付费服务
 		private static string cancelService(string identity, string userID, NameValueCollection post) {
 			string iRet;
-			string serviceid = EldaDex.Net.Lib.Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
-			string ssid = EldaDex.Net.Lib.Common.IsNum(post["ssid"]) ? int.Parse(post["ssid"]).ToString() : "0";
-			string stype = EldaDex.Net.Lib.Common.IsNum(post["type"]) ? int.Parse(post["type"]).ToString() : "1";
+			string serviceid = Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
+			string ssid = Common.IsNum(post["ssid"]) ? int.Parse(post["ssid"]).ToString() : "0";
+			string stype = Common.IsNum(post["type"]) ? int.Parse(post["type"]).ToString() : "1";
 
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			string uid = string.Empty;
 			string pid = "0";
@@ -413,17 +414,17 @@ namespace EldaDex.Net.Web {
 		private static string createService(string identity, string suid, NameValueCollection post) {
 			string iRet;
 
-			string pid = EldaDex.Net.Lib.Common.IsNum(post["productid"]) ? int.Parse(post["productid"]).ToString() : "0";
-			string uid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			string pid = Common.IsNum(post["productid"]) ? int.Parse(post["productid"]).ToString() : "0";
+			string uid = Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
 			if (uid == "0") {
 				uid = suid;
 			}
-			int cycle = EldaDex.Net.Lib.Common.IsNum(post["cycle"]) ? int.Parse(post["cycle"]) : 1;
+			int cycle = Common.IsNum(post["cycle"]) ? int.Parse(post["cycle"]) : 1;
 			if (cycle < 0) {
 				cycle = 1;
 			}
-			string couponcode = EldaDex.Net.Lib.Common.ConvertString(post["couponcode"]);
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			string couponcode = Common.ConvertString(post["couponcode"]);
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			if (identity != "system") {
 				if (identity == "reseller" && suid != uid) {
@@ -452,9 +453,9 @@ namespace EldaDex.Net.Web {
 		}
 		//续费服务
 		private static string renew(string identity, string suid, NameValueCollection post) {
-			string serviceid = EldaDex.Net.Lib.Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
-			string cycle = EldaDex.Net.Lib.Common.IsNum(post["cycle"]) ? int.Parse(post["cycle"]).ToString() : "1";
-			string couponcode = EldaDex.Net.Lib.Common.ConvertString(post["couponcode"]);
+			string serviceid = Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
+			string cycle = Common.IsNum(post["cycle"]) ? int.Parse(post["cycle"]).ToString() : "1";
+			string couponcode = Common.ConvertString(post["couponcode"]);
 			NameValueCollection postData = new NameValueCollection();
 			postData["uid"] = suid;
 			postData["serviceid"] = serviceid;
@@ -471,8 +472,8 @@ namespace EldaDex.Net.Web {
 		}
 		//升级服务
 		private static string upgrade(string identity, string suid, NameValueCollection post) {
-			string serviceid = EldaDex.Net.Lib.Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			string serviceid = Common.IsNum(post["serviceid"]) ? int.Parse(post["serviceid"]).ToString() : "0";
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			string uid = DB.SingleColValue("select uid from [service_list] where sid=" + serviceid);
 			//服务所有者 或 代理商自己的会员
@@ -481,12 +482,12 @@ namespace EldaDex.Net.Web {
 				return "-1|Service not found";
 			}
 			string serviceData = Ajax.getAjax("service", uid, false, false, false, serviceid, "", "", DB);
-			string pid = EldaDex.Net.Lib.JSON.GetValue(serviceData, "pid");
+			string pid = JSON.GetValue(serviceData, "pid");
 			string productData = Ajax.getAjax("product", uid, false, false, false, pid, "ncstock", "", DB);
 			//询问服务的产品模块 upgrade_service，参数同会员自己的升级
 			NameValueCollection postData = new NameValueCollection();
 			foreach (string key in post.AllKeys) {
-				postData[key] = EldaDex.Net.Lib.Common.ConvertString(post[key]);
+				postData[key] = Common.ConvertString(post[key]);
 			}
 			postData["action"] = "upgrade_service";
 			postData["operatorID"] = suid;
@@ -494,7 +495,7 @@ namespace EldaDex.Net.Web {
 			postData["userData"] = Ajax.getAjax("user", uid, false, false, false, "", "", "module", DB);
 			postData["productID"] = pid;
 			postData["moduleID"] = "0";
-			postData["productType"] = DB.SingleColValue("select pgtype from [product_group] where pgid=" + EldaDex.Net.Lib.JSON.GetValue(productData, "pgid"));
+			postData["productType"] = DB.SingleColValue("select pgtype from [product_group] where pgid=" + JSON.GetValue(productData, "pgid"));
 			postData["productData"] = productData;
 			postData["serviceData"] = serviceData;
 			postData["isAdmin"] = "False";
@@ -506,7 +507,7 @@ namespace EldaDex.Net.Web {
 				upgradeData["serviceID"] = serviceid;
 				upgradeData["userID"] = uid;
 				upgradeData["operatorID"] = suid;
-				upgradeData["couponCode"] = EldaDex.Net.Lib.Common.ConvertString(post["couponcode"]);
+				upgradeData["couponCode"] = Common.ConvertString(post["couponcode"]);
 				upgradeData["productData"] = productData;
 				upgradeData["serviceData"] = serviceData;
 				upgradeData["serviceConfig"] = rs;
@@ -519,18 +520,18 @@ namespace EldaDex.Net.Web {
 		}
 		//修改会员信息
 		private static string changeUser(string identity, string userID, NameValueCollection post) {
-			string suid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			string suid = Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
 			if (identity=="user") {
 				suid = userID;
 			}
-			string ps = EldaDex.Net.Lib.Common.ConvertString(post["ps"]).ToLower();
-			string ps1 = EldaDex.Net.Lib.Common.ConvertString(post["ps1"]).ToLower();
-			string ps2 = EldaDex.Net.Lib.Common.ConvertString(post["ps2"]).ToLower();
-			string name = EldaDex.Net.Lib.Common.ConvertString(post["name"]);
-			string email = EldaDex.Net.Lib.Common.ConvertString(post["email"]);
-			string tel = EldaDex.Net.Lib.Common.IsNum(post["tel"]) ? long.Parse(post["tel"]).ToString() : "0";
-			string qq = EldaDex.Net.Lib.Common.IsNum(post["qq"]) ? long.Parse(post["qq"]).ToString() : "0";
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			string ps = Common.ConvertString(post["ps"]).ToLower();
+			string ps1 = Common.ConvertString(post["ps1"]).ToLower();
+			string ps2 = Common.ConvertString(post["ps2"]).ToLower();
+			string name = Common.ConvertString(post["name"]);
+			string email = Common.ConvertString(post["email"]);
+			string tel = Common.IsNum(post["tel"]) ? long.Parse(post["tel"]).ToString() : "0";
+			string qq = Common.IsNum(post["qq"]) ? long.Parse(post["qq"]).ToString() : "0";
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			string rs_ = DB.SingleColValue("select reseller from [user_list] where uid=" + suid);
 
@@ -562,7 +563,7 @@ namespace EldaDex.Net.Web {
 		}
 		//删除会员
 		private static string delUser(string identity, string userID, NameValueCollection post) {
-			string suid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			string suid = Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
 			if (identity=="user") {
 				suid = userID;
 			}
@@ -592,15 +593,15 @@ namespace EldaDex.Net.Web {
 		//添加会员
 		private static string addUser(string identity, string userID, NameValueCollection post) {
 			checkAPIAuth(identity);
-			string username = EldaDex.Net.Lib.Common.ConvertString(post["username"]);
-			string name = EldaDex.Net.Lib.Common.ConvertString(post["name"]);
-			string password = EldaDex.Net.Lib.Common.ConvertString(post["password"]).ToLower();
-			string email = EldaDex.Net.Lib.Common.ConvertString(post["email"]);
-			string tel = EldaDex.Net.Lib.Common.IsNum(post["tel"]) ? post["tel"] : "0";
-			string qq = EldaDex.Net.Lib.Common.IsNum(post["qq"]) ? post["qq"] : "0";
-			string referral = EldaDex.Net.Lib.Common.ConvertString(post["referral"]);
-			string regip = post["reg_ip"] == null ? HttpContext.Current.Request.UserHostAddress : EldaDex.Net.Lib.Common.ConvertString(post["reg_ip"]);
-			string reseller = EldaDex.Net.Lib.Common.IsNum(post["reseller"]) ? EldaDex.Net.Lib.Common.ConvertString(post["reseller"]) : "0";
+			string username = Common.ConvertString(post["username"]);
+			string name = Common.ConvertString(post["name"]);
+			string password = Common.ConvertString(post["password"]).ToLower();
+			string email = Common.ConvertString(post["email"]);
+			string tel = Common.IsNum(post["tel"]) ? post["tel"] : "0";
+			string qq = Common.IsNum(post["qq"]) ? post["qq"] : "0";
+			string referral = Common.ConvertString(post["referral"]);
+			string regip = post["reg_ip"] == null ? HttpContext.Current.Request.UserHostAddress : Common.ConvertString(post["reg_ip"]);
+			string reseller = Common.IsNum(post["reseller"]) ? Common.ConvertString(post["reseller"]) : "0";
 			NameValueCollection postData = new NameValueCollection();
 			postData["username"] = username;
 			postData["name"] = name;
@@ -624,7 +625,7 @@ namespace EldaDex.Net.Web {
 				postData["username"] = username;
 				postData["user_verification"] = rsParts[2];
 				postData["login_verification"] = rsParts[3];
-				rs = EldaDex.Net.Lib.JSON.Serialize(postData);
+				rs = JSON.Serialize(postData);
 			}
 			postData.Clear();
 			return rs;
@@ -632,11 +633,11 @@ namespace EldaDex.Net.Web {
 		//获取会员信息
 		private static string getUser(string identity, string userID, NameValueCollection post) {
 			string iRet = string.Empty;
-			string suid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			string suid = Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
 			if (suid=="0") {
 				suid = userID;
 			}
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			bool isSystem = true;
 			string wtype = "";
@@ -660,8 +661,8 @@ namespace EldaDex.Net.Web {
 		}
 		//会员充值
 		private static string userDeposit(string identity, string userID, NameValueCollection post) {
-			string suid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
-			double amount = EldaDex.Net.Lib.Common.IsNum(post["amount"]) ? double.Parse(post["amount"]) : 0d;
+			string suid = Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			double amount = Common.IsNum(post["amount"]) ? double.Parse(post["amount"]) : 0d;
 			NameValueCollection postData = new NameValueCollection();
 			postData["amount"] = amount.ToString();
 			postData["uid"] = userID;
@@ -685,14 +686,14 @@ namespace EldaDex.Net.Web {
 		private static string manageUserField(string identity, string userID, NameValueCollection post) {
 			checkAPIAuth(identity);
 			string subaction = post["subaction"] == null ? "" : post["subaction"].ToLower();
-			string fid = EldaDex.Net.Lib.Common.IsNum(post["id"]) ? int.Parse(post["id"]).ToString() : "0";
-			string ftype = EldaDex.Net.Lib.Common.IsNum(post["type"]) ? int.Parse(post["type"]).ToString() : "100";
-			string fname = EldaDex.Net.Lib.Common.ConvertString(post["fname"]);
+			string fid = Common.IsNum(post["id"]) ? int.Parse(post["id"]).ToString() : "0";
+			string ftype = Common.IsNum(post["type"]) ? int.Parse(post["type"]).ToString() : "100";
+			string fname = Common.ConvertString(post["fname"]);
 			string wherestr = string.Empty;
 			if (",get,list,".IndexOf("," + subaction + ",") < 0 && ",0,101,102,".IndexOf("," + ftype + ",") > -1) {
 				ftype = "100";
 			}
-			string fvalue = post["fvalue"] == null ? "" : EldaDex.Net.Lib.Common.ConvertString(post["fvalue"]).Replace("&quot;", "\"");
+			string fvalue = post["fvalue"] == null ? "" : Common.ConvertString(post["fvalue"]).Replace("&quot;", "\"");
 			if (fvalue.Length > 255) {
 				fvalue = fvalue.Substring(0, 255);
 			}
@@ -707,7 +708,7 @@ namespace EldaDex.Net.Web {
 			if (fid != "0") {
 				wherestr = "fid=" + fid + " and " + wherestr;
 			}
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			fid = DB.SingleColValue("select fid from [user_field] where " + wherestr);
 			if (subaction == "add") {
@@ -744,11 +745,11 @@ namespace EldaDex.Net.Web {
 		}
 		//变更会员组
 		private static string changeUserGroup(string identity, string userID, NameValueCollection post) {
-			string suid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
-			string groupid = EldaDex.Net.Lib.Common.IsNum(post["groupid"]) ? int.Parse(post["groupid"]).ToString() : "0";
+			string suid = Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			string groupid = Common.IsNum(post["groupid"]) ? int.Parse(post["groupid"]).ToString() : "0";
 			if (identity!="system") {
 				if (identity == "reseller") {
-					EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+					MsSQL DB = new MsSQL(SiteHelper.mCode());
 					DB.OpenConnection(SiteHelper.connString());
 					suid = DB.SingleColValue("select uid from [user_list] where uid=" + suid + " and reseller=" + userID);
 					DB.CloseConnection();
@@ -770,12 +771,12 @@ namespace EldaDex.Net.Web {
 		}
 		//查看充值记录
 		private static string getPayLog(string identity, string userID, NameValueCollection post) {
-			string suid = EldaDex.Net.Lib.Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
-			int page = EldaDex.Net.Lib.Common.IsNum(post["page"]) ? Convert.ToInt32(post["page"]) : 1;
+			string suid = Common.IsNum(post["suid"]) ? int.Parse(post["suid"]).ToString() : "0";
+			int page = Common.IsNum(post["page"]) ? Convert.ToInt32(post["page"]) : 1;
 			if (suid == "0") {
 				suid = userID;
 			}
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			if (identity != "system") {
 				if (identity == "reseller" && suid != userID) {
@@ -795,14 +796,14 @@ namespace EldaDex.Net.Web {
 		}
 		//发送短信
 		private static string sendSMS(NameValueCollection post) {
-			string mobiles = EldaDex.Net.Lib.Common.ConvertString(post["mobiles"]);
-			string content = EldaDex.Net.Lib.Common.ConvertString(post["content"]);
+			string mobiles = Common.ConvertString(post["mobiles"]);
+			string content = Common.ConvertString(post["content"]);
 			if (content == "") return "-1|SMS content is empty";
 			if (content.Length > 67) {
 				content = content.Substring(0, 67);
 			}
 			if (mobiles == "") return "-1|Userid or Mobile number is empty";
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			string reg_sms = SiteHelper.readConfig("sms");
 			if (reg_sms == "0") {
@@ -815,7 +816,7 @@ namespace EldaDex.Net.Web {
 			string sqls = string.Empty;
 			mobiles = "";
 			for (int i = 0; i < mobileCount; i++) {
-				if (EldaDex.Net.Lib.Common.IsNum(mobileArr[i]) && !SiteHelper.isMPNumber(mobileArr[i])) {
+				if (Common.IsNum(mobileArr[i]) && !SiteHelper.isMPNumber(mobileArr[i])) {
 					mobileArr[i] = DB.SingleColValue("select tel from [user_list] where uid=" + mobileArr[i]);
 				}
 				if (SiteHelper.isMPNumber(mobileArr[i])) {
@@ -840,12 +841,12 @@ namespace EldaDex.Net.Web {
 		}
 		//发送短信验证码
 		private static string sendVerificationCode(string userID, NameValueCollection post) {
-			string vType = EldaDex.Net.Lib.Common.ConvertString(post["vtype"]);
-			string vCode = EldaDex.Net.Lib.Common.ConvertString(post["vcode"]);
-			string email = EldaDex.Net.Lib.Common.ConvertString(post["email"]);
-			string mobile = EldaDex.Net.Lib.Common.ConvertString(post["mobile"]);
+			string vType = Common.ConvertString(post["vtype"]);
+			string vCode = Common.ConvertString(post["vcode"]);
+			string email = Common.ConvertString(post["email"]);
+			string mobile = Common.ConvertString(post["mobile"]);
 			if (vType == "email") {
-				if (!EldaDex.Net.Lib.Common.IsEmail(email)) {
+				if (!Common.IsEmail(email)) {
 					return "-1|Invalid email";
 				}
 			} else {
@@ -864,9 +865,9 @@ namespace EldaDex.Net.Web {
 		//用户登陆
 		private static string userLogin(string identity, string userID, string hostkey, NameValueCollection post) {
 			checkAPIAuth(identity);
-			string username = EldaDex.Net.Lib.Common.ConvertString(post["username"]).ToLower();
-			string password = EldaDex.Net.Lib.Common.ConvertString(post["password"]).ToLower();
-			string loginIP = post["login_ip"] == null ? HttpContext.Current.Request.UserHostAddress : EldaDex.Net.Lib.Common.ConvertString(post["login_ip"]);
+			string username = Common.ConvertString(post["username"]).ToLower();
+			string password = Common.ConvertString(post["password"]).ToLower();
+			string loginIP = post["login_ip"] == null ? HttpContext.Current.Request.UserHostAddress : Common.ConvertString(post["login_ip"]);
 			string wherestr = "uid=" + userID;
 			if (userID == "0" && username != "") {
 				wherestr = "uname='" + username.Replace("'", "''") + "'";
@@ -874,14 +875,14 @@ namespace EldaDex.Net.Web {
 			if (password != "") {
 				password = Enc.MD5(password, key);
 			}
-			EldaDex.Net.Lib.MsSQL DB = new EldaDex.Net.Lib.MsSQL(SiteHelper.mCode());
+			MsSQL DB = new MsSQL(SiteHelper.mCode());
 			DB.OpenConnection(SiteHelper.connString());
 			string pass = string.Empty;
 			string utype = "0";
 			int ustatus = 0;
 			string access_control = SiteHelper.readConfig("access_control");
 			string access_control_json = DB.SingleColValue("select cconfig from [sys_config] where cname='access_control'");
-			if (!SiteHelper.isIpAllowed(loginIP, EldaDex.Net.Lib.JSON.GetValue(access_control_json, "ip_blacklist"))) {
+			if (!SiteHelper.isIpAllowed(loginIP, JSON.GetValue(access_control_json, "ip_blacklist"))) {
 				SiteHelper.responseMsg("IP blocked", true, DB);
 			}
 			SqlDataReader rs = DB.ExecuteSqlRs("select uid,uname,upass,utype,ustatus from [user_list] where " + wherestr);
@@ -901,7 +902,7 @@ namespace EldaDex.Net.Web {
 					SiteHelper.responseMsg("Invalid password", true, DB);
 				}
 			}
-			if (EldaDex.Net.Lib.JSON.GetValue(access_control, "verification_user") == "1" && EldaDex.Net.Lib.JSON.GetValue(access_control, "verification_login") == "1" && (ustatus == 1)) {
+			if (JSON.GetValue(access_control, "verification_user") == "1" && JSON.GetValue(access_control, "verification_login") == "1" && (ustatus == 1)) {
 				SiteHelper.responseMsg("Account pending verification", true, DB);
 			}
 			if (ustatus == 2) {
@@ -922,18 +923,18 @@ namespace EldaDex.Net.Web {
 			postData["key"] = Enc.MD5(cookies, key);
 			postData["userid"] = userID;
 			postData["username"] = username;
-			cookies = EldaDex.Net.Lib.JSON.Serialize(postData).Replace("\\","");
+			cookies = JSON.Serialize(postData).Replace("\\","");
 			postData.Clear();
 			return cookies;
 		}
 		//系统参数
 		private static string getSysConfig(NameValueCollection post) {
-			string ckey = EldaDex.Net.Lib.Common.ConvertString(post["name"]);
+			string ckey = Common.ConvertString(post["name"]);
 			return SiteHelper.readConfig(ckey);
 		}
 		private static void checkAPIAuth(string auth) {
 			if (auth != "system") {
-				EldaDex.Net.Lib.Common.responseMsg("-1|No authorization to use current API command");
+				Common.responseMsg("-1|No authorization to use current API command");
 			}
 		}
 		#endregion
