@@ -221,11 +221,6 @@ namespace EldaDex.Net.Web
             return ec.Decode(hc.Value, clientKey() + serverKey() + enkey) == expected;
         }
 
-        public static bool getAdminStatus()
-        {
-            return isAdmin();
-        }
-
         public static bool isReseller()
         {
             return getUCS("uss", 3) == "1";

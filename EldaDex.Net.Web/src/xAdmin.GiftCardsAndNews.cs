@@ -113,7 +113,7 @@ namespace EldaDex.Net.Web
 						db.CloseConnection();
 						Common.responseMsg("-1|Number already exists");
 					}
-					db.ExecuteSql("update [gift_card] set gnumber=" + cardNumber + ",gcode='" + SqlLiteral(cardCode) + "',gamount=" + amount + ",guid=" + userId + ",stime=" + startTime + ",etime=" + endTime + ",gstatus=" + status + " where gid=" + cardId);
+					db.ExecuteSql("update [gift_card] set gnumber=" + cardNumber + ",gcode='" + EscapeSqlText(cardCode) + "',gamount=" + amount + ",guid=" + userId + ",stime=" + startTime + ",etime=" + endTime + ",gstatus=" + status + " where gid=" + cardId);
 					db.CloseConnection();
 				}
 				Common.responseMsg("0");
@@ -255,7 +255,7 @@ namespace EldaDex.Net.Web
 							types["nt_" + typeIds[i]] = typeName;
 						}
 						db.OpenConnection(SiteHelper.connString());
-						db.ExecuteSql("update [sys_config] set cconfig='" + SqlLiteral(JSON.Serialize(types)) + "' where cname='news_type' and ctype=5");
+						db.ExecuteSql("update [sys_config] set cconfig='" + EscapeSqlText(JSON.Serialize(types)) + "' where cname='news_type' and ctype=5");
 						db.CloseConnection();
 						types.Clear();
 					}
@@ -280,12 +280,12 @@ namespace EldaDex.Net.Web
 					db.OpenConnection(SiteHelper.connString());
 					if (newsId == "0")
 					{
-						db.ExecuteSql("insert into [news_list] (ntitle,ncontent,ntime,ntype,nstatus) values ('" + SqlLiteral(title) + "','" + SqlLiteral(content) + "','" + SqlLiteral(time) + "'," + type + "," + status + ")");
+						db.ExecuteSql("insert into [news_list] (ntitle,ncontent,ntime,ntype,nstatus) values ('" + EscapeSqlText(title) + "','" + EscapeSqlText(content) + "','" + EscapeSqlText(time) + "'," + type + "," + status + ")");
 						newsId = db.SingleColValue("select top 1 nid from [news_list] where ntype=" + type + " order by nid desc");
 					}
 					else
 					{
-						db.ExecuteSql("update [news_list] set ntitle='" + SqlLiteral(title) + "',ncontent='" + SqlLiteral(content) + "',ntime='" + SqlLiteral(time) + "',ntype=" + type + ",nstatus=" + status + " where nid=" + newsId + ";");
+						db.ExecuteSql("update [news_list] set ntitle='" + EscapeSqlText(title) + "',ncontent='" + EscapeSqlText(content) + "',ntime='" + EscapeSqlText(time) + "',ntype=" + type + ",nstatus=" + status + " where nid=" + newsId + ";");
 					}
 					db.CloseConnection();
 					Common.responseMsg("0|" + newsId);
@@ -360,11 +360,6 @@ namespace EldaDex.Net.Web
 					.Replace("{$eldadex_pages}", SiteHelper.getPageString("?c=" + action + "&ntype=" + typeFilter + "&page=$page", pageIndex, pageCount));
 			}
 			return page.ToString();
-		}
-
-		private static string SqlLiteral(string value)
-		{
-			return (value == null) ? string.Empty : value.Replace("'", "''");
 		}
 	}
 }

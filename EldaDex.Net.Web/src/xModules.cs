@@ -169,7 +169,7 @@ namespace EldaDex.Net.Web
                         datas["resellerMode"] = isResellerMode;
                         datas["resellerID"] = curRcid;
                         datas["operatorIP"] = HttpContext.Current.Request.UserHostAddress;
-                        datas["isAdmin"] = SiteHelper.getAdminStatus().ToString();
+                        datas["isAdmin"] = SiteHelper.isAdmin().ToString();
                         datas["moduleID"] = curMid;
                         datas["moduleConfig"] = curMcConfig;
                         datas["licenseVersion"] = licStat;

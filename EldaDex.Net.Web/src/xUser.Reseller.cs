@@ -15,16 +15,6 @@ namespace EldaDex.Net.Web
     public partial class xUser
     {
         /// <summary>
-        /// Doubles single quotes so a value can be placed inside a SQL string literal.
-        /// </summary>
-        /// <param name="value">The value.</param>
-        /// <returns>System.String.</returns>
-        private static string SqlQuote(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
-        /// <summary>
         /// Saves the reseller configuration (POST) or renders the reseller configuration page.
         /// </summary>
         /// <param name="pageCode">The page template code.</param>
@@ -51,15 +41,15 @@ namespace EldaDex.Net.Web
                 {
                     string domain = Common.ConvertString(form["domain"]).ToLower().Replace("http://", "").Replace("/", "");
                     string baseConfig = Common.ConvertString(JSON.Serialize(form)).Replace("&quot;", "\"");
-                    if ((domain == HttpContext.Current.Request.Url.Host.ToLower()) || (msSQL.SingleColValue("select rcid from [reseller_config] where uid<>" + ucs + " and rctype=1 and rcname='" + SqlQuote(domain) + "'") != null))
+                    if ((domain == HttpContext.Current.Request.Url.Host.ToLower()) || (msSQL.SingleColValue("select rcid from [reseller_config] where uid<>" + ucs + " and rctype=1 and rcname='" + EscapeSql(domain) + "'") != null))
                     {
                         msSQL.CloseConnection();
                         Common.responseMsg("-1|Domain already exists");
                     }
-                    sql = "update [reseller_config] set rcvalue='" + SqlQuote(baseConfig) + "' where uid=" + ucs + " and rctype=0 and rcname='base_config';update [reseller_config] set rcname='" + SqlQuote(domain) + "' where uid=" + ucs + " and rctype=1;";
+                    sql = "update [reseller_config] set rcvalue='" + EscapeSql(baseConfig) + "' where uid=" + ucs + " and rctype=0 and rcname='base_config';update [reseller_config] set rcname='" + EscapeSql(domain) + "' where uid=" + ucs + " and rctype=1;";
                     if (msSQL.SingleColValue("select rcid from [reseller_config] where uid=" + ucs + " and rctype=0 and rcname='base_config'") == null)
                     {
-                        sql = "insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + ",0,'base_config','" + SqlQuote(baseConfig) + "');insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + ",1,'" + SqlQuote(domain) + "','');";
+                        sql = "insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + ",0,'base_config','" + EscapeSql(baseConfig) + "');insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + ",1,'" + EscapeSql(domain) + "','');";
                     }
                 }
                 else if (configType == "2" || int.Parse(configType) == 3)
@@ -77,14 +67,14 @@ namespace EldaDex.Net.Web
                     string existingId = msSQL.SingleColValue("select rcid from [reseller_config] where uid=" + ucs + " and rctype=" + configType);
                     if (existingId != null)
                     {
-                        sql = "update [reseller_config] set rcvalue='" + SqlQuote(value) + "' where uid=" + ucs + " and rctype=" + configType + ";";
+                        sql = "update [reseller_config] set rcvalue='" + EscapeSql(value) + "' where uid=" + ucs + " and rctype=" + configType + ";";
                         string baseId = msSQL.SingleColValue("select rcid from [reseller_config] where uid=" + ucs + " and rctype=0");
                         SiteHelper.WebCache.Remove("is_css_backend_" + baseId);
                         SiteHelper.WebCache.Remove("is_js_plugin_" + baseId);
                     }
                     else
                     {
-                        sql = "insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + "," + configType + ",'" + SqlQuote(name) + "','" + SqlQuote(value) + "');";
+                        sql = "insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + "," + configType + ",'" + EscapeSql(name) + "','" + EscapeSql(value) + "');";
                     }
                 }
                 else if (configType == "5")
@@ -110,11 +100,11 @@ namespace EldaDex.Net.Web
                         }
                         if (msSQL.SingleColValue("select rcid from [reseller_config] where uid=" + ucs + " and rctype=" + configType + " and rcname='" + paymentName + "'") != null)
                         {
-                            sql = "update [reseller_config] set rcvalue='" + SqlQuote(JSON.Serialize(parameters)) + "',rcstatus=" + status + " where uid=" + ucs + " and rctype=" + configType + " and rcname='" + paymentName + "';";
+                            sql = "update [reseller_config] set rcvalue='" + EscapeSql(JSON.Serialize(parameters)) + "',rcstatus=" + status + " where uid=" + ucs + " and rctype=" + configType + " and rcname='" + paymentName + "';";
                         }
                         else
                         {
-                            sql = "insert into [reseller_config] (uid,rctype,rcname,rcvalue,rcstatus) values (" + ucs + "," + configType + ",'" + paymentName + "','" + SqlQuote(JSON.Serialize(parameters)) + "'," + status + ");";
+                            sql = "insert into [reseller_config] (uid,rctype,rcname,rcvalue,rcstatus) values (" + ucs + "," + configType + ",'" + paymentName + "','" + EscapeSql(JSON.Serialize(parameters)) + "'," + status + ");";
                         }
                     }
                 }
@@ -228,11 +218,11 @@ namespace EldaDex.Net.Web
                     groupConfig["gname"] = groupName;
                     if (groupId == "0")
                     {
-                        msSQL.ExecuteSql("insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + ",4,'usergroup','" + SqlQuote(JSON.Serialize(groupConfig)) + "');");
+                        msSQL.ExecuteSql("insert into [reseller_config] (uid,rctype,rcname,rcvalue) values (" + ucs + ",4,'usergroup','" + EscapeSql(JSON.Serialize(groupConfig)) + "');");
                     }
                     else
                     {
-                        msSQL.ExecuteSql("update [reseller_config] set rcvalue='" + SqlQuote(JSON.Serialize(groupConfig)) + "' where rcid=" + groupId + " and uid=" + ucs + " and rctype=4;");
+                        msSQL.ExecuteSql("update [reseller_config] set rcvalue='" + EscapeSql(JSON.Serialize(groupConfig)) + "' where rcid=" + groupId + " and uid=" + ucs + " and rctype=4;");
                     }
                     msSQL.CloseConnection();
                 }
@@ -256,7 +246,7 @@ namespace EldaDex.Net.Web
                         password = "upass='" + encryptor.MD5(password, passwordSalt) + "',";
                     }
                     msSQL.OpenConnection(SiteHelper.connString());
-                    msSQL.ExecuteSql("update [user_list] set " + password + "name='" + SqlQuote(displayName) + "',qq=" + qq + ",sutype=" + groupId + " where uid=" + uid + " and reseller=" + ucs);
+                    msSQL.ExecuteSql("update [user_list] set " + password + "name='" + EscapeSql(displayName) + "',qq=" + qq + ",sutype=" + groupId + " where uid=" + uid + " and reseller=" + ucs);
                     msSQL.CloseConnection();
                 }
                 Common.responseMsg("0");
@@ -313,15 +303,15 @@ namespace EldaDex.Net.Web
                 }
                 if (uname != "")
                 {
-                    condition = "uname like '%" + SqlQuote(uname) + "%' and " + condition;
+                    condition = "uname like '%" + EscapeSql(uname) + "%' and " + condition;
                 }
                 if (name != "")
                 {
-                    condition = "name like '%" + SqlQuote(name) + "%' and " + condition;
+                    condition = "name like '%" + EscapeSql(name) + "%' and " + condition;
                 }
                 if (umail != "")
                 {
-                    condition = "umail like '%" + SqlQuote(umail) + "%' and " + condition;
+                    condition = "umail like '%" + EscapeSql(umail) + "%' and " + condition;
                 }
                 if (tel != "0")
                 {
@@ -421,7 +411,7 @@ namespace EldaDex.Net.Web
             {
                 double balance = double.Parse(msSQL.SingleColValue("select balance from [user_list] where uid=" + sourceUid));
                 // the debit takes the amount only while the balance still covers it; the rest of the batch runs only then
-                sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance-", amount, " where uid=", sourceUid, " and balance>=", amount, ";if @@ROWCOUNT=1 begin insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(sourceUid) + "," + sourceUid + ",-", amount, ",'", SqlQuote(args["log_transfer"]), "',1,-4,(select balance from [user_list] where uid=", sourceUid, "));" });
+                sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance-", amount, " where uid=", sourceUid, " and balance>=", amount, ";if @@ROWCOUNT=1 begin insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(sourceUid) + "," + sourceUid + ",-", amount, ",'", EscapeSql(args["log_transfer"]), "',1,-4,(select balance from [user_list] where uid=", sourceUid, "));" });
                 if (balance < amount)
                 {
                     msSQL.CloseConnection();
@@ -434,7 +424,7 @@ namespace EldaDex.Net.Web
                 }
             }
             double targetBalance = double.Parse(msSQL.SingleColValue("select balance from [user_list] where uid=" + targetUid));
-            sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance+", amount, " where uid=", targetUid, ";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(targetUid) + "," + targetUid + ",", amount, ",'", SqlQuote(args["log_deposit"]), "',1,4,", targetBalance + amount, ");" });
+            sql = string.Concat(new object[] { sql, "update [user_list] set balance=balance+", amount, " where uid=", targetUid, ";insert into [pay_list] (id,uid,amount,pdes,pstatus,ptype,pbalance) values (" + SiteHelper.getPayLogID(targetUid) + "," + targetUid + ",", amount, ",'", EscapeSql(args["log_deposit"]), "',1,4,", targetBalance + amount, ");" });
             string done = msSQL.SingleColValue(sql + (isAdmin ? "select 1;" : "select 1 end;"));
             msSQL.CloseConnection();
             return (done == null) ? "-1|Amount can not exceed your balance" : "0";
