@@ -1,4 +1,4 @@
-// Stand-in for the domain registrar's XML API server that RalbeNo (RalbeNo: APIPost/InitFactory/PostHttp)
+// Stand-in for the domain registrar's XML API server that RalbeNo (APIPost/InitFactory/PostHttp)
 // posts to, and for the domain check API that xAPI.SearchDomain posts its form to (path /domain).
 // The real servers are outside and can't be had. This one keeps its registrations in memory.
 //
